@@ -1,0 +1,86 @@
+using Aras.Server.Core.AccessControl.Mandatory;
+using Aras.Server.Core.Application.IdentityList;
+using Aras.Server.Core.GetItem.QueryDataInfo;
+using Aras.Server.Core.QueryBuilder;
+using Aras.Server.Core.SoapActions;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using System;
+
+namespace Aras.Server.Core.Abstractions.Internal
+{
+    /// <summary>
+    /// Exposes the services available within one server call through a single object.
+    /// </summary>
+    internal interface ICallContextInternal
+    {
+        public IAddItem AddItem { get; }
+        public IApplyItem ApplyItem { get; }
+        public IApplySql ApplySql { get; }
+        public ICache Cache { get; }
+        public ICacheI18NHelper CacheI18NHelper { get; }
+        public ICacheInnovatorVariables CacheInnovatorVariables { get; }
+        public ICacheItemType CacheItemType { get; }
+        public ICacheLifecycle CacheLifecycle { get; }
+        public ICacheList CacheList { get; }
+        public ICacheMethod CacheMethod { get; }
+        public ICacheProperties CacheProperties { get; }
+        public ICacheRelationshipType CacheRelationshipType { get; }
+        public ICacheServerEvents CacheServerEvents { get; }
+        public ICacheWorkflow CacheWorkflow { get; }
+        public HttpContext Context { get; }
+        public IInnovatorContext ContextII { get; }
+        public ICss Css { get; }
+        public IDatabase DB { get; }
+        public IDelete DeleteItem { get; }
+        public IEmail Email { get; }
+        public IEnvironmentAttributeModuleInternal EnvironmentAttributeModule { get; }
+        public IErrorLookup ErrorLookup { get; }
+        public IExportImport ExportImport { get; }
+        public IFileSystem FileSystem { get; }
+        public IFrameworkLicense FrameworkLicense { get; }
+        public IGetItem GetItem { get; }
+        public IGetItemGrid GetItemGrid { get; }
+        public IGuidModule Guid { get; }
+        public II18NHelper I18NHelper { get; }
+        public IIdentityModule Identity { get; }
+        public IInnovatorVariables InnovatorVariables { get; }
+        public ILifecycle LifeCycle { get; }
+        public ILockUnlock LockUnlock { get; }
+        public ICoreMessageWriter MessageWriter { get; }
+        public ILogonUserInfo LogonUserInfo { get; }
+        public IMethodEvaluator MethodEvaluator { get; }
+        public IPermissions Permissions { get; }
+        public IPropertyValidator PropertyValidator { get; }
+        public IQueueProcessingModule QueueProcessingModule { get; }
+        public IContextState RequestState { get; }
+        public HttpResponse Response { get; }
+        public ISequence Sequence { get; }
+        public IServerEnvironment ServerEnvironment { get; }
+        public ISystemEventLogger SystemEventLogger { get; }
+        public ITemplateLoader TemplateLoader { get; }
+        public ITokenProtectedFunctionsPublicAPI TokenProtectedFunctions { get; }
+        public ITransaction Transaction { get; }
+        public ITransformation Transformation { get; }
+        public IUpdateItem UpdateItem { get; }
+        public IVariables Variables { get; }
+        public IVaultServer VaultServer { get; }
+        public IWorkflow Workflow { get; }
+        public IXProperties XProperties { get; }
+        /// <summary>
+        /// Uses the fully qualified DBClasses type name for ITransactionManager.
+        /// </summary>
+        public DBClasses.Interfaces.ITransactionManager TransactionManager { get; }
+        public ILogger ArasLogger { get; }
+        public ILoggerFactory LoggerFactory { get; }
+        public IQueryBuilder QueryBuilder { get; }
+        public ISessionI18nProvider SessionI18NProvider { get; }
+        public ISecurityPermissions SecurityPermissions { get; }
+        public IGetIdentityListDb IdentityListDbContainer { get; }
+        public IQueryDataInfoFactory QueryDataInfoFactory { get; }
+        /// <summary>
+        /// Gives access to the same singleton that also serves as the SOAP action registry.
+        /// </summary>
+        public ISoapActionNameTransformer SoapActionNameTransformer { get; }
+    }
+}

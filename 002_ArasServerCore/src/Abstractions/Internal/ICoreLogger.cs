@@ -1,0 +1,21 @@
+using System.Xml;
+using Aras.Logging;
+
+namespace Aras.Server.Core.Abstractions.Internal
+{
+    /// <summary>
+    /// Adds file-based logging on top of ILogger.
+    /// </summary>
+    internal interface ICoreLogger:ILogger
+    {
+        void Log(string fileName, string msg);
+
+        void LogMessage(XmlDocument inDom, XmlDocument outDom);
+
+        void WriteLog(string logFile, string text);
+
+        void WriteDebug(string debugFile, string text);
+        
+        void DebugLogUserInfo();
+    }
+}

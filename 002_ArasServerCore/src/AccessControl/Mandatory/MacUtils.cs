@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+
+namespace Aras.Server.Core.AccessControl.Mandatory
+{
+    /// <summary>
+    /// Collects the SQL for user visibility policies found while building policy queries.
+    /// </summary>
+    internal interface IMacUserVisibilityPolicyContainer
+    {
+        string UserVisibilityPolicySql { get; }
+
+        void AddUserVisibilityPolicySql(string sql);
+    }
+
+    /// <summary>
+    /// Collects the item property names and types a policy reads, so they can be loaded before
+    /// evaluation.
+    /// </summary>
+    internal interface IMacItemPropertiesContainer
+    {
+        IReadOnlyDictionary<string, Type> Properties { get; }
+
+        void AddProperty(string name, Type dataType);
+    }
+
+    /// <summary>
+    /// Collects derived user attributes by name, each with the SQL and type used to load it.
+    /// </summary>
+    internal interface IMacDerivedAttributeInfoContainer
+    {
+        IReadOnlyDictionary<string, MacDerivedAttributeInfo> Attributes { get; }
+
+        void AddAttribute(string name, MacDerivedAttributeInfo macDerivedAttributeInfo);
+    }
+
+    /// <summary>
+    /// Collects the X-Class and X-Property conditions and the X-Properties a policy refers to, so
+    /// they can be fetched in bulk.
+    /// </summary>
+    internal interface IMacXPropertiesContainer
+    {
+        IReadOnlyCollection<QueryBuilder.MethodCallExpression> IsClassifiedByXClassConditions { get; }
+
+        IReadOnlyCollection<QueryBuilder.MethodCallExpression> IsXPropertyDefinedConditions { get; }
+
+        ImmutableHashSet<AllowedXProperty> GetXProperties();
+
+        void AddIsClassifiedByXClassCondition(QueryBuilder.MethodCallExpression expression);
+
+        void AddIsXPropertyDefinedCondition(QueryBuilder.MethodCallExpression expression);
+
+        void AddXProperty(AllowedXProperty xProperty);
+    }
+}

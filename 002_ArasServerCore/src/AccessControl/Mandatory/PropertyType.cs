@@ -1,0 +1,58 @@
+using System;
+
+namespace Aras.Server.Core.AccessControl.Mandatory
+{
+	/// <summary>
+	/// Equality depends only on OfDataType, so a new PropertyType(dtString) equals
+	/// PropertyType.String.
+	/// </summary>
+	internal sealed class PropertyType : QueryValueType
+	{
+		public static PropertyType String { get; } = new PropertyType(InnovatorDataType.dtString);
+
+		public static PropertyType Integer { get; } = new PropertyType(InnovatorDataType.dtInteger);
+
+		public static PropertyType Float { get; } = new PropertyType(InnovatorDataType.dtFloat);
+
+		public static PropertyType Decimal { get; } = new PropertyType(InnovatorDataType.dtDecimal);
+
+		public static PropertyType Boolean { get; } = new PropertyType(InnovatorDataType.dtBoolean);
+
+		public static PropertyType Date { get; } = new PropertyType(InnovatorDataType.dtDate);
+
+		public static PropertyType Item { get; } = new PropertyType(InnovatorDataType.dtItem);
+
+		public static PropertyType List { get; } = new PropertyType(InnovatorDataType.dtList);
+
+		public InnovatorDataType OfDataType { get; }
+
+		public PropertyType(InnovatorDataType type)
+		{
+			OfDataType = type;
+		}
+
+		public override bool Equals(QueryValueType other)
+		{
+			if (other == null) return false;
+			if (ReferenceEquals(this, other)) return true;
+			// Comparison against any other QueryValueType subtype returns false, even when the
+			// data types would match.
+			return other is PropertyType prop && OfDataType == prop.OfDataType;
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (obj == null) return false;
+			if (ReferenceEquals(this, obj)) return true;
+			return obj is QueryValueType qvt && Equals(qvt);
+		}
+
+		/// <summary>
+		/// Matches Equals because both depend only on OfDataType.
+		/// </summary>
+		public override int GetHashCode() => (int)OfDataType;
+
+		public override string ToString()
+			=> FormattableString.Invariant($"Property<{DataTypesConverter.InnDataTypesToString(OfDataType)}>");
+	}
+}

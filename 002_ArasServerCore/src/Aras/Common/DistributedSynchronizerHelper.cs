@@ -1,0 +1,17 @@
+namespace Aras.Common {
+    using Server.Core;
+
+    internal static class DistributedSynchronizerHelper {
+        /// <summary>
+        /// Null context gives null. Otherwise prefer the CacheStorage of a CallContextInternal,
+        /// else the context itself if it is an IStorage.
+        /// </summary>
+        public static Aras.Common.IStorage GetStorage(this BaseCallContextInternal cco) {
+            if (cco == null) {
+                return null;
+            }
+            CallContextInternal callContext = cco as CallContextInternal;
+            return callContext != null ? callContext.CacheStorage : cco as IStorage;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Aras.Server.SSVC
+{
+    internal interface ISsvcLicenseManager
+    {
+        /// <summary>
+        /// Returns the SSVC license info.
+        /// </summary>
+        SsvcLicenseInfo GetLicenseInfo();
+    }
+}

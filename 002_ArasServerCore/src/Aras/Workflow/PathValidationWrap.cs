@@ -1,0 +1,14 @@
+using Aras.Server.Core;
+
+namespace Aras.Workflow {
+	/// <summary>
+	/// Path wrapper built from the current row of a path query data set.
+	/// </summary>
+	class PathValidationWrap : WorkflowProcessPath {
+		#region constructors
+
+		internal PathValidationWrap(IInnovatorDataSet rs) : base(rs) {}
+
+		#endregion
+	}
+}

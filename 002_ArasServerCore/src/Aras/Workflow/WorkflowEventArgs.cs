@@ -1,0 +1,412 @@
+using Aras.Server.Core;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+
+namespace Aras.Workflow
+{
+    /// <summary>
+    /// Represents a single path a user can vote on.
+    /// </summary>
+    public class WorkflowProcessPath
+    {
+        /// <summary>
+        /// Builds a path from one data-set row. The three flag columns go through a loose boolean
+        /// conversion, with false given as the default for each lookup.
+        /// </summary>
+        internal WorkflowProcessPath(
+            IInnovatorDataSet rs)
+        {
+            this.Id = rs.GetValue<string>("id");
+            this.Name = rs.GetValue<string>("name");
+            this.SourceId = rs.GetValue<string>("source_id");
+            this.RelatedId = rs.GetValue<string>("related_id");
+            this.IsDefault = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_default", false]);
+            this.IsComplete = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_complete", false]);
+            this.IsOverride = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_override", false]);
+        }
+
+        internal string Id { get; }
+
+        /// <summary>
+        /// Gets name of Workflow Process Path Item.
+        /// </summary>
+        public string Name { get; }
+
+        internal string SourceId { get; }
+
+        internal string RelatedId { get; }
+
+        internal bool IsDefault { get; }
+
+        internal bool IsComplete { get; }
+
+        internal bool IsOverride { get; }
+
+        /// <summary>
+        /// Returns a new list holding only the default paths. A null input gives an empty list,
+        /// never null.
+        /// </summary>
+        internal static List<WorkflowProcessPath> FilterDefaultPaths(IEnumerable<WorkflowProcessPath> pathList)
+        {
+            return pathList?.Where(p => p.IsDefault).ToList() ?? new List<WorkflowProcessPath>();
+        }
+    }
+
+    /// <summary>
+    /// Represents an ActivityAssignment responsible for workflow process routing.
+    /// </summary>
+    public class ActivityAssignment
+    {
+        /// <summary>
+        /// Represents the id of the activity assignment.
+        /// </summary>
+        public string Id { get; }
+
+        /// <summary>
+        /// Represents the path of the activity assignment.
+        /// </summary>
+        public string Path { get; }
+
+        internal string RelatedId { get; }
+
+        internal string LockedById { get; }
+
+        internal string ClosedOn { get; }
+
+        internal bool IsRequired { get; }
+
+        internal bool IsDisabled { get; }
+
+        internal string VotingWeight { get; }
+
+        /// <summary>
+        /// Columns fetched for assignments. Keep this list in step with the columns the data-set
+        /// constructor reads. Each call returns a new array, so callers cannot change a shared one.
+        /// </summary>
+        internal static string[] PropertiesToSelect
+        {
+            get
+            {
+                return ["id", "locked_by_id", "closed_on", "is_disabled", "is_required", "related_id", "path", "voting_weight"];
+            }
+        }
+
+        /// <summary>
+        /// Builds an assignment from one data-set row. Voting weight and closed-on keep their
+        /// string form and are null when the value is null. The two flags convert with false as the
+        /// default.
+        /// </summary>
+        internal ActivityAssignment(
+            IInnovatorDataSet rs) : this(
+                id: rs.GetValue<string>("id"),
+                path: rs.GetValue<string>("path"),
+                relatedId: rs.GetValue<string>("related_id"),
+                lockedById: rs.GetValue<string>("locked_by_id"),
+                votingWeight: rs["voting_weight", null]?.ToString(),
+                closedOn: rs["closed_on", null]?.ToString(),
+                isRequired: Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_required", false]),
+                isDisabled: Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_disabled", false]))
+        {
+        }
+
+        internal ActivityAssignment(
+            string id,
+            string path,
+            string relatedId,
+            string lockedById,
+            string votingWeight,
+            string closedOn,
+            bool isRequired,
+            bool isDisabled)
+        {
+            Id = id;
+            Path = path;
+            RelatedId = relatedId;
+            LockedById = lockedById;
+            ClosedOn = closedOn;
+            IsRequired = isRequired;
+            IsDisabled = isDisabled;
+            VotingWeight = votingWeight;
+        }
+    }
+
+    /// <summary>
+    /// Represents general workflow event identification and parameters.
+    /// </summary>
+    public class WorkflowEventArgs
+    {
+        /// <summary>
+        /// For events that carry no assignment: both assignments and the delegate target are null.
+        /// </summary>
+        internal WorkflowEventArgs(
+            IWorkflowProcessActivity activity,
+            WorkflowEvent eventType) : this(activity, eventType, null, null, null)
+        {
+        }
+
+        internal WorkflowEventArgs(
+            IWorkflowProcessActivity activity,
+            WorkflowEvent eventType,
+            ActivityAssignment activityAssignment,
+            ActivityAssignment toActivityAssignment,
+            string delegateTo)
+        {
+            Activity = activity;
+            EventType = eventType;
+            CurrentAssignment = activityAssignment;
+            NewAssignment = toActivityAssignment;
+            DelegateTo = delegateTo;
+        }
+
+        /// <summary>
+        /// Writes the event name as the WorkflowEvent property. Overrides call this first and then
+        /// add their own properties. An event value with no mapped name writes a null name.
+        /// </summary>
+        internal virtual void AddRequiredPropertiesToItem(XmlElement item)
+        {
+            XmlItem.SetItemProperty(item, "WorkflowEvent", EventName);
+        }
+
+        internal IWorkflowProcessActivity Activity { get; }
+
+        internal string DelegateTo { get; }
+
+        /// <summary>
+        /// Internal and virtual here. Event classes that carry an assignment re-expose it publicly
+        /// with new, so handlers see it only on those types.
+        /// </summary>
+        internal virtual ActivityAssignment CurrentAssignment { get; }
+
+        internal virtual ActivityAssignment NewAssignment { get; }
+
+        internal string EventName { get => this.EventType.WorkflowEventToString(); }
+
+        internal WorkflowEvent EventType { get; }
+    }
+
+    /// <summary>
+    /// Represents an on_activate event
+    /// </summary>
+    public class OnActivateEventArgs : WorkflowEventArgs
+    {
+        internal OnActivateEventArgs(IWorkflowProcessActivity activity)
+            : base(activity, WorkflowEvent.OnActivate)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Represents an on_assign event
+    /// </summary>
+    public class OnAssignEventArgs : WorkflowEventArgs
+    {
+        internal OnAssignEventArgs(IWorkflowProcessActivity activity)
+            : base(activity, WorkflowEvent.OnAssign)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Represents an on_close event
+    /// </summary>
+    public class OnCloseEventArgs : WorkflowEventArgs
+    {
+        internal OnCloseEventArgs(IWorkflowProcessActivity activity, ActivityAssignment assignment) : base(activity, WorkflowEvent.OnClose, assignment, null, null)
+        {
+        }
+
+        /// <summary>
+        /// AssignmentId is written only when an assignment was given.
+        /// </summary>
+        internal override void AddRequiredPropertiesToItem(XmlElement item)
+        {
+            base.AddRequiredPropertiesToItem(item);
+            if (this.CurrentAssignment != null)
+            {
+                XmlItem.SetItemProperty(item, "AssignmentId", this.CurrentAssignment.Id);
+            }
+        }
+
+        /// <summary>
+        /// Gets current assignment.
+        /// </summary>
+        public new ActivityAssignment CurrentAssignment
+        {
+            get { return base.CurrentAssignment; }
+        }
+    }
+
+    /// <summary>
+    /// Represents an on_delegate event
+    /// </summary>
+    public class OnDelegateEventArgs : WorkflowEventArgs
+    {
+        /// <summary>
+        /// DelegateTo is the target passed in. NewAssignment must be non-null, because
+        /// ToAssignmentId is always written.
+        /// </summary>
+        internal OnDelegateEventArgs(IWorkflowProcessActivity activity, ActivityAssignment assignment, ActivityAssignment toAssignment, string delegateTo)
+            : this(activity, WorkflowEvent.OnDelegate, assignment, toAssignment, delegateTo)
+        {
+        }
+
+        /// <summary>
+        /// Lets the escalate and refuse events reuse delegation serialization under their own event
+        /// type.
+        /// </summary>
+        internal OnDelegateEventArgs(IWorkflowProcessActivity activity, WorkflowEvent eventType, ActivityAssignment activityAssignment, ActivityAssignment toActivityAssignment, string delegateTo)
+            : base(activity, eventType, activityAssignment, toActivityAssignment, delegateTo)
+        {
+        }
+
+        /// <summary>
+        /// AssignmentId is optional but ToAssignmentId is not: NewAssignment is read without a null
+        /// check.
+        /// </summary>
+        internal override void AddRequiredPropertiesToItem(XmlElement item)
+        {
+            base.AddRequiredPropertiesToItem(item);
+            if (this.CurrentAssignment != null)
+            {
+                XmlItem.SetItemProperty(item, "AssignmentId", this.CurrentAssignment.Id);
+            }
+            XmlItem.SetItemProperty(item, "ToAssignmentId", this.NewAssignment.Id);
+        }
+
+        /// <summary>
+        /// Gets current assignment.
+        /// </summary>
+        public new ActivityAssignment CurrentAssignment
+        {
+            get { return base.CurrentAssignment; }
+        }
+
+        /// <summary>
+        /// Gets new assignment assigned during delegation.
+        /// </summary>
+        public new ActivityAssignment NewAssignment
+        {
+            get { return base.NewAssignment; }
+        }
+    }
+
+    /// <summary>
+    /// Represents an on_due event
+    /// </summary>
+    public class OnDueEventArgs : WorkflowEventArgs
+    {
+        internal OnDueEventArgs(IWorkflowProcessActivity activity, ActivityAssignment assignment) : base(activity, WorkflowEvent.OnDue, assignment, null, null)
+        {
+        }
+
+        /// <summary>
+        /// Unlike on_close, the assignment id is written unconditionally, so this event needs a
+        /// non-null assignment.
+        /// </summary>
+        internal override void AddRequiredPropertiesToItem(XmlElement item)
+        {
+            base.AddRequiredPropertiesToItem(item);
+            XmlItem.SetItemProperty(item, "AssignmentId", this.CurrentAssignment.Id);
+
+        }
+
+        /// <summary>
+        /// Gets current assignment.
+        /// </summary>
+        public new ActivityAssignment CurrentAssignment => base.CurrentAssignment;
+    }
+
+    /// <summary>
+    /// Represents an on_escalate event
+    /// </summary>
+    public class OnEscalateEventArgs : OnDelegateEventArgs
+    {
+        /// <summary>
+        /// Escalation has no explicit delegate target, so DelegateTo is null. The two assignments
+        /// are still written as AssignmentId and ToAssignmentId.
+        /// </summary>
+        internal OnEscalateEventArgs(IWorkflowProcessActivity activity, ActivityAssignment currentAssignment, ActivityAssignment newAssignment) : base(activity, WorkflowEvent.OnEscalate, currentAssignment, newAssignment, null)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Represents an on_refuse event
+    /// </summary>
+    public class OnRefuseEventArgs : OnDelegateEventArgs
+    {
+        /// <summary>
+        /// Serialized like a delegation, with DelegateTo null.
+        /// </summary>
+        internal OnRefuseEventArgs(IWorkflowProcessActivity activity, ActivityAssignment currentAssignment, ActivityAssignment newAssignment) : base(activity, WorkflowEvent.OnRefuse, currentAssignment, newAssignment, null)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Represents an on_remind event
+    /// </summary>
+    public class OnRemindEventArgs : WorkflowEventArgs
+    {
+        internal OnRemindEventArgs(IWorkflowProcessActivity activity, ActivityAssignment assignment) : base(activity, WorkflowEvent.OnRemind, assignment, null, null)
+        {
+        }
+
+        /// <summary>
+        /// As with on_due, the assignment id is written unconditionally, so an assignment is
+        /// required.
+        /// </summary>
+        internal override void AddRequiredPropertiesToItem(XmlElement item)
+        {
+            base.AddRequiredPropertiesToItem(item);
+            XmlItem.SetItemProperty(item, "AssignmentId", this.CurrentAssignment.Id);
+        }
+
+        /// <summary>
+        /// Gets current assignment.
+        /// </summary>
+        public new ActivityAssignment CurrentAssignment => base.CurrentAssignment;
+    }
+
+    /// <summary>
+    /// Both mappings must list the same events. A value missing from them yields None and a null
+    /// name.
+    /// </summary>
+    internal static class WorkflowEventExtensions
+    {
+        internal static EventSpecificData ToEventSpecificData(this WorkflowEvent eventType)
+        {
+            return eventType switch
+            {
+                WorkflowEvent.OnActivate => EventSpecificData.OnActivate,
+                WorkflowEvent.OnAssign => EventSpecificData.OnAssign,
+                WorkflowEvent.OnClose => EventSpecificData.OnClose,
+                WorkflowEvent.OnDelegate => EventSpecificData.OnDelegate,
+                WorkflowEvent.OnDue => EventSpecificData.OnDue,
+                WorkflowEvent.OnEscalate => EventSpecificData.OnEscalate,
+                WorkflowEvent.OnRefuse => EventSpecificData.OnRefuse,
+                WorkflowEvent.OnRemind => EventSpecificData.OnRemind,
+                WorkflowEvent.OnVote => EventSpecificData.OnVote,
+                _ => EventSpecificData.None,
+            };
+        }
+
+        internal static string WorkflowEventToString(this WorkflowEvent eventType)
+        {
+            return eventType switch
+            {
+                WorkflowEvent.OnActivate => "on_activate",
+                WorkflowEvent.OnAssign => "on_assign",
+                WorkflowEvent.OnClose => "on_close",
+                WorkflowEvent.OnDelegate => "on_delegate",
+                WorkflowEvent.OnDue => "on_due",
+                WorkflowEvent.OnEscalate => "on_escalate",
+                WorkflowEvent.OnRefuse => "on_refuse",
+                WorkflowEvent.OnRemind => "on_remind",
+                WorkflowEvent.OnVote => "on_vote",
+                _ => null,
+            };
+        }
+    }
+}

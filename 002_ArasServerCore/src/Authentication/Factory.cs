@@ -1,0 +1,30 @@
+using Aras.Common.Cryptography;
+using Aras.OAuth.Model;
+
+namespace Aras.Server.Core.Authentication
+{
+	internal class Factory
+	{
+		internal static BaseAuthenticateInfo CreateInfo(string userToken, TokenValidationInfo tokenValidationInfo, IDatabase database, ITokenProtectedFunctions tokenProtectedFunctions, ISymmetricAlgorithms symmetricAlgorithms)
+		{
+			// Validated bearer-token data takes precedence over a user token. With neither, the
+			// result carries null credentials.
+			if(tokenValidationInfo != null)
+			{
+				var user = tokenValidationInfo.User;
+				var token = tokenValidationInfo.Token;
+				var authenticationType = tokenValidationInfo.AuthenticationType;
+
+				return new BearerTokenAuthenticationInfo(token, user, database,
+					authenticationType, tokenProtectedFunctions);
+			}
+
+			if (!string.IsNullOrEmpty(userToken))
+			{
+				return new UserTokenAuthenticateInfo(userToken, symmetricAlgorithms);
+			}
+
+			return new BaseAuthenticateInfo();
+		}
+	}
+}

@@ -1,0 +1,17 @@
+namespace Aras.Server.Core 
+{
+	using Aras.Server.Core.Services;
+	
+	/// <summary>
+	/// Pair of content type id and linked item type id used by ContentTypeList.
+	/// </summary>
+	internal class ContentTypeMetaInfo
+	{
+        public string Id { get; set; }
+		public string LinkedItemTypeId { get; set; }
+		
+		public ContentTypeMetaInfo()
+		{
+		}
+	}
+}

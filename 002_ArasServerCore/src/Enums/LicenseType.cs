@@ -1,0 +1,11 @@
+namespace Enums
+{
+    /// <summary>
+    /// Kind of license.
+    /// </summary>
+    public enum LicenseType
+    {
+        Unlimited,
+        Verified
+    }
+}

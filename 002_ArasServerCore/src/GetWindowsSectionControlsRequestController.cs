@@ -1,0 +1,51 @@
+namespace Aras.Server.Core
+{
+    using System;
+    using System.Collections.Specialized;
+    using System.Globalization;
+    using System.Text;
+    using System.Web;
+
+    internal class GetWindowsSectionControlsRequestController : ItemTypeRequestController
+    {
+        internal GetWindowsSectionControlsRequestController(ICallContextInternal callContext, bool ifGetItem)
+            : base(callContext, ifGetItem, "applyaml")
+        {
+            Type = "ConfigurableUIControls";
+        }
+
+        private static void AddCondition(StringBuilder aml, NameValueCollection parameters, string name)
+        {
+            string value = parameters[name];
+            if (!string.IsNullOrWhiteSpace(value))
+            {
+                aml.AppendFormat(CultureInfo.InvariantCulture, "<{0}>{1}</{0}>", name, System.Security.SecurityElement.Escape(value));
+            }
+        }
+
+        protected override string BuildRequestDom()
+        {
+            // The id parameter holds a nested query string whose keys become the conditions below.
+            string query = CCO.ContextII.Request.QueryString["id"];
+            if (string.IsNullOrWhiteSpace(query))
+            {
+                // A missing or blank id is rejected before any AML is built.
+                throw new ArgumentException("id");
+            }
+
+            NameValueCollection parameters = HttpUtility.ParseQueryString(query);
+            // Same condition keys as ConfigurableUiRequestController, sent to a different method
+            // action.
+            StringBuilder aml = new StringBuilder("<AML><Item type='Method' action='cui_GetWindowsSectionControls'>");
+
+            AddCondition(aml, parameters, "item_id");
+            AddCondition(aml, parameters, "item_type_id");
+            AddCondition(aml, parameters, "location_name");
+            AddCondition(aml, parameters, "item_classification");
+
+            aml.AppendLine("</Item></AML>");
+
+            return aml.ToString();
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using Aras.IOME;
+using Aras.Server.Core.Caching;
+using Aras.Server.Core.Caching.Metadata;
+using Aras.Server.Core.Caching.RedisCaching;
+using Aras.Server.Core.Constants;
+
+namespace Aras.Server.Core
+{
+  /// <summary>
+  /// Gives access to each cache segment and to the broker that invalidates it, both selected by
+  /// segment type.
+  /// </summary>
+  internal interface ICacheManager
+  {
+    ItemCache GetCacheSegment(CacheSegmentType cacheSegmentType);
+
+    ICacheInvalidationBroker GetCacheInvalidationBroker(CacheSegmentType cacheSegmentType);
+  }
+}

@@ -1,0 +1,10 @@
+namespace Aras.Server.Core
+{
+    /// <summary>
+    /// Server start entry point.
+    /// </summary>
+    internal interface IStartup
+    {
+        void InnovatorServerMain();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Xml;
+
+namespace Aras.Server.Core
+{
+    /// <summary>
+    /// Returns the tasks assigned to the current user.
+    /// </summary>
+    internal interface ITasks
+    {
+        void GetAssignedTasks(XmlDocument inDom, XmlDocument outDom);
+    }
+}

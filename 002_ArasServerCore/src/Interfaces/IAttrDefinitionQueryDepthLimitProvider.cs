@@ -1,0 +1,10 @@
+namespace Aras.Server.Core.Interfaces
+{
+	/// <summary>
+	/// Supplies the query depth limit for attribute definitions as a string.
+	/// </summary>
+	internal interface IAttrDefinitionQueryDepthLimitProvider
+	{
+		string GetQueryDepthLimit();
+    }
+}

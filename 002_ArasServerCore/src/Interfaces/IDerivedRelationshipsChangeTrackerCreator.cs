@@ -1,0 +1,16 @@
+using Aras.IOM;
+using Aras.Logging;
+
+namespace Aras.Server.Core.Interfaces
+{
+    /// <summary>
+    /// Builds a derived relationship change tracker from the server services that it depends on.
+    /// </summary>
+    internal interface IDerivedRelationshipsChangeTrackerCreator
+    {
+        IDerivedRelationshipsChangeTracker CreateChangeTracker(ICache cache, IServerConnection serverConnection,
+            IGetItem getItem, ICacheProperties cacheProperties, IXProperties xProperties, ICacheLifecycle cacheLifecycle,
+            IGuidModule guidModule, IDatabase database, IErrorLookup errorLookup, ICacheItemType cacheItemType, II18NHelper i18NHelper,
+            IPermissions permissions,  ILogger coreLogger, IRevisions revisions, ILogonUserInfo logonUserInfo, IInnovatorVariables variables, IMethodEvaluator methodEvaluator);
+    }
+}

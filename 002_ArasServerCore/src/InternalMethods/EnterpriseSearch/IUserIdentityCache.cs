@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using Aras.Server.Core.Identity.Caching;
+
+namespace Aras.Server.Core.InternalMethods.EnterpriseSearch
+{
+    /// <summary>
+    /// Maps in both directions between users and the identities they belong to.
+    /// </summary>
+    internal interface IUserIdentityCache
+    {
+        ISet<string> GetIdentityIdsByUserId(string userId);
+
+        ISet<string> GetUserIdsByIdentityId(string identityId);
+    }
+}

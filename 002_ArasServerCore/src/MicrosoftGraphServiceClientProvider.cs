@@ -1,0 +1,44 @@
+using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.ConfigSections;
+using Azure.Core;
+using Azure.Identity;
+using Microsoft.Graph;
+
+namespace Aras.Server.Core
+{
+    internal class MicrosoftGraphServiceClientProvider : IMicrosoftGraphServiceClientProvider
+    {
+        private readonly SmtpServerConfig _smtpServerConfig;
+        private readonly IHttpProvider _httpProvider;
+
+        public MicrosoftGraphServiceClientProvider(
+            SmtpServerConfig smtpServerConfig,
+            IHttpProvider httpProvider)
+        {
+            _smtpServerConfig = smtpServerConfig;
+            _httpProvider = httpProvider;
+        }
+
+        /// <summary>
+        /// Builds a new credential and client on every call, against the Azure public cloud, using
+        /// the tenant, client id and secret from the SMTP config.
+        /// </summary>
+        public GraphServiceClient GetClient()
+        {
+            ClientSecretCredentialOptions options = new ClientSecretCredentialOptions
+            {
+                AuthorityHost = AzureAuthorityHosts.AzurePublicCloud,
+            };
+
+            var clientSecretCredential = new ClientSecretCredential(
+                _smtpServerConfig.TenantId,
+                _smtpServerConfig.ClientId,
+                _smtpServerConfig.ClientSecret,
+                options);
+
+            var graphServiceClient = new GraphServiceClient(clientSecretCredential, null, _httpProvider);
+
+            return graphServiceClient;
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using Aras.Server.Core.PermissionsImplementation;
+
+namespace Aras.Server.Core
+{
+	internal class PermissionsInternalExtension
+	{
+		internal const string CreatorDbParamNm = "@$Crtr";
+		internal const string ManagerDbParamNm = "@$Mngr";
+		internal const string OwnerDbParamNm = "@$Ownr";
+
+	    internal static string GetSecuredFunctionTemplate(string instanceData)
+	    {
+		    return "[secured]." + instanceData + "({0}, {1}, {2}, {3}, {4}, {5})";
+	    }
+
+		internal static PermissionType StringToPermissionType(string permissionTypeString)
+		{
+			if (PermissionTypeConvert.TryParse(permissionTypeString, out PermissionType permission))
+			{
+				return permission;
+			}
+
+			throw new NotSupportedException(permissionTypeString);
+		}
+		
+		internal static void AddCreatorManagerOwnerIdsIfNeed(InnovatorDBCommandParameterCollection dbParams)
+		{
+			if (dbParams[CreatorDbParamNm] == null)
+			{
+				dbParams.Add(CreatorDbParamNm, InnovatorDataType.String, SysIdentities.Creator);
+			}
+
+			if (dbParams[ManagerDbParamNm] == null)
+			{
+				dbParams.Add(ManagerDbParamNm, InnovatorDataType.String, SysIdentities.Manager);
+			}
+
+			if (dbParams[OwnerDbParamNm] == null)
+			{
+				dbParams.Add(OwnerDbParamNm, InnovatorDataType.String, SysIdentities.Owner);
+			}
+		}
+	}
+}

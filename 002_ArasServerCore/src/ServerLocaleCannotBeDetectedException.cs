@@ -1,0 +1,32 @@
+using System;
+using System.Runtime.Serialization;
+using System.Xml;
+
+namespace Aras.Server.Core
+{
+    [Serializable]
+    public class ServerLocaleCannotBeDetectedException : InnovatorServerException
+    {
+        public ServerLocaleCannotBeDetectedException()
+        {
+        }
+
+        /// <summary>
+        /// The qualified fault code lets SOAP clients recognise this failure.
+        /// </summary>
+        public ServerLocaleCannotBeDetectedException(string faultMessage) : base(new XmlQualifiedName("Server.ServerLocaleCannotBeDetectedException", "SOAP-ENV"), faultMessage)
+        {
+        }
+
+        /// <summary>
+        /// Needed so the exception can be rebuilt when deserialized.
+        /// </summary>
+        protected ServerLocaleCannotBeDetectedException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+
+        public ServerLocaleCannotBeDetectedException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Aras.Server.Core.Statistics
+{
+    internal interface IDatabaseInfoProvider
+    {
+        /// <summary>
+        /// Gives information about the database for statistics.
+        /// </summary>
+        DatabaseInfo GetDatabaseInfo();
+    }
+}

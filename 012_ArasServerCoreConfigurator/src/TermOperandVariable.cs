@@ -1,0 +1,48 @@
+using System;
+
+namespace Aras.Server.Core.Configurator
+{
+    /// <summary>
+    /// Operand referring to a variable by id; it has no literal value, so GetValue throws.
+    /// </summary>
+    public class TermOperandVariable : ITermOperand
+    {
+        private readonly string _variableId;
+        private int? _hashCode;
+
+        public TermOperandType OperandType => TermOperandType.Variable;
+
+        public TermOperandVariable(string variableId)
+        {
+            _variableId = variableId;
+        }
+
+        public string GetId()
+        {
+            return _variableId;
+        }
+
+        public object GetValue()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override int GetHashCode()
+        {
+            // Same ordinal hash versus case-insensitive equality mismatch as named constants.
+            if (!_hashCode.HasValue)
+                _hashCode = _variableId.GetHashCode();
+            return _hashCode.Value;
+        }
+
+        public bool Equals(ITermOperand other)
+        {
+            if (other == null)
+                return false;
+
+            return OperandType == other.OperandType
+                && _variableId.Equals(other.GetId(), StringComparison.OrdinalIgnoreCase);
+        }
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace Aras.Tools
+{
+    public enum SharePointAuthenticationType
+    {
+        Undefined,
+        WindowsAuthenticationOnly,
+        WindowsAuthenticationPreferred,
+        DedicatedUserOnly
+    }
+}
