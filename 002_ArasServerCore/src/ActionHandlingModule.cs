@@ -5,7 +5,7 @@ using Autofac;
 
 namespace Aras.Server.Core;
 
-internal class ActionHandlingModule : Module
+internal class ActionHandlingModule : Autofac.Module
 {
     /// <summary>
     /// Scans only this module's own assembly, so actions defined in other assemblies have to be

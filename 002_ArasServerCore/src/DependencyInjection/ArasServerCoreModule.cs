@@ -31,7 +31,7 @@ namespace Aras.Server.Core.DependencyInjection
     /// customization resolver through an internal constructor, so only code inside this assembly
     /// can add it to a container builder.
     /// </summary>
-    internal class ArasServerCoreModule : Module
+    internal class ArasServerCoreModule : Autofac.Module
     {
         /// <summary>
         /// Used only when EventsFactoryProvider is registered, so that a customized implementation
