@@ -9,7 +9,7 @@ namespace Aras.Server.Core.Configurator
     /// </summary>
     public interface ISolver : IDisposable
     {
-        IEnumerable<IEnumerable<ExpressionTerm>> FindAllCombinations(IList<Variable> selectVariables);
+        IEnumerable<IEnumerable<ExpressionTerm>> FindAllCombinations(IList<Variable> selectVariables = null);
 
         IEnumerable<IEnumerable<ExpressionTerm>> FindAllCombinations(IList<Variable> selectVariables, ExpressionBase additionalCondition);
     }

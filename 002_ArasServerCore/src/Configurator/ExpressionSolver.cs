@@ -47,6 +47,19 @@ namespace Aras.Server.Core.Configurator
         }
 
         /// <summary>
+        /// The condition's clauses stay only until the enumeration restores the rules-only state.
+        /// </summary>
+        public IEnumerable<IEnumerable<ExpressionTerm>> FindAllCombinations(IList<Variable> selectVariables, ExpressionBase additionalCondition)
+        {
+            foreach (var clause in new ExpressionClauseSource(additionalCondition, false).GetClauses())
+            {
+                _solver.AddClause(clause, BooleanVariableContext);
+            }
+
+            return FindAllCombinations(selectVariables);
+        }
+
+        /// <summary>
         /// Lazy iterator: nothing is solved until enumeration starts. With null selectVariables,
         /// every non-helper variable is reported.
         /// </summary>

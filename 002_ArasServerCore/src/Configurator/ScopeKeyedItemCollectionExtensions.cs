@@ -1,5 +1,6 @@
 #nullable enable
 using System;
+using MinisatSolver.NET;
 
 namespace Aras.Server.Core.Configurator
 {

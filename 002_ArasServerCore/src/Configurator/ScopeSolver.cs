@@ -9,6 +9,8 @@ namespace Aras.Server.Core.Configurator
 	{
 		public Scope Scope { get; }
 
+		ReadOnlyScope IScopeSolver.Scope => new ReadOnlyScope(Scope);
+
 		public ExpressionBase Condition
 		{
 			get => _condition;

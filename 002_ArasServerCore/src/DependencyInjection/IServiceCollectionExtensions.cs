@@ -146,6 +146,8 @@ namespace Aras.Server.Core.DependencyInjection
             services.AddScoped<IVersionConfig, VersionConfig>();
             services.AddScoped<IApplySql, ApplySql>();
             services.AddScoped<IConfiguratorModule, ConfiguratorModule>();
+            services.AddScoped<IScopeResolverModule, ScopeResolverModule>();
+            services.AddScoped<Aras.Server.Configurator.Abstractions.Internal.IConfiguratorServices, ConfiguratorServicesInternal>();
             services.AddScoped<ISoapGuid, SoapGuid>();
             services.AddScoped<ISequence, Sequence>();
             services.AddScoped<IContextState, RequestState>();
