@@ -2,6 +2,7 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.QueryBuilder;
 using Aras.QueryBuilder.DataModel;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
+using MultiPartIdentifier = Microsoft.SqlServer.TransactSql.ScriptDom.MultiPartIdentifier;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,6 +6,7 @@ using Aras.QueryBuilder;
 using Aras.QueryBuilder.DataModel;
 using Aras.Server.Core.Abstractions.Internal;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
+using MultiPartIdentifier = Microsoft.SqlServer.TransactSql.ScriptDom.MultiPartIdentifier;
 using BinaryExpression = Aras.QueryBuilder.BinaryExpression;
 
 namespace Aras.Server.Core.AccessControl

@@ -8,6 +8,7 @@ namespace Aras.Server.Core.AccessControl.Domain
     using Aras.Server.Core.AccessControl.Mandatory;
     using Aras.Server.Core.Abstractions.Internal;
     using Microsoft.SqlServer.TransactSql.ScriptDom;
+    using MultiPartIdentifier = Microsoft.SqlServer.TransactSql.ScriptDom.MultiPartIdentifier;
 
     /// <summary>
     /// Turns a relationship's AML implementation query into a T-SQL select whose columns line up

@@ -2,6 +2,7 @@ using Aras.IOM;
 using Aras.QueryBuilder;
 using Aras.Server.Core.AccessControl.Mandatory;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
+using MultiPartIdentifier = Microsoft.SqlServer.TransactSql.ScriptDom.MultiPartIdentifier;
 
 namespace Aras.Server.Core.AccessControl.FetchPermissions;
 

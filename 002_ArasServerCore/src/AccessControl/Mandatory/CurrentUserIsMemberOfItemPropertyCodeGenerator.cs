@@ -3,7 +3,7 @@ using System.Linq;
 using Aras.Core;
 using Aras.QueryBuilder;
 
-using QueryValueType = Aras.QueryBuilder.QueryValueType;
+using QueryValueType = Aras.Server.Core.AccessControl.Mandatory.QueryValueType;
 
 namespace Aras.Server.Core.AccessControl.Mandatory
 {

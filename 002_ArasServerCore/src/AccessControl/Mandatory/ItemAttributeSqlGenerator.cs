@@ -3,6 +3,7 @@ using Aras.IOM;
 using Aras.QueryBuilder;
 using Aras.QueryBuilder.DataModel;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
+using MultiPartIdentifier = Microsoft.SqlServer.TransactSql.ScriptDom.MultiPartIdentifier;
 
 namespace Aras.Server.Core.AccessControl.Mandatory
 {
