@@ -13,11 +13,6 @@ using Aras.Server.Common.Interfaces;
 using Aras.Server.Core.GetItem.QueryDataInfo;
 using Aras.Server.Core.GetItem;
 using Aras.Server.Core.QueryBuilder;
-using Aras.Server.Core.QueryBuilder.Builders;
-using Aras.Server.Core.QueryBuilder.DataProvider;
-using Aras.Server.Core.QueryBuilder.Entities;
-using Aras.Server.Core.QueryBuilder.Hints;
-using Aras.Server.Core.QueryBuilder.ParameterSerializer;
 using System.Collections.Concurrent;
 using Autofac;
 

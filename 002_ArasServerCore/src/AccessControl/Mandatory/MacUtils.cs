@@ -41,15 +41,15 @@ namespace Aras.Server.Core.AccessControl.Mandatory
     /// </summary>
     internal interface IMacXPropertiesContainer
     {
-        IReadOnlyCollection<QueryBuilder.MethodCallExpression> IsClassifiedByXClassConditions { get; }
+        IReadOnlyCollection<Aras.QueryBuilder.MethodCallExpression> IsClassifiedByXClassConditions { get; }
 
-        IReadOnlyCollection<QueryBuilder.MethodCallExpression> IsXPropertyDefinedConditions { get; }
+        IReadOnlyCollection<Aras.QueryBuilder.MethodCallExpression> IsXPropertyDefinedConditions { get; }
 
         ImmutableHashSet<AllowedXProperty> GetXProperties();
 
-        void AddIsClassifiedByXClassCondition(QueryBuilder.MethodCallExpression expression);
+        void AddIsClassifiedByXClassCondition(Aras.QueryBuilder.MethodCallExpression expression);
 
-        void AddIsXPropertyDefinedCondition(QueryBuilder.MethodCallExpression expression);
+        void AddIsXPropertyDefinedCondition(Aras.QueryBuilder.MethodCallExpression expression);
 
         void AddXProperty(AllowedXProperty xProperty);
     }

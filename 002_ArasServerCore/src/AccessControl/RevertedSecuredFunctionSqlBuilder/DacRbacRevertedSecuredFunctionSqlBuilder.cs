@@ -7,7 +7,7 @@ using Aras.IOM;
 using Aras.Server.Core.AccessControl.Domain;
 using Aras.Server.Core.AccessControl.FetchPermissions;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.QueryBuilder.DataModel;
+using Aras.QueryBuilder.DataModel;
 
 namespace Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
 

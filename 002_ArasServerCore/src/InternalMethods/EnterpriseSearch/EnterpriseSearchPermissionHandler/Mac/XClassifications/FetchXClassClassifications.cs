@@ -40,7 +40,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
             // One constant argument per condition names the class; the set removes duplicates to
             // match the generated columns.
             var allXClassNames =
-                context.IsClassifiedByClassMethodCallExpressions.Select(x => ((QueryBuilder.Constant)x.Parameters.Single<QueryBuilder.Value>()).Value).ToHashSet();
+                context.IsClassifiedByClassMethodCallExpressions.Select(x => ((Aras.QueryBuilder.Constant)x.Parameters.Single<Aras.QueryBuilder.Value>()).Value).ToHashSet();
 
             foreach (IInnovatorDataSet innovatorDataSet in innovatorDataSets)
             {

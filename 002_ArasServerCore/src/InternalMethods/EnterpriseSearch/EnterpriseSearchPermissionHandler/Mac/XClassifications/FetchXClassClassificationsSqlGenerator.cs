@@ -28,9 +28,9 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
             List<string> selectParts = new List<string>();
             HashSet<string> xClassNames = new HashSet<string>();
 
-            foreach (QueryBuilder.MethodCallExpression method in args.IsClassifiedByClassMethodCallExpressions)
+            foreach (Aras.QueryBuilder.MethodCallExpression method in args.IsClassifiedByClassMethodCallExpressions)
             {
-                string xClassName = ((QueryBuilder.Constant)method.Parameters.Single()).Value;
+                string xClassName = ((Aras.QueryBuilder.Constant)method.Parameters.Single()).Value;
                 // Only the first condition per class name is rendered so column aliases stay
                 // unique.
                 if (!xClassNames.Contains(xClassName))

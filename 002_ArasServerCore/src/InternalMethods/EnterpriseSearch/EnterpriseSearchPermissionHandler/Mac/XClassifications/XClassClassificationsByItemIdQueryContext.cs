@@ -10,7 +10,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
     internal class XClassClassificationsByItemIdQueryContext
     {
         public XClassClassificationsByItemIdQueryContext(IEnumerable<string> itemIds,
-            IEnumerable<QueryBuilder.MethodCallExpression> isClassifiedByClassMethodCallExpressions,
+            IEnumerable<Aras.QueryBuilder.MethodCallExpression> isClassifiedByClassMethodCallExpressions,
             ItemTypeInfo itemType)
         {
             ItemIds = itemIds;
@@ -19,7 +19,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
         }
 
         public IEnumerable<string> ItemIds { get; }
-        public IEnumerable<QueryBuilder.MethodCallExpression> IsClassifiedByClassMethodCallExpressions { get; }
+        public IEnumerable<Aras.QueryBuilder.MethodCallExpression> IsClassifiedByClassMethodCallExpressions { get; }
         public ItemTypeInfo ItemType { get; }
     }
 }

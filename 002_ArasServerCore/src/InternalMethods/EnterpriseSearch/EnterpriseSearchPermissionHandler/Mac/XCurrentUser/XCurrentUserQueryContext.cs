@@ -7,13 +7,13 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
     /// </summary>
     internal class XCurrentUserQueryContext
     {
-        public IEnumerable<QueryBuilder.MethodCallExpression> IsClassifiedByXClassConditions { get; }
+        public IEnumerable<Aras.QueryBuilder.MethodCallExpression> IsClassifiedByXClassConditions { get; }
 
-            public IEnumerable<QueryBuilder.MethodCallExpression> IsPropertyDefinedConditions { get; }
+            public IEnumerable<Aras.QueryBuilder.MethodCallExpression> IsPropertyDefinedConditions { get; }
         public IEnumerable<AllowedXProperty> XProperties { get; }
 
-        public XCurrentUserQueryContext(IEnumerable<QueryBuilder.MethodCallExpression> isClassifiedByXClassConditions,
-            IEnumerable<QueryBuilder.MethodCallExpression> isPropertyDefinedConditions, 
+        public XCurrentUserQueryContext(IEnumerable<Aras.QueryBuilder.MethodCallExpression> isClassifiedByXClassConditions,
+            IEnumerable<Aras.QueryBuilder.MethodCallExpression> isPropertyDefinedConditions, 
             IEnumerable<AllowedXProperty> xProperties)
         {
             IsClassifiedByXClassConditions = isClassifiedByXClassConditions;

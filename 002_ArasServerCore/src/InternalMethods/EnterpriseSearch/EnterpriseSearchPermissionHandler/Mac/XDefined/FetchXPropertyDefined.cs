@@ -39,7 +39,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
             // Each condition carries exactly one constant argument, the property name; duplicates
             // collapse here just as the generator emits one column per distinct name.
             var allPropertyNames =
-                context.IsXPropertyDefinedMethodCallExpressions.Select(x => ((QueryBuilder.Constant)x.Parameters.Single<QueryBuilder.Value>()).Value).ToHashSet();
+                context.IsXPropertyDefinedMethodCallExpressions.Select(x => ((Aras.QueryBuilder.Constant)x.Parameters.Single<Aras.QueryBuilder.Value>()).Value).ToHashSet();
 
             foreach (IInnovatorDataSet innovatorDataSet in innovatorDataSets)
             {

@@ -31,9 +31,9 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
             List<string> selectParts = new List<string>();
             HashSet<string> xPropertyNames = new HashSet<string>();
 
-            foreach (QueryBuilder.MethodCallExpression method in args.IsXPropertyDefinedMethodCallExpressions)
+            foreach (Aras.QueryBuilder.MethodCallExpression method in args.IsXPropertyDefinedMethodCallExpressions)
             {
-                string xPropertyName = ((QueryBuilder.Constant)method.Parameters.Single()).Value;
+                string xPropertyName = ((Aras.QueryBuilder.Constant)method.Parameters.Single()).Value;
                 // A repeated name would produce a duplicate column alias, so only its first
                 // condition is rendered.
                 if (!xPropertyNames.Contains(xPropertyName))

@@ -10,7 +10,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
     internal class XPropertyDefinedByItemIdQueryContext
     {
         public XPropertyDefinedByItemIdQueryContext(IEnumerable<string> itemIds,
-            IEnumerable<QueryBuilder.MethodCallExpression> isXPropertyDefinedMethodCallExpressions,
+            IEnumerable<Aras.QueryBuilder.MethodCallExpression> isXPropertyDefinedMethodCallExpressions,
             ItemTypeInfo itemType)
         {
             ItemIds = itemIds;
@@ -19,7 +19,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
         }
 
         public IEnumerable<string> ItemIds { get; }
-        public IEnumerable<QueryBuilder.MethodCallExpression> IsXPropertyDefinedMethodCallExpressions { get; }
+        public IEnumerable<Aras.QueryBuilder.MethodCallExpression> IsXPropertyDefinedMethodCallExpressions { get; }
         public ItemTypeInfo ItemType { get; }
     }
 }

@@ -1,0 +1,17 @@
+namespace Aras.Server.Core.OData
+{
+    /// <summary>
+    /// Kinds of the tokens of a $filter expression.
+    /// </summary>
+    internal enum FilterTokenType
+    {
+        PropertyName,
+        Null,
+        FunctionName,
+        OpenParentheses,
+        CloseParentheses,
+        And,
+        Or,
+        UnaryOperator
+    }
+}
