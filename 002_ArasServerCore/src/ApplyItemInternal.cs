@@ -199,13 +199,13 @@ namespace Aras.Server.Core
 
             if (applyItemRelsInstructions.RebuildUniqueConstraintForItemType)
             {
-                _database.RebuildUniqueConstraintOnTable(_cacheItemType.GetItemType(CriteriaType.SourceId, sourceItemId));
+                _database.RebuildUniqueConstraintOnTable(_cacheItemType.GetItemType(CriteriaType.Id, sourceItemId));
             }
 
             if (applyItemRelsInstructions.RebuildKeyedNameOnItemType)
             {
                 _keyedName.RebuildKeyedName(
-                    new[] { _cacheItemType.GetItemType(CriteriaType.SourceId, sourceItemId).Name });
+                    new[] { _cacheItemType.GetItemType(CriteriaType.Id, sourceItemId).Name });
             }
         }
 

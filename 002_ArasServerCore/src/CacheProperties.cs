@@ -32,7 +32,7 @@ internal class CacheProperties : ICacheProperties
       }
     }
 
-    throw ItemNotFoundException.Create(this._errorLookup, new FailedItemDetails("Property", CriteriaType.ById, propId));
+    throw ItemNotFoundException.Create(this._errorLookup, new FailedItemDetails("Property", CriteriaType.Id, propId));
   }
 
   public PropertyInfo GetPropertyInfo(string sourceId, string propName)
@@ -43,7 +43,7 @@ internal class CacheProperties : ICacheProperties
 
     if (result == null)
     {
-      throw ItemNotFoundException.Create(this._errorLookup, new FailedItemDetails("Property", CriteriaType.ByName, propName));
+      throw ItemNotFoundException.Create(this._errorLookup, new FailedItemDetails("Property", CriteriaType.Name, propName));
     }
 
     return result;

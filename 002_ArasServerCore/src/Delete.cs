@@ -199,7 +199,7 @@ namespace Aras.Server.Core
                     string itemName = ids.GetValue<string>("keyed_name");
                     throw ItemIsLockedBySomeoneElseException.Create(
                         _errorLookup,
-                        new FailedItemDetails(itemType.Name, CriteriaType.ItemIdentifier, id),
+                        new FailedItemDetails(itemType.Name, CriteriaType.Id, id),
                         itemType,
                         itemName,
                         lockedByUser.KeyedName);
@@ -344,7 +344,7 @@ namespace Aras.Server.Core
 
         public void DeleteItem(string itemTypeName, IList<string> ids)
         {
-            ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.ItemName, itemTypeName);
+            ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Name, itemTypeName);
             var itemCriteria = new ItemCriteria(_errorLookup, "[ID]", ids);
             DeleteItem(itemType, itemCriteria, null, BaseXml.CreateNewXMLDocument());
         }
@@ -397,7 +397,7 @@ namespace Aras.Server.Core
 
         private void DeletePreferences(IEnumerable<string> idlist, XmlDocument outDom)
         {
-            ItemTypeInfo preferenceItemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ItemName, "Preference");
+            ItemTypeInfo preferenceItemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Name, "Preference");
             foreach (string id in idlist)
             {
                 var aliasIdentityCollectionProvider = new AliasIdentityCollectionProvider(_db.InnDatabase, id);
@@ -740,7 +740,7 @@ namespace Aras.Server.Core
                                     // this is first child id for current parent
                                     anotherParentRelIds = new List<string> { id };
                                     _itemsToDeleteIDs.Add(parentItemId, anotherParentRelIds);
-                                    ItemTypeInfo parentTypeInfo = _cacheItemType.GetItemType(CriteriaType.ItemTypeId, relTypId);
+                                    ItemTypeInfo parentTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, relTypId);
                                     _itemIDsWithTypeToDelete.Add(parentItemId, parentTypeInfo.KeyedName);
                                     isRelationshipToBeDeleted = true;
                                 }
@@ -838,7 +838,7 @@ namespace Aras.Server.Core
                         // related_id are overwritten before each recursive call.
                         XmlItem.SetItemProperty(element.DocumentElement, "related_id", relationshipRelatedId);
 
-                        PurgeItem_Implementation(_cacheItemType.GetItemType(CriteriaType.ItemName, ds.GetValue<string>(0)), ds.GetValue<string>("id"), element, id, relationshipRelatedId, mode, instructions, forceIgnorePermissions);
+                        PurgeItem_Implementation(_cacheItemType.GetItemType(CriteriaType.Name, ds.GetValue<string>(0)), ds.GetValue<string>("id"), element, id, relationshipRelatedId, mode, instructions, forceIgnorePermissions);
                         ds.MoveNext();
                     }
                 }
@@ -1010,7 +1010,7 @@ namespace Aras.Server.Core
             {
                 XmlDocument element = BaseXml.CreateNewXMLDocument();
                 element.LoadXml("<Item type='ItemType' id='" + relationshipIdForRelationshipType + "' this-is-very-special-attribute-to-prevent-getitem-during-onbeforedelete-event-handling='1' />");
-                ItemTypeInfo itemTypeInfoForItemType = _cacheItemType.GetItemType(CriteriaType.ItemName, "ItemType");
+                ItemTypeInfo itemTypeInfoForItemType = _cacheItemType.GetItemType(CriteriaType.Name, "ItemType");
                 PurgeItem_Implementation(itemTypeInfoForItemType, relationshipIdForRelationshipType, element, string.Empty, string.Empty, mode, instructions, forceIgnorePermissions);
             }
 
@@ -1021,7 +1021,7 @@ namespace Aras.Server.Core
                 && ((mode == PurgeItemMode.Delete && generation <= 1)
                     || mode == PurgeItemMode.Validate))
             {
-                ItemTypeInfo relItemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ItemTypeId, relTypId);
+                ItemTypeInfo relItemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, relTypId);
                 XmlDocument element = BaseXml.CreateNewXMLDocument();
                 element.LoadXml(string.Format(
                     CultureInfo.InvariantCulture,
@@ -1036,7 +1036,7 @@ namespace Aras.Server.Core
             // cleanup Forms, which are not in the view anymore; need after db changes, so it's executed here
             if (string.Equals(itemTypeName, "ItemType", StringComparison.Ordinal))
             {
-                ItemTypeInfo viewItemType = _cacheItemType.GetItemType(CriteriaType.ItemName, "Form");
+                ItemTypeInfo viewItemType = _cacheItemType.GetItemType(CriteriaType.Name, "Form");
 
                 foreach (string deleteViewId in formIdsToDelete)
                 {
@@ -1060,7 +1060,7 @@ namespace Aras.Server.Core
 
         private void DeleteIsDependentNestedItemsIfTheyOrphaned(ItemTypeInfo itemType, string id, PurgeItemMode mode, DeleteItemInstructions instructions, bool forceIgnorePermissions)
         {
-            string fileTypeId = _cacheItemType.GetItemType(CriteriaType.ItemName, "File").Id;
+            string fileTypeId = _cacheItemType.GetItemType(CriteriaType.Name, "File").Id;
 
             foreach (var propInfo in itemType.GetProperties(_cacheProperties))
             {
@@ -1155,7 +1155,7 @@ namespace Aras.Server.Core
                         XmlDocument element = BaseXml.CreateNewXMLDocument(
                             "<Item type='" + dataSourceItemTypeName + "' id='" + Conversions.ToString(propValue) + "' />");
                         PurgeItem_Implementation(
-                            _cacheItemType.GetItemType(CriteriaType.ItemName, dataSourceItemTypeName),
+                            _cacheItemType.GetItemType(CriteriaType.Name, dataSourceItemTypeName),
                             propValue,
                             element,
                             id,
@@ -1423,7 +1423,7 @@ namespace Aras.Server.Core
                 for (var i = 0; i < relTypesList.Count; i++)
                 {
                     RelationshipTypeInfo relInfoX = relTypesList[i];
-                    ItemTypeInfo relItemType = _cacheItemType.GetItemType(CriteriaType.ItemTypeId, relInfoX.RelationshipId);
+                    ItemTypeInfo relItemType = _cacheItemType.GetItemType(CriteriaType.Id, relInfoX.RelationshipId);
 
                     var relsPars = new InnovatorDBCommandParameterCollection
                     {

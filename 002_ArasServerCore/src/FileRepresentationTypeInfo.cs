@@ -177,7 +177,7 @@ namespace Aras.Server.Core
                 // An unknown id raises ItemNotFoundException instead of caching an empty object.
                 if (rs.Eof)
                 {
-                    throw ItemNotFoundException.Create(errorLookup, new FailedItemDetails("fr_RepresentationType", CriteriaType.IdList, frRepTypeId));
+                    throw ItemNotFoundException.Create(errorLookup, new FailedItemDetails("fr_RepresentationType", CriteriaType.Id, frRepTypeId));
                 }
 
                 return new FileRepresentationTypeInfo(rs, connection);

@@ -56,7 +56,7 @@ namespace Aras.Server.Core
      
             if (rs.Eof)
             {
-                throw ItemNotFoundException.Create(errorLookup, new FailedItemDetails("Form", CriteriaType.ByName, name));
+                throw ItemNotFoundException.Create(errorLookup, new FailedItemDetails("Form", CriteriaType.Name, name));
             }
 
             return new FormIdInfo(rs);

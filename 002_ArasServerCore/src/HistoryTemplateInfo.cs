@@ -91,7 +91,7 @@ namespace Aras.Server.Core
             // actions still returns a row.
             if (rs.Eof)
             {
-                throw ItemNotFoundException.Create(iErrorLookup, new FailedItemDetails("History Template", CriteriaType.IdList, id));
+                throw ItemNotFoundException.Create(iErrorLookup, new FailedItemDetails("History Template", CriteriaType.Id, id));
             }
             return new HistoryTemplateInfo(rs);
         }

@@ -51,7 +51,7 @@ namespace Aras.Server.Core
 		/// </summary>
 		public void BuildItemSection(IOM.Item item)
 		{
-			var itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ByName, item.getType());
+			var itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Name, item.getType());
 			_itemSection = new ItemSection { ItemTypeLabel = itemTypeInfo.Label, ItemName = item.getProperty("keyed_name"), State = item.getProperty("state"), Creator = item.GetReportIdentity("created_by_id"), Manager = item.GetReportIdentity("managed_by_id"), Owner = item.GetReportIdentity("owned_by_id"), Team = item.GetReportIdentity("team_id") };
 		}
 

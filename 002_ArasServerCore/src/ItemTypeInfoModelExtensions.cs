@@ -263,7 +263,7 @@ namespace Aras.Server.Core
                 // NullReferenceException is thrown here or at the join.
                 var dataSourceProperty = foreignPropertyInfo.GetDataSourceProperty(cacheProperties);
                 var dataSourceItemType = cacheItemType
-                    .GetItemType(CriteriaType.ItemTypeId, dataSourceProperty.DataSource);
+                    .GetItemType(CriteriaType.Id, dataSourceProperty.DataSource);
 
                 currentProperty = cacheProperties
                     .GetPropertyInfoById(dataSourceItemType.Id, foreignPropertyInfo.ForeignProperty);
@@ -355,7 +355,7 @@ namespace Aras.Server.Core
                             if (cacheProperties.GetPropertyInfo(itInfo.Id, orderProp) is ItemPropertyInfo orderByThroughProperty && !orderByThroughProperty.IsExtended)
                             {
                                 var dataSourceItemType = cacheItemType
-                                    .GetItemType(CriteriaType.ItemTypeId, orderByThroughProperty.DataSource);
+                                    .GetItemType(CriteriaType.Id, orderByThroughProperty.DataSource);
 
                                 var secureWhere = permissions.GetSecuredFunctionClauseForItemType(null, dataSourceItemType, queryDataInfo);
 

@@ -62,7 +62,7 @@ internal class ItemTypeRelationshipTypeInfoEvents : ItemTypeInfoEvents
             if (string.IsNullOrEmpty(BaseXml.GetNodeElement(item, "relationship_id")))
             {
                 var itemTypeOfItemType =
-                    cacheItemType.GetItemType(CriteriaType.ByName, "ItemType");
+                    cacheItemType.GetItemType(CriteriaType.Name, "ItemType");
 
                 var propList = itemTypeOfItemType.GetProperties(cacheProperties);
 
@@ -157,7 +157,7 @@ internal class ItemTypeRelationshipTypeInfoEvents : ItemTypeInfoEvents
                 if (Soap.HasAnyFault(outputDom))
                 {
                     var itemTypeOfItemType =
-                        cacheItemType.GetItemType(CriteriaType.ByName, "ItemType");
+                        cacheItemType.GetItemType(CriteriaType.Name, "ItemType");
 
                     var itemTypeId = itemTypeOfItemType.Id;
                     var sourceTypePropertyDom =

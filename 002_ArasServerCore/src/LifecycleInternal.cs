@@ -123,7 +123,7 @@ namespace Aras.Server.Core
 			// FillItem is not called.
 			if (transitions.Count == 0) return;
 
-			_getItem.FillItem(_cacheItemType.GetItemType(CriteriaType.CriteriaTypeName, "Life Cycle Transition"), transitions, "id,get_comment,to_state(id,name,label,keyed_name)", null, null, null, null, outDom);
+			_getItem.FillItem(_cacheItemType.GetItemType(CriteriaType.Name, "Life Cycle Transition"), transitions, "id,get_comment,to_state(id,name,label,keyed_name)", null, null, null, null, outDom);
 		}
 
 		internal delegate void PromoteItemDefaultImplementation(ItemTypeInfo itemType, ItemCriteria itemCriteria, string toStateName, string comments);
@@ -168,7 +168,7 @@ namespace Aras.Server.Core
 				{
 					throw ItemIsLockedException.Create(
 						_errorLookup,
-						new FailedItemDetails(itemTypeName, CriteriaType.CriteriaTypeId, key));
+						new FailedItemDetails(itemTypeName, CriteriaType.Id, key));
 				}
 
 				string currentState = dataSet.GetValue<string>("current_state");
@@ -197,7 +197,7 @@ namespace Aras.Server.Core
 
 		public void PromoteItem(string type, string[] idlist, string toState, string comments)
 		{
-			var itemType = _cacheItemType.GetItemType(CriteriaType.CriteriaTypeName, type);
+			var itemType = _cacheItemType.GetItemType(CriteriaType.Name, type);
 			var criteria = new ItemCriteria(_errorLookup, "[ID]", idlist);
 			PromoteItem(itemType, criteria, toState, comments);
 		}
@@ -755,7 +755,7 @@ WHERE {criteria.SqlClause}");
 				// A state id missing from the cache fails before any write.
 				if (resetToState == null)
 				{
-					throw ItemNotFoundException.Create(_errorLookup, new FailedItemDetails("Life Cycle State", CriteriaType.CriteriaTypeId, newStateId));
+					throw ItemNotFoundException.Create(_errorLookup, new FailedItemDetails("Life Cycle State", CriteriaType.Id, newStateId));
 				}
 			}
 
@@ -892,7 +892,7 @@ WHERE {criteria.SqlClause}");
 						: InvalidEffectiveDateValueException.FailureReason.EffectiveDateInPast;
 					throw InvalidEffectiveDateValueException.Create(
 						_errorLookup, failureReason, effectiveDate, 
-						new FailedItemDetails(itemTypeDef.Name, CriteriaType.CriteriaTypeId, id), 
+						new FailedItemDetails(itemTypeDef.Name, CriteriaType.Id, id), 
 						_sessionI18NProvider.GetSessionI18nContext());
 				}
 				results.MoveNext();
@@ -1009,10 +1009,10 @@ WHERE {criteria.SqlClause}");
 			string type = relTypeInfo.RelatedId;
 			if (string.IsNullOrEmpty(type)) return;
 
-			ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.CriteriaTypeId, type);
+			ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Id, type);
 			if (!itemType.IsVersionable) return;
 
-			ItemTypeInfo relTypeDef = _cacheItemType.GetItemType(CriteriaType.CriteriaTypeName, relTypeInfo.Name);
+			ItemTypeInfo relTypeDef = _cacheItemType.GetItemType(CriteriaType.Name, relTypeInfo.Name);
 			_versionItem.FloatItems(itemType, relTypeDef, new[] { "related_id" }, relatedIds, relshipIds);
 		}
 

@@ -397,7 +397,7 @@ WHERE  login_name = @login_name ";
             {
                 throw ItemNotFoundException.Create(
                     _errorLookup,
-                    new FailedItemDetails("User", CriteriaType.LoginName, loginName));
+                    new FailedItemDetails("User", CriteriaType.Name, loginName));
             }
 
             // Result has two entries: the login name, then logon_enabled with "0" used when the

@@ -239,7 +239,7 @@ namespace Aras.Server.Core
             // The XPath of default_value is looked up from the Property item type's own definition
             // in English, and that XPath is used to read the value from the submitted XML.
             var defaultValueXPath = cacheProperties
-                .GetPropertyInfo(cacheItemType.GetItemType(CriteriaType.ItemName, @"Property").Id, @"default_value", "en")
+                .GetPropertyInfo(cacheItemType.GetItemType(CriteriaType.Name, @"Property").Id, @"default_value", "en")
                 .Xpath;
             string defaultValue = null;
             var propertyDataSource = string.Empty;

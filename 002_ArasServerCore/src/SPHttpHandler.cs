@@ -86,7 +86,7 @@ namespace Aras.Server.Core
       XmlElement item = Soap.GetNotNullResponseItem(docResponse, CCO.ErrorLookup);
       string itemId = item.GetAttribute("id");
       string typeId = item.GetAttribute("typeId");
-      ItemTypeInfo typeInfo = CCO.CacheItemType.GetItemType(CriteriaType.ID, typeId);
+      ItemTypeInfo typeInfo = CCO.CacheItemType.GetItemType(CriteriaType.Id, typeId);
       CCO.Permissions.CheckPermissions(typeInfo, new string[] { itemId }, PermissionType.Get);
       return true;
     }

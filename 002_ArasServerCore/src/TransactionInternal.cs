@@ -218,7 +218,7 @@ namespace Aras.Server.Core
     public void TransactionAddPermissionToCheck(string sourceId,
       string isDefault)
     {
-      var itemType = _cacheItemType.GetItemType(CriteriaType.ID, sourceId);
+      var itemType = _cacheItemType.GetItemType(CriteriaType.Id, sourceId);
 
       var key = sourceId + ":" + itemType.Name;
       if(!_transactionPermissionsToCheckDict.TryGetValue(key, out var factor))

@@ -241,7 +241,7 @@ namespace Aras.Server.Core
             {
                 PermissionType permType = StringToPermissionType(permission);
                 // For can_add, the request id is used to look up the item type itself by id.
-                ItemTypeInfo _itemType = permType == PermissionType.CanAdd ? _cacheItemType.GetItemType(CriteriaType.ById, id) : _cacheItemType.GetItemType(item);
+                ItemTypeInfo _itemType = permType == PermissionType.CanAdd ? _cacheItemType.GetItemType(CriteriaType.Id, id) : _cacheItemType.GetItemType(item);
                 bool has_permissions = false;
                 if (permType == PermissionType.CanAdd)
                 {
@@ -920,7 +920,7 @@ namespace Aras.Server.Core
                     throw new ArgumentException("addRelshipPermInfo has empty sourceTypeID4ForAllRelationshipType, but item is 'for_all' relationship");
                 }
 
-                itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ById, sourceTypeId4ForAllRelationshipType);
+                itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, sourceTypeId4ForAllRelationshipType);
 
                 ids = new[] { addRelshipPermInfo.SourceId };
             }

@@ -156,7 +156,7 @@ namespace Aras.Server.Core
                 scale = 0;
             }
 
-            ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.ItemTypeName, "xPropertyDefinition");
+            ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Name, "xPropertyDefinition");
 
             CheckConstraints(name, propType, stored_length, data_source);
 
@@ -328,7 +328,7 @@ namespace Aras.Server.Core
                     {
                         throw new PatternMismatchException(
                             _errorLookup.Lookup("UpdateItemEx_PropertyPatternMismatch", defaultValue, "'default_value'", patternExpValue.ToString()),
-                            new FailedItemDetails(itemType.Name, CriteriaType.ItemTypeName, defaultValue, new FailedPropertyDetails(prop, defaultValue), null),
+                            new FailedItemDetails(itemType.Name, CriteriaType.Name, defaultValue, new FailedPropertyDetails(prop, defaultValue), null),
                             null);
                     }
                 }

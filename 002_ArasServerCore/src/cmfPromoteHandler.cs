@@ -67,7 +67,7 @@ namespace Aras.Server.Core
                 if (relatedElementType.getRelationships("cmf_ElementBinding").getItemCount() == 1)
                 {
                     var itemTypeName = relatedElementType.getProperty("generated_type");
-                    boundItemTypes[itemTypeName] = _cacheItemType.GetItemType(CriteriaType.PureTable, itemTypeName);
+                    boundItemTypes[itemTypeName] = _cacheItemType.GetItemType(CriteriaType.Name, itemTypeName);
                 }
             }
 

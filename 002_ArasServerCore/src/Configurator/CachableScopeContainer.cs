@@ -53,12 +53,12 @@ namespace Aras.Server.Core.Configurator
         {
             // If ScopeCacheDependency itself is not found, the lookup gives null and the loop
             // throws NullReferenceException.
-            ItemTypeInfo scopeItemTypeDependency = cache.GetItemType(CriteriaType.ServName, "ScopeCacheDependency");
+            ItemTypeInfo scopeItemTypeDependency = cache.GetItemType(CriteriaType.Name, "ScopeCacheDependency");
             List<string> itemTypeNamesWithInvalidPolyInfo = new List<string>();
 
             foreach (string itemTypeName in builder.GetItemTypeNamesItemDependsOn())
             {
-                ItemTypeInfo itemType = cache.GetItemType(CriteriaType.ServName, itemTypeName);
+                ItemTypeInfo itemType = cache.GetItemType(CriteriaType.Name, itemTypeName);
 
                 if (itemType == null || !scopeItemTypeDependency.MorphaeRelatedIds.Contains(itemType.Id))
                 {

@@ -78,7 +78,7 @@ namespace Aras.Server.Core.DynamicProductNavigation
         internal bool IsItemTypeExistsInPolySources(string itemTypeId)
         {
             ItemTypeInfo innovationAdapterItemType =
-                _cacheItemType.GetItemType(CriteriaType.ItemTypeName, "SVTargetItemType");
+                _cacheItemType.GetItemType(CriteriaType.Name, "SVTargetItemType");
 
             HashSet<string> existingIds = new HashSet<string>(innovationAdapterItemType.MorphaeRelatedIds);
             return existingIds.Contains(itemTypeId);
@@ -90,7 +90,7 @@ namespace Aras.Server.Core.DynamicProductNavigation
         /// </summary>
         internal Item AddNewItemTypeToPolySources(string itemTypeId)
         {
-            ItemTypeInfo innovationAdapterItemType = _cacheItemType.GetItemType(CriteriaType.ItemTypeName, "SVTargetItemType");
+            ItemTypeInfo innovationAdapterItemType = _cacheItemType.GetItemType(CriteriaType.Name, "SVTargetItemType");
 
             Item innovationAdapterItemTypeEdit = _innovator.newItem("ItemType", "edit");
             innovationAdapterItemTypeEdit.setID(innovationAdapterItemType.Id);

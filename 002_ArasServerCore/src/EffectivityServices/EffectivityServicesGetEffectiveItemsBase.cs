@@ -111,7 +111,7 @@ namespace Aras.Server.Core.EffectivityServices
                     throw new ArgumentNullException(@"The 'typeId' or 'type' attributes are not defined for the request item", (Exception)null);
                 }
             }
-            ItemTypeInfo itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ID, typeId);
+            ItemTypeInfo itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, typeId);
             return itemTypeInfo;
         }
 

@@ -33,7 +33,7 @@ namespace Aras.Server.Core.EnterpriseSearch
             var req = Soap.GetNotNullRequestItem(inDom, _errorLookup);
             Aras.IOM.Item reqItem = this._innovator.newItem();
             reqItem.node = req;
-            var itemType = this._cacheItemType.GetItemType(CriteriaType.TypeName, reqItem.getType());
+            var itemType = this._cacheItemType.GetItemType(CriteriaType.Name, reqItem.getType());
             // The criteria SQL clause built for the deleted item is used as the key into the
             // request state.
             ItemCriteria criteria = new ItemCriteria(this._errorLookup,

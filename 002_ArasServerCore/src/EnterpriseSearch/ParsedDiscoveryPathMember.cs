@@ -100,7 +100,7 @@ namespace Aras.Server.Core.EnterpriseSearch
                     case ChainMemberPosition.Middle:
                         // Only Middle tokens name a real item type, resolved by name through the
                         // cache.
-                        ItemType = cacheItemType.GetItemType(CriteriaType.ItemTypeName, m.Groups["type"].Value);
+                        ItemType = cacheItemType.GetItemType(CriteriaType.Name, m.Groups["type"].Value);
                         ToRootProperty = m.Groups["to_root_property"].Value;
                         ToIndexedProperty = m.Groups["to_indexed_property"].Value;
                         break;

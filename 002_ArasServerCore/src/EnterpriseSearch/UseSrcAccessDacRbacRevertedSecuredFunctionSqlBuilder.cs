@@ -134,7 +134,7 @@ namespace Aras.Server.Core.EnterpriseSearch
             while (sourceItemType.IsRelationshipAndUseSrcAccess)
             {
                 sourceItemType =
-                    _cacheItemType.GetItemType(CriteriaType.ItemId, sourceItemType.SourceIdIfRelationship);
+                    _cacheItemType.GetItemType(CriteriaType.Id, sourceItemType.SourceIdIfRelationship);
                 sourceTableNames.Push(_database.InnDatabase.GetTableName(sourceItemType));
             }
 

@@ -63,7 +63,7 @@ namespace Aras.Server.Core.Files
         {
             // The cached item type is used here, so a missing ID gives a null and then a
             // NullReferenceException.
-            if (_cacheItemType.GetItemType(CriteriaType.ById, itemTypeId).ImplementationType == ImplementationType.Polymorphic)
+            if (_cacheItemType.GetItemType(CriteriaType.Id, itemTypeId).ImplementationType == ImplementationType.Polymorphic)
             {
                 // We don't need to add polymorphic item types because when a file is applied to the container all concrete implementations
                 // Will automatically be added. Otherwise, adding relationships between the FileContainerItems type and multiple item types

@@ -50,7 +50,7 @@ namespace Aras.Server.Core.Files
 
         public string[] GetInstancesOfItemType(string itemTypeId)
         {
-            var itemType = _cacheItemType.GetItemType(CriteriaType.ById, itemTypeId);
+            var itemType = _cacheItemType.GetItemType(CriteriaType.Id, itemTypeId);
             // This reads every row of the item type's table with no filter, so the array holds the
             // ID of every instance of that type.
             string sql = "SELECT id FROM " + _database.InnDatabase.GetTableName(itemType);

@@ -124,7 +124,7 @@ namespace Aras.Server.Core.Files
         /// <inheritdoc />
         public void CreateFileContainerLocatorToSystemFileContainer(string containerId, string fileId)
         {
-            ItemTypeInfo itemTypeOfSystemFiles = _cacheItemType.GetItemType(CriteriaType.ByName, "SystemFileContainer");
+            ItemTypeInfo itemTypeOfSystemFiles = _cacheItemType.GetItemType(CriteriaType.Name, "SystemFileContainer");
             // System containers use an empty property name, since the file is not held in any item
             // property.
             CreateFileContainerLocator(itemTypeOfSystemFiles.Id, containerId, string.Empty, fileId);

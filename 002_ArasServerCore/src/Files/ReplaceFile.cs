@@ -88,7 +88,7 @@ namespace Aras.Server.Core.Files
                     // once under its type for the later get and event.
                     if (itemTypeInfo == null)
                     {
-                        itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ById, locator.ContainerTypeId);
+                        itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, locator.ContainerTypeId);
                         if (!containerTypeConteinersDictionary.ContainsKey(locator.ContainerTypeId))
                         {
                             containerTypeConteinersDictionary.Add(locator.ContainerTypeId, new List<string> { locator.ContainerId });

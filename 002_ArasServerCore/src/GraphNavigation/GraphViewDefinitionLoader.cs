@@ -143,7 +143,7 @@ namespace Aras.Server.Core.GraphNavigation
             {
                 var itemTypeItem = itemTypeRelationships.getItemByIndex(i);
                 var id = itemTypeItem.getProperty("related_id");
-                var itemType = cacheItemType.GetItemType(CriteriaType.ItemType, id);
+                var itemType = cacheItemType.GetItemType(CriteriaType.Id, id);
 
                 string nodeDefinitionId = itemTypeItem.getProperty("entry_graph_view_node_id");
                 // When an entry node id is set it must match a loaded node, or First throws; an
@@ -203,7 +203,7 @@ namespace Aras.Server.Core.GraphNavigation
                 var nodeTypeName = nodeTypeItem.getProperty("name");
                 var itemTypeId = nodeTypeItem.getProperty("itemtype_id");
                 // Node types without an ItemType get a null ItemType instead of a cache lookup.
-                var itemType = !string.IsNullOrEmpty(itemTypeId) ? cacheItemType.GetItemType(CriteriaType.ItemType, itemTypeId) : null;
+                var itemType = !string.IsNullOrEmpty(itemTypeId) ? cacheItemType.GetItemType(CriteriaType.Id, itemTypeId) : null;
 
                 var valueBuilderId = nodeTypeItem.getProperty("value_builder_method_id");
                 var keyBuilderId = nodeTypeItem.getProperty("key_builder_method_id");
@@ -274,7 +274,7 @@ namespace Aras.Server.Core.GraphNavigation
                 if (startQueryItem != null)
                 {
                     startQueryItemObj = queryDefinition.QueryItemsByRefId[startQueryItem.getProperty("ref_id")];
-                    startQueryItemType = cacheItemType.GetItemType(CriteriaType.ItemType, startQueryItemObj.ItemTypeId);
+                    startQueryItemType = cacheItemType.GetItemType(CriteriaType.Id, startQueryItemObj.ItemTypeId);
                 }
 
                 var endQueryItem = connectorItem.getPropertyItem("end_query_item_id");
@@ -284,7 +284,7 @@ namespace Aras.Server.Core.GraphNavigation
                 if (endQueryItem != null)
                 {
                     endQueryItemObj = queryDefinition.QueryItemsByRefId[endQueryItem.getProperty("ref_id")];
-                    endQueryItemType = cacheItemType.GetItemType(CriteriaType.ItemType, endQueryItemObj.ItemTypeId);
+                    endQueryItemType = cacheItemType.GetItemType(CriteriaType.Id, endQueryItemObj.ItemTypeId);
                 }
 
                 // A connector gets an ItemType only when both ends resolve to the same one. Two

@@ -418,7 +418,7 @@ namespace Aras.Server.Core.OData
                 if (!BaseXml.TryGetNotEmptyElementValue(resultItem, "sort_order", out sortOrder))
                 {
                     //Throw MissingCriteriaException for (sort_order) property
-                    throw new MissingCriteriaException("Missed required property", new FailedItemDetails(string.Empty, CriteriaType.Property, "sort_order"));
+                    throw new MissingCriteriaException("Missed required property", new FailedItemDetails(string.Empty, CriteriaType.Name, "sort_order"));
                 }
             }
 

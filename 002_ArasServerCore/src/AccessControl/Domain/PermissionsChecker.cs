@@ -49,7 +49,7 @@ namespace Aras.Server.Core.AccessControl.Domain
 				return;
 			}
 
-			var itemType = _cacheItemType.GetItemType(CriteriaType.ById, itemTypeId);
+			var itemType = _cacheItemType.GetItemType(CriteriaType.Id, itemTypeId);
 			try
 			{
 				_permissions.CheckPermissions(itemType, idList, permissionType);

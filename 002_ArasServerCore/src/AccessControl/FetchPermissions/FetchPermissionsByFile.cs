@@ -86,7 +86,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions
 			var result = new FetchPermissionsResult();
 			foreach (var item in itemFileCollection)
 			{
-				var itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ItemTypeId, item.Key);
+				var itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, item.Key);
 				var idList = item.Value.Select(r => r.ItemId).ToList();
 				// The owning items are fetched as a single page (1 to count) because paging was
 				// already applied to the files; for 3 owning items the page is 1..3.

@@ -73,7 +73,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions
 			var result = new FetchPermissionsResult();
 			foreach (var item in itemRepresentationCollection)
 			{
-				var itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ItemTypeId, item.Key);
+				var itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, item.Key);
 				var idList = item.Value.Select(r => r.ItemId).ToList();
 				// Owning items are requested as one page from 1 to their count, since the
 				// representation page already limits them.

@@ -27,7 +27,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions
 		/// </summary>
 		protected override ItemTypeInfo GetSourceTypeByItemType(ItemTypeInfo thisItemType)
 		{
-			return _cacheItemType.GetItemType(CriteriaType.ItemTypeName, "fr_Representation");
+			return _cacheItemType.GetItemType(CriteriaType.Name, "fr_Representation");
 		}
 	}
 }

@@ -67,7 +67,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions
 		/// </summary>
 		protected virtual ItemTypeInfo GetSourceTypeByItemType(ItemTypeInfo thisItemType)
 		{
-			return _cacheItemType.GetItemType(CriteriaType.ItemTypeId, thisItemType.SourceIdIfRelationship);
+			return _cacheItemType.GetItemType(CriteriaType.Id, thisItemType.SourceIdIfRelationship);
 		}
 
 		private static FetchPermissionsResult MergeSourceItemsToOriginItemsResults(

@@ -167,7 +167,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
             return CurrentEntityTypeGetter.GetEntityType(queryItem.Alias) switch
             {
                 CurrentEntityType.CurrentItem => context.ItemTypeInfo,
-                CurrentEntityType.CurrentUser => _itemTypeCache.GetItemType(CriteriaType.ID, queryItem.ItemTypeId),
+                CurrentEntityType.CurrentUser => _itemTypeCache.GetItemType(CriteriaType.Id, queryItem.ItemTypeId),
                 var entityType => throw new ArgumentOutOfRangeException(nameof(entityType))
             };
         }

@@ -19,7 +19,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
             // A missing RELATED_ID becomes an empty string, and that empty string is what goes to
             // the cache lookup.
             var related_id = (string)macControlledItemTypeDataSet["RELATED_ID", string.Empty];
-            return _cacheItemType.GetItemType(CriteriaType.ById, related_id);
+            return _cacheItemType.GetItemType(CriteriaType.Id, related_id);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
 			if ("CurrentUser".Equals(queryItemAlias, StringComparison.Ordinal))
 			{
 				// Looks up the user's item type by its id in the cache.
-				return _cacheItemType.GetItemType(CriteriaType.SpecificId, queryItemItemTypeId);
+				return _cacheItemType.GetItemType(CriteriaType.Id, queryItemItemTypeId);
 			}
 
 			throw new InvalidOperationException(

@@ -26,7 +26,7 @@ internal class PolymorphicItemTypePermission : ItemTypeInfoItemTypePermission
                 _itemTypesOfPolymorphicItems = [];
                 foreach (string relatedId in ItemType.MorphaeRelatedIds)
                 {
-                    var related = _cacheItemType.GetItemType(CriteriaType.UsingId, relatedId);
+                    var related = _cacheItemType.GetItemType(CriteriaType.Id, relatedId);
                     _itemTypesOfPolymorphicItems.Add(new ItemTypeOfPolymorphicItem
                     {
                         Id = related.Id,

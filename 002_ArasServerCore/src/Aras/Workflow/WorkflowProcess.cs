@@ -77,7 +77,7 @@ AND wpa.source_id = @id ";
         return null;
       }
 
-      ItemTypeInfo itemType = cacheItemType.GetItemType(CriteriaType.ItemName, "Workflow Process");
+      ItemTypeInfo itemType = cacheItemType.GetItemType(CriteriaType.Name, "Workflow Process");
       return new WorkflowProcess(
         getItem.GetItemInfoFromDatabase(itemType,
           new string[] { "id", "name", "sub_of", "state", "locked_by_id", "process_owner", "created_by_id" },
@@ -153,7 +153,7 @@ WHERE  related_id = @id) ";
 
       if (!string.IsNullOrEmpty(LockedById))
       {
-        throw ItemIsLockedException.Create(errorLookup, new FailedItemDetails("Workflow Process", CriteriaType.ItemId, Id));
+        throw ItemIsLockedException.Create(errorLookup, new FailedItemDetails("Workflow Process", CriteriaType.Id, Id));
       }
     }
 

@@ -57,11 +57,11 @@ namespace Aras.Server.Core.PermissionsImplementation.GetUsersWithAccessToItems
             // already rejected that case.
             if (!string.IsNullOrEmpty(context.ItemTypeId))
             {
-                result = _cacheItemType.GetItemType(CriteriaType.ItemTypeId, context.ItemTypeId);
+                result = _cacheItemType.GetItemType(CriteriaType.Id, context.ItemTypeId);
             }
             else if (!string.IsNullOrEmpty(context.ItemTypeName))
             {
-                result = _cacheItemType.GetItemType(CriteriaType.ItemTypeName, context.ItemTypeName);
+                result = _cacheItemType.GetItemType(CriteriaType.Name, context.ItemTypeName);
             }
 
             return result;

@@ -137,7 +137,7 @@ namespace Aras.Server.Core
             var responseItem = Soap.GetNotNullResponseItem(getItemResult, this.CCO.ErrorLookup);
             var id = responseItem.GetAttribute("id");
             var typeId = responseItem.GetAttribute("typeId");
-            var itemType = this.CCO.CacheItemType.GetItemType(CriteriaType.ByID, typeId);
+            var itemType = this.CCO.CacheItemType.GetItemType(CriteriaType.Id, typeId);
             // This call decides access; the method returns true once it completes.
             this.CCO.Permissions.CheckPermissions(itemType, new[] { id }, PermissionType.Get);
 

@@ -62,7 +62,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory.Validation
 				if (itemAttributeInfo.Type != actualPropertyType)
 				{
 					string sourceItemTypeName =
-						_cacheItemType.GetItemType(CriteriaType.ById, propertyInfo.DefinedOnItemTypeId).GetLabelForDisplay();
+						_cacheItemType.GetItemType(CriteriaType.Id, propertyInfo.DefinedOnItemTypeId).GetLabelForDisplay();
 					string error = _errorLookup.Lookup("ac_NoTypesEquality", sourceItemTypeName,
 						DataTypesConverter.InnDataTypesToString(itemAttributeInfo.Type),
 						DataTypesConverter.InnDataTypesToString(actualPropertyType));

@@ -21,7 +21,7 @@ namespace Aras.Server.FileRepresentations
         /// Resolved through the cache on every access and never stored, so each use reflects the
         /// current cached ItemType.
         /// </summary>
-        private string RepresentationItemTypeId => _cacheItemType.GetItemType(CriteriaType.ServerName, "fr_Representation").Id;
+        private string RepresentationItemTypeId => _cacheItemType.GetItemType(CriteriaType.Name, "fr_Representation").Id;
 
         public FileRepresentationXProperties(
             Innovator innovator,
@@ -425,7 +425,7 @@ namespace Aras.Server.FileRepresentations
 
         private PropertyInfo GetXPropertyInfo(string xPropertyId)
         {
-            ExplicitAllowedXProperty xProperty = _cacheItemType.GetItemType(CriteriaType.ServerName, "fr_Representation")
+            ExplicitAllowedXProperty xProperty = _cacheItemType.GetItemType(CriteriaType.Name, "fr_Representation")
                 .GetExplicitXProperties(_cacheXProperties)
                 .FirstOrDefault(explicitXProperty => explicitXProperty.Id == xPropertyId);
 

@@ -164,7 +164,7 @@ namespace Aras.Server.Licensing
       {
         if (idLicense != null)
           {
-            throw FeatureLicenseDecryptException.Create(errorLook, new FailedItemDetails("Property", CriteriaType.ByIdOrModelId, idLicense));
+            throw FeatureLicenseDecryptException.Create(errorLook, new FailedItemDetails("Property", CriteriaType.Id, idLicense));
           }
 
         throw FeatureLicenseDecryptException.Create(errorLook, null);

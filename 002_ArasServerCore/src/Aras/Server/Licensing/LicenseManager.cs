@@ -410,7 +410,7 @@ namespace Aras.Server.Licensing
         if (!featureLicenses.TryAdd(newLicense.ActivationKey, newLicense))
         {
           throw FeatureLicenseIsNotUniqueException.Create(this._errorLookup,
-            new FailedItemDetails("Property", CriteriaType.ByName, newLicense.FeatureName));
+            new FailedItemDetails("Property", CriteriaType.Name, newLicense.FeatureName));
         }
 
         // A license stored under one feature but signed for another is rejected.

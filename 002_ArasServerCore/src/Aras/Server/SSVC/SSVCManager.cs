@@ -719,7 +719,7 @@ namespace Aras.Server.SSVC
                     string typeName = XmlItem.GetItemProperty(node, @"itemtype");
 
                     if (!string.IsNullOrEmpty(typeName))
-                        type = _cacheItemType.GetItemType(CriteriaType.ById, typeName).Name;
+                        type = _cacheItemType.GetItemType(CriteriaType.Id, typeName).Name;
                     else
                         type = node.GetAttribute("type");
 
@@ -905,7 +905,7 @@ namespace Aras.Server.SSVC
             var id = Aras.Server.Core.XmlItem.GetItemProperty(messageItem, "id");
             var flaggedByItems = messageItem.SelectNodes(@"Relationships/Item[@type='SecureMessageFlaggedBy']");
             var userId = Aras.Server.Core.XmlItem.GetItemProperty(userItem, "id");
-            var itemType = _cacheItemType.GetItemType(CriteriaType.ByName, messageItem.GetAttribute("type"));
+            var itemType = _cacheItemType.GetItemType(CriteriaType.Name, messageItem.GetAttribute("type"));
 
             var responce = BaseXml.CreateNewXMLDocument();
 
@@ -1032,7 +1032,7 @@ namespace Aras.Server.SSVC
                             var itemId = Convert.ToString(XmlItem.GetItemProperty(item, "id"));
                             var itemItemType = Convert.ToString(XmlItem.GetItemProperty(item, "itemtype"));
 
-                            string itemOldType = string.IsNullOrEmpty(itemItemType) ? item.Attributes["type"].Value : _cacheItemType.GetItemType(CriteriaType.ById, itemItemType).Name;
+                            string itemOldType = string.IsNullOrEmpty(itemItemType) ? item.Attributes["type"].Value : _cacheItemType.GetItemType(CriteriaType.Id, itemItemType).Name;
 
                             var reference = Convert.ToString(XmlItem.GetItemProperty(itemForReq, "reference"));
                             var filters = Convert.ToString(XmlItem.GetItemProperty(itemForReq, "filter"));
@@ -1361,7 +1361,7 @@ namespace Aras.Server.SSVC
                                 if (!string.IsNullOrEmpty(typeId))
                                 {
                                     xmlElement.SetAttribute("typeId", typeId);
-                                    var itemTypeRecord = _cacheItemType.GetItemType(CriteriaType.ById, typeId);
+                                    var itemTypeRecord = _cacheItemType.GetItemType(CriteriaType.Id, typeId);
                                     string oldVersionType = itemTypeRecord.Name;
                                     xmlElement.SetAttribute("type", oldVersionType);
                                 }
@@ -1437,7 +1437,7 @@ namespace Aras.Server.SSVC
                 {
                     if (forFeedOnly)
                     {
-                        var properties = ItemTypeInfoModelExtensions.GetProperties(_cacheItemType.GetItemType(CriteriaType.ByName, type), _cacheProperties);
+                        var properties = ItemTypeInfoModelExtensions.GetProperties(_cacheItemType.GetItemType(CriteriaType.Name, type), _cacheProperties);
                         for (int i = 0; i < properties.Count; i++)
                         {
                             if (properties[i].DataType == InnovatorDataType.item_)

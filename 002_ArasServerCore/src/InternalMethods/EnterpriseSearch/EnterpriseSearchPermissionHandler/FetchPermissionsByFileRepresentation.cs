@@ -97,7 +97,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
 			{
 				// Each type is resolved anew per group; a representation whose containers span
 				// three item types costs three root lookups.
-				var itemType = _cacheItemType.GetItemType(CriteriaType.ItemTypeId, item.Key);
+				var itemType = _cacheItemType.GetItemType(CriteriaType.Id, item.Key);
 
 				var itemIdList = item.Value // List<ItemRepresentationMap>
 					.Select(r => r.ItemId)

@@ -28,7 +28,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
 		/// </summary>
 		protected override ItemTypeInfo GetSourceTypeByItemType(ItemTypeInfo thisItemType)
 		{
-			return _cacheItemType.GetItemType(CriteriaType.ItemName, "fr_Representation");
+			return _cacheItemType.GetItemType(CriteriaType.Name, "fr_Representation");
 		}
 	}
 }

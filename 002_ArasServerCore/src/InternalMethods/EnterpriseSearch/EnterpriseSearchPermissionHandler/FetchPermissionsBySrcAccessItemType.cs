@@ -79,7 +79,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
 		protected virtual ItemTypeInfo GetSourceTypeByItemType(ItemTypeInfo thisItemType)
 		{
 			var itemRelationshipType = _cacheItemType.GetItemType(
-				CriteriaType.ItemTypeId,
+				CriteriaType.Id,
 				thisItemType.SourceIdIfRelationship);
 			
 			return itemRelationshipType;

@@ -44,7 +44,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions.Mac.XCurrentUser
             // All users of the World identity are fetched, so the result covers every user and not
             // just the caller.
             var userIdList = _userIdentityCache.GetUserIdsByIdentityId(SysIdentities.World, false);
-            var itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.ItemIdentifier, "User");
+            var itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Name, "User");
 
             // Fetch class classifications for each user
             var classifiedByXClassResult = _fetchXClassClassifications.Ask(

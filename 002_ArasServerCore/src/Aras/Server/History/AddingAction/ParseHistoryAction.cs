@@ -19,7 +19,7 @@ namespace Aras.Server.History.AddingAction
             // A missing or empty action fails with a criteria error before any name matching.
             if (!item.TryGetNotEmptyElementValue("action", out var actionName))
             {
-                throw new MissingCriteriaException("Missed required property", new FailedItemDetails(string.Empty, CriteriaType.NonSpecificProperty, "action"));
+                throw new MissingCriteriaException("Missed required property", new FailedItemDetails(string.Empty, CriteriaType.Name, "action"));
             }
 
             // Action names match without regard to case, and the caller receives the name as sent.

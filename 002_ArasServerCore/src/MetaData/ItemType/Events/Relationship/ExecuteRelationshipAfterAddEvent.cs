@@ -103,7 +103,7 @@ internal sealed class ExecuteRelationshipAfterAddEventHandler : IActionHandler<E
                 {
                     // data_source is the id of the ItemType named 'ItemType', so the new property
                     // refers to item types.
-                    var itemTypeItemType = _cacheItemType.GetItemType(CriteriaType.TypeName, "ItemType");
+                    var itemTypeItemType = _cacheItemType.GetItemType(CriteriaType.Name, "ItemType");
                     string addItemBody = "<Item type='Property' action='add' doGetItem='0'>" +
                                             "<is_hidden>1</is_hidden>" +
                                             "<is_hidden2>1</is_hidden2>" +

@@ -101,7 +101,7 @@ internal sealed class ExecuteRelationshipBeforeAddEventHandler : IActionHandler<
             // This is the way to setup a domain model between two [ItemType] items when a new [RelationshipType] is being created.
             //
             var itemTypeItemType = _cacheItemType.GetItemType(
-                criteriaType: CriteriaType.TypeName,
+                criteriaType: CriteriaType.Name,
                 itemTypeName: "ItemType");
             var itemTypePropertiesList = itemTypeItemType.GetProperties(_cacheProperties);
             relationshipIdElm = XmlItem.CreateNewItem(

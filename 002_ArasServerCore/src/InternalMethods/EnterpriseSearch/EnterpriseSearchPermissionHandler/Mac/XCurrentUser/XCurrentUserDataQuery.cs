@@ -42,7 +42,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
             // All World users are fetched in one pass rather than per request, so results cover
             // every user.
             var worldUserIds = _userIdentityCache.GetUserIdsByIdentityId(SysIdentities.World);
-            ItemTypeInfo itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Iomapi, "User");
+            ItemTypeInfo itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Name, "User");
 
             IDictionary<string, IReadOnlyDictionary<string, bool>> xClassClassifications = _fetchXClassClassifications.Ask(
                 new XClassClassificationsByItemIdQueryContext(

@@ -319,27 +319,27 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType.Properties
         /// </summary>
         private string GetItemTypeIdentityId()
         {
-            return this._cacheItemType.GetItemType(CriteriaType.ByName, "Identity").Id;
+            return this._cacheItemType.GetItemType(CriteriaType.Name, "Identity").Id;
         }
 
         private string GetItemTypeLifeCycleStateId()
         {
-            return this._cacheItemType.GetItemType(CriteriaType.ByName, "Life Cycle State").Id;
+            return this._cacheItemType.GetItemType(CriteriaType.Name, "Life Cycle State").Id;
         }
 
         private string GetItemTypePermissionId()
         {
-            return this._cacheItemType.GetItemType(CriteriaType.ByName, "Permission").Id;
+            return this._cacheItemType.GetItemType(CriteriaType.Name, "Permission").Id;
         }
 
         private string GetItemTypeTeamId()
         {
-            return this._cacheItemType.GetItemType(CriteriaType.ByName, "Team").Id;
+            return this._cacheItemType.GetItemType(CriteriaType.Name, "Team").Id;
         }
 
         private string GetItemTypeUserId()
         {
-            return this._cacheItemType.GetItemType(CriteriaType.ByName, "User").Id;
+            return this._cacheItemType.GetItemType(CriteriaType.Name, "User").Id;
         }
     }
 }
