@@ -75,8 +75,9 @@ namespace Aras.Server.Core
 
             // Three constructor arguments are matched by exact parameter type: the
             // derived-relationship SQL generator, an Innovator and a query-definition parser. Here
-            // the MacPolicyPropertiesProvider sets EnableQueryItemsXPathOnQueryItemProcessing to
-            // true. The one given to AttributeDefinitionValidation keeps its default.
+            // the parser over the MacPolicyPropertiesProvider sets
+            // EnableQueryItemsXPathOnQueryItemProcessing to true. The one given to
+            // AttributeDefinitionValidation keeps its default.
             containerBuilder.RegisterType<UserIdItemIdItemAttributeSqlGenerator>()
                 .As<IUserIdItemIdItemAttributeSqlGenerator>()
                 .WithParameter(new ResolvedParameter(
@@ -91,10 +92,10 @@ namespace Aras.Server.Core
                 .WithParameter(
                     new ResolvedParameter(
                         (pi, ctx) => pi.ParameterType == typeof(QueryDefinitionParser),
-                        (pi, ctx) => new QueryDefinitionParser(new MacPolicyPropertiesProvider(ctx.Resolve<ICacheProperties>(), ctx.Resolve<IXProperties>(), ctx.Resolve<ICachePermissions>())
+                        (pi, ctx) => new QueryDefinitionParser(new MacPolicyPropertiesProvider(ctx.Resolve<ICacheProperties>(), ctx.Resolve<IXProperties>(), ctx.Resolve<ICachePermissions>()))
                         {
                             EnableQueryItemsXPathOnQueryItemProcessing = true,
-                        })
+                        }
                     ));
 
             containerBuilder.RegisterType<MacCurrentUserItemAttributesQuery>()

@@ -16,5 +16,11 @@ namespace Aras.QueryBuilder
         /// The parsed filter_xml of the reference; null when it has none.
         /// </summary>
         public Expression Condition { get; set; }
+
+        /// <summary>
+        /// True when the child item refers to the parent item (for example by its related_id)
+        /// rather than the parent to the child.
+        /// </summary>
+        public bool IsReferencingItem { get; set; }
     }
 }

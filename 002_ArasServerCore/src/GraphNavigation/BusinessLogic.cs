@@ -192,7 +192,7 @@ namespace Aras.Server.Core.GraphNavigation
                 int nodesToRootCount = GetNodesCount(queryDefinition, qryRefRootPath) - (recNodesCount == 1 ? 1 : 0); // -1 because recNodesLevelCount includes up border of recursion.
 
                 decimal repeatCount = GetRecursionRepeatCount(level, nodesToRootCount, recNodesCount);
-                QueryItem recursionQueryItem = queryDefinition.QueryItemsMapping[queryItemRec];
+                Item recursionQueryItem = queryDefinition.QueryItemsMapping[queryItemRec];
                 string condition = GetConditionForRecursionQueryItem(qryRefRootPath, recursion.Select(x => x.RefId), repeatCount);
                 recursionQueryItem.setProperty("filter_xml", condition);
             }
@@ -288,7 +288,7 @@ namespace Aras.Server.Core.GraphNavigation
             List<string> refToIgnore = null,
             int minRefCount = 0)
         {
-            var possibleNextFromItemReferencesPaths = queryDefinition.QueryItemsByRefId[startQueryItemRefId].IncomingReferences;
+            IEnumerable<QueryReference> possibleNextFromItemReferencesPaths = queryDefinition.QueryItemsByRefId[startQueryItemRefId].IncomingReferences;
             if (possibleNextFromItemReferencesPaths.Count() <= minRefCount)
             {
                 return null;

@@ -2,6 +2,7 @@ namespace Aras.Server.Core.GraphNavigation
 {
     using System.Collections.Generic;
     using System.Linq;
+    using System.Xml.Linq;
     using Aras.IOM;
     using Aras.QueryBuilder;
 
@@ -46,11 +47,13 @@ namespace Aras.Server.Core.GraphNavigation
                     RefId = referenceItem.getProperty("ref_id"),
                     ParentQueryItem = string.IsNullOrEmpty(parentRefId) ? null : QueryItemsByRefId[parentRefId],
                     ChildQueryItem = QueryItemsByRefId[referenceItem.getProperty("child_ref_id")],
+                    IsReferencingItem = referenceItem.getProperty("is_referencing_item") == "1",
                 };
 
                 reference.ParentQueryItem?.OutgoingReferences.Add(reference);
                 reference.ChildQueryItem.IncomingReferences.Add(reference);
                 QueryReferencesMapping[reference] = referenceItem;
+                QueryReferencesConditionsData[reference] = ReadConditionData(referenceItem.getProperty("filter_xml"));
                 if (!string.IsNullOrEmpty(reference.RefId))
                 {
                     QueryReferenceByRefId[reference.RefId] = reference;
@@ -93,6 +96,13 @@ namespace Aras.Server.Core.GraphNavigation
         public Dictionary<string, string> QueryItemsConditionsByRefId { get; } = new Dictionary<string, string>();
 
         /// <summary>
+        /// What the filter_xml of each reference tells: under "propertyPairs", the properties its
+        /// eq elements join, the parent query item's property (the one named through
+        /// query_items_xpath) to the child's, for example "id" to "source_id".
+        /// </summary>
+        public Dictionary<QueryReference, Dictionary<string, object>> QueryReferencesConditionsData { get; } = new Dictionary<QueryReference, Dictionary<string, object>>();
+
+        /// <summary>
         /// Node definitions by the alias of their start query item; filled by the loader of the
         /// graph view definition.
         /// </summary>
@@ -133,6 +143,26 @@ namespace Aras.Server.Core.GraphNavigation
                 QueryDefinitionItem.addRelationship(referenceItem);
                 QueryReferencesMapping[RootQueryReference] = referenceItem;
             }
+        }
+
+        private static Dictionary<string, object> ReadConditionData(string filterXml)
+        {
+            var propertyPairs = new Dictionary<string, string>();
+            if (!string.IsNullOrEmpty(filterXml))
+            {
+                foreach (var eq in XDocument.Parse(filterXml).Descendants("eq"))
+                {
+                    var properties = eq.Elements("property").ToList();
+                    var parent = properties.FirstOrDefault(p => !string.IsNullOrEmpty((string)p.Attribute("query_items_xpath")));
+                    var child = properties.FirstOrDefault(p => string.IsNullOrEmpty((string)p.Attribute("query_items_xpath")));
+                    if (properties.Count == 2 && parent != null && child != null)
+                    {
+                        propertyPairs[(string)parent.Attribute("name")] = (string)child.Attribute("name");
+                    }
+                }
+            }
+
+            return new Dictionary<string, object> { ["propertyPairs"] = propertyPairs };
         }
 
         /// <summary>
