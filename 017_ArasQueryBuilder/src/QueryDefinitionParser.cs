@@ -35,8 +35,9 @@ namespace Aras.QueryBuilder
         }
 
         /// <summary>
-        /// Whether a condition of a query item may name the query item of a property through
-        /// query_items_xpath. Conditions of references always may.
+        /// Whether query_items_xpath is followed in the conditions of query items; when it is not,
+        /// a property there belongs to the query item itself. In the conditions of references it is
+        /// always followed.
         /// </summary>
         public bool EnableQueryItemsXPathOnQueryItemProcessing { get; set; }
 
@@ -304,13 +305,8 @@ namespace Aras.QueryBuilder
             private QueryItemProperty ParseProperty(XmlElement element, QueryItem queryItem, bool allowXPath)
             {
                 var xpath = element.GetAttribute("query_items_xpath");
-                if (!string.IsNullOrEmpty(xpath))
+                if (allowXPath && !string.IsNullOrEmpty(xpath))
                 {
-                    if (!allowXPath)
-                    {
-                        throw new NotSupportedException("query_items_xpath is not supported in the conditions of query items.");
-                    }
-
                     queryItem = SelectQueryItem(queryItem, xpath);
                 }
 
