@@ -27,10 +27,10 @@ namespace Aras.Server.Core
                 metadata = BaseXml.CreateNewXMLDocument();
                 var soap = Soap.MakeBordersImplementation(metadata);
 
-                string methodId = CCO.ContextII.Request.QueryString["id"];
+                string methodId = CCO.ContextII.Request.Query["id"];
                 ClientMethodInfo clientMethodInfo = CCO.CacheClientMethods.GetClientMethod(methodId);
 
-                var item = new Aras.Server.Core.ObjectModel.ItemObject();
+                var item = new Aras.Server.Core.Abstractions.Internal.ObjectModel.ItemObject();
                 item.Attributes.Add("type", "Method");
                 item.Attributes.Add("typeId", ItemTypeId);
                 item.Attributes.Add("id", methodId);
@@ -40,17 +40,17 @@ namespace Aras.Server.Core
 
                 // write item to soap envelope
                 using (var writer = soap.CreateNavigator().AppendChild())
-                    Aras.Server.Core.ObjectModel.Serialization.Serialization.WriteToXmlWriter<Aras.Server.Core.ObjectModel.ItemObject>(writer, item);
+                    Aras.Server.Core.ObjectModel.Serialization.Serialization.WriteToXmlWriter<Aras.Server.Core.Abstractions.Internal.ObjectModel.ItemObject>(writer, item);
 
                 return new MetadataCachableResponse(metadata, cacheTimeOut, CCO.ContextII, CCO.Logger);
             }
             metadata = GetItemsMetadata();
             return new MetadataCachableResponse(metadata, cacheTimeOut, CCO.ContextII, CCO.Logger);
         }
-        private static void SetProperty(Aras.Server.Core.ObjectModel.ItemObject itemObject, string name, string value)
+        private static void SetProperty(Aras.Server.Core.Abstractions.Internal.ObjectModel.ItemObject itemObject, string name, string value)
         {
             // The property must be defined before Property(name) is used to set its value.
-            var definition = new Aras.Server.Core.ObjectModel.Generic.PropertyDefinition<string>(name, false);
+            var definition = new Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic.PropertyDefinition<string>(name, false);
             itemObject.DefineProperty(definition);
             itemObject.Property(name).SetValue(value);
         }
@@ -63,7 +63,7 @@ namespace Aras.Server.Core
         {
             return "<AML>"
                  + "<Item type='Method' action='get' select='name,method_type,method_code'>"
-                    + "<id>" + System.Security.SecurityElement.Escape(CCO.ContextII.Request.QueryString["id"]) + "</id>"
+                    + "<id>" + System.Security.SecurityElement.Escape(CCO.ContextII.Request.Query["id"]) + "</id>"
                     + "<is_current condition='eq'>1</is_current>"
                     + "<method_type condition='eq'>JavaScript</method_type>"
                  + "</Item>"

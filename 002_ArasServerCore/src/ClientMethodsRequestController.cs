@@ -30,11 +30,11 @@ namespace Aras.Server.Core
 
                 var clientMethodsList = CCO.CacheClientMethods.GetClientMethods();
 
-                var itemObjectList = new List<Aras.Server.Core.ObjectModel.ItemObject>();
+                var itemObjectList = new List<Aras.Server.Core.Abstractions.Internal.ObjectModel.ItemObject>();
 
                 foreach (ClientMethodInfo clientMethodInfo in clientMethodsList.ClientMethods)
                 {
-                    var item = new Aras.Server.Core.ObjectModel.ItemObject();
+                    var item = new Aras.Server.Core.Abstractions.Internal.ObjectModel.ItemObject();
                     item.Attributes.Add("type", "Method");
                     item.Attributes.Add("typeId", ItemTypeId);
                     item.Attributes.Add("id", clientMethodInfo.Id);
@@ -46,7 +46,7 @@ namespace Aras.Server.Core
 
                 // write item to soap envelope
                 using (var writer = soap.CreateNavigator().AppendChild())
-                    Aras.Server.Core.ObjectModel.Serialization.Serialization.WriteToXmlWriter<Aras.Server.Core.ObjectModel.ItemObject>(writer, itemObjectList);
+                    Aras.Server.Core.ObjectModel.Serialization.Serialization.WriteToXmlWriter<Aras.Server.Core.Abstractions.Internal.ObjectModel.ItemObject>(writer, itemObjectList);
 
                 return new MetadataCachableResponse(metadata, cacheTimeOut, CCO.ContextII, CCO.Logger);
             }
@@ -56,9 +56,9 @@ namespace Aras.Server.Core
         /// <summary>
         /// Define first, then set; setting a value needs the definition to exist.
         /// </summary>
-        private static void SetProperty(Aras.Server.Core.ObjectModel.ItemObject itemObject, string name, string value)
+        private static void SetProperty(Aras.Server.Core.Abstractions.Internal.ObjectModel.ItemObject itemObject, string name, string value)
         {
-            var definition = new Aras.Server.Core.ObjectModel.Generic.PropertyDefinition<string>(name, false);
+            var definition = new Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic.PropertyDefinition<string>(name, false);
             itemObject.DefineProperty(definition);
             itemObject.Property(name).SetValue(value);
         }

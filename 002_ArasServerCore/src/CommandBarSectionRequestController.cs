@@ -15,7 +15,7 @@ namespace Aras.Server.Core
         /// </summary>
         protected override string BuildRequestDom()
         {
-            return string.Format(CultureInfo.InvariantCulture, "<AML><Item type='CommandBarSection' action='get' id='{0}'/></AML>", System.Security.SecurityElement.Escape(CCO.ContextII.Request.QueryString["id"]));
+            return string.Format(CultureInfo.InvariantCulture, "<AML><Item type='CommandBarSection' action='get' id='{0}'/></AML>", System.Security.SecurityElement.Escape(CCO.ContextII.Request.Query["id"]));
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Aras.Server.Core
         {
             // The id parameter holds a nested query string, e.g. "item_id=A&location_name=B",
             // parsed below into conditions.
-            string query = CCO.ContextII.Request.QueryString["id"];
+            string query = CCO.ContextII.Request.Query["id"];
             if (string.IsNullOrWhiteSpace(query))
             {
                 // A missing or blank id is rejected before any AML is built.

@@ -15,7 +15,7 @@ namespace Aras.Server.Core
 		/// </summary>
 		protected override XmlDocument ProcessSoapAction(string soapAction, XmlDocument requestDom)
 		{
-			string itemTypeId = CCO.ContextII.Request.QueryString["id"];
+			string itemTypeId = CCO.ContextII.Request.Query["id"];
 
 			// The id goes in as a typed parameter, never spliced into the SQL text.
 			var parameters = new InnovatorDBCommandParameterCollection { { "@linked_item_type", InnovatorDataType.item_, itemTypeId } };

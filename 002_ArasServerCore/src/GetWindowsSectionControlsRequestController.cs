@@ -26,7 +26,7 @@ namespace Aras.Server.Core
         protected override string BuildRequestDom()
         {
             // The id parameter holds a nested query string whose keys become the conditions below.
-            string query = CCO.ContextII.Request.QueryString["id"];
+            string query = CCO.ContextII.Request.Query["id"];
             if (string.IsNullOrWhiteSpace(query))
             {
                 // A missing or blank id is rejected before any AML is built.

@@ -1,5 +1,5 @@
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.ObjectModel;
+using Aras.Server.Core.Abstractions.Internal.ObjectModel;
 using Aras.Server.Core.ObjectModel.Serialization.InnovatorDataSetReaders;
 
 namespace Aras.Server.Core

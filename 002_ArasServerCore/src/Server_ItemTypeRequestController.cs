@@ -17,7 +17,7 @@ namespace Aras.Server.Core
         {
             return "<AML>" +
             "<Item type='" + Type + "' action='get'>" +
-            "<id>" + System.Security.SecurityElement.Escape(CCO.ContextII.Request.QueryString["id"]) + "</id>" +
+            "<id>" + System.Security.SecurityElement.Escape(CCO.ContextII.Request.Query["id"]) + "</id>" +
             "</Item>" +
             "</AML>";
         }
@@ -105,11 +105,11 @@ namespace Aras.Server.Core
 			// Default request has no AML wrapper or action. A non-empty name wins, otherwise id is
 			// used; both are XML-escaped.
 			string requestDomStr = "<Item type='" + Type + "'>";
-			string name = CCO.ContextII.Request.QueryString["name"];
+			string name = CCO.ContextII.Request.Query["name"];
 			if (!string.IsNullOrEmpty(name))
 				requestDomStr += "<name>" + System.Security.SecurityElement.Escape(name) + "</name>";
 			else
-				requestDomStr += "<id>" + System.Security.SecurityElement.Escape(CCO.ContextII.Request.QueryString["id"]) + "</id>";
+				requestDomStr += "<id>" + System.Security.SecurityElement.Escape(CCO.ContextII.Request.Query["id"]) + "</id>";
 
 			requestDomStr += "</Item>";
 
@@ -142,12 +142,12 @@ namespace Aras.Server.Core
             // The query id goes into the idlist attribute, escaped for the single quotes around
             // it.
             string requestDomStr = "<AML><Item type='" + Type + "' " +
-                "idlist='" + System.Security.SecurityElement.Escape(CCO.ContextII.Request.QueryString["id"]) + "' " +
+                "idlist='" + System.Security.SecurityElement.Escape(CCO.ContextII.Request.Query["id"]) + "' " +
                 "action='get' select='name'><Relationships>";
 
             // valType "value" in any case fetches Value rows. Anything else, including absent,
             // fetches Filter Value rows with their filter.
-            if (string.Equals(CCO.ContextII.Request.QueryString["valType"],
+            if (string.Equals(CCO.ContextII.Request.Query["valType"],
                 "value", System.StringComparison.OrdinalIgnoreCase))
             {
                 requestDomStr +=
@@ -182,7 +182,7 @@ namespace Aras.Server.Core
 		</Relationships>
 	</Item>
 </AML>
-", System.Security.SecurityElement.Escape(CCO.ContextII.Request.QueryString["id"]));
+", System.Security.SecurityElement.Escape(CCO.ContextII.Request.Query["id"]));
 
             return aml;
         }
@@ -199,10 +199,10 @@ namespace Aras.Server.Core
         {
             // A non-empty name takes precedence, otherwise id. keyName tells
             // GetRelationshipTypeAml which property to match.
-            string keyName = string.IsNullOrEmpty(CCO.ContextII.Request.QueryString["name"])
+            string keyName = string.IsNullOrEmpty(CCO.ContextII.Request.Query["name"])
                 ? "id"
                 : "name";
-            string keyValue = CCO.ContextII.Request.QueryString[keyName];
+            string keyValue = CCO.ContextII.Request.Query[keyName];
             return "<AML>" + GetItemInternal.GetRelationshipTypeAml(keyValue, keyName) + "</AML>";
         }
     }

@@ -47,7 +47,7 @@ namespace Aras.Server.Core.Authenticate
 			_cache.ClearCachedItemById("ActiveUser", "9D737E8E1F7F48B882CB1B1B1A773D62");
 
 			// Fire off the Login session event
-			_eventProvider[EventSpecificData.OnSuccessfulLogin].Fire(null, new SuccessfulLoginEventArgs(action.AuthInfo.UserName));
+			_eventProvider[EventSpecificData.SuccessfulLogin].Fire(null, new SuccessfulLoginEventArgs(action.AuthInfo.UserName));
 
 			// Increment login counter
 			_metrics.UsersLoginsCounter.Increment();

@@ -445,6 +445,9 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<InnovatorApplicationState>()
                 .As<IInnovatorApplicationState>()
                 .SingleInstance();
+            builder.RegisterType<InnovatorContext>()
+                .As<IInnovatorContext>()
+                .InstancePerLifetimeScope();
             // Must stay a singleton. The per-scope config registrations above resolve it, and each
             // scope takes its own config snapshot from this one shared provider.
             builder.RegisterType<InnovatorServerConfigProvider>()

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Aras.Server.Core.ObjectModel.ExceptionTypes;
-using Aras.Server.Core.ObjectModel.Generic;
+using Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic;
 
-namespace Aras.Server.Core.ObjectModel
+namespace Aras.Server.Core.Abstractions.Internal.ObjectModel
 {
     /// <summary>
     /// Holds named properties keyed with the default case-sensitive comparer, plus an attribute map

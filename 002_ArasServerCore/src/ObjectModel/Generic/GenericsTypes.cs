@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Aras.Server.Core.ObjectModel.ExceptionTypes;
 
-namespace Aras.Server.Core.ObjectModel.Generic
+namespace Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic
 {
     /// <summary>
     /// A value that stays unknown until first assigned. PropertyType is whatever the creator passes

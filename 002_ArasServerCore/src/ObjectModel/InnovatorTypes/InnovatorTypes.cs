@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Aras.Server.Core.ObjectModel.InnovatorTypes
+namespace Aras.Server.Core.Abstractions.Internal.ObjectModel.InnovatorTypes
 {
     /// <summary>
     /// Maps language codes to text. As a struct, its default value has no dictionary until Init
