@@ -37,7 +37,7 @@ namespace Aras.Server.Core.MethodInvocation.MethodExecution
         {
             // Once any outer call pushed a marker, every nested call pushes one too, so the marker
             // count matches the nesting depth until the outermost unchecked call returns.
-            if (permissionsMode == CheckPermissionsMode.NoCheckPermissions ||
+            if (permissionsMode == CheckPermissionsMode.NoCheck ||
                 _methodsWithNoCheckPermissionsModeStack.Count > 0)
             {
                 _methodsWithNoCheckPermissionsModeStack.Push(1);
