@@ -1,5 +1,3 @@
-using static Aras.Server.Core.PropertyInfoExtensions;
-
 namespace Aras.Server.Core
 {
     /// <summary>
@@ -98,7 +96,7 @@ namespace Aras.Server.Core
             string css = null,
             string currentState = null,
             string dataSource = null,
-            InnovatorDataType dataType = InnovatorDataType.Undefined,
+            InnovatorDataType dataType = InnovatorDataType.undefined,
             bool isFederated = false,
             string defaultSearch = null,
             string defaultValue = null,

@@ -1,6 +1,6 @@
 using Aras.Server.Core.Authentication;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Runs authentication with the info and options given.

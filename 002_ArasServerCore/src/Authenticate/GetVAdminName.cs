@@ -1,0 +1,9 @@
+namespace Aras.Server.Core.Authenticate
+{
+	using Aras.Mediator;
+
+	/// <summary>
+	/// Gets the login name of the virtual administrator.
+	/// </summary>
+	internal sealed record GetVAdminName() : IAction<string>;
+}

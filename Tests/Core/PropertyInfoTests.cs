@@ -1,0 +1,51 @@
+using Aras.Server.Core;
+using Xunit;
+
+namespace Aras.Tests.Core;
+
+public class PropertyInfoTests
+{
+    [Fact]
+    public void ItemPropertyTakesItsRulesFromTheDescriptorAndItsName()
+    {
+        var property = new ItemPropertyInfo(new PropertyInfoDescriptor(
+            name: "owned_by_id", dataType: InnovatorDataType.item_, itemBehavior: "float", label: "Owner", isRequired: true));
+        var extended = new ItemPropertyInfo(new PropertyInfoDescriptor(
+            name: "xp_owner", isExtended: true, itemBehavior: "float", storageTable: "xp_table"));
+
+        Assert.True(property.IsSystem);
+        Assert.False(property.NotUpdatable);
+        Assert.True(property.DoFloatToTheLatestVersion);
+        Assert.Equal("Owner", property.Label);
+        Assert.True(property.IsRequired);
+        Assert.True(property.CanBeSelectedFromDatabase);
+        // An extended property keeps no item behavior, but keeps its storage table.
+        Assert.False(extended.DoFloatToTheLatestVersion);
+        Assert.Equal("xp_table", extended.StorageTable);
+        Assert.False(extended.IsSystem);
+        Assert.True(new PropertyInfo(name: "MODIFIED_ON").IsSystem);
+        Assert.True(new PropertyInfo(name: "created_on").NotUpdatable);
+        Assert.False(new ForeignPropertyInfo(new PropertyInfoDescriptor(name: "x")).CanBeSelectedFromDatabase);
+    }
+
+    [Fact]
+    public void MergedXPropertyKeepsRequiredOnceAnySourceIsRequired()
+    {
+        var definition = new PropertyInfo(new PropertyInfoDescriptor(id: "X1", name: "xp_a", label: "A", isRequired: true));
+        var required = new MergedAllowedXProperty(new TestAllowedXProperty(definition));
+        var optional = new TestAllowedXProperty(new PropertyInfo(new PropertyInfoDescriptor(id: "X1", name: "xp_a", label: "B")));
+
+        required.Merge(optional);
+
+        Assert.Equal("B", required.Label);
+        Assert.True(required.IsRequired);
+        Assert.Equal("xp_a", required.Name);
+    }
+
+    private sealed class TestAllowedXProperty : AllowedXProperty
+    {
+        public TestAllowedXProperty(PropertyInfo definition) : base(definition)
+        {
+        }
+    }
+}
