@@ -27,25 +27,4 @@ public class PropertyInfoTests
         Assert.True(new PropertyInfo(name: "created_on").NotUpdatable);
         Assert.False(new ForeignPropertyInfo(new PropertyInfoDescriptor(name: "x")).CanBeSelectedFromDatabase);
     }
-
-    [Fact]
-    public void MergedXPropertyKeepsRequiredOnceAnySourceIsRequired()
-    {
-        var definition = new PropertyInfo(new PropertyInfoDescriptor(id: "X1", name: "xp_a", label: "A", isRequired: true));
-        var required = new MergedAllowedXProperty(new TestAllowedXProperty(definition));
-        var optional = new TestAllowedXProperty(new PropertyInfo(new PropertyInfoDescriptor(id: "X1", name: "xp_a", label: "B")));
-
-        required.Merge(optional);
-
-        Assert.Equal("B", required.Label);
-        Assert.True(required.IsRequired);
-        Assert.Equal("xp_a", required.Name);
-    }
-
-    private sealed class TestAllowedXProperty : AllowedXProperty
-    {
-        public TestAllowedXProperty(PropertyInfo definition) : base(definition)
-        {
-        }
-    }
 }

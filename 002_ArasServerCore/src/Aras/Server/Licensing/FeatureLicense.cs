@@ -41,7 +41,7 @@ namespace Aras.Server.Licensing
       IErrorLookup errorLookup,
       ILicenseStorage licenseStorage,
       IServerEnvironment serverEnvironment,
-      ArasSession.IActiveUsersCountQuery activeUsersCountQuery,
+      Core.ArasSession.IActiveUsersCountQuery activeUsersCountQuery,
       ILogonUserInfo logonUserInfo,
       FeatureLicenseInfo licenseInfo)
     {

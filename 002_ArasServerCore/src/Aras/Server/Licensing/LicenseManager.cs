@@ -13,7 +13,7 @@ namespace Aras.Server.Licensing
   /// </summary>
   internal class LicenseManager : ILicenseManager
   {
-    private readonly ArasSession.IActiveUsersCountQuery _activeUsersCountQuery;
+    private readonly Core.ArasSession.IActiveUsersCountQuery _activeUsersCountQuery;
     private readonly IDelete _deleteItem;
     private readonly IErrorLookup _errorLookup;
     private readonly IAddItem _addItemProxy;
@@ -451,7 +451,7 @@ namespace Aras.Server.Licensing
     }
 
     public LicenseManager(IAddItem addItem,
-      ArasSession.IActiveUsersCountQuery activeUsersCountQuery,
+      Core.ArasSession.IActiveUsersCountQuery activeUsersCountQuery,
       IDelete deleteItem,
       IErrorLookup errorLookup,
       IDatabase db,
