@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Aras.IOM.OAuth;
 using Aras.OAuth.Model;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
@@ -32,6 +33,12 @@ namespace Aras.Server.Core
         /// The validated bearer token of the request, or null when the request carries none.
         /// </summary>
         TokenValidationInfo TokenValidationInfo { get; }
+
+        /// <summary>
+        /// The server's own client registration at the OAuth server, used to get tokens on behalf
+        /// of a user; null when none is configured.
+        /// </summary>
+        OAuthClientConfiguration OAuthClientConfiguration { get; }
 
         /// <summary>
         /// Gets the value of a request header with its percent-escapes decoded; null when the

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using Aras.IOM.OAuth;
 using Aras.OAuth.Model;
 using Aras.OAuth.TokenValidation;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -17,18 +19,21 @@ namespace Aras.Server.Core
     {
         private readonly IHttpContextAccessor _httpContextAccessor;
         private readonly ILogger _logger;
+        private readonly IConfiguration _configuration;
 
         public InnovatorContext(
             IHttpContextAccessor httpContextAccessor,
             IHostEnvironment hostEnvironment,
             IInnovatorApplicationState application,
             IInnovatorSession session,
+            IConfiguration configuration,
             ILogger<InnovatorContext> logger)
         {
             _httpContextAccessor = httpContextAccessor ?? throw new ArgumentNullException(nameof(httpContextAccessor));
             HostEnvironment = hostEnvironment;
             Application = application;
             Session = session;
+            _configuration = configuration;
             _logger = logger;
         }
 
@@ -53,6 +58,11 @@ namespace Aras.Server.Core
         public IServerVariablesFeature ServerVariables => Request == null ? null : InnovatorApplication.GetServerVariables(Request);
 
         public TokenValidationInfo TokenValidationInfo => HttpContext == null ? null : TokenValidationInfoHelper.Get(HttpContext);
+
+        /// <summary>
+        /// Read from the OAuthClient section of the host configuration (ClientId, ClientSecret).
+        /// </summary>
+        public OAuthClientConfiguration OAuthClientConfiguration => _configuration?.GetSection("OAuthClient").Get<OAuthClientConfiguration>();
 
         public string GetDecodedHeader(string name)
         {

@@ -1,6 +1,7 @@
 using System.Net;
 using Aras.Server.Core;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -15,6 +16,7 @@ public class InnovatorContextTests
             new HostingEnvironment { ContentRootPath = "/srv/innovator" },
             new InnovatorApplicationState(),
             session: null,
+            new ConfigurationBuilder().Build(),
             NullLogger<InnovatorContext>.Instance);
 
     [Fact]
