@@ -2,6 +2,7 @@ using System;
 using Aras.Net;
 using System.Web;
 using System.Xml;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

@@ -10,6 +10,7 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Security;
 using Aras.Server.Core.QueryBuilder;
+using IEmail = Aras.Server.Core.Abstractions.Internal.IEmail;
 
 namespace Aras.Server.Core
 {

@@ -1,6 +1,7 @@
 namespace Aras.Server.Core
 {
     using System.Xml;
+    using Aras.Server.Core.Abstractions.Internal;
 
     internal class ClientMethodRequestController : ItemTypeRequestController
     {

@@ -4,6 +4,7 @@ namespace Aras.Server.Core
     using System.Globalization;
     using System.Xml;
     using Aras.Server.Core;
+    using Aras.Server.Core.Abstractions.Internal;
 
     internal class ClientMethodsRequestController : ItemTypeRequestController
     {

@@ -2,6 +2,7 @@ namespace Aras.Server.Core
 {
     using System.Collections.Generic;
     using System.Xml;
+    using Aras.Server.Core.Abstractions.Internal;
 
 	internal class ContentTypeByDocumentItemTypeRequestController : ItemTypeRequestController
 	{

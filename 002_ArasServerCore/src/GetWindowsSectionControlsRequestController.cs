@@ -5,6 +5,7 @@ namespace Aras.Server.Core
     using System.Globalization;
     using System.Text;
     using System.Web;
+    using Aras.Server.Core.Abstractions.Internal;
 
     internal class GetWindowsSectionControlsRequestController : ItemTypeRequestController
     {

@@ -2,13 +2,6 @@ using System;
 
 namespace Aras.Server.Core
 {
-    internal interface IMessenger
-    {
-        void Send(string message);
-        void EnsureListeningStarted(Action<string> callback, Action listeningRecoveredAction);
-        bool IsListening();
-    }
-
     /// <summary>
     /// Runs Listen on one background thread and treats a live thread as "listening".
     /// </summary>

@@ -7,6 +7,7 @@ using System.Xml;
 using Aras.Net;
 using Aras.Utils;
 using Aras.VisualBasic.CompilerServices;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

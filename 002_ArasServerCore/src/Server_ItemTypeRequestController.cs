@@ -2,6 +2,7 @@ namespace Aras.Server.Core
 {
     using System.Globalization;
     using System.Xml;
+    using Aras.Server.Core.Abstractions.Internal;
 
     internal class IdentityRequestController : ItemTypeRequestController
     {

@@ -2,6 +2,7 @@ using Aras.Server.Core.XProperties;
 using System;
 using System.Globalization;
 using System.Xml;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

@@ -11,4 +11,4 @@ namespace Aras.Server.Core.ApplyItem;
 [ItemAction("GetItemConfig")]
 [ItemAction("recache")]
 [SoapAction("GetItem")]
-sealed record GetItem(XmlDocument InDom, XmlDocument OutDom) : IAction;
+sealed partial record GetItem(XmlDocument InDom, XmlDocument OutDom) : IAction;

@@ -10,7 +10,7 @@ namespace Aras.Server.Core.ApplyItem;
 /// </summary>
 [ItemAction("getItem")]
 [ItemAction("GetItem")]
-internal sealed record GetItem(XmlDocument InDom, XmlDocument OutDom) : IAction;
+internal sealed partial record GetItem : IAction;
 
 internal sealed class GetItemHandler(IGetItem getItem) : IActionHandler<GetItem>
 {

@@ -1,5 +1,6 @@
 using Aras.IOM;
 using Aras.Logging;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.Interfaces
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.MetadataCacheService
 {

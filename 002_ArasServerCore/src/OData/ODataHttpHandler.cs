@@ -2,6 +2,7 @@ using Aras.Core.Data;
 using Aras.Server.Core.OData;
 using System.Web;
 using System.Web.SessionState;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.OData
 {

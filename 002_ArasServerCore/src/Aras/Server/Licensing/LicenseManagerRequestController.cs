@@ -3,6 +3,7 @@ namespace Aras.Server.Licensing
     using System;
     using System.Web;
     using Aras.Server.Core;
+    using Aras.Server.Core.Abstractions.Internal;
 
     internal class LicenseManagerRequestController : SoapActionRequestController
     {

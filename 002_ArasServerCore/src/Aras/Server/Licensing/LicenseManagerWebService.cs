@@ -5,6 +5,7 @@ using System.Web.Script.Services;
 using System.Web;
 using System.Web.SessionState;
 using Aras.Server.Core;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Licensing
 {
