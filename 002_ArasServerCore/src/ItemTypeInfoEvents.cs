@@ -106,30 +106,4 @@ namespace Aras.Server.Core
             return serverEvents.Execute(outDom, ItemTypeInfoModel, eventName, eventSpecificData, new Dictionary<XmlDocument, object> { { inDom, eventData } }, true, MetaDataInfo.ServerEventVersion.All, null);
         }
     }
-
-    /// <summary>
-    /// Snapshot of stored item type fields used during an update.
-    /// </summary>
-    class UpdatedItemTypeInfoFromDb : UpdatedItemInfoFromDb
-    {
-        internal string name;
-        internal string instance_data;
-        internal bool is_relationship;
-        internal bool is_versionable;
-        internal string implementation_type;
-        internal VersioningDisciplineType versioning_discipline;
-
-        internal UpdatedItemTypeInfoFromDb(IInnovatorDataSet dataSet) : base(dataSet)
-        {
-            name = dataSet.GetValue<string>("name");
-            instance_data = dataSet.GetValue<string>("instance_data");
-            // Flags are true only for the literal "1"; null or other stored values give false.
-            is_relationship = string.Equals(dataSet["is_relationship", null]?.ToString(), "1", StringComparison.Ordinal);
-            is_versionable = string.Equals(dataSet["is_versionable", null]?.ToString(), "1", StringComparison.Ordinal);
-            versioning_discipline = VersioningDisciplineTypeHelper.ToEnum(dataSet.GetValue<string>("versioning_discipline"));
-            // Converted with invariant culture so that the result does not depend on the server
-            // locale.
-            implementation_type = Convert.ToString(dataSet["implementation_type"], CultureInfo.InvariantCulture);
-        }
-    }
 }

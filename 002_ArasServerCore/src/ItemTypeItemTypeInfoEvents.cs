@@ -1,4 +1,5 @@
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -6,7 +6,7 @@ namespace Aras.Server.Core.SoapActions
     /// <summary>
     /// Registers this handler under the container key "AddItem".
     /// </summary>
-    [SoapAction(name: Name)]
+    [SoapAction(actionName: Name)]
     internal sealed class AddItemSoapAction : ISoapActionHandler
     {
         private const string Name = "AddItem";

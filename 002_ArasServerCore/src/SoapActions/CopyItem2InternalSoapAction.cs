@@ -6,7 +6,7 @@ namespace Aras.Server.Core.SoapActions
     /// <summary>
     /// Alias is stored on the attribute, but registration keys the handler by Name only.
     /// </summary>
-    [SoapAction(name: Name, Alias = "copyitem2")]
+    [SoapAction(actionName: Name, Alias = "copyitem2")]
     internal sealed class CopyItem2InternalSoapAction : ISoapActionHandler
     {
         private const string Name = "CopyItem2Internal";

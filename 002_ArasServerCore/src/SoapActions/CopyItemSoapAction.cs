@@ -6,7 +6,7 @@ namespace Aras.Server.Core.SoapActions
     /// <summary>
     /// Shares IExportImport with CopyItem2Internal but calls a different method on it.
     /// </summary>
-    [SoapAction(name: Name)]
+    [SoapAction(actionName: Name)]
     internal sealed class CopyItemSoapAction : ISoapActionHandler
     {
         private const string Name = "CopyItem";

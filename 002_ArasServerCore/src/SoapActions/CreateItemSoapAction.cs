@@ -6,7 +6,7 @@ namespace Aras.Server.Core.SoapActions
     /// <summary>
     /// Keyed in the container as "CreateItem"; the lookup name must match this string exactly.
     /// </summary>
-    [SoapAction(name: Name)]
+    [SoapAction(actionName: Name)]
     internal sealed class CreateItemSoapAction : ISoapActionHandler
     {
         private const string Name = "CreateItem";

@@ -6,7 +6,7 @@ namespace Aras.Server.Core.SoapActions
     /// <summary>
     /// DeleteItem and PurgeItem both resolve IDelete but call different methods on it.
     /// </summary>
-    [SoapAction(name: Name)]
+    [SoapAction(actionName: Name)]
     internal sealed class DeleteItemSoapAction : ISoapActionHandler
     {
         private const string Name = "DeleteItem";

@@ -6,7 +6,7 @@ namespace Aras.Server.Core.SoapActions
     /// <summary>
     /// Keyed as "EditItem" in the container; the lookup name must match this string exactly.
     /// </summary>
-    [SoapAction(name: Name)]
+    [SoapAction(actionName: Name)]
     internal sealed class EditItemSoapAction : ISoapActionHandler
     {
         private const string Name = "EditItem";

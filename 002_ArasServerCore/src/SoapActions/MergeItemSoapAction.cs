@@ -6,7 +6,7 @@ namespace Aras.Server.Core.SoapActions
     /// <summary>
     /// Keyed as "MergeItem"; the lookup name must match this string exactly.
     /// </summary>
-    [SoapAction(name: Name)]
+    [SoapAction(actionName: Name)]
     internal sealed class MergeItemSoapAction : ISoapActionHandler
     {
         private const string Name = "MergeItem";

@@ -6,7 +6,7 @@ namespace Aras.Server.Core.SoapActions
     /// <summary>
     /// Shares IDelete with DeleteItem but calls its purge method.
     /// </summary>
-    [SoapAction(name: Name)]
+    [SoapAction(actionName: Name)]
     internal sealed class PurgeItemSoapAction : ISoapActionHandler
     {
         private const string Name = "PurgeItem";
