@@ -2,6 +2,7 @@ using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
 using System;
 using System.Xml;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

@@ -7,6 +7,7 @@ using DevTools;
 using System;
 using System.Globalization;
 using System.Xml;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

@@ -10,6 +10,8 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Security;
 using Aras.Server.Core.QueryBuilder;
+using IApplyItem = Aras.Server.Core.Abstractions.Internal.IApplyItem;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

@@ -4,6 +4,7 @@ using System.Xml;
 using System.Text.RegularExpressions;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core {
 	[Obsolete("Obsolete since 12.0. Do not use in Core development.", false)]

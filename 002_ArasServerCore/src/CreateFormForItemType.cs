@@ -4,6 +4,7 @@ using Aras.Server.Core;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.SoapActions;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

@@ -15,6 +15,12 @@ namespace Aras.Server.Core
     private readonly ILogger _logger;
     private bool? _isFederatedPropertyExists = null;
     private const string SqlForIsFederatedPropertyExists = "SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'PROPERTY' AND [COLUMN_NAME] = 'IS_FEDERATED'";
+    private bool? _isDiscoverablePropertyExists = null;
+    private const string SqlForIsDiscoverablePropertyExists = "SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'PROPERTY' AND [COLUMN_NAME] = 'IS_DISCOVERABLE'";
+    private bool? _isSortDirectionPropertyExists = null;
+    private const string SqlForIsSortDirectionPropertyExists = "SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'PROPERTY' AND [COLUMN_NAME] = 'SORT_DIRECTION'";
+    private bool? _itemBehaviorXPropertyExists = null;
+    private const string SqlForItemBehaviorXPropertyExists = "SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'XPROPERTYDEFINITION' AND [COLUMN_NAME] = 'ITEM_BEHAVIOR'";
     private IsolationLevel _isolationLevel = IsolationLevel.Unspecified;
 
     public DBInternal(IInnovatorServerConfig serverConfig, IFrameworkLicense frameworkLicense, ILogger<DBInternal> logger)
@@ -44,9 +50,25 @@ namespace Aras.Server.Core
       }
     }
 
+    /// <summary>
+    /// Check if database have is_discoverable field in property table (older schemas lack it)
+    /// </summary>
+    public bool IsDiscoverablePropertyExists => _isDiscoverablePropertyExists ??= !InnDatabase.ExecuteSelectCommand(SqlForIsDiscoverablePropertyExists).Eof;
+
+    /// <summary>
+    /// Check if database have sort_direction field in property table (older schemas lack it)
+    /// </summary>
+    public bool IsSortDirectionPropertyExists => _isSortDirectionPropertyExists ??= !InnDatabase.ExecuteSelectCommand(SqlForIsSortDirectionPropertyExists).Eof;
+
+    /// <summary>
+    /// Check if database have item_behavior field in xPropertyDefinition table (older schemas lack it)
+    /// </summary>
+    public bool ItemBehaviorXPropertyExists => _itemBehaviorXPropertyExists ??= !InnDatabase.ExecuteSelectCommand(SqlForItemBehaviorXPropertyExists).Eof;
+
     #region [Properties]
 
     public string DatabaseName { get; private set; }
+    public string Id => DatabaseName;
     public string DatabaseConnectType { get; set; }
     public Dictionary<InnovatorDatabase, int> ActiveDatabases { get; set; }
     public InnovatorDatabase InnDatabase { get; set; }

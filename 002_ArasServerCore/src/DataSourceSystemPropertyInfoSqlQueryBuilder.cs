@@ -1,6 +1,7 @@
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions.Item;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml;
+using Aras.Server.Core.Abstractions.Internal;
 namespace Aras.Server.Core
 {
 	[SuppressMessage("AMLQueryCheckers", "AML10040")]

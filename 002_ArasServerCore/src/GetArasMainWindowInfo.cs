@@ -15,6 +15,7 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Statistics;
 using Aras.Server.Core.Abstractions.Statistics;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

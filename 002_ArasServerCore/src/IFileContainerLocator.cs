@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Aras.Server.Core.Files;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using Aras.Server.Core.Files;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

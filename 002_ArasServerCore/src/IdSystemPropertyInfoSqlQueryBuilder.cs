@@ -3,6 +3,7 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions.Item;
 using System;
 using System.Globalization;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

@@ -20,6 +20,7 @@ using Aras.Server.Core.QueryBuilder.Hints;
 using Aras.Server.Core.QueryBuilder.ParameterSerializer;
 using System.Collections.Concurrent;
 using Autofac;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

@@ -3,6 +3,7 @@ using System.Net;
 using System.Web;
 using System.Web.SessionState;
 using System.Xml;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

@@ -1,5 +1,6 @@
 using System.Xml;
 using Aras.Server.Core.ExtendedClassification.DataMigration;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

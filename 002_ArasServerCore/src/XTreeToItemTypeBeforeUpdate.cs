@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Xml;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

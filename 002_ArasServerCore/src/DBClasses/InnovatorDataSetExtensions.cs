@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Aras.Server.Core.Abstractions.Internal;
 
@@ -18,5 +19,16 @@ internal static class InnovatorDataSetExtensions
             yield return dataSet;
             dataSet.MoveNext();
         }
+    }
+
+    /// <summary>
+    /// Reads the named column of the current row through GetValue&lt;T&gt;, with T chosen at run time.
+    /// </summary>
+    public static object GetValueOfType(this IInnovatorDataSet dataSet, string name, Type type)
+    {
+        return typeof(IInnovatorDataSet)
+            .GetMethod(nameof(dataSet.GetValue), new[] { typeof(string) })
+            .MakeGenericMethod(type)
+            .Invoke(dataSet, new object[] { name });
     }
 }

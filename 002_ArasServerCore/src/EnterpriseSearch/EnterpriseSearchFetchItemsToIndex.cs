@@ -8,6 +8,7 @@ using System.Xml;
 using Aras.Net;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core.EnterpriseSearch
 {

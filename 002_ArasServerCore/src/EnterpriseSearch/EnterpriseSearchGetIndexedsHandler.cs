@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Xml;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core.EnterpriseSearch
 {

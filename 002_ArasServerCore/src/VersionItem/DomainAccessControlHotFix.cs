@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Aras.Server.Core.AccessControl.Domain;
 using Aras.Server.Core.DBClasses;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.VersionItem
 {

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Aras.Server.Core.Interfaces;
 using Aras.Server.Core.AccessControl.Mandatory.Queries;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.AccessControl.Domain
 {

@@ -4,6 +4,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions
 	using System.Linq;
 	using Aras.Server.Core.Abstractions;
 	using Aras.Server.Core.DBClasses;
+	using IDatabase = Aras.Server.Core.IDatabase;
 
 	internal class FetchPermissionsByFileRepresentation : IFetchPermissionsInternal
 	{

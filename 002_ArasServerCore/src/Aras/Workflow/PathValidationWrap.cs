@@ -1,4 +1,5 @@
 using Aras.Server.Core;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Workflow {
 	/// <summary>

@@ -2,6 +2,7 @@ using Aras.Server.Core;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Workflow
 {

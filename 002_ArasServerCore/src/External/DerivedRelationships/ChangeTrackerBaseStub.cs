@@ -9,11 +9,11 @@ namespace Aras.Server.Core.External.DerivedRelationships
     /// </summary>
     internal class ChangeTrackerBaseStub : IDerivedRelationshipsChangeTracker
     {
-        public void AfterAction(ChangeTracker.Actions action, ItemTypeInfo itemType, string[] idlist, IActionState actionState) { }
+        public void AfterAction(ChangeType changeType, ItemTypeInfo itemType, string[] idlist) { }
 
-        public IActionState BeforeAction(ChangeTracker.Actions action, ItemTypeInfo itemType, string[] idlist)
+        public IActionState BeforeAction(string actionName, ChangeType changeType, ItemTypeInfo itemType, string[] idlist)
         {
-            // Returns a null state, which AfterAction then receives unchanged.
+            // Returns a null state.
             return null;
         }
 

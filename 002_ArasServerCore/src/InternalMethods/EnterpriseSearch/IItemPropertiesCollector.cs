@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Aras.Server.Core.AccessControl.Mandatory;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch
 {

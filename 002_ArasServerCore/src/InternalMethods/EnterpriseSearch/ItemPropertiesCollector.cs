@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Aras.IOM;
 using Aras.Server.Core.DBClasses;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.Statistics.Collectors
 {

@@ -1,4 +1,5 @@
 using System.Text;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.AccessControl.FetchPermissions.SrcAccess;
 

@@ -156,7 +156,7 @@ namespace Aras.Server.SSVC.Notifications
             ItemCriteria tarGetUserIdSqlClause = new ItemCriteria(errorLookup, "u.id", targetUsers.Select(user => user.NotificationUserId).ToArray());
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
             parameters.Add(tarGetUserIdSqlClause);
-            Aras.Server.Core.IInnovatorDataSet dataSet = db.ExecuteSelectCommand(string.Format(CultureInfo.InvariantCulture, @"
+            Aras.Server.Core.Abstractions.Internal.IInnovatorDataSet dataSet = db.ExecuteSelectCommand(string.Format(CultureInfo.InvariantCulture, @"
 SELECT u.id as [user_id], u.first_name, u.last_name, iden.id as [iden_id], u.email, ssvc_pref.enable_email_digest_notification, ssvc_pref.enable_immediate_notifications, ssvc_pref.enable_in_app_notifications
 FROM innovator.[USER] u
 INNER JOIN innovator.[ALIAS] a ON a.source_id = u.id

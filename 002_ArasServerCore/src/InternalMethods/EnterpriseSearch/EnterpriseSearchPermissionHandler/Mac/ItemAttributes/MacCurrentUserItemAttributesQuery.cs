@@ -5,6 +5,7 @@ using Aras.Server.Core.AccessControl.Mandatory;
 using Aras.Server.Core.AccessControl.Mandatory.Extensions;
 using Aras.Server.Core.AccessControl.Mandatory.Queries;
 using Aras.Server.Core.DBClasses;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.ItemAttributes
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Aras.Server.Core.AccessControl.Mandatory.Queries;
 using Aras.Server.Core.DBClasses;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XDefined
 {

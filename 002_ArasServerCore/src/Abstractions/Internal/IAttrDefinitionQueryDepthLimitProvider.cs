@@ -1,4 +1,4 @@
-namespace Aras.Server.Core.Interfaces
+namespace Aras.Server.Core.Abstractions.Internal
 {
 	/// <summary>
 	/// Supplies the query depth limit for attribute definitions as a string.

@@ -1,7 +1,7 @@
 using Aras.IOM;
 using Aras.Logging;
 
-namespace Aras.Server.Core.Interfaces
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Builds a derived relationship change tracker from the server services that it depends on.

@@ -1,4 +1,4 @@
-namespace Aras.Server.Core.Interfaces
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Reports whether the server runs in FIPS mode.

@@ -1,0 +1,11 @@
+using System.Xml;
+
+namespace Aras.Server.Core.Abstractions.Internal
+{
+    internal interface ICoreMessageWriter
+    {
+        void Log(string fileName, string msg);
+        void LogMessage(XmlDocument inDom, XmlDocument outDom);
+        void WriteDebug(string debugFile, string text);
+    }
+}

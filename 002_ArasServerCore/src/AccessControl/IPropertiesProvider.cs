@@ -1,0 +1,6 @@
+namespace Aras.Server.Core.AccessControl
+{
+    internal interface IPropertiesProvider
+    {
+    }
+}

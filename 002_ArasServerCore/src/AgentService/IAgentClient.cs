@@ -1,0 +1,7 @@
+namespace AgentService
+{
+    internal interface IAgentClient
+    {
+        void StartConversion(string taskId, string ruleName);
+    }
+}

@@ -1,0 +1,7 @@
+namespace AgentService
+{
+    internal interface IAgentClientConfigurationProvider
+    {
+        AgentClientConfiguration GetAgentClientConfiguration();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Aras.Server.Licensing
+{
+    internal interface ILicenseManagerWebService
+    {
+    }
+}

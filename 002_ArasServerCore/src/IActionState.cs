@@ -1,0 +1,6 @@
+namespace Aras.Server.Core
+{
+    internal interface IActionState
+    {
+    }
+}

@@ -1,0 +1,15 @@
+namespace Aras.Server.Core
+{
+    internal interface ICacheMethod
+    {
+        /// <summary>
+        /// An empty id returns null, but an id with no method found throws ItemNotFoundException.
+        /// </summary>
+        CacheMethodInfo GetMethodInfo(string methodId);
+
+        /// <summary>
+        /// Unlike GetMethodInfo, an unknown name returns null rather than throwing.
+        /// </summary>
+        string GetMethodIdByName(string name);
+    }
+}

@@ -1,0 +1,12 @@
+using Aras.Server.Core.AccessControl.Mandatory;
+
+namespace Aras.Server.Core
+{
+    internal interface ICachePermissions
+    {
+        PermissionsList GetAllowedPermissionsList(string itemTypeId);
+        PermissionInfo GetPermissionById(string permissionId);
+        IReadOnlyCollection<EnvironmentAttributeInfo> GetPolicyAccessEnvironmentAttributes();
+        ItemAttributeInfo GetItemAttributeByName(string itemAttributeNameToSearch);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Aras.Server.Core
+{
+    internal interface ICacheRevisions
+    {
+        string GetRevisionValue(string revisionId);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Aras.Server.Core
+{
+    internal interface ICacheSequence
+    {
+        SequenceInfo GetSequenceInfo(string id);
+    }
+}

@@ -1,0 +1,9 @@
+using Aras.Server.Core.MetaDataInfo;
+
+namespace Aras.Server.Core
+{
+    internal interface ICacheServerEvents
+    {
+        ServerEventsList GetServerEvents(string itemTypeId);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Aras.Server.Core
+{
+    internal interface ICacheSystemEvent
+    {
+        SystemEventHandlersList GetSystemEventHandlers(SystemEvent systemEvent);
+    }
+}

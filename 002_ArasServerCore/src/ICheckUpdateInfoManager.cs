@@ -1,0 +1,9 @@
+using System.Xml;
+
+namespace Aras.Server.Core
+{
+    internal interface ICheckUpdateInfoManager
+    {
+        XmlDocument GetCheckUpdateInfo();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Aras.Server.Core
+{
+    internal interface ICheckUpdateInfoPayloadSerializer
+    {
+        string Serialize(CheckUpdateInfoPayload payload);
+    }
+}

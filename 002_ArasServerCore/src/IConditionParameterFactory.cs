@@ -1,0 +1,7 @@
+namespace Aras.Server.Core
+{
+    internal interface IConditionParameterFactory
+    {
+        InnovatorDBCommandParameter Create(InnovatorDataType dataType, object value);
+    }
+}

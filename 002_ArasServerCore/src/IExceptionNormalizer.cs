@@ -1,0 +1,7 @@
+namespace Aras.Server.Core
+{
+    internal interface IExceptionNormalizer
+    {
+        bool TryGetValidException(InnovatorServerException exception, out Exception normalizedException);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Aras.Server.Core
+{
+    internal interface IFrameworkLicense
+    {
+        void Validate();
+    }
+}

@@ -1,0 +1,12 @@
+namespace Aras.Server.Core
+{
+    internal interface IHistory
+    {
+        /// <summary>
+        /// Returns an empty state when the item type has no history template or the id list is null
+        /// or empty, so AfterAction on the same input also does nothing.
+        /// </summary>
+        IActionState BeforeAction(string action, ItemTypeInfo itemType, IList<string> idlist, bool doGetInfoFromDb);
+        void AfterAction(string action, ItemTypeInfo itemType, string[] idlist, Dictionary<string, string> actParams, IActionState actionState, bool isItemNew, bool isItemTheSame);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Aras.Server.Core.InternalMethods.DSS
+{
+    internal interface INotSupportedItemTypesValidator
+    {
+        NotSupportedItemTypesValidationResult Validate(IEnumerable<string> itemTypeNames);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Aras.Server.Core.MethodInvocation
+{
+    internal interface IMethodConfigSettings
+    {
+        string GetMethodConfigName();
+    }
+}

@@ -1,0 +1,13 @@
+namespace Aras.Server.Core.MethodInvocation
+{
+    internal interface IMethodExecutionFactory
+    {
+        /// <summary>
+        /// Each case must pair the same interface and event data type that
+        /// ServerMethodInfoProvider.GetMethodInterface writes into the generated source. A mismatch
+        /// is not caught when the delegate is built and only fails when the cast runs. Compilation
+        /// is costly, so callers are expected to go through CachedMethodExecutionFactory.
+        /// </summary>
+        Action<MethodExecutionContext> GetMethodExecutionLambda(EventSpecificData eventSpecificData);
+    }
+}

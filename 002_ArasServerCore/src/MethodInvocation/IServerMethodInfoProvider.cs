@@ -1,0 +1,7 @@
+namespace Aras.Server.Core.MethodInvocation
+{
+    internal interface IServerMethodInfoProvider
+    {
+        ServerMethodAssemblyInfo GetAssemblyInfo(CacheMethodInfo method, EventSpecificData eventSpecificData);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Aras.Server.Core.MethodInvocation.MethodExecution
+{
+    internal interface IMethodEvaluatorImpl
+    {
+    }
+}
