@@ -40,15 +40,6 @@ namespace Aras.Server.Core.Abstractions
 
         String GenerateTableName(String itemTypeName);
 
-        /// <summary>
-        /// Obsolete as an error; use CallContext.Identity.GetUserAliases instead.
-        /// </summary>
-        [Obsolete("Obsolete since 11.0 SP11. Use CallContext.Identity.GetUserAliases(string) instead.", true)]
-        string GetUserAliases(string userId);
-
-        [Obsolete("Obsolete since 9.3 SP6.", true)]
-        void GetUserWorkingDirectory(ref XmlDocument itemDom, ref XmlDocument responseDom);
-
         [Obsolete("Obsolete since 9.3 SP6. Do not use in core. Use Innovator.getNextSequence instead.", true)]
         void GetNextSequence(ref XmlDocument itemDom, ref XmlDocument responseDom);
     }
