@@ -4,6 +4,9 @@ using static Aras.Server.Core.LockUnlock;
 
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Creates the item, relationship and SOAP actions registered under a name.
+    /// </summary>
     internal interface IActionsFactory
     {
         /// <summary>

@@ -2,6 +2,9 @@ using System.Xml;
 
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached item type definitions, looked up by id, name or request item.
+    /// </summary>
     internal interface ICacheItemType
     {
         /// <summary>

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached lifecycle maps, states and transitions.
+    /// </summary>
     internal interface ICacheLifecycle
     {
         LifeCycleStateInfo GetLCSInfo(string id);

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached server method definitions.
+    /// </summary>
     internal interface ICacheMethod
     {
         /// <summary>

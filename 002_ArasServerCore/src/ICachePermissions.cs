@@ -2,6 +2,9 @@ using Aras.Server.Core.AccessControl.Mandatory;
 
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached permissions, access policy environment attributes and item attributes.
+    /// </summary>
     internal interface ICachePermissions
     {
         PermissionsList GetAllowedPermissionsList(string itemTypeId);

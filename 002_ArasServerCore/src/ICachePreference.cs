@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached SSVC preferences per identity.
+    /// </summary>
     internal interface ICachePreference
     {
         /// <summary>

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached property definitions of item types.
+    /// </summary>
     internal interface ICacheProperties
     {
         /// <summary>

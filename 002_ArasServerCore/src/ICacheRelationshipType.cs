@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached relationship type definitions.
+    /// </summary>
     internal interface ICacheRelationshipType
     {
         /// <summary>

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached handlers of system events.
+    /// </summary>
     internal interface ICacheSystemEvent
     {
         SystemEventHandlersList GetSystemEventHandlers(SystemEvent systemEvent);

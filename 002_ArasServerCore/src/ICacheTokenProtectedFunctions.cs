@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cache of the functions protected by a token.
+    /// </summary>
     internal interface ICacheTokenProtectedFunctions
     {
     }

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Cached extended properties, classes and classification trees.
+    /// </summary>
     internal interface ICacheXProperties
     {
         /// <summary>

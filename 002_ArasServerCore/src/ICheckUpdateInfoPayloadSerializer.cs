@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Serializes the check-update payload.
+    /// </summary>
     internal interface ICheckUpdateInfoPayloadSerializer
     {
         string Serialize(CheckUpdateInfoPayload payload);

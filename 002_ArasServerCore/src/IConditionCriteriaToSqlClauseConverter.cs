@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Turns a search condition on a column into a SQL clause, for the conditions it handles.
+    /// </summary>
     internal interface IConditionCriteriaToSqlClauseConverter
     {
         /// <inheritdoc />

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Values kept for the length of one request.
+    /// </summary>
     public interface IContextState
     {
         /// <summary>

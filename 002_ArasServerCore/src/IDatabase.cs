@@ -2,6 +2,9 @@ using System.Data;
 
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// The database of the current request, with its connections and schema helpers.
+    /// </summary>
     internal interface IDatabase
     {
         /// <summary>

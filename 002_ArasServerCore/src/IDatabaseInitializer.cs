@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Prepares the database when the server starts using it.
+    /// </summary>
     internal interface IDatabaseInitializer
     {
     }

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// A database command that can run alone or in a batch.
+    /// </summary>
     internal interface IDbCommand
     {
         void SetDatabase(IInnovatorDatabase innovatorDatabase);

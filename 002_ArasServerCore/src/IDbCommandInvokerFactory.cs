@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Creates command invokers, plain or holding an exclusive lock.
+    /// </summary>
     internal interface IDbCommandInvokerFactory
     {
         /// <summary>

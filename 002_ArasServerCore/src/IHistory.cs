@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// Records item history around actions.
+    /// </summary>
     internal interface IHistory
     {
         /// <summary>

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core
 {
+    /// <summary>
+    /// A database connection with its SQL dialect helpers.
+    /// </summary>
     public interface IInnovatorDatabase
     {
         string QuoteName(string name);

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core.MethodInvocation
 {
+    /// <summary>
+    /// Names the method configuration in use.
+    /// </summary>
     internal interface IMethodConfigSettings
     {
         string GetMethodConfigName();

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core.MethodInvocation
 {
+    /// <summary>
+    /// Gives the delegate that runs a server method.
+    /// </summary>
     internal interface IMethodExecutionFactory
     {
         /// <summary>

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core.MethodInvocation
 {
+    /// <summary>
+    /// Gives the assembly information of a server method.
+    /// </summary>
     internal interface IServerMethodInfoProvider
     {
         ServerMethodAssemblyInfo GetAssemblyInfo(CacheMethodInfo method, EventSpecificData eventSpecificData);

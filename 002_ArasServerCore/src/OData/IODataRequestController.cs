@@ -1,5 +1,8 @@
 namespace Aras.Server.Core.OData
 {
+    /// <summary>
+    /// Serves OData requests.
+    /// </summary>
     internal interface IODataRequestController
     {
     }

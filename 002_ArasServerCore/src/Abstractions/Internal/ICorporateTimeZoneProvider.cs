@@ -1,5 +1,8 @@
 namespace Aras.Server.Core.Abstractions.Internal
 {
+    /// <summary>
+    /// Supplies the corporate time zone set for the server.
+    /// </summary>
     internal interface ICorporateTimeZoneProvider
     {
         /// <summary>

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core.Abstractions.Internal
 {
+    /// <summary>
+    /// A forward-reading cursor over the rows of a database select result.
+    /// </summary>
     public interface IInnovatorDataSet : IDisposable
     {
         object this[int index] { get; set; }

@@ -1,5 +1,8 @@
 namespace Aras.Common
 {
+    /// <summary>
+    /// Coordinates a shared resource (a counter or a key) between server instances.
+    /// </summary>
     internal interface IDistributedSynchronizer
     {
         object Acquire(AtomicAction action);

@@ -1,5 +1,8 @@
 namespace Aras.Common
 {
+    /// <summary>
+    /// Chooses the synchronizer that fits the server's setup.
+    /// </summary>
     internal interface IDistributedSynchronizerFactory
     {
         /// <summary>

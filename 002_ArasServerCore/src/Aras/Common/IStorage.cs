@@ -1,5 +1,8 @@
 namespace Aras.Common
 {
+    /// <summary>
+    /// A keyed object store shared by the cache and the synchronizers.
+    /// </summary>
     internal interface IStorage
     {
         object GetObject(string key);

@@ -1,5 +1,8 @@
 namespace Aras.Server.Core.MethodInvocation.MethodTemplates
 {
+    /// <summary>
+    /// Builds the source code of a server method from its template.
+    /// </summary>
     internal interface ISourceCodeBuilder
     {
         /// <summary>

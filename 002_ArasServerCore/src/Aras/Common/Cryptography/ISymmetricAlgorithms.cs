@@ -1,5 +1,8 @@
 namespace Aras.Common.Cryptography
 {
+    /// <summary>
+    /// Encrypts and decrypts with the server's shared symmetric key.
+    /// </summary>
     internal interface ISymmetricAlgorithms
     {
         /// <summary>

@@ -1,6 +1,0 @@
-namespace Aras.Server.Core.AccessControl
-{
-    internal interface IPropertiesProvider
-    {
-    }
-}

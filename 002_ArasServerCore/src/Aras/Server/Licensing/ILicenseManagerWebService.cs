@@ -1,6 +1,0 @@
-namespace Aras.Server.Licensing
-{
-    internal interface ILicenseManagerWebService
-    {
-    }
-}
