@@ -12,7 +12,7 @@ namespace Aras.Server.Replication
 	/// Finishes a vault replication transaction: confirms it is still Pending, records the file's
 	/// Located entry on the target vault and removes the source entry for a Move.
 	/// </summary>
-	internal class VaultResponseProcessor : IVaultResponseProcessor
+	internal class VaultResponseProcessor : Aras.Server.Core.IVaultResponseProcessor
 	{
         private const string VaultTokenHeader = "VAULTTOKEN";
 
