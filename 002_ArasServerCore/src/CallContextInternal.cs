@@ -11,6 +11,8 @@ using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Security;
 using Aras.Server.Core.QueryBuilder;
 using IEmail = Aras.Server.Core.Abstractions.Internal.IEmail;
+using IApplyItem = Aras.Server.Core.Abstractions.Internal.IApplyItem;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

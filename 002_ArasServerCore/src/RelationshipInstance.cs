@@ -15,6 +15,7 @@ using Aras.Server.Core.GetItem;
 using Aras.Server.Core.QueryBuilder;
 using System.Collections.Concurrent;
 using Autofac;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

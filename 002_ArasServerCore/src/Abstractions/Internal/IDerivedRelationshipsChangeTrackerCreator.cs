@@ -2,7 +2,7 @@ using Aras.IOM;
 using Aras.Logging;
 using Aras.Server.Core.Abstractions.Internal;
 
-namespace Aras.Server.Core.Interfaces
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Builds a derived relationship change tracker from the server services that it depends on.

@@ -1,0 +1,10 @@
+namespace AgentService
+{
+    /// <summary>
+    /// Reads the settings that the agent service client uses.
+    /// </summary>
+    internal interface IAgentClientConfigurationProvider
+    {
+        AgentClientConfiguration GetAgentClientConfiguration();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Aras.Server.Core
+{
+    /// <summary>
+    /// Checks the framework license.
+    /// </summary>
+    internal interface IFrameworkLicense
+    {
+        void Validate();
+    }
+}

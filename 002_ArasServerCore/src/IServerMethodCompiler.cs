@@ -1,0 +1,10 @@
+namespace Aras.Server.Core
+{
+    /// <summary>
+    /// Compiles a server method.
+    /// </summary>
+    internal interface IServerMethodCompiler
+    {
+        CompilationSummary CompileMethod(CacheMethodInfo method, EventSpecificData eventSpecificData, bool throwOnError);
+    }
+}
