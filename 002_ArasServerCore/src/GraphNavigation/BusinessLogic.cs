@@ -70,7 +70,7 @@ namespace Aras.Server.Core.GraphNavigation
                             var connector = gvd.GetConnectorDefinition(itemType, outgoingConnector.Value, _serverMethodTypeCompiler, _cacheMethod);
                             node.OutgoingConnectors.Add(new ConnectorKey
                             {
-                                ConnectorId = connector.TypeDefinition.GetKey(),
+                                ConnectorId = connector.TypeDefinition.GetKey(new Item[0]),
                                 PropertyName = outgoingConnector.Key,
                                 ItemTypeId = item.getID()
                             });
@@ -85,7 +85,7 @@ namespace Aras.Server.Core.GraphNavigation
                                 Item relationshipType = relationship.getItemByIndex(i);
                                 node.OutgoingConnectors.Add(new ConnectorKey
                                 {
-                                    ConnectorId = connector.TypeDefinition.GetKey(relationshipType),
+                                    ConnectorId = connector.TypeDefinition.GetKey(new[] { relationshipType }),
                                     RelationshipName = incomingConnector,
                                     RelationshipTypeId = relationshipType.getID()
                                 });
@@ -745,7 +745,7 @@ namespace Aras.Server.Core.GraphNavigation
                                 connector,
                                 new ConnectorKey
                                 {
-                                    ConnectorId = connector.TypeDefinition.GetKey(),
+                                    ConnectorId = connector.TypeDefinition.GetKey(new Item[0]),
                                     PropertyName = propertyName,
                                     ItemTypeId = expandingItemTypeId
                                 },
@@ -786,7 +786,7 @@ namespace Aras.Server.Core.GraphNavigation
                                     connector,
                                     new ConnectorKey
                                     {
-                                        ConnectorId = connector.TypeDefinition.GetKey(relationshipType),
+                                        ConnectorId = connector.TypeDefinition.GetKey(new[] { relationshipType }),
                                         RelationshipName = relationshipName,
                                         RelationshipTypeId = relationshipTypeId
                                     },

@@ -1,6 +1,5 @@
 namespace Aras.Server.Core.GraphNavigation
 {
-    using GraphInternals;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Linq;

@@ -5,7 +5,6 @@ namespace Aras.Server.Core.GraphNavigation
     using System.Linq;
     using Aras.QueryBuilder;
     using Aras.Server.Core.MethodInvocation.Compilers;
-    using GraphInternals;
 
     /// <summary>
     /// Class for loading GraphViewDefinition.

@@ -1,6 +1,5 @@
 namespace Aras.Server.Core.GraphNavigation
 {
-    using GraphInternals;
 
     /// <summary>
     /// Pairs an allowed ItemType with its optional entry node; the node is null when none is set.

@@ -1,6 +1,5 @@
 namespace Aras.Server.Core.GraphNavigation
 {
-    using GraphInternals;
     using System.Collections.Generic;
 
     /// <summary>
