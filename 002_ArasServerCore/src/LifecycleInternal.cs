@@ -497,7 +497,7 @@ namespace Aras.Server.Core
 		/// Groups the matched items by (current state, classification), because the target map and
 		/// state depend on both, then resets each group.
 		/// </summary>
-		private void ResetLifecycle(XmlDocument inDom, XmlDocument outDom, ResetDefaultLifecycleInfo.LifecycleResetType resetType,
+		public void ResetLifecycle(XmlDocument inDom, XmlDocument outDom, ResetDefaultLifecycleInfo.LifecycleResetType resetType,
 		 bool temporaryFlag, bool doGetItem)
 		{
 			if (!temporaryFlag && !_permissions.CurrentSecurityPermissions.UserHasRootOrAdminIdentity()) 

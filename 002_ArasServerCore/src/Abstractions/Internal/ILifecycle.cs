@@ -38,6 +38,12 @@ namespace Aras.Server.Core.Abstractions.Internal
         
         public void ResetLifecycle(XmlDocument inDom, XmlDocument outDom);
 
+        /// <summary>
+        /// Resets the request's items as resetType says; temporaryFlag skips the admin check, and
+        /// doGetItem returns the reset items instead of their idlist.
+        /// </summary>
+        void ResetLifecycle(XmlDocument inDom, XmlDocument outDom, ResetDefaultLifecycleInfo.LifecycleResetType resetType, bool temporaryFlag, bool doGetItem);
+
         public void PromoteItem(XmlDocument inDom, XmlDocument outDom);
     }
 }
