@@ -1,5 +1,4 @@
 using Aras.Mediator;
-using Aras.Server.AccessControl.Abstractions.Internal;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic;
 using Aras.Server.Core.AccessControl;
@@ -8,9 +7,6 @@ using Aras.Server.Core.Internal.Mvc.DependencyManagement;
 using Aras.Server.Core.MetaData.ItemType.Events;
 using Aras.Server.Lifecycle.Abstractions;
 using Aras.Server.Lifecycle.Abstractions.Internal;
-using Aras.Server.Lifecycle.Abstractions.Internal.ObjectModel;
-using Aras.Server.Replication.Abstractions.Internal;
-using Aras.Server.Replication.Abstractions.Internal.ObjectModel;
 using Aras.Server.Workflow;
 using Aras.VisualBasic.CompilerServices;
 using System;

@@ -1,4 +1,3 @@
-using Aras.Server.Core.Abstractions.Attributes;
 using Aras.Server.Core.Abstractions.Internal;
 using System;
 using System.Collections.Generic;

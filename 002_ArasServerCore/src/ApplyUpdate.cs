@@ -1,6 +1,5 @@
 using Aras.IO.Library;
 using Aras.Mediator;
-using Aras.Server.Core.Abstractions.Attributes;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses.Interfaces;
 using Aras.Server.Licensing;

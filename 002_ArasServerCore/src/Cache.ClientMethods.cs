@@ -1,6 +1,5 @@
 #nullable enable
 
-using Aras.Server.Core.Caching.Cache.Dependencies;
 
 namespace Aras.Server.Core;
 

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Aras.Server.Core.Caching.Cache.Dependencies;
 
 namespace Aras.Server.Core;
 

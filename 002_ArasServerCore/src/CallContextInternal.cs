@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions;
-using Aras.Server.Core.Abstractions.Security;
 using Aras.Server.Core.QueryBuilder;
 
 namespace Aras.Server.Core

@@ -3,7 +3,6 @@ namespace Aras.Server.Core
     using Aras.Data;
     using System.Collections.Generic;
     using Aras.Server.Core.Abstractions.Internal;
-    using Aras.Server.Core.Services;
 	using Aras.Mediator;
 	
     /// <summary>

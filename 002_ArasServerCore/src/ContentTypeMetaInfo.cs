@@ -1,6 +1,5 @@
 namespace Aras.Server.Core 
 {
-	using Aras.Server.Core.Services;
 	
 	/// <summary>
 	/// Pair of content type id and linked item type id used by ContentTypeList.

@@ -1,4 +1,3 @@
-using Aras.Server.Core.Abstractions.Item;
 using System;
 
 namespace Aras.Server.Core

@@ -19,7 +19,6 @@ using Aras.Server.Core.ServerLogic;
 using Aras.Server.Core.SoapActions;
 using Aras.Server.Core.Utils;
 using Aras.Server.Lifecycle.Abstractions.Internal.ItemPromotion;
-using Aras.Server.MetadataCache.Abstractions.Internal;
 using Aras.Server.Security;
 using Aras.Server.WhereUsed.Abstractions.Internal.Entrypoints;
 using Aras.Server.Core.MetaData.ItemType.Events;

@@ -14,7 +14,6 @@ using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Statistics;
-using Aras.Server.Core.Abstractions.Statistics;
 
 namespace Aras.Server.Core
 {

@@ -1,7 +1,4 @@
 using Aras.IOME;
-using Aras.Server.Core.Caching;
-using Aras.Server.Core.Caching.Metadata;
-using Aras.Server.Core.Caching.RedisCaching;
 using Aras.Server.Core.Constants;
 
 namespace Aras.Server.Core

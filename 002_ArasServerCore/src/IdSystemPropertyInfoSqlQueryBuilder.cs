@@ -1,6 +1,5 @@
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.Abstractions.Item;
 using System;
 using System.Globalization;
 

@@ -10,11 +10,9 @@ namespace Aras.Server.Core
     using System.Xml;
 
     using Aras.Mediator;
-    using Aras.Server.AccessControl.Abstractions.Internal;
     using Aras.Server.Core.Abstractions.Internal;
     using Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate;
     using Aras.Server.Lifecycle.Abstractions.Internal;
-    using Aras.Server.Lifecycle.Abstractions.Internal.Common;
     using Aras.VisualBasic.CompilerServices;
 
     /// <summary>

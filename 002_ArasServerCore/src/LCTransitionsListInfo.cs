@@ -6,7 +6,6 @@ using Aras.IOME;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Lifecycle.Abstractions;
 using Aras.Server.Lifecycle.Abstractions.Internal;
-using Aras.Server.MetadataCache.Abstractions.Internal;
 
 namespace Aras.Server.Core
 {

@@ -1,7 +1,5 @@
 using Aras.IOME;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.MetadataCache.Abstractions.Internal;
-using Aras.Server.MetadataCache.Methods.Runtime;
 using Aras.VisualBasic.CompilerServices;
 using System;
 using System.Collections;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml;
 using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.Extensions;
 using Aras.Server.Core.SoapActions;
 using Aras.Server.Core.MetaData.ItemType.Events;
 using Aras.VisualBasic.CompilerServices;

@@ -1,5 +1,3 @@
-using Aras.Server.Core.Abstractions.Item;
-using Aras.Server.Core.Abstractions.Item.Events;
 using System.Globalization;
 
 namespace Aras.Server.Core

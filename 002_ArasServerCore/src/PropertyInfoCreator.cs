@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.MetadataCache.Abstractions.Internal;
 using Aras.VisualBasic.CompilerServices;
 
 using CacheProperties = Aras.Server.MetadataCache.Abstractions.Internal.ICacheProperties;

@@ -9,7 +9,6 @@ using Aras.Core.Core.Interfaces;
 using Aras.Server.Core.Scripting;
 using Aras.IServer;
 using Newtonsoft.Json;
-using Aras.Server.Common.Interfaces;
 using Aras.Server.Core.GetItem.QueryDataInfo;
 using Aras.Server.Core.GetItem;
 using Aras.Server.Core.QueryBuilder;

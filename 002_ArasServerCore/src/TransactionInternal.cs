@@ -10,14 +10,12 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses;
 using Aras.Server.Core.DBClasses.Interfaces;
 using Aras.Server.Core.Interfaces;
-using Aras.Server.MetadataCache.Abstractions;
 using Aras.Server.Mailing.Abstractions.Internal.SendEmailIdentity;
 using Aras.VisualBasic.CompilerServices;
 using Microsoft.Extensions.Logging;
 
 using TypeCode = Aras.Server.Core.Abstractions.Internal.ObjectModel.TypeCode;
 using System.Text.RegularExpressions;
-using Aras.Server.MetadataCache.Abstractions.Internal;
 
 using RelationshipInfo = Aras.Server.Core.Abstractions.Internal.ObjectModel.RelationshipInfo;
 

@@ -4,7 +4,6 @@ using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions.Internal.DBCommand;
 using Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic;
-using Aras.Server.MetadataCache.Abstractions.Internal;
 using Aras.VisualBasic.CompilerServices;
 
 namespace Aras.Server.Core

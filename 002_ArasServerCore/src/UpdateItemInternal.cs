@@ -11,7 +11,6 @@ using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.AccessControl;
 using Aras.Server.Core.MetaData.ItemType.Events;
-using Aras.Server.DataProtection;
 using Aras.Server.Lifecycle.Abstractions.Internal.ItemStateSetting;
 using Aras.VisualBasic.CompilerServices;
 

@@ -1,6 +1,3 @@
-using Aras.Server.Common.ConfigSections;
-using Aras.Server.Common.Exceptions;
-using Aras.Server.Common.Interfaces;
 using System;
 using System.Xml;
 

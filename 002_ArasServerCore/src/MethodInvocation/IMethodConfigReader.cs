@@ -1,5 +1,4 @@
 using System.Xml;
-using Aras.Server.Core.ContextState;
 
 namespace Aras.Server.Core.MethodInvocation
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data.Common;
 using Aras.IOM;
-using Aras.Server.Core.ContextState;
 
 // ReSharper disable once CheckNamespace
 namespace Aras.Server.Core.QueryBuilder

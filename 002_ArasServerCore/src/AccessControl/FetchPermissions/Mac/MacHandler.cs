@@ -9,7 +9,6 @@ using Aras.Server.Core.AccessControl.FetchPermissions.Mac.XProperty;
 using Aras.Server.Core.AccessControl.Mandatory;
 using Aras.Server.Core.AccessControl.Mandatory.Extensions;
 using Aras.Server.Core.AccessControl.Mandatory.Queries;
-using Aras.Server.Core.Caching;
 
 namespace Aras.Server.Core.AccessControl.FetchPermissions.Mac
 {
