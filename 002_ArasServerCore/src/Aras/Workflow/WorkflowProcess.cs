@@ -8,7 +8,7 @@ using System.Xml;
 
 namespace Aras.Workflow
 {
-  internal class WorkflowProcess
+  internal class WorkflowProcess : IWorkflowProcess
   {
     internal string Id { get; }
     internal string Name { get; }
