@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Aras.Server.Core.ItemAnalysis;
 
 namespace Aras.Server.ItemAnalysis
 {

@@ -1,5 +1,6 @@
-using System;
 using System.Linq;
+using System;
+using Aras.Server.Core.ItemAnalysis;
 using Aras.Server.ItemAnalysis.Suppressions;
 
 namespace Aras.Server.ItemAnalysis

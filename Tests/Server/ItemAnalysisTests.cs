@@ -1,4 +1,5 @@
 using System.Xml;
+using Aras.Server.Core.ItemAnalysis;
 using Aras.Server.ItemAnalysis;
 using Aras.Server.ItemAnalysis.Analyzers;
 using Aras.Server.ItemAnalysis.Suppressions;

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using Aras.Server.Core.ItemAnalysis;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace Aras.Server.ItemAnalysis.Analyzers

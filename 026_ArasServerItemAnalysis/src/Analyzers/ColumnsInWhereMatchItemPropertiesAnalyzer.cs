@@ -1,6 +1,7 @@
-using System;
 using System.Globalization;
 using System.Linq;
+using System;
+using Aras.Server.Core.ItemAnalysis;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace Aras.Server.ItemAnalysis.Analyzers
@@ -15,7 +16,7 @@ namespace Aras.Server.ItemAnalysis.Analyzers
 
         protected override string FindViolation(WhereClause whereClause, ItemModel model)
         {
-            if (model.DatabaseModel.IsEmpty)
+            if (model.DatabaseModel.Properties.Count == 0)
             {
                 return null;
             }

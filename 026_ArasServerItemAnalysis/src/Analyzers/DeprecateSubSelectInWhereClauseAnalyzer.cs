@@ -1,3 +1,4 @@
+using Aras.Server.Core.ItemAnalysis;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace Aras.Server.ItemAnalysis.Analyzers

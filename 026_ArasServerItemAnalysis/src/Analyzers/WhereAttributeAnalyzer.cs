@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using Aras.Server.Core.ItemAnalysis;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace Aras.Server.ItemAnalysis.Analyzers

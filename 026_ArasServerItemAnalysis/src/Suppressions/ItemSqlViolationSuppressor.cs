@@ -1,8 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
+using System;
+using Aras.Server.Core.ItemAnalysis;
 
 namespace Aras.Server.ItemAnalysis.Suppressions
 {

@@ -1,11 +1,12 @@
 using System.Xml;
 
-namespace Aras.Server.ItemAnalysis
+namespace Aras.Server.Core.ItemAnalysis
 {
     /// <summary>
-    /// The request item together with the database shape of its item type.
+    /// An item of a request as the analyzers see it: its XML and the database shape of its item
+    /// type.
     /// </summary>
-    internal class ItemModel
+    internal sealed class ItemModel
     {
         public ItemModel(XmlElement item, ItemDatabaseModel databaseModel)
         {

@@ -1,11 +1,9 @@
-using Aras.Server.Core;
-
-namespace Aras.Server.ItemAnalysis
+namespace Aras.Server.Core.ItemAnalysis
 {
     /// <summary>
-    /// One property column of an item type's table.
+    /// One property column of an item type's table; DataType is null when it is not known.
     /// </summary>
-    internal class PropertyDatabaseModel
+    internal sealed class PropertyDatabaseModel
     {
         public PropertyDatabaseModel(string columnName, bool isTranslation, InnovatorDataType? dataType)
         {
