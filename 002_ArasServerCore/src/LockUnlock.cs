@@ -8,7 +8,6 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.SoapActions;
 using Aras.Server.Core.MetaData.ItemType.Events;
 using Aras.VisualBasic.CompilerServices;
-using static Aras.Server.Core.Extensions.ItemTypeInfoExtension;
 
 namespace Aras.Server.Core
 {

@@ -6,7 +6,7 @@ using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.VisualBasic.CompilerServices;
 
-using CacheProperties = Aras.Server.MetadataCache.Abstractions.Internal.ICacheProperties;
+using CacheProperties = Aras.Server.Core.ICacheProperties;
 
 namespace Aras.Server.Core
 {

@@ -1,3 +1,4 @@
+using MacCurrentUser = Aras.Server.Core.AccessControl.MacCurrentUser;
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch
 {
     internal interface IMacCurrentUserPropertiesQueryCache

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Aras.Server.Core.AccessControl.Mandatory;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.Cache;
+using MacCurrentUser = Aras.Server.Core.AccessControl.MacCurrentUser;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch
 {

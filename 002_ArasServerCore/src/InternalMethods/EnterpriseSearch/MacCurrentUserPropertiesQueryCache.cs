@@ -7,6 +7,7 @@ using Aras.Server.Core.AccessControl.Mandatory.Queries;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.Cache;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.ItemAttributes;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XCurrentUser;
+using MacCurrentUser = Aras.Server.Core.AccessControl.MacCurrentUser;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch
 {

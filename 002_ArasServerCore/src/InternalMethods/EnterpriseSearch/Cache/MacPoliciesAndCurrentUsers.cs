@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Aras.Server.Core.AccessControl.Mandatory;
+using MacCurrentUser = Aras.Server.Core.AccessControl.MacCurrentUser;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.Cache
 {

@@ -4,6 +4,7 @@ using Aras.Server.Core.AccessControl.Mandatory.Queries;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XClassifications;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XDefined;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XProperty;
+using MacCurrentUser = Aras.Server.Core.AccessControl.MacCurrentUser;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XCurrentUser
 {
