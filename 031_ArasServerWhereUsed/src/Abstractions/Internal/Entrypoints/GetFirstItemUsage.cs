@@ -55,7 +55,7 @@ internal sealed class GetFirstItemUsageHandler
         foreach (var (itemTypeName, instanceData, propertyName) in usingProperties)
         {
             var itemParameters = new InnovatorDBCommandParameterCollection();
-            itemParameters.Add("@id", InnovatorDataType.string_, action.ItemId);
+            itemParameters.Add("@id", InnovatorDataType.item_, action.ItemId);
             IInnovatorDataSet items = database.ExecuteSelectCommand(
                 "SELECT [ID], [KEYED_NAME] FROM " + database.GetTableName(instanceData) + " WHERE " + database.QuoteName(propertyName) + " = @id", itemParameters);
             while (!items.Eof)

@@ -40,7 +40,7 @@ internal sealed class GetItemTypesWhereListOrSequenceUsedHandler
 
         InnovatorDatabase database = _db.InnDatabase;
         var parameters = new InnovatorDBCommandParameterCollection();
-        parameters.Add("@data_source", InnovatorDataType.string_, action.Id);
+        parameters.Add("@data_source", InnovatorDataType.item_, action.Id);
         var dataTypeParameters = new List<string>();
         for (int i = 0; i < dataTypes.Length; i++)
         {

@@ -37,7 +37,7 @@ internal sealed class GetRelationshipTypesWhereItemTypeUsedAsRelatedHandler
         foreach (RelationshipTypeInfo relationshipType in relationshipTypes)
         {
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@id", InnovatorDataType.string_, action.Id);
+            parameters.Add("@id", InnovatorDataType.item_, action.Id);
             IInnovatorDataSet rows = database.ExecuteSelectCommand(
                 "SELECT [ID] FROM " + database.GetTableName(relationshipType.InstanceData) + " WHERE [RELATED_ID] = @id", parameters);
             while (!rows.Eof)
