@@ -1,9 +1,10 @@
 namespace Aras.Server.Core
 {
     /// <summary>
-    /// One update of an ApplyUpdate request: its number, name, generation, the optional Update
-    /// content and the failIfAlreadyApplied text. Iteration is null except on the copies that
-    /// ApplyUpdate makes for each iteration.
+    /// An update of an apply_update request. Number identifies it in the record of applied
+    /// updates (with "_" and the iteration appended when it runs per iteration);
+    /// FailIfAlreadyApplied is the request's text, compared to "true" ignoring case. Update is null
+    /// when the request has no Update element.
     /// </summary>
     internal sealed record ApplyUpdateItem(
         string Name,
@@ -11,7 +12,5 @@ namespace Aras.Server.Core
         string Generation,
         ApplyUpdateItemUpdate Update,
         string FailIfAlreadyApplied,
-        string Iteration)
-    {
-    }
+        string Iteration);
 }

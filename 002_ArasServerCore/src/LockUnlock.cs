@@ -5,11 +5,9 @@ using System.Linq;
 using System.Xml;
 using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.Extensions;
 using Aras.Server.Core.SoapActions;
 using Aras.Server.Core.MetaData.ItemType.Events;
 using Aras.VisualBasic.CompilerServices;
-using static Aras.Server.Core.Extensions.ItemTypeInfoExtension;
 
 namespace Aras.Server.Core
 {

@@ -4,10 +4,9 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.MetadataCache.Abstractions.Internal;
 using Aras.VisualBasic.CompilerServices;
 
-using CacheProperties = Aras.Server.MetadataCache.Abstractions.Internal.ICacheProperties;
+using CacheProperties = Aras.Server.Core.ICacheProperties;
 
 namespace Aras.Server.Core
 {
