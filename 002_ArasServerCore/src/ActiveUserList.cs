@@ -1,6 +1,6 @@
 using Aras.IOME;
 using Aras.Server.Core.DBClasses;
-using IOM;
+using Aras.IOM;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using System;
 using System.Data.Common;
 using Aras.Server.Security;
-using IOM;
+using Aras.IOM;
 
 namespace Aras.Server.Core
 {

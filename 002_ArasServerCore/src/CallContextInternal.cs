@@ -110,6 +110,8 @@ namespace Aras.Server.Core
 
             MethodEvaluator = serviceProvider.Resolve<IMethodEvaluator>();
 
+            IOMConnection = serviceProvider.Resolve<Aras.IOM.IServerConnection>();
+
             EnvironmentAttributeModule = serviceProvider.Resolve<IEnvironmentAttributeModuleInternal>();
 
             XProperties = serviceProvider.Resolve<IXProperties>();
@@ -253,6 +255,9 @@ namespace Aras.Server.Core
 
 
         public IMethodEvaluator MethodEvaluator { get; private set; }
+
+
+        public Aras.IOM.IServerConnection IOMConnection { get; private set; }
 
 
         public IFileSystem FileSystem { get; private set; }

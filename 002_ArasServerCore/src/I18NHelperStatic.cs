@@ -1,4 +1,3 @@
-using Innovator.Server;
 using System;
 
 namespace Aras.Server.Core

@@ -155,7 +155,7 @@ namespace Aras.Server.Core
 		public override void CallAction(string actionName, XmlDocument inDom, XmlDocument outDom)
 		{
 			XmlDocument? applySoapActionResult = outDom;
-			_applySoapAction.Apply(actionName, inDom, ref applySoapActionResult, false);
+			_applySoapAction.Apply(actionName, inDom, applySoapActionResult, false);
 			if (!object.ReferenceEquals(outDom, applySoapActionResult) && outDom is not null)
 			{
 				// A null result, or one with no root, leaves outDom holding just an Empty element

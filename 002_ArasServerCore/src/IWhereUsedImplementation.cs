@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Xml;
 using System.Xml.Serialization;
 using Aras.QueryBuilder.DataModel;
-using Innovator.Server;
 
 namespace Aras.Server.Core
 {

@@ -14,7 +14,7 @@ using Aras.Server;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses;
-using IOM;
+using Aras.IOM;
 
 using Aras.VisualBasic.CompilerServices;
 using Microsoft.AspNetCore.Http;

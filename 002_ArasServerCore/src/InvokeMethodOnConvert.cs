@@ -2,7 +2,6 @@ using System;
 using Aras.ConversionFramework;
 using Aras.ConversionFramework.Models;
 using Aras.IOM;
-using Aras.IOM.Extended.FileExchange;
 using Aras.IOM.OAuth;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;

@@ -51,7 +51,7 @@ namespace Aras.Server.Core
           itemTypeInfo.SourceIdIfRelationship = relTypeInfo.SourceId;
           if (!string.IsNullOrEmpty(itemTypeInfo.SourceIdIfRelationship))
           {
-            ItemTypeInfo itemTypeInfoSorceType = cacheItemType.GetItemType(IOM.CriteriaType.Id, itemTypeInfo.SourceIdIfRelationship);
+            ItemTypeInfo itemTypeInfoSorceType = cacheItemType.GetItemType(CriteriaType.Id, itemTypeInfo.SourceIdIfRelationship);
             if (!string.IsNullOrEmpty(itemTypeInfoSorceType.DefaultPermissionId))
             {
               itemTypeInfo.DefaultPermissionId = itemTypeInfoSorceType.DefaultPermissionId;

@@ -1,4 +1,3 @@
-using Innovator.Server;
 
 using System.Diagnostics.CodeAnalysis;
 using System.Data;

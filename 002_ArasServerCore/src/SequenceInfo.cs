@@ -1,4 +1,3 @@
-using Aras.IOME.Caching;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.ObjectModel.Serialization.InnovatorDataSetReaders;
 using System;

@@ -35,9 +35,9 @@ namespace Aras.Server.Core
       return new[] { Id };
     }
 
-    internal static IOME.Caching.CacheItemTypeRegion GetItemTypeDependencies()
+    internal static CacheItemTypeRegion GetItemTypeDependencies()
     {
-      return new IOME.Caching.CacheItemTypeRegion(new[] { "User" });
+      return new CacheItemTypeRegion(new[] { "User" });
     }
 
     internal static ArrayList GetKey(string id)

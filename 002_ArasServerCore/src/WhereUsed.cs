@@ -4,7 +4,6 @@ using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.AccessControl.Mandatory;
 using Aras.Server.Core.GetItem.QueryDataInfo;
-using Innovator.Server;
 
 namespace Aras.Server.Core
 {

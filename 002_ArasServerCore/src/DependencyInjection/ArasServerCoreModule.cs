@@ -105,8 +105,8 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<DatabaseInitializer>()
                 .As<IDatabaseInitializer>()
                 .InstancePerLifetimeScope();
-            builder.RegisterType<IOM.ServerExtensions.TokenProviderFactory>()
-                .As<IOM.ServerExtensions.ITokenProviderFactory>()
+            builder.RegisterType<IOM.OAuth.TokenProviderFactory>()
+                .As<IOM.OAuth.ITokenProviderFactory>()
                 .InstancePerLifetimeScope();
             // The config object is fetched from the provider once per lifetime scope and then
             // reused. The provider itself is a singleton, registered further down. Code inside one
@@ -301,8 +301,8 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<InternalDiscoveryDocumentProvider>()
                 .As<IOM.OAuth.IDiscoveryDocumentProvider>()
                 .InstancePerLifetimeScope();
-            builder.RegisterType<IOM.ServerExtensions.AuthenticatorFactory>()
-                .As<IOM.ServerExtensions.IAuthenticatorFactory>()
+            builder.RegisterType<AuthenticatorFactory>()
+                .As<IAuthenticatorFactory>()
                 .InstancePerLifetimeScope();
             builder.RegisterType<RequestSenderFactory>()
                 .As<IRequestSenderFactory>()

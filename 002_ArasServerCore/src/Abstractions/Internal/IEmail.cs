@@ -3,7 +3,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Aras.Cryptography;
-using Innovator.Server;
 
 namespace Aras.Server.Core.Abstractions.Internal
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-using Aras.IOM.Application.IdentityList;
+using Aras.Server.Core.Application.IdentityList;
 using Aras.Server.Core.Configuration.ConfigSections;
 
 namespace Aras.Server.Core.Application.IdentityList.Configuration

@@ -5,9 +5,9 @@ namespace Aras.Server.OAuth
 {
     internal class RequestSenderFactory : IRequestSenderFactory
     {
-        private readonly Aras.IOM.ServerExtensions.IAuthenticatorFactory _authenticatorFactory;
+        private readonly IAuthenticatorFactory _authenticatorFactory;
 
-        public RequestSenderFactory(Aras.IOM.ServerExtensions.IAuthenticatorFactory authenticatorFactory)
+        public RequestSenderFactory(IAuthenticatorFactory authenticatorFactory)
         {
             // A null factory fails at construction instead of at first use.
             _authenticatorFactory = authenticatorFactory ?? throw new ArgumentNullException(nameof(authenticatorFactory));

@@ -1,0 +1,9 @@
+namespace Aras.IOME.ConflictDetection
+{
+    /// <summary>
+    /// One conflict that a check found.
+    /// </summary>
+    public class ConflictDetectionResult
+    {
+    }
+}

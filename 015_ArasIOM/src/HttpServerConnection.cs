@@ -1,0 +1,154 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.ServiceModel.Channels;
+using System.Text;
+using System.Xml;
+
+namespace Aras.IOM
+{
+    /// <summary>
+    /// A connection to a server over HTTP: each action is posted to the server's address as a SOAP
+    /// request, with the database and the credentials in its headers. The session lives in the
+    /// cookies of the connection.
+    /// </summary>
+    public class HttpServerConnection : ServerConnectionBase
+    {
+        private readonly string _url;
+        private readonly string _database;
+        private readonly string _userName;
+        private readonly string _userPassword;
+        private readonly IAuthenticator _authenticator;
+        private readonly string _locale;
+        private readonly string _timeZoneName;
+        private readonly HttpClient _client;
+        private string _validateUserXmlResult = string.Empty;
+        private string _userId;
+
+        public HttpServerConnection(string url, string database, string userName, string userPassword, string locale, string timeZoneName)
+            : this(url, database, locale, timeZoneName)
+        {
+            _userName = userName;
+            _userPassword = userPassword;
+        }
+
+        public HttpServerConnection(string url, string database, IAuthenticator authenticator, string locale, string timeZoneName)
+            : this(url, database, locale, timeZoneName)
+        {
+            _authenticator = authenticator ?? throw new ArgumentNullException(nameof(authenticator));
+        }
+
+        private HttpServerConnection(string url, string database, string locale, string timeZoneName)
+        {
+            _url = url ?? throw new ArgumentNullException(nameof(url));
+            _database = database;
+            _locale = locale;
+            _timeZoneName = timeZoneName;
+            _client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+        }
+
+        [Obsolete("Obsolete since 11.0 SP15. Do not use it. It will be removed in Innovator 12.0.")]
+        protected override string UserName => _userName;
+
+        [Obsolete("Obsolete since 11.0 SP15. Do not use it. It will be removed in Innovator 12.0.")]
+        protected override string UserPassword => _userPassword;
+
+        /// <summary>
+        /// Opens the session (ValidateUser). The result, an error included, is returned and kept.
+        /// </summary>
+        public Item Login()
+        {
+            var inDom = Item.CreateXmlDocument();
+            inDom.LoadXml("<Item/>");
+            var outDom = Item.CreateXmlDocument();
+            CallAction("ValidateUser", inDom, outDom);
+            var result = Item.FromResponse(this, outDom);
+            if (!result.isError())
+            {
+                _validateUserXmlResult = outDom.OuterXml;
+                _userId = outDom.SelectSingleNode(Item.XPathResult + "/id")?.InnerText;
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Closes the session.
+        /// </summary>
+        public void Logout()
+        {
+            var inDom = Item.CreateXmlDocument();
+            inDom.LoadXml("<logoff skip_unlock=\"0\"/>");
+            CallAction("LogOff", inDom, Item.CreateXmlDocument());
+            _validateUserXmlResult = string.Empty;
+            _userId = null;
+        }
+
+        public override void CallAction(string actionName, XmlDocument inDom, XmlDocument outDom)
+        {
+            string body = "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\"><SOAP-ENV:Body><"
+                + actionName + ">" + (inDom.DocumentElement?.OuterXml ?? string.Empty) + "</" + actionName
+                + "></SOAP-ENV:Body></SOAP-ENV:Envelope>";
+            var request = new HttpRequestMessage(HttpMethod.Post, _url)
+            {
+                Content = new StringContent(body, Encoding.UTF8, "text/xml")
+            };
+            request.Headers.TryAddWithoutValidation("SOAPACTION", actionName);
+            request.Headers.TryAddWithoutValidation("DATABASE", _database ?? string.Empty);
+            if (!string.IsNullOrEmpty(_locale))
+            {
+                request.Headers.TryAddWithoutValidation("LOCALE", _locale);
+            }
+
+            if (!string.IsNullOrEmpty(_timeZoneName))
+            {
+                request.Headers.TryAddWithoutValidation("TIMEZONE_NAME", _timeZoneName);
+            }
+
+            if (_authenticator != null)
+            {
+                var credentials = new HttpRequestMessageProperty();
+                _authenticator.PreAuthenticate(credentials);
+                foreach (string name in credentials.Headers.AllKeys)
+                {
+                    request.Headers.TryAddWithoutValidation(name, credentials.Headers[name]);
+                }
+            }
+            else
+            {
+                request.Headers.TryAddWithoutValidation("AUTHUSER", _userName ?? string.Empty);
+                request.Headers.TryAddWithoutValidation("AUTHPASSWORD", _userPassword ?? string.Empty);
+            }
+
+            using (HttpResponseMessage response = _client.SendAsync(request).ConfigureAwait(false).GetAwaiter().GetResult())
+            {
+                // A fault comes back with an error status and a SOAP body; both are read as the response.
+                string text = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                outDom.LoadXml(text);
+            }
+        }
+
+        public override string getUserID()
+        {
+            return _userId;
+        }
+
+        public override string GetDatabaseName()
+        {
+            return _database;
+        }
+
+        /// <summary>
+        /// A client knows no operating parameters of the server: the default is returned.
+        /// </summary>
+        public override object GetOperatingParameter(string name, object defaultvalue)
+        {
+            return defaultvalue;
+        }
+
+        public override string GetValidateUserXmlResult()
+        {
+            return _validateUserXmlResult;
+        }
+    }
+}

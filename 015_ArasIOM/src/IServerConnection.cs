@@ -1,0 +1,27 @@
+using System.Xml;
+
+namespace Aras.IOM
+{
+    /// <summary>
+    /// A connection that items are applied through: it takes a request document for a SOAP action
+    /// and fills the response document (a SOAP envelope with a Result or a Fault).
+    /// </summary>
+    public interface IServerConnection
+    {
+        /// <summary>
+        /// Runs the action on inDom and writes the SOAP response into outDom.
+        /// </summary>
+        void CallAction(string actionName, XmlDocument inDom, XmlDocument outDom);
+
+        string getUserID();
+
+        string GetDatabaseName();
+
+        object GetOperatingParameter(string name, object defaultvalue);
+
+        /// <summary>
+        /// The ValidateUser response of the session (it holds the i18nsessioncontext).
+        /// </summary>
+        string GetValidateUserXmlResult();
+    }
+}
