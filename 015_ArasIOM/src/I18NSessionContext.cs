@@ -44,7 +44,7 @@ namespace Aras.IOM
             return GetValue("language_code");
         }
 
-        public string GetLocale()
+        private string GetLocale()
         {
             return GetValue("locale");
         }

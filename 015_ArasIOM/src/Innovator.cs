@@ -29,14 +29,6 @@ namespace Aras.IOM
             return _serverConnection.getUserID();
         }
 
-        /// <summary>
-        /// A new id: 32 upper-case hex digits.
-        /// </summary>
-        public string getNewID()
-        {
-            return Guid.NewGuid().ToString("N").ToUpperInvariant();
-        }
-
         public Item newItem()
         {
             return new Item(_serverConnection, null, null);
@@ -104,11 +96,6 @@ namespace Aras.IOM
             return CallAction(
                 "ApplyMethod",
                 "<Item type=\"Method\" action=\"" + SecurityElement.Escape(methodName) + "\">" + body + "</Item>");
-        }
-
-        public Item applySQL(string sql)
-        {
-            return CallAction("ApplySQL", "<sql>" + SecurityElement.Escape(sql) + "</sql>");
         }
 
         /// <summary>

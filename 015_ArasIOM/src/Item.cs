@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Xml;
 
 namespace Aras.IOM
@@ -149,11 +148,6 @@ namespace Aras.IOM
             return GetFaultChild("faultcode");
         }
 
-        public string getErrorDetail()
-        {
-            return GetFaultChild("detail");
-        }
-
         private string GetFaultChild(string name)
         {
             return dom?.SelectSingleNode(XPathFault + "/" + name)?.InnerText ?? string.Empty;
@@ -177,19 +171,33 @@ namespace Aras.IOM
         }
 
         /// <summary>
-        /// Sends the item to the server as an ApplyItem request and returns the result.
+        /// Sends a single item to the server as an ApplyItem request, and a collection as one
+        /// ApplyAML request, and returns the result.
         /// </summary>
         public Item apply()
         {
-            if (node == null)
+            var inDom = CreateXmlDocument();
+            string actionName = "ApplyItem";
+            if (node != null)
             {
-                throw new InvalidOperationException("Only a single item can be applied.");
+                inDom.LoadXml(node.OuterXml);
+            }
+            else if (nodeList != null && nodeList.Count > 0)
+            {
+                actionName = "ApplyAML";
+                inDom.LoadXml("<AML/>");
+                foreach (XmlNode itemNode in nodeList)
+                {
+                    inDom.DocumentElement.AppendChild(inDom.ImportNode(itemNode, true));
+                }
+            }
+            else
+            {
+                throw new InvalidOperationException("The item holds no Item to apply.");
             }
 
-            var inDom = CreateXmlDocument();
-            inDom.LoadXml(node.OuterXml);
             var outDom = CreateXmlDocument();
-            serverConnection.CallAction("ApplyItem", inDom, outDom);
+            serverConnection.CallAction(actionName, inDom, outDom);
             return FromResponse(serverConnection, outDom);
         }
 
@@ -205,6 +213,21 @@ namespace Aras.IOM
         public Innovator getInnovator()
         {
             return new Innovator(serverConnection);
+        }
+
+        public Item newItem()
+        {
+            return new Item(serverConnection, string.Empty, string.Empty);
+        }
+
+        public Item newItem(string itemTypeName)
+        {
+            return new Item(serverConnection, itemTypeName, null);
+        }
+
+        public Item newItem(string itemTypeName, string action)
+        {
+            return new Item(serverConnection, itemTypeName, action);
         }
 
         #endregion
@@ -257,13 +280,8 @@ namespace Aras.IOM
         /// </summary>
         public string getAttribute(string attributeName)
         {
-            return getAttribute(attributeName, null);
-        }
-
-        public string getAttribute(string attributeName, string defaultValue)
-        {
             XmlElement element = RequireNode();
-            return element.HasAttribute(attributeName) ? element.GetAttribute(attributeName) : defaultValue;
+            return element.HasAttribute(attributeName) ? element.GetAttribute(attributeName) : null;
         }
 
         public void setAttribute(string attributeName, string attributeValue)
@@ -652,10 +670,9 @@ namespace Aras.IOM
             }
 
             XmlNode container = GetItemsContainer();
-            var added = new List<XmlNode>();
             for (int i = 0; i < item.getItemCount(); i++)
             {
-                added.Add(container.AppendChild(dom.ImportNode(item.getItemByIndex(i).node, true)));
+                container.AppendChild(dom.ImportNode(item.getItemByIndex(i).node, true));
             }
 
             SetItems(container.SelectNodes("Item"));
@@ -769,11 +786,6 @@ namespace Aras.IOM
             return NewLogical("or");
         }
 
-        public Item newAND()
-        {
-            return NewLogical("and");
-        }
-
         public Item newNOT()
         {
             return NewLogical("not");
@@ -793,11 +805,6 @@ namespace Aras.IOM
         public string getResult()
         {
             return dom?.SelectSingleNode(XPathResult)?.InnerText ?? string.Empty;
-        }
-
-        public override string ToString()
-        {
-            return dom?.OuterXml ?? string.Empty;
         }
     }
 }
