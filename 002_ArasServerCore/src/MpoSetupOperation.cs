@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Xml;
 
+using Aras.IOM;
 using Aras.Net;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Security;

@@ -47,6 +47,15 @@ namespace Aras.IOM
             _client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
         }
 
+        /// <summary>
+        /// How long a request may take, in milliseconds; to be set before the first request.
+        /// </summary>
+        public int Timeout
+        {
+            get { return (int)_client.Timeout.TotalMilliseconds; }
+            set { _client.Timeout = TimeSpan.FromMilliseconds(value); }
+        }
+
         [Obsolete("Obsolete since 11.0 SP15. Do not use it. It will be removed in Innovator 12.0.")]
         protected override string UserName => _userName;
 

@@ -44,7 +44,7 @@ namespace Aras.IOM
             return GetValue("language_code");
         }
 
-        private string GetLocale()
+        public string GetLocale()
         {
             return GetValue("locale");
         }

@@ -23,5 +23,10 @@ namespace Aras.IOM
         /// The ValidateUser response of the session (it holds the i18nsessioncontext).
         /// </summary>
         string GetValidateUserXmlResult();
+
+        /// <summary>
+        /// A link to the file in its vault.
+        /// </summary>
+        string getFileUrl(string fileId, UrlType type);
     }
 }

@@ -68,6 +68,14 @@ namespace Aras.IOM
             this.node = node;
         }
 
+        /// <summary>
+        /// An empty item on the connection, to be filled by loadAML.
+        /// </summary>
+        public static Item CreateItem(IServerConnection serverConnection)
+        {
+            return new Item(serverConnection);
+        }
+
         internal static XmlDocument CreateXmlDocument()
         {
             return new XmlDocument { XmlResolver = null };

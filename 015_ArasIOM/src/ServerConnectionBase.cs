@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net.Http;
+using System.Net;
 using System.Xml;
 using Aras.IOM.ServerExtensions.Authentication;
 
@@ -13,8 +13,6 @@ namespace Aras.IOM
     /// </summary>
     public abstract class ServerConnectionBase : IServerConnection
     {
-        private static readonly HttpClient Client = new HttpClient();
-
         /// <summary>
         /// The vault address that file links use unless a caller names one.
         /// </summary>
@@ -154,12 +152,11 @@ namespace Aras.IOM
             }
 
             OnBeforeCallActionThroughVaultServer();
-            var request = new HttpRequestMessage(HttpMethod.Get, getFileUrl(fileItem.getID(), UrlType.None));
-            HttpResponseMessage response = (RequestSender != null
-                ? RequestSender.SendAsync(request)
-                : Client.SendAsync(request)).ConfigureAwait(false).GetAwaiter().GetResult();
-            response.EnsureSuccessStatusCode();
-            return response.Content.ReadAsStream();
+            string url = getFileUrl(fileItem.getID(), UrlType.None);
+            WebResponse response = RequestSender != null
+                ? RequestSender.GetResponse(() => WebRequest.Create(url), null)
+                : WebRequest.Create(url).GetResponse();
+            return response.GetResponseStream();
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using Aras.IOM;
 using Aras.Server.Core.MethodInvocation.Compilers;
 
 namespace Aras.Server.Core.Configurator

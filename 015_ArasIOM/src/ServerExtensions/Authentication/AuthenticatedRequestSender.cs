@@ -1,20 +1,17 @@
 using System;
-using System.Net.Http;
+using System.IO;
+using System.Net;
 using System.ServiceModel.Channels;
-using System.Threading;
-using System.Threading.Tasks;
 using Aras.IOM.OAuth;
 
 namespace Aras.IOM.ServerExtensions.Authentication
 {
     /// <summary>
-    /// Adds the authenticator's credentials to each request. A request refused for its token is
-    /// sent once more with new credentials.
+    /// Adds the authenticator's credentials to each request. A request refused for its credentials
+    /// is made and sent once more with new ones.
     /// </summary>
     public class AuthenticatedRequestSender : IRequestSender
     {
-        private static readonly HttpClient Client = new HttpClient();
-
         private readonly IAuthenticator _authenticator;
 
         public AuthenticatedRequestSender(IAuthenticator authenticator)
@@ -22,42 +19,54 @@ namespace Aras.IOM.ServerExtensions.Authentication
             _authenticator = authenticator ?? throw new ArgumentNullException(nameof(authenticator));
         }
 
-        public async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken = default)
+        public WebResponse GetResponse(Func<WebRequest> createRequest, Action<Stream> populateRequestStream)
         {
-            var credentials = new HttpRequestMessageProperty();
-            _authenticator.PreAuthenticate(credentials);
-            HttpResponseMessage response = await Client.SendAsync(WithHeaders(request, credentials), cancellationToken).ConfigureAwait(false);
-
-            int unauthorized = (_authenticator as BearerTokenAuthenticator)?.ProtocolInfo.UnauthorizedStatusCode ?? 401;
-            if ((int)response.StatusCode == unauthorized && request.Content == null)
+            try
             {
-                response.Dispose();
-                credentials = new HttpRequestMessageProperty();
-                _authenticator.Authenticate(credentials);
-                response = await Client.SendAsync(WithHeaders(request, credentials), cancellationToken).ConfigureAwait(false);
+                return Send(createRequest, populateRequestStream, false);
             }
-
-            return response;
+            catch (WebException e) when (IsRefused(e))
+            {
+                return Send(createRequest, populateRequestStream, true);
+            }
         }
 
         /// <summary>
-        /// A copy of the request (a request can be sent only once) with the credentials added.
+        /// The status that means refused credentials is the protocol's (401, or 498).
         /// </summary>
-        private static HttpRequestMessage WithHeaders(HttpRequestMessage request, HttpRequestMessageProperty credentials)
+        private bool IsRefused(WebException e)
         {
-            var copy = new HttpRequestMessage(request.Method, request.RequestUri) { Content = request.Content };
-            foreach (var header in request.Headers)
+            int unauthorized = (_authenticator as BearerTokenAuthenticator)?.ProtocolInfo.UnauthorizedStatusCode ?? 401;
+            return e.Response is HttpWebResponse response && (int)response.StatusCode == unauthorized;
+        }
+
+        private WebResponse Send(Func<WebRequest> createRequest, Action<Stream> populateRequestStream, bool newCredentials)
+        {
+            WebRequest request = createRequest();
+            var credentials = new HttpRequestMessageProperty();
+            if (newCredentials)
             {
-                copy.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                _authenticator.Authenticate(credentials);
+            }
+            else
+            {
+                _authenticator.PreAuthenticate(credentials);
             }
 
             foreach (string name in credentials.Headers.AllKeys)
             {
-                copy.Headers.Remove(name);
-                copy.Headers.TryAddWithoutValidation(name, credentials.Headers[name]);
+                request.Headers[name] = credentials.Headers[name];
             }
 
-            return copy;
+            if (populateRequestStream != null)
+            {
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    populateRequestStream(requestStream);
+                }
+            }
+
+            return request.GetResponse();
         }
     }
 }

@@ -1,6 +1,6 @@
-using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
+using System;
+using System.IO;
+using System.Net;
 
 namespace Aras.IOM.ServerExtensions.Authentication
 {
@@ -9,6 +9,11 @@ namespace Aras.IOM.ServerExtensions.Authentication
     /// </summary>
     public interface IRequestSender
     {
-        Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// Sends a request made by createRequest, its body written by populateRequestStream (none
+        /// when null). The request may be made and sent again, so createRequest makes a new one each
+        /// time.
+        /// </summary>
+        WebResponse GetResponse(Func<WebRequest> createRequest, Action<Stream> populateRequestStream);
     }
 }
