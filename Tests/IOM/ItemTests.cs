@@ -39,6 +39,7 @@ public class ItemTests
         public string GetDatabaseName() => "db";
         public object GetOperatingParameter(string name, object defaultvalue) => defaultvalue;
         public string GetValidateUserXmlResult() => string.Empty;
+        public string getFileUrl(string fileId, UrlType type) => throw new NotSupportedException();
     }
 
     [Fact]
