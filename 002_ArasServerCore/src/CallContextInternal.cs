@@ -112,10 +112,6 @@ namespace Aras.Server.Core
 
             IOMConnection = serviceProvider.Resolve<Aras.IOM.IServerConnection>();
 
-            OAuthDiscoveryDocumentProvider = serviceProvider.Resolve<Aras.IOM.OAuth.IDiscoveryDocumentProvider>();
-
-            OAuthTokenProviderFactory = serviceProvider.Resolve<Aras.IOM.OAuth.ITokenProviderFactory>();
-
             EnvironmentAttributeModule = serviceProvider.Resolve<IEnvironmentAttributeModuleInternal>();
 
             XProperties = serviceProvider.Resolve<IXProperties>();
@@ -262,12 +258,6 @@ namespace Aras.Server.Core
 
 
         public Aras.IOM.IServerConnection IOMConnection { get; private set; }
-
-
-        public Aras.IOM.OAuth.IDiscoveryDocumentProvider OAuthDiscoveryDocumentProvider { get; private set; }
-
-
-        public Aras.IOM.OAuth.ITokenProviderFactory OAuthTokenProviderFactory { get; private set; }
 
 
         public IFileSystem FileSystem { get; private set; }

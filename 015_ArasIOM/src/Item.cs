@@ -466,7 +466,11 @@ namespace Aras.IOM
         public Item setPropertyItem(string propertyName, Item item)
         {
             XmlElement property = GetOrAddPropertyNode(propertyName, null);
-            property.RemoveAll();
+            while (property.HasChildNodes)
+            {
+                property.RemoveChild(property.FirstChild);
+            }
+
             if (item == null)
             {
                 return null;

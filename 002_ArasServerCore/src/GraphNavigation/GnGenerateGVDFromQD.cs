@@ -8,6 +8,7 @@ using System.Xml;
 using Aras.Cached;
 using Aras.IOM;
 using Aras.QueryBuilder;
+using Aras.Server.Core.AccessControl.Mandatory;
 
 namespace Aras.Server.Core.GraphNavigation;
 

@@ -45,6 +45,7 @@ namespace Aras.Server.Core.Abstractions.Internal
         public II18NHelper I18NHelper { get; }
         public IIdentityModule Identity { get; }
         public IInnovatorVariables InnovatorVariables { get; }
+        public Aras.IOM.IServerConnection IOMConnection { get; }
         public ILifecycle LifeCycle { get; }
         public ILockUnlock LockUnlock { get; }
         public ICoreMessageWriter MessageWriter { get; }
