@@ -147,14 +147,6 @@ namespace Aras.IOM
             return _database;
         }
 
-        /// <summary>
-        /// A client knows no operating parameters of the server: the default is returned.
-        /// </summary>
-        public override object GetOperatingParameter(string name, object defaultvalue)
-        {
-            return defaultvalue;
-        }
-
         public override string GetValidateUserXmlResult()
         {
             return _validateUserXmlResult;

@@ -15,10 +15,6 @@ namespace Aras.IOM
 
         string getUserID();
 
-        string GetDatabaseName();
-
-        object GetOperatingParameter(string name, object defaultvalue);
-
         /// <summary>
         /// The ValidateUser response of the session (it holds the i18nsessioncontext).
         /// </summary>

@@ -29,7 +29,13 @@ namespace Aras.IOM
 
         public abstract string GetDatabaseName();
 
-        public abstract object GetOperatingParameter(string name, object defaultvalue);
+        /// <summary>
+        /// The default, when the connection knows no operating parameters of the server.
+        /// </summary>
+        public virtual object GetOperatingParameter(string name, object defaultvalue)
+        {
+            return defaultvalue;
+        }
 
         public abstract string GetValidateUserXmlResult();
 

@@ -36,8 +36,6 @@ public class ItemTests
         }
 
         public string getUserID() => "USER1";
-        public string GetDatabaseName() => "db";
-        public object GetOperatingParameter(string name, object defaultvalue) => defaultvalue;
         public string GetValidateUserXmlResult() => string.Empty;
         public string getFileUrl(string fileId, UrlType type) => throw new NotSupportedException();
     }
