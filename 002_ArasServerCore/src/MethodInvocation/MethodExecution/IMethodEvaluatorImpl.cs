@@ -1,3 +1,7 @@
+using System;
+using System.Xml;
+using Aras.IOME;
+
 namespace Aras.Server.Core.MethodInvocation.MethodExecution
 {
     /// <summary>
@@ -5,5 +9,6 @@ namespace Aras.Server.Core.MethodInvocation.MethodExecution
     /// </summary>
     internal interface IMethodEvaluatorImpl
     {
+        void ExecuteMethodImplementation(CacheMethodInfo meth, XmlDocument inDom, XmlDocument outDom, object eventData, CheckPermissionsMode permissionsMode, Action doEvalAction);
     }
 }
