@@ -1,4 +1,3 @@
-using Aras.IO.Library;
 using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Attributes;
 using Aras.Server.Core.Abstractions.Internal;

@@ -2,7 +2,6 @@ namespace Aras.Server.Core
 {
     using System.Collections;
     using System.Collections.Generic;
-    using Aras.Data;
     using Aras.Server.Core.Abstractions.Internal;
 
     /// <summary>

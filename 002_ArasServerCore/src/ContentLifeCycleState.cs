@@ -1,6 +1,5 @@
 namespace Aras.Server.Core
 {
-    using Aras.Data;
 
     using Aras.Server.Core.Abstractions.Internal;
     using Aras.Server.Core.Services;

@@ -1,7 +1,6 @@
 namespace Aras.Server.Core
 {
     using System;
-    using Aras.Data;
     using System.Collections;
     using System.Collections.Generic;
     using System.Linq;

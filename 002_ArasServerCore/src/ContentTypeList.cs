@@ -1,6 +1,5 @@
 namespace Aras.Server.Core
 {
-    using Aras.Data;
     using System.Collections;
     using System.Collections.Generic;
     using System.Linq;

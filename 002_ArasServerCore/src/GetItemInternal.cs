@@ -612,7 +612,7 @@ namespace Aras.Server.Core
             {
                 this.CallGetItemAndDoNotIgnorePermissions(ref sourceItem, singlePointIdSelection, -1, maxLevel, ref responseDom);
 
-                XmlElement result = (XmlElement)responseDom.SelectSingleNode(Soap.ResultXPath);
+                XmlElement result = (XmlElement)responseDom.SelectSingleNode(Soap.EnvelopeBodyResultXPath);
                 if(result != null)
                 {
                     XmlElement resultClone = (XmlElement)result.CloneNode(true);

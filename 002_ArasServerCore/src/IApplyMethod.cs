@@ -1,6 +1,5 @@
 using System.Xml;
 
-using Aras.Extensibility.Interfaces;
 using Aras.IOM;
 using Aras.Server.Core.Method.AccessControl;
 using Aras.Server.Core.Method.Extensibility;

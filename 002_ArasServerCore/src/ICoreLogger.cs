@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 
-using Aras.Logging;
 
 namespace Aras.Server.Core
 {

@@ -12,7 +12,6 @@ using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.ConfigSections;
 using Aras.Server.Core.DBClasses;
-using Aras.Veracode;
 using Aras.VisualBasic.CompilerServices;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
@@ -221,7 +220,7 @@ RETURN
 
             if (needDecrypt)
             {
-                csb.Password = Cryptography.ConfigDecryption.Decrypt(csb.Password);
+                csb.Password = Aras.Cryptography.ConfigDecryption.Decrypt(csb.Password);
             }
 
             // The application name is always replaced, even if the configured string sets one.

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Aras.Server.Core.DBClasses;
 using Aras.Server.Core.DBClasses.LoggerExtensions;
-using Aras.Veracode;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Polly;

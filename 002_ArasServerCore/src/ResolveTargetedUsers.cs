@@ -207,7 +207,7 @@ UNION
                         throw new InnovatorServerException(results);
                     }
 
-                    foreach (XmlElement identity in results.SelectNodes(Soap.ResultItemPath))
+                    foreach (XmlElement identity in results.SelectNodes(Soap.ResultItemXPath))
                     {
                         identityId = identity.GetAttribute("id");
                         if (!ids.Contains(identityId))

@@ -38,6 +38,7 @@ namespace Aras.Server.Core
         /// Result carries no namespace test, so it must be an unqualified child of Body.
         /// </summary>
         internal const string EnvelopeBodyResultXPath = EnvelopeBodyXPath + "/Result";
+        internal const string ResultItemXPath = EnvelopeBodyResultXPath + "/Item";
         internal const string EnvelopeBodyFaultXPath = EnvelopeBodyXPath + "/" + FaultXPath;
         internal const string EnvelopeBodyFaultDetailXPath = EnvelopeBodyFaultXPath + "/detail";
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Xml;
-using Aras.DB.Model;
 using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses;

@@ -15,7 +15,7 @@ namespace Aras.Server.Core.Cryptography
     /// Builds the symmetric algorithm whose key and IV are shared by all server nodes through the
     /// distributed synchronizer.
     /// </summary>
-    internal class StorageSymmetricCryptoAlgorithmBuilder
+    internal class StorageSymmetricCryptoAlgorithmBuilder : ICryptoAlgorithmBuilder, IDisposable
     {
         /// <summary>
         /// Item1 carries the key and Item2 the IV; the writer and the reader below must keep that
@@ -75,6 +75,11 @@ namespace Aras.Server.Core.Cryptography
             }
 
             return CryptoAlgorithm;
+        }
+
+        public void Dispose()
+        {
+            CryptoAlgorithm?.Dispose();
         }
 
         /// <summary>

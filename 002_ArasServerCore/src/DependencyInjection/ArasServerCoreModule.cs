@@ -168,7 +168,7 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<FileTransferResultModule>()
                 .As<Abstractions.Internal.IFileTransferResultModule>()
                 .InstancePerLifetimeScope();
-            builder.RegisterType<Utils>()
+            builder.RegisterType<Aras.Server.FileExchange.Utils>()
                 .As<Abstractions.Internal.IFileExchangeUtils>()
                 .InstancePerLifetimeScope();
             // Derived from the same provider as IInnovatorServerConfig but resolved on its own, so

@@ -9,7 +9,6 @@ using Microsoft.Data.SqlClient;
 using System.Data.SqlClient;
 #endif
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Web.Configuration.Abstractions;
 
 namespace Aras.Server.Core.EnterpriseSearch
 {

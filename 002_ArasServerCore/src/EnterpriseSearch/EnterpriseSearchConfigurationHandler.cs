@@ -4,7 +4,6 @@ using System.Xml;
 using Aras.IOM;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Security.Permissions;
-using Aras.Web.Configuration.Abstractions;
 
 namespace Aras.Server.Core.EnterpriseSearch
 {

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using Aras.Cached;
 using Aras.IOM;
 using Aras.QueryBuilder;
 

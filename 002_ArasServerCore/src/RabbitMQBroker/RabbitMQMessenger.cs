@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Aras.Veracode;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using System.Xml;
-using Aras.Logging;
 
 namespace Aras.Server.Core.Abstractions.Internal
 {

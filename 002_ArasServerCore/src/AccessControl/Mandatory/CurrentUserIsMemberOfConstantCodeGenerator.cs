@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Aras.Core;
 using Aras.QueryBuilder;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Aras.Core;
 using Aras.QueryBuilder;
 
 using QueryValueType = Aras.QueryBuilder.QueryValueType;

@@ -8,7 +8,6 @@ using Aras.Server.Core.ServerMethodInvocation.Configurations;
 using Aras.IOME;
 using System.Runtime.CompilerServices;
 using System.Diagnostics.CodeAnalysis;
-using Aras.OAuth.Configuration;
 
 namespace Aras.Server.Core.MethodInvocation.Compilers
 {

@@ -1,5 +1,4 @@
 using System.Xml;
-using Aras.Data;
 using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
 

@@ -1,0 +1,10 @@
+namespace Aras.Cryptography
+{
+    internal sealed class Sha256HashAlgorithmBuilder
+    {
+        public IHashAlgorithm Build()
+        {
+            return new Sha256HashAlgorithm();
+        }
+    }
+}
