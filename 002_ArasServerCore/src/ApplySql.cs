@@ -1,6 +1,7 @@
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.SoapActions;
+using Aras.Veracode;
 using Aras.VisualBasic.CompilerServices;
 using DevTools;
 using System;

@@ -9,6 +9,7 @@ using Aras.VisualBasic.CompilerServices;
 using Microsoft.Extensions.Primitives;
 using Aras.Server.Core.Abstractions.Internal;
 using System.Xml.XPath;
+using Aras.Veracode;
 using Aras.IOME;
 
 namespace Aras.Server.Core;

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Veracode;
 using Aras.IOME;
 
 namespace Aras.Server.Core;

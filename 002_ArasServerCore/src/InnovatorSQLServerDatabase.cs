@@ -12,6 +12,7 @@ using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.ConfigSections;
 using Aras.Server.Core.DBClasses;
+using Aras.Veracode;
 using Aras.VisualBasic.CompilerServices;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Aras.Server.Core.DBClasses;
 using Aras.Server.Core.DBClasses.LoggerExtensions;
+using Aras.Veracode;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Polly;

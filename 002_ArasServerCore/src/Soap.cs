@@ -107,10 +107,10 @@ namespace Aras.Server.Core
         /// <summary>
         /// Always clears the document first, so any existing content, including a fault, is lost.
         /// </summary>
-        internal static XmlElement MakeBordersImplementation(XmlDocument xmlDom, bool useI18NNamespace)
+        internal static XmlElement MakeBordersImplementation(this XmlDocument xmlDom, bool useI18NNamespace)
             => MakeBody_Implementation(xmlDom, useI18NNamespace).AppendNewNode("Result");
 
-        internal static XmlElement MakeBordersImplementation(XmlDocument xmlDom) =>
+        internal static XmlElement MakeBordersImplementation(this XmlDocument xmlDom) =>
             MakeBordersImplementation(xmlDom, false);
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Aras.Server.Core
             (faultDom.SelectSingleNode(EnvelopeBodyFaultXPath) ?? throw new ArgumentException("Must contain Fault tag.", nameof(faultDom)))
                                 .AppendNewElementIfNotExist("faultcode").InnerText = faultCode.ToString();
 
-        internal static XmlElement GetNotNullRequestItem(XmlDocument dom, IErrorLookup errorLookup) => GetNotNullRequestItem(dom, errorLookup, strictMode: false);
+        internal static XmlElement GetNotNullRequestItem(this XmlDocument dom, IErrorLookup errorLookup) => GetNotNullRequestItem(dom, errorLookup, strictMode: false);
 
         internal static XmlElement GetNotNullRequestItem(XmlDocument dom, IErrorLookup errorLookup, bool strictMode)
         {
@@ -266,7 +266,7 @@ namespace Aras.Server.Core
         /// Body/Message as event elements. Either way an existing entry with the same key is
         /// updated rather than duplicated.
         /// </summary>
-        internal static void SetMessage(XmlDocument outDom, string key, string value)
+        internal static void SetMessage(this XmlDocument outDom, string key, string value)
         {
             XmlElement detailNode;
 
@@ -315,7 +315,7 @@ namespace Aras.Server.Core
             SetErrorMessageImplementation(xmlDom, faultCode.ToString(), faultString, null, null);
         }
 
-        internal static void SetErrorMessage(XmlDocument xmlDom, XmlQualifiedName faultCode, string faultString, string legacyFaultString)
+        internal static void SetErrorMessage(this XmlDocument xmlDom, XmlQualifiedName faultCode, string faultString, string legacyFaultString)
         {
             SetErrorMessageImplementation(xmlDom, faultCode.ToString(), faultString, legacyFaultString, null);
         }

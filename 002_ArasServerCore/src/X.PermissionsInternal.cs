@@ -616,12 +616,12 @@ namespace Aras.Server.Core
             if (_logger.IsEnabled(LogLevel.Information))
             {
                 _logger.LogInformation("UserID: {ArasUserId}, LoginName: {ArasUser}, UserIPAddress: {UserIPAddress}, DatabaseName: {DatabaseName}, ArasSessionId: {ArasSessionId}, UserAgent: {HttpUserAgent}",
-                        VeracodeHelper.SanitizeString(_logonUserInfo.ArasUserId),
-                        VeracodeHelper.SanitizeString(_logonUserInfo.ArasUser),
-                        VeracodeHelper.SanitizeString(_context.ClientIPAddress),
-                        VeracodeHelper.SanitizeString(_logonUserInfo.ArasDataBaseName),
-                        VeracodeHelper.SanitizeString(_context.Session.ArasSessionId),
-                        VeracodeHelper.SanitizeString(_context.Request.Headers.UserAgent));
+                        Aras.Veracode.VeracodeHelper.SanitizeString(_logonUserInfo.ArasUserId),
+                        Aras.Veracode.VeracodeHelper.SanitizeString(_logonUserInfo.ArasUser),
+                        Aras.Veracode.VeracodeHelper.SanitizeString(_context.ClientIPAddress),
+                        Aras.Veracode.VeracodeHelper.SanitizeString(_logonUserInfo.ArasDataBaseName),
+                        Aras.Veracode.VeracodeHelper.SanitizeString(_context.Session.ArasSessionId),
+                        Aras.Veracode.VeracodeHelper.SanitizeString(_context.Request.Headers.UserAgent));
             }
         }
 

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Aras.Veracode;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
