@@ -221,7 +221,7 @@ RETURN
 
             if (needDecrypt)
             {
-                csb.Password = Cryptography.ConfigDecryption.Decrypt(csb.Password);
+                csb.Password = Aras.Cryptography.ConfigDecryption.Decrypt(csb.Password);
             }
 
             // The application name is always replaced, even if the configured string sets one.
