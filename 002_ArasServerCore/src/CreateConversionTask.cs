@@ -1,5 +1,4 @@
 using Aras.ConversionFramework.Management;
-using Aras.ConversionFramework.SaaS;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.IOM;
 using Aras.Net;

@@ -2,7 +2,7 @@ using System.Configuration;
 
 namespace Aras.MPP.Publishing
 {
-    public class HtmlPublishingConfiguration : ConfigurationSection
+    public class HtmlPublishingConfiguration : System.Configuration.ConfigurationSection
     {
         private const string BaseResourceUrlsPropertyName = "BaseResourceUrls";
         private const string ConvertionToolPropertyName = "ConvertionTool";

@@ -132,7 +132,7 @@ namespace Aras.MPP.Publishing
         }
 
         private static T GetConfigurationSection<T>(string sectionName)
-            where T : ConfigurationSection
+            where T : System.Configuration.ConfigurationSection
         {
             var converterConfiguration = ConversionConfigurationManager.GetInstance().GetConverterConfiguration();
             return (T)converterConfiguration.GetSection(sectionName);

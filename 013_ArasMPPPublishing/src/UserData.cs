@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
+using Newtonsoft.Json;
 
 namespace Aras.MPP.Publishing
 {
@@ -8,7 +8,7 @@ namespace Aras.MPP.Publishing
         public static UserData FromJson(string data)
         {
             var userData = new UserData();
-            var dictionary = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, string>>(data);
+            var dictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(data);
             if (dictionary.ContainsKey("content"))
                 userData.Content = dictionary["content"];
             if (dictionary.ContainsKey("filename"))
