@@ -31,7 +31,7 @@ namespace Aras.ES.Common
 
     /// <summary>
     /// Reads an embedded text resource; the name is matched against the end of the manifest
-    /// resource names, e.g. "XSLT.RESPONSE.xslt".
+    /// resource names, with folder separators read as dots, e.g. "XSLT.RESPONSE.xslt".
     /// </summary>
     public static string GetResource(Assembly assembly, string name)
     {
@@ -39,7 +39,7 @@ namespace Aras.ES.Common
       ThrowIfNull(name, "name");
 
       string resourceName = assembly.GetManifestResourceNames()
-        .FirstOrDefault(x => string.Equals(x, name, StringComparison.Ordinal) || x.EndsWith("." + name, StringComparison.Ordinal));
+        .FirstOrDefault(x => string.Equals(ToDotted(x), name, StringComparison.Ordinal) || ToDotted(x).EndsWith("." + name, StringComparison.Ordinal));
       if (resourceName == null)
       {
         throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "Resource '{0}' is not found.", name));
@@ -50,6 +50,11 @@ namespace Aras.ES.Common
       {
         return reader.ReadToEnd();
       }
+    }
+
+    private static string ToDotted(string resourceName)
+    {
+      return resourceName.Replace('/', '.').Replace('\\', '.');
     }
 
     public static string ApplyXsltToXml(string xml, string xslt)
