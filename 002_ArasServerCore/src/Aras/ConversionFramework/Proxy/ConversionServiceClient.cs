@@ -15,18 +15,6 @@ namespace Aras.ConversionFramework.Proxy
         {
         }
 
-        public ConversionServiceClient(string endpointConfigurationName) : base(endpointConfigurationName)
-        {
-        }
-
-        public ConversionServiceClient(string endpointConfigurationName, string remoteAddress) : base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
-        public ConversionServiceClient(string endpointConfigurationName, EndpointAddress remoteAddress) : base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
         public ConversionServiceClient(System.ServiceModel.Channels.Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress)
         {
         }
