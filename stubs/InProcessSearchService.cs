@@ -103,9 +103,11 @@ namespace Aras.ES.Common.SAL
                 foreach (string field in parameters.Where(x => x.Key == "facet.field" || x.Key == "facet.pivot").Select(x => x.Value).Distinct())
                 {
                     string[] terms = Get("f." + field + ".facet.terms", null)?.Split(',');
+                    int limit = int.Parse(Get("f." + field + ".facet.limit", "-1"), CultureInfo.InvariantCulture);
                     var counts = new XElement("lst", new XAttribute("name", field));
                     foreach (var group in found.SelectMany(doc => doc.TryGetValue(field, out string[] values) ? values.Distinct() : new string[0])
-                        .Where(v => terms == null || terms.Contains(v)).GroupBy(v => v).OrderByDescending(g => g.Count()))
+                        .Where(v => terms == null || terms.Contains(v)).GroupBy(v => v).OrderByDescending(g => g.Count())
+                        .Take(limit < 0 ? int.MaxValue : limit))
                     {
                         counts.Add(new XElement("int", new XAttribute("name", group.Key), group.Count()));
                     }

@@ -110,6 +110,14 @@ namespace Aras.ES.Common.SAL
       {
         parameters.Add(Parameter("f." + field + ".facet.missing", "true"));
       }
+      // A facet of the request that shows a limited number of values limits its counts too.
+      foreach (Facet facet in Fq)
+      {
+        if (facet.MaxCount >= 0)
+        {
+          parameters.Add(Parameter("f." + facet.SolrName + ".facet.limit", facet.MaxCount.ToString(CultureInfo.InvariantCulture)));
+        }
+      }
       foreach (KeyValuePair<string, string[]> terms in FacetTerms)
       {
         parameters.Add(Parameter("f." + terms.Key + ".facet.terms", string.Join(",", terms.Value)));
