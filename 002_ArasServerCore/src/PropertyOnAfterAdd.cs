@@ -1,5 +1,6 @@
 namespace Aras.Server.Core;
 
+using System.Xml;
 using Abstractions.Internal;
 using Aras.Server.Core.Files;
 
