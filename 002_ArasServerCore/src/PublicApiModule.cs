@@ -1,6 +1,5 @@
 using Aras.IOME;
 using Aras.Server.Core.Abstractions;
-using Aras.Server.Core.LifeCycle.Application;
 using Autofac;
 using Microsoft.Extensions.Logging;
 

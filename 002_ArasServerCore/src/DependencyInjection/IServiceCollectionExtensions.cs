@@ -6,7 +6,6 @@ using Aras.Server.Core.DBClasses.SqlModule;
 using Aras.Server.Core.RabbitMQBroker;
 using Aras.Server.Core.ArasSession;
 using Aras.Server.Core.Configurator;
-using Aras.Server.Core.RequestHandlers;
 using Aras.Server.Licensing;
 using Aras.Server.OAuth;
 using Aras.Server.Security;
