@@ -1,3 +1,4 @@
+using Aras.Mediator;
 using System.Xml;
 using static Aras.Server.Core.AddItemInternal;
 using static Aras.Server.Core.LockUnlock;

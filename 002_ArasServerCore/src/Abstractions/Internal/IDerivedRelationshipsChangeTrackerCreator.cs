@@ -1,5 +1,4 @@
 using Aras.IOM;
-using Aras.Logging;
 using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.Abstractions.Internal

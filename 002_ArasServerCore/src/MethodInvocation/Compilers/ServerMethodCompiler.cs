@@ -1,3 +1,4 @@
+using Aras.Server.Core.Abstractions.Internal;
 using System;
 using System.Reflection;
 using System.Runtime.Loader;
