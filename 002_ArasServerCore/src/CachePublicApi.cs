@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IServerEnvironment = Aras.Server.Core.Abstractions.Internal.IServerEnvironment;
 
 namespace Aras.Server.Core
 {

@@ -13,6 +13,17 @@ using Aras.Server.Core.QueryBuilder;
 using IEmail = Aras.Server.Core.Abstractions.Internal.IEmail;
 using IApplyItem = Aras.Server.Core.Abstractions.Internal.IApplyItem;
 using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
+using IWorkflow = Aras.Server.Core.Abstractions.Internal.IWorkflow;
+using ITransaction = Aras.Server.Core.Abstractions.Internal.ITransaction;
+using IVariables = Aras.Server.Core.Abstractions.Internal.IVariables;
+using IPermissions = Aras.Server.Core.Abstractions.Internal.IPermissions;
+using ILifecycle = Aras.Server.Core.Abstractions.Internal.ILifecycle;
+using IGetItem = Aras.Server.Core.Abstractions.Internal.IGetItem;
+using IGetItemGrid = Aras.Server.Core.Abstractions.Internal.IGetItemGrid;
+using IUpdateItem = Aras.Server.Core.Abstractions.Internal.IUpdateItem;
+using IPropertyValidator = Aras.Server.Core.Abstractions.Internal.IPropertyValidator;
+using IServerEnvironment = Aras.Server.Core.Abstractions.Internal.IServerEnvironment;
+using ITransformation = Aras.Server.Core.Abstractions.Internal.ITransformation;
 
 namespace Aras.Server.Core
 {

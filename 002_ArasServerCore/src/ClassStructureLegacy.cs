@@ -4,6 +4,7 @@ using System.Xml;
 using System.Text.RegularExpressions;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IGetItem = Aras.Server.Core.Abstractions.Internal.IGetItem;
 using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core {

@@ -3,6 +3,7 @@ using System.Xml;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IGetItem = Aras.Server.Core.Abstractions.Internal.IGetItem;
 using Aras.Server.Core.SoapActions;
 using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 

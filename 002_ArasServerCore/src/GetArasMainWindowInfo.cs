@@ -12,6 +12,8 @@ using System.Globalization;
 using System.Web;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
+using IPermissions = Aras.Server.Core.Abstractions.Internal.IPermissions;
+using IGetItem = Aras.Server.Core.Abstractions.Internal.IGetItem;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Statistics;
 using Aras.Server.Core.Abstractions.Statistics;

@@ -3,6 +3,8 @@ using System.Collections.Specialized;
 using System.Xml;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IPropertyValidator = Aras.Server.Core.Abstractions.Internal.IPropertyValidator;
+using IServerEnvironment = Aras.Server.Core.Abstractions.Internal.IServerEnvironment;
 using IUtilities = Aras.Server.Core.Abstractions.IUtilities;
 
 namespace Aras.Server.Core {

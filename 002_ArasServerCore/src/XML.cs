@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IGetItem = Aras.Server.Core.Abstractions.Internal.IGetItem;
 using Aras.Server.Core.SoapActions;
 using IXml = Aras.Server.Core.Abstractions.IXml;
 

@@ -2,6 +2,8 @@ using Aras.Server.Core.AccessControl;
 using Aras.Server.Core.AccessControl.Mandatory;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IGetItem = Aras.Server.Core.Abstractions.Internal.IGetItem;
+using IServerEnvironment = Aras.Server.Core.Abstractions.Internal.IServerEnvironment;
 using Aras.Server.Core.ExtendedClassification;
 using Aras.Server.Core.ExtendedClassification.DataMigration;
 using System;

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Xml;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
+using IGetItem = Aras.Server.Core.Abstractions.Internal.IGetItem;
 using IXmlProxy = Aras.Server.Core.Abstractions.IXmlProxy;
 using Aras.Server.Core.SoapActions;
 

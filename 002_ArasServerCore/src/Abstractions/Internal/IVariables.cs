@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Xml;
-using Enums = Aras.Server.Core.Enums;
 
 namespace Aras.Server.Core.Abstractions.Internal
 {
