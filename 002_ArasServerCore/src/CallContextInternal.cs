@@ -76,7 +76,15 @@ namespace Aras.Server.Core
             // regardless of which component later logs through it.
             ArasLogger = serviceProvider.Resolve<ILogger<CallContextInternal>>();
 
+            Logger = serviceProvider.Resolve<ICoreLogger>();
+
             FrameworkLicense = serviceProvider.Resolve<IFrameworkLicense>();
+
+            LicenseManager = serviceProvider.Resolve<Aras.Server.Licensing.ILicenseManager>();
+
+            AuthenticateInternal = serviceProvider.Resolve<IAuthenticateInternal>();
+
+            SymmetricAlgorithms = serviceProvider.Resolve<Aras.Common.Cryptography.ISymmetricAlgorithms>();
 
             TemplateLoader = serviceProvider.Resolve<ITemplateLoader>();
 
@@ -93,6 +101,8 @@ namespace Aras.Server.Core
             PropertyValidator = serviceProvider.Resolve<IPropertyValidator>();
 
             TokenProtectedFunctions = serviceProvider.Resolve<ITokenProtectedFunctionsPublicAPI>();
+
+            TokenProtectedFunctionsModule = serviceProvider.Resolve<ITokenProtectedFunctions>();
 
             RequestState = serviceProvider.Resolve<IContextState>();
 
@@ -122,6 +132,16 @@ namespace Aras.Server.Core
 
             CacheLifecycle = serviceProvider.Resolve<ICacheLifecycle>();
 
+            CacheClientMethods = serviceProvider.Resolve<ICacheClientMethods>();
+
+            CacheDates = serviceProvider.Resolve<ICacheDates>();
+
+            CacheIdentity = serviceProvider.Resolve<ICacheIdentity>();
+
+            CacheStorage = serviceProvider.Resolve<Aras.Common.IStorage>();
+
+            CacheXProperties = serviceProvider.Resolve<ICacheXProperties>();
+
             MethodEvaluator = serviceProvider.Resolve<IMethodEvaluator>();
 
             EnvironmentAttributeModule = serviceProvider.Resolve<IEnvironmentAttributeModuleInternal>();
@@ -141,6 +161,8 @@ namespace Aras.Server.Core
             GetItemGrid = serviceProvider.Resolve<IGetItemGrid>();
 
             VaultServer = serviceProvider.Resolve<IVaultServer>();
+
+            VaultTransaction = serviceProvider.Resolve<IVaultTransaction>();
 
             ApplyItem = serviceProvider.Resolve<IApplyItem>();
 
@@ -165,6 +187,12 @@ namespace Aras.Server.Core
             SystemEventLogger = serviceProvider.Resolve<ISystemEventLogger>();
 
             Workflow = serviceProvider.Resolve<IWorkflow>();
+
+            ChangeTracker = serviceProvider.Resolve<IChangeTracker>();
+
+            ApplySoapAction = serviceProvider.Resolve<IApplySoapAction>();
+
+            IOMConnection = serviceProvider.Resolve<Aras.IOM.IServerConnection>();
 
             ExportImport = serviceProvider.Resolve<IExportImport>();
 
@@ -212,6 +240,10 @@ namespace Aras.Server.Core
 
         public IApplyItem ApplyItem { get; private set; }
 
+        public IApplySoapAction ApplySoapAction { get; private set; }
+
+        public IAuthenticateInternal AuthenticateInternal { get; private set; }
+
 
         public IAddItem AddItem { get; private set; }
 
@@ -233,6 +265,8 @@ namespace Aras.Server.Core
 
         public ITokenProtectedFunctionsPublicAPI TokenProtectedFunctions { get; private set; }
 
+        public ITokenProtectedFunctions TokenProtectedFunctionsModule { get; private set; }
+
 
         public IDelete DeleteItem { get; private set; }
 
@@ -250,6 +284,8 @@ namespace Aras.Server.Core
 
 
         public IWorkflow Workflow { get; private set; }
+
+        public IChangeTracker ChangeTracker { get; private set; }
 
 
         public IGetItemGrid GetItemGrid { get; private set; }
@@ -280,11 +316,15 @@ namespace Aras.Server.Core
 
         public IVaultServer VaultServer { get; private set; }
 
+        public IVaultTransaction VaultTransaction { get; private set; }
+
 
         public IGuidModule Guid { get; private set; }
 
 
         public IInnovatorVariables InnovatorVariables { get; private set; }
+
+        public Aras.IOM.IServerConnection IOMConnection { get; private set; }
 
 
         public IServerEnvironment ServerEnvironment { get; private set; }
@@ -309,6 +349,16 @@ namespace Aras.Server.Core
 
 
         public ICacheLifecycle CacheLifecycle { get; private set; }
+
+        public ICacheClientMethods CacheClientMethods { get; private set; }
+
+        public ICacheDates CacheDates { get; private set; }
+
+        public ICacheIdentity CacheIdentity { get; private set; }
+
+        public Aras.Common.IStorage CacheStorage { get; private set; }
+
+        public ICacheXProperties CacheXProperties { get; private set; }
 
 
         public ICacheRelationshipType CacheRelationshipType { get; private set; }
@@ -346,12 +396,18 @@ namespace Aras.Server.Core
 
         public IFrameworkLicense FrameworkLicense { get; private set; }
 
+        public Aras.Server.Licensing.ILicenseManager LicenseManager { get; private set; }
+
+        public Aras.Common.Cryptography.ISymmetricAlgorithms SymmetricAlgorithms { get; private set; }
+
 
         /// <summary>
         /// Fully qualified to pin this to the Microsoft.Extensions.Logging interface rather than
         /// any other ILogger type visible through the imported namespaces.
         /// </summary>
         public Microsoft.Extensions.Logging.ILogger ArasLogger { get; private set; }
+
+        public ICoreLogger Logger { get; private set; }
 
 
         public ILoggerFactory LoggerFactory { get; private set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using Aras.OAuth.Model;
+using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Authentication;
 
 namespace Aras.Server.Core

@@ -14,11 +14,16 @@ namespace Aras.Server.Core.Abstractions.Internal
     /// </summary>
     internal interface ICallContextInternal
     {
-        public IAddItem AddItem { get; }
+        public Aras.Server.Core.IAddItem AddItem { get; }
         public IApplyItem ApplyItem { get; }
+        public IApplySoapAction ApplySoapAction { get; }
         public IApplySql ApplySql { get; }
+        public IAuthenticateInternal AuthenticateInternal { get; }
         public ICache Cache { get; }
+        public ICacheClientMethods CacheClientMethods { get; }
+        public ICacheDates CacheDates { get; }
         public ICacheI18NHelper CacheI18NHelper { get; }
+        public ICacheIdentity CacheIdentity { get; }
         public ICacheInnovatorVariables CacheInnovatorVariables { get; }
         public ICacheItemType CacheItemType { get; }
         public ICacheLifecycle CacheLifecycle { get; }
@@ -27,16 +32,22 @@ namespace Aras.Server.Core.Abstractions.Internal
         public ICacheProperties CacheProperties { get; }
         public ICacheRelationshipType CacheRelationshipType { get; }
         public ICacheServerEvents CacheServerEvents { get; }
+        public Aras.Common.IStorage CacheStorage { get; }
         public ICacheWorkflow CacheWorkflow { get; }
+        /// <summary>
+        /// Source of the classification trees that XClassificationTreeRequestController serializes.
+        /// </summary>
+        public ICacheXProperties CacheXProperties { get; }
+        public IChangeTracker ChangeTracker { get; }
         public HttpContext Context { get; }
         public IInnovatorContext ContextII { get; }
         public ICss Css { get; }
-        public IDatabase DB { get; }
+        public Aras.Server.Core.IDatabase DB { get; }
         public IDelete DeleteItem { get; }
         public IEmail Email { get; }
         public IEnvironmentAttributeModuleInternal EnvironmentAttributeModule { get; }
         public IErrorLookup ErrorLookup { get; }
-        public IExportImport ExportImport { get; }
+        public Aras.Server.Core.IExportImport ExportImport { get; }
         public IFileSystem FileSystem { get; }
         public IFrameworkLicense FrameworkLicense { get; }
         public IGetItem GetItem { get; }
@@ -45,8 +56,14 @@ namespace Aras.Server.Core.Abstractions.Internal
         public II18NHelper I18NHelper { get; }
         public IIdentityModule Identity { get; }
         public IInnovatorVariables InnovatorVariables { get; }
+        public Aras.IOM.IServerConnection IOMConnection { get; }
         public ILifecycle LifeCycle { get; }
+        public Aras.Server.Licensing.ILicenseManager LicenseManager { get; }
         public ILockUnlock LockUnlock { get; }
+        /// <summary>
+        /// The logger that metadata responses receive together with ContextII.
+        /// </summary>
+        public ICoreLogger Logger { get; }
         public ICoreMessageWriter MessageWriter { get; }
         public ILogonUserInfo LogonUserInfo { get; }
         public IMethodEvaluator MethodEvaluator { get; }
@@ -56,22 +73,25 @@ namespace Aras.Server.Core.Abstractions.Internal
         public IContextState RequestState { get; }
         public HttpResponse Response { get; }
         public ISequence Sequence { get; }
+        public Aras.Common.Cryptography.ISymmetricAlgorithms SymmetricAlgorithms { get; }
         public IServerEnvironment ServerEnvironment { get; }
         public ISystemEventLogger SystemEventLogger { get; }
         public ITemplateLoader TemplateLoader { get; }
         public ITokenProtectedFunctionsPublicAPI TokenProtectedFunctions { get; }
+        public ITokenProtectedFunctions TokenProtectedFunctionsModule { get; }
         public ITransaction Transaction { get; }
         public ITransformation Transformation { get; }
         public IUpdateItem UpdateItem { get; }
         public IVariables Variables { get; }
         public IVaultServer VaultServer { get; }
+        public IVaultTransaction VaultTransaction { get; }
         public IWorkflow Workflow { get; }
         public IXProperties XProperties { get; }
         /// <summary>
         /// Uses the fully qualified DBClasses type name for ITransactionManager.
         /// </summary>
         public DBClasses.Interfaces.ITransactionManager TransactionManager { get; }
-        public ILogger ArasLogger { get; }
+        public Microsoft.Extensions.Logging.ILogger ArasLogger { get; }
         public ILoggerFactory LoggerFactory { get; }
         public IQueryBuilder QueryBuilder { get; }
         public ISessionI18nProvider SessionI18NProvider { get; }
