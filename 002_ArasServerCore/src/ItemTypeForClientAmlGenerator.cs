@@ -32,6 +32,7 @@ namespace Aras.Server.Core
     private IDatabase _database;
     private IGetItem _getItem;
     private IGuidModule _guid;
+    private IXProperties _xProperties;
 
     public ItemTypeModule(
                           IErrorLookup errorLookup,
@@ -40,7 +41,8 @@ namespace Aras.Server.Core
                           ICacheRelationshipType cacheRelationshipType,
                           IDatabase database,
                           IGetItem getItem,
-                          IGuidModule guid)
+                          IGuidModule guid,
+                          IXProperties xProperties)
     {
       _errorLookup = errorLookup;
       _cacheItemType = cacheItemType;
@@ -49,6 +51,38 @@ namespace Aras.Server.Core
       _database = database;
       _getItem = getItem;
       _guid = guid;
+      _xProperties = xProperties;
+    }
+
+    /// <summary>
+    /// Answers the client's request for an ItemType, named by its name or its id, with the ItemType
+    /// and everything the client needs to show it (see ItemTypeForClientAmlGenerator).
+    /// </summary>
+    public void GetItemTypeForClient(XmlDocument inDom, XmlDocument outDom)
+    {
+      var requestItemElement = Soap.GetNotNullRequestItem(inDom, _errorLookup);
+      var name = XmlItem.GetItemProperty(requestItemElement, "name");
+      string id;
+      if (!string.IsNullOrEmpty(name))
+      {
+        id = _cacheItemType.GetItemType(CriteriaType.Name, name).Id;
+      }
+      else
+      {
+        id = requestItemElement.GetAttribute("id");
+        if (string.IsNullOrEmpty(id))
+        {
+          id = XmlItem.GetItemProperty(requestItemElement, "id");
+        }
+      }
+
+      // The generator pastes the id into the AML as it is, so it is escaped here.
+      var aml = ItemTypeForClientAmlGenerator.Generate(
+                                                       System.Security.SecurityElement.Escape(id),
+                                                       _xProperties.ExtendGetItemTypeForClientByXProperties(),
+                                                       GetItemInternal.GetRelationshipTypeAml(string.Empty, string.Empty));
+      var requestDom = BaseXml.CreateNewXMLDocument(aml);
+      _getItem.GetItem(requestDom, outDom);
     }
 
     /// <summary>

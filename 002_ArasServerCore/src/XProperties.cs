@@ -48,6 +48,22 @@ namespace Aras.Server.Core
 			return string.Format(CultureInfo.InvariantCulture, "xContainerItem_{0}_{1}", itemtypeId, itemId);
 		}
 
+		/// <summary>
+		/// The part of the GetItemTypeForClient request that fetches the xProperties the item type
+		/// allows and the ones it holds; empty where xProperties are not supported.
+		/// </summary>
+		public string ExtendGetItemTypeForClientByXProperties()
+		{
+			if (!IsXPropertiesSupported)
+			{
+				return string.Empty;
+			}
+
+			const string xPropertyDefinitionAml = "<related_id><Item type='" + XPropertyDefinitionName + "' action='get' select='name,label,data_type,data_source,class_path,category_by,column_alignment,column_width,default_search,default_value,foreign_property,help_text,help_tooltip,is_hidden,is_hidden2,is_indexed,is_keyed,is_multi_valued,is_required,item_behavior,keyed_name_order,max_range,min_range,order_by,pattern,prec,range_inclusive,readonly,scale,sort_order,stored_length,source_id' isCriteria='0'/></related_id>";
+			return "<Item type='" + ItemTypeAllowedXPropertyDefinitionName + "' action='get' isCriteria='0'>" + xPropertyDefinitionAml + "</Item>"
+				+ "<Item type='" + ItemTypeXPropertyDefinitionName + "' action='get' isCriteria='0'>" + xPropertyDefinitionAml + "</Item>";
+		}
+
 		#endregion
 		#endregion
 

@@ -7,6 +7,10 @@ namespace Aras.Server.Core.Abstractions.Internal
     /// </summary>
     internal interface IItemTypeModule
     {
+        /// <summary>
+        /// Writes into outDom the ItemType the request names, with what the client needs to show it.
+        /// </summary>
+        void GetItemTypeForClient(XmlDocument inDom, XmlDocument outDom);
         IInnovatorDataSet GetAllItemTypesFromDatabase();
         /// <summary>
         /// Returns a string result of checking the item's classification against itemType.
