@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Xml;
 using Aras.IOM;
+using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Licensing;
 
@@ -24,7 +25,7 @@ namespace Aras.Server.Core
         private IExportImport _exportImport;
         private readonly IGetItem _getItem;
         private readonly IGetItemRepeatConfigModule _getItemRepeatConfigModule;
-        private IChangeTracker _changeTracker;
+        private IActionProcessor _actionProcessor;
         private readonly IServerConnection _iomConnection;
         private readonly IKeyedName _keyedName;
         private ILicenseManager _licenseManager;
@@ -59,7 +60,7 @@ namespace Aras.Server.Core
             Func<IExportImport> exportImport,
             IGetItem getItem,
             IGetItemRepeatConfigModule getItemRepeatConfigModule,
-            Func<IChangeTracker> changeTracker,
+            Func<IActionProcessor> actionProcessor,
             IServerConnection iomConnection,
             IKeyedName keyedName,
             Func<ILicenseManager> licenseManager,
@@ -103,7 +104,7 @@ namespace Aras.Server.Core
                 this._editItem = editItem();
                 this._email = email();
                 this._exportImport = exportImport();
-                this._changeTracker = changeTracker();
+                this._actionProcessor = actionProcessor();
                 this._licenseManager = licenseManager();
                 this._lifeCycle = lifeCycle();
                 this._lockUnlock = lockUnlock();
@@ -554,7 +555,7 @@ namespace Aras.Server.Core
                         this._serverEvents.GetInheritedServerEvents(requestItemNode, outDom);
                         break;
                     case ActionType.AddHistory:
-                        this._changeTracker.AddHistory(inDom, outDom);
+                        this._actionProcessor.Process(new global::Aras.Server.Core.ApplyItem.AddHistory(inDom, outDom));
                         break;
                     case ActionType.GetUpdateInfo:
                         const string nonRequestPathNamespaceLiteral =

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Xml;
+using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core
@@ -133,7 +134,7 @@ namespace Aras.Server.Core
         private readonly IForm _form;
         private readonly IGetItem _getItem;
         private readonly IGetItemGrid _getItemGrid;
-        private readonly IChangeTracker _changeTracker;
+        private readonly IActionProcessor _actionProcessor;
         private readonly IInnovatorUser _innovatorUser;
         private readonly IItemTypeModule _itemTypeModule;
         private readonly IKeyedName _keyedName;
@@ -179,7 +180,7 @@ namespace Aras.Server.Core
             IForm form,
             IGetItem getItem,
             IGetItemGrid getItemGrid,
-            IChangeTracker changeTracker,
+            IActionProcessor actionProcessor,
             IInnovatorUser innovatorUser,
             IItemTypeModule itemTypeModule,
             IKeyedName keyedName,
@@ -220,7 +221,7 @@ namespace Aras.Server.Core
             _form = form;
             _getItem = getItem;
             _getItemGrid = getItemGrid;
-            _changeTracker = changeTracker;
+            _actionProcessor = actionProcessor;
             _innovatorUser = innovatorUser;
             _itemTypeModule = itemTypeModule;
             _keyedName = keyedName;
@@ -339,8 +340,8 @@ namespace Aras.Server.Core
                     break;
 
                 case SoapActionType.clearhistory:
-                    // Only the response document is passed; no request content is read.
-                    _changeTracker.ClearHistory(outDom);
+                    // No request content is read.
+                    _actionProcessor.Process(new SoapActions.ClearHistory(inDom, outDom));
                     break;
 
                 case SoapActionType.cloneform:

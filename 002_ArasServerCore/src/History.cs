@@ -42,6 +42,38 @@ namespace Aras.Server.Core
         }
 
         /// <summary>
+        /// Comment variable of a promotion: {comments}, the comments given with the promotion.
+        /// </summary>
+        internal class PromoteParams : ChangeTracker.ActionCommentParams
+        {
+            internal PromoteParams(string comments) : base("comments", comments)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Comment variables of a reset of the lifecycle state: {old_state} and {new_state}, the names
+        /// of the states.
+        /// </summary>
+        internal class ResetLifeCycleStateParams : ChangeTracker.ActionCommentParams
+        {
+            internal ResetLifeCycleStateParams(string oldState, string newState) : base("old_state", oldState, "new_state", newState)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Comment variables of a change of the lifecycle map: {old_lifecycle} and {new_lifecycle}, the
+        /// names of the maps.
+        /// </summary>
+        internal class SetDefaultLifecycle : ChangeTracker.ActionCommentParams
+        {
+            internal SetDefaultLifecycle(string oldLifecycle, string newLifecycle) : base("old_lifecycle", oldLifecycle, "new_lifecycle", newLifecycle)
+            {
+            }
+        }
+
+        /// <summary>
         /// Per-item state gathered before the action and completed after it; BeforeActionItem and
         /// AfterActionItem hold values in the same order as Properties.
         /// </summary>

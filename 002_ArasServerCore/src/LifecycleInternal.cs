@@ -21,7 +21,7 @@ namespace Aras.Server.Core
 		private readonly IDatabase _db;
 		private readonly IErrorLookup _errorLookup;
 		private readonly IGetItem _getItem;
-		private readonly IChangeTrackerBase _changeTracker;
+		private readonly IChangeTracker _changeTracker;
 		private readonly ILogonUserInfo _logonUserInfo;
 		private readonly IPermissions _permissions;
 		private ITransaction _transaction;
@@ -50,7 +50,7 @@ namespace Aras.Server.Core
 		public LifecycleInternal(
 			IApplyMethod applyMethod, ICache cache, IDatabase db, IErrorLookup errorLookup, IGetItem getItem,
 			ICacheItemType cacheItemType, ICacheLifecycle cacheLifecycle, ICacheRelationshipType cacheRelationshipType, ICacheTeam cacheTeam,
-			IInnovatorContext contextII, IChangeTrackerBase changeTracker, ILogonUserInfo logonUserInfo,
+			IInnovatorContext contextII, IChangeTracker changeTracker, ILogonUserInfo logonUserInfo,
 			IPermissions permissions, Func<ITransaction> transaction, Func<IVersionItem> versionItem, Func<IWorkflow> workflow, IServerEvents serverEvents,
 			ISessionI18nProvider sessionI18NProvider, ISoapActionNameTransformer soapActionNameTransformer)
 		{
@@ -336,7 +336,7 @@ namespace Aras.Server.Core
 
 			// BeforeAction snapshots all items before any state changes so AfterAction can record
 			// the promotion in history.
-			IActionState actionState = _changeTracker.BeforeAction(ChangeTracker.Actions.Promote, itemType, itemToPromoteIds, ChangeTracker.TrackOptions.All);
+			IActionState actionState = _changeTracker.BeforeAction(ChangeTracker.Actions.Promote, itemType, itemToPromoteIds);
 
 			foreach (LifeCycleTransitionInfo transition in idListByTransition.Keys)
 			{
@@ -634,7 +634,7 @@ WHERE {criteria.SqlClause}");
 
 			ChangeTracker.Actions changeTrackerAction = doResetToStartStateOfCurrentMap
 				? ChangeTracker.Actions.ResetLifeCycleState
-				: ChangeTracker.Actions.SetLifeCycleState;
+				: ChangeTracker.Actions.SetDefaultLifecycle;
 			IActionState actionState = null;
 
 			// Temporary resets write no history: actionState stays null and AfterAction is skipped
@@ -643,7 +643,7 @@ WHERE {criteria.SqlClause}");
 			{
 				// save changes to History
 				actionState = _changeTracker.BeforeAction(changeTrackerAction,
-					itemType, resetInfoDictByItem.Keys.ToArray(), ChangeTracker.TrackOptions.All);
+					itemType, resetInfoDictByItem.Keys.ToArray());
 			}
 
 			foreach (KeyValuePair<List<string>, ResetDefaultLifecycleInfo> pair in itemsGroupedByResetInfo)

@@ -1,23 +1,23 @@
 using System.Xml;
-using Aras.Server.Core.Abstractions.Internal;
+using Aras.Mediator;
 
 namespace Aras.Server.Core.ApplyItem;
 
 /// <summary>
-/// This is an item action only; the change tracker writes the history entry and fills the response.
+/// This is an item action only; the AddHistory action writes the history entry and fills the response.
 /// </summary>
 [ItemAction("AddHistory")]
 internal sealed class AddHistoryActionHandler : IActionHandler
 {
-    private readonly IChangeTracker _changeTracker;
+    private readonly IActionProcessor _actionProcessor;
 
-    public AddHistoryActionHandler(IChangeTracker changeTracker)
+    public AddHistoryActionHandler(IActionProcessor actionProcessor)
     {
-        _changeTracker = changeTracker;
+        _actionProcessor = actionProcessor;
     }
 
     public void Apply(XmlDocument inDom, XmlDocument outDom)
     {
-        _changeTracker.AddHistory(inDom, outDom);
+        _actionProcessor.Process(new AddHistory(inDom, outDom));
     }
 }

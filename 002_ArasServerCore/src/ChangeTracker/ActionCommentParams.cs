@@ -76,6 +76,12 @@ namespace Aras.Server.Core.ChangeTracker
 			return ParamNames[paramIndx];
 		}
 
+		//get value of comment variables
+		internal string GetValue(int paramIndx)
+		{
+			return ParamValues[paramIndx];
+		}
+
 		//overwrite value of comment variable
 		internal void SetValue(int paramIndx, string value)
 		{

@@ -42,5 +42,41 @@ namespace Aras.Server.Core.ChangeTracker
             _derivedRelationshipsTracker.BeforeAction(actionName, changeType, itemType, idlist);
             return actionState;
         }
+
+        public IActionState BeforeAction(Actions action, ItemTypeInfo itemType, string[] idlist)
+        {
+            return BeforeAction(action.ToString(), GetChangeType(action), itemType, idlist);
+        }
+
+        public void AfterAction(Actions action, ItemTypeInfo itemType, string[] idlist, ActionCommentParams actParams, IActionState actionState)
+        {
+            Dictionary<string, string> parameters = null;
+            if (actParams != null)
+            {
+                parameters = new Dictionary<string, string>();
+                for (var i = 0; i < actParams.Count; i++)
+                {
+                    parameters[actParams.GetName(i)] = actParams.GetValue(i);
+                }
+            }
+
+            AfterAction(action.ToString(), GetChangeType(action), itemType, idlist, parameters, actionState);
+        }
+
+        /// <summary>
+        /// Add makes new items and Delete removes them; every other action modifies items.
+        /// </summary>
+        private static ChangeType GetChangeType(Actions action)
+        {
+            switch (action)
+            {
+                case Actions.Add:
+                    return ChangeType.New;
+                case Actions.Delete:
+                    return ChangeType.Delete;
+                default:
+                    return ChangeType.Modify;
+            }
+        }
     }
 }
