@@ -12,6 +12,17 @@ using Aras.Server.Core.QueryBuilder;
 using IEmail = Aras.Server.Core.Abstractions.Internal.IEmail;
 using IApplyItem = Aras.Server.Core.Abstractions.Internal.IApplyItem;
 using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
+using IWorkflow = Aras.Server.Core.Abstractions.Internal.IWorkflow;
+using ITransaction = Aras.Server.Core.Abstractions.Internal.ITransaction;
+using IVariables = Aras.Server.Core.Abstractions.Internal.IVariables;
+using IPermissions = Aras.Server.Core.Abstractions.Internal.IPermissions;
+using ILifecycle = Aras.Server.Core.Abstractions.Internal.ILifecycle;
+using IGetItem = Aras.Server.Core.Abstractions.Internal.IGetItem;
+using IGetItemGrid = Aras.Server.Core.Abstractions.Internal.IGetItemGrid;
+using IUpdateItem = Aras.Server.Core.Abstractions.Internal.IUpdateItem;
+using IPropertyValidator = Aras.Server.Core.Abstractions.Internal.IPropertyValidator;
+using IServerEnvironment = Aras.Server.Core.Abstractions.Internal.IServerEnvironment;
+using ITransformation = Aras.Server.Core.Abstractions.Internal.ITransformation;
 
 namespace Aras.Server.Core
 {
@@ -64,7 +75,15 @@ namespace Aras.Server.Core
             // regardless of which component later logs through it.
             ArasLogger = serviceProvider.Resolve<ILogger<CallContextInternal>>();
 
+            Logger = serviceProvider.Resolve<ICoreLogger>();
+
             FrameworkLicense = serviceProvider.Resolve<IFrameworkLicense>();
+
+            LicenseManager = serviceProvider.Resolve<Aras.Server.Licensing.ILicenseManager>();
+
+            AuthenticateInternal = serviceProvider.Resolve<IAuthenticateInternal>();
+
+            SymmetricAlgorithms = serviceProvider.Resolve<Aras.Common.Cryptography.ISymmetricAlgorithms>();
 
             TemplateLoader = serviceProvider.Resolve<ITemplateLoader>();
 
@@ -81,6 +100,8 @@ namespace Aras.Server.Core
             PropertyValidator = serviceProvider.Resolve<IPropertyValidator>();
 
             TokenProtectedFunctions = serviceProvider.Resolve<ITokenProtectedFunctionsPublicAPI>();
+
+            TokenProtectedFunctionsModule = serviceProvider.Resolve<ITokenProtectedFunctions>();
 
             RequestState = serviceProvider.Resolve<IContextState>();
 
@@ -110,6 +131,16 @@ namespace Aras.Server.Core
 
             CacheLifecycle = serviceProvider.Resolve<ICacheLifecycle>();
 
+            CacheClientMethods = serviceProvider.Resolve<ICacheClientMethods>();
+
+            CacheDates = serviceProvider.Resolve<ICacheDates>();
+
+            CacheIdentity = serviceProvider.Resolve<ICacheIdentity>();
+
+            CacheStorage = serviceProvider.Resolve<Aras.Common.IStorage>();
+
+            CacheXProperties = serviceProvider.Resolve<ICacheXProperties>();
+
             MethodEvaluator = serviceProvider.Resolve<IMethodEvaluator>();
 
             IOMConnection = serviceProvider.Resolve<Aras.IOM.IServerConnection>();
@@ -131,6 +162,8 @@ namespace Aras.Server.Core
             GetItemGrid = serviceProvider.Resolve<IGetItemGrid>();
 
             VaultServer = serviceProvider.Resolve<IVaultServer>();
+
+            VaultTransaction = serviceProvider.Resolve<IVaultTransaction>();
 
             ApplyItem = serviceProvider.Resolve<IApplyItem>();
 
@@ -155,6 +188,12 @@ namespace Aras.Server.Core
             SystemEventLogger = serviceProvider.Resolve<ISystemEventLogger>();
 
             Workflow = serviceProvider.Resolve<IWorkflow>();
+
+            ChangeTracker = serviceProvider.Resolve<IChangeTracker>();
+
+            ApplySoapAction = serviceProvider.Resolve<IApplySoapAction>();
+
+            IOMConnection = serviceProvider.Resolve<Aras.IOM.IServerConnection>();
 
             ExportImport = serviceProvider.Resolve<IExportImport>();
 
@@ -202,6 +241,10 @@ namespace Aras.Server.Core
 
         public IApplyItem ApplyItem { get; private set; }
 
+        public IApplySoapAction ApplySoapAction { get; private set; }
+
+        public IAuthenticateInternal AuthenticateInternal { get; private set; }
+
 
         public IAddItem AddItem { get; private set; }
 
@@ -223,6 +266,8 @@ namespace Aras.Server.Core
 
         public ITokenProtectedFunctionsPublicAPI TokenProtectedFunctions { get; private set; }
 
+        public ITokenProtectedFunctions TokenProtectedFunctionsModule { get; private set; }
+
 
         public IDelete DeleteItem { get; private set; }
 
@@ -240,6 +285,8 @@ namespace Aras.Server.Core
 
 
         public IWorkflow Workflow { get; private set; }
+
+        public IChangeTracker ChangeTracker { get; private set; }
 
 
         public IGetItemGrid GetItemGrid { get; private set; }
@@ -273,11 +320,15 @@ namespace Aras.Server.Core
 
         public IVaultServer VaultServer { get; private set; }
 
+        public IVaultTransaction VaultTransaction { get; private set; }
+
 
         public IGuidModule Guid { get; private set; }
 
 
         public IInnovatorVariables InnovatorVariables { get; private set; }
+
+        public Aras.IOM.IServerConnection IOMConnection { get; private set; }
 
 
         public IServerEnvironment ServerEnvironment { get; private set; }
@@ -302,6 +353,16 @@ namespace Aras.Server.Core
 
 
         public ICacheLifecycle CacheLifecycle { get; private set; }
+
+        public ICacheClientMethods CacheClientMethods { get; private set; }
+
+        public ICacheDates CacheDates { get; private set; }
+
+        public ICacheIdentity CacheIdentity { get; private set; }
+
+        public Aras.Common.IStorage CacheStorage { get; private set; }
+
+        public ICacheXProperties CacheXProperties { get; private set; }
 
 
         public ICacheRelationshipType CacheRelationshipType { get; private set; }
@@ -339,12 +400,18 @@ namespace Aras.Server.Core
 
         public IFrameworkLicense FrameworkLicense { get; private set; }
 
+        public Aras.Server.Licensing.ILicenseManager LicenseManager { get; private set; }
+
+        public Aras.Common.Cryptography.ISymmetricAlgorithms SymmetricAlgorithms { get; private set; }
+
 
         /// <summary>
         /// Fully qualified to pin this to the Microsoft.Extensions.Logging interface rather than
         /// any other ILogger type visible through the imported namespaces.
         /// </summary>
         public Microsoft.Extensions.Logging.ILogger ArasLogger { get; private set; }
+
+        public ICoreLogger Logger { get; private set; }
 
 
         public ILoggerFactory LoggerFactory { get; private set; }
