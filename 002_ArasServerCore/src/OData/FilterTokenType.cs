@@ -6,6 +6,8 @@ namespace Aras.Server.Core.OData
     internal enum FilterTokenType
     {
         PropertyName,
+        BinaryOperator,
+        Constant,
         Null,
         FunctionName,
         OpenParentheses,

@@ -3,6 +3,15 @@ namespace Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
 internal abstract class BaseRevertedSecuredFunctionSqlBuilder
 {
     /// <summary>
+    /// The where clause that keeps the rows whose idColumnName is in idList, a list of SQL
+    /// literals as the caller made it (e.g. 'a','b').
+    /// </summary>
+    internal static string GetIdListExpression(string idList, string idColumnName)
+    {
+        return $" WHERE {idColumnName} IN ({idList})";
+    }
+
+    /// <summary>
     /// Lists the identities that have get or discover access on ITEM's permission. Creator, Owner
     /// and Manager become the item's actual identities; the creator goes through ALIAS. Team
     /// identities are left out of the first branch and expanded through TEAM_IDENTITY in the

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Aras.Server.Core.AccessControl.Mandatory;
+using Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
 using Aras.Server.Core.EnterpriseSearch;
 using Aras.QueryBuilder;
 
