@@ -25,7 +25,7 @@ namespace Aras.Server.Core
         {
             containerBuilder
                 .RegisterType<AttrDefinitionQueryDepthLimitProvider>()
-                .As<IAttrDefinitionQueryDepthLimitProvider>();
+                .As<Interfaces.IAttrDefinitionQueryDepthLimitProvider>();
             containerBuilder
                 .RegisterType<ItemAttributeDefinitionDrImplementationQueryValidator>()
                 .As<IItemAttributeDefinitionDrImplementationQueryValidator>();

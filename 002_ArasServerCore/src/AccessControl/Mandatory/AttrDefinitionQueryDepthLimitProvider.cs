@@ -1,4 +1,5 @@
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.Interfaces;
 
 namespace Aras.Server.Core.AccessControl.Mandatory
 {
