@@ -16,7 +16,7 @@ namespace Aras.Tests.QueryBuilder;
 /// </summary>
 public class MacConditionSqlTests
 {
-    private static readonly Dictionary<string, InnovatorDataType> Types = new()
+    internal static readonly Dictionary<string, InnovatorDataType> Types = new()
     {
         ["classification"] = InnovatorDataType.String,
         ["name"] = InnovatorDataType.String,
@@ -38,14 +38,14 @@ public class MacConditionSqlTests
         }
     }
 
-    private static readonly ICacheProperties Properties = Fake.Of<ICacheProperties>((m, a) => m.Name switch
+    internal static readonly ICacheProperties Properties = Fake.Of<ICacheProperties>((m, a) => m.Name switch
     {
         "GetPropertiesList" => new PropertiesList(Types.Keys.Select(n => new PropertyInfo(id: n, name: n, dataType: Types[n])).ToList()),
         "GetPropertyInfo" => new PropertyInfo(name: (string)a![1]!, dataType: Types[(string)a[1]!]),
         _ => throw new NotSupportedException(m.Name),
     });
 
-    private static readonly IErrorLookup Errors = Fake.Of<IErrorLookup>((m, a) => (string)a![0]!);
+    internal static readonly IErrorLookup Errors = Fake.Of<IErrorLookup>((m, a) => (string)a![0]!);
 
     private static MacConditionParser Parser() => new(
         new Innovator(Fake.Of<IServerConnection>((m, a) => throw new NotSupportedException(m.Name))),
@@ -58,7 +58,7 @@ public class MacConditionSqlTests
     /// A policy condition as stored in mac_condition: a query definition of CurrentItem with a
     /// reference to CurrentUser, the condition in the filter_xml of CurrentItem.
     /// </summary>
-    private static MacCondition Condition(string condition) => new("1", "2", "policy", string.Empty,
+    internal static MacCondition Condition(string condition) => new("1", "2", "policy", string.Empty,
         "<Item type='qry_QueryDefinition'><Relationships>" +
         "<Item type='qry_QueryItem'><alias>CurrentItem</alias><item_type>D4E6378D54A3427F89BECDC52A0034D5</item_type><ref_id>I</ref_id>" +
         $"<filter_xml>{SecurityElement.Escape(condition)}</filter_xml></Item>" +

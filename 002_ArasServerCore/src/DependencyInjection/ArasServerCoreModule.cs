@@ -427,6 +427,9 @@ namespace Aras.Server.Core.DependencyInjection
                 .As<Abstractions.Internal.IInnovatorVariables>()
                 .InstancePerLifetimeScope()
                 .OnActivated(args => args.Instance.Initialize());
+            builder.RegisterType<QueryBuilder.QueryBuilderService>()
+                .As<QueryBuilder.IQueryBuilder>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<XProperties>()
                 .As<IXProperties>()
                 .InstancePerLifetimeScope()

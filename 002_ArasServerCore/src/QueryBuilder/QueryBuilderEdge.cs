@@ -1,4 +1,4 @@
-using Aras.Server.DirectedGraph;
+using Aras.Server.Core.DirectedGraph;
 
 namespace Aras.Server.Core.QueryBuilder
 {

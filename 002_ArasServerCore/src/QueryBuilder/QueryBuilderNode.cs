@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Aras.Server.DirectedGraph;
+using Aras.Server.Core.DirectedGraph;
 
 namespace Aras.Server.Core.QueryBuilder
 {
