@@ -45,6 +45,48 @@ namespace Aras.Server.Core
 			return string.Format(CultureInfo.InvariantCulture, "xContainerItem_{0}_{1}", itemtypeId, itemId);
 		}
 
+		/// <summary>
+		/// The parentheses after an xProperty name in a select name the parts of it to read, e.g.
+		/// xp-size($value,@explicit,@defined_as,@permission_id); without them only the value is
+		/// read. The parts become the select flags of the entry, which then has no sub-select left.
+		/// </summary>
+		/// <exception cref="ArgumentException">A part is none of these.</exception>
+		public void ProcessPropsToSelect(IList<SubSelect> props2Select, ItemTypeInfo itemType)
+		{
+			for (int i = 0; i < props2Select.Count; i++)
+			{
+				SubSelect subSelect = props2Select[i];
+				if (!subSelect.Name.StartsWith("xp-", StringComparison.Ordinal) || string.IsNullOrEmpty(subSelect.Subselect))
+				{
+					continue;
+				}
+
+				XPropertySelectFlags flags = 0;
+				foreach (string part in subSelect.Subselect.Split(','))
+				{
+					switch (part)
+					{
+						case "$value":
+							flags |= XPropertySelectFlags.Value;
+							break;
+						case "@explicit":
+							flags |= XPropertySelectFlags.Explicit;
+							break;
+						case "@defined_as":
+							flags |= XPropertySelectFlags.DefinedAs;
+							break;
+						case "@permission_id":
+							flags |= XPropertySelectFlags.PermissionId;
+							break;
+						default:
+							throw new ArgumentException(_errorLookup.Lookup("xPxC_InvalidAttributeValue", "select", subSelect.Subselect));
+					}
+				}
+
+				props2Select[i] = new SubSelect(subSelect.Name) { Functions = subSelect.Functions, XPropertySelectFlags = flags };
+			}
+		}
+
 		#endregion
 		#endregion
 
