@@ -24,7 +24,8 @@ public class FilterExpressionParserTests
         Assert.Equal(BinaryOperationType.or, or.OperationType);
         Assert.Equal(BinaryOperationType.gt, ((BinaryOperationNode)or.Left).OperationType);
         var startsWith = (FunctionCallNode)((UnaryOperationNode)or.Right).Expression;
-        Assert.Equal(("startswith", new[] { "owned_by_id/name", "a b" }), (startsWith.Name, startsWith.Arguments.ToArray()));
+        Assert.Equal("startswith", startsWith.Name);
+        Assert.Equal(["owned_by_id/name", "a b"], startsWith.Arguments);
     }
 
     [Fact]
