@@ -25,7 +25,7 @@ namespace Aras.Server.Core
         {
             containerBuilder
                 .RegisterType<AttrDefinitionQueryDepthLimitProvider>()
-                .As<Interfaces.IAttrDefinitionQueryDepthLimitProvider>();
+                .As<IAttrDefinitionQueryDepthLimitProvider>();
             containerBuilder
                 .RegisterType<ItemAttributeDefinitionDrImplementationQueryValidator>()
                 .As<IItemAttributeDefinitionDrImplementationQueryValidator>();

@@ -13,10 +13,10 @@ namespace Aras.Server.Core.AccessControl.Mandatory.Validation
 	/// </summary>
 	internal class ItemAttributeDefinitionDrImplementationQueryValidator : IItemAttributeDefinitionDrImplementationQueryValidator
 	{
-		private readonly Interfaces.IAttrDefinitionQueryDepthLimitProvider _queryDepthLimitProvider;
+		private readonly IAttrDefinitionQueryDepthLimitProvider _queryDepthLimitProvider;
 		private readonly IErrorLookup _errorLookup;
 
-		public ItemAttributeDefinitionDrImplementationQueryValidator(Interfaces.IAttrDefinitionQueryDepthLimitProvider queryDepthLimitProvider, IErrorLookup errorLookup)
+		public ItemAttributeDefinitionDrImplementationQueryValidator(IAttrDefinitionQueryDepthLimitProvider queryDepthLimitProvider, IErrorLookup errorLookup)
 		{
 			_queryDepthLimitProvider = queryDepthLimitProvider;
 			_errorLookup = errorLookup;
