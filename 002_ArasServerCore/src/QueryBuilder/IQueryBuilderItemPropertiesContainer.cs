@@ -1,5 +1,4 @@
 using Aras.IOM;
-using Aras.Server.Core.Resources;
 
 namespace Aras.Server.Core.QueryBuilder
 {
