@@ -76,7 +76,7 @@ internal class ActiveUserInfo : ICacheable
 
         InnovatorDBCommandParameterCollection @params = new()
         {
-            { "@id", InnovatorDataType.String, arasSessionId }
+            { "@id", InnovatorDataType.string_, arasSessionId }
         };
 
         IInnovatorDataSet ds = connection.ExecuteSelectCommand(sql, @params);
@@ -96,10 +96,10 @@ internal class ActiveUserInfo : ICacheable
     {
         InnovatorDBCommandParameterCollection @params = new()
         {
-            { "@ARAS_SESSION_ID", InnovatorDataType.String, userInfo.ArasSessionId },
-            { "@LOGIN_NAME", InnovatorDataType.Text, userInfo.LoginName },
-            { "@LOGIN_TIME", InnovatorDataType.DateTime, userInfo.LoginTime },
-            { "@LAST_ACTIVITY_TIME", InnovatorDataType.DateTime, userInfo.LastActivityTime }
+            { "@ARAS_SESSION_ID", InnovatorDataType.string_, userInfo.ArasSessionId },
+            { "@LOGIN_NAME", InnovatorDataType.text_, userInfo.LoginName },
+            { "@LOGIN_TIME", InnovatorDataType.date_, userInfo.LoginTime },
+            { "@LAST_ACTIVITY_TIME", InnovatorDataType.date_, userInfo.LastActivityTime }
         };
 
         string sql = @"
@@ -126,7 +126,7 @@ internal class ActiveUserInfo : ICacheable
     {
         InnovatorDBCommandParameterCollection @params = new()
         {
-            { "@id", InnovatorDataType.String, arasSessionId }
+            { "@id", InnovatorDataType.string_, arasSessionId }
         };
 
         string sql = @"
@@ -145,7 +145,7 @@ WHERE [ARAS_SESSION_ID]=@id ";
     {
         InnovatorDBCommandParameterCollection @params = new()
         {
-            { "@time", InnovatorDataType.DateTime, DateTime.UtcNow.Add(-(LastActivityUpdateInterval + timeout)) }
+            { "@time", InnovatorDataType.date_, DateTime.UtcNow.Add(-(LastActivityUpdateInterval + timeout)) }
         };
 
         string sql = @"
@@ -218,8 +218,8 @@ WHERE [LAST_ACTIVITY_TIME] < @time ";
     {
         InnovatorDBCommandParameterCollection @params = new()
         {
-            { "@id", InnovatorDataType.String, userInfo.ArasSessionId },
-            { "@newtime", InnovatorDataType.DateTime, newLastActivityTime }
+            { "@id", InnovatorDataType.string_, userInfo.ArasSessionId },
+            { "@newtime", InnovatorDataType.date_, newLastActivityTime }
         };
 
         string sql = @"
@@ -258,7 +258,7 @@ FROM [application].[ACTIVEUSER] ";
 
         InnovatorDBCommandParameterCollection @params = new()
         {
-            { "@Ids", InnovatorDataType.Text, string.Join(",", activeUserInfos.Select(x => x.ArasSessionId)) }
+            { "@Ids", InnovatorDataType.text_, string.Join(",", activeUserInfos.Select(x => x.ArasSessionId)) }
         };
 
         IInnovatorDataSet ids = connection.ExecuteSelectCommand(sql, @params);

@@ -260,7 +260,7 @@ namespace Aras.Server.Core
                 var usedasRelTypes = _cacheRelationshipType.GetUsedasRelTypesList(itemType.Id);
                 if (usedasRelTypes != null && usedasRelTypes.Count > 0)
                 {
-                    paramCol.Add("@id", InnovatorDataType.IOM_DT_ITEM, itemId);
+                    paramCol.Add("@id", InnovatorDataType.item_, itemId);
                     // One SELECT per parent table, joined with UNION ALL, so a single query tells
                     // whether the id exists in any of them; with three parent types this runs
                     // three SELECTs in one command.
@@ -550,7 +550,7 @@ namespace Aras.Server.Core
                         " p INNER JOIN " + _db.InnDatabase.GetTableName("ITEMTYPE") +
                         " it ON p.source_id = it.id WHERE p.[id] = @id";
                     paramCol.Clear();
-                    paramCol.Add("@id", InnovatorDataType.IOM_DT_ITEM, itemId);
+                    paramCol.Add("@id", InnovatorDataType.item_, itemId);
                     var propDS = _db.InnDatabase.ExecuteSelectCommand(SQLstr, paramCol);
 
                     string implType = propDS["implementation_type"];
@@ -808,9 +808,9 @@ namespace Aras.Server.Core
             {
                 switch (propInfo.DataType)
                 {
-                    case InnovatorDataType.IOM_DT_SEQUENCE:   return "Server Assigned";
+                    case InnovatorDataType.sequence_:   return "Server Assigned";
 
-                    case InnovatorDataType.IOM_DT_LIST:       return string.Empty;
+                    case InnovatorDataType.list_:       return string.Empty;
                 }
             }
 
@@ -844,7 +844,7 @@ namespace Aras.Server.Core
             // before parameters are built, since the ML property itself has no column parameter.
             foreach (PropertyInfo info in propertiesList)
             {
-                if (info.DataType == InnovatorDataType.IOM_DT_MULTILINGUAL_STRING)
+                if (info.DataType == InnovatorDataType.ml_string_)
                 {
                     _sessionI18NProvider.GetSessionI18nContext().MoveMLPropNdToRequiredTranslationPropNd(item, info.Name, propertiesList);
                 }
@@ -896,9 +896,9 @@ namespace Aras.Server.Core
             // Federated, internal-string, multilingual and foreign properties are never written to
             // the row.
             if (!propDescr.IsFederated
-                && (propType != InnovatorDataType.IOM_DT_INTERNAL_STRING
-                 && propType != InnovatorDataType.IOM_DT_MULTILINGUAL_STRING
-                 && propType != InnovatorDataType.IOM_DT_FOREIGN))
+                && (propType != InnovatorDataType.string_
+                 && propType != InnovatorDataType.ml_string_
+                 && propType != InnovatorDataType.foreign_))
             {
                 // An explicitly null property node skips the default lookup and gives null, which
                 // the override step may still replace.
@@ -1033,7 +1033,7 @@ namespace Aras.Server.Core
                 SQLstr = "SELECT instance_data FROM " + _db.InnDatabase.GetTableName("ITEMTYPE") +
                 " WHERE id=@id";
                 SQLparams.Clear();
-                SQLparams.Add("@id", InnovatorDataType.IOM_DT_ITEM, relIdValue.InnerText);
+                SQLparams.Add("@id", InnovatorDataType.item_, relIdValue.InnerText);
             }
             else
             {
@@ -1048,7 +1048,7 @@ namespace Aras.Server.Core
                 SQLstr = "SELECT instance_data FROM " + _db.InnDatabase.GetTableName("ITEMTYPE") +
                 " WHERE name=@name";
                 SQLparams.Clear();
-                SQLparams.Add("@name", InnovatorDataType.IOM_DT_STRING, relIdItemNameNode.InnerText);
+                SQLparams.Add("@name", InnovatorDataType.string_, relIdItemNameNode.InnerText);
             }
 
             string table1 = _db.InnDatabase.ExecuteSelectCommand(SQLstr, SQLparams).GetValue<string>("instance_data");
@@ -1136,12 +1136,12 @@ namespace Aras.Server.Core
             PropertyTranslationsList Translations = null;
             // Translations are loaded for ML properties, and also when no default is given, so a
             // translation's default may fill in for a missing one.
-            if (DataType == InnovatorDataType.IOM_DT_MULTILINGUAL_STRING || string.IsNullOrEmpty(defValue))
+            if (DataType == InnovatorDataType.ml_string_ || string.IsNullOrEmpty(defValue))
                 Translations = _i18NHelper.GetTranslationsList4Property(propertyName, itemTypeId);
 
             try
             {
-                if (DataType == InnovatorDataType.IOM_DT_MULTILINGUAL_STRING)
+                if (DataType == InnovatorDataType.ml_string_)
                 {
                     var args = from x in Translations select x;
 
@@ -1149,7 +1149,7 @@ namespace Aras.Server.Core
                     // default, all sharing stored length and nullability.
                     foreach (PropertyTranslationsList.TranslationInfo trans in args)
                     {
-                        var col = new InnovatorDBColumn(trans.Name, InnovatorDataType.IOM_DT_STRING);
+                        var col = new InnovatorDBColumn(trans.Name, InnovatorDataType.string_);
                         col.DefaultValue = trans.DefaultValue;
                         col.Collation = trans.LangCollation;
                         if (!string.IsNullOrEmpty(storedLengthNd))
@@ -1161,9 +1161,9 @@ namespace Aras.Server.Core
                 else
                 {
                     var innDatabase = _db.InnDatabase;
-                    // Float columns also get a user-defined SQL type named after the property id,
+                    // Decimal columns also get a user-defined SQL type named after the property id,
                     // carrying precision, scale and nullability.
-                    if (DataType == InnovatorDataType.IOM_DT_FLOAT)
+                    if (DataType == InnovatorDataType.decimal_)
                     {
                         string SQLDataTypeClause = innDatabase.GetSQLType(DataType, null, Conversions.ToInteger(precNd), Conversions.ToInteger(scaleNd));
                         string NullableClause = nullable ? " NULL" : " NOT NULL";
@@ -1190,7 +1190,7 @@ namespace Aras.Server.Core
                     }
                     column.DefaultValue = defValue;
                     innDatabase.AddColumn(tableName, column);
-                    if (DataType == InnovatorDataType.IOM_DT_STRING_SECURED)
+                    if (DataType == InnovatorDataType.md5_)
                     {
                         innDatabase.AddSecuredStringColumnProtection(tableName, propertyName, _tokenProtectedFunctions.FunctionProtectionToken);
                     }
@@ -1479,13 +1479,13 @@ AND [CONFIG_ID] = (SELECT [CONFIG_ID]
                                                  FROM   {0}
                                                  WHERE  [ID] = @related_id)) 
 ", relatedInstanceData);
-                    SQLparams.Add("@is_current", InnovatorDataType.IOM_DT_BOOLEAN, "1");
+                    SQLparams.Add("@is_current", InnovatorDataType.boolean_, "1");
                 }
                 else
                 {
                     relatedIdToLastGenStatement = "[RELATED_ID] = @related_id";
                 }
-                SQLparams.Add("@related_id", InnovatorDataType.IOM_DT_ITEM, relatedItemId);
+                SQLparams.Add("@related_id", InnovatorDataType.item_, relatedItemId);
 
                 
                 string SQLstr = string.Format($@"
@@ -1493,7 +1493,7 @@ UPDATE {_db.InnDatabase.GetTableName(relationshipType)}
 SET{relatedIdToLastGenStatement}
 WHERE [ID] = @id");
 
-                SQLparams.Add("@id", InnovatorDataType.IOM_DT_ITEM, itemId);
+                SQLparams.Add("@id", InnovatorDataType.item_, itemId);
                 var exceptionNormalizer = new ExceptionNormalizer(_errorLookup, _serverEnvironment.ServerConfig, _permissions.CurrentSecurityPermissions, 
                     itemId, relatedItemType, rel, _cacheProperties, _getItem, _db.InnDatabase, _xProperties);
                 _db.InnDatabase.ExecuteSQL(SQLstr, SQLparams, exceptionNormalizer);
@@ -1539,7 +1539,7 @@ WHERE {criteria.SqlClause}");
 
             var SQLparams = new InnovatorDBCommandParameterCollection(criteria)
             {
-                {"@srcId", InnovatorDataType.IOM_DT_ITEM, sourceId}
+                {"@srcId", InnovatorDataType.item_, sourceId}
             };
             _db.InnDatabase.ExecuteSQL(SQLstr, SQLparams);
 
@@ -1618,72 +1618,72 @@ WHERE {criteria.SqlClause}");
             object convertedPropertyValue = null;
 
             // Booleans become "0" for empty or "0", and "1" for anything else.
-            if (propType == InnovatorDataType.IOM_DT_BOOLEAN)
+            if (propType == InnovatorDataType.boolean_)
             {
                 convertedPropertyValue = ConvertPropertyValueToBoolean(propValue);
             }
-            if (propType == InnovatorDataType.IOM_DT_DATE)
+            if (propType == InnovatorDataType.date_)
             {
                 // Empty date, numeric, item and big-integer values become DBNull instead of
                 // failing conversion.
                 insertDBNull = string.IsNullOrEmpty(propValue);
                 convertedPropertyValue = insertDBNull ? null : ConvertPropertyValueToDate(propValue, itemType, item, itemId, propName);
             }
-            if (propType == InnovatorDataType.IOM_DT_FLOAT)
+            if (propType == InnovatorDataType.decimal_)
             {
                 insertDBNull = string.IsNullOrEmpty(propValue);
                 convertedPropertyValue = insertDBNull ? null : ConvertPropertyValueToDecimal(propValue, itemType, item, itemId, propName);
             }
-            if (propType == InnovatorDataType.IOM_DT_DOUBLE)
+            if (propType == InnovatorDataType.float_)
             {
                 insertDBNull = string.IsNullOrEmpty(propValue);
                 convertedPropertyValue = insertDBNull ? null : ConvertPropertyValueToDouble(propValue, itemType, item, itemId, propName);
             }
-            if (propType == InnovatorDataType.IOM_DT_INTEGER)
+            if (propType == InnovatorDataType.integer_)
             {
                 insertDBNull = string.IsNullOrEmpty(propValue);
                 convertedPropertyValue = insertDBNull ? null : ConvertPropertyValueToInteger(propValue, itemType, item, itemId, propName);
             }
-            if (propType == InnovatorDataType.IOM_DT_ITEM)
+            if (propType == InnovatorDataType.item_)
             {
                 insertDBNull = string.IsNullOrEmpty(propValue);
                 convertedPropertyValue = insertDBNull ? null : ComputeItemPropertyValue(propValue, doc, propDescr);
                 ClearCacheForPropertyItem(propValue, propName, itemType);
             }
-            if (propType == InnovatorDataType.IOM_DT_LIST)
+            if (propType == InnovatorDataType.list_)
             {
                 convertedPropertyValue = propValue;
                 // An earlier DBNull request stays in force for lists even when a value is present.
                 insertDBNull = insertDBNull || string.IsNullOrEmpty((string)convertedPropertyValue);
             }
-            if (propType == InnovatorDataType.IOM_DT_SEQUENCE)
+            if (propType == InnovatorDataType.sequence_)
             {
                 convertedPropertyValue = ConvertPropertyValueToSequence(itemType, propName, propDescr, doc);
             }
-            if (propType == InnovatorDataType.IOM_DT_UBIG_INT)
+            if (propType == InnovatorDataType.ubigint_)
             {
                 insertDBNull = insertDBNull || string.IsNullOrEmpty(propValue);
                 convertedPropertyValue = insertDBNull ? null : ConvertPropertyValueToBytes(propValue, itemType, item, itemId, propName);
             }
-            if (propType == InnovatorDataType.IOM_DT_STRING)
+            if (propType == InnovatorDataType.string_)
             {
                 convertedPropertyValue = propValue;
             }
 
             switch (propType)
             {
-                case InnovatorDataType.IOM_DT_IMAGE:
-                case InnovatorDataType.IOM_DT_YEAR_MONTH:
-                case InnovatorDataType.IOM_DT_YEAR:
-                case InnovatorDataType.IOM_DT_CLOB:
-                case InnovatorDataType.IOM_DT_RADIO:
+                case InnovatorDataType.image_:
+                case InnovatorDataType.formatted_text_:
+                case InnovatorDataType.color_:
+                case InnovatorDataType.text_:
+                case InnovatorDataType.filter_list_:
                     convertedPropertyValue = propValue;
                     break;
             }
-            if (propType == InnovatorDataType.IOM_DT_GLOBALUID
-                || propType == InnovatorDataType.IOM_DT_KEYEDNAME
-                || propType == InnovatorDataType.IOM_DT_STRING_SECURED
-                || propType == InnovatorDataType.IOM_DT_CONSTANT_VALUE)
+            if (propType == InnovatorDataType.foreign_
+                || propType == InnovatorDataType.color_list_
+                || propType == InnovatorDataType.md5_
+                || propType == InnovatorDataType.ml_string_)
             {
                 if (string.IsNullOrEmpty(propValue))
                 {
@@ -1695,7 +1695,7 @@ WHERE {criteria.SqlClause}");
                     convertedPropertyValue = propValue;
                 }
             }
-            if (propType == InnovatorDataType.IOM_DT_MULTI_VALUE_LIST)
+            if (propType == InnovatorDataType.mv_list_)
             {
                 convertedPropertyValue = propValue;
                 bool hasMultiValues = item.SelectNodes(xpath + "/Item").Count > 0;
@@ -1934,12 +1934,12 @@ WHERE {criteria.SqlClause}");
             {
                 result.Value = "1";
             }
-            else if (string.Equals("new_version", propName, StringComparison.Ordinal) && propType == InnovatorDataType.IOM_DT_BOOLEAN)
+            else if (string.Equals("new_version", propName, StringComparison.Ordinal) && propType == InnovatorDataType.boolean_)
             {
                 VersioningDiscipline discipline = _versioningDisciplineFactory.Create(itemType.IsVersionable, itemType.VersioningDisciplineType);
                 result.Value = discipline.GetNewVersionValueForNewItem(item, _getItem).ToString();
             }
-            else if (propType == InnovatorDataType.IOM_DT_STRING && ItemPropertyIsLabel(propName, propDescr))
+            else if (propType == InnovatorDataType.string_ && ItemPropertyIsLabel(propName, propDescr))
             {
                 if (string.IsNullOrEmpty(propValue))
                     result.Value = null;
@@ -1950,7 +1950,7 @@ WHERE {criteria.SqlClause}");
                     result.Value = propDescr.DefaultValue;
             }
             else if (string.Equals(propName, "behavior", StringComparison.Ordinal)
-                && itemType.IsRelationship && propType == InnovatorDataType.IOM_DT_LIST)
+                && itemType.IsRelationship && propType == InnovatorDataType.list_)
             {
                 // A relationship with no behavior in the request and none on its type is rejected.
                 if (string.IsNullOrEmpty(propValue) && string.IsNullOrEmpty(_cacheRelationshipType.GetRelTypeInfo(CriteriaForRelationshipType.Name, itemType.Name).Behavior))
@@ -1982,7 +1982,7 @@ WHERE {criteria.SqlClause}");
                                 "WHERE  id = @id ";
                 InnovatorDBCommandParameterCollection SQLParams = new InnovatorDBCommandParameterCollection
                 {
-                    { "@id", InnovatorDataType.IOM_DT_ITEM, rel.GetAttribute("id") }
+                    { "@id", InnovatorDataType.item_, rel.GetAttribute("id") }
                 };
                 var literature = _db.InnDatabase.ExecuteSelectCommand(SQLstr, SQLParams);
                 if (!literature.Eof)
@@ -2019,8 +2019,8 @@ WHERE {criteria.SqlClause}");
                             "  AND NULLIF(item_behavior,@str_empty) IS NOT NULL";
                     InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
                     {
-                        { "@str_empty", InnovatorDataType.IOM_DT_STRING, string.Empty },
-                        { "@id", InnovatorDataType.IOM_DT_ITEM, sourceId }
+                        { "@str_empty", InnovatorDataType.string_, string.Empty },
+                        { "@id", InnovatorDataType.item_, sourceId }
                     };
                     var cs_ds = spDB.ExecuteSelectCommand(SQLstr, parameters);
                     if (!cs_ds.Eof)
@@ -2102,7 +2102,7 @@ WHERE {criteria.SqlClause}");
             {
                 // Unlike FetchSubItems, x-properties that have a default value keep their node as
                 // given.
-                if (info.DataType == InnovatorDataType.IOM_DT_ITEM && BaseXml.GetNodeIfExists(item, info.Xpath, out bool isNull) != null && !isNull)
+                if (info.DataType == InnovatorDataType.item_ && BaseXml.GetNodeIfExists(item, info.Xpath, out bool isNull) != null && !isNull)
                 {
                     if (string.IsNullOrEmpty(info.DefaultValue))
                     {
@@ -2118,7 +2118,7 @@ WHERE {criteria.SqlClause}");
             PropertiesList propsData = itemType.GetProperties(_cacheProperties);
             foreach (PropertyInfo info in propsData)
             {
-                if (info.DataType == InnovatorDataType.IOM_DT_ITEM && BaseXml.GetNodeIfExists(item, info.Xpath, out bool isNull) != null && !isNull)
+                if (info.DataType == InnovatorDataType.item_ && BaseXml.GetNodeIfExists(item, info.Xpath, out bool isNull) != null && !isNull)
                 {
                     string relId = _getItem.GetRelId(item, info.Name);
                     XmlItem.SetItemProperty(item, info.Name, relId);
@@ -2140,7 +2140,7 @@ WHERE {criteria.SqlClause}");
 
         private void ValidatePropertyValue(object convertedPropertyValue, string propName, PropertyInfo propDescr, ItemTypeInfo itemType, InnovatorDataType propType, XmlElement item)
         {
-            if (propType == InnovatorDataType.IOM_DT_STRING)
+            if (propType == InnovatorDataType.string_)
             {
                 ValidateStringPropertyValue((string)convertedPropertyValue, propName, propDescr, itemType);
             }

@@ -177,7 +177,7 @@ namespace Aras.Server.Core
 
                 // BIGINT values are sent as bytes. Text that cannot be converted is reported with
                 // its name and type.
-                if (dataType == InnovatorDataType._MSSQLTYPE_BIGINT && value != null)
+                if (dataType == InnovatorDataType.ubigint_ && value != null)
                 {
                     try
                     {

@@ -176,7 +176,7 @@ namespace Aras.Server.Core
       // Matches items that are still flagged for versioning and whose top parent is in a released
       // state.
       string str = instanceTableAlias + ".[new_version] = " + parameterNameInCommand1 + " AND (" + topParentTableAlias + ".[current_state] IS NOT NULL AND " + itemCriteria.SqlClause + ")";
-      if (itemsAffectedByFloating == ItemsAffectedByFloating.None)
+      if (itemsAffectedByFloating == ItemsAffectedByFloating.ItemsInCurrentConfiguration)
       {
         string parameterNameInCommand2 = innovatorDatabase.GetUniqueParameterName(instanceTableAlias, "is_current", pars);
         // When floating affects no items beyond the current one, only current rows match.

@@ -79,7 +79,7 @@ WHERE [SOURCE_ID] = @source_id AND " + whereClauseForAliasIdentities.SqlClause)
                 // The parameters from the user lookup are cleared so that only the source id and
                 // the alias criteria are bound to the update.
                 parameters.Clear();
-                parameters.Add("@source_id", InnovatorDataType.IDT_String, userId);
+                parameters.Add("@source_id", InnovatorDataType.string_, userId);
                 parameters.Add(whereClauseForAliasIdentities);
                 db.ExecuteSQL(sqlText, parameters);
 
@@ -97,7 +97,7 @@ WHERE {whereClauseForAliasIdentities.SqlClause}")
                 UnlockAndDeleteItems(membersRs, "Member");
 
                 // Added after the member query ran, so only the access query binds @is_private.
-                parameters.Add("@is_private", InnovatorDataType.IDT_Boolean, "1");
+                parameters.Add("@is_private", InnovatorDataType.boolean_, "1");
 
                 sqlText = new StringBuilder()
                     .AppendLine($@"

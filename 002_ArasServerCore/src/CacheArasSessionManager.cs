@@ -8,8 +8,8 @@ namespace Aras.Server.Core
         ActiveUserList GetActiveUserList();
     }
 
-    [CacheDependency(CacheSegmentType.Configurator, typeof(ActiveUserList), nameof(ActiveUserList.GetItemTypeDependencies))]
-    [CacheDependency(CacheSegmentType.Configurator, typeof(ActiveUserInfo), nameof(ActiveUserInfo.GetItemTypeDependencies))]
+    [CacheDependency(CacheSegmentType.Application, typeof(ActiveUserList), nameof(ActiveUserList.GetItemTypeDependencies))]
+    [CacheDependency(CacheSegmentType.Application, typeof(ActiveUserInfo), nameof(ActiveUserInfo.GetItemTypeDependencies))]
     internal class CacheArasSessionManager : ICacheArasSessionManager
     {
         readonly ICache _cache;

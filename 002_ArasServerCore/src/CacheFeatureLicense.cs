@@ -13,7 +13,7 @@ namespace Aras.Server.Core
     /// <summary>
     /// The whole license list is cached once, and filtering by feature happens on every call.
     /// </summary>
-    [CacheDependency(CacheSegmentType.AllContexts, typeof(FeatureLicenseList), nameof(FeatureLicenseList.GetItemTypeDependencies))]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(FeatureLicenseList), nameof(FeatureLicenseList.GetItemTypeDependencies))]
     class CacheFeatureLicense : ICacheFeatureLicense
     {
         readonly ICache _cache;

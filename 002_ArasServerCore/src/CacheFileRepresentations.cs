@@ -12,7 +12,7 @@ namespace Aras.Server.Core
     /// Caches file representation types per id. The error lookup is passed to the loader for its
     /// messages.
     /// </summary>
-    [CacheDependency(CacheSegmentType.AllContexts, typeof(FileRepresentationTypeInfo), nameof(FileRepresentationTypeInfo.GetItemTypeDependencies))]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(FileRepresentationTypeInfo), nameof(FileRepresentationTypeInfo.GetItemTypeDependencies))]
     class CacheFileRepresentations : ICacheFileRepresentations
     {
         readonly ICache _cache;

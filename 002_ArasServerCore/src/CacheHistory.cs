@@ -8,8 +8,8 @@ namespace Aras.Server.Core
         HistoryActionInfo GetHistoryActionInfo(string id);
     }
 
-    [CacheDependency(CacheSegmentType.AllContexts, typeof(HistoryTemplateInfo), nameof(HistoryTemplateInfo.GetItemTypeDependencies))]
-    [CacheDependency(CacheSegmentType.AllContexts, typeof(HistoryActionInfo), nameof(HistoryActionInfo.GetItemTypeDependencies))]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(HistoryTemplateInfo), nameof(HistoryTemplateInfo.GetItemTypeDependencies))]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(HistoryActionInfo), nameof(HistoryActionInfo.GetItemTypeDependencies))]
     class CacheHistory : ICacheHistory
     {
         readonly ICache _cache;

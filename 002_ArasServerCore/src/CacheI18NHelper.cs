@@ -8,8 +8,8 @@ namespace Aras.Server.Core
         LocalesList GetLocalesList();
     }
 
-    [CacheDependency(CacheSegmentType.AllContexts, typeof(LanguagesList), nameof(LanguagesList.GetItemTypeDependencies))]
-    [CacheDependency(CacheSegmentType.AllContexts, typeof(LocalesList), nameof(LocalesList.GetItemTypeDependencies))]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(LanguagesList), nameof(LanguagesList.GetItemTypeDependencies))]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(LocalesList), nameof(LocalesList.GetItemTypeDependencies))]
     class CacheI18NHelper: ICacheI18NHelper    {
         private readonly ICache _cache;
         private readonly IDatabase _database;

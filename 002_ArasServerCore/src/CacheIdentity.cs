@@ -9,9 +9,9 @@ namespace Aras.Server.Core {
 	}
 
 
-	[CacheDependency(CacheSegmentType.AllContexts, typeof(AliasesInfo), nameof(AliasesInfo.GetItemTypeDependencies))]
-	[CacheDependency(CacheSegmentType.AllContexts, typeof(MembersInfo), nameof(MembersInfo.GetItemTypeDependencies))]
-	[CacheDependency(CacheSegmentType.AllContexts, typeof(IdentitiesInfo), nameof(IdentitiesInfo.GetItemTypeDependencies))]
+	[CacheDependency(CacheSegmentType.Metadata, typeof(AliasesInfo), nameof(AliasesInfo.GetItemTypeDependencies))]
+	[CacheDependency(CacheSegmentType.Metadata, typeof(MembersInfo), nameof(MembersInfo.GetItemTypeDependencies))]
+	[CacheDependency(CacheSegmentType.Metadata, typeof(IdentitiesInfo), nameof(IdentitiesInfo.GetItemTypeDependencies))]
 	class CacheIdentity : ICacheIdentity {
 		readonly ICache _cache;
 		readonly IDatabase _database;

@@ -7,7 +7,7 @@ namespace Aras.Server.Core
 		UserInfo GetUser(string id);
 	}
 
-	[CacheDependency(CacheSegmentType.AllContexts, typeof(UserInfo), nameof(UserInfo.GetItemTypeDependencies))]
+	[CacheDependency(CacheSegmentType.Metadata, typeof(UserInfo), nameof(UserInfo.GetItemTypeDependencies))]
 	class CacheInnovatorUser: ICacheInnovatorUser
 	{
 		readonly ICache _cache;

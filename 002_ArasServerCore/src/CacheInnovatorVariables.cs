@@ -7,7 +7,7 @@ namespace Aras.Server.Core
 		VarInfo GetVarInfo(string name, string id);
 	}
 
-	[CacheDependency(CacheSegmentType.AllContexts, typeof(VarInfo), nameof(VarInfo.GetItemTypeDependencies))]
+	[CacheDependency(CacheSegmentType.Metadata, typeof(VarInfo), nameof(VarInfo.GetItemTypeDependencies))]
 	class CacheInnovatorVariables : ICacheInnovatorVariables
 	{
 		readonly ICache _cache;

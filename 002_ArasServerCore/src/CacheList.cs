@@ -7,7 +7,7 @@ namespace Aras.Server.Core
 		ListInfo GetList(string id, CriteriaType accessType);
 	}
 
-	[CacheDependency(CacheSegmentType.AllContexts, typeof(ListInfo), nameof(ListInfo.GetItemTypeDependencies))]
+	[CacheDependency(CacheSegmentType.Metadata, typeof(ListInfo), nameof(ListInfo.GetItemTypeDependencies))]
 	class CacheList : ICacheList
 	{
 		readonly ICache _cache;

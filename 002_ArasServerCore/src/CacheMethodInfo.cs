@@ -59,7 +59,7 @@ namespace Aras.Server.Core
             var sql = @"SELECT id, name, method_type, method_code, modified_on, created_on, execution_allowed_to, major_rev, generation FROM [Method]" + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + @"WHERE id = @id ";
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.idTYPE, methodId }
+                { "@id", InnovatorDataType.item_, methodId }
             };
             var rs = connection.ExecuteSelectCommand(sql, parameters);
             CacheMethodInfo result = null;

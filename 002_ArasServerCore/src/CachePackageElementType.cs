@@ -9,7 +9,7 @@ namespace Aras.Server.Core
 		void Clear();
 	}
 
-	[CacheDependency(CacheSegmentType.AllContexts, typeof(PackageElementTypeInfo), nameof(PackageElementTypeInfo.GetItemTypeDependencies))]
+	[CacheDependency(CacheSegmentType.Metadata, typeof(PackageElementTypeInfo), nameof(PackageElementTypeInfo.GetItemTypeDependencies))]
 	class CachePackageElementType: ICachePackageElementType
 	{
         readonly ICache _cache;

@@ -6,11 +6,11 @@ namespace Aras.Server.Core;
 /// Each attribute ties one cached type to the metadata segment, so every type this class stores
 /// must be listed here to be cleared with that segment.
 /// </summary>
-[CacheDependency(CacheSegmentType.MetaData, typeof(PermissionsList), "GetItemTypeDependencies"),
- CacheDependency(CacheSegmentType.MetaData, typeof(EnvironmentAttributeList), "GetItemTypeDependencies"),
- CacheDependency(CacheSegmentType.MetaData, typeof(MacControlledItemTypeIds), "GetItemTypeDependencies"),
- CacheDependency(CacheSegmentType.MetaData, typeof(ItemAttributeList), "GetItemTypeDependencies"),
- CacheDependency(CacheSegmentType.MetaData, typeof(PermissionInfo), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(PermissionsList), "GetItemTypeDependencies"),
+ CacheDependency(CacheSegmentType.Metadata, typeof(EnvironmentAttributeList), "GetItemTypeDependencies"),
+ CacheDependency(CacheSegmentType.Metadata, typeof(MacControlledItemTypeIds), "GetItemTypeDependencies"),
+ CacheDependency(CacheSegmentType.Metadata, typeof(ItemAttributeList), "GetItemTypeDependencies"),
+ CacheDependency(CacheSegmentType.Metadata, typeof(PermissionInfo), "GetItemTypeDependencies")]
 internal class CachePermissions : ICachePermissions
 {
   private readonly ICache _cache;

@@ -1,6 +1,6 @@
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(SsvcPreferenceInfo), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(SsvcPreferenceInfo), "GetItemTypeDependencies")]
 internal class CachePreference : ICachePreference
 {
   private readonly ICache _cache;

@@ -1,6 +1,6 @@
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(PropertiesList), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(PropertiesList), "GetItemTypeDependencies")]
 internal class CacheProperties : ICacheProperties
 {
   private readonly ICache _cache;

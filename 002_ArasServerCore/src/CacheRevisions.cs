@@ -1,6 +1,6 @@
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(RevisionInfo), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(RevisionInfo), "GetItemTypeDependencies")]
 internal class CacheRevisions : ICacheRevisions
 {
   private readonly ICache _cache;

@@ -1,6 +1,6 @@
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(SequenceInfo), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(SequenceInfo), "GetItemTypeDependencies")]
 internal class CacheSequence : ICacheSequence
 {
   private readonly ICache _cache;

@@ -2,7 +2,7 @@ using Aras.Server.Core.MetaDataInfo;
 
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(ServerEventsList), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(ServerEventsList), "GetItemTypeDependencies")]
 internal class CacheServerEvents : ICacheServerEvents
 {
   private readonly ICache _cache;

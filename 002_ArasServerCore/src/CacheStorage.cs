@@ -6,7 +6,7 @@ namespace Aras.Server.Core;
 /// <summary>
 /// Stored objects belong to the Storage segment, not MetaData, so they clear with storage.
 /// </summary>
-[CacheDependency(CacheSegmentType.Storage, typeof(ObjectInfo), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(ObjectInfo), "GetItemTypeDependencies")]
 internal class CacheStorage : IStorage
 {
   private readonly ICache _cache;

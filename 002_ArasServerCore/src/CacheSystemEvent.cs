@@ -2,7 +2,7 @@ using Aras.VisualBasic.CompilerServices;
 
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(SystemEventHandlersList), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(SystemEventHandlersList), "GetItemTypeDependencies")]
 internal class CacheSystemEvent : ICacheSystemEvent
 {
   private readonly ICache _cache;

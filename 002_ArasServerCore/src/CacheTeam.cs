@@ -1,6 +1,6 @@
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(TeamIdentitiesList), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(TeamIdentitiesList), "GetItemTypeDependencies")]
 internal class CacheTeam : ICacheTeam
 {
   private readonly ICache _cache;

@@ -2,7 +2,7 @@ using Aras.Server.Core.Abstractions;
 
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(FunctionProtectionTokenInfo), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(FunctionProtectionTokenInfo), "GetItemTypeDependencies")]
 internal class CacheTokenProtectedFunctions : ICacheTokenProtectedFunctions
 {
   private readonly ICache _cache;

@@ -1,6 +1,6 @@
 namespace Aras.Server.Core;
 
-[CacheDependency(CacheSegmentType.MetaData, typeof(WhereUsedAsDataSource), "GetItemTypeDependencies")]
+[CacheDependency(CacheSegmentType.Metadata, typeof(WhereUsedAsDataSource), "GetItemTypeDependencies")]
 internal class CacheWhereUsedAsDataSource : ICacheWhereUsedAsDataSource
 {
   private readonly ICache _cache;

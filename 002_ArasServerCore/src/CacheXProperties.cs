@@ -7,12 +7,12 @@ namespace Aras.Server.Core
     /// Each attribute ties one cached type to the ItemType cache segment through that type's
     /// GetItemTypeDependencies member. A new cached type served here needs its own attribute.
     /// </summary>
-    [CacheDependency(CacheSegmentType.ItemType, typeof(XPropertyDefinitionCache), "GetItemTypeDependencies")]
-    [CacheDependency(CacheSegmentType.ItemType, typeof(XClassificationTreeCache), "GetItemTypeDependencies")]
-    [CacheDependency(CacheSegmentType.ItemType, typeof(XClassCache), "GetItemTypeDependencies")]
-    [CacheDependency(CacheSegmentType.ItemType, typeof(ExplicitAllowedXPropertiesList), "GetItemTypeDependencies")]
-    [CacheDependency(CacheSegmentType.ItemType, typeof(XItemTypeAllowedPropertyList), "GetItemTypeDependencies")]
-    [CacheDependency(CacheSegmentType.ItemType, typeof(XClassificationTreeItemTypeRelationshipsList), "GetItemTypeDependencies")]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(XPropertyDefinitionCache), "GetItemTypeDependencies")]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(XClassificationTreeCache), "GetItemTypeDependencies")]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(XClassCache), "GetItemTypeDependencies")]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(ExplicitAllowedXPropertiesList), "GetItemTypeDependencies")]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(XItemTypeAllowedPropertyList), "GetItemTypeDependencies")]
+    [CacheDependency(CacheSegmentType.Metadata, typeof(XClassificationTreeItemTypeRelationshipsList), "GetItemTypeDependencies")]
     internal class CacheXProperties : ICacheXProperties
     {
         private readonly ICache _cache;

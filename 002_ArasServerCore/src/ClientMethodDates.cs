@@ -69,8 +69,8 @@ where [IS_CURRENT] = @int_one and [METHOD_TYPE] = @str_JavaScript";
         {
             return new InnovatorDBCommandParameterCollection
             {
-                { "@int_one", InnovatorDataType.Int32, 1 },
-                { "@str_JavaScript", InnovatorDataType.String, "JavaScript" }
+                { "@int_one", InnovatorDataType.integer_, 1 },
+                { "@str_JavaScript", InnovatorDataType.string_, "JavaScript" }
             };
         }        
     }

@@ -51,7 +51,7 @@ FROM [METHOD]" + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + @"
 WHERE [id] = @id AND [is_current] = 1 AND [method_type] = 'JavaScript' ";
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.idTYPE, id }
+                { "@id", InnovatorDataType.item_, id }
             };
             var rs = connection.ExecuteSelectCommand(sql, parameters);
             // Built from the first row without checking Eof first.

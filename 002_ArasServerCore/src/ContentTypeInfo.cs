@@ -471,7 +471,7 @@ WHERE [LINKED_ITEM_TYPE]=@id";
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.Guid, id },
+                { "@id", InnovatorDataType.item_, id },
             };
 
             return connection.ExecuteSelectCommand(queryStr, parameters);
@@ -492,7 +492,7 @@ WHERE [SOURCE_ID]=@id ORDER BY [SORT_ORDER]";
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.Guid, id },
+                { "@id", InnovatorDataType.item_, id },
             };
 
             return connection.ExecuteSelectCommand(queryStr, parameters);
@@ -591,7 +591,7 @@ WHERE [SOURCE_ID]=@id";
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.Guid, id },
+                { "@id", InnovatorDataType.item_, id },
             };
 
             return connection.ExecuteSelectCommand(queryStr, parameters);
@@ -614,7 +614,7 @@ WHERE [SOURCE_ID]=@id";
 
                 string key = "@id" + i;
                 query.Append(key);
-                parameters.Add(key, InnovatorDataType.Guid, id);
+                parameters.Add(key, InnovatorDataType.item_, id);
                 i++;
             }
 

@@ -30,7 +30,7 @@ namespace Aras.Server.Core
       // A fresh parameter holding "9" is selected as the permission column, whatever the item or
       // user.
       queryDataInfo.SelectList.Add(uniqueParamName + " AS " + GetAliasForPermissionColumn(columnAlias));
-      queryDataInfo.DbCommandParameters.Add(uniqueParamName, InnovatorDataType.Char, "9");
+      queryDataInfo.DbCommandParameters.Add(uniqueParamName, InnovatorDataType.string_, "9");
     }
   }
 }

@@ -13,31 +13,30 @@ namespace Aras.Server.Core
         /// </summary>
         internal List<InnovatorDataType> ListOfUnsupportedTypes = new List<InnovatorDataType>()
             {
-                InnovatorDataType.IDT_BOOLEAN,
-                InnovatorDataType.IDT_FOREIGN,
-                InnovatorDataType.IDT_ITEM,
-                InnovatorDataType.IDT_NOT_DEFINED,
-                InnovatorDataType.IDT_MD5,
-                InnovatorDataType.IDT_OPTION,
-                InnovatorDataType.IDT_COLOR_LIST
+                InnovatorDataType.boolean_,
+                InnovatorDataType.foreign_,
+                InnovatorDataType.item_,
+                InnovatorDataType.undefined,
+                InnovatorDataType.md5_,
+                InnovatorDataType.mv_list_,
+                InnovatorDataType.color_list_
             };
         /// <summary>
         /// Any two types from this list count as compatible, even when they differ.
         /// </summary>
         internal List<InnovatorDataType> ListOfCharLikeTypes = new List<InnovatorDataType>()
             {
-                InnovatorDataType.IDT_CHAR,
-                InnovatorDataType.IDT_STRING,
-                InnovatorDataType.IDT_ITEM_IS_VERSIONABLE,
-                InnovatorDataType.IDT_TEXT,
-                InnovatorDataType.IDT_MD5_TEXT,
-                InnovatorDataType.IDT_ID,
-                InnovatorDataType.IDT_FILTER_TEXT,
-                InnovatorDataType.IDT_LIST,
-                InnovatorDataType.IDT_LOCALIZABLE_STRING,
-                InnovatorDataType.IDT_LOCALIZABLE_TEXT,
-                InnovatorDataType.IDT_REVISION,
-                InnovatorDataType.IDT_VERSION
+                InnovatorDataType.string_,
+                InnovatorDataType.string_,
+                InnovatorDataType.text_,
+                InnovatorDataType.md5_,
+                InnovatorDataType.item_,
+                InnovatorDataType.filter_list_,
+                InnovatorDataType.list_,
+                InnovatorDataType.ml_string_,
+                InnovatorDataType.ml_string_,
+                InnovatorDataType.sequence_,
+                InnovatorDataType.sequence_
             };
 
         internal string ValidationError { get; private set; }

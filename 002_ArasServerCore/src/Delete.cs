@@ -143,8 +143,8 @@ namespace Aras.Server.Core
             var p = new InnovatorDBCommandParameterCollection
             {
                 criteria,
-                { "@closed", InnovatorDataType.HSTR, "Closed" },
-                { "@cancelled", InnovatorDataType.HSTR, "Cancelled" }
+                { "@closed", InnovatorDataType.string_, "Closed" },
+                { "@cancelled", InnovatorDataType.string_, "Cancelled" }
             };
             var ids = _db.InnDatabase.ExecuteSelectCommand(sql, p);
             if (ids.Eof)
@@ -368,7 +368,7 @@ namespace Aras.Server.Core
             while (!ds.Eof)
             {
                 p.Clear();
-                p.Add("@id", InnovatorDataType.HGUID, ds.GetValue<string>("id"));
+                p.Add("@id", InnovatorDataType.item_, ds.GetValue<string>("id"));
                 sql = "SELECT [ID] \r\n" +
                       $"FROM   {tableName}\r\n" +
                       $"WHERE  [CONFIG_ID] = (SELECT [CONFIG_ID] \r\n" +
@@ -526,7 +526,7 @@ namespace Aras.Server.Core
                           "FROM   " + _db.InnDatabase.GetTableName("ALLOWED_PERMISSION") +
                           "\r\nWHERE  [ID] = @id ";
 
-                    parameters.Add("@id", InnovatorDataType.HGUID, id);
+                    parameters.Add("@id", InnovatorDataType.item_, id);
 
                     ds = db.ExecuteSelectCommand(sql, parameters);
                     string permissionId = ds.GetValue<string>("source_id");
@@ -636,7 +636,7 @@ namespace Aras.Server.Core
                         // select related id to perform check and delete for it
                         parameters.Clear();
 
-                        parameters.Add("@id", InnovatorDataType.HGUID, id);
+                        parameters.Add("@id", InnovatorDataType.item_, id);
 
                         sql = "SELECT [RELATED_ID] \r\n" +
                               "FROM   " + instanceDataTableName +
@@ -653,7 +653,7 @@ namespace Aras.Server.Core
                     if (!string.IsNullOrEmpty(parentItemId))
                     {
                         parameters.Clear();
-                        parameters.Add("@id", InnovatorDataType.HGUID, parentItemId);
+                        parameters.Add("@id", InnovatorDataType.item_, parentItemId);
 
                         List<RelationshipTypeInfo> wayRelTypes = _cacheRelationshipType.GetUsedasRelTypesList(relTypId);
                         if (wayRelTypes != null)
@@ -719,7 +719,7 @@ namespace Aras.Server.Core
                                             + " WHERE [RELATED_ID] = @related_id";
 
                                             parameters.Clear();
-                                            parameters.Add("@related_id", InnovatorDataType.HGUID, parentItemId);
+                                            parameters.Add("@related_id", InnovatorDataType.item_, parentItemId);
 
                                             db.ExecuteSQL(sql, parameters);
                                         }
@@ -817,10 +817,10 @@ namespace Aras.Server.Core
                             $"SELECT @name{i}, \r\n[ID], \r\n" +
                             $"[RELATED_ID] \r\nFROM   {_db.InnDatabase.GetTableName(relTypeInfo.InstanceData)}\r\nWHERE  [SOURCE_ID] = @id\r\n";
 
-                        parameters.Add("@name" + i, InnovatorDataType.HSTR, relTypeInfo.Name);
+                        parameters.Add("@name" + i, InnovatorDataType.string_, relTypeInfo.Name);
                     }
 
-                    parameters.Add("@id", InnovatorDataType.HGUID, id);
+                    parameters.Add("@id", InnovatorDataType.item_, id);
                     ds = db.ExecuteSelectCommand(String.Join("UNION ALL \r\n", recursiveCriterias), parameters);
 
                     var element = BaseXml.CreateNewXMLDocument();
@@ -888,9 +888,9 @@ namespace Aras.Server.Core
                           "\r\nWHERE  [ID] = @id ";
 
                     parameters.Clear();
-                    parameters.Add("@id", InnovatorDataType.HGUID, id);
-                    parameters.Add("@int_one", InnovatorDataType.HINT, 1);
-                    parameters.Add("@str_zero", InnovatorDataType.HSTR, "0");
+                    parameters.Add("@id", InnovatorDataType.item_, id);
+                    parameters.Add("@int_one", InnovatorDataType.integer_, 1);
+                    parameters.Add("@str_zero", InnovatorDataType.string_, "0");
 
                     ds = db.ExecuteSelectCommand(sql, parameters);
                     if (!ds.Eof)
@@ -926,10 +926,10 @@ namespace Aras.Server.Core
 
                                 versionConfigId = configIdReferencedItemType;
 
-                                parametersCommand2.Add("@config_id", InnovatorDataType.HGUID, versionConfigId);
-                                parametersCommand2.Add("@deleted_generation", InnovatorDataType.HINT, deletedGeneration);
-                                parametersCommand2.Add("@is_current", InnovatorDataType.HBOOL, "1");
-                                parametersCommand2.Add("@int_one", InnovatorDataType.HINT, 1);
+                                parametersCommand2.Add("@config_id", InnovatorDataType.item_, versionConfigId);
+                                parametersCommand2.Add("@deleted_generation", InnovatorDataType.integer_, deletedGeneration);
+                                parametersCommand2.Add("@is_current", InnovatorDataType.boolean_, "1");
+                                parametersCommand2.Add("@int_one", InnovatorDataType.integer_, 1);
                             }
                         }
                     }
@@ -943,7 +943,7 @@ namespace Aras.Server.Core
                           "WHERE  [ID] = @id ";
 
                     parameters.Clear();
-                    parameters.Add("@id", InnovatorDataType.HGUID, id);
+                    parameters.Add("@id", InnovatorDataType.item_, id);
 
                     ds = db.ExecuteSelectCommand(sql, parameters);
                     var dataTableName = ds.GetValue<string>("instance_data");
@@ -962,7 +962,7 @@ namespace Aras.Server.Core
                 sql = "DELETE FROM " + instanceDataTableName +
                       "\r\nWHERE  [ID] = @id ";
                 parameters.Clear();
-                parameters.Add("@id", InnovatorDataType.HGUID, id);
+                parameters.Add("@id", InnovatorDataType.item_, id);
 
                 // The row is deleted before the previous generation is promoted; the promotion
                 // query filters by generation lower than the deleted one, so the order of the two
@@ -977,8 +977,8 @@ namespace Aras.Server.Core
                     if (db.ExecuteSQL(sqlCommand2, parametersCommand2) > 0)
                     {
                         var ItemReferencedRequestPars = new InnovatorDBCommandParameterCollection();
-                        ItemReferencedRequestPars.Add("@config_id", InnovatorDataType.HGUID, configIdReferencedItemType);
-                        ItemReferencedRequestPars.Add("@is_current", InnovatorDataType.HBOOL, "1");
+                        ItemReferencedRequestPars.Add("@config_id", InnovatorDataType.item_, configIdReferencedItemType);
+                        ItemReferencedRequestPars.Add("@is_current", InnovatorDataType.boolean_, "1");
 
                         UpdateReferencesToVersionableItems(itemType, "config_id=@config_id AND is_current=@is_current", ItemReferencedRequestPars);
                     }
@@ -1108,13 +1108,13 @@ namespace Aras.Server.Core
                 var dataSourceItemTypeName = dataSourceITI.Name;
                 var p = new InnovatorDBCommandParameterCollection
                 {
-                    { "@id", InnovatorDataType.HGUID, dataSourceItemTypeId },
-                    { "@name", InnovatorDataType.HSTR, "id" }
+                    { "@id", InnovatorDataType.item_, dataSourceItemTypeId },
+                    { "@name", InnovatorDataType.string_, "id" }
                 };
                 ds = _db.InnDatabase.ExecuteSelectCommand(sql, p);
                 sql = string.Empty;
                 p.Clear();
-                p.Add("@id", InnovatorDataType.HGUID, id);
+                p.Add("@id", InnovatorDataType.item_, id);
 
                 while (!ds.Eof)
                 {
@@ -1127,7 +1127,7 @@ namespace Aras.Server.Core
                     {
                         sql = sql + " SELECT COUNT(*) AS [COUNTER]  FROM " + _db.InnDatabase.GetTableName(ds.GetValue<string>("instance_data")) +
                               " WHERE " + quotedPropname + "=@" + propname + "  AND [ID] <> @id UNION ALL ";
-                        p.Add("@" + propname, InnovatorDataType.HGUID, propValue);
+                        p.Add("@" + propname, InnovatorDataType.item_, propValue);
                     }
 
                     ds.MoveNext();
@@ -1195,14 +1195,14 @@ namespace Aras.Server.Core
             var p = new InnovatorDBCommandParameterCollection();
             if (!string.IsNullOrEmpty(parentId))
             {
-                p.Add("@id", InnovatorDataType.HGUID, parentId);
+                p.Add("@id", InnovatorDataType.item_, parentId);
                 sql = "UPDATE " + _db.InnDatabase.GetTableName(parentData) +
                       "\r\nSET    [MODIFIED_ON] = @utcNow \r\n" +
                       "WHERE  [ID] = @id";
             }
             else
             {
-                p.Add("@id", InnovatorDataType.HGUID, id);
+                p.Add("@id", InnovatorDataType.item_, id);
                 sql = "UPDATE " + _db.InnDatabase.GetTableName(parentData) +
                       "\r\nSET    [MODIFIED_ON] = @utcNow \r\n" +
                       "WHERE  [ID] = " +
@@ -1212,7 +1212,7 @@ namespace Aras.Server.Core
             }
 
             // The timestamp is UTC, matching how the rest of the server stores modified_on.
-            p.Add("@utcNow", InnovatorDataType.HDATETIME, DateTime.UtcNow);
+            p.Add("@utcNow", InnovatorDataType.date_, DateTime.UtcNow);
             _db.InnDatabase.ExecuteSQL(sql, p);
         }
 
@@ -1231,7 +1231,7 @@ namespace Aras.Server.Core
             if (itemType.MorphaeSourceIds.Contains("2073428E99384916938E3519AF1C0A44"))
             {
                 IEnumerable<PropertyInfo> xPropInfo = _xProperties.GetAllowedXProperties(itemType.Id, false);
-                pars.Add("@itemtype_id", InnovatorDataType.HGUID, itemType.Id);
+                pars.Add("@itemtype_id", InnovatorDataType.item_, itemType.Id);
 
                 allTypeProps = xPropInfo == null ?
                     itemTypeProps :
@@ -1427,8 +1427,8 @@ namespace Aras.Server.Core
 
                     var relsPars = new InnovatorDBCommandParameterCollection
                     {
-                        { "@source_id", InnovatorDataType.HGUID, srcId },
-                        { "@is_current", InnovatorDataType.HBOOL, "1" }
+                        { "@source_id", InnovatorDataType.item_, srcId },
+                        { "@is_current", InnovatorDataType.boolean_, "1" }
                     };
                     UpdateReferencesToVersionableItems(relItemType, "source_id=@source_id AND is_current=@is_current", relsPars);
                 }

@@ -227,7 +227,7 @@ namespace Aras.Server.Core
             var dbIndexesCache = new Dictionary<string, DbIndex>();
             var tableNameParameter = new InnovatorDBCommandParameterCollection
             {
-                { "@table_name", InnovatorDataType.String, tableName }
+                { "@table_name", InnovatorDataType.string_, tableName }
             };
 
             using (var dataSet = _connection.ExecuteSelectCommand(

@@ -82,7 +82,7 @@ WHERE explicit_perm.id=@perm_id", iInnovatorDatabase.QuoteName("Permission_Expli
             var results = new List<ExplicitAllowedXProperty>();
             var parameters2 = new InnovatorDBCommandParameterCollection
             {
-                {"@id", InnovatorDataType.DbtGuid, sourceId}
+                {"@id", InnovatorDataType.item_, sourceId}
             };
 
             using (var relationships = iInnovatorDatabase.ExecuteSelectCommand(relationshipsSql, parameters2))
@@ -100,7 +100,7 @@ WHERE explicit_perm.id=@perm_id", iInnovatorDatabase.QuoteName("Permission_Expli
                     if (!string.IsNullOrEmpty(permId))
                     {
                         parameters.Clear();
-                        parameters.Add("@perm_id", InnovatorDataType.DbtGuid, permId);
+                        parameters.Add("@perm_id", InnovatorDataType.item_, permId);
                         // The permission reader is disposed before the outer reader advances, so
                         // only one nested command is open at a time.
                         using (var permissions = iInnovatorDatabase.ExecuteSelectCommand(permissionsSql, parameters))

@@ -154,7 +154,7 @@ namespace Aras.Server.Core
 
 						var parameters = new InnovatorDBCommandParameterCollection
 						{
-							{"@new_perm_id", InnovatorDataType.IOM_DT_ITEM, permissionCopyResult.NewId}
+							{"@new_perm_id", InnovatorDataType.item_, permissionCopyResult.NewId}
 						};
 						currentResult.UpdateStatements.Add(new SqlWithParameters(permissionUpdateStatement, parameters));
 					}
@@ -198,7 +198,7 @@ namespace Aras.Server.Core
 				onCopyEvent.NewPermissionId = newPermissionId;
 				onCopyEvent.RecordSet = itemsToProcess;
 				onCopyEvent.DbConnection = _db.InnDatabase;
-				onCopyEvent.CommandParameter = new InnovatorDBCommandParameter("$t_new_perm_id_1", InnovatorDataType.IOM_DT_ITEM, newPermissionId);
+				onCopyEvent.CommandParameter = new InnovatorDBCommandParameter("$t_new_perm_id_1", InnovatorDataType.item_, newPermissionId);
 
 				var insertItem = new InsertItem(newItemId, originalId);
 
@@ -262,7 +262,7 @@ namespace Aras.Server.Core
 					// inside a foreach over the same dictionary is not allowed while it is being
 					// enumerated.
 					var property = insertItem.Properties.ElementAt(i);
-					if (property.Key.DataType == InnovatorDataType.IOM_DT_ITEM)
+					if (property.Key.DataType == InnovatorDataType.item_)
 					{
 						var propValue = property.Value;
 						if (propValue != null && copiedItems.ContainsKey(propValue))
@@ -396,7 +396,7 @@ namespace Aras.Server.Core
 
 			var dataType = property.DataType;
 			var propertyName = property.Name;
-			if (dataType == InnovatorDataType.IOM_DT_ITEM)
+			if (dataType == InnovatorDataType.item_)
 			{
 				var propertyValue = itemsToProcess[propertyName]?.ToString();
 				if (!string.IsNullOrEmpty(propertyValue))
@@ -438,7 +438,7 @@ namespace Aras.Server.Core
 				return propertyValue;
 			}
 
-			if (dataType == InnovatorDataType.IOM_DT_SEQUENCE)
+			if (dataType == InnovatorDataType.sequence_)
 			{
 				var seqName = _cacheProperties
 					.GetPropertyInfo(itemType.Id, propertyName)
@@ -458,7 +458,7 @@ namespace Aras.Server.Core
 				return nextSeqVal;
 			}
 
-			if (dataType is InnovatorDataType.IOM_DT_UBIGINT or InnovatorDataType.IOM_DT_BIGINT)
+			if (dataType is InnovatorDataType.ubigint_ or InnovatorDataType.global_version_)
 			{
 				return ConvertUnsignedBigIntToNumericString(property, itemsToProcess);
 			}
@@ -471,7 +471,7 @@ namespace Aras.Server.Core
 				propVal = XmlItem.GetItemProperty(copyItemOptions.RootItemOriginal, property.Name);
 			}
 
-			if (dataType == InnovatorDataType.IOM_DT_STRING)
+			if (dataType == InnovatorDataType.string_)
 			{
 				if (!string.IsNullOrEmpty(propVal))
 				{
@@ -517,7 +517,7 @@ namespace Aras.Server.Core
 				_db.InnDatabase.QuoteName(itemTypeTableName),
 				_db.InnDatabase.QuoteName(propertyName));
 			var parameters = new InnovatorDBCommandParameterCollection();
-			parameters.Add("@name", InnovatorDataType.IOM_DT_STRING, proposedPropertyValue);
+			parameters.Add("@name", InnovatorDataType.string_, proposedPropertyValue);
 			var exists = _db.InnDatabase.ExecuteSelectCommand(sql, parameters);
 			while (!exists.Eof)
 			{
@@ -555,7 +555,7 @@ namespace Aras.Server.Core
 				{
 					foreach (var tableColumn in insertItems.TableColumns)
 					{
-						if (tableColumn.DataType == InnovatorDataType.IOM_DT_UBIGINT)
+						if (tableColumn.DataType == InnovatorDataType.ubigint_)
 						{
 							// Unsigned big integers are stored as binary, so the column needs the
 							// byte array type to match the server column.
@@ -582,7 +582,7 @@ namespace Aras.Server.Core
 							}
 							else
 							{
-								row[property.Key.Name] = property.Key.DataType == InnovatorDataType.IOM_DT_UBIGINT
+								row[property.Key.Name] = property.Key.DataType == InnovatorDataType.ubigint_
 									? UBigIntConverter.ToBytes(property.Value)
 									: (object)property.Value;
 							}
@@ -623,10 +623,10 @@ namespace Aras.Server.Core
 			var tableName = _db.InnDatabase.GetTableName(itemType);
 			// Item types that have function properties must be read through the token-protected
 			// table function, which takes the protection token as a parameter.
-			if (itemType.GetProperties(_cacheProperties).Any(propertyInfo => propertyInfo.DataType == InnovatorDataType.IOM_DT_FUNCTION))
+			if (itemType.GetProperties(_cacheProperties).Any(propertyInfo => propertyInfo.DataType == InnovatorDataType.md5_))
 			{
 				tableName = "[tokenprotected]." + tableName + "(@functionProtectionToken)";
-				parameters.Add("@functionProtectionToken", InnovatorDataType.IOM_DT_STRING, _tokenProtectedFunctions.FunctionProtectionToken);
+				parameters.Add("@functionProtectionToken", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken);
 			}
 
 			var permissionTableName = _db.InnDatabase.GetTableName("Permission");
@@ -672,7 +672,7 @@ namespace Aras.Server.Core
 			itemCriteria.ColumnName = "source_id";
 			var parameters = new InnovatorDBCommandParameterCollection();
 			parameters.Add(itemCriteria.ParamName, itemCriteria.ParamType, itemCriteria.ParamValue);
-			parameters.Add("@is_current", InnovatorDataType.IOM_DT_BOOLEAN, "1");
+			parameters.Add("@is_current", InnovatorDataType.boolean_, "1");
 
 			var relatedReltypesList = _cacheRelationshipType.GetRelTypesList(itemType.Id, true);
 			var relCopyResult = new RecursiveCopyResult();
@@ -709,7 +709,7 @@ namespace Aras.Server.Core
 						selects.Add(select);
 						// Each select tags its rows with its own relationship type id through a
 						// numbered parameter, so that rows in the union can be told apart by type.
-						parameters.Add("@relship_id" + i, InnovatorDataType.IOM_DT_ITEM, reltype.RelationshipId);
+						parameters.Add("@relship_id" + i, InnovatorDataType.item_, reltype.RelationshipId);
 					}
 				}
 
@@ -1036,7 +1036,7 @@ namespace Aras.Server.Core
 					// for properties of type Item SetItem
 					var id = property.Name;
 					var type = property.DataType;
-					if (type == InnovatorDataType.IOM_DT_ITEM)
+					if (type == InnovatorDataType.item_)
 					{
 						var propVal = BaseXml.GetNodeElement(relElement, id);
 						if (!string.IsNullOrEmpty(propVal))
@@ -1056,7 +1056,7 @@ namespace Aras.Server.Core
 					{
 						XmlNode propertyNameNode;
 
-						if (id.Equals("label", StringComparison.Ordinal) && type == InnovatorDataType.IOM_DT_ML_STRING)
+						if (id.Equals("label", StringComparison.Ordinal) && type == InnovatorDataType.ml_string_)
 						{
 							propertyNameNode = relElement.SelectSingleNode("i18n:" + id + "[@xml:lang = 'en']", nsManager)
 											   ?? relElement.SelectSingleNode(id);
@@ -1070,7 +1070,7 @@ namespace Aras.Server.Core
 						// name. Nodes holding a nested Item are left as they are.
 						if (propertyNameNode != null && propertyNameNode.ChildNodes.Count <= 1)
 						{
-							if (property.DataType == InnovatorDataType.IOM_DT_STRING || type == InnovatorDataType.IOM_DT_ML_STRING)
+							if (property.DataType == InnovatorDataType.string_ || type == InnovatorDataType.ml_string_)
 							{
 								var isI18N = propertyNameNode.Prefix.Equals("i18n", StringComparison.Ordinal);
 								string propVal;
@@ -1092,7 +1092,7 @@ namespace Aras.Server.Core
 								var nameQuery = "SELECT id FROM " + scTableName + " " + "WHERE " + nameQueryTableColumnName +
 												 "=@name";
 								parameters.Clear();
-								parameters.Add("@name", InnovatorDataType.IOM_DT_STRING, proposedValue + propVal);
+								parameters.Add("@name", InnovatorDataType.string_, proposedValue + propVal);
 								var exists = database.ExecuteSelectCommand(nameQuery, parameters);
 								while (!exists.Eof)
 								{
@@ -1388,7 +1388,7 @@ namespace Aras.Server.Core
 				var properties = itemType.GetProperties(_cacheProperties);
 				// Inserts go through parameterized SQL for item types with function properties,
 				// because the bulk insert fails on those tables.
-				if (properties.Any(propertyInfo => propertyInfo.DataType == InnovatorDataType.IOM_DT_FUNCTION))
+				if (properties.Any(propertyInfo => propertyInfo.DataType == InnovatorDataType.md5_))
 				{
 					//if ItemType has Function properties we have strange SqlException "Protected entity identifiers are not supported in this context." when multi-command insert with specified identifiers is provided
 					InsertItemsGroup(copiedItemTableName, insertItems);

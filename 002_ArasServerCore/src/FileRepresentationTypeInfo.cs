@@ -86,7 +86,7 @@ namespace Aras.Server.Core
             SQL_SELECT = string.Format(CultureInfo.InvariantCulture, SQL_SELECT, connection.GetTableName(tableName));
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@source_id", InnovatorDataType.String, this.Id);
+            parameters.Add("@source_id", InnovatorDataType.string_, this.Id);
 
             string[] result;
 
@@ -171,7 +171,7 @@ namespace Aras.Server.Core
             string sql = string.Format(CultureInfo.InvariantCulture, SQL_SELECT, connection.GetTableName("FR_REPRESENTATIONTYPE"), connection.GetIsolationLevelSqlHintsForCacheQueries());
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@id", InnovatorDataType.String, frRepTypeId);
+            parameters.Add("@id", InnovatorDataType.string_, frRepTypeId);
             using (IInnovatorDataSet rs = connection.ExecuteSelectCommand(sql, parameters))
             {
                 // An unknown id raises ItemNotFoundException instead of caching an empty object.

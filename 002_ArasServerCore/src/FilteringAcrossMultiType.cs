@@ -63,7 +63,7 @@ namespace Aras.Server.Core
 
             // STI types keep several item types in one table, so the row's own ITEMTYPE column is
             // used. Other types bind the item type id as a parameter.
-            if (this.DataSourceItemTypeInfo.ImplementationType == ImplementationType.STI)
+            if (this.DataSourceItemTypeInfo.ImplementationType == ImplementationType.Polymorphic)
             {
                 itemTypeColumnName = string.Format(CultureInfo.InvariantCulture, "{0}.ITEMTYPE", db.InnDatabase.QuoteName(this.DataSourceItemTypeInfo.InstanceData));
             }
@@ -71,7 +71,7 @@ namespace Aras.Server.Core
             else
             {
                 itemTypeColumnName = queryDataInfo.DbCommandParameters.AddUnique(refItemPropertyTableAlias, "itemtype_id",
-                    InnovatorDataType.IDT_ID, this.DataSourceItemTypeInfo.Id);
+                    InnovatorDataType.item_, this.DataSourceItemTypeInfo.Id);
             }
             var securedFunctionParameters = new SecuredFunctionParameters(queryDataInfo.DbParamNmCanGet, queryDataInfo.DbParamNmCurIdentityList,
                 queryDataInfo.DbParamNmCurIdentityListId, queryDataInfo.DbParamNmCurUserId, "NULL", queryDataInfo.DbParamNmEnvironmentAttributes);

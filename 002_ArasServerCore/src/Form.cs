@@ -159,8 +159,8 @@ namespace Aras.Server.Core
                                           "UPDATE {0} SET element_id=@element_id WHERE  element_id=@id",
                                           oDatabase.GetTableName("PACKAGEELEMENT"));
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@element_id", InnovatorDataType.adIndispatch, sForm4dId);
-            parameters.Add("@id", InnovatorDataType.adIndispatch, formId);
+            parameters.Add("@element_id", InnovatorDataType.item_, sForm4dId);
+            parameters.Add("@id", InnovatorDataType.item_, formId);
             oDatabase.ExecuteSQL(strSql, parameters);
         }
 
@@ -285,11 +285,11 @@ namespace Aras.Server.Core
 
 
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@int_one", InnovatorDataType.adInteger, 1);
-            parameters.Add("@int_128", InnovatorDataType.adInteger, 128);
-            parameters.Add("@str_zero", InnovatorDataType.adChar, "0");
-            parameters.Add("@parent_it_id", InnovatorDataType.adIndispatch, strItemTypeId);
-            parameters.Add("@is_hidden", InnovatorDataType.adBoolean, "0");
+            parameters.Add("@int_one", InnovatorDataType.integer_, 1);
+            parameters.Add("@int_128", InnovatorDataType.integer_, 128);
+            parameters.Add("@str_zero", InnovatorDataType.string_, "0");
+            parameters.Add("@parent_it_id", InnovatorDataType.item_, strItemTypeId);
+            parameters.Add("@is_hidden", InnovatorDataType.boolean_, "0");
             IInnovatorDataSet rsItemType = oDatabase.ExecuteSelectCommand(sql, parameters);
 
             //Init Form 4d location
@@ -505,7 +505,7 @@ namespace Aras.Server.Core
                             " WHERE a.id=b.foreign_property AND b.id=@property_id";
 
                 var parameters = new InnovatorDBCommandParameterCollection();
-                parameters.Add("@property_id", InnovatorDataType.adIndispatch, propertyId);
+                parameters.Add("@property_id", InnovatorDataType.item_, propertyId);
                 var rs = oDatabase.ExecuteSelectCommand(sqlString, parameters);
 
                 if (!rs.Eof)

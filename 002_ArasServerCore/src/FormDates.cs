@@ -86,10 +86,10 @@ namespace Aras.Server.Core
         {
             return new InnovatorDBCommandParameterCollection
             {
-                {"@list", InnovatorDataType.String, "list"},
-                {"@color_list", InnovatorDataType.String, "color list"},
-                {"@filter_list", InnovatorDataType.String, "filter list"},
-                {"@mv_list", InnovatorDataType.String, "mv_list"},
+                {"@list", InnovatorDataType.string_, "list"},
+                {"@color_list", InnovatorDataType.string_, "color list"},
+                {"@filter_list", InnovatorDataType.string_, "filter list"},
+                {"@mv_list", InnovatorDataType.string_, "mv_list"},
             };
         }
 

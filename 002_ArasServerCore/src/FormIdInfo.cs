@@ -50,7 +50,7 @@ namespace Aras.Server.Core
             string SQL = string.Format(CultureInfo.InvariantCulture, "SELECT id FROM {0}{1} WHERE name = @name", connection.GetTableName("FORM"), connection.GetIsolationLevelSqlHintsForCacheQueries());
 
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@name", InnovatorDataType.String, name);
+            parameters.Add("@name", InnovatorDataType.string_, name);
 
             var rs = connection.ExecuteSelectCommand(SQL, parameters);
      

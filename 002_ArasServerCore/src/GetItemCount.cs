@@ -67,7 +67,7 @@ FROM (SELECT {0} {1}.ID
                 // The parameter is added to the shared collection, so a unique name is needed to
                 // avoid clashing with names the query already holds.
                 string paramMaxRecordsName = this._innovatorDatabase.GetUniqueParameterName("MaxRecords", "max_records", this._queryDataInfo.DbCommandParameters);
-                this._queryDataInfo.DbCommandParameters.Add(paramMaxRecordsName, InnovatorDataType.Int, maxRecordsCount);
+                this._queryDataInfo.DbCommandParameters.Add(paramMaxRecordsName, InnovatorDataType.integer_, maxRecordsCount);
                 maxRecordsStatement = string.Format(CultureInfo.InvariantCulture, "TOP ({0})", paramMaxRecordsName);
             }
 

@@ -247,7 +247,7 @@ namespace Aras.Server.Core
                 // inlined after its brackets are stripped. An empty relationship_type still goes
                 // to GetTableName.
                 string sourceTableParameterName = innovatorDatabase.GetUniqueParameterName(relationschipType, itemSourceId, dbCommandParameters);
-                dbCommandParameters.Add(sourceTableParameterName, InnovatorDataType.idtGUID, itemSourceId);
+                dbCommandParameters.Add(sourceTableParameterName, InnovatorDataType.item_, itemSourceId);
 
                 if(relationschipType.StartsWith("[", StringComparison.Ordinal) && relationschipType.EndsWith("]", StringComparison.Ordinal))
                 {
@@ -359,7 +359,7 @@ namespace Aras.Server.Core
             if(maxGeneration && itemType.IsVersionable)
             {
                 queryDataInfo.WhereConditions.Add(tableName + ".[is_current] = @is_current");
-                dbCommandParameters.Add("@is_current", InnovatorDataType.idtBoolean, "1");
+                dbCommandParameters.Add("@is_current", InnovatorDataType.boolean_, "1");
             }
             else
             {
@@ -381,19 +381,19 @@ namespace Aras.Server.Core
                     // an id-list parameter.
                     if(idListArr.Length > 1)
                     {
-                        dbCommandParameters.Add(itemIdParameterName, InnovatorDataType.idtIdList, itemIdList);
+                        dbCommandParameters.Add(itemIdParameterName, InnovatorDataType.text_, itemIdList);
                         queryDataInfo.WhereConditions.Add(tableName + ".id IN (" + condition + ") ");
                     }
                     else
                     {
                         string singleId = GuidModuleInternal.GetSingleIdFromIdList(idListArr);
-                        dbCommandParameters.Add(itemIdParameterName, InnovatorDataType.idtGUID, singleId);
+                        dbCommandParameters.Add(itemIdParameterName, InnovatorDataType.item_, singleId);
                         queryDataInfo.WhereConditions.Add(tableName + ".id = " + itemIdParameterName);
                     }
                 }
                 else if(!string.IsNullOrEmpty(itemId))
                 {
-                    dbCommandParameters.Add(itemIdParameterName, InnovatorDataType.idtGUID, itemId);
+                    dbCommandParameters.Add(itemIdParameterName, InnovatorDataType.item_, itemId);
                     queryDataInfo.WhereConditions.Add(tableName + ".id = " + itemIdParameterName);
                 }
             }
@@ -498,13 +498,13 @@ namespace Aras.Server.Core
                     {
                         dateClause = dateField + " <= " + dateParamName + " AND __table__.[is_released]=@is_released AND "
                             + "(__table__.[superseded_date] IS NULL OR __table__.[superseded_date]>" + dateParamName + ")";
-                        dbParams.Add(dateParamName, InnovatorDataType.idtDateTimeEx, queryDateTime);
-                        dbParams.Add("@is_released", InnovatorDataType.idtBoolean, "1");
+                        dbParams.Add(dateParamName, InnovatorDataType.date_, queryDateTime);
+                        dbParams.Add("@is_released", InnovatorDataType.boolean_, "1");
                     }
                     else
                     {
                         dateClause = dateField + " <= " + dateParamName;
-                        dbParams.Add(dateParamName, InnovatorDataType.idtDateTimeEx, queryDateTime);
+                        dbParams.Add(dateParamName, InnovatorDataType.date_, queryDateTime);
                     }
 
                     // __table__ stands for the alias: eff inside the subquery and the real table
@@ -543,7 +543,7 @@ namespace Aras.Server.Core
             for(int i = 0; i < allColumnsInfo.Count; i++)
             {
                 var curProp = allColumnsInfo[i].Prop;
-                if(curProp.DataType != InnovatorDataType.idtForeign)
+                if(curProp.DataType != InnovatorDataType.foreign_)
                     continue;
 
                 bool isFound = false;
@@ -811,7 +811,7 @@ namespace Aras.Server.Core
                     continue;
 
                 var dataType = propInfo.DataType;
-                if(dataType == InnovatorDataType.idtList || dataType == InnovatorDataType.idtMultiList)
+                if(dataType == InnovatorDataType.list_ || dataType == InnovatorDataType.mv_list_)
                 {
                     // set style
                     var propList = _cacheList.GetList(propInfo.DataSource, CriteriaType.Id);
@@ -1134,7 +1134,7 @@ namespace Aras.Server.Core
                     {
                         doInclude = false;
                     }
-                    if(languages2Select.Count > 0 && realPropInfo.DataType == InnovatorDataType.idtMultilingual)
+                    if(languages2Select.Count > 0 && realPropInfo.DataType == InnovatorDataType.ml_string_)
                     {
                         doInclude = false;
                     }
@@ -1146,7 +1146,7 @@ namespace Aras.Server.Core
                     doInclude = true;
                 }
                 //ISSUE: 0099411
-                if(realPropInfo.DataType != InnovatorDataType.idtItem)
+                if(realPropInfo.DataType != InnovatorDataType.item_)
                 {
                     if(doInclude)
                     {
@@ -1266,7 +1266,7 @@ namespace Aras.Server.Core
             foreach(var colInfo in allColumnsInfo)
             {
                 if(!colInfo.IsNotForReturn && colInfo.Flag == SelectedColumnInfo.Flags.Value &&
-                    colInfo.Prop.DataType == InnovatorDataType.idtGUID &&
+                    colInfo.Prop.DataType == InnovatorDataType.item_ &&
                     !string.IsNullOrEmpty(colInfo.Prop.DataSource))
                 {
                     bool expandProperty = doExpand || !string.IsNullOrEmpty(colInfo.SubSelectList) || item.SelectSingleNode(colInfo.Prop.Name + "/Item[@action = 'get']") != null;
@@ -1444,7 +1444,7 @@ namespace Aras.Server.Core
                     "SELECT itemtype FROM " + _db.InnDatabase.GetTableName(itemType) + " WHERE id = @id";
 
                 var cmdParams = new InnovatorDBCommandParameterCollection();
-                cmdParams.Add("@id", InnovatorDataType.idtGUID, itemId);
+                cmdParams.Add("@id", InnovatorDataType.item_, itemId);
 
                 var rs2 = _db.InnDatabase.ExecuteSelectCommand(typeSql, cmdParams);
                 // An unknown id is a fault only at the top level, yet the method still returns
@@ -1871,7 +1871,7 @@ namespace Aras.Server.Core
             for(int i = 0; i < properties.Count; i++)
             {
                 var propInfo = properties[i];
-                if(propInfo.DataType.Equals(InnovatorDataType.idtMultilingual))
+                if(propInfo.DataType.Equals(InnovatorDataType.ml_string_))
                 {
                     //item is criteria set for query
                     _sessionI18NProvider.GetSessionI18nContext().MoveMLPropNdToRequiredTranslationPropNd(item, propInfo.Name, properties);
@@ -2260,7 +2260,7 @@ namespace Aras.Server.Core
             }
 
             var cmdParams = new InnovatorDBCommandParameterCollection();
-            cmdParams.Add("@id", InnovatorDataType.idtGUID, id);
+            cmdParams.Add("@id", InnovatorDataType.item_, id);
 
             string itemTableName = _db.InnDatabase.GetTableName(itemType);
 
@@ -2273,7 +2273,7 @@ namespace Aras.Server.Core
             if(onlyIsCurrent)
             {
                 sql += "       AND ft.[is_current] = @is_current ";
-                cmdParams.Add("@is_current", InnovatorDataType.idtBoolean, "1");
+                cmdParams.Add("@is_current", InnovatorDataType.boolean_, "1");
             }
 
             var rs = _db.InnDatabase.ExecuteSelectCommand(sql, cmdParams);
@@ -2456,8 +2456,8 @@ namespace Aras.Server.Core
                         "WHERE  T1.[ID] = @id ";
 
                 var cmdParms = new InnovatorDBCommandParameterCollection();
-                cmdParms.Add("@id", InnovatorDataType.idtGUID, itemId);
-                cmdParms.Add("@is_current", InnovatorDataType.idtBoolean, "1");
+                cmdParms.Add("@id", InnovatorDataType.item_, itemId);
+                cmdParms.Add("@is_current", InnovatorDataType.boolean_, "1");
 
                 var rs = _db.InnDatabase.ExecuteSelectCommand(sql, cmdParms);
                 if(!rs.Eof)
@@ -2671,7 +2671,7 @@ namespace Aras.Server.Core
             if(propertyInfo is AllowedXProperty xProperty) {
                 return GetItemCondition(xProperty.XPropertyDefinitionInfo, item);
             }
-            else if(dType == InnovatorDataType.idtForeign)
+            else if(dType == InnovatorDataType.foreign_)
             {
                 var result = (XmlElement)item.SelectSingleNode("./Item");
                 PropertyInfo realPropInfo = propertyInfo.GetRealPropertyInfo(_cacheProperties);

@@ -294,7 +294,7 @@ WHERE  {criteria.SqlClause}";
                 PropertyInfo property = allpropertiesInDB[i];
                 // Foreign and federated properties are always left out, since they cannot be
                 // selected as plain columns here.
-                if (property.DataType != InnovatorDataType.idtForeign && !property.IsFederated)
+                if (property.DataType != InnovatorDataType.foreign_ && !property.IsFederated)
                 {
                     // Standard properties are included even when the template disables property
                     // history, so state and revision always reach the history item.
@@ -311,7 +311,7 @@ WHERE  {criteria.SqlClause}";
 
             var criteria = new ItemCriteria(_errorLookup, propSql + ".[ID]", items.Keys.ToArray());
             var cmdParams = new InnovatorDBCommandParameterCollection(criteria);
-            cmdParams.Add("@itemtype", InnovatorDataType.idtItem, itemType.Id);
+            cmdParams.Add("@itemtype", InnovatorDataType.item_, itemType.Id);
 
             IInnovatorDatabase innDatabase = _database.InnDatabase;
 
@@ -340,7 +340,7 @@ WHERE  {criteria.SqlClause}";
                     sqlBuilder.AddSelect(propSql + "." + innDatabase.QuoteName(prop.Name));
                 }
 
-                if (historyTemplate.ShowItemKeyedNames && prop.TrackHistory && (prop.DataType == InnovatorDataType.idtItem) && !string.IsNullOrEmpty(prop.DataSource))
+                if (historyTemplate.ShowItemKeyedNames && prop.TrackHistory && (prop.DataType == InnovatorDataType.item_) && !string.IsNullOrEmpty(prop.DataSource))
                 {
                     ItemTypeInfo targetItemTypeInfo = _cacheItemType.TryGetItemType(CriteriaType.Id, prop.DataSource);
                     if (targetItemTypeInfo != null)
@@ -618,7 +618,7 @@ WHERE  {criteria.SqlClause}";
                     string beforeValue = valbefore;
                     string afterValue = valafter;
 
-                    if (historyTemplate.ShowItemKeyedNames && propInfo.DataType == InnovatorDataType.idtItem && !string.IsNullOrEmpty(propInfo.DataSource))
+                    if (historyTemplate.ShowItemKeyedNames && propInfo.DataType == InnovatorDataType.item_ && !string.IsNullOrEmpty(propInfo.DataSource))
                     {
                         // Falls back to the raw id when no keyed name was read, for example when
                         // the snapshot was never taken from the database.

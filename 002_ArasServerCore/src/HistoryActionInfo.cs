@@ -59,8 +59,8 @@ FROM [HISTORY_ACTION] " + connection.GetIsolationLevelSqlHintsForCacheQueries() 
 WHERE [id] = @id ";
 
             var parameters = new InnovatorDBCommandParameterCollection();
-            // The id is passed with InnovatorDataType.Null rather than String.
-            parameters.Add("@id", InnovatorDataType.Null, id);
+            // The id is passed with InnovatorDataType.undefined rather than String.
+            parameters.Add("@id", InnovatorDataType.undefined, id);
 
             var rs = connection.ExecuteSelectCommand(SQL, parameters);
 

@@ -83,7 +83,7 @@ namespace Aras.Server.Core
             string SQL = @"SELECT [ht].[id]               [t_id],        [ht].[property_history] [t_property_history], " + (isShowItemKeyedNamesPropertyExists ? "[ht].[show_item_keyed_names]" : "'1'") + @" [t_show_item_keyed_names],        [ha].[id]               [a_id],        [ha].[name]             [a_name] FROM [HISTORY_TEMPLATE] AS [ht] " + connection.GetIsolationLevelSqlHintsForCacheQueries() + @"       LEFT JOIN [HISTORY_TEMPLATE_ACTION] AS [hta] " + connection.GetIsolationLevelSqlHintsForCacheQueries() + @"         ON [ht].[id] = [hta].[source_id]        LEFT JOIN [HISTORY_ACTION] AS [ha] " + connection.GetIsolationLevelSqlHintsForCacheQueries() + @"         ON [hta].[related_id] = [ha].[id] WHERE  [ht].[id] = @id ";
 
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@id", InnovatorDataType.Null, id);
+            parameters.Add("@id", InnovatorDataType.undefined, id);
 
             var rs = connection.ExecuteSelectCommand(SQL, parameters);
 

@@ -46,7 +46,7 @@ namespace Aras.Server.Core
         if (cmdParams[boolParam] != null)
           cmdParams[boolParam].Value = "0";
         else
-          cmdParams.Add(boolParam, InnovatorDataType.idtBoolean, "0");
+          cmdParams.Add(boolParam, InnovatorDataType.boolean_, "0");
       }
 
       for (int i = 0; i < intParams.Length; i++)
@@ -54,7 +54,7 @@ namespace Aras.Server.Core
         string intParam = intParams[i];
         
         // @pattern is the only string-typed parameter in this list; the others are integers.
-        InnovatorDataType dataType = string.Equals(intParam, "@pattern", StringComparison.Ordinal) ? InnovatorDataType.idtString : InnovatorDataType.idtInteger;
+        InnovatorDataType dataType = string.Equals(intParam, "@pattern", StringComparison.Ordinal) ? InnovatorDataType.string_ : InnovatorDataType.integer_;
 
         if (cmdParams[intParam] != null)
           cmdParams[intParam].Value = DBNull.Value;
@@ -71,7 +71,7 @@ namespace Aras.Server.Core
           }
           else if(isSortDirectionPropertyExists) // old db schema does not have the property
           {
-            cmdParams.Add("@sort_direction", InnovatorDataType.idtString, DBNull.Value);
+            cmdParams.Add("@sort_direction", InnovatorDataType.string_, DBNull.Value);
           }
         }
       }

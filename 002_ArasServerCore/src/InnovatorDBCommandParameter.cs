@@ -22,7 +22,7 @@ namespace Aras.Server.Core
         internal InnovatorDBCommandParameter(string name, InnovatorDataType dataType, object value)
             : this(name, dataType)
         {
-            if (dataType == InnovatorDataType.DbTypeStructured)
+            if (dataType == InnovatorDataType.structured_)
             {
                 throw new ArgumentOutOfRangeException("dataType");
             }
@@ -37,7 +37,7 @@ namespace Aras.Server.Core
         internal InnovatorDBCommandParameter(string name, InnovatorDataType dataType, string sqlTypeName, object value)
             : this(name, dataType)
         {
-            if (dataType != InnovatorDataType.DbTypeStructured)
+            if (dataType != InnovatorDataType.structured_)
             {
                 throw new ArgumentOutOfRangeException("dataType");
             }

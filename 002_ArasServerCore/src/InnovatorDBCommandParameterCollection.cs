@@ -112,38 +112,38 @@ namespace Aras.Server.Core
                 case InnovatorDBCommandParameterCollection.ConstantParams.Int0:
                     paramName = "@$int0";
                     value = 0;
-                    type = InnovatorDataType.DbTypeInt32;
+                    type = InnovatorDataType.integer_;
                     break;
 
                 case InnovatorDBCommandParameterCollection.ConstantParams.Int1:
                     paramName = "@$int1";
                     value = 1;
-                    type = InnovatorDataType.DbTypeInt32;
+                    type = InnovatorDataType.integer_;
                     break;
 
                 case InnovatorDBCommandParameterCollection.ConstantParams.Int126:
                     paramName = "@$int126";
                     value = 126;
-                    type = InnovatorDataType.DbTypeInt32;
+                    type = InnovatorDataType.integer_;
                     break;
 
                 case InnovatorDBCommandParameterCollection.ConstantParams.IntCanGet:
                     paramName = "@$intCanGet";
                     // Yields 9.
                     value = int.Parse("9", CultureInfo.InvariantCulture);
-                    type = InnovatorDataType.DbTypeInt32;
+                    type = InnovatorDataType.integer_;
                     break;
 
                 case InnovatorDBCommandParameterCollection.ConstantParams.Bool0:
                     paramName = "@$bool0";
                     value = "0";
-                    type = InnovatorDataType.DbTypeString;
+                    type = InnovatorDataType.string_;
                     break;
 
                 case InnovatorDBCommandParameterCollection.ConstantParams.Bool1:
                     paramName = "@$bool1";
                     value = "1";
-                    type = InnovatorDataType.DbTypeString;
+                    type = InnovatorDataType.string_;
                     break;
 
                 default:

@@ -546,7 +546,7 @@ namespace Aras.Server.Core
         {
             string paramMaxRecords = GetUniqueParameterName("PageSize", "page_size", dbParams);
 
-            dbParams.Add(paramMaxRecords, InnovatorDataType.Integer, maxRecords);
+            dbParams.Add(paramMaxRecords, InnovatorDataType.integer_, maxRecords);
             return string.Format(System.Globalization.CultureInfo.InvariantCulture, @"SET ROWCOUNT {0}{1}{2}{1} SET ROWCOUNT 0", paramMaxRecords, "\r\n", sql2Limit);
         }
 

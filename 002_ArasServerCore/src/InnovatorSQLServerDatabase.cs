@@ -349,7 +349,7 @@ RETURN
             string unionsClause = string.Empty;
 
             var cmdParams = new InnovatorDBCommandParameterCollection();
-            cmdParams.Add("@instance_data", InnovatorDataType.String, instanceName);
+            cmdParams.Add("@instance_data", InnovatorDataType.string_, instanceName);
 
             var sql = "SELECT it.INSTANCE_DATA, m.RELATED_ID as ID, it.is_versionable\r\n" +
                       "FROM innovator.MORPHAE m\r\n" +
@@ -385,7 +385,7 @@ RETURN
                 }; //list of 'Date' type properties that have a value for all versionable itemtypes but "null" for non-versionable itemtypes
 
                 cmdParams.Clear();
-                cmdParams.Add("@object_id", InnovatorDataType.String,
+                cmdParams.Add("@object_id", InnovatorDataType.string_,
                     SqlQueryHelper.GetSafeDbObjNameWithSchemaName("innovator", instanceName));
 
                 sql = "SELECT name FROM sys.columns WHERE object_id = OBJECT_ID(@object_id) ORDER BY name";
@@ -533,7 +533,7 @@ RETURN
         private string GetServerProperty(string propertyName)
         {
             var cmdParams = new InnovatorDBCommandParameterCollection();
-            cmdParams.Add("@prop_name", InnovatorDataType.String, propertyName);
+            cmdParams.Add("@prop_name", InnovatorDataType.string_, propertyName);
             var ds = ExecuteSelectCommand($"SELECT Serverproperty(@prop_name) AS {QuoteName(propertyName)}", cmdParams);
             // Returns an empty string when no row comes back, and null when the value itself is
             // NULL.
@@ -641,8 +641,8 @@ RETURN
                     offset = 0;
                 }
 
-                var offsetParamName = query.DbCommandParameters.AddUnique("offset", InnovatorDataType.Int, offset);
-                var fetchParamName = query.DbCommandParameters.AddUnique("fetch", InnovatorDataType.Int, fetch);
+                var offsetParamName = query.DbCommandParameters.AddUnique("offset", InnovatorDataType.integer_, offset);
+                var fetchParamName = query.DbCommandParameters.AddUnique("fetch", InnovatorDataType.integer_, fetch);
 
                 // The offset is cast to BIGINT so that offset + fetch cannot overflow int.
                 // Example: offset 2147483000 plus fetch 1000 still gives a valid bound.
@@ -871,13 +871,13 @@ RETURN
             var sqlParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@accessToken", InnovatorDataType.String, accessToken
+                    "@accessToken", InnovatorDataType.string_, accessToken
                 },
                 {
-                    "@tableName", InnovatorDataType.String, tableName
+                    "@tableName", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@columnName", InnovatorDataType.String, columnName
+                    "@columnName", InnovatorDataType.string_, columnName
                 }
             };
 
@@ -895,13 +895,13 @@ RETURN
             var sqlParams = new InnovatorDBCommandParameterCollection
                 {
                     {
-                        "@accessToken", InnovatorDataType.String, accessToken
+                        "@accessToken", InnovatorDataType.string_, accessToken
                     },
                     {
-                        "@tableName", InnovatorDataType.String, tableName
+                        "@tableName", InnovatorDataType.string_, tableName
                     },
                     {
-                        "@columnName", InnovatorDataType.String, columnName
+                        "@columnName", InnovatorDataType.string_, columnName
                     }
                 };
 
@@ -995,7 +995,7 @@ RETURN
             int? scale)
         {
             // Binary data is emitted as a hex literal rather than a quoted string cast.
-            if (innovatorType == InnovatorDataType.Binary)
+            if (innovatorType == InnovatorDataType.ubigint_)
             {
                 return UBigIntConverter.ToHexString(data);
             }
@@ -1019,45 +1019,41 @@ RETURN
 
             switch (dataType)
             {
-                case InnovatorDataType.Int:
+                case InnovatorDataType.integer_:
                     return "INTEGER";
-                case InnovatorDataType.Float:
+                case InnovatorDataType.float_:
                     return "FLOAT";
-                case InnovatorDataType.Decimal:
+                case InnovatorDataType.decimal_:
                     return $"DECIMAL({Conversions.ToUInteger(prec)},{Conversions.ToUInteger(scale)})";
-                case InnovatorDataType.String:
+                case InnovatorDataType.string_:
                     // A string column with no length defaults to NVARCHAR(128).
                     return storedLength == null
                         ? "NVARCHAR(128)"
                         : $"NVARCHAR({Conversions.ToUInteger(storedLength)})";
-                case InnovatorDataType.Date:
+                case InnovatorDataType.date_:
                     return "DATETIME";
-                case InnovatorDataType.Boolean:
+                case InnovatorDataType.boolean_:
                     return "CHAR(1)";
-                case InnovatorDataType.Text:
-                case InnovatorDataType.MultilingualText:
-                case InnovatorDataType.MultilingualString:
-                case InnovatorDataType.Xml:
+                case InnovatorDataType.ml_string_:
+                case InnovatorDataType.ansi_string_:
                     // A null length converts to 0 here, which gives NVARCHAR(0), a type the server
                     // rejects.
                     return "NVARCHAR(" + Conversions.ToUInteger(storedLength) + ")";
-                case InnovatorDataType.Blob:
-                case InnovatorDataType.CData:
+                case InnovatorDataType.text_:
+                case InnovatorDataType.formatted_text_:
                     return "NVARCHAR(MAX)";
-                case InnovatorDataType.Item:
-                case InnovatorDataType.Md5:
+                case InnovatorDataType.item_:
+                case InnovatorDataType.md5_:
                     return storedLength == null
                         ? "CHAR(32)"
                         : $"CHAR({Convert.ToString(storedLength, CultureInfo.InvariantCulture)})";
-                case InnovatorDataType.Color:
+                case InnovatorDataType.color_:
                     return "CHAR(7)";
-                case InnovatorDataType.Foreign:
+                case InnovatorDataType.foreign_:
                     return "NVARCHAR(128)";
-                case InnovatorDataType.AppTypes:
-                    return "NVARCHAR(256)";
-                case InnovatorDataType.Binary:
+                case InnovatorDataType.ubigint_:
                     return "BINARY(8)";
-                case InnovatorDataType.ForeignRev:
+                case InnovatorDataType.global_version_:
                     return "ROWVERSION";
                 default:
                     return "NVARCHAR(128)";
@@ -1080,7 +1076,7 @@ RETURN
             // inlined as a literal.
             if (dbCmdParams != null)
             {
-                data = dbCmdParams.AddUnique("date", InnovatorDataType.String, unformatedData);
+                data = dbCmdParams.AddUnique("date", InnovatorDataType.string_, unformatedData);
                 style = dbCmdParams.AddConstantIfNeed(InnovatorDBCommandParameterCollection.ConstantParams.Int126);
             }
             else
@@ -1095,7 +1091,7 @@ RETURN
         internal override bool IsValidDbCollation(string collation)
         {
             var cmdParams = new InnovatorDBCommandParameterCollection();
-            cmdParams.Add("@name", InnovatorDataType.String, collation);
+            cmdParams.Add("@name", InnovatorDataType.string_, collation);
 
             var ds = ExecuteSelectCommand("SELECT [NAME] FROM fn_helpcollations() WHERE [NAME]=@name", cmdParams);
             return !ds.Eof;
@@ -1179,12 +1175,12 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@old_column_name", InnovatorDataType.String,
+                    "@old_column_name", InnovatorDataType.string_,
                     SqlQueryHelper.GetSafeDbObjectName(tableName) + "." +
                     SqlQueryHelper.GetSafeDbObjectName(oldColumnName)
                 },
                 {
-                    "@str_COLUMN", InnovatorDataType.String, "COLUMN"
+                    "@str_COLUMN", InnovatorDataType.string_, "COLUMN"
                 }
             };
 
@@ -1221,19 +1217,19 @@ RETURN
                 var sqlParams = new InnovatorDBCommandParameterCollection
                 {
                     {
-                        "@accessToken", InnovatorDataType.String, accessToken
+                        "@accessToken", InnovatorDataType.string_, accessToken
                     },
                     {
-                        "@schemaName", InnovatorDataType.String, schemaName
+                        "@schemaName", InnovatorDataType.string_, schemaName
                     },
                     {
-                        "@tableName", InnovatorDataType.String, tableName
+                        "@tableName", InnovatorDataType.string_, tableName
                     },
                     {
-                        "@columnName", InnovatorDataType.String, columnName
+                        "@columnName", InnovatorDataType.string_, columnName
                     },
                     {
-                        "@columnDefinition", InnovatorDataType.String, columnDefinition
+                        "@columnDefinition", InnovatorDataType.string_, columnDefinition
                     }
                 };
 
@@ -1265,16 +1261,16 @@ RETURN
                 var sqlParams = new InnovatorDBCommandParameterCollection
                 {
                     {
-                        "@accessToken", InnovatorDataType.String, accessToken
+                        "@accessToken", InnovatorDataType.string_, accessToken
                     },
                     {
-                        "@schemaName", InnovatorDataType.String, schemaName
+                        "@schemaName", InnovatorDataType.string_, schemaName
                     },
                     {
-                        "@tableName", InnovatorDataType.String, tableName
+                        "@tableName", InnovatorDataType.string_, tableName
                     },
                     {
-                        "@columnName", InnovatorDataType.String, columnName
+                        "@columnName", InnovatorDataType.string_, columnName
                     }
                 };
 
@@ -1297,19 +1293,19 @@ RETURN
             var sqlParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@accessToken", InnovatorDataType.String, accessToken
+                    "@accessToken", InnovatorDataType.string_, accessToken
                 },
                 {
-                    "@schemaName", InnovatorDataType.String, schemaName
+                    "@schemaName", InnovatorDataType.string_, schemaName
                 },
                 {
-                    "@tableName", InnovatorDataType.String, tableName
+                    "@tableName", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@columnName", InnovatorDataType.String, column.Name
+                    "@columnName", InnovatorDataType.string_, column.Name
                 },
                 {
-                    "@columnDefinition", InnovatorDataType.String,
+                    "@columnDefinition", InnovatorDataType.string_,
                     GetColumnDefinition(column, ActionOnDbTableColumn.Alter)
                 }
             };
@@ -1414,22 +1410,22 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@name", InnovatorDataType.String, columnName
+                    "@name", InnovatorDataType.string_, columnName
                 },
                 {
-                    "@tableName", InnovatorDataType.String, tableName
+                    "@tableName", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@type", InnovatorDataType.String, "U"
+                    "@type", InnovatorDataType.string_, "U"
                 },
                 {
-                    "@status1", InnovatorDataType.Int, 64
+                    "@status1", InnovatorDataType.integer_, 64
                 },
                 {
-                    "@status2", InnovatorDataType.Int, 2
+                    "@status2", InnovatorDataType.integer_, 2
                 },
                 {
-                    "@int_0", InnovatorDataType.Int, 0
+                    "@int_0", InnovatorDataType.integer_, 0
                 }
             };
 
@@ -1598,11 +1594,11 @@ RETURN
                         var cmdParams = new InnovatorDBCommandParameterCollection();
                         if (string.Equals("id", criteriaColumn, StringComparison.Ordinal))
                         {
-                            cmdParams.Add("@value", InnovatorDataType.Md5, criteriaValue);
+                            cmdParams.Add("@value", InnovatorDataType.md5_, criteriaValue);
                         }
                         else
                         {
-                            cmdParams.Add("@value", InnovatorDataType.String, criteriaValue);
+                            cmdParams.Add("@value", InnovatorDataType.string_, criteriaValue);
                         }
 
                         string tableName = GetTableName("Sequence");
@@ -1636,8 +1632,8 @@ RETURN
                             currentValue = checked(currentValue + step);
 
                             cmdParams = new InnovatorDBCommandParameterCollection();
-                            cmdParams.Add("@id", InnovatorDataType.Md5, id);
-                            cmdParams.Add("@value", InnovatorDataType.Int, currentValue);
+                            cmdParams.Add("@id", InnovatorDataType.md5_, id);
+                            cmdParams.Add("@value", InnovatorDataType.integer_, currentValue);
 
                             sql = "UPDATE " + tableName + " SET current_value=@value WHERE id=@id";
                             serialTransAccessor.ExecuteSQL(sql, cmdParams);
@@ -1692,13 +1688,13 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@tableName", InnovatorDataType.String, tableName
+                    "@tableName", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@schemaName", InnovatorDataType.String, schemaName
+                    "@schemaName", InnovatorDataType.string_, schemaName
                 },
                 {
-                    "@type", InnovatorDataType.String, "VIEW"
+                    "@type", InnovatorDataType.string_, "VIEW"
                 }
             };
 
@@ -1714,10 +1710,10 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@name", InnovatorDataType.String, viewName
+                    "@name", InnovatorDataType.string_, viewName
                 },
                 {
-                    "@type", InnovatorDataType.String, "VIEW"
+                    "@type", InnovatorDataType.string_, "VIEW"
                 }
             };
 
@@ -1732,7 +1728,7 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@name", InnovatorDataType.String, "secured." + functionName
+                    "@name", InnovatorDataType.string_, "secured." + functionName
                 }
             };
 
@@ -1754,13 +1750,13 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@schemaName", InnovatorDataType.String, schemaName
+                    "@schemaName", InnovatorDataType.string_, schemaName
                 },
                 {
-                    "@table_nm", InnovatorDataType.String, tableName
+                    "@table_nm", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@column_nm", InnovatorDataType.String, columnName
+                    "@column_nm", InnovatorDataType.string_, columnName
                 }
             };
 
@@ -1775,13 +1771,13 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@name", InnovatorDataType.String, tableName
+                    "@name", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@type", InnovatorDataType.String, "U"
+                    "@type", InnovatorDataType.string_, "U"
                 },
                 {
-                    "@xtype", InnovatorDataType.String, "PK"
+                    "@xtype", InnovatorDataType.string_, "PK"
                 }
             };
             string rv = string.Empty;
@@ -1820,16 +1816,16 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@name", InnovatorDataType.String, tableName
+                    "@name", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@type", InnovatorDataType.String, "U"
+                    "@type", InnovatorDataType.string_, "U"
                 },
                 {
-                    "@xtype", InnovatorDataType.String, "UQ"
+                    "@xtype", InnovatorDataType.string_, "UQ"
                 },
                 {
-                    "@template", InnovatorDataType.String, "UC_%_ConfigId_Generation"
+                    "@template", InnovatorDataType.string_, "UC_%_ConfigId_Generation"
                 }
             };
             string rv = string.Empty;
@@ -1861,10 +1857,10 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@table_name", InnovatorDataType.String, tableName
+                    "@table_name", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@column_name", InnovatorDataType.String, columnName
+                    "@column_name", InnovatorDataType.string_, columnName
                 }
             };
 
@@ -1893,13 +1889,13 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@table_name", InnovatorDataType.String, tableName
+                    "@table_name", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@column_name", InnovatorDataType.String, columnName
+                    "@column_name", InnovatorDataType.string_, columnName
                 },
                 {
-                    "@int_0", InnovatorDataType.Int, 0
+                    "@int_0", InnovatorDataType.integer_, 0
                 },
             };
 
@@ -1955,16 +1951,16 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@table_nm", InnovatorDataType.String, tableName
+                    "@table_nm", InnovatorDataType.string_, tableName
                 },
                 {
-                    "@column_nm", InnovatorDataType.String, columnName
+                    "@column_nm", InnovatorDataType.string_, columnName
                 },
                 {
-                    "@type1", InnovatorDataType.String, "U"
+                    "@type1", InnovatorDataType.string_, "U"
                 },
                 {
-                    "@type2", InnovatorDataType.String, type
+                    "@type2", InnovatorDataType.string_, type
                 }
             };
             var ds = ExecuteSelectCommand(
@@ -2031,68 +2027,53 @@ RETURN
             SqlDbType rv;
             switch (innDataType)
             {
-                case InnovatorDataType.Boolean:
+                case InnovatorDataType.boolean_:
                     rv = SqlDbType.Char;
                     break;
-                case InnovatorDataType.Color:
+                case InnovatorDataType.color_:
                     rv = SqlDbType.Char;
                     break;
-                case InnovatorDataType.Date:
+                case InnovatorDataType.date_:
                     rv = SqlDbType.DateTime;
                     break;
-                case InnovatorDataType.Decimal:
+                case InnovatorDataType.decimal_:
                     rv = SqlDbType.Decimal;
                     break;
-                case InnovatorDataType.Text:
+                case InnovatorDataType.text_:
                     rv = SqlDbType.NVarChar;
                     break;
-                case InnovatorDataType.Float:
+                case InnovatorDataType.float_:
                     rv = SqlDbType.Float;
                     break;
-                case InnovatorDataType.CData:
+                case InnovatorDataType.formatted_text_:
                     rv = SqlDbType.NVarChar;
                     break;
-                case InnovatorDataType.Foreign:
+                case InnovatorDataType.foreign_:
                     rv = SqlDbType.NVarChar;
                     break;
-                case InnovatorDataType.String:
+                case InnovatorDataType.string_:
                     rv = SqlDbType.NVarChar;
                     break;
-                case InnovatorDataType.Int:
+                case InnovatorDataType.integer_:
                     rv = SqlDbType.Int;
                     break;
-                case InnovatorDataType.Item:
+                case InnovatorDataType.item_:
                     rv = SqlDbType.Char;
                     break;
-                case InnovatorDataType.MultilingualText:
-                    rv = SqlDbType.NVarChar;
-                    break;
-                case InnovatorDataType.Md5:
+                case InnovatorDataType.md5_:
                     rv = SqlDbType.Char;
                     break;
-                case InnovatorDataType.AppTypes:
+                case InnovatorDataType.ml_string_:
                     rv = SqlDbType.NVarChar;
                     break;
-                case InnovatorDataType.MultilingualString:
-                    rv = SqlDbType.NVarChar;
-                    break;
-                case InnovatorDataType.Xml:
+                case InnovatorDataType.ansi_string_:
                     rv = SqlDbType.VarChar;
                     break;
-                case InnovatorDataType.Blob:
-                    rv = SqlDbType.NVarChar;
-                    break;
-                case InnovatorDataType.CompressedBlob:
+                case InnovatorDataType.ansi_text_:
                     rv = SqlDbType.VarChar;
                     break;
-                case InnovatorDataType.License:
-                    rv = SqlDbType.NVarChar;
-                    break;
-                case InnovatorDataType.Security:
-                    rv = SqlDbType.NVarChar;
-                    break;
-                case InnovatorDataType.ForeignRev:
-                case InnovatorDataType.Binary:
+                case InnovatorDataType.global_version_:
+                case InnovatorDataType.ubigint_:
                     rv = SqlDbType.Binary;
                     break;
                 default:
@@ -2109,22 +2090,22 @@ RETURN
             int rv;
             switch (innDataType)
             {
-                case InnovatorDataType.Md5:
+                case InnovatorDataType.md5_:
                     rv = 32;
                     break;
-                case InnovatorDataType.Boolean:
+                case InnovatorDataType.boolean_:
                     rv = 1;
                     break;
-                case InnovatorDataType.Color:
+                case InnovatorDataType.color_:
                     rv = 7;
                     break;
-                case InnovatorDataType.ForeignRev:
-                case InnovatorDataType.Binary:
+                case InnovatorDataType.global_version_:
+                case InnovatorDataType.ubigint_:
                     rv = 8;
                     break;
-                case InnovatorDataType.CData:
-                case InnovatorDataType.CompressedBlob:
-                case InnovatorDataType.Blob:
+                case InnovatorDataType.formatted_text_:
+                case InnovatorDataType.ansi_text_:
+                case InnovatorDataType.text_:
                     // -1 marks MAX-length parameters; 0 leaves the size unset.
                     rv = -1;
                     break;
@@ -2140,20 +2121,20 @@ RETURN
         {
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
-                {"@int_1", InnovatorDataType.Int, 1},
-                {"@str_UNIQUE", InnovatorDataType.String, "UNIQUE"},
-                {"@UC_ConfigId_Generation", InnovatorDataType.String,
+                {"@int_1", InnovatorDataType.integer_, 1},
+                {"@str_UNIQUE", InnovatorDataType.string_, "UNIQUE"},
+                {"@UC_ConfigId_Generation", InnovatorDataType.string_,
                     string.Format(CultureInfo.InvariantCulture, "UC_{0}_ConfigId_Generation", tableName)},
-                {"@table_name", InnovatorDataType.String, tableName},
-                {"@str_empty", InnovatorDataType.String, string.Empty},
-                {"@str_comma", InnovatorDataType.String, ","},
-                {"@sql_drop_constraint", InnovatorDataType.String,
+                {"@table_name", InnovatorDataType.string_, tableName},
+                {"@str_empty", InnovatorDataType.string_, string.Empty},
+                {"@str_comma", InnovatorDataType.string_, ","},
+                {"@sql_drop_constraint", InnovatorDataType.string_,
                     string.Format(CultureInfo.InvariantCulture, "ALTER TABLE [{0}] DROP CONSTRAINT ", tableName)},
-                {"@sql_add_constraint_pt1", InnovatorDataType.String,
+                {"@sql_add_constraint_pt1", InnovatorDataType.string_,
                     string.Format(CultureInfo.InvariantCulture, "ALTER TABLE  [{0}] ADD CONSTRAINT ", tableName)},
-                {"@sql_add_constraint_pt2", InnovatorDataType.String, " UNIQUE ("},
-                {"@sql_add_constraint_pt3", InnovatorDataType.String, ")"},
-                {"@str_UNIQUENESS_HELPER", InnovatorDataType.String, " [ARAS:UNIQUENESS_HELPER]"}
+                {"@sql_add_constraint_pt2", InnovatorDataType.string_, " UNIQUE ("},
+                {"@sql_add_constraint_pt3", InnovatorDataType.string_, ")"},
+                {"@str_UNIQUENESS_HELPER", InnovatorDataType.string_, " [ARAS:UNIQUENESS_HELPER]"}
             };
 
             // Rebuilds the first non-version unique constraint with an extra helper column added.
@@ -2183,20 +2164,20 @@ RETURN
         {
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
-                {"@int_1", InnovatorDataType.Int, 1},
-                {"@str_UNIQUE", InnovatorDataType.String, "UNIQUE"},
-                {"@UC_ConfigId_Generation", InnovatorDataType.String,
+                {"@int_1", InnovatorDataType.integer_, 1},
+                {"@str_UNIQUE", InnovatorDataType.string_, "UNIQUE"},
+                {"@UC_ConfigId_Generation", InnovatorDataType.string_,
                     string.Format(CultureInfo.InvariantCulture, "UC_{0}_ConfigId_Generation", tableName)},
-                {"@table_name", InnovatorDataType.String, tableName},
-                {"@str_empty", InnovatorDataType.String, string.Empty},
-                {"@str_comma", InnovatorDataType.String, ","},
-                {"@sql_drop_constraint", InnovatorDataType.String,
+                {"@table_name", InnovatorDataType.string_, tableName},
+                {"@str_empty", InnovatorDataType.string_, string.Empty},
+                {"@str_comma", InnovatorDataType.string_, ","},
+                {"@sql_drop_constraint", InnovatorDataType.string_,
                     string.Format(CultureInfo.InvariantCulture, "ALTER TABLE [{0}] DROP CONSTRAINT ", tableName)},
-                {"@sql_add_constraint_pt1", InnovatorDataType.String,
+                {"@sql_add_constraint_pt1", InnovatorDataType.string_,
                     string.Format(CultureInfo.InvariantCulture, "ALTER TABLE  [{0}] ADD CONSTRAINT ", tableName)},
-                {"@sql_add_constraint_pt2", InnovatorDataType.String, " UNIQUE ("},
-                {"@sql_add_constraint_pt3", InnovatorDataType.String, ")"},
-                {"@str_UNIQUENESS_HELPER", InnovatorDataType.String, "ARAS:UNIQUENESS_HELPER"}
+                {"@sql_add_constraint_pt2", InnovatorDataType.string_, " UNIQUE ("},
+                {"@sql_add_constraint_pt3", InnovatorDataType.string_, ")"},
+                {"@str_UNIQUENESS_HELPER", InnovatorDataType.string_, "ARAS:UNIQUENESS_HELPER"}
             };
 
             ExecuteSQL(
@@ -2310,25 +2291,25 @@ RETURN
             var cmdParams = new InnovatorDBCommandParameterCollection
             {
                 {
-                    "@type_name", InnovatorDataType.String, typeName
+                    "@type_name", InnovatorDataType.string_, typeName
                 },
                 {
-                    "@locker_IR_014561", InnovatorDataType.String, "Locker for IR-015461"
+                    "@locker_IR_014561", InnovatorDataType.string_, "Locker for IR-015461"
                 },
                 {
-                    "@lock_mode_exclusive", InnovatorDataType.String, "Exclusive"
+                    "@lock_mode_exclusive", InnovatorDataType.string_, "Exclusive"
                 },
                 {
-                    "@int_0", InnovatorDataType.Int, 0
+                    "@int_0", InnovatorDataType.integer_, 0
                 },
                 {
-                    "@str_FUNCTION", InnovatorDataType.String, "FUNCTION"
+                    "@str_FUNCTION", InnovatorDataType.string_, "FUNCTION"
                 },
                 {
-                    "@str_DROP_FUNCTION", InnovatorDataType.String, "DROP FUNCTION "
+                    "@str_DROP_FUNCTION", InnovatorDataType.string_, "DROP FUNCTION "
                 },
                 {
-                    "@str_DROP_PROCEDURE", InnovatorDataType.String, "DROP PROCEDURE "
+                    "@str_DROP_PROCEDURE", InnovatorDataType.string_, "DROP PROCEDURE "
                 }
             };
 
@@ -2343,7 +2324,7 @@ RETURN
                 "BEGIN DROP TYPE {0} END ",
                 QuoteName(typeName));
 
-            cmdParams.Add("@user_data_type_name", InnovatorDataType.String, typeName);
+            cmdParams.Add("@user_data_type_name", InnovatorDataType.string_, typeName);
             ExecuteSQL(sql, cmdParams);
         }
 

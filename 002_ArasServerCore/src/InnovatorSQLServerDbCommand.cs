@@ -160,17 +160,17 @@ namespace Aras.Server.Core
                         InnovatorDBCommandParameter param = Parameters[icnt];
                         var paramValue = param.Value;
                         if (paramValue == null
-                            && param.DataType != InnovatorDataType.DbTypeStructured)
+                            && param.DataType != InnovatorDataType.structured_)
                         {
                             paramValue = DBNull.Value;
                         }
 
-                        if (param.DataType == InnovatorDataType.DbTypeUndefined)
+                        if (param.DataType == InnovatorDataType.undefined)
                         {
                             // Undefined type leaves type inference to AddWithValue.
                             this.SqlCommand.Parameters.AddWithValue(param.Name, paramValue);
                         }
-                        else if (param.DataType == InnovatorDataType.DbTypeStructured)
+                        else if (param.DataType == InnovatorDataType.structured_)
                         {
                             var sqlParam = this.SqlCommand.Parameters.AddWithValue(param.Name, paramValue);
                             sqlParam.SqlDbType = SqlDbType.Structured;

@@ -400,7 +400,7 @@ internal class ItemCriteria
         ParamValue = validId;
         CriteriaType = ItemCriteriaType.Id;
         CriteriaValue = validId;
-        ParamType = InnovatorDataType.Guid;
+        ParamType = InnovatorDataType.item_;
     }
 
     /// <summary>
@@ -417,7 +417,7 @@ internal class ItemCriteria
             if (idlist.Count > 1)
             {
                 _paramName = "@idlist";
-                ParamType = InnovatorDataType.IdList;
+                ParamType = InnovatorDataType.text_;
                 CriteriaType = ItemCriteriaType.Idlist;
                 // The ids are joined with commas before validation, so the parameter value is one
                 // comma-separated string rather than a list.

@@ -93,13 +93,13 @@ namespace Aras.Server.Core
           // Versionable types are limited to current versions, so each id gives at most one row in
           // the union.
           string currentParm = innovatorDatabase.GetUniqueParameterName(null, "is_current", queryDataInfo.DbCommandParameters);
-          queryDataInfo.DbCommandParameters.Add(currentParm, InnovatorDataType.Bool, 1);
+          queryDataInfo.DbCommandParameters.Add(currentParm, InnovatorDataType.boolean_, 1);
           where = " WHERE [IS_CURRENT] = " + currentParm;
         }
         // AddUnique gives each item type its own id and name parameters, so the UNION branches do
         // not share values.
-        string itemTypeIdParamName = queryDataInfo.DbCommandParameters.AddUnique(ItemTypeIdColumnAlias, InnovatorDataType.Id, itemTypeId);
-        string itemTypeNameParamName = queryDataInfo.DbCommandParameters.AddUnique(ItemTypeNameColumnAlias, InnovatorDataType.String, foreignItemType.Name);
+        string itemTypeIdParamName = queryDataInfo.DbCommandParameters.AddUnique(ItemTypeIdColumnAlias, InnovatorDataType.item_, itemTypeId);
+        string itemTypeNameParamName = queryDataInfo.DbCommandParameters.AddUnique(ItemTypeNameColumnAlias, InnovatorDataType.string_, foreignItemType.Name);
         // The id_$_permission column exists only in the secured function output, so it is selected
         // only when permissions are checked.
         allItemTypeClause[i] = $" SELECT id, keyed_name, permission_id, owned_by_id, managed_by_id, created_by_id, team_id, {(ignorePermissions ? string.Empty : "id_$_permission, ")}{itemTypeIdParamName} {ItemTypeIdColumnAlias},{itemTypeNameParamName} {ItemTypeNameColumnAlias} " +

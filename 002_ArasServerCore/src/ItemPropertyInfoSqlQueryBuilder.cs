@@ -34,7 +34,7 @@ namespace Aras.Server.Core
         {
           // A single id is bound with the type the condition needs. An id list is bound as Text,
           // and the criteria value is replaced with the SQL from the list check.
-          InnovatorDataType type = isIdValid? GetDbParamType(propertyCriteriaArgs.Condition):InnovatorDataType.Text;
+          InnovatorDataType type = isIdValid? GetDbParamType(propertyCriteriaArgs.Condition):InnovatorDataType.text_;
           queryDataInfo.DbCommandParameters.Add(parm_id_list, type, propertyCriteriaArgs.Value);
           propertyCriteriaArgs.Value = isIdValid ? parm_id_list : newValue;
         }
@@ -127,7 +127,7 @@ namespace Aras.Server.Core
       // data source fixes a single item type.
       var param_name = GetUniqueParamName(db.InnDatabase
         , currentTableName, queryDataInfo.DbCommandParameters);
-      queryDataInfo.DbCommandParameters.Add(param_name, InnovatorDataType.String, dataSourceItemType.Name);
+      queryDataInfo.DbCommandParameters.Add(param_name, InnovatorDataType.string_, dataSourceItemType.Name);
 
       AddSqlClauseToSelectKeyedName(columnAlias, foreignTableAlias, queryDataInfo, db.InnDatabase);
       AddSqlClauseToSelectItemTypeName(columnAlias, param_name, queryDataInfo, db.InnDatabase);

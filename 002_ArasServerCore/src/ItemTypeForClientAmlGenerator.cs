@@ -142,7 +142,7 @@ namespace Aras.Server.Core
     {
       var sql = "SELECT id, " + "\r\n" + "instance_data, " + "\r\n" + "implementation_type " + "\r\n" + "FROM   " + _database.InnDatabase.GetTableName("ItemType") + "\r\n" + "WHERE  implementation_type <> @implementation_type ";
       var parameters = new InnovatorDBCommandParameterCollection();
-      parameters.Add("@implementation_type", InnovatorDataType.String, "polymorphic");
+      parameters.Add("@implementation_type", InnovatorDataType.string_, "polymorphic");
       var dataSet = _database.InnDatabase.ExecuteSelectCommand(sql, parameters);
 
       return dataSet;

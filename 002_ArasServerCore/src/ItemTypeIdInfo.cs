@@ -38,7 +38,7 @@ namespace Aras.Server.Core
         internal static ItemTypeIdInfo GetInstance(string name, IInnovatorDatabase connection)
         {
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@name", InnovatorDataType.String, name);
+            parameters.Add("@name", InnovatorDataType.string_, name);
 
             IInnovatorDataSet rs = connection.ExecuteSelectCommand(string.Format(CultureInfo.InvariantCulture, @"SELECT [ID] FROM [ITEMTYPE] {0} WHERE [NAME] = @name", connection.GetIsolationLevelSqlHintsForCacheQueries()), parameters);
 

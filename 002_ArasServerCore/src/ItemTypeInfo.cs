@@ -18,7 +18,7 @@ namespace Aras.Server.Core
         internal ItemTypeAccessInfo(
             ImplementationType implementationType = default(ImplementationType),
             string id = null,
-            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.All,
+            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.AllItems,
             string name = null,
             bool allowPrivatePermission = false,
             string class_structure = null,
@@ -105,7 +105,7 @@ namespace Aras.Server.Core
         internal ItemTypeAllowedPermissionInfo(
             ImplementationType implementationType = default(ImplementationType),
             string id = null,
-            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.All,
+            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.AllItems,
             string name = null,
             bool allowPrivatePermission = false,
             string class_structure = null,
@@ -191,7 +191,7 @@ namespace Aras.Server.Core
         internal ItemTypeFileContainerLocatorInfo(
             ImplementationType implementationType = default(ImplementationType),
             string id = null,
-            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.All,
+            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.AllItems,
             string name = null,
             bool allowPrivatePermission = false,
             string class_structure = null,
@@ -280,7 +280,7 @@ namespace Aras.Server.Core
         internal ItemTypeItemTypeInfo(
             ImplementationType implementationType = default(ImplementationType),
             string id = null,
-            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.All,
+            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.AllItems,
             string name = null,
             bool allowPrivatePermission = false,
             string class_structure = null,
@@ -364,7 +364,7 @@ namespace Aras.Server.Core
         internal ItemTypeItemTypeLifeCycleInfo(
             ImplementationType implementationType = default(ImplementationType),
             string id = null,
-            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.All,
+            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.AllItems,
             string name = null,
             bool allowPrivatePermission = false,
             string class_structure = null,
@@ -448,7 +448,7 @@ namespace Aras.Server.Core
         internal ItemTypePropertyInfo(
             ImplementationType implementationType = default(ImplementationType),
             string id = null,
-            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.All,
+            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.AllItems,
             string name = null,
             bool allowPrivatePermission = false,
             string class_structure = null,
@@ -532,7 +532,7 @@ namespace Aras.Server.Core
         internal ItemTypeRelationshipTypeInfo(
             ImplementationType implementationType = default(ImplementationType),
             string id = null,
-            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.All,
+            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.AllItems,
             string name = null,
             bool allowPrivatePermission = false,
             string class_structure = null,
@@ -617,7 +617,7 @@ namespace Aras.Server.Core
         internal ItemTypeSecureMessageInfo(
             ImplementationType implementationType = default(ImplementationType),
             string id = null,
-            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.All,
+            ItemsAffectedByFloating itemsAffectedByFloating = ItemsAffectedByFloating.AllItems,
             string name = null,
             bool allowPrivatePermission = false,
             string class_structure = null,

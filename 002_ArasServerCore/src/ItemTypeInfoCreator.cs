@@ -34,8 +34,8 @@ namespace Aras.Server.Core
 
       InnovatorDBCommandParameterCollection parms = new InnovatorDBCommandParameterCollection
       {
-        { "@id",  InnovatorDataType.idt_char, itemTypeInfo.Id },
-        { "@is_default",  InnovatorDataType.idt_boolean, "1" }
+        { "@id",  InnovatorDataType.string_, itemTypeInfo.Id },
+        { "@is_default",  InnovatorDataType.boolean_, "1" }
       };
 
       // A relationship type that uses source access takes its default permission and team from its
@@ -105,7 +105,7 @@ namespace Aras.Server.Core
       // change these lines when columns in the ItemType table are added or their order changed
       //-------------------------------------
       string itId = itemTypeDataSet.GetValue<string>("id");
-      ItemsAffectedByFloating affAfFloating = ItemsAffectedByFloating.All;
+      ItemsAffectedByFloating affAfFloating = ItemsAffectedByFloating.AllItems;
       string name = itemTypeDataSet.GetValue<string>("name");
       bool allowPrivPerm = Conversions.ToBoolean(itemTypeDataSet["allow_private_permission", false]);
       string classStructure = itemTypeDataSet.GetValue<string>("class_structure");
@@ -139,11 +139,11 @@ namespace Aras.Server.Core
       // For a type that is both versionable and a relationship, floating affects only the source.
       // Every other combination keeps All.
       if (isVersionable && isRelationship)
-        affAfFloating = ItemsAffectedByFloating.Source;
+        affAfFloating = ItemsAffectedByFloating.ItemsInCurrentConfiguration;
 
       // Locked only when manual versioning is exactly Yes. Every other discipline value gives
       // false.
-      bool isLocked = (manualVersioning == VersioningDisciplineType.Yes);
+      bool isLocked = (manualVersioning == VersioningDisciplineType.Manual);
 
 
       ClassStructure itClassStructure = new ClassStructure(classStructure, itId);
@@ -300,9 +300,9 @@ namespace Aras.Server.Core
       // @str_zero turns NULL flag columns into "0", so the boolean conversions in Create read them
       // as false.
       InnovatorDBCommandParameterCollection parms = new InnovatorDBCommandParameterCollection {
-        { "@str_zero",  InnovatorDataType.idt_string,  "0" },
-        { "@int_zero",  InnovatorDataType.idt_int,     0 },
-        { "@id",    InnovatorDataType.idt_char,    id }
+        { "@str_zero",  InnovatorDataType.string_,  "0" },
+        { "@int_zero",  InnovatorDataType.integer_,     0 },
+        { "@id",    InnovatorDataType.string_,    id }
       };
 
       return connection.ExecuteSelectCommand(sql, parms);
@@ -350,16 +350,16 @@ namespace Aras.Server.Core
 
         string paramForI = string.Format(CultureInfo.InvariantCulture, "@i{0}", i.ToString(CultureInfo.InvariantCulture));
         query += string.Format(CultureInfo.InvariantCulture, queryPattern, paramForI, tableNames[i], canAdd); // "@i0" is the column's alias
-        parms.Add(paramForI, InnovatorDataType.idt_int, i);
+        parms.Add(paramForI, InnovatorDataType.integer_, i);
       }
 
       // The index comes first in the sort so that all rows from one table stay contiguous, then
       // they are ordered by SORT_ORDER within that table.
       query += ("\r\nORDER BY [i], [SORT_ORDER]");
 
-      parms.Add("@id", InnovatorDataType.idt_char, id);
-      parms.Add("@can_add0", InnovatorDataType.idt_boolean, "0");
-      parms.Add("@can_add1", InnovatorDataType.idt_boolean, "1");
+      parms.Add("@id", InnovatorDataType.string_, id);
+      parms.Add("@can_add0", InnovatorDataType.boolean_, "0");
+      parms.Add("@can_add1", InnovatorDataType.boolean_, "1");
 
       return connection.ExecuteSelectCommand(query, parms);
     }
@@ -378,7 +378,7 @@ namespace Aras.Server.Core
         sql += " ORDER BY IMPLEMENTATION_ORDER";
 
       InnovatorDBCommandParameterCollection parms = new InnovatorDBCommandParameterCollection();
-      parms.Add("@id", InnovatorDataType.idt_char, itemTypeDs.GetValue<string>("id"));
+      parms.Add("@id", InnovatorDataType.string_, itemTypeDs.GetValue<string>("id"));
 
       return connection.ExecuteSelectCommand(sql, parms);
     }

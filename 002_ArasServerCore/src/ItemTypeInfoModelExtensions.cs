@@ -130,11 +130,9 @@ namespace Aras.Server.Core
 
                 foreach (var propertyInfoModel in itemTypeInfoModel.GetProperties(cacheProperties))
                 {
-                    // Pseudo columns used only for ETag calculation or internal use are never sort
-                    // keys.
+                    // Foreign properties have no column of their own and are never sort keys.
                     if (!string.IsNullOrEmpty(propertyInfoModel.OrderBy)
-                        && propertyInfoModel.DataType != InnovatorDataType.ColumndOnlyForETagsCalculationPseudo
-                        && propertyInfoModel.DataType != InnovatorDataType.ColumnOnlyForInternalUseOnlyPseudo)
+                        && propertyInfoModel.DataType != InnovatorDataType.foreign_)
                     {
                         // Throws if order_by is not an integer. A property that has order_by is
                         // never also counted as keyed, because of the else-if below.
@@ -148,7 +146,7 @@ namespace Aras.Server.Core
                         propsWithSameOrderBy.Add(propertyInfoModel.Name);
                     }
                     else if (propertyInfoModel.IsKeyed
-                        && propertyInfoModel.DataType != InnovatorDataType.InventoryScan)
+                        && propertyInfoModel.DataType != InnovatorDataType.foreign_)
                     {
                         keyedProps.Add(propertyInfoModel.Name);
                     }
@@ -255,7 +253,7 @@ namespace Aras.Server.Core
             var currentTableName = startItemType.InstanceData;
             var currentProperty = startProperty;
 
-            while (currentProperty.DataType == InnovatorDataType.Foreign)
+            while (currentProperty.DataType == InnovatorDataType.foreign_)
             {
                 var foreignPropertyInfo = currentProperty as ForeignPropertyInfo;
                 // Assumes every Foreign-typed property is a ForeignPropertyInfo and its source
@@ -394,7 +392,7 @@ namespace Aras.Server.Core
                         // than raising an error.
                         if (property != null && !property.IsFederated)
                         {
-                            if (property.DataType == InnovatorDataType.Foreign)
+                            if (property.DataType == InnovatorDataType.foreign_)
                             {
                                 // A foreign property is rewritten as its data source item property
                                 // with one inner segment for the target property. It is then
@@ -568,7 +566,7 @@ namespace Aras.Server.Core
         {
             return itemTypeInfoModel.GetProperties(cacheProperties)
                 .Where(propertyInfo =>
-                    propertyInfo.DataType == InnovatorDataType.File &&
+                    propertyInfo.DataType == InnovatorDataType.item_ &&
                     string.Equals(propertyInfo.DataSource, Files.CommonFileMethods.SpecialItemTypes["File"], StringComparison.Ordinal))
                 .ToList();
         }
@@ -662,8 +660,8 @@ WHERE pt.[ID] = @id AND it.[ID] = pt.[SOURCE_ID]";
 
                 var sqlCmdParams = new InnovatorDBCommandParameterCollection
                 {
-                    { "@id", InnovatorDataType.Id, id },
-                    { "@str_zero", InnovatorDataType.String, StrFalse }
+                    { "@id", InnovatorDataType.item_, id },
+                    { "@str_zero", InnovatorDataType.string_, StrFalse }
                 };
 
                 // Assumes the property row exists. The inner join with ITEMTYPE returns nothing

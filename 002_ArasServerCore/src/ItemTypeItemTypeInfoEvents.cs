@@ -38,14 +38,14 @@ namespace Aras.Server.Core
         {
           if (this.IsRelationship)
           {
-            if (this.VersioningDiscipline != VersioningDisciplineType.UseRelationship)
+            if (this.VersioningDiscipline != VersioningDisciplineType.Baseline)
             {
               isBad = true;
               messageAboutBad = $"Support of \"{this.VersioningDiscipline}\" versioning discipline for relationships is not implemented.";
             }
           }
-          else if (this.VersioningDiscipline != VersioningDisciplineType.Auto
-            && this.VersioningDiscipline != VersioningDisciplineType.Generation)
+          else if (this.VersioningDiscipline != VersioningDisciplineType.Manual
+            && this.VersioningDiscipline != VersioningDisciplineType.Automatic)
           {
             isBad = true;
             messageAboutBad = $"Support of \"{this.VersioningDiscipline}\" versioning discipline for items is not implemented.";
@@ -178,8 +178,8 @@ namespace Aras.Server.Core
       var conn = db.InnDatabase;
       var parameters = new InnovatorDBCommandParameterCollection();
       var updateInstanceDataStatement = @"UPDATE " + conn.GetTableName("ItemType") + " SET [INSTANCE_DATA]=@instance_data WHERE [ID]=@id";
-      parameters.Add("@instance_data", InnovatorDataType.String, itemTypeTableName);
-      parameters.Add("@id", InnovatorDataType.Id, id);
+      parameters.Add("@instance_data", InnovatorDataType.string_, itemTypeTableName);
+      parameters.Add("@id", InnovatorDataType.item_, id);
       conn.ExecuteSQL(updateInstanceDataStatement, parameters);
 
       conn.CreateTable(itemTypeTableName);
@@ -189,7 +189,7 @@ namespace Aras.Server.Core
       {
         var uniqueHelperColumn = new InnovatorDBColumn(
           "ARAS:UNIQUENESS_HELPER",
-          InnovatorDataType.Id);
+          InnovatorDataType.item_);
         uniqueHelperColumn.Nullable = true;
         db.InnDatabase.AddColumn(itemTypeTableName, uniqueHelperColumn);
       }
@@ -372,9 +372,9 @@ namespace Aras.Server.Core
         var itemTypeTN = конн.GetTableName("ITEMTYPE");
         var query = " UPDATE " + itemTypeTN + " SET instance_data = @newTableName, name = @newName " +
                     " WHERE id = @id";
-        var parms = new InnovatorDBCommandParameterCollection {{"@id", InnovatorDataType.Id, itemTypeId},
-                                                               {"@newTableName", InnovatorDataType.String, temp},
-                                                               {"@newName", InnovatorDataType.String, newName}};
+        var parms = new InnovatorDBCommandParameterCollection {{"@id", InnovatorDataType.item_, itemTypeId},
+                                                               {"@newTableName", InnovatorDataType.string_, temp},
+                                                               {"@newName", InnovatorDataType.string_, newName}};
         конн.ExecuteSQL(query, parms);
 
         // This runs only for a type that was already a relationship in the database. The matching
@@ -386,15 +386,15 @@ namespace Aras.Server.Core
           query = " UPDATE " + reltypeTN + " SET name = @newName " +
                   " WHERE relationship_id = @id";
           parms.Clear();
-          parms.Add("@newName", InnovatorDataType.String, newName);
-          parms.Add("@id", InnovatorDataType.Id, itemTypeId);
+          parms.Add("@newName", InnovatorDataType.string_, newName);
+          parms.Add("@id", InnovatorDataType.item_, itemTypeId);
           конн.ExecuteSQL(query, parms);
 
           query = " SELECT id " +
                   " FROM " + reltypeTN +
                   " WHERE relationship_id = @id ";
           parms.Clear();
-          parms.Add("@id", InnovatorDataType.Id, itemTypeId);
+          parms.Add("@id", InnovatorDataType.item_, itemTypeId);
           var reltypeId = конн.ExecuteSelectCommand(query, parms).GetValue<string>("id");
           сache.ClearCachedItemById("RelationshipType", reltypeId);
         }
@@ -482,7 +482,7 @@ namespace Aras.Server.Core
             // When a type becomes versionable, the helper column is added first, because the
             // uniqueness helper is derived from it. The version constraint and the (config_id,
             // is_current) index follow, and then the secured views are regenerated.
-            var uniquenessHelperColumn = new InnovatorDBColumn("ARAS:UNIQUENESS_HELPER", InnovatorDataType.Id);
+            var uniquenessHelperColumn = new InnovatorDBColumn("ARAS:UNIQUENESS_HELPER", InnovatorDataType.item_);
             uniquenessHelperColumn.Nullable = true;
             db.InnDatabase.AddColumn(newTableName, uniquenessHelperColumn);
 
@@ -583,7 +583,7 @@ namespace Aras.Server.Core
         if (query.Length > 0)
         {
           parms.Clear();
-          parms.Add("@id", InnovatorDataType.Id, itemId);
+          parms.Add("@id", InnovatorDataType.item_, itemId);
           innovatorDatabase.ExecuteSQL(query, parms);
         }
 
@@ -611,7 +611,7 @@ namespace Aras.Server.Core
                   " FROM " + relTypeTN +
                   " WHERE " + "relationship_id" + " = @id ";
       var parms = new InnovatorDBCommandParameterCollection();
-      parms.Add("@id", InnovatorDataType.Id, id);
+      parms.Add("@id", InnovatorDataType.item_, id);
       var reader = conn.ExecuteSelectCommand(query, parms);
       if (!reader.Eof)
       {
@@ -695,7 +695,7 @@ namespace Aras.Server.Core
       var itemTypeTeamId = GetItemTypeTeamId(cacheItemType);
       // keyed_name is indexed only for a plain, non-relationship type with implementation type
       // None.
-      var indexKeyedName = itemTypeIsRelationship || implementationType != ImplementationType.None ? "0" : "1";
+      var indexKeyedName = itemTypeIsRelationship || implementationType != ImplementationType.Table ? "0" : "1";
       return string.Format(CultureInfo.InvariantCulture,
         "<Item type='Property' action='add' doGetItem='0'>" +
         "<is_required>0</is_required>" +
@@ -1132,7 +1132,7 @@ namespace Aras.Server.Core
     {
       if (string.IsNullOrEmpty(BaseXml.GetNodeElement(item, "implementation_type")))
       {
-        XmlItem.SetItemProperty(item, "implementation_type", ImplementationTypeHelper.ToString(ImplementationType.None));
+        XmlItem.SetItemProperty(item, "implementation_type", ImplementationTypeHelper.ToString(ImplementationType.Table));
       }
     }
 
@@ -1173,8 +1173,8 @@ namespace Aras.Server.Core
         if (GetVersioningDiscipline(item) == VersioningDisciplineType.None)
         {
           var disciplineToSet = GetIsRelationship(item)
-            ? VersioningDisciplineType.UseRelationship
-            : VersioningDisciplineType.Generation;
+            ? VersioningDisciplineType.Baseline
+            : VersioningDisciplineType.Automatic;
           XmlItem.SetItemProperty(item, VersioningDisciplinePropertyName, VersioningDisciplineTypeHelper.ToString(disciplineToSet));
         }
       }

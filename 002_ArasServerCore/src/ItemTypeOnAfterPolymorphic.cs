@@ -36,12 +36,12 @@ internal class ItemTypeOnAfterPolymorphic(
     {
       {
         "@id",
-        InnovatorDataType.Uuid,
+        InnovatorDataType.item_,
         notEmptyId
       },
       {
         "@polymorphic",
-        InnovatorDataType.String,
+        InnovatorDataType.string_,
         "polymorphic"
       }
     };
@@ -241,12 +241,12 @@ internal class ItemTypeOnAfterPolymorphic(
     {
       {
         "@itemid",
-        InnovatorDataType.Uuid,
+        InnovatorDataType.item_,
         itmid
       },
       {
         "@propname",
-        InnovatorDataType.String,
+        InnovatorDataType.string_,
         propname
       }
     };

@@ -52,7 +52,7 @@ internal class ItemTypePropertyInfoEvents : ItemTypeInfoEvents
 
         switch (dataType)
         {
-            case InnovatorDataType.ArasTypeMd5:
+            case InnovatorDataType.md5_:
                 //don't allow to create md5 properties with keyed name order
                 if (!string.IsNullOrEmpty(BaseXml.GetNodeElement(item, "keyed_name_order")))
                 {
@@ -66,7 +66,7 @@ internal class ItemTypePropertyInfoEvents : ItemTypeInfoEvents
             //Properties can only be created with this type
             //IF they are named 'global_version'.
             //Furthermore, they are implicitly set to read only.
-            case InnovatorDataType.ArasTypeGlobalVersion:
+            case InnovatorDataType.global_version_:
             {
                 // The comparison ignores case, but the name was already lowercased above, so only
                 // "global_version" reaches here.

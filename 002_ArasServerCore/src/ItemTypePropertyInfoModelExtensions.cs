@@ -20,10 +20,10 @@ namespace Aras.Server.Core
             var correctLength = storedLength;
             // String, id, boolean and list-collection properties default to 256, except boolean,
             // which gets 32. A length that is already set is returned unchanged.
-            if (string.IsNullOrEmpty(storedLength) && (dataType == InnovatorDataType.String || dataType == InnovatorDataType.Id || dataType == InnovatorDataType.Boolean || dataType == InnovatorDataType.ListCollection))
+            if (string.IsNullOrEmpty(storedLength) && (dataType == InnovatorDataType.string_ || dataType == InnovatorDataType.item_ || dataType == InnovatorDataType.boolean_ || dataType == InnovatorDataType.list_))
             {
                 correctLength = "256";
-                if (dataType == InnovatorDataType.Boolean)
+                if (dataType == InnovatorDataType.boolean_)
                 {
                     correctLength = "32";
                 }

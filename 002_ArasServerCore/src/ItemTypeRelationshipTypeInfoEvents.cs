@@ -113,7 +113,7 @@ internal class ItemTypeRelationshipTypeInfoEvents : ItemTypeInfoEvents
         string id = XmlItem.GetNotEmptyId(item, errorLookup);
         var selectById = $"SELECT source_id,relationship_id FROM {innDB.GetTableName("RELATIONSHIPTYPE")} WHERE id=@id ";
         var parameters = new InnovatorDBCommandParameterCollection();
-        parameters.Add("@id", InnovatorDataType.ArasTypeId, id);
+        parameters.Add("@id", InnovatorDataType.item_, id);
         IInnovatorDataSet relatedItemTypeInfo = innDB.ExecuteSelectCommand(selectById, parameters);
 
         string sourceId = relatedItemTypeInfo.GetValue<string>("source_id");
@@ -131,10 +131,10 @@ internal class ItemTypeRelationshipTypeInfoEvents : ItemTypeInfoEvents
                       " WHERE name=@name AND source_id=@relationship_id";
 
         // @id is added though the UPDATE text does not use it.
-        parameters.Add("@id", InnovatorDataType.ArasTypeId, id);
-        parameters.Add("@name", InnovatorDataType.ArasTypeString, "source_id");
-        parameters.Add("@rel_source_id", InnovatorDataType.ArasTypeId, sourceId);
-        parameters.Add("@relationship_id", InnovatorDataType.ArasTypeId, relationshipId);
+        parameters.Add("@id", InnovatorDataType.item_, id);
+        parameters.Add("@name", InnovatorDataType.string_, "source_id");
+        parameters.Add("@rel_source_id", InnovatorDataType.item_, sourceId);
+        parameters.Add("@relationship_id", InnovatorDataType.item_, relationshipId);
 
         innDB.ExecuteSQL(selectById, parameters);
 

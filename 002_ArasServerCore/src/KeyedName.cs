@@ -95,8 +95,8 @@ namespace Aras.Server.Core
                 _propertyValidator.TestForPatternMistmatch(itemType, pi, kn);
                 var prms = new InnovatorDBCommandParameterCollection
                 {
-                    {"@kn", InnovatorDataType.adVarWChar, kn},
-                    {"@id", InnovatorDataType.adGUID, id}
+                    {"@kn", InnovatorDataType.string_, kn},
+                    {"@id", InnovatorDataType.item_, id}
                 };
                 var query = FormattableString.Invariant($"UPDATE {tableName} SET [KEYED_NAME] = @kn WHERE [ID] = @id");
                 _database.InnDatabase.ExecuteSQL(query, prms);
@@ -120,7 +120,7 @@ namespace Aras.Server.Core
 
                     var tableTypeName = SqlQueryHelper.GetSafeDbObjNameWithSchemaName("innovator", "IdKeyedNameTableType");
                     var prms = new InnovatorDBCommandParameterCollection();
-                    prms.Add("@IdKeyedNameTable", InnovatorDataType.AdStructured, tableTypeName, tt);
+                    prms.Add("@IdKeyedNameTable", InnovatorDataType.structured_, tableTypeName, tt);
                     var query = FormattableString.Invariant($@"
 UPDATE {tableName}
 SET    keyed_name = tmp.keyed_name

@@ -76,7 +76,7 @@ SELECT		[id],
 FROM		[LIFE_CYCLE_TRANSITION] " + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + @"
 WHERE		[source_id] = @source_id";
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@source_id", InnovatorDataType.dtId, sourceId);
+            parameters.Add("@source_id", InnovatorDataType.item_, sourceId);
             using (var result = connection.ExecuteSelectCommand(sqlString, parameters))
             {
                 while (!result.Eof)

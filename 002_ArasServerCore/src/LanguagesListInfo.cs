@@ -200,7 +200,7 @@ namespace Aras.Server.Core
             var parameters0 = new InnovatorDBCommandParameterCollection();
             // Fetches at most one row, which is enough to decide whether any language exists.
             string sqlString = "SELECT TOP (@int_1) [ID] FROM [LANGUAGE] " + connection.GetIsolationLevelSqlHintsForCacheQueries(true);
-            parameters0.Add("@int_1", InnovatorDataType.dtInteger, 1);
+            parameters0.Add("@int_1", InnovatorDataType.integer_, 1);
             IInnovatorDataSet langs0 = connection.ExecuteSelectCommand(sqlString, parameters0);
             //if any record isn't found - destribution scheme isn't finished
             //in that case returning english language as list
@@ -222,9 +222,9 @@ namespace Aras.Server.Core
             {
                 //getting rows of LANGUAGE table as LanguageInfo instances
                 var parameters1 = new InnovatorDBCommandParameterCollection();
-                parameters1.Add("@deflang", InnovatorDataType.dtString, "DefaultLanguage");
-                parameters1.Add("@str_0", InnovatorDataType.dtString, "0");
-                parameters1.Add("@str_1", InnovatorDataType.dtString, "1");
+                parameters1.Add("@deflang", InnovatorDataType.string_, "DefaultLanguage");
+                parameters1.Add("@str_0", InnovatorDataType.string_, "0");
+                parameters1.Add("@str_1", InnovatorDataType.string_, "1");
                 // The left join keeps languages that have no matching variable; IS_DEFAULT is "1"
                 // only when the DefaultLanguage variable names this language.
                 string sqlString1 = "SELECT [Item].[ID] [id], [Item].[NAME] [name], [Item].[CODE] [code], [Item].[SUFFIX] [suffix], [Item].[COLLATION] [collation], (CASE WHEN [v].[NAME]=@deflang THEN @str_1 ELSE @str_0 END) [IS_DEFAULT]  FROM [LANGUAGE] [Item] " + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + "LEFT OUTER JOIN [Variable] [v] " + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + "ON [Item].[NAME] = [v].[VALUE] AND [v].[NAME] = @deflang";

@@ -239,7 +239,7 @@ WHERE {itemCriteria.SqlClause}";
 SET    [LOCKED_BY_ID] = @locked_by_id 
 WHERE  {itemCriteria.SqlClause}";
 
-            pars.Add("@locked_by_id", InnovatorDataType.IDTYPE, userId);
+            pars.Add("@locked_by_id", InnovatorDataType.item_, userId);
 
             _db.InnDatabase.ExecuteSQL(sql2, pars);
         }
@@ -351,7 +351,7 @@ FROM   {_db.InnDatabase.GetTableName("LockedItems")}
 WHERE  [SOURCE_TYPE] = @type_id
 AND {lockedItemsIdCriteria.SqlClause}";
             var pars = new InnovatorDBCommandParameterCollection(lockedItemsIdCriteria);
-            pars.Add("@type_id", InnovatorDataType.IDTYPE, typeId);
+            pars.Add("@type_id", InnovatorDataType.item_, typeId);
             var rs = _db.InnDatabase.ExecuteSelectCommand(locked_items_sql, pars);
             if (rs.Eof)
             {
@@ -381,7 +381,7 @@ WHERE li.RELATED_ID = @id";
 
             // group all locked items by item type
             var pars = new InnovatorDBCommandParameterCollection();
-            pars.Add("@id", InnovatorDataType.IDTYPE, _logonUserInfo.ArasUserId);
+            pars.Add("@id", InnovatorDataType.item_, _logonUserInfo.ArasUserId);
             var rs = _db.InnDatabase.ExecuteSelectCommand(sql, pars);
             var lockedItemsByItemType = new Dictionary<string, List<string>>();
             while (!rs.Eof)
@@ -520,7 +520,7 @@ WHERE li.RELATED_ID = @id";
             // passed the owner check.
             pars.Clear();
             pars.Add(idCriteria);
-            pars.Add("@db_null", InnovatorDataType.IDTYPE, DBNull.Value);
+            pars.Add("@db_null", InnovatorDataType.item_, DBNull.Value);
             var resultSqlClause = " [LOCKED_BY_ID] = @db_null";
             // The versioning discipline may add its own parameters to pars and return a SET
             // fragment. An empty fragment leaves the UPDATE clearing only LOCKED_BY_ID.
@@ -542,8 +542,8 @@ WHERE  {idCriteria.SqlClause}";
                 // to the current parent.
                 List<RelationshipTypeInfo> relTypesList = _cacheRelationshipType.GetRelTypesList(typeId, false);
                 pars.Clear();
-                pars.Add("@id", InnovatorDataType.IDTYPE, id);
-                pars.Add("@user_id", InnovatorDataType.IDTYPE, currentUserId);
+                pars.Add("@id", InnovatorDataType.item_, id);
+                pars.Add("@user_id", InnovatorDataType.item_, currentUserId);
                 foreach (RelationshipTypeInfo relInfo in relTypesList)
                 {
                     if (!string.IsNullOrEmpty(relInfo.RelatedId))
@@ -714,7 +714,7 @@ WHERE  " + itemCriteria.SqlClause;
             }
 
             InnovatorDBCommandParameterCollection pars = new InnovatorDBCommandParameterCollection();
-            pars.Add("@id", InnovatorDataType.IDTYPE, itemId);
+            pars.Add("@id", InnovatorDataType.item_, itemId);
             if (isRelationship)
             {
                 string parentItemId;
@@ -753,7 +753,7 @@ WHERE  " + itemCriteria.SqlClause;
             if (isDependent)
             {
                 var pars2 = new InnovatorDBCommandParameterCollection();
-                pars2.Add("@id", InnovatorDataType.IDTYPE, itemType.Id);
+                pars2.Add("@id", InnovatorDataType.item_, itemType.Id);
                 // This finds every relationship type whose related type is this dependent type, so
                 // every kind of parent that can own the item is checked.
                 sql = $@"SELECT i.[NAME]          AS [SOURCE_TYPE], 
@@ -792,7 +792,7 @@ AND rt.[RELATIONSHIP_ID] = i.[ID] ";
                          _db.InnDatabase.GetTableName(relationshipInstanceData) +
                          "\r\nWHERE  [RELATED_ID] = @related_item_id";
             InnovatorDBCommandParameterCollection pars = new InnovatorDBCommandParameterCollection();
-            pars.Add("@related_item_id", InnovatorDataType.IDTYPE, relatedItemId);
+            pars.Add("@related_item_id", InnovatorDataType.item_, relatedItemId);
             var rs = _db.InnDatabase.ExecuteSelectCommand(sql, pars);
             while (!rs.Eof)
             {
@@ -818,7 +818,7 @@ AND rt.[RELATIONSHIP_ID] = i.[ID] ";
             {
                 ItemTypeInfo itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, itemTypeId);
                 pars = new InnovatorDBCommandParameterCollection();
-                pars.Add("@id", InnovatorDataType.IDTYPE, itemId);
+                pars.Add("@id", InnovatorDataType.item_, itemId);
                 Aras.Server.Core.Abstractions.Internal.IInnovatorDataSet rs = _getItem.GetItemInfoFromDatabase(itemTypeInfo, new string[] { "locked_by_id" }, new ItemCriteria(_errorLookup, "id", itemId));
                 if (!rs.IsNull("LOCKED_BY_ID"))
                 {

@@ -78,7 +78,7 @@ namespace Aras.Server.Core {
                     connection.GetIsolationLevelSqlHintsForCacheQueries());
 
             InnovatorDBCommandParameterCollection arParams = new InnovatorDBCommandParameterCollection();
-            arParams.Add("@name", InnovatorDataType.String, messageName);
+            arParams.Add("@name", InnovatorDataType.string_, messageName);
 
             var dataSet = connection.ExecuteSelectCommand(sql, arParams);
 

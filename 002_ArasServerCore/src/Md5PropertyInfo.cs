@@ -28,7 +28,7 @@ namespace Aras.Server.Core
             string css = null,
             string currentState = null,
             string dataSource = null,
-            InnovatorDataType dataType = InnovatorDataType.Boolean,
+            InnovatorDataType dataType = InnovatorDataType.boolean_,
             bool isFederated = false,
             string defaultSearch = null,
             string defaultValue = null,

@@ -32,8 +32,8 @@ namespace Aras.Server.Core {
                                     + "WHERE [NAME] = @name AND is_current = @is_current ";
 
             var arrParams = new InnovatorDBCommandParameterCollection {
-                            { "@name", InnovatorDataType.String, name },
-                            { "@is_current", InnovatorDataType.Boolean, "1" }
+                            { "@name", InnovatorDataType.string_, name },
+                            { "@is_current", InnovatorDataType.boolean_, "1" }
                          };
             var dataSet = connection.ExecuteSelectCommand(sql, arrParams);
 

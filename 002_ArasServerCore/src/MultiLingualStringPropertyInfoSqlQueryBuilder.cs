@@ -57,7 +57,7 @@ namespace Aras.Server.Core
 
       if (String.Equals(defaultLanguageCode, currentLanguageCode, StringComparison.Ordinal))
       {
-        lang_code = queryDataInfo.DbCommandParameters.AddUnique("lang_code", InnovatorDataType.String, currentLanguageCode);
+        lang_code = queryDataInfo.DbCommandParameters.AddUnique("lang_code", InnovatorDataType.string_, currentLanguageCode);
       }
       else
       {
@@ -73,11 +73,11 @@ namespace Aras.Server.Core
       // only once per command.
       if (queryDataInfo.DbCommandParameters["@$dflt_lс"] == null)
       {
-        queryDataInfo.DbCommandParameters.Add("@$dflt_lс", InnovatorDataType.String, defaultLanguageCode);
+        queryDataInfo.DbCommandParameters.Add("@$dflt_lс", InnovatorDataType.string_, defaultLanguageCode);
       }
       if (queryDataInfo.DbCommandParameters["@$crnt_lс"] == null)
       {
-        queryDataInfo.DbCommandParameters.Add("@$crnt_lс", InnovatorDataType.String, currentLanguageCode);
+        queryDataInfo.DbCommandParameters.Add("@$crnt_lс", InnovatorDataType.string_, currentLanguageCode);
       }
     }
   }

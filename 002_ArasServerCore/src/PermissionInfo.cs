@@ -19,7 +19,7 @@ namespace Aras.Server.Core
 		{
 			Id = id;
 			var parameterCollection = new InnovatorDBCommandParameterCollection();
-			parameterCollection.Add("@id", InnovatorDataType.None, id);
+			parameterCollection.Add("@id", InnovatorDataType.undefined, id);
 
 			string strSQLCommand =
 				"SELECT ID,        RELATED_ID,        CAN_GET,        CAN_UPDATE,        CAN_DISCOVER,        CAN_CHANGE_ACCESS,        CAN_DELETE,        SHOW_PERMISSIONS_WARNING FROM [ACCESS] " +

@@ -257,8 +257,8 @@ namespace Aras.Server.Core
 
             var commandParameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.Id, itemId },
-                { "@name", InnovatorDataType.String, "Empty Permission" }
+                { "@id", InnovatorDataType.item_, itemId },
+                { "@name", InnovatorDataType.string_, "Empty Permission" }
             };
             db.ExecuteSQL(
                 string.Format(queryString, db.GetTableName(instanceDataTableName), db.GetTableName("PERMISSION")),
@@ -306,7 +306,7 @@ namespace Aras.Server.Core
                 " AND apt.related_id=pt.id" +
                 "    AND pt.name=@name";
             var qsCommandParameters = new InnovatorDBCommandParameterCollection
-                { { "@id", InnovatorDataType.Id, itemTypeId }, { "@name", InnovatorDataType.String, permissionName } };
+                { { "@id", InnovatorDataType.item_, itemTypeId }, { "@name", InnovatorDataType.string_, permissionName } };
             // Only permissions listed as allowed for this item type match; no match rolls back the
             // open transactions and throws.
             var itemTypePermissions = db.ExecuteSelectCommand(getPermissionByNameSql, qsCommandParameters);
@@ -327,8 +327,8 @@ namespace Aras.Server.Core
                                      " FROM " + tableName + " it, " + tableName_permission + " pt " +
                                      " WHERE it.id=@id AND it.permission_id=pt.id";
             qsCommandParameters.Clear();
-            qsCommandParameters.Add("@id", InnovatorDataType.Id, itemId);
-            qsCommandParameters.Add("@str_zero", InnovatorDataType.String, "0");
+            qsCommandParameters.Add("@id", InnovatorDataType.item_, itemId);
+            qsCommandParameters.Add("@str_zero", InnovatorDataType.string_, "0");
             itemTypePermissions = db.ExecuteSelectCommand(getPermissionByNameSql, qsCommandParameters);
             var isPrivate = string.Equals(
                 "1",
@@ -344,7 +344,7 @@ namespace Aras.Server.Core
             {
                 getPermissionByNameSql = "UPDATE " + tableName + " SET [permission_id]=@permission_id WHERE [id]=@id";
                 var updateParameters = new InnovatorDBCommandParameterCollection
-                    { { "@permission_id", InnovatorDataType.Id, transformedPermId }, { "@id", InnovatorDataType.Id, itemId } };
+                    { { "@permission_id", InnovatorDataType.item_, transformedPermId }, { "@id", InnovatorDataType.item_, itemId } };
                 db.ExecuteSQL(getPermissionByNameSql, updateParameters);
 
                 // A private permission belongs to this one item, so it is deleted once the item
@@ -386,7 +386,7 @@ WHERE  login_name = @login_name ";
 
             var innovatorDatabase = _traansactionManager.InnovatorDatabase;
             var commandParameters = new InnovatorDBCommandParameterCollection();
-            commandParameters.Add("@login_name", InnovatorDataType.String, loginName);
+            commandParameters.Add("@login_name", InnovatorDataType.string_, loginName);
             var userOfCurrentLogin =
                 innovatorDatabase.ExecuteSelectCommand(
                     string.Format(requestStr, innovatorDatabase.GetTableName("USER")), commandParameters);

@@ -28,17 +28,17 @@ namespace Aras.Server.Core
 		{
 			if (dbParams[CreatorDbParamNm] == null)
 			{
-				dbParams.Add(CreatorDbParamNm, InnovatorDataType.String, SysIdentities.Creator);
+				dbParams.Add(CreatorDbParamNm, InnovatorDataType.string_, SysIdentities.Creator);
 			}
 
 			if (dbParams[ManagerDbParamNm] == null)
 			{
-				dbParams.Add(ManagerDbParamNm, InnovatorDataType.String, SysIdentities.Manager);
+				dbParams.Add(ManagerDbParamNm, InnovatorDataType.string_, SysIdentities.Manager);
 			}
 
 			if (dbParams[OwnerDbParamNm] == null)
 			{
-				dbParams.Add(OwnerDbParamNm, InnovatorDataType.String, SysIdentities.Owner);
+				dbParams.Add(OwnerDbParamNm, InnovatorDataType.string_, SysIdentities.Owner);
 			}
 		}
 	}

@@ -49,7 +49,7 @@ namespace Aras.Server.Core
 		private static string[] GetListOfPermissionIds(String itemTypeId, IInnovatorDatabase innovatorDatabase)
 		{
 			var parameterCollection = new InnovatorDBCommandParameterCollection();
-			parameterCollection.Add("@id", InnovatorDataType.None, itemTypeId);
+			parameterCollection.Add("@id", InnovatorDataType.undefined, itemTypeId);
 			string sqlCommand =
 				"SELECT DISTINCT [RELATED_ID] FROM [ALLOWED_PERMISSION] " +
 				innovatorDatabase.GetIsolationLevelSqlHintsForCacheQueries(true) +

@@ -19,7 +19,7 @@ namespace Aras.Server.Core
 		{
 			string sql = PropertyInfoCreator.SqlToGetFromDb(iInnovatorDatabase, "SOURCE_ID = @id ", false, sessionI18NContext, isFederatedPropertyExists, isDiscoverablePropertyExists, itemBehaviorXPropertyExists, isSortDirectionPropertyExists);
 			var parameterCollection = new InnovatorDBCommandParameterCollection();
-			parameterCollection.Add("@id", InnovatorDataType.None, sourceId);
+			parameterCollection.Add("@id", InnovatorDataType.undefined, sourceId);
 			var rowSet = iInnovatorDatabase.ExecuteSelectCommand(sql, parameterCollection);
 			var propInfoArray =
 				new System.Collections.Generic.List<PropertyInfo>();
@@ -31,7 +31,7 @@ namespace Aras.Server.Core
 				var prop = PropertyInfoCreator.Create(rowSet, false, isFederatedPropertyExists, isDiscoverablePropertyExists, isSortDirectionPropertyExists);
 				// Multilingual properties remain in the main list as well; the second list only
 				// drives translation expansion.
-				if ((InnovatorDataType.MultilingualString == dataType))
+				if ((InnovatorDataType.ml_string_ == dataType))
 					mlPropInfoArray.Add(prop);
 				propInfoArray.Add(prop);
 				rowSet.MoveNext();

@@ -34,36 +34,36 @@ namespace Aras.Server.Core
         {
             _dicTypeToEnum = new Dictionary<Type, InnovatorDataType>()
             {
-                { typeof(bool?), InnovatorDataType.Bool },
-                { typeof(bool), InnovatorDataType.Bool },
+                { typeof(bool?), InnovatorDataType.boolean_ },
+                { typeof(bool), InnovatorDataType.boolean_ },
 
-                { typeof(DateTime?), InnovatorDataType.Date },
-                { typeof(DateTime), InnovatorDataType.Date },
+                { typeof(DateTime?), InnovatorDataType.date_ },
+                { typeof(DateTime), InnovatorDataType.date_ },
 
-                { typeof(decimal?), InnovatorDataType.Decimal },
-                { typeof(decimal), InnovatorDataType.Decimal },
+                { typeof(decimal?), InnovatorDataType.decimal_ },
+                { typeof(decimal), InnovatorDataType.decimal_ },
 
-                { typeof(double?), InnovatorDataType.Float },
-                { typeof(double), InnovatorDataType.Float },
+                { typeof(double?), InnovatorDataType.float_ },
+                { typeof(double), InnovatorDataType.float_ },
 
-                { typeof(int?), InnovatorDataType.Int },
-                { typeof(int), InnovatorDataType.Int },
+                { typeof(int?), InnovatorDataType.integer_ },
+                { typeof(int), InnovatorDataType.integer_ },
 
-                { typeof(ItemObject), InnovatorDataType.Item },
+                { typeof(ItemObject), InnovatorDataType.item_ },
 
-                { typeof(MultilingualString?), InnovatorDataType.MultilingualString },
-                { typeof(MultilingualString), InnovatorDataType.MultilingualString },
+                { typeof(MultilingualString?), InnovatorDataType.ml_string_ },
+                { typeof(MultilingualString), InnovatorDataType.ml_string_ },
 
-                { typeof(MultiValueList<string>?), InnovatorDataType.MultiValueList },
-                { typeof(MultiValueList<XElement>?), InnovatorDataType.MultiValueList },
+                { typeof(MultiValueList<string>?), InnovatorDataType.mv_list_ },
+                { typeof(MultiValueList<XElement>?), InnovatorDataType.mv_list_ },
 
-                { typeof(MultiValueList<string>), InnovatorDataType.MultiValueList },
-                { typeof(MultiValueList<XElement>), InnovatorDataType.MultiValueList },
+                { typeof(MultiValueList<string>), InnovatorDataType.mv_list_ },
+                { typeof(MultiValueList<XElement>), InnovatorDataType.mv_list_ },
 
-                { typeof(Color?), InnovatorDataType.Color },
-                { typeof(Color), InnovatorDataType.Color },
+                { typeof(Color?), InnovatorDataType.color_ },
+                { typeof(Color), InnovatorDataType.color_ },
 
-                { typeof(string), InnovatorDataType.String }
+                { typeof(string), InnovatorDataType.string_ }
             };
         }
 
@@ -82,43 +82,43 @@ namespace Aras.Server.Core
             // nullable. Unmatched types return null.
             switch (propertyType)
             {
-                case InnovatorDataType.Bool:
+                case InnovatorDataType.boolean_:
                     propDefinition = new PropertyDefinition<bool?>(propName, true);
                     break;
 
-                case InnovatorDataType.Color:
+                case InnovatorDataType.color_:
                     propDefinition = new PropertyDefinition<Color?>(propName, true);
                     break;
 
-                case InnovatorDataType.Date:
+                case InnovatorDataType.date_:
                     propDefinition = new PropertyDefinition<DateTime?>(propName, true);
                     break;
 
-                case InnovatorDataType.Int:
+                case InnovatorDataType.integer_:
                     propDefinition = new PropertyDefinition<int?>(propName, true);
                     break;
 
-                case InnovatorDataType.Decimal:
+                case InnovatorDataType.decimal_:
                     propDefinition = new PropertyDefinition<decimal?>(propName, true);
                     break;
 
-                case InnovatorDataType.Float:
+                case InnovatorDataType.float_:
                     propDefinition = new PropertyDefinition<double?>(propName, true);
                     break;
 
-                case InnovatorDataType.Item:
+                case InnovatorDataType.item_:
                     propDefinition = new PropertyDefinition<ItemObject>(propName, true);
                     break;
 
-                case InnovatorDataType.MultilingualString:
+                case InnovatorDataType.ml_string_:
                     propDefinition = new PropertyDefinition<MultilingualString?>(propName, true);
                     break;
 
-                case InnovatorDataType.String:
+                case InnovatorDataType.string_:
                     propDefinition = new PropertyDefinition<string>(propName, true);
                     break;
 
-                case InnovatorDataType.MultiValueList:
+                case InnovatorDataType.mv_list_:
                     // The list element type is copied from the source, string or XElement, so
                     // readers match it.
                     if (dataSourcePropDefinition.PropertyType == typeof(MultiValueList<string>?) ||

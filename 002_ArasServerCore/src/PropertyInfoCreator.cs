@@ -31,11 +31,11 @@ namespace Aras.Server.Core
             // and @xPropertyValues.
             string sql = SqlToGetFromDb(connection, "id=@id ", isExtended, sessionI18NContext, isFederatedPropertyExists, isDiscoverablePropertyExists, itemBehaviorXPropertyExists, isSortDirectionPropertyExists);
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@id", InnovatorDataType.ftItem, propertyId);
+            parameters.Add("@id", InnovatorDataType.item_, propertyId);
             if (isExtended)
             {
-                parameters.Add("@xp", InnovatorDataType.ftString, "xp");
-                parameters.Add("@xPropertyValues", InnovatorDataType.ftString, "xPropertyValues");
+                parameters.Add("@xp", InnovatorDataType.string_, "xp");
+                parameters.Add("@xPropertyValues", InnovatorDataType.string_, "xPropertyValues");
             }
 
             return Create(
@@ -129,66 +129,66 @@ namespace Aras.Server.Core
                 StorageTable = isExtended ? rs.GetValue<string>("storage_table") : null
             };
 
-            // ftDecimal builds a DecimalPropertyInfo, which derives from IntegerPropertyInfo. Any
-            // unlisted type, ftUnknown included, falls back to a plain PropertyInfo.
+            // decimal_ builds a DecimalPropertyInfo, which derives from IntegerPropertyInfo. Any
+            // unlisted type, undefined included, falls back to a plain PropertyInfo.
             switch (descriptor.DataType)
             {
-                case InnovatorDataType.ftDate:
+                case InnovatorDataType.date_:
                 {
                     return new DatePropertyInfo(descriptor);
                 }
 
-                case InnovatorDataType.ftDecimal:
+                case InnovatorDataType.decimal_:
                 {
                     return new DecimalPropertyInfo(descriptor);
                 }
 
-                case InnovatorDataType.ftFloat:
+                case InnovatorDataType.float_:
                 {
                     return new FloatPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftFormattedString:
+                case InnovatorDataType.formatted_text_:
                 {
                     return new FormattedTextPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftInteger:
+                case InnovatorDataType.integer_:
                 {
                     return new IntegerPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftText:
+                case InnovatorDataType.text_:
                 {
                     return new TextPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftBoolean:
+                case InnovatorDataType.boolean_:
                 {
                     return new BooleanPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftForeign:
+                case InnovatorDataType.foreign_:
                 {
                     return new ForeignPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftItem:
+                case InnovatorDataType.item_:
                 {
                     // For item properties the concrete class also depends on the property name.
                     return ItemPropertyInfoCreator.CreateDependentOnName(descriptor);
                 }
-                case InnovatorDataType.ftSecuredString:
+                case InnovatorDataType.md5_:
                 {
                     return new SecuredStringPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftMultilingualString:
+                case InnovatorDataType.ml_string_:
                 {
                     return new MultiLingualStringPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftMultiValueList:
+                case InnovatorDataType.mv_list_:
                 {
                     return new MultiValueListPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftUnsignedBigInteger:
+                case InnovatorDataType.ubigint_:
                 {
                     return new UnsignedBigIntPropertyInfo(descriptor);
                 }
-                case InnovatorDataType.ftGlobalVersion:
+                case InnovatorDataType.global_version_:
                 {
                     return new GlobalVersionPropertyInfo(descriptor);
                 }
@@ -286,7 +286,7 @@ namespace Aras.Server.Core
                     isDiscoverable = oldPropertyInfo.IsDiscoverable;
                 }
                 // An unrecognized or missing data_type inherits the old type.
-                if (dataType == InnovatorDataType.ftUnknown)
+                if (dataType == InnovatorDataType.undefined)
                 {
                     dataType = oldPropertyInfo.DataType;
                 }

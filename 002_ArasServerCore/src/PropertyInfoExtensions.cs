@@ -35,49 +35,49 @@ namespace Aras.Server.Core
             {
                 return new AllowedXPropertyDefinitionProvider(GetDefinitionProviderInstance(aXProperty.XPropertyDefinitionInfo));
             }
-            else if (innovatorDataType == InnovatorDataType.Date)
+            else if (innovatorDataType == InnovatorDataType.date_)
             {
                 return new PropertyDateDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Decimal)
+            else if (innovatorDataType == InnovatorDataType.decimal_)
             {
                 return new PropertyDecimalDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Float)
+            else if (innovatorDataType == InnovatorDataType.float_)
             {
                 // Float maps to a class named PropertyFloatDefinitionInfo, not a ...Provider, so
                 // search by this name.
                 return new PropertyFloatDefinitionInfo(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Int)
+            else if (innovatorDataType == InnovatorDataType.integer_)
             {
                 return new PropertyIntegerDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Bool)
+            else if (innovatorDataType == InnovatorDataType.boolean_)
             {
                 return new PropertyBooleanDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Foreign)
+            else if (innovatorDataType == InnovatorDataType.foreign_)
             {
                 return new PropertyForeignDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Item)
+            else if (innovatorDataType == InnovatorDataType.item_)
             {
                 return new PropertyItemDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.MultilingualString)
+            else if (innovatorDataType == InnovatorDataType.ml_string_)
             {
                 return new PropertyMultiLingualStringDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.MultiValueList)
+            else if (innovatorDataType == InnovatorDataType.mv_list_)
             {
                 return new PropertyMultiValueListDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.UnsignedBigInt)
+            else if (innovatorDataType == InnovatorDataType.ubigint_)
             {
                 return new PropertyUnsignedBigIntDefinitionProvider(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.GlobalVersion)
+            else if (innovatorDataType == InnovatorDataType.global_version_)
             {
                 // GlobalVersion shares the unsigned big int provider, so both read the same value
                 // type.
@@ -101,49 +101,49 @@ namespace Aras.Server.Core
             {
                 return new AllowedXPropertyValueSetter(GetValueSetterInstance(aXProperty.XPropertyDefinitionInfo, sessionI18NContext));
             }
-            else if (innovatorDataType == InnovatorDataType.Date)
+            else if (innovatorDataType == InnovatorDataType.date_)
             {
                 return new PropertyDateValueSetter(propertyInfo, sessionI18NContext);
             }
-            else if (innovatorDataType == InnovatorDataType.Decimal)
+            else if (innovatorDataType == InnovatorDataType.decimal_)
             {
                 return new PropertyDecimalValueSetter(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Float)
+            else if (innovatorDataType == InnovatorDataType.float_)
             {
                 return new PropertyFloatValueSetter(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Int)
+            else if (innovatorDataType == InnovatorDataType.integer_)
             {
                 return new PropertyIntegerValueSetter(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Bool)
+            else if (innovatorDataType == InnovatorDataType.boolean_)
             {
                 return new PropertyBooleanValueSetter(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.Foreign)
+            else if (innovatorDataType == InnovatorDataType.foreign_)
             {
                 return new PropertyForeignValueSetter(propertyInfo, sessionI18NContext);
             }
-            else if (innovatorDataType == InnovatorDataType.Item)
+            else if (innovatorDataType == InnovatorDataType.item_)
             {
                 // Item properties build their own setter, so this cast throws if an Item-typed
                 // property is not an ItemPropertyInfo.
                 return ((ItemPropertyInfo)propertyInfo).GetPropertyItemValueSetterInstance();
             }
-            else if (innovatorDataType == InnovatorDataType.MultilingualString)
+            else if (innovatorDataType == InnovatorDataType.ml_string_)
             {
                 return new PropertyMultiLingualStringValueSetter(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.MultiValueList)
+            else if (innovatorDataType == InnovatorDataType.mv_list_)
             {
                 return new PropertyMultiValueListValueSetter(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.UnsignedBigInt)
+            else if (innovatorDataType == InnovatorDataType.ubigint_)
             {
                 return new PropertyUnsignedBigIntValueSetter(propertyInfo);
             }
-            else if (innovatorDataType == InnovatorDataType.GlobalVersion)
+            else if (innovatorDataType == InnovatorDataType.global_version_)
             {
                 return new PropertyUnsignedBigIntValueSetter(propertyInfo);
             }
@@ -163,14 +163,14 @@ namespace Aras.Server.Core
 
             switch (innovatorDataType)
             {
-                case InnovatorDataType.Foreign:
+                case InnovatorDataType.foreign_:
                     return new ForeignPropertyInfoEvents();
-                case InnovatorDataType.Item:
+                case InnovatorDataType.item_:
                     // The cast throws if an Item-typed property is not an ItemPropertyInfo.
                     return ((ItemPropertyInfo)propertyInfo).GetEventsInstance();
-                case InnovatorDataType.MultilingualString:
+                case InnovatorDataType.ml_string_:
                     return new MultiLingualStringPropertyInfoEvents();
-                case InnovatorDataType.GlobalVersion:
+                case InnovatorDataType.global_version_:
                     return new GlobalVersionPropertyInfoEvents();
                 default:
                     return new PropertyInfoEvents(propertyInfo);
@@ -183,7 +183,7 @@ namespace Aras.Server.Core
         /// </summary>
         internal static PropertyInfo GetRealPropertyInfo(this PropertyInfo propertyInfo, ICacheProperties cacheProperties)
         {
-            if (propertyInfo.DataType == InnovatorDataType.Foreign)
+            if (propertyInfo.DataType == InnovatorDataType.foreign_)
             {
                 PropertyInfo dataSourceProperty = GetDataSourceProperty(propertyInfo, cacheProperties);
                 // The data source property names the item type to look in, and ForeignProperty is
@@ -192,7 +192,7 @@ namespace Aras.Server.Core
 
                 // The loop body returns at once, so this acts as an if; a cycle of foreign links
                 // would recurse without end.
-                while (foreignProperty.DataType == InnovatorDataType.Foreign)
+                while (foreignProperty.DataType == InnovatorDataType.foreign_)
                 {
                     return foreignProperty.GetRealPropertyInfo(cacheProperties);
                 }
@@ -308,18 +308,18 @@ namespace Aras.Server.Core
             {
                 return GetDataSourceItemType(aXProperty.XPropertyDefinitionInfo, cacheItemType, cacheProperties);
             }
-            if (innovatorDataType == InnovatorDataType.Foreign)
+            if (innovatorDataType == InnovatorDataType.foreign_)
             {
                 // Foreign properties resolve to their final target first, so the item type comes
                 // from the real source.
                 return GetDataSourceItemType(propertyInfo.GetRealPropertyInfo(cacheProperties), cacheItemType, cacheProperties);
             }
-            else if (innovatorDataType == InnovatorDataType.Item)
+            else if (innovatorDataType == InnovatorDataType.item_)
             {
                 if (propertyInfo.DataSource == null) return null;
                 return cacheItemType.GetItemType(CriteriaType.Id, propertyInfo.DataSource);
             }
-            else if (innovatorDataType == InnovatorDataType.MultiValueList)
+            else if (innovatorDataType == InnovatorDataType.mv_list_)
             {
                 // Multi-value lists always resolve to the item type named "Value".
                 return cacheItemType.GetItemType(CriteriaType.Name, "Value");
@@ -342,7 +342,7 @@ namespace Aras.Server.Core
 
                 //std props of Item type are not suppose to be visible as part of select list (1292)-BUT it needs to be updateable.
                 //we need to pass "id" of Item type so that new Item is linked in database.
-                return ((!realPropInfo.IsSystem || realPropInfo.DataType != InnovatorDataType.Item) || string.Equals(realPropInfo.Name, "id", StringComparison.Ordinal)) ? true : false;
+                return ((!realPropInfo.IsSystem || realPropInfo.DataType != InnovatorDataType.item_) || string.Equals(realPropInfo.Name, "id", StringComparison.Ordinal)) ? true : false;
             }
             else
             {

@@ -57,9 +57,9 @@ namespace Aras.Server.Core
             var paramName = this.GetUniqueParamName(innovatorDatabase, tableName, queryDataInfo.DbCommandParameters);
             queryDataInfo.DbCommandParameters.Add(paramName, this.GetDbParamType(propertyCriteriaArgs.Condition), this.GetDbParamValue(innovatorDatabase, propertyCriteriaArgs.Condition, propertyCriteriaArgs.Value, queryDataInfo.DbCommandParameters));
             var separator = this.GetUniqueParamName(innovatorDatabase, tableName, queryDataInfo.DbCommandParameters);
-            queryDataInfo.DbCommandParameters.Add(separator, InnovatorDataType.String, ",");
+            queryDataInfo.DbCommandParameters.Add(separator, InnovatorDataType.string_, ",");
             var screenParameter = this.GetUniqueParamName(innovatorDatabase, tableName, queryDataInfo.DbCommandParameters);
-            queryDataInfo.DbCommandParameters.Add(screenParameter, InnovatorDataType.String, "\\");
+            queryDataInfo.DbCommandParameters.Add(screenParameter, InnovatorDataType.string_, "\\");
             // Null tests apply to the column as a whole, so these conditions go to the base
             // builder and are not split into elements. The lookup is case-sensitive, so "IS NULL"
             // written in capitals falls through to the set formulas.

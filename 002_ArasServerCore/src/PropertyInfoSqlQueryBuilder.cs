@@ -81,7 +81,7 @@ namespace Aras.Server.Core
         {
             if (string.Equals(condition, "like", StringComparison.OrdinalIgnoreCase) || string.Equals(condition, "not like", StringComparison.OrdinalIgnoreCase))
             {
-                return InnovatorDataType.String;
+                return InnovatorDataType.string_;
             }
 
             return this.PropertyInfo.DataType;
@@ -209,7 +209,7 @@ namespace Aras.Server.Core
 
                 // For file-type items the item type id is read from a column, so it is referenced
                 // by expression. Otherwise the id is placed into the SQL as a quoted literal.
-                if (itemTypeInfo.ImplementationType == ImplementationType.File)
+                if (itemTypeInfo.ImplementationType == ImplementationType.Polymorphic)
                 {
                     itemTypeIdRef = itemTypeInfo.InstanceData + ".ITEMTYPE";
                 }

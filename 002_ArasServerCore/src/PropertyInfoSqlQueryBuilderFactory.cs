@@ -22,33 +22,33 @@ namespace Aras.Server.Core
 
             switch (propertyInfo.DataType)
             {
-                case InnovatorDataType.BooleanType:
+                case InnovatorDataType.boolean_:
                     return new BooleanPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.DateType:
+                case InnovatorDataType.date_:
                     return new DatePropertyInfoSqlQueryBuilder(propertyInfo, _sessionI18NProvider.GetSessionI18nContext().GetTimeZone());
-                case InnovatorDataType.DecimalType:
+                case InnovatorDataType.decimal_:
                     return new DecimalPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.FloatType:
+                case InnovatorDataType.float_:
                     return new FloatPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.ForeignType:
+                case InnovatorDataType.foreign_:
                     return new ForeignPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.FormattedTextType:
+                case InnovatorDataType.formatted_text_:
                     return new FormattedTextPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.IntegerType:
+                case InnovatorDataType.integer_:
                     return new IntegerPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.SecuredStringType:
+                case InnovatorDataType.md5_:
                     return new SecuredStringPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.MultiLingualStringType:
+                case InnovatorDataType.ml_string_:
                     return new MultiLingualStringPropertyInfoSqlQueryBuilder(propertyInfo, _sessionI18NProvider);
-                case InnovatorDataType.MultiValueListType:
+                case InnovatorDataType.mv_list_:
                     return new MultiValueListPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.StringType:
+                case InnovatorDataType.string_:
                     return new TextPropertyInfoSqlQueryBuilder(propertyInfo);
-                case InnovatorDataType.UnsignedBigInt8Type:
+                case InnovatorDataType.global_version_:
                     return new UnsignedBigIntPropertyInfoSqlQueryBuilder(propertyInfo, null, null);
-                case InnovatorDataType.UnsignedBigIntType:
+                case InnovatorDataType.ubigint_:
                     return new UnsignedBigIntPropertyInfoSqlQueryBuilder(propertyInfo, null, null);
-                case InnovatorDataType.UnknownType:
+                case InnovatorDataType.undefined:
                 default:
                     return new PropertyInfoSqlQueryBuilder(propertyInfo);
             }

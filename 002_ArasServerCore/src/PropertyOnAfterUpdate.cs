@@ -103,9 +103,9 @@ internal class PropertyOnAfterUpdate : IInternalMethod
   {
     var parameters = new InnovatorDBCommandParameterCollection()
     {
-      { "@newPropertyName", InnovatorDataType.NVarChar, newPropertyName },
-      { "@containerTypeId", InnovatorDataType.Char, itemTypeId },
-      { "@containerPropertyName", InnovatorDataType.NVarChar, oldPropertyName }
+      { "@newPropertyName", InnovatorDataType.string_, newPropertyName },
+      { "@containerTypeId", InnovatorDataType.string_, itemTypeId },
+      { "@containerPropertyName", InnovatorDataType.string_, oldPropertyName }
     };
 
     string updateSql = " UPDATE " + this._database.InnDatabase.GetTableName("FileContainerLocator") + " SET CONTAINER_PROPERTY_NAME = @newPropertyName WHERE CONTAINER_TYPE_ID = @containerTypeId AND CONTAINER_PROPERTY_NAME = @containerPropertyName";

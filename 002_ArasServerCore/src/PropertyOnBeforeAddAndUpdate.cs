@@ -140,7 +140,7 @@ internal class PropertyOnBeforeAddAndUpdate : IInternalMethod
 
     // Only plain item types are enforced. Relationships and any implementation type other than
     // None are skipped.
-    if (itemType.IsRelationship || itemType.ImplementationType != ImplementationType.None)
+    if (itemType.IsRelationship || itemType.ImplementationType != ImplementationType.Table)
     {
       return;
     }

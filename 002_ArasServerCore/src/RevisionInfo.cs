@@ -29,12 +29,12 @@ namespace Aras.Server.Core
       {
         {
           "@id",
-          InnovatorDataType.String,
+          InnovatorDataType.string_,
           revisionId
         },
         {
           "@str_empty",
-          InnovatorDataType.Char,
+          InnovatorDataType.string_,
           string.Empty
         }
       };

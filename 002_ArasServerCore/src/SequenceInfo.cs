@@ -46,7 +46,7 @@ WHERE [id] = @id ";
 
       var parameterCollection = new InnovatorDBCommandParameterCollection();
 
-      parameterCollection.Add("@id", InnovatorDataType.String, id);
+      parameterCollection.Add("@id", InnovatorDataType.string_, id);
 
       // The constructor reads the current row without checking Eof, so an unknown id depends on
       // how the data set answers reads past the end.

@@ -33,7 +33,7 @@ namespace Aras.Server.Core
             var @params = new InnovatorDBCommandParameterCollection();
             InnovatorDatabase dbCmd = _database.InnDatabase;
 
-            @params.Add("@id", InnovatorDataType.Id, sourceId);
+            @params.Add("@id", InnovatorDataType.item_, sourceId);
 
             string sql = " SELECT MAX([SORT_ORDER]) AS [MAX_SORT_ORDER] " +
                        $" FROM {_database.InnDatabase.QuoteName(tableName)} WHERE [SOURCE_ID]=@id";

@@ -409,7 +409,7 @@ namespace Aras.Server.Core
 			else
 			{
 				sqlBuilder.Append(" WHERE it_table.id = @id");
-				sqlParams.Add("@id", InnovatorDataType.String, sourceIds[0]);
+				sqlParams.Add("@id", InnovatorDataType.string_, sourceIds[0]);
 			}
 
 			//BUG: IR-056204 - sort result set based on id of anchor node

@@ -57,8 +57,8 @@ namespace Aras.Server.Core
 
       var commandParameters = new InnovatorDBCommandParameterCollection()
       {
-        { "@event_type", InnovatorDataType.Text, systemEvent },
-        { "@enabled", InnovatorDataType.Short, "1" }
+        { "@event_type", InnovatorDataType.text_, systemEvent },
+        { "@enabled", InnovatorDataType.boolean_, "1" }
       };
 
       var rowset = connection.ExecuteSelectCommand(sql, commandParameters);

@@ -93,19 +93,19 @@ namespace Aras.Server.Core
             // address is stored here, so a null value can reach the insert.
             InnovatorDBCommandParameterCollection pars = new InnovatorDBCommandParameterCollection
             {
-                {"@id", InnovatorDataType.IdType, id},
-                {"@config_id", InnovatorDataType.IdType, id},
-                {"@created_on", InnovatorDataType.DateTimeType, DateTime.UtcNow},
-                {"@created_by_id", InnovatorDataType.IdType, SuperUserId},
-                {"@modified_on", InnovatorDataType.DateTimeType, DateTime.UtcNow},
-                {"@modified_by_id", InnovatorDataType.IdType, SuperUserId},
-                {"@permission_id", InnovatorDataType.IdType, itemTypeInfo.DefaultPermissionId},
-                {"@event_type", InnovatorDataType.StringType, eventType.ToString()},
-                {"@method_name", InnovatorDataType.StringType, methodName},
-                {"@login_name", InnovatorDataType.StringType, loginName},
-                {"@ip_address", InnovatorDataType.StringType, _contextII.ClientIPAddress},
-                {"@session_id", InnovatorDataType.StringType, _session.ArasSessionId},
-                {"@comment_text", InnovatorDataType.StringType, comment}
+                {"@id", InnovatorDataType.item_, id},
+                {"@config_id", InnovatorDataType.item_, id},
+                {"@created_on", InnovatorDataType.date_, DateTime.UtcNow},
+                {"@created_by_id", InnovatorDataType.item_, SuperUserId},
+                {"@modified_on", InnovatorDataType.date_, DateTime.UtcNow},
+                {"@modified_by_id", InnovatorDataType.item_, SuperUserId},
+                {"@permission_id", InnovatorDataType.item_, itemTypeInfo.DefaultPermissionId},
+                {"@event_type", InnovatorDataType.string_, eventType.ToString()},
+                {"@method_name", InnovatorDataType.string_, methodName},
+                {"@login_name", InnovatorDataType.string_, loginName},
+                {"@ip_address", InnovatorDataType.string_, _contextII.ClientIPAddress},
+                {"@session_id", InnovatorDataType.string_, _session.ArasSessionId},
+                {"@comment_text", InnovatorDataType.string_, comment}
             };
             // The insert runs in its own transaction, so the log row can persist even when the
             // caller's transaction rolls back.

@@ -44,7 +44,7 @@ namespace Aras.Server.Core
       }
 
       var queryParams = new InnovatorDBCommandParameterCollection();
-      queryParams.Add("@id", InnovatorDataType.String, sourceId);
+      queryParams.Add("@id", InnovatorDataType.string_, sourceId);
       var rowset = connection.ExecuteSelectCommand(sql, queryParams);
       // No row means the team itself is missing, which throws item not found.
       if (rowset.Eof)

@@ -148,7 +148,7 @@ namespace Aras.Server.Core
                     "\r\n" +
                     "WHERE  source_id = @id ";
         var parameters = new InnovatorDBCommandParameterCollection();
-        parameters.Add("@id", InnovatorDataType.String, transactionId);
+        parameters.Add("@id", InnovatorDataType.string_, transactionId);
 
         var dbResultSet = _transactionManager.InnovatorDatabase.ExecuteSelectCommand(query, parameters);
         if(!dbResultSet.Eof)
@@ -505,7 +505,7 @@ namespace Aras.Server.Core
                       "AND related_id <> source_id) " + "\r\n" +
                       "ORDER  BY rt.name ";
           parameters.Clear();
-          parameters.Add("@id", InnovatorDataType.String, relType.Id);
+          parameters.Add("@id", InnovatorDataType.string_, relType.Id);
           var rsNestedRls = database.ExecuteSelectCommand(query, parameters);
 
           nestedRelTableNames = new string[rsNestedRls.RowsNumber];
@@ -635,7 +635,7 @@ namespace Aras.Server.Core
                     "\r\n" +
                     "WHERE  [SOURCE_ID] = @id " + "\r\n" + "AND [IS_DEFAULT] = @is_default ";
 
-        var parameters = new InnovatorDBCommandParameterCollection { { "@id", InnovatorDataType.String, id } , { "@is_default", InnovatorDataType.Boolean, "1" } };
+        var parameters = new InnovatorDBCommandParameterCollection { { "@id", InnovatorDataType.string_, id } , { "@is_default", InnovatorDataType.boolean_, "1" } };
 
         // More than one default permission for the same source is rejected.
         if(Conversions.ToLong(database.ExecuteSelectCommand(query, parameters)[0]) > 1)

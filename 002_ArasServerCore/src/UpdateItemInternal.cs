@@ -256,7 +256,7 @@ namespace Aras.Server.Core {
 
             foreach (var prop in properties)
             {
-                if (prop.DataType == InnovatorDataType.MultiTranslatable)
+                if (prop.DataType == InnovatorDataType.ml_string_)
                 {
                     // Multilingual values are moved to their per-language nodes before any copy is
                     // made for each id.
@@ -307,7 +307,7 @@ namespace Aras.Server.Core {
                 innItemElt.RemoveAttribute("where");
                 innItemElt.RemoveAttribute("idlist");
 
-                foreach (var prop in from prop in properties where prop.DataType == InnovatorDataType.Id select prop)
+                foreach (var prop in from prop in properties where prop.DataType == InnovatorDataType.item_ select prop)
                 {
                     var propName = prop.Name;
                     var propNode = innItemElt.SelectSingleNode(propName);
@@ -645,7 +645,7 @@ namespace Aras.Server.Core {
 
                 sqlCmdBuf.Append(" WHERE [id]=@id");
                 // The @id parameter is added last so it never enters the SET loop above.
-                ibDbCmd.Add("@id", InnovatorDataType.Id, currItemId);
+                ibDbCmd.Add("@id", InnovatorDataType.item_, currItemId);
 
                 var currentExNorm = new ExceptionNormalizer(_errorLookup, _serverEnvironment.ServerConfig, _permissions.CurrentSecurityPermissions, currItemId, itemType, innItemElt, _cacheProperties, _getItem, _db.InnDatabase, _xProperties);
                 _db.InnDatabase.ExecuteSQL(sqlCmdBuf.ToString(), ibDbCmd, currentExNorm);
@@ -820,7 +820,7 @@ namespace Aras.Server.Core {
             var processedArgs = (UpdateGetDbCommandParameterArgs)args;
 
             // Sub-element properties never produce a column parameter.
-            if (processedArgs.PropDescr.DataType == InnovatorDataType.SubElement)
+            if (processedArgs.PropDescr.DataType == InnovatorDataType.foreign_)
             {
                 return null;
             }
@@ -851,7 +851,7 @@ namespace Aras.Server.Core {
 
             if (!isPropValueNull)
             {
-                if (parameterDataType == InnovatorDataType.Id)
+                if (parameterDataType == InnovatorDataType.item_)
                 {
                     if (!processedArgs.IgnorePropertyNode)
                     {
@@ -895,7 +895,7 @@ namespace Aras.Server.Core {
             }
             
             // return here so that is_current, major_rev remain unchanged.
-            if (parameterDataType == InnovatorDataType.Id && (isPropValueNull || valueObj != null))
+            if (parameterDataType == InnovatorDataType.item_ && (isPropValueNull || valueObj != null))
             {
                 if (string.Equals(propName, "team_id", StringComparison.Ordinal) && !string.Equals(valueObj, oldTeamId, StringComparison.Ordinal))
                 {
@@ -928,7 +928,7 @@ namespace Aras.Server.Core {
             // type check
             if (valueObj != null)
             {
-                if (parameterDataType == InnovatorDataType.Boolean)
+                if (parameterDataType == InnovatorDataType.boolean_)
                 {
                     // Any boolean text other than exactly "1" is stored as "0". For example,
                     // "true" and "yes" both become "0".
@@ -942,11 +942,11 @@ namespace Aras.Server.Core {
                 }
                 else
                 {
-                    if (parameterDataType == InnovatorDataType.Condition)
+                    if (parameterDataType == InnovatorDataType.color_)
                     {
                         // server format is just string
                     }
-                    else if (parameterDataType == InnovatorDataType.ItemIsVersionable)
+                    else if (parameterDataType == InnovatorDataType.color_list_)
                     {
                         if (string.IsNullOrEmpty(valueObj))
                         {
@@ -954,7 +954,7 @@ namespace Aras.Server.Core {
                             isPropValueNull = true;
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.Date)
+                    else if (parameterDataType == InnovatorDataType.date_)
                     {
                         isDate = true;
                         if (string.IsNullOrEmpty(valueObj))
@@ -986,7 +986,7 @@ namespace Aras.Server.Core {
                             }
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.Decimal)
+                    else if (parameterDataType == InnovatorDataType.decimal_)
                     {
                         if (string.IsNullOrEmpty(valueObj))
                         {
@@ -1012,7 +1012,7 @@ namespace Aras.Server.Core {
                             }
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.Federated)
+                    else if (parameterDataType == InnovatorDataType.filter_list_)
                     {
                         if (string.IsNullOrEmpty(valueObj))
                         {
@@ -1020,7 +1020,7 @@ namespace Aras.Server.Core {
                             isPropValueNull = true;
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.Float)
+                    else if (parameterDataType == InnovatorDataType.float_)
                     {
                         if (string.IsNullOrEmpty(valueObj))
                         {
@@ -1054,11 +1054,11 @@ namespace Aras.Server.Core {
                             }
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.GlobalVersion)
+                    else if (parameterDataType == InnovatorDataType.global_version_)
                     {
                         // we can only do conversion on the server side.      
                     }
-                    else if (parameterDataType == InnovatorDataType.Item)
+                    else if (parameterDataType == InnovatorDataType.item_)
                     {
                         if (string.IsNullOrEmpty(valueObj))
                         {
@@ -1066,7 +1066,7 @@ namespace Aras.Server.Core {
                             isPropValueNull = true;
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.Integer)
+                    else if (parameterDataType == InnovatorDataType.integer_)
                     {
                         if (string.IsNullOrEmpty(valueObj))
                         {
@@ -1093,7 +1093,7 @@ namespace Aras.Server.Core {
                             }
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.List)
+                    else if (parameterDataType == InnovatorDataType.list_)
                     {
                         if (string.Equals(propName, "behavior", StringComparison.Ordinal))
                         {
@@ -1121,7 +1121,7 @@ namespace Aras.Server.Core {
                             }
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.Mv_List)
+                    else if (parameterDataType == InnovatorDataType.ml_string_)
                     {
                         if (string.IsNullOrEmpty(valueObj))
                         {
@@ -1129,23 +1129,23 @@ namespace Aras.Server.Core {
                             isPropValueNull = true;
                         }
                     }
-                    else if (parameterDataType == InnovatorDataType.Text)
+                    else if (parameterDataType == InnovatorDataType.text_)
                     {
                         // we don;t need real type checking here.
                         // server and client treat string as an opaque object
                         valueObj = null;
                     }
-                    else if (parameterDataType == InnovatorDataType.String)
+                    else if (parameterDataType == InnovatorDataType.string_)
                     {
                         _propertyValidator.TestForPatternMistmatch(itemInfo, propDescr, valueObj);
                         _propertyValidator.ValidateStringLength(itemInfo, propDescr, valueObj);
                     }
-                    else if (parameterDataType == InnovatorDataType.Md5)
+                    else if (parameterDataType == InnovatorDataType.md5_)
                     {
                     }
                     else
                     {
-                        if (parameterDataType == InnovatorDataType.MultiList)
+                        if (parameterDataType == InnovatorDataType.mv_list_)
                         {
                             var nodeList = item.SelectNodes(propPath + "/Item");
                             // A multi-value list is NULL only when both the text and the child
@@ -1166,7 +1166,7 @@ namespace Aras.Server.Core {
                                 }
                             }
                         }
-                        else if (parameterDataType == InnovatorDataType.UBigIntConverter)
+                        else if (parameterDataType == InnovatorDataType.ubigint_)
                         {
                             // An empty value is written as NULL. Any other value must convert to
                             // bytes, or a format or overflow exception is raised.
@@ -1284,7 +1284,7 @@ namespace Aras.Server.Core {
             // The permission computed by the update loop, possibly from a lifecycle start state,
             // replaces whatever the request sent. This happens even if the request sent a
             // different id.
-            if (parameterDataType == InnovatorDataType.Id && (isPropValueSetToNull || propValue != null))
+            if (parameterDataType == InnovatorDataType.item_ && (isPropValueSetToNull || propValue != null))
             {
                 if (string.Equals(propName, "permission_id", StringComparison.Ordinal))
                 {
@@ -1388,8 +1388,8 @@ namespace Aras.Server.Core {
                         // UpdateItem_DefaultImplementation copies them into the main command after
                         // the SET list is built.
                         var addedClauseIndex = columnsSQLClauses.Add(new InnovatorDBColumnClause(propName,isCurrentColumnCmd, new InnovatorDBCommandParameterCollection()));
-                        ((InnovatorDBColumnClause)columnsSQLClauses[addedClauseIndex]).SQLClauseParameters.Add("@" + propName, InnovatorDataType.Id, propValue);
-                        ((InnovatorDBColumnClause)columnsSQLClauses[addedClauseIndex]).SQLClauseParameters.Add("@is_current_" + propName, InnovatorDataType.Boolean, "1");
+                        ((InnovatorDBColumnClause)columnsSQLClauses[addedClauseIndex]).SQLClauseParameters.Add("@" + propName, InnovatorDataType.item_, propValue);
+                        ((InnovatorDBColumnClause)columnsSQLClauses[addedClauseIndex]).SQLClauseParameters.Add("@is_current_" + propName, InnovatorDataType.boolean_, "1");
                         
                         propValue =  null;
                     }
@@ -1436,7 +1436,7 @@ namespace Aras.Server.Core {
                     var sqlCmd = "SELECT [major_rev], \r\n[effective_date] \r\nFROM   " + _db.InnDatabase.GetTableName(itemType.InstanceData) + "\r\nWHERE  [id] = @id ";
 
                     ibDbCmd.Clear();
-                    ibDbCmd.Add("@id", InnovatorDataType.Id, oldVersionId);
+                    ibDbCmd.Add("@id", InnovatorDataType.item_, oldVersionId);
 
                     var innDs = _db.InnDatabase.ExecuteSelectCommand(sqlCmd, ibDbCmd);
                     if (innDs.Eof)
@@ -1487,8 +1487,8 @@ namespace Aras.Server.Core {
                         //if new version is not released yet, do not update effective_date.
                         sqlCmd = $"SELECT {_db.InnDatabase.sqlNull()}([is_released], @str_0) AS [is_released] FROM {_db.InnDatabase.GetTableName(itemType.InstanceData)} WHERE id=@id";
                         ibDbCmd.Clear();
-                        ibDbCmd.Add("@str_0", InnovatorDataType.String, "0");
-                        ibDbCmd.Add("@id", InnovatorDataType.Id, itemId);
+                        ibDbCmd.Add("@str_0", InnovatorDataType.string_, "0");
+                        ibDbCmd.Add("@id", InnovatorDataType.item_, itemId);
                         innDs = _db.InnDatabase.ExecuteSelectCommand(sqlCmd, ibDbCmd);
                         if (innDs.Eof)
                         {
@@ -1615,7 +1615,7 @@ WHERE  pt.id = @id
 AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTableName("ITEMTYPE"));
 
             var ibQueryP = new InnovatorDBCommandParameterCollection();
-            ibQueryP.Add("@id", InnovatorDataType.Id, propertyId);
+            ibQueryP.Add("@id", InnovatorDataType.item_, propertyId);
 
             var innDSqp = database.ExecuteSelectCommand(queryP, ibQueryP);
 
@@ -1635,12 +1635,12 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
             // when any type becomes a secured string. A request without data_type (None) never
             // removes it. Removal happens before the column changes, and adding happens in
             // AfterPropertyUpdate, after them.
-            if (oldDataType == InnovatorDataType.SecuredString && newDataType != InnovatorDataType.None &&
-                newDataType != InnovatorDataType.SecuredString)
+            if (oldDataType == InnovatorDataType.md5_ && newDataType != InnovatorDataType.undefined &&
+                newDataType != InnovatorDataType.md5_)
             {
                 securedStringParams.NeedToRemoveSecuredStringColumnProtection = true;
             }
-            else if (newDataType == InnovatorDataType.SecuredString && oldDataType != InnovatorDataType.SecuredString)
+            else if (newDataType == InnovatorDataType.md5_ && oldDataType != InnovatorDataType.md5_)
             {
                 securedStringParams.NeedToAddSecuredStringColumnProtection = true;
             }
@@ -1666,7 +1666,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                                   + " WHERE id = @id";
 
                     var ibQueryI2 = new InnovatorDBCommandParameterCollection();
-                    ibQueryI2.Add("@id", InnovatorDataType.Id, oldPropertyValue);
+                    ibQueryI2.Add("@id", InnovatorDataType.item_, oldPropertyValue);
                     var innDsI2 = database.ExecuteSelectCommand(queryI2, ibQueryI2);
                     var relType = database.GetTableName(innDsI2.GetValue<string>("instance_data"));
 
@@ -1691,7 +1691,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
             var queryI2 = " SELECT instance_data " + " FROM " + ittablename + " WHERE id = @id";
 
             var ibQueryI2 = new InnovatorDBCommandParameterCollection();
-            ibQueryI2.Add("@id", InnovatorDataType.Id, itemTypeId);
+            ibQueryI2.Add("@id", InnovatorDataType.item_, itemTypeId);
             var innDsI2 = database.ExecuteSelectCommand(queryI2, ibQueryI2);
             if (innDsI2.Eof)
             {
@@ -1720,7 +1720,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                         rttablename + " rt" + "  WHERE rt.id=@id AND it.id=rt.relationship_id";
 
             var ibQuery = new InnovatorDBCommandParameterCollection();
-            ibQuery.Add("@id", InnovatorDataType.Id, itemId);
+            ibQuery.Add("@id", InnovatorDataType.item_, itemId);
             var innDs = database.ExecuteSelectCommand(query, ibQuery);
 
             var relType = innDs.GetValue<string>("name");
@@ -1784,14 +1784,14 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
 
                 query = " UPDATE " + rttablename + " SET source_id=@source_id " + " WHERE id=@id";
                 ibQuery.Clear();
-                ibQuery.Add("@id", InnovatorDataType.Id, itemId);
+                ibQuery.Add("@id", InnovatorDataType.item_, itemId);
                 if (string.IsNullOrEmpty(newSource))
                 {
-                    ibQuery.Add("@source_id", InnovatorDataType.Id, null);
+                    ibQuery.Add("@source_id", InnovatorDataType.item_, null);
                 }
                 else
                 {
-                    ibQuery.Add("@source_id", InnovatorDataType.Id, newSource);
+                    ibQuery.Add("@source_id", InnovatorDataType.item_, newSource);
                 }
 
                 database.ExecuteSQL(query, ibQuery);
@@ -1900,14 +1900,14 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
 
                 query = " UPDATE " + rttablename + " SET related_id = @related_id " + " WHERE id = @id";
                 ibQuery.Clear();
-                ibQuery.Add("@id", InnovatorDataType.Id, itemId);
+                ibQuery.Add("@id", InnovatorDataType.item_, itemId);
                 if (string.IsNullOrEmpty(nrelated))
                 {
-                    ibQuery.Add("@related_id", InnovatorDataType.Id, null);
+                    ibQuery.Add("@related_id", InnovatorDataType.item_, null);
                 }
                 else
                 {
-                    ibQuery.Add("@related_id", InnovatorDataType.Id, nrelated);
+                    ibQuery.Add("@related_id", InnovatorDataType.item_, nrelated);
                 }
                 database.ExecuteSQL(query, ibQuery);
 
@@ -1932,9 +1932,9 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
 
                 query = " UPDATE " + ittablename + " SET [instance_data]=@instance_data, [name]=@name" + " WHERE [id]=@id";
                 ibQuery.Clear();
-                ibQuery.Add("@instance_data", InnovatorDataType.String, relTypeTableName);
-                ibQuery.Add("@name", InnovatorDataType.String, nrelType);
-                ibQuery.Add("@id", InnovatorDataType.Id, relTableItemId);
+                ibQuery.Add("@instance_data", InnovatorDataType.string_, relTypeTableName);
+                ibQuery.Add("@name", InnovatorDataType.string_, nrelType);
+                ibQuery.Add("@id", InnovatorDataType.item_, relTableItemId);
                 database.ExecuteSQL(query, ibQuery);
 
                 needAlter = true;
@@ -1972,16 +1972,16 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                                   + " WHERE source_id = @id AND name = @prop_name";
                 var ibQuery = new InnovatorDBCommandParameterCollection
                 {
-                    { "@id", InnovatorDataType.Id, sourceId },
-                    { "@prop_name", InnovatorDataType.String, propertyName }
+                    { "@id", InnovatorDataType.item_, sourceId },
+                    { "@prop_name", InnovatorDataType.string_, propertyName }
                 };
                 if (string.IsNullOrEmpty(newValue))
                 {
-                    ibQuery.Add("@data_source", InnovatorDataType.Id, null);
+                    ibQuery.Add("@data_source", InnovatorDataType.item_, null);
                 }
                 else
                 {
-                    ibQuery.Add("@data_source", InnovatorDataType.Id, newValue);
+                    ibQuery.Add("@data_source", InnovatorDataType.item_, newValue);
                 }
 
                 database.ExecuteSQL(propertyUpdate, ibQuery);
@@ -2086,7 +2086,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
 
                     var ibQuery = new InnovatorDBCommandParameterCollection();
                     ibQuery.Clear();
-                    ibQuery.Add("@id", InnovatorDataType.Id, instItemTypeId);
+                    ibQuery.Add("@id", InnovatorDataType.item_, instItemTypeId);
                     var innDs = database.ExecuteSelectCommand(query, ibQuery);
                     var relTypeId = innDs.GetValue<string>("id");
                     var oldSource = innDs.GetValue<string>("source_id") ?? string.Empty;
@@ -2191,16 +2191,16 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                 // Non-federated to federated: the existing columns and their indexes, constraints
                 // and key membership are dropped. In both cases the type-change code below is not
                 // used.
-                if (oldPropertyInfo.IsFederated || oldPropertyInfo.DataType == InnovatorDataType.FederatedRelationshipRepeatableProperty)
+                if (oldPropertyInfo.IsFederated || oldPropertyInfo.DataType == InnovatorDataType.foreign_)
                 {
-                    if (!newPropertyInfo.IsFederated && newPropertyInfo.DataType != InnovatorDataType.FederatedRelationshipRepeatableProperty)
+                    if (!newPropertyInfo.IsFederated && newPropertyInfo.DataType != InnovatorDataType.foreign_)
                     {
                         // drop property constraint
-                        if (newPropertyInfo.DataType == InnovatorDataType.MultiTranslatable)
+                        if (newPropertyInfo.DataType == InnovatorDataType.ml_string_)
                         {
                             foreach (var curTrans in transArr)
                             {
-                                var newColumn = new InnovatorDBColumn(curTrans.Name, InnovatorDataType.String);
+                                var newColumn = new InnovatorDBColumn(curTrans.Name, InnovatorDataType.string_);
                                 if (!string.IsNullOrEmpty(curTrans.DefaultValue))
                                 {
                                     newColumn.DefaultValue = curTrans.DefaultValue;
@@ -2234,14 +2234,14 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                         }
                     }
                 }
-                else if (newPropertyInfo.IsFederated || newPropertyInfo.DataType == InnovatorDataType.FederatedRelationshipRepeatableProperty)
+                else if (newPropertyInfo.IsFederated || newPropertyInfo.DataType == InnovatorDataType.foreign_)
                 {
                     // System properties cannot become federated.
                     if (newPropertyInfo.IsFederated && Constants.SystemProperties.IsMatch(newPropertyInfo.Name))
                     {
                         ThrowAnExceptionWithMessageSystemPropsCantBeModified(newPropertyInfo.Name, respDom);
                     }
-                    if (oldPropertyInfo.DataType == InnovatorDataType.MultiTranslatable)
+                    if (oldPropertyInfo.DataType == InnovatorDataType.ml_string_)
                     {
                         foreach (var curTrans in transArr)
                         {
@@ -2271,12 +2271,12 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                 }
                 else
                 {
-                    if (newPropertyInfo.DataType == InnovatorDataType.MultiTranslatable)
+                    if (newPropertyInfo.DataType == InnovatorDataType.ml_string_)
                     {
                         //case when ML was changed to ML
                         var translations = _i18NHelper.GetTranslationsList4Property(newPropertyInfo.Name, instItemTypeId, false);
-                        beforePropertyUpdate_populateByDefaultValues(translations, item, oldPropertyInfo.DataType == InnovatorDataType.MultiTranslatable ? oldPropertyInfo.Name : string.Empty);
-                        var oldTranslations = _i18NHelper.GetTranslationsList4Property(oldPropertyInfo.Name, instItemTypeId, oldPropertyInfo.DataType == InnovatorDataType.MultiTranslatable);
+                        beforePropertyUpdate_populateByDefaultValues(translations, item, oldPropertyInfo.DataType == InnovatorDataType.ml_string_ ? oldPropertyInfo.Name : string.Empty);
+                        var oldTranslations = _i18NHelper.GetTranslationsList4Property(oldPropertyInfo.Name, instItemTypeId, oldPropertyInfo.DataType == InnovatorDataType.ml_string_);
 
                         //cleanup existing constraints ASAP
                         if (oldPropertyInfo.DataType != newPropertyInfo.DataType)
@@ -2293,7 +2293,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                             }
                             database.DropColumnConstraints(tableName, oldPropertyInfo.Name);
                         }
-                        else if (oldPropertyInfo.DataType == InnovatorDataType.MultiTranslatable)
+                        else if (oldPropertyInfo.DataType == InnovatorDataType.ml_string_)
                         {
                             for (var i = 0; i < oldTranslations.Count; i++)
                             {
@@ -2372,7 +2372,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                                         continue;
                                     }
 
-                                    var newColumn = new InnovatorDBColumn(oldTrans.Name, InnovatorDataType.String);
+                                    var newColumn = new InnovatorDBColumn(oldTrans.Name, InnovatorDataType.string_);
                                     newColumn.Nullable = true;
                                     newColumn.StoredLength = newPropertyInfo.StoredLength;
                                     newColumn.Collation = oldTrans.LangCollation;
@@ -2382,7 +2382,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
 
                                     if (!string.IsNullOrEmpty(newDefaultValue))
                                     {
-                                        newDefaultValue = database.sqlCast(newDefaultValue, InnovatorDataType.String);
+                                        newDefaultValue = database.sqlCast(newDefaultValue, InnovatorDataType.string_);
                                         database.AddColumnConstraints(tableName, newColumn.Name, newDefaultValue);
                                     }
                                 }
@@ -2393,7 +2393,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                     {
                         // Leaving ML keeps only the default-language column. All other language
                         // columns and their constraints are dropped.
-                        if (oldPropertyInfo.DataType == InnovatorDataType.MultiTranslatable)
+                        if (oldPropertyInfo.DataType == InnovatorDataType.ml_string_)
                         {
                             var queryTrans = _i18NHelper.GetTranslationsList4Property(oldPropertyInfo.Name, instItemTypeId);
 
@@ -2425,8 +2425,8 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
 
                         // A change of data source is checked only for item-type properties that
                         // gain a data source or point at a different one.
-                        var needAlter = newPropertyInfo.DataType == InnovatorDataType.Id && oldPropertyInfo.DataType != InnovatorDataType.Id;
-                        if (!needAlter && newPropertyInfo.DataType == InnovatorDataType.Id)
+                        var needAlter = newPropertyInfo.DataType == InnovatorDataType.item_ && oldPropertyInfo.DataType != InnovatorDataType.item_;
+                        if (!needAlter && newPropertyInfo.DataType == InnovatorDataType.item_)
                         {
                             needAlter = !string.IsNullOrEmpty(newPropertyInfo.DataSource)
                                         && !string.Equals(oldPropertyInfo.DataSource, newPropertyInfo.DataSource, StringComparison.Ordinal);
@@ -2492,7 +2492,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                                 ThrowAnExceptionWithMessageSystemPropsCantBeModified(oldPropertyInfo.Name, respDom);
                             }
 
-                            if (newColumn.DataType == InnovatorDataType.Decimal)
+                            if (newColumn.DataType == InnovatorDataType.decimal_)
                             {
 
                                 var newDataType = database.GetSQLType(newColumn.DataType, null, newColumn.Precision,
@@ -2504,7 +2504,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                                 // change, and dropped when leaving decimal.
                                 var sqlDataTypeName =
                                     string.Format(CultureInfo.InvariantCulture, "DATA_TYPE_{0}", id);
-                                if (oldColumn.DataType != InnovatorDataType.Decimal)
+                                if (oldColumn.DataType != InnovatorDataType.decimal_)
                                 {
                                     database.CreateUserDefinedDataType(sqlDataTypeName, newDataType, def);
                                 }
@@ -2514,7 +2514,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                                     database.AlterUserDefinedDataType(sqlDataTypeName, newDataType, def);
                                 }
                             }
-                            else if (oldColumn.DataType == InnovatorDataType.Decimal)
+                            else if (oldColumn.DataType == InnovatorDataType.decimal_)
                             {
                                 var oldSqlDataTypeName =
                                     string.Format(CultureInfo.InvariantCulture, "DATA_TYPE_{0}", id);
@@ -2610,7 +2610,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
 
                         switch (newPropertyInfo.DataType)
                         {
-                            case InnovatorDataType.FileType:
+                            case InnovatorDataType.md5_:
                                 if (newPropertyInfo.KeyedNameOrder != null)
                                 {
                                     var message = _errorLookup.Lookup("Property_FieldRestricted", "Keyed Name Order", newPropertyInfo.Name, "MD5");
@@ -2619,7 +2619,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
                                 }
                                 // A file property cannot take part in the keyed name.
                                 break;
-                            case InnovatorDataType.GlobalVersion:
+                            case InnovatorDataType.global_version_:
                                 // A global_version property must be named global_version, in any
                                 // letter case.
                                 if (string.IsNullOrEmpty(newPropertyInfo.Name) || !newPropertyInfo.Name.Equals("global_version", StringComparison.OrdinalIgnoreCase))
@@ -2673,7 +2673,7 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
             if (oldMLPropNm != null && !string.IsNullOrEmpty(oldMLPropNm))
             {
                 var ibQuery = new InnovatorDBCommandParameterCollection();
-                ibQuery.Add("@id", InnovatorDataType.Id, propItm.GetNotEmptyId(_errorLookup));
+                ibQuery.Add("@id", InnovatorDataType.item_, propItm.GetNotEmptyId(_errorLookup));
                 var innDS = _db.InnDatabase.ExecuteSelectCommand(
                     "SELECT [source_id] FROM " + _db.InnDatabase.GetTableName("PROPERTY") + " WHERE [id]=@id", ibQuery);
                 if (innDS.Eof)
@@ -2724,8 +2724,8 @@ AND it.id = pt.source_id ", database.GetTableName("PROPERTY"), database.GetTable
         {
             return
                 !propDescr.IsFederated &&
-                propDescr.DataType != InnovatorDataType.FederatedRelationshipRepeatableProperty &&
-                propDescr.DataType != InnovatorDataType.MultiTranslatable;
+                propDescr.DataType != InnovatorDataType.foreign_ &&
+                propDescr.DataType != InnovatorDataType.ml_string_;
         }
 
         /// <summary>

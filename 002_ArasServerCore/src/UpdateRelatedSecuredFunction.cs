@@ -16,7 +16,7 @@ internal abstract class UpdateRelatedSecuredFunction(ICache cache, IDatabase dat
   {
     var parameters = new InnovatorDBCommandParameterCollection();
     
-    parameters.Add("@id", InnovatorDataType.Uuid, morphaeId);
+    parameters.Add("@id", InnovatorDataType.item_, morphaeId);
     
     // Returns null when the row is missing or has no related id; callers treat null as nothing to
     // regenerate.

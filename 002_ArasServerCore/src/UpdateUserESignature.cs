@@ -48,7 +48,7 @@ namespace Aras.Server.Core
             string action = "update";
 
             InnovatorDBCommandParameterCollection userIdParam = new InnovatorDBCommandParameterCollection();
-            userIdParam.Add("@id", InnovatorDataType.String, userId);
+            userIdParam.Add("@id", InnovatorDataType.string_, userId);
             IInnovatorDataSet dsLockedByMe = cn.ExecuteSelectCommand(
                 "SELECT [ID] FROM" + cn.GetTableName("User") + " WHERE [ID]=@id AND [LOCKED_BY_ID] IS NULL",
                 userIdParam);
@@ -76,10 +76,10 @@ namespace Aras.Server.Core
             InnovatorDatabase cn = _db.InnDatabase;
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                {"@accessToken", InnovatorDataType.Char, _tokenProtectedFunctions.FunctionProtectionToken},
-                {"@logonEnabled", InnovatorDataType.Boolean, "1"},
-                {"@userId", InnovatorDataType.String, userId},
-                {"@hashedESignature", InnovatorDataType.Char, oldHashValue}
+                {"@accessToken", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken},
+                {"@logonEnabled", InnovatorDataType.boolean_, "1"},
+                {"@userId", InnovatorDataType.string_, userId},
+                {"@hashedESignature", InnovatorDataType.string_, oldHashValue}
             };
             // The procedure receives the function protection token along with the user id and
             // hash; any returned row means the old hash matched.

@@ -58,7 +58,7 @@ WHERE [id] = @id ";
 
       var parameterCollection = new InnovatorDBCommandParameterCollection();
 
-      parameterCollection.Add("@id", InnovatorDataType.String, id);
+      parameterCollection.Add("@id", InnovatorDataType.string_, id);
 
       // Built from the first row; a missing user depends on how the row reader answers past the
       // end.

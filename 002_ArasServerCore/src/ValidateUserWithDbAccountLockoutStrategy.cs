@@ -159,13 +159,13 @@ namespace Aras.Server.Core
             // Each failure pushes EXPIRED_ON to now plus the duration.
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@login_name", InnovatorDataType.DBDT_STRING, _loginName },
-                { "@checkBlockedIp", InnovatorDataType.DBDT_STRING, _clientIp },
-                { "@accountLockoutDurationMinutesNegative", InnovatorDataType.DBDT_INT, -1 * _accountLockoutDurationMinutes },
-                { "@accountLockoutDurationMinutes", InnovatorDataType.DBDT_INT, _accountLockoutDurationMinutes },
+                { "@login_name", InnovatorDataType.string_, _loginName },
+                { "@checkBlockedIp", InnovatorDataType.string_, _clientIp },
+                { "@accountLockoutDurationMinutesNegative", InnovatorDataType.integer_, -1 * _accountLockoutDurationMinutes },
+                { "@accountLockoutDurationMinutes", InnovatorDataType.integer_, _accountLockoutDurationMinutes },
                 // It's important to use UTC time zone to avoid issues with date setting on the server and client sides.
                 // So the data should be stored, loaded and compared in UTC.
-                { "@utcNow", InnovatorDataType.DBDT_DATETIME, DateTime.UtcNow }
+                { "@utcNow", InnovatorDataType.date_, DateTime.UtcNow }
             };
 
             int bannedUserFailedAttempt = 0;
@@ -195,14 +195,14 @@ namespace Aras.Server.Core
 
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@accessToken", InnovatorDataType.DBDT_STRING, _tokenProtectedFunctions.FunctionProtectionToken },
-                { "@logonEnabled", InnovatorDataType.DBDT_BIT, "1" },
-                { "@loginName", InnovatorDataType.DBDT_STRING, _loginName },
-                { "@hashedPassword", InnovatorDataType.DBDT_HASHED_STRING, _password },
-                { "@key", InnovatorDataType.DBDT_STRING, _clientIp },
+                { "@accessToken", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken },
+                { "@logonEnabled", InnovatorDataType.boolean_, "1" },
+                { "@loginName", InnovatorDataType.string_, _loginName },
+                { "@hashedPassword", InnovatorDataType.string_, _password },
+                { "@key", InnovatorDataType.string_, _clientIp },
                 // It's important to use UTC time zone to avoid issues with date setting on the server and client sides.
                 // So the data should be stored, loaded and compared in UTC.
-                { "@utcNow", InnovatorDataType.DBDT_DATETIME, DateTime.UtcNow }
+                { "@utcNow", InnovatorDataType.date_, DateTime.UtcNow }
             };
 
             string procName = connection.QuoteName("ValidateUserByLogNameAndPasswordHashLockoutStrategy");

@@ -85,7 +85,7 @@ WHERE [NAME] = @name";
       // With no matching row the result keeps the given id and name with a null value.
       var varInfo = new VarInfo(id, name, null);
       var parameterCollection = new InnovatorDBCommandParameterCollection();
-      parameterCollection.Add("@name", InnovatorDataType.Char, name);
+      parameterCollection.Add("@name", InnovatorDataType.string_, name);
       var innovatorDataSet = connection.ExecuteSelectCommand(sql, parameterCollection);
       if (!innovatorDataSet.Eof)
       {

@@ -161,12 +161,12 @@ namespace Aras.Server.Core
             {
                 {
                     "@str_AccountLockoutDuration_minutes",
-                    InnovatorDataType.String,
+                    InnovatorDataType.string_,
                     "AccountLockoutDuration_minutes"
                 },
                 {
                     "@str_AccountLockoutThreshold_triesNum",
-                    InnovatorDataType.String,
+                    InnovatorDataType.string_,
                     "AccountLockoutThreshold_triesNum"
                 }
             };
@@ -220,10 +220,10 @@ namespace Aras.Server.Core
             // are matched.
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@accessToken", InnovatorDataType.String, _tokenProtectedFunctions.FunctionProtectionToken },
-                { "@logonEnabled", InnovatorDataType.Boolean, "1" },
-                { "@loginName", InnovatorDataType.String, loginName },
-                { "@hashedPassword", InnovatorDataType.HashedStringType, password },
+                { "@accessToken", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken },
+                { "@logonEnabled", InnovatorDataType.boolean_, "1" },
+                { "@loginName", InnovatorDataType.string_, loginName },
+                { "@hashedPassword", InnovatorDataType.string_, password },
             };
 
             // The procedure name is quoted for the database dialect before it is called as a

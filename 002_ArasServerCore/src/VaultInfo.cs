@@ -48,7 +48,7 @@ FROM [VAULT]" + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + @"
 WHERE id = @id";
 
       var parameterCollection = new InnovatorDBCommandParameterCollection();
-      parameterCollection.Add("@id", InnovatorDataType.String, id);
+      parameterCollection.Add("@id", InnovatorDataType.string_, id);
 
       var dataSet = connection.ExecuteSelectCommand(sql, parameterCollection);
       // Null columns become empty strings; the first row is read without an Eof check.

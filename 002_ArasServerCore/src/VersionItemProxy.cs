@@ -264,16 +264,16 @@ namespace Aras.Server.Core
 			for (int i = 0; i <= num; i++)
 			{
 				PropertyInfo prop = properties[i];
-				if (prop.DataType == InnovatorDataType.DataTypeTokenProtected)
+				if (prop.DataType == InnovatorDataType.md5_)
 				{
 					shouldAddFunctionProtectionTokenParameter = true;
 				}
 				InnovatorDataType dataType = prop.DataType;
 				// Federated, mirror and grid-event properties have no stored column, so they are
 				// left out of the copy.
-				if (!prop.IsFederated && dataType != InnovatorDataType.DataTypeGridEvent
-					&& dataType != InnovatorDataType.DataTypeFederated
-					&& dataType != InnovatorDataType.DataTypeMirror)
+				if (!prop.IsFederated && dataType != InnovatorDataType.foreign_
+					&& dataType != InnovatorDataType.foreign_
+					&& dataType != InnovatorDataType.foreign_)
 				{
 					string name = prop.Name;
 					string value = "[" + name + "]";
@@ -427,10 +427,10 @@ FROM {tokenProtectFunctionStart} WHERE [ID] = {{3}}
 					allGenerationsIdsCriteria,
 					idsToUpdateCriteria,
 
-					{"@is_current", InnovatorDataType.DataTypeBoolean, 1},
-					{"@float", InnovatorDataType.DataTypeString, "float"},
-					{"@hard_float", InnovatorDataType.DataTypeString, "hard_float"},
-					{"@itemtype_id", InnovatorDataType.DataTypeItem, itemTypeToFloat.Id}
+					{"@is_current", InnovatorDataType.boolean_, 1},
+					{"@float", InnovatorDataType.string_, "float"},
+					{"@hard_float", InnovatorDataType.string_, "hard_float"},
+					{"@itemtype_id", InnovatorDataType.item_, itemTypeToFloat.Id}
 				};
 
 			SqlFloatStatement sqlFloatStatement = _versioningDisciplineFactory.Create(itemTypeToFloat.IsVersionable, itemTypeToFloat.VersioningDisciplineType).GetSqlClauseToFloatViaSQL(
@@ -583,10 +583,10 @@ WHERE
 					allGenerationsIdsCriteria,
 					idsToUpdateCriteria,
 
-					{"@is_current", InnovatorDataType.DataTypeBoolean, 1},
-					{"@float", InnovatorDataType.DataTypeString, "float"},
-					{"@hard_float", InnovatorDataType.DataTypeString, "hard_float"},
-					{"@itemtype_id", InnovatorDataType.DataTypeItem, itemTypeToFloat.Id}
+					{"@is_current", InnovatorDataType.boolean_, 1},
+					{"@float", InnovatorDataType.string_, "float"},
+					{"@hard_float", InnovatorDataType.string_, "hard_float"},
+					{"@itemtype_id", InnovatorDataType.item_, itemTypeToFloat.Id}
 				};
 
 			SqlFloatStatement sqlFloatStatement = _versioningDisciplineFactory.Create(itemTypeToFloat.IsVersionable, itemTypeToFloat.VersioningDisciplineType).GetSqlClauseToFloatViaSQL(
@@ -787,9 +787,9 @@ WITH cte(old_id, new_id) AS (
 		{
 			InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
 			{
-				{ "@idlist", InnovatorDataType.DataTypeText, string.Join(",", generationIDs)},
-				{ "@is_current", InnovatorDataType.DataTypeBoolean, "1"},
-				{"@itemtype_id", InnovatorDataType.DataTypeItem, itemType.Id}
+				{ "@idlist", InnovatorDataType.text_, string.Join(",", generationIDs)},
+				{ "@is_current", InnovatorDataType.boolean_, "1"},
+				{"@itemtype_id", InnovatorDataType.item_, itemType.Id}
 			};
 			var queryTemplate = GetQueryTemplateForInformationAboutAffectedItems(itemType);
 			var xPropertyQueryTemplate = GetQueryXPropertyTemplateForInformationAboutAffectedItems(itemType);
@@ -909,7 +909,7 @@ WITH cte(old_id, new_id) AS (
 				RelationshipTypeInfo relType = relTypesOfItem[i];
 				// The index of the relationship type is carried as a string column, so each UNION
 				// ALL row can be traced back to relTypesOfItem after the query.
-				var relTypeExpr = parameters.AddUnique("i", InnovatorDataType.DataTypeString, Conversions.ToString(i));
+				var relTypeExpr = parameters.AddUnique("i", InnovatorDataType.string_, Conversions.ToString(i));
 
 				string sql = $@"
 SELECT [ID], 
@@ -923,7 +923,7 @@ AND {sourceIdFilterCriteria.SqlClause}";
 			}
 			// @true is added after the loop but before execution; every query in the union refers
 			// to it.
-			parameters.Add("@true", InnovatorDataType.DataTypeBoolean, "1");
+			parameters.Add("@true", InnovatorDataType.boolean_, "1");
 			var joinedSql = string.Join(" UNION ALL ", sqlArray);
 
 			IInnovatorDataSet relshipSourceIdsDataSet = _db.InnDatabase.ExecuteSelectCommand(joinedSql, parameters);
@@ -1070,7 +1070,7 @@ AND {sourceIdFilterCriteria.SqlClause}";
 
 			InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
 			parameters.Add(idlistCriteria);
-			parameters.Add("@behavior", InnovatorDataType.DataTypeString, behavior);
+			parameters.Add("@behavior", InnovatorDataType.string_, behavior);
 
 			string sql = $@"UPDATE {relshipTableName}
 SET    [BEHAVIOR] = @behavior 
@@ -1099,9 +1099,9 @@ WHERE  {idlistCriteria.SqlClause}";
 			InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
 			{
 				sourceItemsNewIdsCriteria,
-				{"@is_current", InnovatorDataType.DataTypeBoolean, "1"},
-				{"@fixed", InnovatorDataType.DataTypeString, "fixed"},
-				{"@hard_fixed", InnovatorDataType.DataTypeString, "hard_fixed"}
+				{"@is_current", InnovatorDataType.boolean_, "1"},
+				{"@fixed", InnovatorDataType.string_, "fixed"},
+				{"@hard_fixed", InnovatorDataType.string_, "hard_fixed"}
 			};
 
 			string sqlToGetRelshipIds = "SELECT id FROM " + sourceTableNameInDB + " ";
@@ -1243,10 +1243,10 @@ AND r2$.is_current = @is_current
 						majorRev = _revisions.GetNextRevision(itemType, majorRev);
 					}
 				}
-				parameters.Add(idParamName, InnovatorDataType.DataTypeItem, itemID);
-				parameters.Add(newIdParamName, InnovatorDataType.DataTypeItem, newId);
-				parameters.Add(itemGenerationParamName, InnovatorDataType.DataTypeInteger, maxGeneration);
-				parameters.Add(majorRevParamName, InnovatorDataType.DataTypeString, majorRev);
+				parameters.Add(idParamName, InnovatorDataType.item_, itemID);
+				parameters.Add(newIdParamName, InnovatorDataType.item_, newId);
+				parameters.Add(itemGenerationParamName, InnovatorDataType.integer_, maxGeneration);
+				parameters.Add(majorRevParamName, InnovatorDataType.string_, majorRev);
 
 				var insertArgs = new List<string>();
 				insertArgs.Add(newIdParamName);
@@ -1277,10 +1277,10 @@ AND r2$.is_current = @is_current
 		{
 			if (shouldAddFunctionProtectionTokenParameter)
 			{
-				pars.Add("@functionProtectionToken", InnovatorDataType.DataTypeString, _tokenProtectedFunctions.FunctionProtectionToken);
+				pars.Add("@functionProtectionToken", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken);
 			}
-			pars.Add("@db_null", InnovatorDataType.DataTypeNull, System.DBNull.Value);
-			pars.Add("@userID", InnovatorDataType.DataTypeItem, _logonUserInfo.ArasUserId);
+			pars.Add("@db_null", InnovatorDataType.undefined, System.DBNull.Value);
+			pars.Add("@userID", InnovatorDataType.item_, _logonUserInfo.ArasUserId);
 			_db.InnDatabase.ExecuteSQL(insertSqlsSb.ToString(), pars);
 		}
 
@@ -1489,7 +1489,7 @@ AND r2$.is_current = @is_current
 						 + "WHERE  " + idlistCriteria.SqlClause;
 
 			InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection(idlistCriteria);
-			parameters.Add("@is_current", InnovatorDataType.DataTypeBoolean, 0);
+			parameters.Add("@is_current", InnovatorDataType.boolean_, 0);
 			_db.InnDatabase.ExecuteSQL(sql, parameters);
 		}
 
@@ -1558,7 +1558,7 @@ JOIN cte
 ON t1.CONFIG_ID = cte.config_id 
 AND t1.GENERATION = cte.max_generation ";
 
-			parameters.Add("@int_one", InnovatorDataType.DataTypeInteger, 1);
+			parameters.Add("@int_one", InnovatorDataType.integer_, 1);
 			_db.InnDatabase.ExecuteSQL(sql, parameters);
 		}
 

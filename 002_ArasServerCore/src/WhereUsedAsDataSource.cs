@@ -159,17 +159,17 @@ ORDER  BY query.[IT_IS_RELATIONSHIP] ";
 
 			var parameters = new InnovatorDBCommandParameterCollection(criteria)
 			{
-				{ "@data_type", InnovatorDataType.String, "item" },
-				{ "@true", InnovatorDataType.Boolean, "1" },
-				{ "@item_behavior1", InnovatorDataType.String, "float" },
-				{ "@item_behavior2", InnovatorDataType.String, "hard_float" },
-				{ "@pid", InnovatorDataType.String, "id" },
-				{ "@pconfig_id", InnovatorDataType.String, "config_id" },
-				{ "@psource_id", InnovatorDataType.String, "source_id" },
-				{ "@prelated_id", InnovatorDataType.String, "related_id" },
-				{ "@polymorphic", InnovatorDataType.String, "polymorphic" },
-				{ "@p1", InnovatorDataType.Integer, 1 },
-				{ "@p0", InnovatorDataType.Integer, 0 },
+				{ "@data_type", InnovatorDataType.string_, "item" },
+				{ "@true", InnovatorDataType.boolean_, "1" },
+				{ "@item_behavior1", InnovatorDataType.string_, "float" },
+				{ "@item_behavior2", InnovatorDataType.string_, "hard_float" },
+				{ "@pid", InnovatorDataType.string_, "id" },
+				{ "@pconfig_id", InnovatorDataType.string_, "config_id" },
+				{ "@psource_id", InnovatorDataType.string_, "source_id" },
+				{ "@prelated_id", InnovatorDataType.string_, "related_id" },
+				{ "@polymorphic", InnovatorDataType.string_, "polymorphic" },
+				{ "@p1", InnovatorDataType.integer_, 1 },
+				{ "@p0", InnovatorDataType.integer_, 0 },
 			};
 
 			// An item type that matches nothing gets no key, so callers get a missing entry rather

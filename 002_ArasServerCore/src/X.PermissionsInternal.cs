@@ -118,13 +118,13 @@ namespace Aras.Server.Core
 
             if (havingCanGetPermIds.Count > 0)
             {
-                queryDataInfo.DbCommandParameters.Add(havingCanGetPermsParamName, InnovatorDataType.idtText, string.Join(",", havingCanGetPermIds));
+                queryDataInfo.DbCommandParameters.Add(havingCanGetPermsParamName, InnovatorDataType.text_, string.Join(",", havingCanGetPermIds));
             }
             else
             {
                 // The parameter is added even when it is empty, so slot {4} of the template always
                 // names a real parameter.
-                queryDataInfo.DbCommandParameters.Add(havingCanGetPermsParamName, InnovatorDataType.idtText, string.Empty);
+                queryDataInfo.DbCommandParameters.Add(havingCanGetPermsParamName, InnovatorDataType.text_, string.Empty);
             }
 
             string tableNm = _transactionManager.InnovatorDatabase.GetTableName(itemType.InstanceData);
@@ -139,7 +139,7 @@ namespace Aras.Server.Core
             else if (!permType.StartsWith("@", StringComparison.Ordinal))
             {
                 string permTypeParamName = "@perm_type" + queryDataInfo.DbCommandParameters.Count.ToString();
-                queryDataInfo.DbCommandParameters.Add(permTypeParamName, InnovatorDataType.idtString, permType);
+                queryDataInfo.DbCommandParameters.Add(permTypeParamName, InnovatorDataType.string_, permType);
                 permType = permTypeParamName;
             }
 
@@ -296,8 +296,8 @@ namespace Aras.Server.Core
                  "\r\nWHERE  id = @id ";
 
             InnovatorDBCommandParameterCollection dbCommandParams = new InnovatorDBCommandParameterCollection();
-            dbCommandParams.Add("@permission_id", InnovatorDataType.idtUnlimitedString, def_permission_id);
-            dbCommandParams.Add("@id", InnovatorDataType.idtUnlimitedString, id);
+            dbCommandParams.Add("@permission_id", InnovatorDataType.text_, def_permission_id);
+            dbCommandParams.Add("@id", InnovatorDataType.text_, id);
 
             _transactionManager.InnovatorDatabase.ExecuteSQL(sql, dbCommandParams);
 
@@ -326,7 +326,7 @@ namespace Aras.Server.Core
                         "\r\nWHERE  id = @id ";
 
             InnovatorDBCommandParameterCollection dbCommandParams = new InnovatorDBCommandParameterCollection();
-            dbCommandParams.Add("@id", InnovatorDataType.idtUnlimitedString, itemId);
+            dbCommandParams.Add("@id", InnovatorDataType.text_, itemId);
             var innovatorDataSet = _transactionManager.InnovatorDatabase.ExecuteSelectCommand(sql, dbCommandParams);
             if (!innovatorDataSet.Eof)
             {
@@ -342,7 +342,7 @@ namespace Aras.Server.Core
                         "\r\nWHERE  id = @id ";
 
             InnovatorDBCommandParameterCollection dbCommandParams = new InnovatorDBCommandParameterCollection();
-            dbCommandParams.Add("@id", InnovatorDataType.idtUnlimitedString, permissionId);
+            dbCommandParams.Add("@id", InnovatorDataType.text_, permissionId);
             var isPrivate = _transactionManager.InnovatorDatabase.ExecuteSelectCommand(sql, dbCommandParams);
             // A missing Permission row is treated as not private.
             return !isPrivate.Eof && Conversions.ToBoolean(isPrivate["is_private", false]);
@@ -377,8 +377,8 @@ namespace Aras.Server.Core
                 // as a use.
                 sql = selectOneFromNothing + "WHERE EXISTS(SELECT id FROM " + database.GetTableName("allowed_permission") + " WHERE related_id=@id)";
 
-                dbCommParams.Add("@id", InnovatorDataType.idtUnlimitedString, permissionId);
-                dbCommParams.Add("@int_1", InnovatorDataType.idtInt, 1);
+                dbCommParams.Add("@id", InnovatorDataType.text_, permissionId);
+                dbCommParams.Add("@int_1", InnovatorDataType.integer_, 1);
                 tables = database.ExecuteSelectCommand(sql, dbCommParams);
                 if (!tables.Eof)
                 {
@@ -400,13 +400,13 @@ namespace Aras.Server.Core
                     var nmSkipItemTypePar = "@skip_ItemType" + i;
 
                     sql += nmSkipItemTypePar + ", ";
-                    dbCommParams.Add(nmSkipItemTypePar, InnovatorDataType.idtString, skipItemTypes[i]);
+                    dbCommParams.Add(nmSkipItemTypePar, InnovatorDataType.string_, skipItemTypes[i]);
                 }
                 // Removes the trailing ", " before the list is closed.
                 sql = sql.Substring(0, sql.Length - 2) + ")";
             }
-            dbCommParams.Add("@imp_type1", InnovatorDataType.idtString, "table");
-            dbCommParams.Add("@imp_type2", InnovatorDataType.idtString, "polymorphic");
+            dbCommParams.Add("@imp_type1", InnovatorDataType.string_, "table");
+            dbCommParams.Add("@imp_type2", InnovatorDataType.string_, "polymorphic");
             tables = database.ExecuteSelectCommand(sql, dbCommParams);
 
             sql = selectOneFromNothing + "WHERE ";
@@ -414,13 +414,13 @@ namespace Aras.Server.Core
             int counter = 0;
 
             dbCommParams.Clear();
-            dbCommParams.Add("@id", InnovatorDataType.idtUnlimitedString, permissionId);
-            dbCommParams.Add("@int_1", InnovatorDataType.idtInt, 1);
+            dbCommParams.Add("@id", InnovatorDataType.text_, permissionId);
+            dbCommParams.Add("@int_1", InnovatorDataType.integer_, 1);
 
             // Skip ids are bound once and shared by every EXISTS clause in every batch.
             for (int j = 0; j < skipIds.Count; j++)
             {
-                dbCommParams.Add("@skip_id" + j.ToString(), InnovatorDataType.idtUnlimitedString, skipIds[j]);
+                dbCommParams.Add("@skip_id" + j.ToString(), InnovatorDataType.text_, skipIds[j]);
             }
 
             while (!tables.Eof)
@@ -487,7 +487,7 @@ namespace Aras.Server.Core
           
                 sql = sql + " AND " + database.GetTableName(dataTableName) + ".permission_id != @id";
 
-                dbCommandParams.Add("@id", InnovatorDataType.idtUnlimitedString, def_permission_id);
+                dbCommandParams.Add("@id", InnovatorDataType.text_, def_permission_id);
             }
             var innovatorDataSet = database.ExecuteSelectCommand(sql, dbCommandParams);
             while (!innovatorDataSet.Eof)
@@ -508,7 +508,7 @@ namespace Aras.Server.Core
             if (def_permission_id != null)
             {
                 sql += " AND " + database.GetTableName(dataTableName) + ".permission_id != @id";
-                dbCommandParams.Add("@id", InnovatorDataType.idtUnlimitedString, def_permission_id);
+                dbCommandParams.Add("@id", InnovatorDataType.text_, def_permission_id);
             }
             innovatorDataSet = database.ExecuteSelectCommand(sql, dbCommandParams);
             while (!innovatorDataSet.Eof)
@@ -527,8 +527,8 @@ namespace Aras.Server.Core
                 {
                     dbCommandParams.Clear();
                     sql = "UPDATE " + database.GetTableName(dataTableName) + " SET permission_id=@permission_id WHERE permission_id=@permission_id_def";
-                    dbCommandParams.Add("@permission_id", InnovatorDataType.idtUnlimitedString, def_permission_id);
-                    dbCommandParams.Add("@permission_id_def", InnovatorDataType.idtUnlimitedString, id);
+                    dbCommandParams.Add("@permission_id", InnovatorDataType.text_, def_permission_id);
+                    dbCommandParams.Add("@permission_id_def", InnovatorDataType.text_, id);
                     database.ExecuteSQL(sql, dbCommandParams);
                     
                     string[] ids = new[] { id };
@@ -643,15 +643,15 @@ namespace Aras.Server.Core
             // do not create duplicate names.
             if (dbParams[CreatorDbParamNm] == null)
             {
-                dbParams.Add(CreatorDbParamNm, InnovatorDataType.idtUnlimitedString, SysIdentities.Creator);
+                dbParams.Add(CreatorDbParamNm, InnovatorDataType.text_, SysIdentities.Creator);
             }
             if (dbParams[ManagerDbParamNm] == null)
             {
-                dbParams.Add(ManagerDbParamNm, InnovatorDataType.idtUnlimitedString, SysIdentities.Manager);
+                dbParams.Add(ManagerDbParamNm, InnovatorDataType.text_, SysIdentities.Manager);
             }
             if (dbParams[OwnerDbParamNm] == null)
             {
-                dbParams.Add(OwnerDbParamNm, InnovatorDataType.idtUnlimitedString, SysIdentities.Owner);
+                dbParams.Add(OwnerDbParamNm, InnovatorDataType.text_, SysIdentities.Owner);
             }
         }
 
@@ -673,10 +673,10 @@ namespace Aras.Server.Core
             if (!doNotMarkItemsModified)
             {
                 sql += "\r\n" + ", modified_by_id = @modified_by_id" + "\r\n" + ", modified_on = @utcNow";
-                dbParams.Add("@modified_by_id", InnovatorDataType.idtUnlimitedString, _logonUserInfo.ArasUserId);
-                dbParams.Add("@utcNow", InnovatorDataType.idtDateTime, DateTime.UtcNow);
+                dbParams.Add("@modified_by_id", InnovatorDataType.text_, _logonUserInfo.ArasUserId);
+                dbParams.Add("@utcNow", InnovatorDataType.date_, DateTime.UtcNow);
             }
-            dbParams.Add("@permission_id", InnovatorDataType.idtUnlimitedString, permissionToSet);
+            dbParams.Add("@permission_id", InnovatorDataType.text_, permissionToSet);
             sql += " WHERE " + criteria.SqlClause;
 
             innovatorDatabase.ExecuteSQL(sql, dbParams);
@@ -718,11 +718,11 @@ namespace Aras.Server.Core
                 string sql = string.Format(CultureInfo.InvariantCulture, sqlTemplate, _transactionManager.InnovatorDatabase.GetTableName(relationshipType.InstanceData), relationshipCriteria.SqlClause);
 
                 InnovatorDBCommandParameterCollection dbCommandParams = new InnovatorDBCommandParameterCollection(relationshipCriteria);
-                dbCommandParams.Add("@permission_id", InnovatorDataType.idtUnlimitedString, newPermissionId);
+                dbCommandParams.Add("@permission_id", InnovatorDataType.text_, newPermissionId);
 
                 foreach (var prop_to_update in propsForUpdate)
                 {
-                    dbCommandParams.Add("@" + prop_to_update.Key, InnovatorDataType.idtUnlimitedString, prop_to_update.Value);
+                    dbCommandParams.Add("@" + prop_to_update.Key, InnovatorDataType.text_, prop_to_update.Value);
                 }
 
                 _transactionManager.InnovatorDatabase.ExecuteSQL(sql, dbCommandParams);
@@ -758,7 +758,7 @@ namespace Aras.Server.Core
                 // The index is passed as a parameter and returned as relship_idx, which tags each
                 // row with the relationship type it came from.
                 string indexPrm = "@index_" + Conversions.ToString(index);
-                dbCommandParams.Add(indexPrm, InnovatorDataType.idtInt, index);
+                dbCommandParams.Add(indexPrm, InnovatorDataType.integer_, index);
                 sqlParts.Add(" SELECT [ID], " + "\r\n[SOURCE_ID], " + "\r\n" + indexPrm + " AS relship_idx " + "\r\nFROM " + _transactionManager.InnovatorDatabase.GetTableName(rsType.InstanceData));
             }
 
@@ -1004,7 +1004,7 @@ namespace Aras.Server.Core
                 ItemCriteria criteria = new ItemCriteria(_errorLookup, "[ID]", idList);
                 InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
                 parameters.Add(criteria);
-                parameters.Add("@is_private", InnovatorDataType.idtBoolean, "1");
+                parameters.Add("@is_private", InnovatorDataType.boolean_, "1");
 
                 string sql = "SELECT DISTINCT [ID] FROM " + _transactionManager.InnovatorDatabase.GetTableName(itemTypeInfo) + " WHERE [is_private] = @is_private and " + criteria.SqlClause;
                 var set = _transactionManager.InnovatorDatabase.ExecuteSelectCommand(sql, parameters);

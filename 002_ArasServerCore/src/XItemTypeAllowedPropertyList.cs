@@ -56,7 +56,7 @@ namespace Aras.Server.Core
             ICacheXProperties cache)
         {
             var innDbParams = new InnovatorDBCommandParameterCollection();
-            innDbParams.Add("@id", InnovatorDataType._UNIQUE, sourceId);
+            innDbParams.Add("@id", InnovatorDataType.item_, sourceId);
             string query = string.Format(
                 CultureInfo.InvariantCulture,
                 @"

@@ -18,7 +18,7 @@ namespace Aras.Server.Core
             string xFlagsColumn = string.Format(CultureInfo.InvariantCulture, "{0}$FLAGS", xPropertyName);
 
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@bitmask", InnovatorDataType.idtInteger, 1);
+            parameters.Add("@bitmask", InnovatorDataType.integer_, 1);
 
             var sql = "UPDATE {0}.{1} " +
                           " SET {2} = CASE WHEN ISNULL({2}, 0) {4} @bitmask = 0 THEN NULL ELSE ISNULL({2}, 0) {4} @bitmask END " +
@@ -42,8 +42,8 @@ namespace Aras.Server.Core
             string xFlagsColumn = string.Format(CultureInfo.InvariantCulture, "{0}$FLAGS", xPropertyName);
 
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@bitmask", InnovatorDataType.idtInteger, 1);
-            parameters.Add("@classId", InnovatorDataType.idtString, classId);
+            parameters.Add("@bitmask", InnovatorDataType.integer_, 1);
+            parameters.Add("@classId", InnovatorDataType.string_, classId);
 
             var sql = "UPDATE {0}.{1} " +
                           " SET {2} = CASE WHEN ISNULL({2}, 0) {4} @bitmask = 0 THEN NULL ELSE ISNULL({2}, 0) {4} @bitmask END " +
@@ -101,7 +101,7 @@ namespace Aras.Server.Core
         private string GetExistCheckConstraintName(string propertyName)
         {
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@cc_propname_required", InnovatorDataType.idtString, $"CC_{propertyName}_REQUIRED");
+            parameters.Add("@cc_propname_required", InnovatorDataType.string_, $"CC_{propertyName}_REQUIRED");
             // The lookup is by name alone across sys.check_constraints, not limited to one table
             // or schema. A same-named constraint anywhere counts as existing.
             IInnovatorDataSet result = _database.InnDatabase.ExecuteSelectCommand(@"SELECT name
@@ -167,7 +167,7 @@ Where Name = @cc_propname_required", parameters);
         public void AddXPropertyDefinitionColumns(XPropertyColumn xPropertyColumn, short maxCountOfXPropertiesInTable)
         {
             // Create user data type
-            if (xPropertyColumn.InnovatorDataType == InnovatorDataType.idtList)
+            if (xPropertyColumn.InnovatorDataType == InnovatorDataType.list_)
             {
                 // List properties get a user-defined type named DATA_TYPE_<id>. It is created
                 // before the column that uses it is added.
@@ -350,7 +350,7 @@ FROM {0}.{3}",
             }
 
             DropXPropertyDefinitionColumns(propertyInfo);
-            if (propertyInfo.DataType == InnovatorDataType.idtList)
+            if (propertyInfo.DataType == InnovatorDataType.list_)
             {
                 // The list user type can be dropped only once no column uses it, so this comes
                 // last.
@@ -468,13 +468,13 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
             }
 
             // Drop user data type
-            if (xPropertyColumnOld.DataType == InnovatorDataType.idtList && xPropertyColumnNew.InnovatorDataType != InnovatorDataType.idtList)
+            if (xPropertyColumnOld.DataType == InnovatorDataType.list_ && xPropertyColumnNew.InnovatorDataType != InnovatorDataType.list_)
             {
                 _database.InnDatabase.DropUserDefinedDataType("DATA_TYPE_" + xPropertyColumnOld.Id);
             }
 
             // Create user data type
-            if (xPropertyColumnNew.InnovatorDataType == InnovatorDataType.idtList && xPropertyColumnOld.DataType != InnovatorDataType.idtList)
+            if (xPropertyColumnNew.InnovatorDataType == InnovatorDataType.list_ && xPropertyColumnOld.DataType != InnovatorDataType.list_)
             {
                 string columnDefinition = _database.InnDatabase.GetSQLType(xPropertyColumnNew.InnovatorDataType, null, xPropertyColumnNew.Precision, xPropertyColumnNew.Scale);
                 _database.InnDatabase.CreateUserDefinedDataType("DATA_TYPE_" + xPropertyColumnNew.Id, columnDefinition, " NULL");

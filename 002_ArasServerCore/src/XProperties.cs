@@ -169,8 +169,8 @@ namespace Aras.Server.Core
 		{
 			var parameters = new InnovatorDBCommandParameterCollection
 				{
-					{ "@xp", InnovatorDataType.String, XPropertiesTableSchema },
-					{ "@xPropertyValues", InnovatorDataType.String, XPropertyValuesTableBase + "%" }
+					{ "@xp", InnovatorDataType.string_, XPropertiesTableSchema },
+					{ "@xPropertyValues", InnovatorDataType.string_, XPropertyValuesTableBase + "%" }
 				};
 
 			var queryResult = _database.InnDatabase.ExecuteSelectCommand(@"SELECT TABLE_NAME
@@ -198,8 +198,8 @@ namespace Aras.Server.Core
 
 			var parameters = new InnovatorDBCommandParameterCollection
 				{
-					{ "@schema", InnovatorDataType.String, XPropertiesTableSchema },
-					{ "@tableName", InnovatorDataType.String, XPropertyValuesTableBase + "%" }
+					{ "@schema", InnovatorDataType.string_, XPropertiesTableSchema },
+					{ "@tableName", InnovatorDataType.string_, XPropertyValuesTableBase + "%" }
 				};
 
 			using (var queryResult =
@@ -426,10 +426,10 @@ WHERE
 				var parameters = new InnovatorDBCommandParameterCollection(itemCriteria)
 				{
 					xPropCriteria,
-					{ "@identity_list", InnovatorDataType.String, string.Join(",", _securityPermissions.CurrentUserIdentitiesList) },
-					{ "@cur_user_id", InnovatorDataType.Item, _logonUserInfo.ArasUserId },
-					{ "@type", InnovatorDataType.String, permType.ToString().ToLowerInvariant() },
-					{ "@itemtype_id", InnovatorDataType.Item, itemType.Id }
+					{ "@identity_list", InnovatorDataType.string_, string.Join(",", _securityPermissions.CurrentUserIdentitiesList) },
+					{ "@cur_user_id", InnovatorDataType.item_, _logonUserInfo.ArasUserId },
+					{ "@type", InnovatorDataType.string_, permType.ToString().ToLowerInvariant() },
+					{ "@itemtype_id", InnovatorDataType.item_, itemType.Id }
 				};
 
 				var selectQuery = new SelectQueryBuilder(_errorLookup);

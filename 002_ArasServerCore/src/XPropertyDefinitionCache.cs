@@ -60,8 +60,8 @@ namespace Aras.Server.Core
             var allProperties = new Dictionary<string, PropertyInfo>();
             var innDbParams = new InnovatorDBCommandParameterCollection(criteria)
             {
-                { "@xp", InnovatorDataType._STRING, "xp"},
-                { "@xPropertyValues", InnovatorDataType._STRING, "xPropertyValues%"}
+                { "@xp", InnovatorDataType.string_, "xp"},
+                { "@xPropertyValues", InnovatorDataType.string_, "xPropertyValues%"}
             };
 
             using (var resultSet = database.ExecuteSelectCommand(PropertyInfoCreator.SqlToGetFromDb(database, criteria.SqlClause,
@@ -74,13 +74,10 @@ namespace Aras.Server.Core
                     // such row makes the whole batch throw.
                     switch (datatype)
                     {
-                        case InnovatorDataType._ARRAY:
-                        case InnovatorDataType._UNORDEREDARRAY:
-                        case InnovatorDataType._LIST:
-                        case InnovatorDataType._ITEM:
-                        case InnovatorDataType._ORDEREDLIST:
-                        case InnovatorDataType._PARTITIONEDLIST:
-                        case InnovatorDataType._FILTERLIST:
+                        case InnovatorDataType.mv_list_:
+                        case InnovatorDataType.list_:
+                        case InnovatorDataType.item_:
+                        case InnovatorDataType.filter_list_:
 
                             throw new NotSupportedException(datatype.ToString());
                     }

@@ -187,7 +187,7 @@ namespace Aras.Server.Core
                 return;
             }
 
-            if (propType == InnovatorDataType.TypeBoolean)
+            if (propType == InnovatorDataType.boolean_)
             {
                 foreach (string defaultValue in defaultValues)
                 {
@@ -200,7 +200,7 @@ namespace Aras.Server.Core
                     }
                 }
             }
-            else if (propType == InnovatorDataType.TypeDate)
+            else if (propType == InnovatorDataType.date_)
             {
                 foreach (string defaultValue in defaultValues)
                 {
@@ -222,7 +222,7 @@ namespace Aras.Server.Core
                     }
                 }
             }
-            else if (propType == InnovatorDataType.TypeDecimal)
+            else if (propType == InnovatorDataType.decimal_)
             {
                 foreach (string defaultValue in defaultValues)
                 {
@@ -263,7 +263,7 @@ namespace Aras.Server.Core
                     }
                 }
             }
-            else if (propType == InnovatorDataType.TypeFloat)
+            else if (propType == InnovatorDataType.float_)
             {
                 foreach (string defaultValue in defaultValues)
                 {
@@ -286,7 +286,7 @@ namespace Aras.Server.Core
                     }
                 }
             }
-            else if (propType == InnovatorDataType.TypeInteger)
+            else if (propType == InnovatorDataType.integer_)
             {
                 foreach (string defaultValue in defaultValues)
                 {
@@ -305,7 +305,7 @@ namespace Aras.Server.Core
                     }
                 }
             }
-            else if (propType == InnovatorDataType.TypeString)
+            else if (propType == InnovatorDataType.string_)
             {
                 Regex patternExpValue = null;
                 if (!string.IsNullOrEmpty(pattern))
@@ -333,7 +333,7 @@ namespace Aras.Server.Core
                     }
                 }
             }
-            else if (propType == InnovatorDataType.TypeTextList)
+            else if (propType == InnovatorDataType.list_)
             {
                 foreach (string defaultValue in defaultValues)
                 {

@@ -263,7 +263,7 @@ namespace Aras.Server.Core
             }
             else
             {
-                if (dataType == InnovatorDataType.MlString)
+                if (dataType == InnovatorDataType.ml_string_)
                 {
                     // Only with setDefaultLang4MlStringElements is an MlString written as an i18n
                     // element tagged with the session's default language. Otherwise it falls

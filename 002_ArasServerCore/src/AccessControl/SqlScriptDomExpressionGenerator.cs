@@ -25,11 +25,11 @@ namespace Aras.Server.Core.AccessControl
         /// </summary>
         private static readonly IReadOnlyCollection<InnovatorDataType> SupportedDataTypes = new List<InnovatorDataType>
         {
-            InnovatorDataType.String,
-            InnovatorDataType.Integer,
-            InnovatorDataType.Md5,
-            InnovatorDataType.Image,
-            InnovatorDataType.Text
+            InnovatorDataType.string_,
+            InnovatorDataType.integer_,
+            InnovatorDataType.md5_,
+            InnovatorDataType.image_,
+            InnovatorDataType.text_
         };
 
         /// <summary>
@@ -287,12 +287,12 @@ namespace Aras.Server.Core.AccessControl
             // sides are rendered as Unicode strings.
             if (expression.FirstOperand is Constant && expression.SecondOperand is Constant)
             {
-                return InnovatorDataType.String;
+                return InnovatorDataType.string_;
             }
 
             if (expression.FirstOperand is Property && expression.SecondOperand is Property)
             {
-                return InnovatorDataType.String;
+                return InnovatorDataType.string_;
             }
             // When exactly one side is a property, its type decides how the constant on the other
             // side is rendered. For example, an Integer property turns "42" into an integer
@@ -304,7 +304,7 @@ namespace Aras.Server.Core.AccessControl
             return ConvertToPropertyInfo(targetOperand).DataType;
         }
 
-        private ScalarExpression ConvertValueToScalarExpression(Value value, InnovatorDataType constantType = InnovatorDataType.String)
+        private ScalarExpression ConvertValueToScalarExpression(Value value, InnovatorDataType constantType = InnovatorDataType.string_)
         {
             return value switch
             {
@@ -316,15 +316,15 @@ namespace Aras.Server.Core.AccessControl
 
         private static ScalarExpression ConvertConstantToScalarExpression(
             Constant constant,
-            InnovatorDataType dataType = InnovatorDataType.String)
+            InnovatorDataType dataType = InnovatorDataType.string_)
         {
             switch (dataType)
             {
-                case InnovatorDataType.String:
-                case InnovatorDataType.Text:
+                case InnovatorDataType.string_:
+                case InnovatorDataType.text_:
                     return CreateUnicodeStringLiteral(constant.RawValue);
 
-                case InnovatorDataType.Integer:
+                case InnovatorDataType.integer_:
                     // Only a plain optionally signed Int32 is accepted, such as "-12". Values like
                     // "1,000", " 5" or out-of-range numbers are rejected, so nothing other than
                     // digits ever reaches the literal text.
@@ -334,8 +334,8 @@ namespace Aras.Server.Core.AccessControl
                     }
                     throw new InvalidOperationException();
 
-                case InnovatorDataType.Md5:
-                case InnovatorDataType.Image:
+                case InnovatorDataType.md5_:
+                case InnovatorDataType.image_:
                     // MD5 and Image constants are emitted as non-Unicode literals, while String
                     // and Text constants use the N prefix.
                     return CreateStringLiteral(constant.RawValue);
@@ -355,7 +355,7 @@ namespace Aras.Server.Core.AccessControl
             var propertyReference = CreatePropertyReference(item, propertyInfo);
             // A null MD5 column is compared as the non-Unicode string '0', so comparisons against
             // it yield true or false instead of unknown.
-            if (propertyInfo.DataType == InnovatorDataType.Md5)
+            if (propertyInfo.DataType == InnovatorDataType.md5_)
             {
                 return new FunctionCall
                 {

@@ -60,10 +60,10 @@ namespace Aras.Server.Core.Authenticate
                     var parameters = new InnovatorDBCommandParameterCollection
                     {
                         {
-                            "@utcNow", InnovatorDataType.DbTypeDateTime, DateTime.UtcNow
+                            "@utcNow", InnovatorDataType.date_, DateTime.UtcNow
                         },
                         {
-                            "@id", InnovatorDataType.DbTypeString36, _logonUserInfo.ArasUserId
+                            "@id", InnovatorDataType.string_, _logonUserInfo.ArasUserId
                         },
                     };
 

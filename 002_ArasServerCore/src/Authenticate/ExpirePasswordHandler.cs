@@ -54,10 +54,10 @@ namespace Aras.Server.Core.Authenticate
 					"WHERE [id]=@id", identitiesListParameterName);
 				var parameters = new InnovatorDBCommandParameterCollection
 				{
-					{ "@id", InnovatorDataType.IDT_ID, _logonUserInfo.ArasUserId },
-					{ "@maximum_pwd_age", InnovatorDataType.IDT_INTEGER, 0 },
-					{ "@idens_list", InnovatorDataType.IDT_TEXT, _permissions.CurrentSecurityPermissions.IdentitiesList },
-					{ "@utcNow", InnovatorDataType.IDT_DATE, DateTime.UtcNow }
+					{ "@id", InnovatorDataType.item_, _logonUserInfo.ArasUserId },
+					{ "@maximum_pwd_age", InnovatorDataType.integer_, 0 },
+					{ "@idens_list", InnovatorDataType.text_, _permissions.CurrentSecurityPermissions.IdentitiesList },
+					{ "@utcNow", InnovatorDataType.date_, DateTime.UtcNow }
 				};
 				var ds = inn.ExecuteSelectCommand(query, parameters);
 				var maxPwdAge = Conversions.ToInteger(ds["max_pwd_age_value", 0]);
@@ -80,8 +80,8 @@ namespace Aras.Server.Core.Authenticate
 					MyMethodInfo pwdPolicyMethod = null;
 					query = string.Format(CultureInfo.InvariantCulture, "SELECT [ID], [NAME], [METHOD_CODE] FROM {0} WHERE [NAME]=@name AND [IS_CURRENT]=@is_current", inn.GetTableName("Method"));
 					parameters.Clear();
-					parameters.Add("@is_current", InnovatorDataType.IDT_BOOLEAN, "1");
-					parameters.Add("@name", InnovatorDataType.IDT_STRING, "User_pwd_checkPolicy");
+					parameters.Add("@is_current", InnovatorDataType.boolean_, "1");
+					parameters.Add("@name", InnovatorDataType.string_, "User_pwd_checkPolicy");
 					ds = inn.ExecuteSelectCommand(query, parameters);
 					if (!ds.Eof)
 					{

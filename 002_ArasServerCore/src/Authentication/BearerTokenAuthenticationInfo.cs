@@ -36,8 +36,8 @@ namespace Aras.Server.Core.Authentication
 					var sql = string.Format(sqlBase, _db.InnDatabase.GetTableName("USER"));
 					var parameters = new InnovatorDBCommandParameterCollection
 					{
-						{"@token", InnovatorDataType.String, _tokenProtectedFunctions.FunctionProtectionToken},
-						{"@user", InnovatorDataType.String, _userName}
+						{"@token", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken},
+						{"@user", InnovatorDataType.string_, _userName}
 					};
 					var dataSet = role.ExecuteSelectCommand(sql, parameters);
 

@@ -55,8 +55,8 @@ namespace Aras.Server.Core.Authentication
 
 		private InnovatorDBCommandParameterCollection SqlParameters() => new InnovatorDBCommandParameterCollection
 		{
-			{ "@token", InnovatorDataType.String, _tokenProtectedFunctions.FunctionProtectionToken },
-			{ "@username", InnovatorDataType.String, _action.Username }
+			{ "@token", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken },
+			{ "@username", InnovatorDataType.string_, _action.Username }
 		};
 
 		private GetUserPasswordHandler WithAction(GetUserPassword action)

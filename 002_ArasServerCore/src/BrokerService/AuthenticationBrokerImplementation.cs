@@ -266,8 +266,8 @@ WHERE [LOGON_ENABLED] = @logonEnabled
 
 			var parameters = new InnovatorDBCommandParameterCollection
 			{
-			   { "@logonEnabled", InnovatorDataType.IDT_BOOLEAN, "1" },
-			   { "@loginName", InnovatorDataType.IDT_STRING, loginName }
+			   { "@logonEnabled", InnovatorDataType.boolean_, "1" },
+			   { "@loginName", InnovatorDataType.string_, loginName }
 			};
 			var ds = database.ExecuteSelectCommand(query, parameters);
 			if (ds.Eof)

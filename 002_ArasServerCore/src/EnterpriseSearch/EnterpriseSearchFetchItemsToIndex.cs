@@ -445,7 +445,7 @@ namespace Aras.Server.Core.EnterpriseSearch
 
                 if (inputParams.IndexedBeforeDateTime != null)
                 {
-                    parameters.Add("@indexedBefore", InnovatorDataType.datetime_, (DateTime)inputParams.IndexedBeforeDateTime);
+                    parameters.Add("@indexedBefore", InnovatorDataType.date_, (DateTime)inputParams.IndexedBeforeDateTime);
                 }
 
                 foreach (var param in fileTypeIDs)
@@ -497,7 +497,7 @@ namespace Aras.Server.Core.EnterpriseSearch
 
             if (inputParams.IndexedBeforeDateTime != null)
             {
-                parameters.Add("@indexedBefore", InnovatorDataType.datetime_, (DateTime)inputParams.IndexedBeforeDateTime);
+                parameters.Add("@indexedBefore", InnovatorDataType.date_, (DateTime)inputParams.IndexedBeforeDateTime);
             }
 
             if (fileTypeCriteria != null)

@@ -26,7 +26,7 @@ namespace Aras.Server.Core.Files
         {
             var criteria = new ItemCriteria(_errorLookup, "container_type_id", sourceId);
             var parameters = new InnovatorDBCommandParameterCollection(criteria);
-            parameters.Add("@container_property_name", InnovatorDataType.String, propName);
+            parameters.Add("@container_property_name", InnovatorDataType.string_, propName);
             IList<FileContainerLocatorInfo> fileContainerLocators = new List<FileContainerLocatorInfo>();
             string query = $@" SELECT id, file_id, container_id 
  FROM {_database.InnDatabase.GetTableName(FileContainerLocatorItemTypeName)} 
@@ -99,7 +99,7 @@ namespace Aras.Server.Core.Files
                     // text, so they must be plain column names.
                     string parameterName = "@" + criteria.Key;
                     criterias.Add(criteria.Key + " = " + parameterName);
-                    parameters.Add(new InnovatorDBCommandParameter(parameterName, InnovatorDataType.String, criteria.Value));
+                    parameters.Add(new InnovatorDBCommandParameter(parameterName, InnovatorDataType.string_, criteria.Value));
                 }
             }
 

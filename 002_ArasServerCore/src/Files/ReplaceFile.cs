@@ -146,8 +146,8 @@ namespace Aras.Server.Core.Files
 
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@file_id", InnovatorDataType.Id, fileId },
-                { "@id", InnovatorDataType.Id, id }
+                { "@file_id", InnovatorDataType.item_, fileId },
+                { "@id", InnovatorDataType.item_, id }
             };
             database.ExecuteSQL(string.Format(CultureInfo.InvariantCulture, "UPDATE {0} \nSET {1} \nWHERE [ID] = @id", itemType.TableName(_database.InnDatabase), string.Join(",\n", properties)), parameters);
         }

@@ -115,8 +115,8 @@ internal class ServerEventsList : ICacheable
         if (!connection.TableColumnExists("server_event", "IS_REQUIRED"))
         {
             extraColumnsValue = "@int_0 as IS_REQUIRED, @default_event_version as EVENT_VERSION";
-            dbParameters.Add("@int_0", InnovatorDataType.Int, 0);
-            dbParameters.Add("@default_event_version", InnovatorDataType.String, "version_1");
+            dbParameters.Add("@int_0", InnovatorDataType.integer_, 0);
+            dbParameters.Add("@default_event_version", InnovatorDataType.string_, "version_1");
         }
         else
         {
@@ -125,7 +125,7 @@ internal class ServerEventsList : ICacheable
 
         string sql_statement = " SELECT ID, SOURCE_ID, RELATED_ID, SERVER_EVENT, " + extraColumnsValue + " FROM [SERVER_EVENT]" + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + " WHERE SOURCE_ID = @id  ORDER BY SORT_ORDER ";
         // The id is passed as a parameter and never concatenated into the SQL text.
-        dbParameters.Add("@id", InnovatorDataType.VarChar, id);
+        dbParameters.Add("@id", InnovatorDataType.ansi_string_, id);
 
         IInnovatorDataSet rs = connection.ExecuteSelectCommand(sql_statement, dbParameters);
         if (rs.RowsNumber == 0)

@@ -30,7 +30,7 @@ WHERE [state] = @state;";
 
 			// The state is passed as a parameter; only the resolved table name is concatenated.
 			var dbCommandParameterCollection = new InnovatorDBCommandParameterCollection();
-			dbCommandParameterCollection.Add("@state", InnovatorDataType.TYPE_STRING, _itemTypeState);
+			dbCommandParameterCollection.Add("@state", InnovatorDataType.string_, _itemTypeState);
 
 			return (dbCommand, dbCommandParameterCollection);
 		}

@@ -36,7 +36,7 @@ FROM
 			var dbCommandParameterCollection = new InnovatorDBCommandParameterCollection();
 			// Strictly later than LastCollectedOn, so rows stamped exactly at that instant are
 			// excluded.
-			dbCommandParameterCollection.Add("@last_collected_on", InnovatorDataType.TYPE_DATE, context.LastCollectedOn);
+			dbCommandParameterCollection.Add("@last_collected_on", InnovatorDataType.date_, context.LastCollectedOn);
 
 			return (dbCommand, dbCommandParameterCollection);
 		}

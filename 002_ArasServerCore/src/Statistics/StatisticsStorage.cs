@@ -25,7 +25,7 @@ namespace Aras.Server.Core.Statistics
         public StatisticsEntry GetStatistics()
         {
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@id", InnovatorDataType.db_string, StatisticsEntry.Id);
+            parameters.Add("@id", InnovatorDataType.string_, StatisticsEntry.Id);
 
             var dataSet = this._innDatabase.ExecuteSelectCommand(@"
 SELECT collected_on, state, payload
@@ -57,10 +57,10 @@ WHERE id = @id;",
         {
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.db_string, StatisticsEntry.Id },
-                { "@collected_on", InnovatorDataType.db_datetime, statisticsEntry.CollectedOn },
-                { "@state", InnovatorDataType.db_string, statisticsEntry.State.ToString() },
-                { "@payload", InnovatorDataType.db_string, statisticsEntry.Payload },
+                { "@id", InnovatorDataType.string_, StatisticsEntry.Id },
+                { "@collected_on", InnovatorDataType.date_, statisticsEntry.CollectedOn },
+                { "@state", InnovatorDataType.string_, statisticsEntry.State.ToString() },
+                { "@payload", InnovatorDataType.string_, statisticsEntry.Payload },
             };
 
             this._innDatabase.ExecuteSQL(@"
@@ -76,10 +76,10 @@ VALUES (@id, @collected_on, @state, @payload);",
         {
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.db_string, StatisticsEntry.Id },
-                { "@collected_on", InnovatorDataType.db_datetime, statisticsEntry.CollectedOn },
-                { "@state", InnovatorDataType.db_string, statisticsEntry.State.ToString() },
-                { "@payload", InnovatorDataType.db_string, statisticsEntry.Payload },
+                { "@id", InnovatorDataType.string_, StatisticsEntry.Id },
+                { "@collected_on", InnovatorDataType.date_, statisticsEntry.CollectedOn },
+                { "@state", InnovatorDataType.string_, statisticsEntry.State.ToString() },
+                { "@payload", InnovatorDataType.string_, statisticsEntry.Payload },
             };
 
             this._innDatabase.ExecuteSQL(@"
@@ -100,8 +100,8 @@ WHERE id = @id",
         {
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.db_string, StatisticsEntry.Id },
-                { "@new_state", InnovatorDataType.db_string, newState }
+                { "@id", InnovatorDataType.string_, StatisticsEntry.Id },
+                { "@new_state", InnovatorDataType.string_, newState }
             };
 
             var rowsAffected = this._innDatabase.ExecuteSQL(

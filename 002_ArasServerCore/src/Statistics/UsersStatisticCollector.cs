@@ -55,8 +55,8 @@ namespace Aras.Server.Core.Statistics
 		{
 			var dbCommandParameterCollection = new InnovatorDBCommandParameterCollection
 			{
-				{ "@last_collected_on", InnovatorDataType.TYPE_DATE, context.LastCollectedOn },
-				{ "@utc_now", InnovatorDataType.TYPE_DATE, DateTime.UtcNow },
+				{ "@last_collected_on", InnovatorDataType.date_, context.LastCollectedOn },
+				{ "@utc_now", InnovatorDataType.date_, DateTime.UtcNow },
 			};
 
 			var dbCommand =

@@ -68,7 +68,7 @@ FROM @IdPair AS DEPARTURE_DR
             }
 
             var commandParameters = new InnovatorDBCommandParameterCollection();
-            commandParameters.Add("@destinationLifecycleStateId", InnovatorDataType.Id, context.DestinationLifecycleStateId);
+            commandParameters.Add("@destinationLifecycleStateId", InnovatorDataType.item_, context.DestinationLifecycleStateId);
             // All pairs travel in one table-valued parameter, so any number of pairs costs a
             // single round trip.
             commandParameters.Add(GetIdMapTableParameter("@IdPair", context.UniDrInfos));
@@ -110,7 +110,7 @@ FROM @IdPair AS DEPARTURE_DR
                     dt.Rows.Add(uniDrInfo.DepartureId, uniDrInfo.DerivedRelationshipId);
                 }
 
-                return new InnovatorDBCommandParameter(paramName, InnovatorDataType.Table, "innovator.IdPairTableType", dt);
+                return new InnovatorDBCommandParameter(paramName, InnovatorDataType.structured_, "innovator.IdPairTableType", dt);
             }
         }
     }

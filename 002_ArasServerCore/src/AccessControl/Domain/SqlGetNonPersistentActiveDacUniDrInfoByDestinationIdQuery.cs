@@ -52,7 +52,7 @@ namespace Aras.Server.Core.AccessControl.Domain
             var queryParameters = new InnovatorDBCommandParameterCollection();
             // The parameter name must match the spelling in the command text exactly, so the two
             // change together.
-            queryParameters.Add("@destanationItemTypeID", InnovatorDataType.Id, destinationItemTypeId);
+            queryParameters.Add("@destanationItemTypeID", InnovatorDataType.item_, destinationItemTypeId);
 
             var drRelationshipInfos =
                 from x in _database.InnDatabase.ExecuteSelectCommand(commandText, queryParameters).Enumerate()
@@ -85,8 +85,8 @@ namespace Aras.Server.Core.AccessControl.Domain
 				WHERE [X].[destination_id] = @destinationItemId AND [X].[dr_relationship_id] = @drRelationshipId";
             var queryParameters = new InnovatorDBCommandParameterCollection
             {
-                { "@destinationItemId", InnovatorDataType.Id, destinationItemId },
-                { "@drRelationshipId", InnovatorDataType.Id, drRelationshipId }
+                { "@destinationItemId", InnovatorDataType.item_, destinationItemId },
+                { "@drRelationshipId", InnovatorDataType.item_, drRelationshipId }
             };
 
             var departureItemIds = _database.InnDatabase

@@ -35,7 +35,7 @@ WHERE DESTINATION_ID = @destinationId";
             }
 
             var commandParameters = new InnovatorDBCommandParameterCollection();
-            commandParameters.Add("@destinationId", InnovatorDataType.Id, context.DestinationId);
+            commandParameters.Add("@destinationId", InnovatorDataType.item_, context.DestinationId);
 
             IInnovatorDataSet dataset = _database.InnDatabase.ExecuteSelectCommand(GetUnidrsByDestinationIdSql, commandParameters);
 

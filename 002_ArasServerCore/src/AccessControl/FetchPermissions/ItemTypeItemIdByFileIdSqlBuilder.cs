@@ -9,8 +9,8 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions
 		{
 			var sqlCommandParameters = new InnovatorDBCommandParameterCollection
 			{
-				{ "@pageBeginNumber", InnovatorDataType.itInteger, pageBeginNumber },
-				{ "@pageEndNumber", InnovatorDataType.itInteger, pageEndNumber }
+				{ "@pageBeginNumber", InnovatorDataType.integer_, pageBeginNumber },
+				{ "@pageEndNumber", InnovatorDataType.integer_, pageEndNumber }
 			};
 
 			var idListWhereCondition = string.Empty;
@@ -21,7 +21,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions
 				// The ids are passed as one comma-joined parameter, e.g. "A,B,C".
 				sqlCommandParameters.Add(
 					IdListSqlParameter.Name,
-					InnovatorDataType.itBinary,
+					InnovatorDataType.ubigint_,
 					string.Join(",", idList));
 			}
 

@@ -21,8 +21,8 @@ internal class ItemTypeItemIdByFileRepresentationIdSqlBuilder : IItemTypeItemIdB
         // filter, so 1 and 100 return at most the first 100 representations ordered by id.
         InnovatorDBCommandParameterCollection parameterCollection = new InnovatorDBCommandParameterCollection
          {
-             { "@pageBeginNumber", InnovatorDataType.idtInteger, pageBeginNumber },
-             { "@pageEndNumber", InnovatorDataType.idtInteger, pageEndNumber }
+             { "@pageBeginNumber", InnovatorDataType.integer_, pageBeginNumber },
+             { "@pageEndNumber", InnovatorDataType.integer_, pageEndNumber }
          };
         var whereClause = string.Empty;
         // With a null or empty id list no filter is added and every file representation is paged
@@ -32,7 +32,7 @@ internal class ItemTypeItemIdByFileRepresentationIdSqlBuilder : IItemTypeItemIdB
             whereClause = IdListSqlParameter.InWhereClause;
             // All ids go in one comma-joined string parameter, so the SQL text stays the same
             // whatever the number of ids.
-            parameterCollection.Add(IdListSqlParameter.Name, InnovatorDataType.idtLongString, string.Join(",", idList));
+            parameterCollection.Add(IdListSqlParameter.Name, InnovatorDataType.text_, string.Join(",", idList));
         }
 
         // Numbering happens before the join, so a representation whose file sits in several

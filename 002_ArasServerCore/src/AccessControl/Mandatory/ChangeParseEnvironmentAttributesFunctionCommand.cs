@@ -58,7 +58,7 @@ RETURN
         private string GenerateParseEnvironmentAttributesBody(IEnumerable<EnvironmentAttributeInfo> attributes)
         {
             var xmlProjections = attributes.Select(a => (XPath: CreateSelectEnvironmentAttributeValueXPath(a)
-                                                              , Type: a.Type == InnovatorDataType.String ? "NVARCHAR(MAX)" : _database.InnDatabase.GetSQLType(a.Type)
+                                                              , Type: a.Type == InnovatorDataType.string_ ? "NVARCHAR(MAX)" : _database.InnDatabase.GetSQLType(a.Type)
                                                               , ColumnName: _database.InnDatabase.QuoteName(a.Name)))
                                             .Select(static a => FormattableString.Invariant($"@env_attrs.value('{a.XPath}', '{a.Type}') {a.ColumnName}"));
 
@@ -85,8 +85,8 @@ RETURN
         {
             return innovatorDataType switch
             {
-                InnovatorDataType.Integer => "xs:integer?",
-                InnovatorDataType.String or InnovatorDataType.Item => "xs:string?",
+                InnovatorDataType.integer_ => "xs:integer?",
+                InnovatorDataType.string_ or InnovatorDataType.item_ => "xs:string?",
                 _ => throw new System.InvalidOperationException(),
             };
         }

@@ -9,11 +9,11 @@ namespace Aras.Server.Core.AccessControl.Mandatory
     /// </summary>
     internal sealed class CollectionType : QueryValueType
     {
-        public static CollectionType String { get; } = new(InnovatorDataType.CliString);
-        public static CollectionType Integer { get; } = new(InnovatorDataType.CliInteger);
-        public static CollectionType Boolean { get; } = new(InnovatorDataType.CliBoolean);
-        public static CollectionType Item { get; } = new(InnovatorDataType.CliItem);
-        public static CollectionType List { get; } = new(InnovatorDataType.CliList);
+        public static CollectionType String { get; } = new(InnovatorDataType.string_);
+        public static CollectionType Integer { get; } = new(InnovatorDataType.integer_);
+        public static CollectionType Boolean { get; } = new(InnovatorDataType.boolean_);
+        public static CollectionType Item { get; } = new(InnovatorDataType.item_);
+        public static CollectionType List { get; } = new(InnovatorDataType.list_);
 
         public InnovatorDataType OfDataType { get; }
 

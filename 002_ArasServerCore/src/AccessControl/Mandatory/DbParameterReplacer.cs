@@ -21,13 +21,13 @@ namespace Aras.Server.Core.AccessControl.Mandatory
                 string replacement;
                 switch (parameter.DataType)
                 {
-                    case InnovatorDataType.IOM_DT_DECIMAL:
+                    case InnovatorDataType.decimal_:
                         // Decimals take precision and scale from the property so the cast matches
                         // its column definition.
                         replacement = _database.sqlCast(parameter.Value.ToString(), parameter.DataType, null, propertyInfo.Prec, propertyInfo.Scale);
                         break;
-                    case InnovatorDataType.IOM_DT_ID:
-                    case InnovatorDataType.IOM_DT_STRING:
+                    case InnovatorDataType.item_:
+                    case InnovatorDataType.string_:
                         // IDs and strings become N-prefixed Unicode literals with the value
                         // escaped; a null Value throws here, as in the other branches.
                         replacement = FormattableString.Invariant($"N'{SqlQueryHelper.EscapeString(parameter.Value.ToString())}'");

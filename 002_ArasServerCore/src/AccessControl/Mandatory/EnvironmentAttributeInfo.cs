@@ -10,7 +10,7 @@ internal sealed class EnvironmentAttributeInfo
     /// Placeholder with empty fields and an invalid type.
     /// </summary>
     public static EnvironmentAttributeInfo Empty { get; }
-        = new EnvironmentAttributeInfo(string.Empty, string.Empty, string.Empty, InnovatorDataType.IOM_DT_INVALID, string.Empty);
+        = new EnvironmentAttributeInfo(string.Empty, string.Empty, string.Empty, InnovatorDataType.undefined, string.Empty);
 
     public string Id { get; }
     public string Name { get; }

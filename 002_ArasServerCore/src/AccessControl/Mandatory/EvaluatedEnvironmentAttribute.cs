@@ -52,9 +52,9 @@ internal class EvaluatedEnvironmentAttribute : IXmlSerializable
         // format, booleans become 1 or 0, and any other type throws.
         return Attribute.Type switch
         {
-            InnovatorDataType.IOM_DT_INT => XmlConvert.ToString((int)Value),
-            InnovatorDataType.IOM_DT_BOOLEAN => (bool)Value ? "1" : "0",
-            InnovatorDataType.IOM_DT_STRING => (string)Value,
+            InnovatorDataType.integer_ => XmlConvert.ToString((int)Value),
+            InnovatorDataType.boolean_ => (bool)Value ? "1" : "0",
+            InnovatorDataType.string_ => (string)Value,
             _ => throw new InvalidOperationException(),
         };
     }

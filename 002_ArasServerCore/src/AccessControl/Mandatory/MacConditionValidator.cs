@@ -68,14 +68,14 @@ namespace Aras.Server.Core.AccessControl.Mandatory
             /// </summary>
             private static readonly IReadOnlyCollection<InnovatorDataType> SupportedDataTypes = new List<InnovatorDataType>()
             {
-                InnovatorDataType.String,
-                InnovatorDataType.Integer,
-                InnovatorDataType.Float,
-                InnovatorDataType.Decimal,
-                InnovatorDataType.Boolean,
-                InnovatorDataType.Date,
-                InnovatorDataType.Item,
-                InnovatorDataType.Foreign
+                InnovatorDataType.string_,
+                InnovatorDataType.integer_,
+                InnovatorDataType.float_,
+                InnovatorDataType.decimal_,
+                InnovatorDataType.boolean_,
+                InnovatorDataType.date_,
+                InnovatorDataType.item_,
+                InnovatorDataType.foreign_
             };
 
             public IReadOnlyCollection<string> CollectedErrors => _errors;
@@ -305,35 +305,35 @@ namespace Aras.Server.Core.AccessControl.Mandatory
                 string samples;
                 switch(expectedDataType)
                 {
-                    case InnovatorDataType.Integer:
+                    case InnovatorDataType.integer_:
                         isValid = IsValidInteger(value);
                         samples = "42";
                         break;
 
-                    case InnovatorDataType.Float:
+                    case InnovatorDataType.float_:
                         isValid = IsValidFloat(value);
                         samples = "36.6";
                         break;
 
-                    case InnovatorDataType.Decimal:
+                    case InnovatorDataType.decimal_:
                         isValid = IsValidDecimal(value);
                         samples = "109";
                         break;
 
-                    case InnovatorDataType.Boolean:
+                    case InnovatorDataType.boolean_:
                         isValid = IsValidBoolean(value);
                         // Only the exact strings "0" and "1" pass; "true" or "false" are rejected.
                         samples = "\"0\" or \"1\"";
                         break;
 
-                    case InnovatorDataType.Date:
+                    case InnovatorDataType.date_:
                         // Dates are parsed in the session time zone, so the same text can be
                         // checked against a different local time per user.
                         isValid = IsValidDate(value, _sessionI18NProvider.GetSessionI18nContext());
                         samples = "2017-07-30 (\"yyyy-MM-dd\" or \"yyyy-MM-ddTHH:mm:ss\")";
                         break;
 
-                    case InnovatorDataType.Item:
+                    case InnovatorDataType.item_:
                         isValid = IsValidItem(value);
                         samples = "BCD23231C4EA4B029CF4A83EE0CBF3D7";
                         break;

@@ -12,19 +12,19 @@ namespace Aras.Server.Core.AccessControl.Mandatory
 		{
 			switch (innovatorDataType)
 			{
-				case InnovatorDataType.dtString:
-				case InnovatorDataType.dtItem:
-				case InnovatorDataType.dtList:
+				case InnovatorDataType.string_:
+				case InnovatorDataType.item_:
+				case InnovatorDataType.list_:
 					return typeof(string);
-				case InnovatorDataType.dtInteger:
+				case InnovatorDataType.integer_:
 					return isRequired ? typeof(int) : typeof(int?);
-				case InnovatorDataType.dtFloat:
+				case InnovatorDataType.float_:
 					return isRequired ? typeof(double) : typeof(double?);
-				case InnovatorDataType.dtDecimal:
+				case InnovatorDataType.decimal_:
 					return isRequired ? typeof(decimal) : typeof(decimal?);
-				case InnovatorDataType.dtBoolean:
+				case InnovatorDataType.boolean_:
 					return typeof(bool);
-				case InnovatorDataType.dtDate:
+				case InnovatorDataType.date_:
 					return isRequired ? typeof(DateTime) : typeof(DateTime?);
 				// Any data type not listed here, including ones added to the enum later, throws
 				// rather than falling back to a default type.

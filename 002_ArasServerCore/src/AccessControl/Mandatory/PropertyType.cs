@@ -8,21 +8,21 @@ namespace Aras.Server.Core.AccessControl.Mandatory
 	/// </summary>
 	internal sealed class PropertyType : QueryValueType
 	{
-		public static PropertyType String { get; } = new PropertyType(InnovatorDataType.dtString);
+		public static PropertyType String { get; } = new PropertyType(InnovatorDataType.string_);
 
-		public static PropertyType Integer { get; } = new PropertyType(InnovatorDataType.dtInteger);
+		public static PropertyType Integer { get; } = new PropertyType(InnovatorDataType.integer_);
 
-		public static PropertyType Float { get; } = new PropertyType(InnovatorDataType.dtFloat);
+		public static PropertyType Float { get; } = new PropertyType(InnovatorDataType.float_);
 
-		public static PropertyType Decimal { get; } = new PropertyType(InnovatorDataType.dtDecimal);
+		public static PropertyType Decimal { get; } = new PropertyType(InnovatorDataType.decimal_);
 
-		public static PropertyType Boolean { get; } = new PropertyType(InnovatorDataType.dtBoolean);
+		public static PropertyType Boolean { get; } = new PropertyType(InnovatorDataType.boolean_);
 
-		public static PropertyType Date { get; } = new PropertyType(InnovatorDataType.dtDate);
+		public static PropertyType Date { get; } = new PropertyType(InnovatorDataType.date_);
 
-		public static PropertyType Item { get; } = new PropertyType(InnovatorDataType.dtItem);
+		public static PropertyType Item { get; } = new PropertyType(InnovatorDataType.item_);
 
-		public static PropertyType List { get; } = new PropertyType(InnovatorDataType.dtList);
+		public static PropertyType List { get; } = new PropertyType(InnovatorDataType.list_);
 
 		public InnovatorDataType OfDataType { get; }
 

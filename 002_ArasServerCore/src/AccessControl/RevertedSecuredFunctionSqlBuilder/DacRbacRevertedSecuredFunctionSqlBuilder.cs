@@ -121,15 +121,15 @@ UNION ALL
         var idListInWhereClause = string.Empty;
         var parameters = new InnovatorDBCommandParameterCollection
         {
-            { "@pageBeginNumber", InnovatorDataType.DBINT, pageBeginNumber },
-            { "@pageEndNumber", InnovatorDataType.DBINT, pageEndNumber }
+            { "@pageBeginNumber", InnovatorDataType.integer_, pageBeginNumber },
+            { "@pageEndNumber", InnovatorDataType.integer_, pageEndNumber }
         };
 
         // With no ids, the filter is left out and every row in the table is paged.
         if (idList != null && idList.Count() > 0)
         {
             idListInWhereClause = IdListSqlParameter.InWhereClause;
-            parameters.Add(IdListSqlParameter.Name, InnovatorDataType.DBCLOB, string.Join(",", idList));
+            parameters.Add(IdListSqlParameter.Name, InnovatorDataType.text_, string.Join(",", idList));
         }
 
         var sqlQueryText = $@"{string.Format(

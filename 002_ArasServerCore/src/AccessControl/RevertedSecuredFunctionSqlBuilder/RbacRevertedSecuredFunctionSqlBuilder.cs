@@ -23,8 +23,8 @@ namespace Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder
         {
             var innovatorDBCommandParameters = new InnovatorDBCommandParameterCollection
             {
-                { "@pageBeginNumber", InnovatorDataType.Integer, pageBeginNumber },
-                { "@pageEndNumber", InnovatorDataType.Integer, pageEndNumber }
+                { "@pageBeginNumber", InnovatorDataType.integer_, pageBeginNumber },
+                { "@pageEndNumber", InnovatorDataType.integer_, pageEndNumber }
             };
 
             var whereClause = string.Empty;
@@ -33,7 +33,7 @@ namespace Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder
             if (idList != null && idList.Count() > 0)
             {
                 whereClause = IdListSqlParameter.InWhereClause;
-                innovatorDBCommandParameters.Add(IdListSqlParameter.Name, InnovatorDataType.Text, string.Join(",", idList));
+                innovatorDBCommandParameters.Add(IdListSqlParameter.Name, InnovatorDataType.text_, string.Join(",", idList));
             }
 
             // DISTINCT is needed because the outer apply can return the same identity for one item

@@ -117,7 +117,7 @@ internal class PolymorphicItemTypePermission : ItemTypeInfoItemTypePermission
         // own table.
         command.Add(
             "@object_id",
-            InnovatorDataType.DataTypeUnicodeText,
+            InnovatorDataType.text_,
             "[innovator]." + _database.InnDatabase.QuoteName(this.InstanceData));
 
         // for morpheus polymorphic "items" effective_date, release_date, superseded_date properties doesn't bring real values

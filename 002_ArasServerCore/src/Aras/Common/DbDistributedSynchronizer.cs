@@ -134,8 +134,8 @@ namespace Aras.Common
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
             {
-                {"@var_name", InnovatorDataType.Nvarchar, varName},
-                {"@str_Exclusive", InnovatorDataType.Nvarchar, "Exclusive"}
+                {"@var_name", InnovatorDataType.string_, varName},
+                {"@str_Exclusive", InnovatorDataType.string_, "Exclusive"}
             };
 
             _transactionManager.InnovatorDatabase.ExecuteSQL("exec sp_getapplock @var_name, @str_Exclusive", parameters);
@@ -167,7 +167,7 @@ namespace Aras.Common
 
                 InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
                 {
-                    {"@var_name", InnovatorDataType.Nvarchar, varName}
+                    {"@var_name", InnovatorDataType.string_, varName}
                 };
 
                 _database.InnDatabase.ExecuteSQL("exec sp_releaseapplock @var_name", parameters);

@@ -43,11 +43,11 @@ namespace Aras.Common
             var innDb = _database.InnDatabase;
             var cmdParams = new InnovatorDBCommandParameterCollection()
             {
-                { "@accessToken", InnovatorDataType.String, _tokenProtectedFunctions.FunctionProtectionToken },
-                { "@variableId", InnovatorDataType.String, id },
-                { "@variableName", InnovatorDataType.String, varName },
-                { "@variableValue", InnovatorDataType.String, value },
-                { "@variableCreatedOn", InnovatorDataType.DateTime, DateTime.UtcNow }
+                { "@accessToken", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken },
+                { "@variableId", InnovatorDataType.string_, id },
+                { "@variableName", InnovatorDataType.string_, varName },
+                { "@variableValue", InnovatorDataType.string_, value },
+                { "@variableCreatedOn", InnovatorDataType.date_, DateTime.UtcNow }
             };
             // The add flag picks insert or update; the caller must know whether the row already
             // exists.
@@ -82,8 +82,8 @@ namespace Aras.Common
 
             var cmdParams = new InnovatorDBCommandParameterCollection()
             {
-                { "@accessToken", InnovatorDataType.String, _tokenProtectedFunctions.FunctionProtectionToken },
-                { "@variableName", InnovatorDataType.String, varName }
+                { "@accessToken", InnovatorDataType.string_, _tokenProtectedFunctions.FunctionProtectionToken },
+                { "@variableName", InnovatorDataType.string_, varName }
             };
             using (var data = _database.InnDatabase.ExecuteSelectCommand(
                 "SELECT VALUE, CREATED_ON FROM [innovator].[ProtectedVariable](@accessToken) WHERE NAME = @variableName",

@@ -112,61 +112,61 @@ namespace Aras.Server.Core.DBClasses.SqlModule
             switch (sqlModuleName)
             {
                 case "CreateProtectedSchemaAndVariableTable":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_protected", InnovatorDataType.DTString, "protected");
-                    dbCmdCollection.Add("@str_VARIABLE", InnovatorDataType.DTString, "VARIABLE");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_protected", InnovatorDataType.string_, "protected");
+                    dbCmdCollection.Add("@str_VARIABLE", InnovatorDataType.string_, "VARIABLE");
                     break;
                 case "CreateXpSchemaAndxPropertyValuesTableName":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_schemaName", InnovatorDataType.DTString, "xp");
-                    dbCmdCollection.Add("@str_mainTableName", InnovatorDataType.DTString, "xPropertyValues");
-                    dbCmdCollection.Add("@str_flattenTableName", InnovatorDataType.DTString, "XCLASS_XPROPERTY_FLATTEN_MATRIX");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_schemaName", InnovatorDataType.string_, "xp");
+                    dbCmdCollection.Add("@str_mainTableName", InnovatorDataType.string_, "xPropertyValues");
+                    dbCmdCollection.Add("@str_flattenTableName", InnovatorDataType.string_, "XCLASS_XPROPERTY_FLATTEN_MATRIX");
                     break;
                 case "CreateIdListTableType":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_type", InnovatorDataType.DTString, "IdListTableType");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_type", InnovatorDataType.string_, "IdListTableType");
                     break;
                 case "CreateIdKeyedNameTableType":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_type", InnovatorDataType.DTString, "IdKeyedNameTableType");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_type", InnovatorDataType.string_, "IdKeyedNameTableType");
                     break;
                 case "CreateIdDateTimeValueTableType":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_type", InnovatorDataType.DTString, "IdDateTimeValueTableType");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_type", InnovatorDataType.string_, "IdDateTimeValueTableType");
                     break;
                 case "CreateIdMapTableType":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_type", InnovatorDataType.DTString, "IdMapTableType");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_type", InnovatorDataType.string_, "IdMapTableType");
                     break;
                 case "CreateIdPairTableType":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_type", InnovatorDataType.DTString, "IdPairTableType");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_type", InnovatorDataType.string_, "IdPairTableType");
                     break;
                 case "CreateApplicationSchemaAndActiveUserTable":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_application", InnovatorDataType.DTString, "application");
-                    dbCmdCollection.Add("@str_ACTIVEUSER", InnovatorDataType.DTString, "ACTIVEUSER");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_application", InnovatorDataType.string_, "application");
+                    dbCmdCollection.Add("@str_ACTIVEUSER", InnovatorDataType.string_, "ACTIVEUSER");
                     break;
                 case "CreateLockedUserTableInApplicationSchema":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_application", InnovatorDataType.DTString, "application");
-                    dbCmdCollection.Add("@str_LOCKEDUSER", InnovatorDataType.DTString, "LOCKEDUSER");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_application", InnovatorDataType.string_, "application");
+                    dbCmdCollection.Add("@str_LOCKEDUSER", InnovatorDataType.string_, "LOCKEDUSER");
                     break;
                 case "CreateSecuredSchema":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_schemaName", InnovatorDataType.DTString, "secured");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_schemaName", InnovatorDataType.string_, "secured");
                     break;
                 case "CreateStatisticsTable":
-                    dbCmdCollection.Add("@int_one", InnovatorDataType.DTInteger, 1);
-                    dbCmdCollection.Add("@str_application", InnovatorDataType.DTString, "application");
-                    dbCmdCollection.Add("@str_STATISTICS", InnovatorDataType.DTString, "STATISTICS");
+                    dbCmdCollection.Add("@int_one", InnovatorDataType.integer_, 1);
+                    dbCmdCollection.Add("@str_application", InnovatorDataType.string_, "application");
+                    dbCmdCollection.Add("@str_STATISTICS", InnovatorDataType.string_, "STATISTICS");
                     break;
                 case "CreateIdentityListTables":
-                    dbCmdCollection.Add("@str_application", InnovatorDataType.DTString, "application");
+                    dbCmdCollection.Add("@str_application", InnovatorDataType.string_, "application");
                     break;
                 case "CreateScheduledJobsTable":
-                    dbCmdCollection.Add("@str_application", InnovatorDataType.DTString, "application");
-                    dbCmdCollection.Add("@str_SCHEDULED_JOBS", InnovatorDataType.DTString, "SCHEDULED_JOBS");
+                    dbCmdCollection.Add("@str_application", InnovatorDataType.string_, "application");
+                    dbCmdCollection.Add("@str_SCHEDULED_JOBS", InnovatorDataType.string_, "SCHEDULED_JOBS");
                     break;
             }
 

@@ -53,33 +53,33 @@ namespace Aras.Server.Core.GetItem.QueryDataInfo
             var permParamGet = _database.InnDatabase.GetUniqueParameterName("$t", "perm_tp", oParameters);
             // GetUniqueParameterName checks the collection, so each name must be added before the
             // next one is generated or two names could collide.
-            oParameters.Add(permParamGet, InnovatorDataType.ITPString, "can_get");
+            oParameters.Add(permParamGet, InnovatorDataType.string_, "can_get");
             var permParamDiscover = _database.InnDatabase.GetUniqueParameterName("$t", "perm_tp", oParameters);
-            oParameters.Add(permParamDiscover, InnovatorDataType.ITPString, "can_discover");
+            oParameters.Add(permParamDiscover, InnovatorDataType.string_, "can_discover");
 
             // For IN clauses, need to process the idenity list on the client, since we can't rewrite the clause later
             var idenListString = _permissions.UserHasRootIdentity()
                 ? string.Empty
                 : string.Join(",", _permissions.CurrentUserIdentitiesList);
             var idenParam = _database.InnDatabase.GetUniqueParameterName("$t", "iden_list", oParameters);
-            oParameters.Add(idenParam, InnovatorDataType.ITPLargeString, idenListString);
+            oParameters.Add(idenParam, InnovatorDataType.text_, idenListString);
 
             var identityListParamName = _permissions.UserHasRootIdentity()
                 ? string.Empty
                 : _permissions.IdentityListId;
             var identityListParamId = _database.InnDatabase.GetUniqueParameterName("$t", "identity_list_id", oParameters);
-            oParameters.Add(identityListParamId, InnovatorDataType.ITPId, identityListParamName);
+            oParameters.Add(identityListParamId, InnovatorDataType.item_, identityListParamName);
 
             var curUserParam = _database.InnDatabase.GetUniqueParameterName("$t", "cur_user_id", oParameters);
             // Parameter creation order matters only for unique naming; the names are passed by
             // position to QueryDataInfo, so the constructor order must match.
-            oParameters.Add(curUserParam, InnovatorDataType.ITPId, this._logonUserInfo.ArasUserId);
+            oParameters.Add(curUserParam, InnovatorDataType.item_, this._logonUserInfo.ArasUserId);
 
             var pwarnParam = _database.InnDatabase.GetUniqueParameterName("$t", "pwarn", oParameters);
-            oParameters.Add(pwarnParam, InnovatorDataType.ITPString, "show_permissions_warning");
+            oParameters.Add(pwarnParam, InnovatorDataType.string_, "show_permissions_warning");
            
             var environmentAttributesIdsParam = _database.InnDatabase.GetUniqueParameterName("$t", "env_attrs", oParameters);
-            oParameters.Add(environmentAttributesIdsParam, InnovatorDataType.ITPString, _environmentAttributeModule.SerializeEvaluatedEnvironmentAttributes());
+            oParameters.Add(environmentAttributesIdsParam, InnovatorDataType.string_, _environmentAttributeModule.SerializeEvaluatedEnvironmentAttributes());
 
             // Runs after the base parameters, so any names it adds stay unique against the ones
             // above.

@@ -66,9 +66,9 @@ namespace Aras.Server.Core.ItemAnalysis.Analyzers
             // A minus sign is allowed only for ID, item and file properties. The set is static and
             // shared, so this call adds or removes Minus for every later call as well, and the
             // order of calls decides what the set holds.
-            if (propertyModel.DataType.HasValue && (propertyModel.DataType == Innovator.Client.InnovatorDataType.IDT_ID ||
-                                 propertyModel.DataType == Innovator.Client.InnovatorDataType.IDT_ITEM ||
-                                 propertyModel.DataType == Innovator.Client.InnovatorDataType.IDT_FILE))
+            if (propertyModel.DataType.HasValue && (propertyModel.DataType == InnovatorDataType.item_ ||
+                                 propertyModel.DataType == InnovatorDataType.item_ ||
+                                 propertyModel.DataType == InnovatorDataType.item_))
             {
                 AllowedTokenTypes.Add(TSqlTokenType.Minus);
             }

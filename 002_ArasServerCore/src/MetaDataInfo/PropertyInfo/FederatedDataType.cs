@@ -8,18 +8,18 @@ namespace Aras.Server.Core.MetaDataInfo.PropertyInfo
         /// </summary>
         internal static readonly InnovatorDataType[] SupportedDataTypes =
         {
-            InnovatorDataType.None,
-            InnovatorDataType.String,
-            InnovatorDataType.Foreign,
-            InnovatorDataType.Date,
-            InnovatorDataType.Boolean,
-            InnovatorDataType.Float,
-            InnovatorDataType.Decimal,
-            InnovatorDataType.Integer,
-            InnovatorDataType.FormattedText,
-            InnovatorDataType.McFormattedText,
-            InnovatorDataType.Md5,
-            InnovatorDataType.Color
+            InnovatorDataType.undefined,
+            InnovatorDataType.string_,
+            InnovatorDataType.foreign_,
+            InnovatorDataType.date_,
+            InnovatorDataType.boolean_,
+            InnovatorDataType.float_,
+            InnovatorDataType.decimal_,
+            InnovatorDataType.integer_,
+            InnovatorDataType.formatted_text_,
+            InnovatorDataType.formatted_text_,
+            InnovatorDataType.md5_,
+            InnovatorDataType.color_
         };
     }
 }

@@ -99,7 +99,7 @@ namespace Aras.Server.Core
 
             var parameters = new InnovatorDBCommandParameterCollection();
             // The type name is bound as a parameter and not put into the query text.
-            parameters.Add("typeNameParam", InnovatorDataType.DT_String, docTypeName);
+            parameters.Add("typeNameParam", InnovatorDataType.string_, docTypeName);
 
             var dataSet = this.CCO.DB.InnDatabase.ExecuteSelectCommand(query, parameters);
 

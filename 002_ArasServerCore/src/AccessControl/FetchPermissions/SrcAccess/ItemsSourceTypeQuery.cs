@@ -46,14 +46,14 @@ INNER JOIN innovator.{_database.InnDatabase.GetTableName(queryContext.OriginType
         var dataset = new Dictionary<string, ISet<string>>();
         var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@pageBeginNumber", InnovatorDataType.idtInteger, pageBeginNumber },
-                { "@pageEndNumber", InnovatorDataType.idtInteger, pageEndNumber }
+                { "@pageBeginNumber", InnovatorDataType.integer_, pageBeginNumber },
+                { "@pageEndNumber", InnovatorDataType.integer_, pageEndNumber }
             };
         // @itemIds is added under the same condition as the WHERE line in the query, so the SQL
         // and its parameters always agree.
         if (originIdList.Any())
         {
-            parameters.Add(new InnovatorDBCommandParameter("@itemIds", InnovatorDataType.idtLongString,
+            parameters.Add(new InnovatorDBCommandParameter("@itemIds", InnovatorDataType.text_,
                                                            string.Join(",", originIdList)));
         }
 

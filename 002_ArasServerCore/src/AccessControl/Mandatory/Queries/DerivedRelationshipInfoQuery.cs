@@ -36,7 +36,7 @@ internal class DerivedRelationshipInfoQuery : IQuery<DerivedRelationshipContext,
         {
             {
                 "@derivedRelationshipId",
-                InnovatorDataType.IDT_INT,
+                InnovatorDataType.integer_,
                 derivedRelationshipContext.DerivedRelationshipId
             }
         };

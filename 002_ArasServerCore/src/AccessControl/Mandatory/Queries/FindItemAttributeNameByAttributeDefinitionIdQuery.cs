@@ -28,7 +28,7 @@ WHERE attr.[ID] = @attrDefinitionId";
 			}
 
 			var parameters = new InnovatorDBCommandParameterCollection();
-			parameters.Add(new InnovatorDBCommandParameter("@attrDefinitionId", InnovatorDataType.Binary,
+			parameters.Add(new InnovatorDBCommandParameter("@attrDefinitionId", InnovatorDataType.ubigint_,
 				attributeDefinitionId));
 
 			return _database.InnDatabase.ExecuteSelectCommand(FindItemAttributeByAttributeDefinitionQuery, parameters).GetValue<string>("NAME");

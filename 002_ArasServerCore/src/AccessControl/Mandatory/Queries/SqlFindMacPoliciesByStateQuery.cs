@@ -39,7 +39,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory.Queries
             
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@state", InnovatorDataType.idtString, context.State }
+                { "@state", InnovatorDataType.string_, context.State }
             };
             // Rows are mapped eagerly; an unknown state returns an empty list.
             return _database.InnDatabase.ExecuteSelectCommand(FindMacPoliciesByStateQuery, parameters)

@@ -29,7 +29,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory.Queries
             // return ItemId and SOURCE_IDENTITY_ID columns.
             var parameters = new InnovatorDBCommandParameterCollection
             {
-               { "@itemIds", InnovatorDataType.idtText, string.Join(",", context.ItemIds.ToList()) }
+               { "@itemIds", InnovatorDataType.text_, string.Join(",", context.ItemIds.ToList()) }
             };
             
             var results = _database.InnDatabase.ExecuteSelectCommand(context.Sql, parameters).Enumerate();

@@ -90,8 +90,8 @@ DROP TABLE #IDENTITY_LIST_IDS";
 
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { BatchSizeParameter, InnovatorDataType.dtInteger, Configuration.BatchSize },
-                { ExpiredTimeBound, InnovatorDataType.dtDateTime, expiredTimeBound }
+                { BatchSizeParameter, InnovatorDataType.integer_, Configuration.BatchSize },
+                { ExpiredTimeBound, InnovatorDataType.date_, expiredTimeBound }
             };
 
             Database.ExecuteSQL(DeleteExpiredIdentityListRecordsSql, parameters);
@@ -103,7 +103,7 @@ DROP TABLE #IDENTITY_LIST_IDS";
 
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { ExpiredTimeBound, InnovatorDataType.dtDateTime, expiredTimeBound }
+                { ExpiredTimeBound, InnovatorDataType.date_, expiredTimeBound }
             };
 
             bool expiredRowsExist;

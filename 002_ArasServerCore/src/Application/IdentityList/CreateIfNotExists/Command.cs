@@ -34,9 +34,9 @@ namespace Aras.Server.Core.Application.IdentityList.CreateIfNotExists
 		{
 			return new InnovatorDBCommandParameterCollection()
 			{
-				{ IdentityListId, InnovatorDataType.TypeString, request.IdentityListInfo.IdentityListId },
-				{ LastActivityTime, InnovatorDataType.TypeDateTime, request.IdentityListInfo.LastActivityTime },
-				{ IdentityList, InnovatorDataType.TypeText, request.IdentityListInfo.IdentityList },
+				{ IdentityListId, InnovatorDataType.string_, request.IdentityListInfo.IdentityListId },
+				{ LastActivityTime, InnovatorDataType.date_, request.IdentityListInfo.LastActivityTime },
+				{ IdentityList, InnovatorDataType.text_, request.IdentityListInfo.IdentityList },
 			};
 		}
 

@@ -43,7 +43,7 @@ WHERE IDENTITY_LIST_ID = {IdentityListId}";
 		{
 			return new InnovatorDBCommandParameterCollection
 			{
-				{ IdentityListId, InnovatorDataType.TypeString, request.IdentityListId },
+				{ IdentityListId, InnovatorDataType.string_, request.IdentityListId },
 			};
 		}
 

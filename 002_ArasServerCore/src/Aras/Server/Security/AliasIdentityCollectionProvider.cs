@@ -42,8 +42,8 @@ WHERE  SOURCE_ID = @id
 		OR END_DATE >= {ParamDateUtcNow}  ) ";
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.String, _userId },
-                { ParamDateUtcNow, InnovatorDataType.DateTime, DateTime.UtcNow },
+                { "@id", InnovatorDataType.string_, _userId },
+                { ParamDateUtcNow, InnovatorDataType.date_, DateTime.UtcNow },
             };
             // When no rows match, an empty array is returned, never null.
             var aliasCollection = Array.Empty<string>();

@@ -9,8 +9,8 @@ internal class PropertyValueToHistoryValueConverterFactory :
     /// </summary>
     public IPropertyValueToHistoryValueConverter Create(InnovatorDataType dataType)
     {
-        if (dataType == InnovatorDataType.UBigintRevision ||
-            dataType == InnovatorDataType.UBigintTimestamp)
+        if (dataType == InnovatorDataType.ubigint_ ||
+            dataType == InnovatorDataType.global_version_)
         {
             return new UnsignedBigIntPropertyValueToHistoryValueConverter();
         }

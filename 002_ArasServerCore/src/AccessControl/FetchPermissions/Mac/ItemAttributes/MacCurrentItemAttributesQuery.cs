@@ -71,7 +71,7 @@ internal class MacCurrentItemAttributesQuery : IQuery<MacCurrentItemAttributesQu
 
         var parameters = new InnovatorDBCommandParameterCollection()
         {
-            { "@itemIds", InnovatorDataType.String, string.Join(",", itemsId) },
+            { "@itemIds", InnovatorDataType.string_, string.Join(",", itemsId) },
         };
         // Each attribute has its own SQL, which must use the @itemIds parameter and return an
         // $itemId$ column.

@@ -44,7 +44,7 @@ internal class MacCurrentItemPropertiesQuery : IQuery<MacCurrentItemPropertiesQu
         var itemIdsCommaDelimited = string.Join(",", idList.ToList());
         var parameters = new InnovatorDBCommandParameterCollection()
         {
-            { "@itemIds", InnovatorDataType.String, itemIdsCommaDelimited },
+            { "@itemIds", InnovatorDataType.string_, itemIdsCommaDelimited },
         };
         var innovatorDataSet = _database.InnDatabase.ExecuteSelectCommand(sql, parameters);
 

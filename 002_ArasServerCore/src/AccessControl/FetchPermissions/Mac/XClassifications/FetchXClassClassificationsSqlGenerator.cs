@@ -77,7 +77,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions.Mac.XClassifications
             }
 
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@itemIds", InnovatorDataType.String, string.Join(",", args.ItemIds));
+            parameters.Add("@itemIds", InnovatorDataType.string_, string.Join(",", args.ItemIds));
 
             // The ID list is passed as a single comma-separated parameter and expanded into rows
             // by GenerateTableOfIDs.

@@ -75,7 +75,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions.Mac.XDefined
             // GenerateTableOfIDs, so the ID count never changes the SQL text.
             var parameters = new InnovatorDBCommandParameterCollection()
             {
-                { "@itemIds", InnovatorDataType.String, string.Join(",", args.ItemIds) },
+                { "@itemIds", InnovatorDataType.string_, string.Join(",", args.ItemIds) },
             };
 
             sbSql.AppendWindowsLine($"WHERE {itemIdColumnAlias} IN (SELECT id FROM GenerateTableOfIDs(@itemIds))");

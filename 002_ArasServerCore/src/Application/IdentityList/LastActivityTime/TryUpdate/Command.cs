@@ -40,8 +40,8 @@ namespace Aras.Server.Core.Application.IdentityList.LastActivityTime.TryUpdate
 		{
 			return new InnovatorDBCommandParameterCollection()
 			{
-				{ IdentityListId, InnovatorDataType.TypeString, request.IdentityListInfo.IdentityListId },
-				{ NewLastActivityTime, InnovatorDataType.TypeDateTime, request.IdentityListInfo.LastActivityTime },
+				{ IdentityListId, InnovatorDataType.string_, request.IdentityListInfo.IdentityListId },
+				{ NewLastActivityTime, InnovatorDataType.date_, request.IdentityListInfo.LastActivityTime },
 			};
 		}
 

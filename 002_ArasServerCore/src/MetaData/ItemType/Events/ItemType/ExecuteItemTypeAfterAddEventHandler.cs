@@ -107,8 +107,8 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
             var parms = new InnovatorDBCommandParameterCollection();
             string sql = @"UPDATE " + db.GetTableName("ItemType") +
             " SET [INSTANCE_DATA]=@instance_data WHERE [ID]=@id";
-            parms.Add("@instance_data", InnovatorDataType.String, itemTypeTableName);
-            parms.Add("@id", InnovatorDataType.Id, itemTypeId);
+            parms.Add("@instance_data", InnovatorDataType.string_, itemTypeTableName);
+            parms.Add("@id", InnovatorDataType.item_, itemTypeId);
 
             // Writes the table name into the item type's own row before the table is created.
             db.ExecuteSQL(sql, parms);
@@ -120,7 +120,7 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
             // However, it is required to have identical structure for related_id table.
             if (isVersionable && implementationType != ImplementationType.Polymorphic)
             {
-                var helperColumn = new InnovatorDBColumn("ARAS:UNIQUENESS_HELPER", InnovatorDataType.Id);
+                var helperColumn = new InnovatorDBColumn("ARAS:UNIQUENESS_HELPER", InnovatorDataType.item_);
                 helperColumn.Nullable = true;
                 _db.InnDatabase.AddColumn(itemTypeTableName, helperColumn);
             }

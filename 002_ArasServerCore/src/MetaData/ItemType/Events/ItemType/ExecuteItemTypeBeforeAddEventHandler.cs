@@ -47,7 +47,7 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
             // A missing or empty implementation_type becomes Standard.
             if (string.IsNullOrEmpty(BaseXml.GetNodeElement(item, XmlAttributes.ImplementationType)))
             {
-                XmlItem.SetItemProperty(item, XmlAttributes.ImplementationType, ImplementationTypeHelper.ToString(ImplementationType.Standard));
+                XmlItem.SetItemProperty(item, XmlAttributes.ImplementationType, ImplementationTypeHelper.ToString(ImplementationType.Table));
             }
         }
 
@@ -87,8 +87,8 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
                 if (Helper.GetVersioningDiscipline(item) == VersioningDisciplineType.None)
                 {
                     var versioningDiscipline = Helper.GetIsRelationship(item)
-                        ? VersioningDisciplineType.RelatedIdVersionController
-                        : VersioningDisciplineType.AddTransaction;
+                        ? VersioningDisciplineType.Baseline
+                        : VersioningDisciplineType.Automatic;
                     XmlItem.SetItemProperty(item, XmlAttributes.ManualVersioning, VersioningDisciplineTypeHelper.ToString(versioningDiscipline));
                 }
             }

@@ -130,9 +130,9 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
                 string sql_stmt = " UPDATE " + instancedataTablename + " SET instance_data = @newTableName, name = @newName " + " WHERE id = @id";
 
                 InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection{
-                    {"@id", InnovatorDataType.idt, itemTypeID},
-                    {"@newTableName", InnovatorDataType.nvarchar, tableName},
-                    {"@newName", InnovatorDataType.nvarchar, itemTypeName}
+                    {"@id", InnovatorDataType.item_, itemTypeID},
+                    {"@newTableName", InnovatorDataType.string_, tableName},
+                    {"@newName", InnovatorDataType.string_, itemTypeName}
                 };
                 db.ExecuteSQL(sql_stmt, parameters);
 
@@ -143,13 +143,13 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
                     string rTypeTablename = db.GetTableName("RELATIONSHIPTYPE");
                     sql_stmt = " UPDATE " + rTypeTablename + " SET name = @newName " + " WHERE relationship_id = @id";
                     parameters.Clear();
-                    parameters.Add("@newName", InnovatorDataType.nvarchar, itemTypeName);
-                    parameters.Add("@id", InnovatorDataType.idt, itemTypeID);
+                    parameters.Add("@newName", InnovatorDataType.string_, itemTypeName);
+                    parameters.Add("@id", InnovatorDataType.item_, itemTypeID);
                     db.ExecuteSQL(sql_stmt, parameters);
 
                     sql_stmt = " SELECT id " + " FROM " + rTypeTablename + " WHERE relationship_id = @id ";
                     parameters.Clear();
-                    parameters.Add("@id", InnovatorDataType.idt, itemTypeID);
+                    parameters.Add("@id", InnovatorDataType.item_, itemTypeID);
 
                     var id = ((Aras.Server.Core.Abstractions.Internal.IInnovatorDataSet)db.ExecuteSelectCommand(sql_stmt, parameters)).GetValue<string>("id");
                     // Clears the cached RelationshipType so later reads see the new name.
@@ -232,7 +232,7 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
                     if (string.Equals(versionActionOperation, "add", StringComparison.Ordinal))
                     {
                         // Nullable, because existing rows have no value when the column is added.
-                        var uniqueness_helper_column = new InnovatorDBColumn("ARAS:UNIQUENESS_HELPER", InnovatorDataType.idt);
+                        var uniqueness_helper_column = new InnovatorDBColumn("ARAS:UNIQUENESS_HELPER", InnovatorDataType.item_);
                         uniqueness_helper_column.Nullable = true;
                         this._db.InnDatabase.AddColumn(currentInstanceData, uniqueness_helper_column);
                         // Order matters: the column must exist before the uniqueness helper uses

@@ -57,7 +57,7 @@ internal sealed class ExecutePropertyBeforeAddEventHandler : IActionHandler<Exec
 		{
 			// An item-typed property may not carry a keyed name order. Any non-empty value rejects
 			// the add.
-			case InnovatorDataType.IDT_ITEM:
+			case InnovatorDataType.item_:
 				string keyedNameOrder = BaseXml.GetNodeElement(item, "keyed_name_order");
 				if (!string.IsNullOrEmpty(keyedNameOrder))
 				{
@@ -66,7 +66,7 @@ internal sealed class ExecutePropertyBeforeAddEventHandler : IActionHandler<Exec
 					return;
 				}
 				break;
-			case InnovatorDataType.IDT_GLOBAL_VERSION:
+			case InnovatorDataType.global_version_:
 				// A global version property must be named global_version, compared
 				// case-insensitively, and is forced to read-only.
 				if (string.IsNullOrEmpty(propertyName) || propertyName.ToUpperInvariant() != "GLOBAL_VERSION")

@@ -58,7 +58,7 @@ internal sealed class ExecuteRelationshipAfterAddEventHandler : IActionHandler<E
         string sql = "SELECT source_id,relationship_id FROM " + innovatorDb.GetTableName("RELATIONSHIPTYPE") + " WHERE id=@id ";
 
         InnovatorDBCommandParameterCollection setColumns = new InnovatorDBCommandParameterCollection();
-        setColumns.Add("@id", InnovatorDataType.String, itemTypeID);
+        setColumns.Add("@id", InnovatorDataType.string_, itemTypeID);
         IInnovatorDataSet dsChanged = innovatorDb.ExecuteSelectCommand(sql, setColumns);
 
         string relationshipItemTypeSourceId = dsChanged.GetValue<string>("source_id");
@@ -72,10 +72,10 @@ internal sealed class ExecuteRelationshipAfterAddEventHandler : IActionHandler<E
         //
         setColumns = new InnovatorDBCommandParameterCollection();
         sql = " UPDATE " + innovatorDb.GetTableName("PROPERTY") + " SET data_source=@rel_source_id WHERE name=@name AND source_id=@relationship_id";
-        setColumns.Add("@id", InnovatorDataType.String, itemTypeID);
-        setColumns.Add("@name", InnovatorDataType.NonScalar, "source_id");
-        setColumns.Add("@rel_source_id", InnovatorDataType.String, relationshipItemTypeSourceId);
-        setColumns.Add("@relationship_id", InnovatorDataType.String, relationshipItemTypeRelationshipId);
+        setColumns.Add("@id", InnovatorDataType.string_, itemTypeID);
+        setColumns.Add("@name", InnovatorDataType.string_, "source_id");
+        setColumns.Add("@rel_source_id", InnovatorDataType.string_, relationshipItemTypeSourceId);
+        setColumns.Add("@relationship_id", InnovatorDataType.string_, relationshipItemTypeRelationshipId);
 
         // If the relationship ItemType has no 'source_id' property row, the UPDATE changes nothing
         // and raises no error.

@@ -31,7 +31,7 @@ internal sealed class DeleteRelationshipSpecificSystemPropertiesHandler : IActio
 
         InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
         // The id is bound as a GUID parameter instead of being spliced into the SQL.
-        parameters.Add("@id", InnovatorDataType.GUID, id);
+        parameters.Add("@id", InnovatorDataType.item_, id);
 
         IInnovatorDataSet ds = _conn.ExecuteSelectCommand(sql, parameters);
         // With no row nothing is registered and the call does nothing. Only the first row is used.

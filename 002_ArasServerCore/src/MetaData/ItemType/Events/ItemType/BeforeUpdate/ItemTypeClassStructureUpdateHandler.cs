@@ -184,8 +184,8 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate
                     // Without escaping, a name containing _ or % would act as a wildcard. With it,
                     // LIKE behaves as an exact match.
                     string oldCpath = EscapeLikeParameter(oldPath);
-                    pars.Add("@new_cpath" + counter, InnovatorDataType.String, newPath);
-                    pars.Add("@old_cpath" + counter, InnovatorDataType.String, oldCpath);
+                    pars.Add("@new_cpath" + counter, InnovatorDataType.string_, newPath);
+                    pars.Add("@old_cpath" + counter, InnovatorDataType.string_, oldCpath);
                     counter++;
                 }
             }
@@ -245,7 +245,7 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate
             string sql = BuildSqlForUpdate(itemTableName, _listOfChanges!, out InnovatorDBCommandParameterCollection? pars);
             if (string.IsNullOrEmpty(sql))
                 return;
-            var column = new InnovatorDBColumn(TempColumnName, InnovatorDataType.String)
+            var column = new InnovatorDBColumn(TempColumnName, InnovatorDataType.string_)
             {
                 StoredLength = TempColumnLength,
                 Nullable = true

@@ -22,13 +22,13 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType.Versioning
             {
                 if (IsRelationship)
                 {
-                    if (this.VersioningDiscipline != VersioningDisciplineType.DesignCommittedLevels)
+                    if (this.VersioningDiscipline != VersioningDisciplineType.Baseline)
                     {
                         isNotImplemented = true;
                         errorMessage = "Support of \"" + VersioningDiscipline.ToString() + "\" versioning discipline for relationships is not implemented.";
                     }
                 }
-                else if (this.VersioningDiscipline != VersioningDisciplineType.ReleaseLevel && this.VersioningDiscipline != VersioningDisciplineType.DesignCommittedLevelsAndReleaseLevel)
+                else if (this.VersioningDiscipline != VersioningDisciplineType.Automatic && this.VersioningDiscipline != VersioningDisciplineType.Manual)
                 {
                     isNotImplemented = true;
                     errorMessage = "Support of \"" + VersioningDiscipline.ToString() + "\" versioning discipline for items is not implemented.";

@@ -106,7 +106,7 @@ namespace Aras.Server.Core.GetItem.QueryDataInfo.PropertyDataSourceInfo.ItemType
         }
     }
 
-    [CacheDependency(CacheSegmentType.ItemTypeSegment,
+    [CacheDependency(CacheSegmentType.Metadata,
         typeof(ViewExistenceCache),
         nameof(ViewExistenceCache.GetItemTypeDependencies))]
     internal class ViewExistenceChecker: IViewExistenceChecker
