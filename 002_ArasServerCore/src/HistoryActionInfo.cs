@@ -59,7 +59,7 @@ FROM [HISTORY_ACTION] " + connection.GetIsolationLevelSqlHintsForCacheQueries() 
 WHERE [id] = @id ";
 
             var parameters = new InnovatorDBCommandParameterCollection();
-            // The id is passed with InnovatorDataType.undefined rather than String.
+            // The id is passed with InnovatorDataType.undefined rather than string_.
             parameters.Add("@id", InnovatorDataType.undefined, id);
 
             var rs = connection.ExecuteSelectCommand(SQL, parameters);

@@ -34,7 +34,7 @@ namespace Aras.Server.Core
 
       InnovatorDBCommandParameterCollection parms = new InnovatorDBCommandParameterCollection
       {
-        { "@id",  InnovatorDataType.string_, itemTypeInfo.Id },
+        { "@id",  InnovatorDataType.item_, itemTypeInfo.Id },
         { "@is_default",  InnovatorDataType.boolean_, "1" }
       };
 
@@ -302,7 +302,7 @@ namespace Aras.Server.Core
       InnovatorDBCommandParameterCollection parms = new InnovatorDBCommandParameterCollection {
         { "@str_zero",  InnovatorDataType.string_,  "0" },
         { "@int_zero",  InnovatorDataType.integer_,     0 },
-        { "@id",    InnovatorDataType.string_,    id }
+        { "@id",    InnovatorDataType.item_,    id }
       };
 
       return connection.ExecuteSelectCommand(sql, parms);
@@ -357,7 +357,7 @@ namespace Aras.Server.Core
       // they are ordered by SORT_ORDER within that table.
       query += ("\r\nORDER BY [i], [SORT_ORDER]");
 
-      parms.Add("@id", InnovatorDataType.string_, id);
+      parms.Add("@id", InnovatorDataType.item_, id);
       parms.Add("@can_add0", InnovatorDataType.boolean_, "0");
       parms.Add("@can_add1", InnovatorDataType.boolean_, "1");
 
@@ -378,7 +378,7 @@ namespace Aras.Server.Core
         sql += " ORDER BY IMPLEMENTATION_ORDER";
 
       InnovatorDBCommandParameterCollection parms = new InnovatorDBCommandParameterCollection();
-      parms.Add("@id", InnovatorDataType.string_, itemTypeDs.GetValue<string>("id"));
+      parms.Add("@id", InnovatorDataType.item_, itemTypeDs.GetValue<string>("id"));
 
       return connection.ExecuteSelectCommand(sql, parms);
     }

@@ -116,7 +116,7 @@ namespace Aras.Server.Core {
             InnovatorDBCommandParameterCollection oParams = new InnovatorDBCommandParameterCollection();
             if (criteriaType == CriteriaType.Id) {
                 whereClause = " WHERE id=@id ";
-                oParams.Add("@id", InnovatorDataType.ubigint_, criteria);
+                oParams.Add("@id", InnovatorDataType.item_, criteria);
             } else if (criteriaType == CriteriaType.Name) {
                 whereClause = " WHERE name=@id ";
                 oParams.Add("@id", InnovatorDataType.string_, criteria);
@@ -145,7 +145,7 @@ namespace Aras.Server.Core {
             // The value queries key on source_id, so criteria is bound again as Binary, as the
             // list id.
             oParams.Clear();
-            oParams.Add("@id", InnovatorDataType.ubigint_, criteria);
+            oParams.Add("@id", InnovatorDataType.item_, criteria);
 
 
             var realLabel = connection.QuoteName(I18NHelperStatic.GetRealColumnNm("label", sessionI18NContext));

@@ -28,7 +28,7 @@ namespace Aras.Server.Core
             string css = null,
             string currentState = null,
             string dataSource = null,
-            InnovatorDataType dataType = InnovatorDataType.boolean_,
+            InnovatorDataType dataType = InnovatorDataType.md5_,
             bool isFederated = false,
             string defaultSearch = null,
             string defaultValue = null,

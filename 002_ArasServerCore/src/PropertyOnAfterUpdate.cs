@@ -104,7 +104,7 @@ internal class PropertyOnAfterUpdate : IInternalMethod
     var parameters = new InnovatorDBCommandParameterCollection()
     {
       { "@newPropertyName", InnovatorDataType.string_, newPropertyName },
-      { "@containerTypeId", InnovatorDataType.string_, itemTypeId },
+      { "@containerTypeId", InnovatorDataType.item_, itemTypeId },
       { "@containerPropertyName", InnovatorDataType.string_, oldPropertyName }
     };
 

@@ -68,7 +68,7 @@ namespace Aras.Server.Core
  +  connection.GetIsolationLevelSqlHintsForCacheQueries(true) 
  + " ON (ssvc_pref.[SOURCE_ID] = pref.[ID]) WHERE pref.[IDENTITY_ID] = @identity_id";
 			var parameterCollection = new InnovatorDBCommandParameterCollection();
-			parameterCollection.Add("@identity_id", InnovatorDataType.integer_, identityId);
+			parameterCollection.Add("@identity_id", InnovatorDataType.item_, identityId);
 			using (var rs = connection.ExecuteSelectCommand(sql, parameterCollection))
 			{
 				if (!rs.Eof)

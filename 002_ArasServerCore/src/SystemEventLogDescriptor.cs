@@ -37,7 +37,7 @@ namespace Aras.Server.Core
             string sql = string.Format(CultureInfo.InvariantCulture, "SELECT log_level,log_message FROM {0} WHERE system_event = (SELECT id FROM {1} WHERE event_type = @event_type)", innertDatabase.GetTableName("SystemEventLogDescriptor"), innertDatabase.GetTableName("SystemEvent"));
             var pars = new Abstractions.Internal.InnovatorDBCommandParameterCollection
             {
-                {"@event_type", InnovatorDataType.list_, systemEvent.EventType.ToString() },
+                {"@event_type", InnovatorDataType.string_, systemEvent.EventType.ToString() },
             };
             IInnovatorDataSet dataSet = innertDatabase.ExecuteSelectCommand(sql, pars);
             if (dataSet.RowsNumber == 0)

@@ -296,8 +296,8 @@ namespace Aras.Server.Core
                  "\r\nWHERE  id = @id ";
 
             InnovatorDBCommandParameterCollection dbCommandParams = new InnovatorDBCommandParameterCollection();
-            dbCommandParams.Add("@permission_id", InnovatorDataType.text_, def_permission_id);
-            dbCommandParams.Add("@id", InnovatorDataType.text_, id);
+            dbCommandParams.Add("@permission_id", InnovatorDataType.item_, def_permission_id);
+            dbCommandParams.Add("@id", InnovatorDataType.item_, id);
 
             _transactionManager.InnovatorDatabase.ExecuteSQL(sql, dbCommandParams);
 
@@ -326,7 +326,7 @@ namespace Aras.Server.Core
                         "\r\nWHERE  id = @id ";
 
             InnovatorDBCommandParameterCollection dbCommandParams = new InnovatorDBCommandParameterCollection();
-            dbCommandParams.Add("@id", InnovatorDataType.text_, itemId);
+            dbCommandParams.Add("@id", InnovatorDataType.item_, itemId);
             var innovatorDataSet = _transactionManager.InnovatorDatabase.ExecuteSelectCommand(sql, dbCommandParams);
             if (!innovatorDataSet.Eof)
             {
@@ -342,7 +342,7 @@ namespace Aras.Server.Core
                         "\r\nWHERE  id = @id ";
 
             InnovatorDBCommandParameterCollection dbCommandParams = new InnovatorDBCommandParameterCollection();
-            dbCommandParams.Add("@id", InnovatorDataType.text_, permissionId);
+            dbCommandParams.Add("@id", InnovatorDataType.item_, permissionId);
             var isPrivate = _transactionManager.InnovatorDatabase.ExecuteSelectCommand(sql, dbCommandParams);
             // A missing Permission row is treated as not private.
             return !isPrivate.Eof && Conversions.ToBoolean(isPrivate["is_private", false]);
@@ -377,7 +377,7 @@ namespace Aras.Server.Core
                 // as a use.
                 sql = selectOneFromNothing + "WHERE EXISTS(SELECT id FROM " + database.GetTableName("allowed_permission") + " WHERE related_id=@id)";
 
-                dbCommParams.Add("@id", InnovatorDataType.text_, permissionId);
+                dbCommParams.Add("@id", InnovatorDataType.item_, permissionId);
                 dbCommParams.Add("@int_1", InnovatorDataType.integer_, 1);
                 tables = database.ExecuteSelectCommand(sql, dbCommParams);
                 if (!tables.Eof)
@@ -414,13 +414,13 @@ namespace Aras.Server.Core
             int counter = 0;
 
             dbCommParams.Clear();
-            dbCommParams.Add("@id", InnovatorDataType.text_, permissionId);
+            dbCommParams.Add("@id", InnovatorDataType.item_, permissionId);
             dbCommParams.Add("@int_1", InnovatorDataType.integer_, 1);
 
             // Skip ids are bound once and shared by every EXISTS clause in every batch.
             for (int j = 0; j < skipIds.Count; j++)
             {
-                dbCommParams.Add("@skip_id" + j.ToString(), InnovatorDataType.text_, skipIds[j]);
+                dbCommParams.Add("@skip_id" + j.ToString(), InnovatorDataType.item_, skipIds[j]);
             }
 
             while (!tables.Eof)
@@ -487,7 +487,7 @@ namespace Aras.Server.Core
           
                 sql = sql + " AND " + database.GetTableName(dataTableName) + ".permission_id != @id";
 
-                dbCommandParams.Add("@id", InnovatorDataType.text_, def_permission_id);
+                dbCommandParams.Add("@id", InnovatorDataType.item_, def_permission_id);
             }
             var innovatorDataSet = database.ExecuteSelectCommand(sql, dbCommandParams);
             while (!innovatorDataSet.Eof)
@@ -508,7 +508,7 @@ namespace Aras.Server.Core
             if (def_permission_id != null)
             {
                 sql += " AND " + database.GetTableName(dataTableName) + ".permission_id != @id";
-                dbCommandParams.Add("@id", InnovatorDataType.text_, def_permission_id);
+                dbCommandParams.Add("@id", InnovatorDataType.item_, def_permission_id);
             }
             innovatorDataSet = database.ExecuteSelectCommand(sql, dbCommandParams);
             while (!innovatorDataSet.Eof)
@@ -527,8 +527,8 @@ namespace Aras.Server.Core
                 {
                     dbCommandParams.Clear();
                     sql = "UPDATE " + database.GetTableName(dataTableName) + " SET permission_id=@permission_id WHERE permission_id=@permission_id_def";
-                    dbCommandParams.Add("@permission_id", InnovatorDataType.text_, def_permission_id);
-                    dbCommandParams.Add("@permission_id_def", InnovatorDataType.text_, id);
+                    dbCommandParams.Add("@permission_id", InnovatorDataType.item_, def_permission_id);
+                    dbCommandParams.Add("@permission_id_def", InnovatorDataType.item_, id);
                     database.ExecuteSQL(sql, dbCommandParams);
                     
                     string[] ids = new[] { id };
@@ -643,15 +643,15 @@ namespace Aras.Server.Core
             // do not create duplicate names.
             if (dbParams[CreatorDbParamNm] == null)
             {
-                dbParams.Add(CreatorDbParamNm, InnovatorDataType.text_, SysIdentities.Creator);
+                dbParams.Add(CreatorDbParamNm, InnovatorDataType.item_, SysIdentities.Creator);
             }
             if (dbParams[ManagerDbParamNm] == null)
             {
-                dbParams.Add(ManagerDbParamNm, InnovatorDataType.text_, SysIdentities.Manager);
+                dbParams.Add(ManagerDbParamNm, InnovatorDataType.item_, SysIdentities.Manager);
             }
             if (dbParams[OwnerDbParamNm] == null)
             {
-                dbParams.Add(OwnerDbParamNm, InnovatorDataType.text_, SysIdentities.Owner);
+                dbParams.Add(OwnerDbParamNm, InnovatorDataType.item_, SysIdentities.Owner);
             }
         }
 
@@ -673,10 +673,10 @@ namespace Aras.Server.Core
             if (!doNotMarkItemsModified)
             {
                 sql += "\r\n" + ", modified_by_id = @modified_by_id" + "\r\n" + ", modified_on = @utcNow";
-                dbParams.Add("@modified_by_id", InnovatorDataType.text_, _logonUserInfo.ArasUserId);
+                dbParams.Add("@modified_by_id", InnovatorDataType.item_, _logonUserInfo.ArasUserId);
                 dbParams.Add("@utcNow", InnovatorDataType.date_, DateTime.UtcNow);
             }
-            dbParams.Add("@permission_id", InnovatorDataType.text_, permissionToSet);
+            dbParams.Add("@permission_id", InnovatorDataType.item_, permissionToSet);
             sql += " WHERE " + criteria.SqlClause;
 
             innovatorDatabase.ExecuteSQL(sql, dbParams);
@@ -718,11 +718,11 @@ namespace Aras.Server.Core
                 string sql = string.Format(CultureInfo.InvariantCulture, sqlTemplate, _transactionManager.InnovatorDatabase.GetTableName(relationshipType.InstanceData), relationshipCriteria.SqlClause);
 
                 InnovatorDBCommandParameterCollection dbCommandParams = new InnovatorDBCommandParameterCollection(relationshipCriteria);
-                dbCommandParams.Add("@permission_id", InnovatorDataType.text_, newPermissionId);
+                dbCommandParams.Add("@permission_id", InnovatorDataType.item_, newPermissionId);
 
                 foreach (var prop_to_update in propsForUpdate)
                 {
-                    dbCommandParams.Add("@" + prop_to_update.Key, InnovatorDataType.text_, prop_to_update.Value);
+                    dbCommandParams.Add("@" + prop_to_update.Key, InnovatorDataType.item_, prop_to_update.Value);
                 }
 
                 _transactionManager.InnovatorDatabase.ExecuteSQL(sql, dbCommandParams);

@@ -63,7 +63,7 @@ namespace Aras.Server.Core.Authenticate
                             "@utcNow", InnovatorDataType.date_, DateTime.UtcNow
                         },
                         {
-                            "@id", InnovatorDataType.string_, _logonUserInfo.ArasUserId
+                            "@id", InnovatorDataType.item_, _logonUserInfo.ArasUserId
                         },
                     };
 

@@ -40,8 +40,8 @@ namespace Aras.Server.Core.Files
                 @" WHERE data_source = @data_source AND source_id = @source_id " +
                 @" AND data_type = @data_type";
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@data_source", InnovatorDataType.string_, CommonFileMethods.SpecialItemTypes["File"]);
-            parameters.Add("@source_id", InnovatorDataType.string_, itemTypeId);
+            parameters.Add("@data_source", InnovatorDataType.item_, CommonFileMethods.SpecialItemTypes["File"]);
+            parameters.Add("@source_id", InnovatorDataType.item_, itemTypeId);
             parameters.Add("@data_type", InnovatorDataType.string_, "item");
             // If any other item-typed property still points at File from this type, the type keeps
             // its Morphae entry.

@@ -28,7 +28,7 @@ namespace Aras.Server.Core.Files
                 @" FROM " + _database.InnDatabase.GetTableName("Morphae") +
                 @" WHERE source_id = @source_id AND " + criteria.SqlClause;
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection(criteria);
-            parameters.Add("@source_id", InnovatorDataType.string_, CommonFileMethods.SpecialItemTypes["FileContainerItems"]);
+            parameters.Add("@source_id", InnovatorDataType.item_, CommonFileMethods.SpecialItemTypes["FileContainerItems"]);
 
             IInnovatorDataSet dataSet = _database.InnDatabase.ExecuteSelectCommand(sql, parameters);
             if (dataSet.Eof)

@@ -125,7 +125,7 @@ internal class ServerEventsList : ICacheable
 
         string sql_statement = " SELECT ID, SOURCE_ID, RELATED_ID, SERVER_EVENT, " + extraColumnsValue + " FROM [SERVER_EVENT]" + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + " WHERE SOURCE_ID = @id  ORDER BY SORT_ORDER ";
         // The id is passed as a parameter and never concatenated into the SQL text.
-        dbParameters.Add("@id", InnovatorDataType.ansi_string_, id);
+        dbParameters.Add("@id", InnovatorDataType.item_, id);
 
         IInnovatorDataSet rs = connection.ExecuteSelectCommand(sql_statement, dbParameters);
         if (rs.RowsNumber == 0)

@@ -21,7 +21,7 @@ namespace Aras.Server.Core.AccessControl.FetchPermissions
 				// The ids are passed as one comma-joined parameter, e.g. "A,B,C".
 				sqlCommandParameters.Add(
 					IdListSqlParameter.Name,
-					InnovatorDataType.ubigint_,
+					InnovatorDataType.text_,
 					string.Join(",", idList));
 			}
 

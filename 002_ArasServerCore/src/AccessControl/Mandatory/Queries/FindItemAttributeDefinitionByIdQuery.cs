@@ -36,7 +36,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory.Queries
 
 			var parameters = new InnovatorDBCommandParameterCollection
 			{
-				new InnovatorDBCommandParameter("@ID", InnovatorDataType.decimal_, itemAttributeDefinitionId)
+				new InnovatorDBCommandParameter("@ID", InnovatorDataType.item_, itemAttributeDefinitionId)
 			};
 
 			IInnovatorDataSet queryResult = _database.InnDatabase.ExecuteSelectCommand(Query, parameters);

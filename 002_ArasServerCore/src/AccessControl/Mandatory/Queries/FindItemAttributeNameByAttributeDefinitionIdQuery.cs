@@ -28,7 +28,7 @@ WHERE attr.[ID] = @attrDefinitionId";
 			}
 
 			var parameters = new InnovatorDBCommandParameterCollection();
-			parameters.Add(new InnovatorDBCommandParameter("@attrDefinitionId", InnovatorDataType.ubigint_,
+			parameters.Add(new InnovatorDBCommandParameter("@attrDefinitionId", InnovatorDataType.item_,
 				attributeDefinitionId));
 
 			return _database.InnDatabase.ExecuteSelectCommand(FindItemAttributeByAttributeDefinitionQuery, parameters).GetValue<string>("NAME");

@@ -36,7 +36,7 @@ ORDER BY [ID]";
         }
 
         var parameters = new InnovatorDBCommandParameterCollection();
-        parameters.Add("@itemAttributeId", InnovatorDataType.list_, context.ItemAttributeId);
+        parameters.Add("@itemAttributeId", InnovatorDataType.item_, context.ItemAttributeId);
 
         // ORDER BY [ID] keeps the returned list in a stable order; an attribute with no
         // definitions gives an empty list.

@@ -30,7 +30,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory.Queries
         {
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@macpolicyid", InnovatorDataType.string_, context.MacPolicyId }
+                { "@macpolicyid", InnovatorDataType.item_, context.MacPolicyId }
             };
             // The result is materialized with ToList so the reader is fully consumed before
             // returning; no rows gives an empty list.

@@ -26,7 +26,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory.Queries
         {
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@macpolicyid", InnovatorDataType.string_, context.MacPolicyId }
+                { "@macpolicyid", InnovatorDataType.item_, context.MacPolicyId }
             };
             // ToList drains the rows here; a policy with no exempt identities yields an empty
             // list.
