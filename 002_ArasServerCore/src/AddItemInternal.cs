@@ -788,7 +788,7 @@ namespace Aras.Server.Core
         {
             if (!string.IsNullOrEmpty(permissionToSet) && !string.Equals(_permissions.GetItemPermissionId(ct, itemId), permissionToSet, StringComparison.Ordinal))
             {
-                _permissions.CheckPermissions(ct, new[] { itemId }, PermissionType.Create);
+                _permissions.CheckPermissions(ct, new[] { itemId }, PermissionType.CanChangeAccess);
                 _permissions.UpdateItemsPermission(ct, new[] { itemId }, permissionToSet, doNotMarkItemsModified);
             }
         }
@@ -1444,7 +1444,7 @@ namespace Aras.Server.Core
             }
             else
             {
-                _permissions.CheckPermissions(relationshipItemTypeInfo, new[] { itemId }, PermissionType.Read, new PermissionsInfo2AddRelationship(sourceId, sourceItemTypeInfo.Id));
+                _permissions.CheckPermissions(relationshipItemTypeInfo, new[] { itemId }, PermissionType.CanAdd, new PermissionsInfo2AddRelationship(sourceId, sourceItemTypeInfo.Id));
             }
         }
 

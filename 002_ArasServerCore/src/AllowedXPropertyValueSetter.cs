@@ -48,7 +48,7 @@ namespace Aras.Server.Core
                 CultureInfo.InvariantCulture);
 
             // Undefined properties get no node attributes and no value.
-            if(isDefinedState == IsDefinedState.None) return false;
+            if(isDefinedState == IsDefinedState.NotDefined) return false;
 
             var xPropertyPerm = itemObj.Property(columnAlias);
 

@@ -142,7 +142,7 @@ namespace Aras.Server.Core
         {
             // For item-typed properties, this tries to show text from a lookup instead of the raw
             // value.
-            if (propertyInfo.DataType == PropertyDataType.Item)
+            if (propertyInfo.DataType == InnovatorDataType.item_)
             {
                 var sourceItemId = BaseXml.GetNodeElement(faultDom, propertyInfo.Name);
                 

@@ -517,7 +517,7 @@ namespace Aras.Server.Core
                     _permissions.CheckPermissions(
                         itemType,
                         new[] { id },
-                        PermissionType.Delete);
+                        PermissionType.CanDelete);
                 }
 
                 if (string.Equals(itemTypeName, "Allowed Permission", StringComparison.Ordinal))
@@ -1067,7 +1067,7 @@ namespace Aras.Server.Core
                 var propName = propInfo.Name;
                 // Non-item properties are skipped, and so are system properties, except system
                 // properties that point at File, with related_id excluded even then.
-                if (propInfo.DataType != PropertyDataType.Item
+                if (propInfo.DataType != InnovatorDataType.item_
                     || propInfo.IsSystem && (!string.Equals(propInfo.DataSource, fileTypeId, StringComparison.Ordinal) || string.Equals(propName, "related_id", StringComparison.Ordinal)))
                 {
                     continue;
@@ -1246,7 +1246,7 @@ namespace Aras.Server.Core
             var idPropList = new List<PropertyInfo>();
             foreach (PropertyInfo curProp in allTypeProps)
             {
-                if (curProp.DataType != PropertyDataType.Item)
+                if (curProp.DataType != InnovatorDataType.item_)
                 {
                     continue;
                 }

@@ -362,7 +362,7 @@ WHERE t.name = @table_name AND ind.is_unique_constraint = 0", tableNameParameter
                     {
                         continue;
                     }
-                    if (property.DataType == PropertyDataType.File)
+                    if (property.DataType == InnovatorDataType.string_)
                     {
                         // Add throws if the same label was already recorded.
                         propertiesToLength.Add(property.Label ?? property.Name, new List<string> { childNode.InnerText , property.StoredLength.ToString()});

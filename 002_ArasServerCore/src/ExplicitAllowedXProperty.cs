@@ -49,7 +49,7 @@ namespace Aras.Server.Core
         internal DependentPermissionCheck HasExplicitDefinePermission(ExplicitDefinePermissionType permType,
             ISecurityPermissions permisisons)
         {
-            if (DefinePermissionBehavior == PermissionBehavior.Disabled || permisisons.UserHasRootIdentity())
+            if (DefinePermissionBehavior == PermissionBehavior.NoCheck || permisisons.UserHasRootIdentity())
             {
                 return new DependentPermissionCheck(permType.ToString(), PermissionCheckResult.HasPermissions);
             }

@@ -535,7 +535,7 @@ namespace Aras.Server.Core
 			var lockRelated = false;
 			if (copyOptions.LockRelatedItem)
 			{
-				_permissions.CheckPermissions(relatedItemTypeInfo, new[] { relatedItemId }, PermissionType.Lock);
+				_permissions.CheckPermissions(relatedItemTypeInfo, new[] { relatedItemId }, PermissionType.CanUpdate);
 				lockRelated = true;
 			}
 			return lockRelated;
@@ -1172,10 +1172,10 @@ namespace Aras.Server.Core
 			{
 				// Get permission is not checked when versioning, so a version can be made of an
 				// item the user may not read.
-				_permissions.CheckPermissions(itemType, itemIds, PermissionType.Access, sourceInfo);
+				_permissions.CheckPermissions(itemType, itemIds, PermissionType.CanDiscover, sourceInfo);
 				if (options.IsVersioning == false)
 				{
-					_permissions.CheckPermissions(itemType, itemIds, PermissionType.Get, sourceInfo);
+					_permissions.CheckPermissions(itemType, itemIds, PermissionType.CanGet, sourceInfo);
 				}
 			}
 

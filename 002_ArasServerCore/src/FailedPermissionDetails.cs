@@ -26,19 +26,19 @@ namespace Aras.Server.Core
                 string permissionTypeString;
                 switch (_permissionType)
                 {
-                    case PermissionType.AddItem:
+                    case PermissionType.CanAdd:
                         permissionTypeString = "add";
                         break;
-                    case PermissionType.UpdateItem:
+                    case PermissionType.CanUpdate:
                         permissionTypeString = "update";
                         break;
-                    case PermissionType.DeleteItem:
+                    case PermissionType.CanDelete:
                         permissionTypeString = "delete";
                         break;
-                    case PermissionType.PromoteItem:
+                    case PermissionType.CanChangeAccess:
                         permissionTypeString = "change access";
                         break;
-                    case PermissionType.Get:
+                    case PermissionType.CanGet:
                         permissionTypeString = "get";
                         break;
                     default:
@@ -75,19 +75,19 @@ namespace Aras.Server.Core
             // is reported as "unknown".
             switch (_permissionType)
             {
-                case PermissionType.AddItem:
+                case PermissionType.CanAdd:
                     permissionTypeText = "can_add";
                     break;
-                case PermissionType.PromoteItem:
+                case PermissionType.CanChangeAccess:
                     permissionTypeText = "can_change_access";
                     break;
-                case PermissionType.DeleteItem:
+                case PermissionType.CanDelete:
                     permissionTypeText = "can_delete";
                     break;
-                case PermissionType.Get:
+                case PermissionType.CanGet:
                     permissionTypeText = "can_get";
                     break;
-                case PermissionType.UpdateItem:
+                case PermissionType.CanUpdate:
                     permissionTypeText = "can_update";
                     break;
                 default:

@@ -91,7 +91,7 @@ namespace Aras.Server.Core
       PropertyInfo realProp = this.PropertyInfo.GetRealPropertyInfo(cacheProperties);
       // Federated and List properties get no join here, so nothing is selected for them through
       // this path.
-      if (realProp.IsFederated ||  realProp.DataType == PropertyDataType.List) return;
+      if (realProp.IsFederated ||  realProp.DataType == InnovatorDataType.list_) return;
 
       // The join chain is built first so that the real property's columns are selected from the
       // last alias in the chain.
@@ -159,7 +159,7 @@ namespace Aras.Server.Core
 
       // A foreign property that points to another foreign property joins again from the alias just
       // added. The recursion returns the deepest alias, which is where the value really lives.
-      if (foreignProperty.DataType == PropertyDataType.Foreign)
+      if (foreignProperty.DataType == InnovatorDataType.foreign_)
       {
         foreignTableAlias = AddJoin(cacheItemType, cacheProperties, innovatorDatabase, permissions, foreignTableAlias, queryDataInfo, GetForeignPropertyInfo(cacheProperties, foreignProperty), foreignProperty.GetDataSourceProperty(cacheProperties), ignorePermissions);
       }

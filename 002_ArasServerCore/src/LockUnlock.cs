@@ -204,7 +204,7 @@ WHERE {itemCriteria.SqlClause}";
         {
             // Permission is checked for every id before any event fires or row changes, so a
             // denied id stops the whole batch.
-            _permissions.CheckPermissions(itemType, idlist, PermissionType.LockAccess);
+            _permissions.CheckPermissions(itemType, idlist, PermissionType.CanUpdate);
 
             CallEvent("onBeforeLock", itemType, tmpInDom, item, idlist);
 

@@ -58,15 +58,15 @@ namespace Aras.Server.Core
 					{
 						switch (permType)
 						{
-							case PermissionType.Read:
+							case PermissionType.CanGet:
 								return innerAccesses.Any(item => item.CanGet);
-							case PermissionType.Discover:
+							case PermissionType.CanDiscover:
 								return innerAccesses.Any(item => item.CanDiscover);
-							case PermissionType.Update:
+							case PermissionType.CanUpdate:
 								return innerAccesses.Any(item => item.CanUpdate);
-							case PermissionType.Delete:
+							case PermissionType.CanDelete:
 								return innerAccesses.Any(item => item.CanDelete);
-							case PermissionType.ChangeAccess:
+							case PermissionType.CanChangeAccess:
 								return innerAccesses.Any(item => item.CanChangeAccess);
 							default:
 								return false;

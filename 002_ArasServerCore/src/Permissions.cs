@@ -295,7 +295,7 @@ namespace Aras.Server.Core
             var responseDom = BaseXml.CreateNewXMLDocument();
             // Assign rights are checked before any SQL runs, so a caller who may not assign
             // permissions changes nothing.
-            _permissions.CheckPermissions(itemType, new[] { itemId }, PermissionType.Assign);
+            _permissions.CheckPermissions(itemType, new[] { itemId }, PermissionType.CanChangeAccess);
             var db = _traansactionManager.InnovatorDatabase;
             var tableName_permission = db.GetTableName("Permission");
 

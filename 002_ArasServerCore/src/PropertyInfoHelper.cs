@@ -484,7 +484,7 @@ internal class PropertyItemValueSetter : PropertyInfoValueSetter
 
 	private int GetPermissionValue(IInnovatorDataSet rs, string columnAlias)
 	{
-		if (PropertyInfo.DataType == PropertyDataType.Item)
+		if (PropertyInfo.DataType == InnovatorDataType.item_)
 		{
 			// The permission column is read with a default of 0, so a missing column takes the
 			// permission-0 path.

@@ -88,7 +88,7 @@ namespace Aras.Server.Core
       string itemId = item.GetAttribute("id");
       string typeId = item.GetAttribute("typeId");
       ItemTypeInfo typeInfo = CCO.CacheItemType.GetItemType(CriteriaType.Id, typeId);
-      CCO.Permissions.CheckPermissions(typeInfo, new string[] { itemId }, PermissionType.Get);
+      CCO.Permissions.CheckPermissions(typeInfo, new string[] { itemId }, PermissionType.CanGet);
       return true;
     }
   }

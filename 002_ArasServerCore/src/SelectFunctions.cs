@@ -8,6 +8,7 @@ namespace Aras.Server.Core
     [Flags]
     internal enum SelectFunctions
     {
+        NotDefined = 0,
         AnyValue = 1,
         IsNotNull = 2
     }

@@ -43,7 +43,7 @@ namespace Aras.Server.Core
             var relationshipPropertyNames = new StringBuilder();
             foreach (var property in properties)
             {
-                if (property.DataType == DataType.Item)
+                if (property.DataType == InnovatorDataType.item_)
                 {
                     relationshipPropertyNames.Append(property.Name);
                     // The names are joined as an XPath union, e.g. "owner | manager | ". The

@@ -249,7 +249,7 @@ namespace Aras.Server.Core {
 
             if (!instructions.IgnorePermissions)
             {
-                _permissions.CheckPermissions(itemType, updatedIds, PermissionType.Write);
+                _permissions.CheckPermissions(itemType, updatedIds, PermissionType.CanUpdate);
             }
 
             var properties = itemType.GetProperties(_cacheProperties);
@@ -506,7 +506,7 @@ namespace Aras.Server.Core {
                 // because HasCanAdd has already checked the new class.
                 if (!resetPermission && isPermissionChanged && !isClassificationChanged)
                 {
-                    _permissions.CheckPermissions(itemType, new[] { currItemId }, PermissionType.SetPermissions);
+                    _permissions.CheckPermissions(itemType, new[] { currItemId }, PermissionType.CanChangeAccess);
                 }
 
                 var onBeforeUpdateByEventFactoryAction = eventsFactory.CreateBeforeUpdateAction(itemType, instructions, innItemElt, itemInfoModel);
@@ -774,7 +774,7 @@ namespace Aras.Server.Core {
                         var permission = _permissions.ItemTypePermissionFactory.GetPermissionById(id);
                         _permissions.ItemTypePermissionController.RegenerateSecuredFunction(
                             permission,
-                            RegenerationStrategy.None, RegenerationMode.None);
+                            RegenerationStrategy.All, RegenerationMode.Force);
                         _tokenProtectedFunctions.RegenerateTokenProtectedFunction(permission);
                     }
                     ids.MoveNext();
@@ -802,7 +802,7 @@ namespace Aras.Server.Core {
                         var permission = _permissions.ItemTypePermissionFactory.GetPermissionById(id);
                         _permissions.ItemTypePermissionController.RegenerateSecuredFunction(
                             permission,
-                            RegenerationStrategy.None, RegenerationMode.None);
+                            RegenerationStrategy.All, RegenerationMode.Force);
                         _tokenProtectedFunctions.RegenerateTokenProtectedFunction(permission);
                     }
                     ids.MoveNext();

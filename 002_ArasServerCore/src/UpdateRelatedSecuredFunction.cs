@@ -40,7 +40,7 @@ internal abstract class UpdateRelatedSecuredFunction(ICache cache, IDatabase dat
     
     var permissionById = permissions.ItemTypePermissionFactory.GetPermissionById(itemTypeId);
     // The entire secured function is regenerated, not just a part of it.
-    permissions.ItemTypePermissionController.RegenerateSecuredFunction(permissionById, RegenerationStrategy.EntireSecuredFunction);
+    permissions.ItemTypePermissionController.RegenerateSecuredFunction(permissionById, RegenerationStrategy.All);
     tokenProtectedFunctions.RegenerateTokenProtectedFunction(permissionById);
   }
 }

@@ -26,7 +26,7 @@ namespace Aras.Server.Core
             ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Id, "File");
             // Spaces are removed before splitting, so "a, b" gives ids "a" and "b"; empty entries
             // are kept.
-            _permissions.CheckPermissions(itemType, idList.Replace(" ", string.Empty).Split(','), PermissionType.Get);
+            _permissions.CheckPermissions(itemType, idList.Replace(" ", string.Empty).Split(','), PermissionType.CanGet);
         }
     }
 }

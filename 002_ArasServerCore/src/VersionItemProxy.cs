@@ -196,7 +196,7 @@ namespace Aras.Server.Core
 				itemIds[i] = Conversions.ToString(versionItem["id"]);
 			}
 
-			_permissions.CheckPermissions(itemType, itemIds, PermissionType.PvFirstGeneration);
+			_permissions.CheckPermissions(itemType, itemIds, PermissionType.CanUpdate);
 		}
 
 		private static Dictionary<string, HashSet<string>> GroupNewIdsByLifeCycleState(ListDictionary[] versionItemsProperties, IDictionary<string, string> newIdByOldId)

@@ -19,7 +19,7 @@ namespace Aras.Server.Core
             {
                 string permissionTypeString;
                 // Only DeleteItem is reworded; every other type keeps the base text.
-                if (_permissionType == PermissionType.DeleteItem)
+                if (_permissionType == PermissionType.CanDelete)
                 {
                     permissionTypeString = "unclassify/get_isclassified";
                 }

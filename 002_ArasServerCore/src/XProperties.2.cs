@@ -476,8 +476,8 @@ CROSS APPLY
 				}
 			}
 			// Set is checked before Update, so a set failure is reported first.
-			CheckXPropertyValuePermissions(PermissionType.Set, list2, itemId, itemType);
-			CheckXPropertyValuePermissions(PermissionType.Update, list1, itemId, itemType);
+			CheckXPropertyValuePermissions(PermissionType.CanChangeAccess, list2, itemId, itemType);
+			CheckXPropertyValuePermissions(PermissionType.CanUpdate, list1, itemId, itemType);
 
 			if (entryCandidates.Count > 0)
 			{

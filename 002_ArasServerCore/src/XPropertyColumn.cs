@@ -35,7 +35,7 @@ internal class XPropertyColumn
 
     internal PrivatePermissionBehavior PrivatePermissionBehavior { get; set; }
 
-    internal InnovatorDataType InnovatorDataType => XPropertyDataType;
+    internal InnovatorDataType InnovatorDataType => (InnovatorDataType)XPropertyDataType;
 
     public XPropertyColumn(string columnName, InnovatorXPropertyDataType xPropertyDataType)
     {
@@ -60,6 +60,6 @@ internal class XPropertyColumn
             throw new ArgumentException(message: nameof(innovatorDataType));
         }
 
-        return innovatorDataType;
+        return (InnovatorXPropertyDataType)innovatorDataType;
     }
 }

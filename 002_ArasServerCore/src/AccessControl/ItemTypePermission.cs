@@ -46,7 +46,7 @@ WHERE gdp.id_$_permission > 0";
                 if (!_isTokenProtected.HasValue)
                 {
                     ItemTypeInfo itemType = CacheItemType.TryGetItemType(CriteriaType.Name, Name);
-                    if (itemType != null && itemType.GetProperties(CacheProperties).Any(propertyInfo => propertyInfo.DataType == PropertyType.token))
+                    if (itemType != null && itemType.GetProperties(CacheProperties).Any(propertyInfo => propertyInfo.DataType == InnovatorDataType.md5_))
                     {
                         _isTokenProtected = true;
                     }

@@ -210,7 +210,7 @@ namespace Aras.Server.Core.BrokerService
 			try
 			{
 				var fileItemType = _cacheItemType.GetItemType(CriteriaType.Name, "File");
-				_permissions.CheckPermissions(fileItemType, fileIds.ToArray(), PermissionType.Read);
+				_permissions.CheckPermissions(fileItemType, fileIds.ToArray(), PermissionType.CanGet);
 			}
 			finally
 			{

@@ -36,7 +36,7 @@ namespace Aras.Server.Core.OData
 
       IODataResponse response;
       var firstSegment = _oDataRules.ResourceSegments.First();
-      if (Soap.HasZeroFault(innovatorResponseDocument) && firstSegment.SegmentType == SegmentType.Item && firstSegment.HasKey)
+      if (Soap.HasZeroFault(innovatorResponseDocument) && firstSegment.SegmentType == SegmentType.ItemType && firstSegment.HasKey)
       {
         throw new ItemNotFoundException(Soap.GetHumanReadableFaultMessage(innovatorResponseDocument));
       }
@@ -80,7 +80,7 @@ namespace Aras.Server.Core.OData
           }
         }
       }
-      else if (lastSegment.SegmentType == SegmentType.Item && !lastSegment.HasKey)
+      else if (lastSegment.SegmentType == SegmentType.ItemType && !lastSegment.HasKey)
       {
         XmlNodeList itemNodeList = innovatorResponseDocument.SelectNodes(resultXPath);
         if (_oDataRules.RequestHttpMethod == HttpRequestMethod.Post)
@@ -92,7 +92,7 @@ namespace Aras.Server.Core.OData
           response = ProcessCollectionRequest(itemNodeList, lastSegment.SegmentName);
         }
       }
-      else if (lastSegment.SegmentType == SegmentType.Item && lastSegment.HasKey)
+      else if (lastSegment.SegmentType == SegmentType.ItemType && lastSegment.HasKey)
       {
         XmlNode itemNode = innovatorResponseDocument.SelectSingleNode(resultXPath);
         response = ProcessItemRequest((XmlElement)itemNode, lastSegment.SegmentName, entityDidNotExistBeforeTheRequest);
@@ -260,7 +260,7 @@ namespace Aras.Server.Core.OData
         for (int index = 0; index < _oDataRules.ResourceSegments.Count - 1; index++)
         {
           var segment = _oDataRules.ResourceSegments.ElementAt(index);
-          if (segment.SegmentType == SegmentType.Item)
+          if (segment.SegmentType == SegmentType.ItemType)
           {
             if (segment.HasKey)
             {
@@ -279,7 +279,7 @@ namespace Aras.Server.Core.OData
 
         refId.Length--;
         jsonResult.Append('{');
-        if (parentSegment.SegmentType == SegmentType.Item && !parentSegment.HasKey)
+        if (parentSegment.SegmentType == SegmentType.ItemType && !parentSegment.HasKey)
         {
           if (_oDataRules.MetadataLevel != MetadataLevel.None)
           {

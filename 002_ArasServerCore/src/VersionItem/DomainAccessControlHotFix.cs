@@ -36,7 +36,7 @@ namespace Aras.Server.Core.VersionItem
 			{
 				try
 				{
-					_permissions.CheckPermissions(itemType, newVersionIds, PermissionType.Identity);
+					_permissions.CheckPermissions(itemType, newVersionIds, PermissionType.CanGet);
 				}
 				catch (InsufficientPermissionsException)
 				{

@@ -139,7 +139,7 @@ namespace Aras.Server.Core
             var typeId = responseItem.GetAttribute("typeId");
             var itemType = this.CCO.CacheItemType.GetItemType(CriteriaType.Id, typeId);
             // This call decides access; the method returns true once it completes.
-            this.CCO.Permissions.CheckPermissions(itemType, new[] { id }, PermissionType.Get);
+            this.CCO.Permissions.CheckPermissions(itemType, new[] { id }, PermissionType.CanGet);
 
             return true;
         }

@@ -68,7 +68,7 @@ namespace Aras.Server.FileRepresentations
             catch
             {
                 var failedPermissionDetails = new FailedPermissionDetails(
-                    PermissionType.Create,
+                    PermissionType.CanAdd,
                     representation.getType(),
                     new List<string> { representation.getID() });
                 throw InsufficientPermissionsException.Create(_errorLookup, failedPermissionDetails);
@@ -92,7 +92,7 @@ namespace Aras.Server.FileRepresentations
                     continue;
                 }
 
-                if (_permissions.HasPermissions(documentType, new[] { relatedDocument.ContainerId }, PermissionType.Update))
+                if (_permissions.HasPermissions(documentType, new[] { relatedDocument.ContainerId }, PermissionType.CanUpdate))
                 {
                     return;
                 }

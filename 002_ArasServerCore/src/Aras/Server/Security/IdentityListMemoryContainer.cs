@@ -31,8 +31,8 @@ namespace Aras.Server.Security
 				}
 				var set = new HashSet<string>(_allIdentitiesIdsInitial);
 
-				var keysToGrant = _identityGrantById.Keys.Where(k => _identityGrantById[k] == IdentityGrant.Grant);
-				var keysToRevoke = _identityGrantById.Keys.Where(k => _identityGrantById[k] == IdentityGrant.Revoke);
+				var keysToGrant = _identityGrantById.Keys.Where(k => _identityGrantById[k] == IdentityGrant.Granted);
+				var keysToRevoke = _identityGrantById.Keys.Where(k => _identityGrantById[k] == IdentityGrant.Revoked);
 				set.UnionWith(keysToGrant);
 				set.ExceptWith(keysToRevoke);
 				return new HashSet<string>(set);
@@ -62,12 +62,12 @@ namespace Aras.Server.Security
 
 			foreach (var id in identityIds.Except(_initialAliasIdentitiesIds))
 			{
-				ExchangeIdentityGrant(id, IdentityGrant.Revoke, IdentityGrant.Grant);
+				ExchangeIdentityGrant(id, IdentityGrant.Revoked, IdentityGrant.Granted);
 			}
 
 			foreach (var id in _initialAliasIdentitiesIds.Except(identityIds))
 			{
-				ExchangeIdentityGrant(id, IdentityGrant.Grant, IdentityGrant.Revoke);
+				ExchangeIdentityGrant(id, IdentityGrant.Granted, IdentityGrant.Revoked);
 			}
 		}
 
@@ -80,7 +80,7 @@ namespace Aras.Server.Security
 		public bool GrantIdentityImplementation(Identity identity)
 		{
 			var id = identity.Id;
-			return ExchangeIdentityGrant(id, IdentityGrant.Revoke, IdentityGrant.Grant);
+			return ExchangeIdentityGrant(id, IdentityGrant.Revoked, IdentityGrant.Granted);
 		}
 
 		/// <summary>
@@ -97,7 +97,7 @@ namespace Aras.Server.Security
 				return false;
 			}
 
-			ExchangeIdentityGrant(id, IdentityGrant.Grant, IdentityGrant.Revoke);
+			ExchangeIdentityGrant(id, IdentityGrant.Granted, IdentityGrant.Revoked);
 			return true;
 		}
 
@@ -126,7 +126,7 @@ namespace Aras.Server.Security
 			if (foundMutation)
 			{
 				// correct value remains in container -> new mutation to initial state
-				bool isUndoChangesMutation = initial && newGrant == IdentityGrant.Grant || !initial && newGrant == IdentityGrant.Revoke;
+				bool isUndoChangesMutation = initial && newGrant == IdentityGrant.Granted || !initial && newGrant == IdentityGrant.Revoked;
 				if (current == oldGrant)
 				{
 					if (isUndoChangesMutation)
@@ -142,7 +142,7 @@ namespace Aras.Server.Security
 			}
 			else
 			{
-				if (initial && newGrant == IdentityGrant.Revoke || !initial && newGrant == IdentityGrant.Grant)
+				if (initial && newGrant == IdentityGrant.Revoked || !initial && newGrant == IdentityGrant.Granted)
 				{
 					_identityGrantById.Add(id, newGrant);
 					return true;

@@ -32,7 +32,7 @@ namespace Aras.Server.Core.GetItem.QueryDataInfo.PropertyDataSourceInfo
                 if(propertyInfo.IsSystem)
                     continue;
 
-                if (propertyInfo.DataType != PropertyDataType.Item)
+                if (propertyInfo.DataType != InnovatorDataType.item_)
                     continue;
 
                 if (!string.IsNullOrEmpty(propertyInfo.DataSource))

@@ -59,7 +59,7 @@ internal class InnovatorDataSetReader
         foreach (var columnInfo in _allColumnsInfo)
         {
             DataSetReaderOptions currentOptions = _options |
-                (string.IsNullOrEmpty(columnInfo.SubSelectList) ? DataSetReaderOptions.None : DataSetReaderOptions.IsSubSelectList);
+                (string.IsNullOrEmpty(columnInfo.SubSelectList) ? DataSetReaderOptions.None : DataSetReaderOptions.SelectSubList);
             var current_definition = columnInfo.Prop
                 .GetDefinitionProviderInstance()
                 .GetPropertyDefinition(cacheProperties, currentOptions);
@@ -110,7 +110,7 @@ internal class InnovatorDataSetReader
             // The options are recomputed per column so that the setter receives the same flags
             // used when that column's definition was built.
             DataSetReaderOptions currentOptions = _options |
-                (string.IsNullOrEmpty(currentColumnInfo.SubSelectList) ? DataSetReaderOptions.None : DataSetReaderOptions.IsSubSelectList);
+                (string.IsNullOrEmpty(currentColumnInfo.SubSelectList) ? DataSetReaderOptions.None : DataSetReaderOptions.SelectSubList);
 
             currentColumnInfo.Prop
                 .GetValueSetterInstance(_sessionI18NProvider.GetSessionI18nContext())
