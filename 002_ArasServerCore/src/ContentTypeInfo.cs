@@ -470,7 +470,7 @@ WHERE [LINKED_ITEM_TYPE]=@id";
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.Guid, id },
+                { "@id", InnovatorDataType.item_, id },
             };
 
             return connection.ExecuteSelectCommand(queryStr, parameters);
@@ -491,7 +491,7 @@ WHERE [SOURCE_ID]=@id ORDER BY [SORT_ORDER]";
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.Guid, id },
+                { "@id", InnovatorDataType.item_, id },
             };
 
             return connection.ExecuteSelectCommand(queryStr, parameters);
@@ -590,7 +590,7 @@ WHERE [SOURCE_ID]=@id";
 
             InnovatorDBCommandParameterCollection parameters = new InnovatorDBCommandParameterCollection
             {
-                { "@id", InnovatorDataType.Guid, id },
+                { "@id", InnovatorDataType.item_, id },
             };
 
             return connection.ExecuteSelectCommand(queryStr, parameters);
@@ -613,7 +613,7 @@ WHERE [SOURCE_ID]=@id";
 
                 string key = "@id" + i;
                 query.Append(key);
-                parameters.Add(key, InnovatorDataType.Guid, id);
+                parameters.Add(key, InnovatorDataType.item_, id);
                 i++;
             }
 

@@ -227,7 +227,7 @@ namespace Aras.Server.Core
             var dbIndexesCache = new Dictionary<string, DbIndex>();
             var tableNameParameter = new InnovatorDBCommandParameterCollection
             {
-                { "@table_name", InnovatorDataType.String, tableName }
+                { "@table_name", InnovatorDataType.string_, tableName }
             };
 
             using (var dataSet = _connection.ExecuteSelectCommand(
@@ -362,7 +362,7 @@ WHERE t.name = @table_name AND ind.is_unique_constraint = 0", tableNameParameter
                     {
                         continue;
                     }
-                    if (property.DataType == PropertyDataType.File)
+                    if (property.DataType == InnovatorDataType.string_)
                     {
                         // Add throws if the same label was already recorded.
                         propertiesToLength.Add(property.Label ?? property.Name, new List<string> { childNode.InnerText , property.StoredLength.ToString()});

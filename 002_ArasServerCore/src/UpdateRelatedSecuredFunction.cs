@@ -16,7 +16,7 @@ internal abstract class UpdateRelatedSecuredFunction(ICache cache, IDatabase dat
   {
     var parameters = new InnovatorDBCommandParameterCollection();
     
-    parameters.Add("@id", InnovatorDataType.Uuid, morphaeId);
+    parameters.Add("@id", InnovatorDataType.item_, morphaeId);
     
     // Returns null when the row is missing or has no related id; callers treat null as nothing to
     // regenerate.
@@ -40,7 +40,7 @@ internal abstract class UpdateRelatedSecuredFunction(ICache cache, IDatabase dat
     
     var permissionById = permissions.ItemTypePermissionFactory.GetPermissionById(itemTypeId);
     // The entire secured function is regenerated, not just a part of it.
-    permissions.ItemTypePermissionController.RegenerateSecuredFunction(permissionById, RegenerationStrategy.EntireSecuredFunction);
+    permissions.ItemTypePermissionController.RegenerateSecuredFunction(permissionById, RegenerationStrategy.All);
     tokenProtectedFunctions.RegenerateTokenProtectedFunction(permissionById);
   }
 }

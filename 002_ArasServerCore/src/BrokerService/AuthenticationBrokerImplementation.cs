@@ -210,7 +210,7 @@ namespace Aras.Server.Core.BrokerService
 			try
 			{
 				var fileItemType = _cacheItemType.GetItemType(CriteriaType.Name, "File");
-				_permissions.CheckPermissions(fileItemType, fileIds.ToArray(), PermissionType.Read);
+				_permissions.CheckPermissions(fileItemType, fileIds.ToArray(), PermissionType.CanGet);
 			}
 			finally
 			{
@@ -266,8 +266,8 @@ WHERE [LOGON_ENABLED] = @logonEnabled
 
 			var parameters = new InnovatorDBCommandParameterCollection
 			{
-			   { "@logonEnabled", InnovatorDataType.IDT_BOOLEAN, "1" },
-			   { "@loginName", InnovatorDataType.IDT_STRING, loginName }
+			   { "@logonEnabled", InnovatorDataType.boolean_, "1" },
+			   { "@loginName", InnovatorDataType.string_, loginName }
 			};
 			var ds = database.ExecuteSelectCommand(query, parameters);
 			if (ds.Eof)

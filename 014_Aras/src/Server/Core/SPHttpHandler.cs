@@ -99,7 +99,7 @@ namespace Aras.Server.Core
 
             var parameters = new InnovatorDBCommandParameterCollection();
             // The type name is bound as a parameter and not put into the query text.
-            parameters.Add("typeNameParam", InnovatorDataType.DT_String, docTypeName);
+            parameters.Add("typeNameParam", InnovatorDataType.string_, docTypeName);
 
             var dataSet = this.CCO.DB.InnDatabase.ExecuteSelectCommand(query, parameters);
 
@@ -139,7 +139,7 @@ namespace Aras.Server.Core
             var typeId = responseItem.GetAttribute("typeId");
             var itemType = this.CCO.CacheItemType.GetItemType(CriteriaType.Id, typeId);
             // This call decides access; the method returns true once it completes.
-            this.CCO.Permissions.CheckPermissions(itemType, new[] { id }, PermissionType.Get);
+            this.CCO.Permissions.CheckPermissions(itemType, new[] { id }, PermissionType.CanGet);
 
             return true;
         }
