@@ -9,6 +9,8 @@ using System.Web;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.OData;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -25,20 +27,17 @@ namespace Aras.Server.Core
         {
             _maxAge = maxAge;
         }
-        protected override void SetupResponseHeaders(HttpResponseBase resp)
+        protected override void SetupResponseHeaders(HttpResponse resp)
         {
             // Headers are cleared first so cache or type headers set earlier in the pipeline
             // cannot leak into a publicly cached reply.
-            resp.ClearHeaders();
+            resp.Headers.Clear();
 
-            resp.ContentEncoding = Encoding.UTF8;
-            resp.ContentType = "text/xml";
-            resp.Charset = "utf-8";
+            resp.ContentType = "text/xml; charset=utf-8";
 
-            resp.Cache.SetCacheability(HttpCacheability.Public);
             // The max-age goes through the invariant culture so the header stays plain ASCII
-            // digits whatever the thread culture, e.g. 3600 gives "max-age=3600".
-            resp.Cache.AppendCacheExtension(string.Format(CultureInfo.InvariantCulture, "max-age={0}", _maxAge));
+            // digits whatever the thread culture, e.g. 3600 gives "public, max-age=3600".
+            resp.Headers.CacheControl = string.Format(CultureInfo.InvariantCulture, "public, max-age={0}", _maxAge);
         }
     }
     /// <summary>
@@ -56,16 +55,16 @@ namespace Aras.Server.Core
 
         public override void EmitResponse(object context)
         {
-            var httpContext = (HttpContextBase)context;
+            var httpContext = (HttpContext)context;
             var httpRequest = httpContext.Request;
             // The last URL segment is the endpoint name, e.g. ".../MetaData.asmx/GetList" gives
             // "GetList"; a trailing slash would give "/" and fall back to XML.
-            var endpointName = httpRequest.Url.Segments.LastOrDefault();
-            var acceptHeaders = httpRequest.AcceptTypes;
+            var endpointName = new Uri(httpRequest.GetDisplayUrl()).Segments.LastOrDefault();
+            var acceptHeaders = httpRequest.Headers.Accept;
 
-            // A null Accept header is treated as not asking for JSON. The check is a substring
+            // A missing Accept header is treated as not asking for JSON. The check is a substring
             // match, so "application/json;odata.metadata=none" also qualifies.
-            if (acceptHeaders?.Any(x => x.Contains("application/json")) == true &&
+            if (acceptHeaders.Any(x => x.Contains("application/json")) &&
                 MetadataResponseDocumentConverter.IsMetadataSectionSupported(endpointName))
             {
                 XmlDocumentToJSONResponse(Response, httpRequest, httpContext.Response, endpointName);
@@ -79,7 +78,7 @@ namespace Aras.Server.Core
         /// The switch is case-sensitive, although IsMetadataSectionSupported is not, so a
         /// differently cased section name takes the default branch.
         /// </summary>
-        private void XmlDocumentToJSONResponse(XmlDocument xmlDoc, HttpRequestBase httpRequest, HttpResponseBase httpResponse, string metadataSection)
+        private void XmlDocumentToJSONResponse(XmlDocument xmlDoc, HttpRequest httpRequest, HttpResponse httpResponse, string metadataSection)
         {
             JToken requestContent;
             switch (metadataSection)
@@ -100,7 +99,7 @@ namespace Aras.Server.Core
                 case "GetWindowsSectionControls":
                     // A POST returns the aggregated form, keyed by item type id; a GET returns a
                     // single tree.
-                    requestContent = MetadataResponseDocumentConverter.ConvertCUIToJSON(xmlDoc, httpRequest.HttpMethod == "POST");
+                    requestContent = MetadataResponseDocumentConverter.ConvertCUIToJSON(xmlDoc, httpRequest.Method == "POST");
                     break;
                 default:
                     // The default branch expects the metadata as a JSON string inside a
@@ -113,12 +112,12 @@ namespace Aras.Server.Core
             // afterwards, because SetupResponseHeaders sets it to text/xml.
             SetupResponseHeaders(httpResponse);
             httpResponse.ContentType = "application/json";
-            // Disposing the writer also closes httpResponse.Output, so nothing can be written to
-            // the response after this block.
-            using (var jsonWriter = new JsonTextWriter(httpResponse.Output))
+            var output = new StringWriter(CultureInfo.InvariantCulture);
+            using (var jsonWriter = new JsonTextWriter(output))
             {
                 requestContent.WriteTo(jsonWriter);
             }
+            WriteBody(httpResponse, Encoding.UTF8.GetBytes(output.ToString()));
         }
 
         internal static class MetadataResponseDocumentConverter
@@ -129,15 +128,15 @@ namespace Aras.Server.Core
             /// </summary>
             const string requestQueryOptionsString = "$select=id,name,label,label_plural,is_versionable,use_src_access,manual_versioning,is_dependent,is_relationship,allow_private_permission,large_icon,auto_search,default_page_size,implementation_type,structure_view,maxrecords,class_structure,show_parameters_tab,open_icon,history_template,instance_data&$expand=history_template($select=id;$expand=History Template Action($select=reated_id;$expand=related_id($select=name))),Property($select=id,name,label,data_type,data_source,class_path,category_by,column_alignment,column_width,default_search,default_value,foreign_property,help_text,help_tooltip,is_hidden,is_hidden2,is_indexed,is_keyed,is_multi_valued,is_required,item_behavior,keyed_name_order,max_range,min_range,order_by,pattern,prec,range_inclusive,readonly,scale,sort_order,stored_length,source_id;$expand=Grid Event($select=grid_event,related_id,source_id;$expand=related_id($select=name,method_type,method_code),source_id($select=name,source_id))),View($select=role,form_classification,type,sort_order,display_priority,show_ssvc,related_id;$expand=related_id($select=name)),TOC View($select=form,start_page,parameters;$expand=related_id($select=name)),Item Action($select=sort_order,related_id;$expand=related_id($select=name,label,location,body,target,type,method,on_complete;$expand=method($select=name,method_type,method_code,comments))),Item Report($select=sort_order,related_id;$expand=related_id($select=name,label,description,location,report_query,target,type,xsl_stylesheet,method;$expand=method($select=name,method_type,method_code,comments))),ITPresentationConfiguration($select=sort_order,related_id,client;$expand=related_id($select=color)),Client Event($select=client_event,related_id;$expand=related_id($select=name)),Morphae($expand=related_id($select=name,label)),DiscussionTemplate($select=id),Can Add($select=related_id,can_add),xItemTypeAllowedProperty($expand=related_id($select=id,name,label,data_type,data_source,class_path,category_by,column_alignment,column_width,default_search,default_value,foreign_property,help_text,help_tooltip,is_hidden,is_hidden2,is_indexed,is_keyed,is_multi_valued,is_required,item_behavior,keyed_name_order,max_range,min_range,order_by,pattern,prec,range_inclusive,readonly,scale,sort_order,stored_length,source_id)),ItemType_xPropertyDefinition($expand=related_id($select=id,name,label,data_type,data_source,class_path,category_by,column_alignment,column_width,default_search,default_value,foreign_property,help_text,help_tooltip,is_hidden,is_hidden2,is_indexed,is_keyed,is_multi_valued,is_required,item_behavior,keyed_name_order,max_range,min_range,order_by,pattern,prec,range_inclusive,readonly,scale,sort_order,stored_length,source_id)),RelationshipType($select=name,label,auto_search,copy_permissions,core,default_page_size,description,grid_view,hide_in_all,inc_rel_key_name,inc_related_key_name,is_list_type,max_occurs,min_occurs,new_show_related,related_notnull,related_option,create_related,use_src_access,source_id,relationship_id,related_id;$expand=Relationship View($select=form,grid,start_page,parameters,related_id),Relationship Grid Event($select=grid_event,related_id;$expand=related_id($select=name,method_type,method_code)))";
 
-            internal static JToken ConvertGetItemTypeMetadata(XmlDocument xmlDoc, IODataMetadata oDataMetadata, HttpRequestBase request)
+            internal static JToken ConvertGetItemTypeMetadata(XmlDocument xmlDoc, IODataMetadata oDataMetadata, HttpRequest request)
             {
                 // This turns ".../MetaData.asmx/GetItemType" into ".../odata/" so the reply is
                 // shaped like the matching OData resource.
-                var odataBaseUrl = Regex.Replace(request.Url.GetLeftPart(UriPartial.Path), @"MetaData\.asmx\/GetItemType", "odata/", RegexOptions.IgnoreCase);
-                var itemTypeId = request.QueryString["id"];
+                var odataBaseUrl = Regex.Replace(new Uri(request.GetDisplayUrl()).GetLeftPart(UriPartial.Path), @"MetaData\.asmx\/GetItemType", "odata/", RegexOptions.IgnoreCase);
+                string itemTypeId = request.Query["id"];
                 // On GET the id is added as an OData key, e.g. id "ABC" gives ItemType('ABC');
                 // other methods address the whole collection.
-                var fragment = request.HttpMethod.Equals("GET", StringComparison.OrdinalIgnoreCase) ? "('" + itemTypeId + "')" : string.Empty;
+                var fragment = request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) ? "('" + itemTypeId + "')" : string.Empty;
                 Uri serviceRoot = new Uri(odataBaseUrl);
                 JSONBuilder jsonBuilder = new JSONBuilder(new ODataRules(new Uri(serviceRoot, "ItemType" + fragment), serviceRoot, "GET", new NameValueCollection(), HttpUtility.ParseQueryString(requestQueryOptionsString), oDataMetadata), oDataMetadata);
 
@@ -153,9 +152,9 @@ namespace Aras.Server.Core
 
                 return JToken.Parse(response.ResponseContent);
             }
-            internal static JToken ConvertGetLifeCycleStatesMetadata(XmlDocument xmlDoc, IODataMetadata oDataMetadata, HttpRequestBase request)
+            internal static JToken ConvertGetLifeCycleStatesMetadata(XmlDocument xmlDoc, IODataMetadata oDataMetadata, HttpRequest request)
             {
-                var odataBaseUrl = Regex.Replace(request.Url.GetLeftPart(UriPartial.Path), @"MetaData\.asmx\/GetLifeCycleStates", "odata/", RegexOptions.IgnoreCase);
+                var odataBaseUrl = Regex.Replace(new Uri(request.GetDisplayUrl()).GetLeftPart(UriPartial.Path), @"MetaData\.asmx\/GetLifeCycleStates", "odata/", RegexOptions.IgnoreCase);
                 Uri serviceRoot = new Uri(odataBaseUrl);
 
                 JSONBuilder jsonBuilder = new JSONBuilder(new ODataRules(new Uri(serviceRoot, "Life Cycle State"), serviceRoot, "GET", new NameValueCollection(), HttpUtility.ParseQueryString("$select=id,name,label"), oDataMetadata), oDataMetadata);
@@ -177,10 +176,10 @@ namespace Aras.Server.Core
             /// There is no ItemNotFoundException handling here, unlike the other converters. A
             /// missing "id" query value makes Split throw.
             /// </summary>
-            internal static JToken ConvertGetListMetadata(XmlDocument xmlDoc, IODataMetadata oDataMetadata, HttpRequestBase request)
+            internal static JToken ConvertGetListMetadata(XmlDocument xmlDoc, IODataMetadata oDataMetadata, HttpRequest request)
             {
-                var odataBaseUrl = Regex.Replace(request.Url.GetLeftPart(UriPartial.Path), @"MetaData\.asmx\/GetList", "odata/", RegexOptions.IgnoreCase);
-                var listIds = request.QueryString["id"];
+                var odataBaseUrl = Regex.Replace(new Uri(request.GetDisplayUrl()).GetLeftPart(UriPartial.Path), @"MetaData\.asmx\/GetList", "odata/", RegexOptions.IgnoreCase);
+                string listIds = request.Query["id"];
                 var serviceRoot = new Uri(odataBaseUrl);
 
                 var oDataURLBaseElement = new Uri(serviceRoot, "List");
@@ -189,7 +188,7 @@ namespace Aras.Server.Core
                 var idsFilter = String.Join(" or ", listIds.Split(',').Select(id => string.Format(CultureInfo.InvariantCulture, "id eq '{0}'", id)));
                 // Only valType=value (in any case) expands plain list values; anything else,
                 // including no valType, expands filter values.
-                var valType = string.Equals(request.QueryString["valType"], "value", StringComparison.OrdinalIgnoreCase)
+                var valType = string.Equals(request.Query["valType"], "value", StringComparison.OrdinalIgnoreCase)
                     ? "Value($select=value,label,sort_order,inactive)"
                     : "Filter Value($select=value,label,sort_order,filter,inactive)";
 
@@ -198,9 +197,9 @@ namespace Aras.Server.Core
 
                 return JToken.Parse(jsonBuilder.Parse(xmlDoc).ResponseContent);
             }
-            internal static JToken ConvertGetCuiCommandsMetadata(XmlDocument xmlDoc, IODataMetadata oDataMetadata, HttpRequestBase request)
+            internal static JToken ConvertGetCuiCommandsMetadata(XmlDocument xmlDoc, IODataMetadata oDataMetadata, HttpRequest request)
             {
-                var odataBaseUrl = Regex.Replace(request.Url.GetLeftPart(UriPartial.Path), @"MetaData\.asmx\/GetCuiCommands", "odata/", RegexOptions.IgnoreCase);
+                var odataBaseUrl = Regex.Replace(new Uri(request.GetDisplayUrl()).GetLeftPart(UriPartial.Path), @"MetaData\.asmx\/GetCuiCommands", "odata/", RegexOptions.IgnoreCase);
                 var serviceRoot = new Uri(odataBaseUrl);
 
                 var oDataURLBaseElement = new Uri(serviceRoot, "CuiCommand");

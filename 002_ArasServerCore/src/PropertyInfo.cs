@@ -25,6 +25,11 @@ namespace Aras.Server.Core
         private readonly PropertyInfoDescriptor _descriptor;
 
         /// <summary>
+        /// Set only on the entry of one language of a multilingual property.
+        /// </summary>
+        private readonly PropertyTranslationsList.TranslationInfo _translation;
+
+        /// <summary>
         /// For subclasses that take their values from elsewhere; every value reads empty.
         /// </summary>
         protected PropertyInfo()
@@ -124,6 +129,16 @@ namespace Aras.Server.Core
         {
         }
 
+        /// <summary>
+        /// The entry of one language of a multilingual property: a copy of the property under the
+        /// translation's column name, XPath and default value.
+        /// </summary>
+        internal PropertyInfo(PropertyTranslationsList.TranslationInfo translation, PropertyInfo property)
+            : this(property._descriptor with { Name = translation.Name, Xpath = translation.XPath, DefaultValue = translation.DefaultValue })
+        {
+            _translation = translation;
+        }
+
         internal string Id { get; set; }
 
         internal bool IsExtended { get; set; }
@@ -213,21 +228,21 @@ namespace Aras.Server.Core
 
         #region Translations of a multilingual property
 
-        internal virtual bool IsTranslation => false;
+        internal virtual bool IsTranslation => _translation != null;
 
-        internal virtual string MlPropName => null;
+        internal virtual string MlPropName => _translation?.MlPropName;
 
-        internal virtual string LangId => null;
+        internal virtual string LangId => _translation?.LangId;
 
-        internal virtual string LangCode => null;
+        internal virtual string LangCode => _translation?.LangCode;
 
-        internal virtual bool LangIsDefault => false;
+        internal virtual bool LangIsDefault => _translation != null && _translation.LangIsDefault;
 
-        internal virtual string LangName => null;
+        internal virtual string LangName => _translation?.LangName;
 
-        internal virtual string LangSuffix => null;
+        internal virtual string LangSuffix => _translation?.LangSuffix;
 
-        internal virtual string LangCollation => null;
+        internal virtual string LangCollation => _translation?.LangCollation;
 
         internal virtual string Type => null;
 

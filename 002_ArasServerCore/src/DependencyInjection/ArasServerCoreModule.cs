@@ -448,6 +448,9 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<InnovatorContext>()
                 .As<IInnovatorContext>()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<InnovatorHttpSession>()
+                .As<IInnovatorSession>()
+                .InstancePerLifetimeScope();
             // Must stay a singleton. The per-scope config registrations above resolve it, and each
             // scope takes its own config snapshot from this one shared provider.
             builder.RegisterType<InnovatorServerConfigProvider>()
