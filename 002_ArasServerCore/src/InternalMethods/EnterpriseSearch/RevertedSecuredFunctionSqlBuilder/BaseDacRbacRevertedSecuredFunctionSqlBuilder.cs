@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Aras.Server.Core.EnterpriseSearch;
+using Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.RevertedSecuredFunctionSqlBuilder
 {

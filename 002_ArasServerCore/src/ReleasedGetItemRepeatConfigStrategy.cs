@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using System.Xml;
+using Aras.Server.Core.Abstractions.Internal;
+
+namespace Aras.Server.Core
+{
+    /// <summary>
+    /// Nests, for each item a repeat relationship points to, the latest released generation of that
+    /// item; an item with no released generation is nested as saved.
+    /// </summary>
+    internal class ReleasedGetItemRepeatConfigStrategy : LegacyGetItemRepeatConfigStrategy
+    {
+        internal ReleasedGetItemRepeatConfigStrategy(
+            IDatabase database,
+            IGetItem getItem,
+            IErrorLookup errorLookup,
+            XmlElement itemDom,
+            IEnumerable<string> rootItemIdList,
+            ItemTypeInfo rootItemType,
+            string repeatPropertyName,
+            ItemTypeInfo repeatItemType,
+            int repeatTimes)
+            : base(database, getItem, errorLookup, itemDom, rootItemIdList, rootItemType, repeatPropertyName, repeatItemType, repeatTimes)
+        {
+        }
+
+        protected override IDictionary<string, string> ResolveIds(IEnumerable<string> savedIds)
+        {
+            string table = InnDatabase.GetTableName(RootItemType);
+            var parameters = new InnovatorDBCommandParameterCollection();
+            parameters.Add("@itemIds", InnovatorDataType.filter_list_, string.Join(",", savedIds));
+            parameters.Add("@flag", InnovatorDataType.boolean_, "1");
+            string sql = "SELECT saved.[ID] [SAVED_ID], r.[ID] [RESOLVED_ID] FROM " + table + " saved INNER JOIN " + table + " r ON r.[CONFIG_ID] = saved.[CONFIG_ID] AND r.[IS_RELEASED] = @flag AND r.[GENERATION] = (SELECT MAX(m.[GENERATION]) FROM " + table + " m WHERE m.[CONFIG_ID] = saved.[CONFIG_ID] AND m.[IS_RELEASED] = @flag)"
+                + " WHERE saved.[ID] IN (SELECT id FROM GenerateTableOfIDs(@itemIds))";
+            var result = new Dictionary<string, string>();
+            foreach (IInnovatorDataSet row in InnDatabase.ExecuteSelectCommand(sql, parameters).Enumerate())
+            {
+                result[row.GetValue<string>("SAVED_ID")] = row.GetValue<string>("RESOLVED_ID");
+            }
+
+            return result;
+        }
+    }
+}
