@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.DBClasses;
 
 namespace Aras.Server.Core
 {
@@ -27,12 +28,13 @@ namespace Aras.Server.Core
         {
             string table = InnDatabase.GetTableName(RootItemType);
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@itemIds", InnovatorDataType.filter_list_, string.Join(",", savedIds));
+            parameters.Add("@itemIds", InnovatorDataType.text_, string.Join(",", savedIds));
             parameters.Add("@flag", InnovatorDataType.boolean_, "1");
             string sql = "SELECT saved.[ID] [SAVED_ID], r.[ID] [RESOLVED_ID] FROM " + table + " saved INNER JOIN " + table + " r ON r.[CONFIG_ID] = saved.[CONFIG_ID] AND r.[IS_CURRENT] = @flag"
                 + " WHERE saved.[ID] IN (SELECT id FROM GenerateTableOfIDs(@itemIds))";
             var result = new Dictionary<string, string>();
-            foreach (IInnovatorDataSet row in InnDatabase.ExecuteSelectCommand(sql, parameters).Enumerate())
+            IInnovatorDataSet rows = InnDatabase.ExecuteSelectCommand(sql, parameters);
+            foreach (IInnovatorDataSet row in rows.Enumerate())
             {
                 result[row.GetValue<string>("SAVED_ID")] = row.GetValue<string>("RESOLVED_ID");
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.DBClasses;
 
 namespace Aras.Server.Core
 {
@@ -165,11 +166,12 @@ namespace Aras.Server.Core
         private Dictionary<string, List<string>> GetRepeatedIds(List<string> sourceIds)
         {
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@itemIds", InnovatorDataType.filter_list_, string.Join(",", sourceIds));
+            parameters.Add("@itemIds", InnovatorDataType.text_, string.Join(",", sourceIds));
             string sql = "SELECT [SOURCE_ID], " + InnDatabase.QuoteName(RepeatPropertyName) + " [REPEAT_ID] FROM "
                 + InnDatabase.GetTableName(RepeatItemType) + " WHERE [SOURCE_ID] IN (SELECT id FROM GenerateTableOfIDs(@itemIds))";
             var savedChildren = new List<(string SourceId, string SavedId)>();
-            foreach (IInnovatorDataSet row in InnDatabase.ExecuteSelectCommand(sql, parameters).Enumerate())
+            IInnovatorDataSet rows = InnDatabase.ExecuteSelectCommand(sql, parameters);
+            foreach (IInnovatorDataSet row in rows.Enumerate())
             {
                 string repeatId = row.GetValue<string>("REPEAT_ID");
                 if (!string.IsNullOrEmpty(repeatId))

@@ -147,7 +147,7 @@ namespace Aras.Server.Core
                 }
                 catch (ItemNotFoundException innerException)
                 {
-                    response = ODataRequestController.ProcessException(innerException);
+                    response = ODataRequestController.ProcessException(innerException, null);
                 }
 
                 return JToken.Parse(response.ResponseContent);
@@ -166,7 +166,7 @@ namespace Aras.Server.Core
                 }
                 catch (ItemNotFoundException innerException)
                 {
-                    response = ODataRequestController.ProcessException(innerException);
+                    response = ODataRequestController.ProcessException(innerException, null);
                 }
 
                 return JToken.Parse(response.ResponseContent);
@@ -213,7 +213,7 @@ namespace Aras.Server.Core
                 }
                 catch (ItemNotFoundException innerException)
                 {
-                    response = ODataRequestController.ProcessException(innerException);
+                    response = ODataRequestController.ProcessException(innerException, null);
                 }
 
                 return JToken.Parse(response.ResponseContent);

@@ -131,10 +131,10 @@ namespace Aras.Server.Core
 
         /// <summary>
         /// The entry of one language of a multilingual property: a copy of the property under the
-        /// translation's column name, XPath and default value.
+        /// translation's column name, XPath, data type and default value.
         /// </summary>
         internal PropertyInfo(PropertyTranslationsList.TranslationInfo translation, PropertyInfo property)
-            : this(property._descriptor with { Name = translation.Name, Xpath = translation.XPath, DefaultValue = translation.DefaultValue })
+            : this(property._descriptor with { Name = translation.Name, Xpath = translation.XPath, DataType = translation.DataType, DefaultValue = translation.DefaultValue })
         {
             _translation = translation;
         }

@@ -74,6 +74,11 @@ namespace Aras.Server.Core
 
             internal bool LangIsDefault { get; }
 
+            /// <summary>
+            /// Each language is kept in a plain string column.
+            /// </summary>
+            internal InnovatorDataType DataType => InnovatorDataType.string_;
+
             internal string DefaultValue { get; set; }
         }
     }

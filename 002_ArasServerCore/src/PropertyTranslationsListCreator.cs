@@ -36,9 +36,9 @@ namespace Aras.Server.Core
             var columns = translations.Select((translation, i) => string.Format(CultureInfo.InvariantCulture, "[{0}] [dv{1}]",
                 i18NHelper.GetRealColumnNmByLangCode("default_value", translation.LangCode), i));
             var parameters = new InnovatorDBCommandParameterCollection();
-            parameters.Add("@source_id", InnovatorDataType.Id, sourceItemTypeId);
-            parameters.Add("@name", InnovatorDataType.dtString, mlPropName);
-            var rowSet = innDatabase.ExecuteSelectCommand(
+            parameters.Add("@source_id", InnovatorDataType.item_, sourceItemTypeId);
+            parameters.Add("@name", InnovatorDataType.string_, mlPropName);
+            IInnovatorDataSet rowSet = innDatabase.ExecuteSelectCommand(
                 "SELECT " + string.Join(", ", columns) + " FROM " + innDatabase.GetTableName("PROPERTY") + " WHERE [source_id]=@source_id AND [name]=@name",
                 parameters);
             if (rowSet.Eof)

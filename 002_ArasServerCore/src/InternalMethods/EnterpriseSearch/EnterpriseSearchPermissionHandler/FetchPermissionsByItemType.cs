@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Aras.Server.Core.DBClasses;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac;
-using Aras.Server.Core.InternalMethods.EnterpriseSearch.RevertedSecuredFunctionSqlBuilder;
+using Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler
 {
@@ -88,7 +88,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
 			return result;
 		}
 
-		private SqlQuery GetPermissionsQuery(ItemTypeInfo itemType, IEnumerable<string> idList, int pageBeginNumber, int pageEndNumber)
+		private Aras.Server.Core.AccessControl.FetchPermissions.SqlQuery GetPermissionsQuery(ItemTypeInfo itemType, IEnumerable<string> idList, int pageBeginNumber, int pageEndNumber)
 		{
 			var builder = _revertedSecuredFunctionSqlBuilderFactory.Create(itemType);
 			return builder.GetQuery(itemType, idList, pageBeginNumber, pageEndNumber);

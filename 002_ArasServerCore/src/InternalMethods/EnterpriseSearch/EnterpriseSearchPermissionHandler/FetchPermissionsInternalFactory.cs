@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Aras.Server.Core.AccessControl.Mandatory.Queries;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchFilePermission;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac;
-using Aras.Server.Core.InternalMethods.EnterpriseSearch.RevertedSecuredFunctionSqlBuilder;
+using Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler
 {

@@ -7,7 +7,7 @@ using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissi
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XClassifications;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XCurrentUser;
-using Aras.Server.Core.InternalMethods.EnterpriseSearch.RevertedSecuredFunctionSqlBuilder;
+using Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
 
 using Autofac;
 using Autofac.Core;

@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
+using Aras.Server.Core.EnterpriseSearch;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.RevertedSecuredFunctionSqlBuilder
 {
