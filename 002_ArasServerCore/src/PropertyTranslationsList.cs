@@ -40,20 +40,20 @@ namespace Aras.Server.Core
         [Serializable]
         internal class TranslationInfo
         {
-            internal TranslationInfo(string mlPropName, LanguagesList.LanguageInfo language)
+            internal TranslationInfo(string mlPropName, string langId, string langName, string langCode, string langSuffix, string langCollation, bool langIsDefault)
             {
                 MlPropName = mlPropName;
-                Name = mlPropName + language.Suffix;
-                LangId = language.Id;
-                LangCode = language.Code;
-                LangName = language.Name;
-                LangSuffix = language.Suffix;
-                LangCollation = language.Collation;
-                LangIsDefault = language.IsDefault;
+                Name = mlPropName + langSuffix;
+                LangId = langId;
+                LangCode = langCode;
+                LangName = langName;
+                LangSuffix = langSuffix;
+                LangCollation = langCollation;
+                LangIsDefault = langIsDefault;
                 // An i18n element of the property in this language, e.g.
                 // <i18n:name xml:lang="fr">; the namespace is tested for presence only, so no
                 // namespace manager is needed to select it.
-                XPath = "*[local-name()='" + mlPropName + "' and namespace-uri()!='' and @xml:lang='" + language.Code + "']";
+                XPath = "*[local-name()='" + mlPropName + "' and namespace-uri()!='' and @xml:lang='" + langCode + "']";
             }
 
             internal string MlPropName { get; }

@@ -19,7 +19,8 @@ namespace Aras.Server.Core
             ICacheI18NHelper cacheI18NHelper, IDatabase database, II18NHelper i18NHelper)
         {
             var translations = cacheI18NHelper.GetLanguagesList()
-                .Select(language => new PropertyTranslationsList.TranslationInfo(mlPropName, language))
+                .Select(language => new PropertyTranslationsList.TranslationInfo(
+                    mlPropName, language.Id, language.Name, language.Code, language.Suffix, language.Collation, language.IsDefault))
                 .ToList();
 
             if (setDefaultValues && translations.Count > 0)
