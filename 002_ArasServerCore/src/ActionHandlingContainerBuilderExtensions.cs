@@ -6,6 +6,7 @@ using Aras.Server.Core.Abstractions.Internal;
 using Autofac;
 using Autofac.Builder;
 using Autofac.Core;
+using KeyedService = Autofac.Core.KeyedService;
 using Autofac.Core.Registration;
 
 namespace Aras.Server.Core;

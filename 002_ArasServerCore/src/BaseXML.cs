@@ -79,12 +79,12 @@ namespace Aras.Server.Core
             copyTo.AppendChild(copyTo.ImportNode(copyFrom, true));
         }
 
-        internal static string? GetNodeElement(XmlNode anode, string elementXPath)
+        internal static string? GetNodeElement(this XmlNode anode, string elementXPath)
         {
             return GetNodeElement(anode, elementXPath, null);
         }
 
-        internal static string? GetNodeElement(XmlNode anode, string elementXPath, XmlNamespaceManager? nsManager)
+        internal static string? GetNodeElement(this XmlNode anode, string elementXPath, XmlNamespaceManager? nsManager)
         {
             // A document is searched from its root element.
             var rootNode = !(anode is XmlDocument doc) ? anode : doc.DocumentElement!;
@@ -144,7 +144,7 @@ namespace Aras.Server.Core
             return result;
         }
 
-        internal static XmlElement AppendNewNode(XmlNode node, string nodeName)
+        internal static XmlElement AppendNewNode(this XmlNode node, string nodeName)
         {
             // Only a document has no owner document, so the cast covers appending directly under a
             // document.
@@ -153,7 +153,7 @@ namespace Aras.Server.Core
             return newElement;
         }
 
-        internal static XmlElement AppendNewElementIfNotExist(XmlNode node, string nodeName)
+        internal static XmlElement AppendNewElementIfNotExist(this XmlNode node, string nodeName)
         {
             // always replace special characters to unicode
             nodeName = ReplaceSpecialCharsToUnicode(nodeName);
@@ -188,7 +188,7 @@ namespace Aras.Server.Core
         /// <summary>
         /// elementValue may be null when false is returned.
         /// </summary>
-        internal static bool TryGetNotEmptyElementValue(XmlNode node, string elementName, out string elementValue)
+        internal static bool TryGetNotEmptyElementValue(this XmlNode node, string elementName, out string elementValue)
         {
             elementValue = GetNodeElement(node, elementName);
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -40,6 +41,41 @@ namespace Aras.Server.Core
       }
       
       return builder.ToString();
+    }
+
+    internal static bool NotEmpty(this string value) => !string.IsNullOrEmpty(value);
+
+    internal static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
+
+    /// <summary>
+    /// Adds the value to the key's list, creating the list for a new key. A value may stand in a
+    /// list more than once.
+    /// </summary>
+    internal static void AddValueToList<TKey, TValue>(this Dictionary<TKey, List<TValue>> dictionary, TKey key, TValue value)
+      where TKey : notnull
+    {
+      if (!dictionary.TryGetValue(key, out var values))
+      {
+        values = new List<TValue>();
+        dictionary.Add(key, values);
+      }
+
+      values.Add(value);
+    }
+
+    /// <summary>
+    /// Adds the value to the key's set, creating the set for a new key.
+    /// </summary>
+    internal static void AddValueToHashSet<TKey, TValue>(this Dictionary<TKey, HashSet<TValue>> dictionary, TKey key, TValue value)
+      where TKey : notnull
+    {
+      if (!dictionary.TryGetValue(key, out var values))
+      {
+        values = new HashSet<TValue>();
+        dictionary.Add(key, values);
+      }
+
+      values.Add(value);
     }
   }
 }

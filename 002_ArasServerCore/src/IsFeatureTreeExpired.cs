@@ -76,6 +76,6 @@ internal class IsFeatureTreeExpired : IInternalMethod
     var pathToRootWebConfig = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "InnovatorServer.config"));
     var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = pathToRootWebConfig };
 
-    return ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
+    return System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
   }
 }

@@ -4,7 +4,7 @@ namespace Aras.Server.Core
 
     internal static class ItemTypePropertyInfoModelExtensions
     {
-        internal static void SetPropertyStoredLengthIfNeed(XmlElement propertyItem, InnovatorDataType dataType, string storedLength)
+        internal static void SetPropertyStoredLengthIfNeed(this XmlElement propertyItem, InnovatorDataType dataType, string storedLength)
         {
             // An empty stored_length is replaced by the default for its type. A type with no
             // default leaves the property untouched.

@@ -3,7 +3,7 @@ using Aras.Server.Core.PermissionsImplementation;
 
 namespace Aras.Server.Core
 {
-	internal class PermissionsInternalExtension
+	internal static class PermissionsInternalExtension
 	{
 		internal const string CreatorDbParamNm = "@$Crtr";
 		internal const string ManagerDbParamNm = "@$Mngr";
@@ -14,7 +14,7 @@ namespace Aras.Server.Core
 		    return "[secured]." + instanceData + "({0}, {1}, {2}, {3}, {4}, {5})";
 	    }
 
-		internal static PermissionType StringToPermissionType(string permissionTypeString)
+		internal static PermissionType StringToPermissionType(this string permissionTypeString)
 		{
 			if (PermissionTypeConvert.TryParse(permissionTypeString, out PermissionType permission))
 			{

@@ -6,7 +6,7 @@ namespace Aras.Server.Core
     static class VeracodeHelper
     {
         [SqlQueryCleanserAttribute("SQL statements executed through ApplySQL is only allowed for Administrators or from a server-side method created by Administrators.\r\nSo, the SQL statements are considered as safe because Administrators must escape user input either through InnovatorDatabase.QuoteName or InnovatorDatabase.OuoteValue methods.")]
-        internal static string EmptyCleanserForApprovedCases(string value)
+        internal static string EmptyCleanserForApprovedCases(this string value)
         {
             // Returns an equal copy of the input; the attribute marks this value for the scanner
             // and throws on null input.

@@ -13,7 +13,7 @@ namespace Aras.Server.Core
         /// <summary>
         /// Reuses an existing child element of that name if there is one and replaces its text.
         /// </summary>
-        internal static XmlElement SetItemProperty(XmlElement node, string name, string value)
+        internal static XmlElement SetItemProperty(this XmlElement node, string name, string value)
         {
             var newNode = node.AppendNewElementIfNotExist(name);
             newNode.InnerText = value;
@@ -25,7 +25,7 @@ namespace Aras.Server.Core
         /// document cannot be appended directly. It is appended beside any children already there,
         /// not in place of them.
         /// </summary>
-        internal static XmlElement SetItemProperty(XmlElement node, string name, XmlElement element)
+        internal static XmlElement SetItemProperty(this XmlElement node, string name, XmlElement element)
         {
             var newNode = node.AppendNewElementIfNotExist(name);
             var xmlNode = newNode.OwnerDocument.ImportNode(element, true);
@@ -64,7 +64,7 @@ namespace Aras.Server.Core
             return itemNode;
         }
 
-        internal static void AddRelationship(XmlNode relationship, XmlNode targetNode)
+        internal static void AddRelationship(this XmlNode relationship, XmlNode targetNode)
         {
             XmlNode relsNode = targetNode.SelectSingleNode("Relationships");
             if (relsNode == null)
@@ -104,7 +104,7 @@ namespace Aras.Server.Core
             return result;
         }
 
-        internal static bool IsItemPropertyNull(XmlElement node, string elementName)
+        internal static bool IsItemPropertyNull(this XmlElement node, string elementName)
         {
             //Check for input values
             if (node == null)
@@ -125,19 +125,19 @@ namespace Aras.Server.Core
                             string.IsNullOrEmpty(elementNode.InnerText);
         }
 
-        internal static bool ItemPropertyExists(XmlNode item, string propertyXPath)
+        internal static bool ItemPropertyExists(this XmlNode item, string propertyXPath)
         {
             return item.SelectSingleNode(propertyXPath) != null;
         }
 
-        internal static void SetItemPropertyNull(XmlElement node, string element, bool setNullFlag)
+        internal static void SetItemPropertyNull(this XmlElement node, string element, bool setNullFlag)
         {
             var newNode = node.AppendNewElementIfNotExist(element);
             newNode.InnerText = string.Empty;
             newNode.SetAttribute("is_null", setNullFlag ? "1" : "0");
         }
 
-        internal static void SetItemPropertyAttribute(XmlElement item, string propertyName, string attribute, string value)
+        internal static void SetItemPropertyAttribute(this XmlElement item, string propertyName, string attribute, string value)
         {
             item.AppendNewElementIfNotExist(propertyName).SetAttribute(attribute, value);
         }
@@ -167,7 +167,7 @@ namespace Aras.Server.Core
             return !string.Equals(attribute.Value, "0", StringComparison.Ordinal);
         }
 
-        public static string GetNotEmptyId(XmlElement item, IErrorLookup errorLookup)
+        public static string GetNotEmptyId(this XmlElement item, IErrorLookup errorLookup)
         {
             var id = item.GetAttribute("id");
 
@@ -182,7 +182,7 @@ namespace Aras.Server.Core
             return id;
         }
 
-        public static string GetItemProperty(XmlNode node, string elementXPath)
+        public static string GetItemProperty(this XmlNode node, string elementXPath)
         {
             return BaseXml.GetNodeElement(node, elementXPath);
         }
@@ -298,7 +298,7 @@ namespace Aras.Server.Core
             return element;
         }
 
-        public static List<XmlElement> GetItemsWithAction(XmlDocument item, string actionName)
+        public static List<XmlElement> GetItemsWithAction(this XmlDocument item, string actionName)
         {
             // Searches the whole document, nested items included, and compares actions without
             // regard to case.
@@ -308,7 +308,7 @@ namespace Aras.Server.Core
                 .ToList();
         }
 
-        public static void RemovePropertyFromItems(List<XmlElement> items, string propertyName)
+        public static void RemovePropertyFromItems(this List<XmlElement> items, string propertyName)
         {
             // Matches are collected into a list before any are removed, because removing children
             // while enumerating ChildNodes would break the enumeration.

@@ -6,6 +6,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Xml;
 using Aras.Server.Agent.Proxy;
+using Task = Aras.Server.Agent.Proxy.Task;
 using Aras.Server.Core;
 
 #endregion

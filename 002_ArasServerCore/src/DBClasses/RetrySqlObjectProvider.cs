@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using Aras.Server.Core.DBClasses.LoggerExtensions;
 using Microsoft.Data.SqlClient;
+using Polly;
 
 namespace Aras.Server.Core.DBClasses;
 

@@ -6,7 +6,7 @@ namespace Aras.Server.Core.DBClasses
 	internal static class SqlQueryHelper
 	{
 		[SqlQueryCleanser("Replaces \"'\" by \"''\". Does not allow injection through string literal.")]
-		internal static string EscapeString(string strIn)
+		internal static string EscapeString(this string strIn)
 		{
 			// Null input returns null, not an empty string.
 			string str = null;
@@ -25,7 +25,7 @@ namespace Aras.Server.Core.DBClasses
 		}
 
 		[SqlQueryCleanser("Replaces \"]\" by \"]]\" and wraps value around in []. Does not allow injection through db object name.")]
-		internal static string EncloseInSquareBrackets(string name)
+		internal static string EncloseInSquareBrackets(this string name)
 		{
 			// For example, "a]b" becomes "[a]]b]". A null name throws.
 			return "[" + name.Replace("]", "]]") + "]";

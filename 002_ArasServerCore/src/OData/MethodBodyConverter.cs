@@ -124,7 +124,7 @@ namespace Aras.Server.Core.OData
             {
                 // A Result that already holds JSON text is returned as is, and the "@aras."
                 // annotation rewrite is skipped for it.
-                if (resultNode.InnerText.IsValidJSONString())
+                if (JSONBuilder.IsValidJSONString(resultNode.InnerText))
                 {
                     return resultNode.InnerText;
                 }

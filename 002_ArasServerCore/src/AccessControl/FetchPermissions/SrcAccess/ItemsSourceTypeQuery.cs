@@ -1,5 +1,6 @@
 using System.Text;
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.DBClasses;
 
 namespace Aras.Server.Core.AccessControl.FetchPermissions.SrcAccess;
 

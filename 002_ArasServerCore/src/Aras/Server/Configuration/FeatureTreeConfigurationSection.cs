@@ -6,7 +6,7 @@ namespace Aras.Server.Configuration
     /// Config section giving how often the feature tree is refreshed, in days; it defaults to 7
     /// when the attribute is absent.
     /// </summary>
-    public class FeatureTreeConfigurationSection : ConfigurationSection
+    public class FeatureTreeConfigurationSection : System.Configuration.ConfigurationSection
     {
         [ConfigurationProperty("feature_tree_update_period_days", IsRequired = false, DefaultValue = "7")]
         public int UpdatePeriodDays
