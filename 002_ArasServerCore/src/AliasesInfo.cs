@@ -116,7 +116,7 @@ FROM [ALIAS]" + connection.GetIsolationLevelSqlHintsForCacheQueries(true), conne
     /// <summary>
     /// Virtual so the reader can be replaced without a database.
     /// </summary>
-    internal virtual IDataReader ExecuteReader(DbCommand command)
+    internal virtual IDataReader ExecuteReader(System.Data.Common.DbCommand command)
     {
         return command?.ExecuteReader();
     }

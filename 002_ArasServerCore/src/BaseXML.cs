@@ -202,7 +202,7 @@ namespace Aras.Server.Core
 
         internal static string Escape4XML(string xmlString)
         {
-            return ExtensionMethods.EscapeXml(xmlString);
+            return StringExtensions.EscapeXml(xmlString);
         }
 
         internal static string ReplaceSpecialCharsToUnicode(string str)

@@ -15,7 +15,7 @@ namespace Aras.Server.Core
         /// An empty or null value maps to the enum member named by noneValue. Unknown names make
         /// Enum.Parse throw.
         /// </summary>
-        internal static T GetEnumByValue<T>(string value, string noneValue) where T : struct, IConvertible
+        internal static T GetEnumByValue<T>(this string value, string noneValue) where T : struct, IConvertible
         {
             var enumType = typeof(T);
             if (!enumType.IsEnum)
