@@ -25,7 +25,7 @@ internal class BaseCache : IBaseCache
     private readonly ICacheManager _cacheManager;
     private readonly IInnovatorServerConfig _serverConfig;
     private readonly ISessionI18nProvider _sessionI18NProvider;
-    private readonly ILogger _logger;
+    private readonly Microsoft.Extensions.Logging.ILogger _logger;
     private readonly ICacheDependencies _dependencies;
 
     /// <summary>

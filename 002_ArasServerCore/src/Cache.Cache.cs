@@ -16,7 +16,7 @@ internal class Cache : ICache
 {
     private readonly IBaseCache _baseCache;
     private readonly ICacheItemType _cacheItemType;
-    private readonly ILogger _logger;
+    private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
     public Cache(IBaseCache baseCache, ICacheItemType cacheItemType, ILogger<Cache> logger, ICacheDependencies cacheDependencies)
     {

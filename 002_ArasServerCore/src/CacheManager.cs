@@ -16,7 +16,7 @@ namespace Aras.Server.Core
         private static readonly string[] CacheSegmentTypeStringArray = Enum.GetNames(typeof(CacheSegmentType));
         private readonly ICacheInvalidationBrokerFactory _invalidationBrokerFactory;
         private readonly IDatabase _database;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private readonly IInnovatorApplicationState _innovatorApplication;
         private readonly IInnovatorServerConfig _serverConfig;
         private readonly IInnovatorSession _innovatorSession;

@@ -32,10 +32,10 @@ namespace Aras.Server.Core
         private readonly IDatabase _db;
         private readonly CacheSegmentType _cacheSegmentType;
         private readonly IInnovatorServerConfig _serverConfig;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private static bool _synchronizationInProcess;
 
-        public CacheSynchronization(ItemCache itemCache, CacheSegmentType cacheSegmentType, IDatabase db, IInnovatorSession innovatorSession, IInnovatorServerConfig serverConfig, ILogger logger)
+        public CacheSynchronization(ItemCache itemCache, CacheSegmentType cacheSegmentType, IDatabase db, IInnovatorSession innovatorSession, IInnovatorServerConfig serverConfig, Microsoft.Extensions.Logging.ILogger logger)
         {
             _itemCache = itemCache;
             _db = db;

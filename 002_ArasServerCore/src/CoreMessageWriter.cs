@@ -17,7 +17,7 @@ internal class CoreMessageWriter : ICoreMessageWriter
     private readonly IInnovatorContext _contextII;
     private readonly IFileSystem _fileSystem;
     private readonly IServerEnvironment _serverEnvironment;
-    private readonly ILogger _logger;
+    private readonly Microsoft.Extensions.Logging.ILogger _logger;
     private readonly ISoapActionNameTransformer _soapActionNameTransformer;
 
     public CoreMessageWriter(

@@ -12,7 +12,7 @@ namespace Aras.Server.Core
   {
     private readonly IInnovatorServerConfig _serverConfig;
     private readonly IFrameworkLicense _frameworkLicense;
-    private readonly ILogger _logger;
+    private readonly Microsoft.Extensions.Logging.ILogger _logger;
     private bool? _isFederatedPropertyExists = null;
     private const string SqlForIsFederatedPropertyExists = "SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'PROPERTY' AND [COLUMN_NAME] = 'IS_FEDERATED'";
     private bool? _isDiscoverablePropertyExists = null;

@@ -4,7 +4,7 @@ namespace Aras.Server.Core
 {
     internal class DbCommandInvokerFactory : IDbCommandInvokerFactory
     {
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
         public DbCommandInvokerFactory(ILogger<DbCommandInvokerFactory> logger)
         {

@@ -10,7 +10,7 @@ namespace Aras.Server.Core
         /// These fallbacks let code run before Application_Start or the first session without null
         /// checks.
         /// </summary>
-        public static ILogger GetLogger()
+        public static Microsoft.Extensions.Logging.ILogger GetLogger()
             => InnovatorGlobal.Logger ?? NullLogger.Instance;
 
         public static IWebUnhandledErrorHandler GetWebUnhandledErrorHandler()

@@ -259,7 +259,7 @@ WHERE t.name = @table_name AND ind.is_unique_constraint = 0", tableNameParameter
         /// Hides SQL details from users not allowed to see them; non-SQL exceptions are returned as
         /// they are.
         /// </summary>
-        internal static Exception GetResponseExceptionForUser(Exception serverException, IGuidModule guid, ILogger logger, IErrorLookup errorLookup, IInnovatorServerConfig serverConfig, ISecurityPermissions securityPermissions)
+        internal static Exception GetResponseExceptionForUser(Exception serverException, IGuidModule guid, Microsoft.Extensions.Logging.ILogger logger, IErrorLookup errorLookup, IInnovatorServerConfig serverConfig, ISecurityPermissions securityPermissions)
         {
             SqlException sqlException = serverException as SqlException ?? GetInnerSqlException(serverException);
 

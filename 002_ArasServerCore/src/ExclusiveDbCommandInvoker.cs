@@ -19,9 +19,9 @@ namespace Aras.Server.Core
         private static readonly object Sync = new object();
 
         private readonly string _lockKey;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
-        internal ExclusiveDbCommandInvoker(ILogger logger, string lockKey)
+        internal ExclusiveDbCommandInvoker(Microsoft.Extensions.Logging.ILogger logger, string lockKey)
         {
             // Rejects an empty key as well as a null one, yet both raise ArgumentNullException.
             if (string.IsNullOrEmpty(lockKey))

@@ -8,7 +8,7 @@ namespace Aras.Server.Core
     /// </summary>
     internal interface IErrorHandlingFactory
     {
-        ILogger GetLogger();
+        Microsoft.Extensions.Logging.ILogger GetLogger();
 
         IWebUnhandledErrorHandler GetWebUnhandledErrorHandler();
     }

@@ -18,7 +18,7 @@ namespace Aras.Server.Core
     internal class InnovatorContext : IInnovatorContext
     {
         private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private readonly IConfiguration _configuration;
 
         public InnovatorContext(

@@ -28,7 +28,7 @@ namespace Aras.Server.Core
 
         private const string RequestTrackingWatchKey = "request-tracking-watch";
 
-        internal static ILogger Logger { get; private set; }
+        internal static Microsoft.Extensions.Logging.ILogger Logger { get; private set; }
 
         internal static IWebUnhandledErrorHandler ErrorHandler { get; private set; }
 
@@ -131,7 +131,7 @@ namespace Aras.Server.Core
             OnApplicationEndRequest(new HttpContextWrapper(Context), Logger);
         }
 
-        internal void OnApplicationEndRequest(HttpContextWrapper httpContext, ILogger logger)
+        internal void OnApplicationEndRequest(HttpContextWrapper httpContext, Microsoft.Extensions.Logging.ILogger logger)
         {
             // Failures in end-of-request work are logged and swallowed so they never change a
             // response that is already complete.

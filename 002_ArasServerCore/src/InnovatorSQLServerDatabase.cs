@@ -38,7 +38,7 @@ RETURN
 	{1}
 )";
         private readonly DbConnectionConfig _dbConnectionConfig;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private ApplicationIntent _applicationIntent;
         private const string _applicationNameOfRegularConnection = "Aras Innovator (Regular)";
         private const string _applicationNameOfPrivilegedConnection = "Aras Innovator (Privileged)";
@@ -78,7 +78,7 @@ RETURN
         }
 
         internal InnovatorSQLServerDatabase(DbConnectionConfig dbConnectionConfig, ApplicationIntent applicationIntent,
-            ILogger logger) : base(dbConnectionConfig.DbConnectionNode)
+            Microsoft.Extensions.Logging.ILogger logger) : base(dbConnectionConfig.DbConnectionNode)
         {
             _dbConnectionConfig = dbConnectionConfig;
             _logger = logger;

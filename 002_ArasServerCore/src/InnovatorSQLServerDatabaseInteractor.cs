@@ -14,7 +14,7 @@ namespace Aras.Server.Core
     public class InnovatorSQLServerDatabaseInteractor : InnovatorDatabaseInteractor
     {
         private readonly Policy _retryObj;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
         /// <summary>
         /// Gets the database connection state
@@ -30,7 +30,7 @@ namespace Aras.Server.Core
         internal InnovatorSQLServerDatabaseInteractor(
             string connectionString, 
             IsolationLevel isolationLevel, 
-            bool isDebugMode, ILogger logger) 
+            bool isDebugMode, Microsoft.Extensions.Logging.ILogger logger) 
             : this(connectionString, isolationLevel, isDebugMode)
         {
             _logger = logger;

@@ -18,9 +18,9 @@ namespace Aras.Server.Core
     {
         internal SqlCommand SqlCommand { get; private set; }
 
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
-        internal InnovatorSQLServerDbCommand(string cmdText, InnovatorSQLServerDatabase dbConnection, ILogger logger)
+        internal InnovatorSQLServerDbCommand(string cmdText, InnovatorSQLServerDatabase dbConnection, Microsoft.Extensions.Logging.ILogger logger)
             : this(cmdText, CommandType.Text, dbConnection, logger)
         {
         }
@@ -29,7 +29,7 @@ namespace Aras.Server.Core
             string cmdText,
             CommandType commandType,
             InnovatorSQLServerDatabase dbConnection,
-            ILogger logger)
+            Microsoft.Extensions.Logging.ILogger logger)
         {
             this.SqlCommand = dbConnection.CreateSqlCommand(cmdText, commandType);
             this._logger = logger;

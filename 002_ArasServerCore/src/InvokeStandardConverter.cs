@@ -38,7 +38,7 @@ namespace Aras.Server.Core
         private readonly IDiscoveryDocumentProvider _discoveryDocumentProvider;
         private readonly IAuthenticatorFactory _authenticatorFactory;
 
-        protected readonly ILogger _logger;
+        protected readonly Microsoft.Extensions.Logging.ILogger _logger;
 
         private IAuthenticator _authenticator;
         private ProtocolInfo _protocolInfo;

@@ -19,7 +19,7 @@ namespace Aras.Server.Core
         /// </summary>
         private const string InvalidateAllMessage = "INVALIDATE_ALL";
         private readonly IMessenger _messenger;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
         internal MessageQueueCacheInvalidationBroker(ICacheManager cacheManager, CacheSegmentType cacheSegmentType, IMessenger messenger, ILogger<MessageQueueCacheInvalidationBroker> logger) : base(cacheManager, cacheSegmentType)
         {

@@ -10,7 +10,7 @@ namespace Aras.Server.Core
     /// </summary>
     internal class NullErrorHandlingFactory : IErrorHandlingFactory
     {
-        public ILogger GetLogger()
+        public Microsoft.Extensions.Logging.ILogger GetLogger()
         {
             return NullLogger.Instance;
         }

@@ -26,7 +26,7 @@ namespace Aras.Server.Core
         private readonly IGetItem _getItem;
         private readonly IGuidModule _guid;
         private readonly IServerConnection _serverConnection;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
         /// <summary>
         /// Segments with these names are never treated as content-id references, even when they
@@ -170,7 +170,7 @@ namespace Aras.Server.Core
             return changesetPartUpdated;
         }
 
-        private static void IInternalMethod_Main(XmlDocument inDom, XmlDocument outDom, IApplyItem applyItem, IGetItem getItem, IServerConnection serverConnection, IGuidModule guid, IODataMetadata metadata, ILogger logger)
+        private static void IInternalMethod_Main(XmlDocument inDom, XmlDocument outDom, IApplyItem applyItem, IGetItem getItem, IServerConnection serverConnection, IGuidModule guid, IODataMetadata metadata, Microsoft.Extensions.Logging.ILogger logger)
         {
             XmlElement resultNode = Soap.MakeBordersImplementation(outDom);
             IDictionary<string, string> contentIdDictionary = new Dictionary<string, string>();

@@ -26,7 +26,7 @@ namespace Aras.Server.Core
         private readonly IGuidModule _guid;
         private readonly IErrorLookup _errorLookup;
         private readonly IODataMetadata _metadata;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
         #endregion
 
@@ -188,7 +188,7 @@ namespace Aras.Server.Core
             IODataMetadata metadata,
             IInnovatorRequestsExecutor requestsExecutor,
             XmlDocument outDom,
-            ILogger logger)
+            Microsoft.Extensions.Logging.ILogger logger)
         {
             string responseBody = XmlItem.GetItemProperty(requestItem, "request_body");
 
@@ -317,7 +317,7 @@ namespace Aras.Server.Core
             IODataMetadata metadata,
             IInnovatorRequestsExecutor requestsExecutor,
             XmlDocument outDom,
-            ILogger logger)
+            Microsoft.Extensions.Logging.ILogger logger)
         {
             requestBody = ODataRequestController.FixUrlsInBatchRequest(requestBody, new Uri(serviceRootUrl));
 

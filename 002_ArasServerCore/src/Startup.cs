@@ -10,9 +10,9 @@ namespace Aras.Server.Core
     [Obsolete("Contains only Obsolete members. Obsolete since 14.0.")]
     public class Startup : CCProxy, Aras.Server.Core.Abstractions.IStartup
     {
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
-        internal Startup(ILogger logger)
+        internal Startup(Microsoft.Extensions.Logging.ILogger logger)
         {
             _logger = logger;
         }

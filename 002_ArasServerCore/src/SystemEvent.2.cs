@@ -180,9 +180,9 @@ namespace Aras.Server.Core
 		{
 			private readonly IMethodEvaluator _methodEvaluator;
 			private readonly ITransactionManager _transactionManager;
-			private readonly ILogger _logger;
+			private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
-			internal OutDomFaultToLog(IMethodEvaluator methodEvaluator, ITransactionManager transactionManager, ILogger logger)
+			internal OutDomFaultToLog(IMethodEvaluator methodEvaluator, ITransactionManager transactionManager, Microsoft.Extensions.Logging.ILogger logger)
 			{
 				_methodEvaluator = methodEvaluator;
 				_transactionManager = transactionManager;

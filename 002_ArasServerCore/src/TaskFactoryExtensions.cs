@@ -11,7 +11,7 @@ namespace Aras.Server.Core
         /// When logUnhandledException is set, a continuation logs failures that would otherwise go
         /// unobserved. The returned task is still the action itself.
         /// </summary>
-        internal static Task StartNew(this TaskFactory taskFactory, Action action, bool logUnhandledException, ILogger logger, TaskCreationOptions creationOptions = TaskCreationOptions.PreferFairness)
+        internal static Task StartNew(this TaskFactory taskFactory, Action action, bool logUnhandledException, Microsoft.Extensions.Logging.ILogger logger, TaskCreationOptions creationOptions = TaskCreationOptions.PreferFairness)
         {
             if (!logUnhandledException)
             {
@@ -24,7 +24,7 @@ namespace Aras.Server.Core
             return actionTask;
         }
 
-        private static void LogAggregatedException(AggregateException aex, ILogger logger)
+        private static void LogAggregatedException(AggregateException aex, Microsoft.Extensions.Logging.ILogger logger)
         {
             // Flattening unwraps nested AggregateExceptions so each inner failure is logged on its
             // own.

@@ -10,7 +10,7 @@ namespace Aras.Server.Core
     internal class TemplateLoader : ITemplateLoader
     {
         private readonly IServerEnvironment _serverEnvironment;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
 
         public TemplateLoader(IServerEnvironment serverEnvironment, ILogger<TemplateLoader> logger)

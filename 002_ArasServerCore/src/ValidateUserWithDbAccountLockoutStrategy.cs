@@ -24,7 +24,7 @@ namespace Aras.Server.Core
         readonly ITokenProtectedFunctions _tokenProtectedFunctions;
         readonly IDatabase _db;
         readonly IErrorLookup _errorLookup;
-        readonly ILogger _logger;
+        readonly Microsoft.Extensions.Logging.ILogger _logger;
 
         internal ValidateUserWithDbAccountLockoutStrategy(
             IDatabase db,
@@ -37,7 +37,7 @@ namespace Aras.Server.Core
             string clientIp,
             int accountLockoutThresholdTriesNum,
             int accountLockoutDurationMinutes,
-            ILogger logger)
+            Microsoft.Extensions.Logging.ILogger logger)
         {
             if (string.IsNullOrEmpty(loginName)) { throw new ArgumentNullException("loginName"); }
             if (string.IsNullOrEmpty(password)) { throw new ArgumentNullException("password"); }

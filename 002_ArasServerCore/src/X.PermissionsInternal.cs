@@ -36,7 +36,7 @@ namespace Aras.Server.Core
         private readonly ICacheRelationshipType _cacheRelationshipType;
         private readonly IErrorLookup _errorLookup;
         private readonly IInnovatorContext _context;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private readonly ILogonUserInfo _logonUserInfo;
         private readonly IGetItem _getItem;
         private readonly IPasswordHashAlgorithmProvider _passwordHashAlgorithmProvider;

@@ -91,7 +91,7 @@ namespace Aras.Server.Core.Authenticate
         private readonly IDatabase _database;
         private readonly ITokenProtectedFunctions _tokenProtectedFunctions;
         private readonly IInnovatorContext _context;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private readonly IPasswordHashAlgorithmProvider _passwordHashAlgorithmProvider;
         private readonly ITransactionManager _transactionManager;
 

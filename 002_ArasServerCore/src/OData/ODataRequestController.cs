@@ -31,7 +31,7 @@ namespace Aras.Server.Core.OData
 
         internal static IODataResponse ProcessBatchRequest(
             string requestBody,  IODataRules parentODataRules, IODataMetadata metadata, IServerConnection serverConnection, 
-            IInnovatorRequestsExecutor requestExecutor, IGuidModule guidModule, ILogger logger)
+            IInnovatorRequestsExecutor requestExecutor, IGuidModule guidModule, Microsoft.Extensions.Logging.ILogger logger)
         {
             try
             {
@@ -58,7 +58,7 @@ namespace Aras.Server.Core.OData
         }
 
         internal static bool ProcessBatchRequestPart(IBatchRequestPart part, IODataRules parentODataRules, IODataMetadata metadata, IServerConnection serverConnection, 
-            IInnovatorRequestsExecutor requestExecutor, IGuidModule guidModule, ILogger logger)
+            IInnovatorRequestsExecutor requestExecutor, IGuidModule guidModule, Microsoft.Extensions.Logging.ILogger logger)
         {
             IODataResponse response;
             try
@@ -151,7 +151,7 @@ namespace Aras.Server.Core.OData
 
         internal static IODataResponse ProcessODataRequest(
             string requestBody,  IODataMetadata metadata, IODataRules oDataRules, IServerConnection serverConnection,
-            IInnovatorRequestsExecutor requestExecutor, IGuidModule guidModule, ILogger logger)
+            IInnovatorRequestsExecutor requestExecutor, IGuidModule guidModule, Microsoft.Extensions.Logging.ILogger logger)
         {
             // Validation runs before any routing, so malformed URLs, headers and $select are
             // rejected even for $batch.
@@ -497,7 +497,7 @@ namespace Aras.Server.Core.OData
             return result;
         }
 
-        internal static IODataResponse ProcessException(Exception ex, ILogger logger)
+        internal static IODataResponse ProcessException(Exception ex, Microsoft.Extensions.Logging.ILogger logger)
         {
             IODataResponse response;
             // Order matters: derived exceptions fall into the first base they match. An

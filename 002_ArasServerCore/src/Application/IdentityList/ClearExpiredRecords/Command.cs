@@ -6,7 +6,7 @@ namespace Aras.Server.Core.Application.IdentityList.ClearExpiredRecords
     {
         private readonly DatabaseCommand _databaseCommand;
         private readonly IDatabase _database;
-        private readonly ILogger _logger;
+        private readonly Microsoft.Extensions.Logging.ILogger _logger;
 
         public Command(DatabaseCommand databaseCommand, IDatabase database, ILogger<Command> logger)
         {
