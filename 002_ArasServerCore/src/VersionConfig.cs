@@ -51,7 +51,7 @@ namespace Aras.Server.Core
     {
         private readonly object _instance;
 
-        private readonly PropertyInfo _propertyGetInterval;
+        private readonly System.Reflection.PropertyInfo _propertyGetInterval;
 
         public UpdateCheckSettingsWrapper(Type type)
         {
