@@ -73,6 +73,26 @@ internal static class ActionHandlingContainerBuilderExtensions
             new ActionCreatorInfo(typeof(SoapActionCreator)),
         };
         RegisterActionsCreators<SoapActionAttribute>(containerBuilder, assembly, creatorsInfo, registerAttributes: true);
+        RegisterSoapActionHandlers(containerBuilder, assembly);
+    }
+
+    /// <summary>
+    /// SOAP actions written as an IActionHandler class instead of an IAction record are registered
+    /// as IActionHandler keyed by action name and kind; AutofacActionsFactory runs them when no
+    /// creator is keyed for the name. Their attributes are registered too, so the registry knows them.
+    /// </summary>
+    private static void RegisterSoapActionHandlers(ContainerBuilder containerBuilder, Assembly assembly)
+    {
+        foreach (Type handlerType in assembly.GetTypes().Where(t => typeof(IActionHandler).IsAssignableFrom(t)))
+        {
+            foreach (var attribute in handlerType.GetCustomAttributes<SoapActionAttribute>())
+            {
+                containerBuilder.RegisterType(handlerType)
+                    .Keyed<IActionHandler>(new ActionKey(attribute.ActionName, attribute.ActionType))
+                    .InstancePerLifetimeScope();
+                containerBuilder.RegisterInstance(attribute).As<SoapActionAttribute>();
+            }
+        }
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System.Xml;
 using Aras.Mediator;
+using Aras.Server.Core.SoapActions;
 using Autofac;
 using static Aras.Server.Core.AddItemInternal;
 using static Aras.Server.Core.LockUnlock;
@@ -51,6 +52,11 @@ internal class AutofacActionsFactory : IActionsFactory
     {
         var key = new ActionKey(soapActionName, "Soap");
         _ = _lifetimeScope.TryResolveKeyed<SoapActionCreator>(key, out var action);
+        if (action is null && _lifetimeScope.TryResolveKeyed<IActionHandler>(key, out var handler))
+        {
+            // A SOAP action written as an IActionHandler class goes through the processor too.
+            return new ApplyActionHandler(handler, inDom, outDom);
+        }
         return action?.Invoke(inDom, outDom);
     }
 }
