@@ -13,10 +13,8 @@ using Aras.Server.Core.GetItem;
 using Aras.Server.Core.GetItem.QueryDataInfo;
 using Aras.Server.Core.ItemAnalysis;
 using Aras.Server.Core.MetaData;
-using Aras.Server.Core.MetaData.Items;
 using Aras.Server.Core.MetaData.ItemType.Events;
 using Aras.Server.Core.ObjectModel.Serialization;
-using Aras.Server.Core.ObjectModel.Serialization.Extensions;
 using Aras.Server.Core.ObjectModel.Serialization.InnovatorDataSetReaders;
 using Aras.VisualBasic.CompilerServices;
 

@@ -13,10 +13,8 @@ using Aras.Server.Mailing.Abstractions.Internal.SendEmailIdentity;
 using Aras.VisualBasic.CompilerServices;
 using Microsoft.Extensions.Logging;
 
-using TypeCode = Aras.Server.Core.Abstractions.Internal.ObjectModel.TypeCode;
 using System.Text.RegularExpressions;
 
-using RelationshipInfo = Aras.Server.Core.Abstractions.Internal.ObjectModel.RelationshipInfo;
 
 namespace Aras.Server.Core
 {

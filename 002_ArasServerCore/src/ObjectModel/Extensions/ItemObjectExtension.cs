@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Aras.Server.Core.ObjectModel.ExceptionTypes;
+using Aras.Server.Core.Abstractions.Internal.ObjectModel;
 
 namespace Aras.Server.Core.ObjectModel.Extensions
 {
