@@ -76,7 +76,7 @@ namespace Aras.Server.Core
 		VaultInfo GetVaultInfo(string id);
 	}
 
-	internal interface ICacheWorkflow
+	internal interface ICacheWorkflow : ICacheWorkflowPublic
 	{
 		/// <summary>
 		/// The lookup is by criteria kind plus value, so one value string can match different maps
@@ -85,8 +85,6 @@ namespace Aras.Server.Core
 		WorkflowMapInfo GetWorkflowMapInfo(CriteriaType criteriaType, string criteriaValue);
 
 		ActivityTemplateList GetActivityTemplateList(string workflowMapId);
-
-		string GetDefaultWorkflow(string id);
 	}
 
 	/// <summary>

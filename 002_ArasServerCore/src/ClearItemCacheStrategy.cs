@@ -1,4 +1,4 @@
-using Aras.Server.Core.ConfigSections.CacheConfig;
+using static Aras.Server.Core.ConfigSections.CacheConfig;
 
 namespace Aras.Server.Core
 {

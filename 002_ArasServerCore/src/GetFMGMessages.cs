@@ -1,6 +1,5 @@
 using Aras.IOM;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.UserServiceClient;
 using System;
 using System.Globalization;
 using System.Security;

@@ -1,8 +1,6 @@
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal.ObjectModel;
 using Aras.Server.Core.ObjectModel.Serialization.InnovatorDataSetReaders;
-using Aras.Server.Core.MetaDataInfo.ItemType;
-using Aras.Server.Core.MetaDataInfo.ItemType.SelectList;
 using Aras.Server.Core.MetaDataInfo.PropertyInfo;
 using Aras.Server.Core.MetaDataInfo.PropertyInfo.ServiceLocator;
 using System;

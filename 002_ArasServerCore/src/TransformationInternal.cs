@@ -9,7 +9,6 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses.Interfaces;
 using Aras.Server.Core.Utils;
 using Aras.VisualBasic.CompilerServices;
-using CommonResources = Aras.Server.Core.Properties.Resources;
 using Microsoft.Extensions.Logging;
 
 namespace Aras.Server.Core

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 
-using CommonResources = Aras.Server.Core.Properties.Resources;
 
 namespace Aras.Server.Core
 {

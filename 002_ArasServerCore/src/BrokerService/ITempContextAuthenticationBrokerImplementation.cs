@@ -1,5 +1,3 @@
-using FileDownloadParameters = global::FileDownloadParameters;
-
 // ReSharper disable once CheckNamespace
 namespace Aras.Server.Core.BrokerService
 {

@@ -78,6 +78,7 @@ namespace Aras.Server.Core.DependencyInjection
             services.AddScoped<ICacheMethod, CacheMethod>();
             services.AddScoped<ICacheHistory, CacheHistory>();
             services.AddScoped<ICacheWorkflow, CacheWorkflow>();
+            services.AddScoped<ICacheWorkflowPublic>(provider => provider.GetRequiredService<ICacheWorkflow>());
             services.AddScoped<ICacheServerEvents, CacheServerEvents>();
             services.AddScoped<ICacheSequence, CacheSequence>();
             services.AddScoped<ICacheI18NHelper, CacheI18NHelper>();

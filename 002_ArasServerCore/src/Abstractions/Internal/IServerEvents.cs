@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Xml;
 using Aras.Server.Core.ServerEvent;
-using static Aras.Server.Core.MetaDataInfo;
+using Aras.Server.Core.MetaDataInfo;
 
 namespace Aras.Server.Core.Abstractions.Internal
 {

@@ -1,4 +1,4 @@
-namespace My.Resources {
+namespace Aras.Server.Core.My.Resources {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
