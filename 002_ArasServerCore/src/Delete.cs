@@ -1324,7 +1324,7 @@ namespace Aras.Server.Core
             selectItemsToFloat.AppendWindowsLine(itemType.TableName(_db.InnDatabase) + " as " + itemAlias);
             foreach (var xPropStorageTable in dependentXPropertyStorageTables)
             {
-                selectItemsToFloat.AppendWindowsLine(XProperties.GetXPropertyValuesJoinClause(itemAlias, xPropStorageTable, xPropStorageTable, null, innerJoin: true, "@itemtype_id", _db.InnDatabase));
+                selectItemsToFloat.AppendWindowsLine(XProperties.GetXPropertyValuesJoinClause(itemAlias, xPropStorageTable, xPropStorageTable, null, existsInDB: true, "@itemtype_id", _db.InnDatabase));
             }
 
             selectItemsToFloat.Append("WHERE ");

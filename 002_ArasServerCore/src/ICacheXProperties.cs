@@ -41,5 +41,10 @@ namespace Aras.Server.Core
         /// same caches.
         /// </summary>
         XItemTypeAllowedPropertyList GetPolymorphicXProperties(string itemTypeId);
+
+        /// <summary>
+        /// The links of the classification trees that allow the item type.
+        /// </summary>
+        XClassificationTreeItemTypeRelationshipsList GetXClassificationTreeItemTypeRelationships(string itemTypeId);
     }
 }

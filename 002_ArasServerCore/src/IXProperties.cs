@@ -31,7 +31,6 @@ namespace Aras.Server.Core
         /// oldIdsNewIds maps each source item id to its copy, so values can be copied row by row.
         /// </summary>
         void CopyRowForItem(string itemTypeId, Dictionary<string, string> oldIdsNewIds);
-        string ExtendGetItemTypeForClientByXProperties();
         void XTreeToItemTypeAfterAdd(string relatedId);
         void XTreeToItemTypeAfterDelete(string sourceId, ItemTypeInfo relItemTypeInfo);
         void XPropertyDefinitionAfterUpdate(PropertyInfo oldItem, XPropertyColumn xPropertyColumnNew);
@@ -48,7 +47,6 @@ namespace Aras.Server.Core
         /// </summary>
         Dictionary<PropertyInfo, System.Tuple<IsDefinedState, BitwiseColumnOperation>> GetExplicitPropertiesToProcess(ItemTypeInfo itemType, XmlElement itemDom, IList<string> itemIds);
         bool IsXClassAllowedForItemType(string classId, string itemTypeId);
-        void UpdateIsDefinedState(string itemId, string itemTypeId);
         /// <summary>
         /// Called after xClass relationships are applied to an item node.
         /// </summary>

@@ -1,4 +1,3 @@
-using Aras.Server.Core.XProperties;
 using System;
 using System.Globalization;
 using System.Xml;
