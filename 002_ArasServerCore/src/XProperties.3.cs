@@ -215,6 +215,10 @@ Where Name = @cc_propname_required", parameters);
             // The constraint refers to both the value column and $FLAGS, so it has to come after
             // every column is added.
             CreateConstraintForXPropertyValueColumn(xPropertyColumn.Name, xPropertyValueTableName);
+
+            // The secured function of the table lists its xProperties, so it is made again with
+            // the new one.
+            RebuildSecuredFunction(xPropertyValueTableName);
         }
 
         internal virtual string GetCurrentValuesTableWithCreateNewIfNeed(short maxCountOfXPropertiesInTable)
@@ -363,6 +367,11 @@ FROM {0}.{3}",
             foreach (PropertyInfo propertyInfo in propertiesInfo)
             {
                 DeleteXPropDefinitionColumns(propertyInfo);
+            }
+
+            foreach (string storageTable in propertiesInfo.Select(propertyInfo => propertyInfo.StorageTable).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                RebuildSecuredFunction(storageTable);
             }
         }
 

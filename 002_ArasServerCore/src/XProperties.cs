@@ -591,7 +591,7 @@ CROSS APPLY
 		{
 			// An xProperty name starts with "xp-"; the match stops before the "$" of its companion
 			// columns, so "xp-size$IS_DEFINED" gives "xp-size".
-			XPropertyNamePattern = new Regex(@"^xp-[^$]+", RegexOptions.Compiled);
+			XPropertyNamePattern = new Regex(@"^xp-[^$]+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 			// The data types an xPropertyDefinition cannot take: those without an xProperty data
 			// type, and the ones whose value the server computes.
 			UnsupportedDataTypes = new[]
@@ -903,7 +903,7 @@ CROSS APPLY
 
 		/// <summary>
 		/// Copies the value rows of each source item to its copy, with all columns but id and
-		/// item_id as they are.
+		/// item_id as they are; rows the copy got when it was added are replaced.
 		/// </summary>
 		public void CopyRowForItem(string itemTypeId, Dictionary<string, string> oldIdsNewIds)
 		{
@@ -925,6 +925,7 @@ CROSS APPLY
 					.Select(column => _database.InnDatabase.QuoteName(column))
 					.ToList();
 				string sql = string.Format(CultureInfo.InvariantCulture,
+					"DELETE FROM {0}.{1} WHERE item_id = @new_item_id AND itemtype_id = @itemtype_id;\r\n" +
 					"INSERT INTO {0}.{1} (id, item_id, {2}) SELECT @id, @new_item_id, {2} FROM {0}.{1} WHERE item_id = @old_item_id AND itemtype_id = @itemtype_id",
 					_database.InnDatabase.QuoteName(XPropertiesTableSchema),
 					_database.InnDatabase.GetTableName(tableName),
@@ -1349,30 +1350,31 @@ WHERE NOT EXISTS (SELECT 1 FROM {0}.{1} pv WHERE pv.item_id = item.id AND pv.ite
 			}
 
 			var tableNames = specificTable == null ? GetNamesOfXPropertyValueTables() : new[] { specificTable };
-			var allXProperties = GetAllXPropertyDefinitions();
 			var innovator = _database.InnDatabase;
 			foreach (string tableName in tableNames)
 			{
 				var selectParts = new List<string> { "pv.id", "pv.item_id", "pv.itemtype_id" };
 				var applyParts = new List<string>();
 				int i = 0;
-				foreach (var xProperty in allXProperties.Where(prop => string.Equals(prop.StorageTable, tableName, StringComparison.OrdinalIgnoreCase)))
+				// The xProperties are read from the columns of the table, so the function follows
+				// columns added or dropped in this transaction.
+				foreach (string xPropertyName in GetXPropertyValueTableColumns(tableName).Where(column => IsXPropertyName(column) && column.IndexOf('$') < 0))
 				{
 					string permissionAlias = "perm" + (i++).ToString(CultureInfo.InvariantCulture);
-					string permissionId = "pv." + innovator.QuoteName(xProperty.Name + "$PERMISSION_ID");
+					string permissionId = "pv." + innovator.QuoteName(xPropertyName + "$PERMISSION_ID");
 					applyParts.Add(string.Format(CultureInfo.InvariantCulture, @"OUTER APPLY
 (
 	SELECT CASE WHEN {0} IS NULL THEN 9
 		ELSE ISNULL((SELECT p FROM innovator.EvaluatePermissions(@type, {0}, NULL, NULL, NULL, NULL, @identity_list, @identity_list_id, @cur_user_id, /*Creator*/ '8FE5430B42014D94AE83246F299D9CC4', /*Manager*/ '9200A800443E4A5AAA80D0BCE5760307', /*Owner*/ '538B300BB2A347F396C436E9EEE1976C')), 0)
 	END AS p
 ) {1}", permissionId, permissionAlias));
-					selectParts.Add(string.Format(CultureInfo.InvariantCulture, "CASE WHEN {0}.p > 0 THEN pv.{1} END AS {1}", permissionAlias, innovator.QuoteName(xProperty.Name)));
+					selectParts.Add(string.Format(CultureInfo.InvariantCulture, "CASE WHEN {0}.p > 0 THEN pv.{1} END AS {1}", permissionAlias, innovator.QuoteName(xPropertyName)));
 					foreach (string additionalColumn in AdditionalXPropertyColumns)
 					{
-						selectParts.Add("pv." + innovator.QuoteName(xProperty.Name + "$" + additionalColumn));
+						selectParts.Add("pv." + innovator.QuoteName(xPropertyName + "$" + additionalColumn));
 					}
 
-					selectParts.Add(string.Format(CultureInfo.InvariantCulture, "{0}.p AS {1}", permissionAlias, innovator.QuoteName(xProperty.Name + "_$_permission")));
+					selectParts.Add(string.Format(CultureInfo.InvariantCulture, "{0}.p AS {1}", permissionAlias, innovator.QuoteName(xPropertyName + "_$_permission")));
 				}
 
 				string body = string.Format(CultureInfo.InvariantCulture, "SELECT {0}\r\nFROM {1}.{2} pv\r\n{3}",
@@ -1384,22 +1386,6 @@ WHERE NOT EXISTS (SELECT 1 FROM {0}.{1} pv WHERE pv.item_id = item.id AND pv.ite
 				_itemTypePermissionController.DropSecuredFunction(functionName, false);
 				_itemTypePermissionController.CreateSecuredFunction(functionName, body);
 			}
-		}
-
-		private ICollection<PropertyInfo> GetAllXPropertyDefinitions()
-		{
-			var ids = new List<string>();
-			using (var queryResult = _database.InnDatabase.ExecuteSelectCommand(string.Format(CultureInfo.InvariantCulture,
-				"SELECT id FROM {0}", _database.InnDatabase.GetTableName(XPropertyDefinitionName)), null))
-			{
-				while (!queryResult.Eof)
-				{
-					ids.Add((string)queryResult["id"]);
-					queryResult.MoveNext();
-				}
-			}
-
-			return ids.Count == 0 ? new List<PropertyInfo>() : _cacheXProperties.GetXProperties(ids).Values.ToList();
 		}
 
 		/// <summary>
