@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using Aras.Server.Core.Abstractions;
 using Aras.Mediator;
-using Aras.Server.Core.Actions;
 using IWorkflow = Aras.Server.Core.Abstractions.IWorkflow;
 
 namespace Aras.Server.Core {

@@ -1027,7 +1027,7 @@ namespace Aras.Server.Core
                 // without changes.
                 if (Conversions.ToBoolean(rs[@"FOR_ALL_MEMBERS", false]) == false)
                 {
-                    _ = rs.MoveNext();
+                    rs.MoveNext();
                     continue;
                 }
 
@@ -1065,7 +1065,7 @@ namespace Aras.Server.Core
                     db.ExecuteSQL(sqlStr, dbParams);
                 }
 
-                _ = rs.MoveNext();
+                rs.MoveNext();
             }
         }
 
@@ -2709,7 +2709,7 @@ namespace Aras.Server.Core
         /// </summary>
         internal void ExecuteActivityPromotions(WorkflowProcess workflowProcess, WorkflowEventArgs workflowEventArgs, bool ignoreActivityState)
         {
-            WorkflowProcessActivity myObj = workflowEventArgs.Activity;
+            WorkflowProcessActivity myObj = (WorkflowProcessActivity)workflowEventArgs.Activity;
             InnovatorDatabase db = _database.InnDatabase;
             var dom = BaseXml.CreateNewXMLDocument();
 

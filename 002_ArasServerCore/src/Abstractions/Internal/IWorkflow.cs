@@ -38,7 +38,7 @@ namespace Aras.Server.Core.Abstractions.Internal
     /// <summary>
     /// The isAutoFlag value is passed to every activity in the list.
     /// </summary>
-    void ActivateActivities(List<IWorkflowProcessActivity> activityList, bool isAutoFlag);
+    void ActivateActivities(List<WorkflowProcessActivity> activityList, bool isAutoFlag);
 
     void CompletePaths(string[] pathIds);
 
@@ -93,7 +93,7 @@ namespace Aras.Server.Core.Abstractions.Internal
     /// </summary>
     ActivityAssignment AddActivityAssignment(string sourceId, string relatedId, string escalateTo, string votingWeight, bool isRequired, string isDisabled);
 
-    void ExecuteActivityMethodsPromotionsAndSendEmail(IWorkflowProcess workflowProcess, WorkflowEventArgs workflowEventArgs, bool ignoreActivityState);
+    void ExecuteActivityMethodsPromotionsAndSendEmail(WorkflowProcess workflowProcess, WorkflowEventArgs workflowEventArgs, bool ignoreActivityState);
 
     void ExecuteEscalations(XmlDocument itemDom, XmlDocument responseDom);
 
@@ -103,9 +103,9 @@ namespace Aras.Server.Core.Abstractions.Internal
 
     void NewWorkflowMap(XmlDocument outDom);
 
-    void ActivateActivity_HandleIsAutoActivity(IWorkflowProcessActivity activity);
+    void ActivateActivity_HandleIsAutoActivity(WorkflowProcessActivity activity);
 
-    void ActivateActivity_HandleSubflow(IWorkflowProcessActivity activity, IWorkflowProcess workflowProcessInfo, string sourceItName, string sourceItemId, string sourceItid);
+    void ActivateActivity_HandleSubflow(WorkflowProcessActivity activity, WorkflowProcess workflowProcessInfo, string sourceItName, string sourceItemId, string sourceItid);
 
     /// <summary>
     /// Given a process and an activity instance assignment dataset, this routine excepts two DataTables inside of it called 'Identity' and 'SourceItem' and two 'item' nodes that repsecitvely repsenet contributors and the overall work item the routing is occuring on.
@@ -114,10 +114,12 @@ namespace Aras.Server.Core.Abstractions.Internal
     /// The DataTable named 'Identity" is a list of potential identities to assign the workitem to
     /// The DataTable named 'SourceItem' are not filled in, but is the part of the Dataset that is returned.
     /// </param>
-    void CreateAssignments(IWorkflowProcess workflowProcess, InnovatorDataSet rs, IWorkflowProcessActivity activityThatWeWantToActivate);
+    void CreateAssignments(WorkflowProcess workflowProcess, InnovatorDataSet rs, WorkflowProcessActivity activityThatWeWantToActivate);
 
     void CopyRelationshipsFromTemplate(XmlElement sourceItem, string templateId, ItemTypeInfo templateRelationship, string relationshipName, string itemPropertyMode);
 
     void FillNodeWithNonSystemProps(InnovatorDataSet rs, ItemTypeInfo itemType, XmlElement node);
+
+    string GetAliasRelatedId(string sourceId);
   }
 }

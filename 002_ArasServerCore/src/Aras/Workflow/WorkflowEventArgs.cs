@@ -52,6 +52,105 @@ namespace Aras.Workflow
         {
             return pathList?.Where(p => p.IsDefault).ToList() ?? new List<WorkflowProcessPath>();
         }
+
+        /// <summary>
+        /// Takes the chosen paths out of their activity: each path's Pre methods run, then all the
+        /// paths are marked complete, then each path's Post methods run. A method fault stops the
+        /// run.
+        /// </summary>
+        internal static void RunThroughPathList(IInnovatorDatabase db, IWorkflow workflow, IMethodEvaluator methodEvaluator, List<WorkflowProcessPath> pathList, IErrorLookup errorLookup)
+        {
+            foreach (WorkflowProcessPath path in pathList)
+            {
+                path.RunPathMethods(db, methodEvaluator, "WORKFLOW_PROCESS_PATH_PRE");
+            }
+
+            workflow.CompletePaths(pathList.Select(p => p.Id).ToArray());
+            foreach (WorkflowProcessPath path in pathList)
+            {
+                path.RunPathMethods(db, methodEvaluator, "WORKFLOW_PROCESS_PATH_POST");
+            }
+        }
+
+        /// <summary>
+        /// Adds a copy of this path, with its Pre and Post methods, from sourceId to relatedId, not
+        /// complete, and returns the new path's id.
+        /// </summary>
+        internal string Clone(IErrorLookup errorLookup, ICacheItemType cacheItemType, ICacheProperties cacheProperties, IGuidModule guid, IWorkflow workflow, IAddItem addItem, IGetItem getItem, string sourceId, string relatedId)
+        {
+            XmlDocument inDom = CreateClone(cacheItemType, cacheProperties, guid, workflow, getItem, sourceId, relatedId);
+            XmlDocument outDom = BaseXml.CreateNewXMLDocument();
+            addItem.AddItem(inDom, outDom);
+            return GetClonedPathId(inDom, outDom);
+        }
+
+        /// <summary>
+        /// Clone for a path leaving a closed activity: the closed source cannot be edited by the
+        /// user, so the copy is added without permission checks and the source stays closed.
+        /// </summary>
+        internal string CloneWithPermissionsFaked(IDatabase db, ICacheItemType cacheItemType, ICacheProperties cacheProperties, IErrorLookup errorLookup, IGuidModule guid, IWorkflow workflow, IAddItem addItem, IGetItem getItem, string sourceId, string relatedId)
+        {
+            XmlDocument inDom = CreateClone(cacheItemType, cacheProperties, guid, workflow, getItem, sourceId, relatedId);
+            XmlDocument outDom = BaseXml.CreateNewXMLDocument();
+            addItem.AddItem(inDom, new AddItemInternal.AddItemImplementationAdditionalInfo { IgnorePermissions = true }, outDom);
+            return GetClonedPathId(inDom, outDom);
+        }
+
+        private XmlDocument CreateClone(ICacheItemType cacheItemType, ICacheProperties cacheProperties, IGuidModule guid, IWorkflow workflow, IGetItem getItem, string sourceId, string relatedId)
+        {
+            ItemTypeInfo pathType = cacheItemType.GetItemType(CriteriaType.Name, "Workflow Process Path");
+            PropertiesList properties = pathType.GetProperties(cacheProperties);
+            InnovatorDataSet rs = getItem.GetItemInfoFromDatabaseById(pathType, properties.Where(p => p.CanBeSelectedFromDatabase).Select(p => p.Name).ToList(), Id);
+            XmlDocument inDom = BaseXml.CreateNewXMLDocument();
+            XmlElement clone = XmlItem.CreateNewItem(inDom, pathType, properties, guid);
+            workflow.FillNodeWithNonSystemProps(rs, pathType, clone);
+            XmlItem.SetItemProperty(clone, "source_id", sourceId);
+            XmlItem.SetItemProperty(clone, "related_id", relatedId);
+            XmlItem.SetItemProperty(clone, "is_complete", "0");
+            foreach (string relationshipName in new[] { "Workflow Process Path Pre", "Workflow Process Path Post" })
+            {
+                workflow.CopyRelationshipsFromTemplate(clone, Id, cacheItemType.GetItemType(CriteriaType.Name, relationshipName), relationshipName, string.Empty);
+            }
+
+            return inDom;
+        }
+
+        private static string GetClonedPathId(XmlDocument inDom, XmlDocument outDom)
+        {
+            if (Soap.HasAnyFault(outDom))
+            {
+                throw new InnovatorServerException(outDom);
+            }
+
+            return inDom.DocumentElement.GetAttribute("id");
+        }
+
+        /// <summary>
+        /// Runs the methods related to this path through the given Pre or Post table, in sort
+        /// order; each gets the path as an Item.
+        /// </summary>
+        private void RunPathMethods(IInnovatorDatabase db, IMethodEvaluator methodEvaluator, string tableName)
+        {
+            string query = "SELECT [related_id] FROM " + db.GetTableName(tableName) + " WHERE [source_id] = @id ORDER BY [sort_order] ";
+            var parameters = new InnovatorDBCommandParameterCollection
+            {
+                { "@id", InnovatorDataType.item_, Id }
+            };
+            IInnovatorDataSet rs = db.ExecuteSelectCommand(query, parameters);
+            while (!rs.Eof)
+            {
+                XmlDocument inDom = BaseXml.CreateNewXMLDocument("<Item type='Workflow Process Path' />");
+                inDom.DocumentElement.SetAttribute("id", Id);
+                XmlDocument outDom = BaseXml.CreateNewXMLDocument();
+                methodEvaluator.ExecuteMethodById(rs.GetValue<string>("related_id"), inDom, outDom);
+                if (Soap.HasNonZeroFault(outDom))
+                {
+                    throw new InnovatorServerException(outDom);
+                }
+
+                rs.MoveNext();
+            }
+        }
     }
 
     /// <summary>
@@ -109,6 +208,42 @@ namespace Aras.Workflow
                 isRequired: Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_required", false]),
                 isDisabled: Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_disabled", false]))
         {
+        }
+
+        internal static ActivityAssignment GetInstance(IInnovatorDataSet rs)
+        {
+            return new ActivityAssignment(rs);
+        }
+
+        /// <summary>
+        /// Loads the assignment by id; an id that no assignment has throws ItemNotFoundException.
+        /// </summary>
+        internal static ActivityAssignment GetInstance(ICacheItemType cacheItemType, IGetItem getItem, string id)
+        {
+            ItemTypeInfo assignmentType = cacheItemType.GetItemType(CriteriaType.Name, "Activity Assignment");
+            return new ActivityAssignment(getItem.GetItemInfoFromDatabaseById(assignmentType, PropertiesToSelect, id));
+        }
+
+        /// <summary>
+        /// Records the vote: closed now by the current user, with the chosen path and comments;
+        /// disable also takes the assignment out of the vote count, as for a delegated, refused or
+        /// escalated one. An assignment closed before is left as it is.
+        /// </summary>
+        internal void Close(IInnovatorDatabase db, IVariables variables, ILogonUserInfo logonUserInfo, string path, string comments, bool disable)
+        {
+            string query = "UPDATE " + db.GetTableName("ACTIVITY_ASSIGNMENT") +
+                           " SET [closed_on] = @utcNow, [closed_by] = @closed_by, [path] = @path, [comments] = @comments" + (disable ? ", [is_disabled] = @is_disabled" : string.Empty) +
+                           " WHERE [id] = @id AND [closed_on] IS NULL ";
+            var parameters = new InnovatorDBCommandParameterCollection
+            {
+                { "@id", InnovatorDataType.item_, Id },
+                { "@utcNow", InnovatorDataType.date_, DateTime.UtcNow },
+                { "@closed_by", InnovatorDataType.item_, logonUserInfo.ArasUserId },
+                { "@path", InnovatorDataType.string_, path },
+                { "@comments", InnovatorDataType.string_, comments },
+                { "@is_disabled", InnovatorDataType.boolean_, "1" }
+            };
+            db.ExecuteSQL(query, parameters);
         }
 
         internal ActivityAssignment(
