@@ -164,10 +164,10 @@ namespace Aras.Workflow
         }
 
         /// <summary>
-        /// Runs on_activate, then: an end activity becomes Active and closes its process; an
-        /// automatic one is voted through its default paths; a subflow starts its child process;
-        /// any other gets its assignments, runs on_assign and becomes Active. The parent process
-        /// must be Active and unlocked.
+        /// Runs on_activate, then: an end activity becomes Active and closes its process; a
+        /// subflow starts its child process, whose close then completes it; an automatic one is
+        /// voted through its default paths; any other gets its assignments, runs on_assign and
+        /// becomes Active. The parent process must be Active and unlocked.
         /// </summary>
         internal void Activate()
         {
@@ -178,12 +178,6 @@ namespace Aras.Workflow
             {
                 Promote("Active");
                 process.CloseOrCancelWorkflowProcess(_contextII, _db, _errorLookup, _workflow, _lifecycle, _soapActionNameTransformer, "Closed");
-                return;
-            }
-
-            if (IsAuto)
-            {
-                _workflow.ActivateActivity_HandleIsAutoActivity(this);
                 return;
             }
 
@@ -199,6 +193,12 @@ namespace Aras.Workflow
                 string sourceTypeId = sourceRs.GetValue<string>("source_type");
                 string sourceTypeName = _cacheItemType.GetItemType(CriteriaType.Id, sourceTypeId).Name;
                 _workflow.ActivateActivity_HandleSubflow(this, process, sourceTypeName, sourceRs.GetValue<string>("source_id"), sourceTypeId);
+                return;
+            }
+
+            if (IsAuto)
+            {
+                _workflow.ActivateActivity_HandleIsAutoActivity(this);
                 return;
             }
 
