@@ -12,7 +12,6 @@ using Aras.Server.Core.QueryBuilder;
 using IEmail = Aras.Server.Core.Abstractions.Internal.IEmail;
 using IApplyItem = Aras.Server.Core.Abstractions.Internal.IApplyItem;
 using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
-using IWorkflow = Aras.Server.Core.Abstractions.Internal.IWorkflow;
 
 namespace Aras.Server.Core
 {

@@ -38,8 +38,8 @@ namespace Aras.Server.Core
 
             var parameters = new InnovatorDBCommandParameterCollection
             {
-                {"@id", InnovatorDataType.item_, id},
-                {"@is_default", InnovatorDataType.boolean_, "1"}
+                {"@id", InnovatorDataType.DbtGuid, id},
+                {"@is_default", InnovatorDataType.DbtBoolean, "1"}
             };
 
 
