@@ -85,8 +85,8 @@ namespace Aras.Workflow
         }
 
         /// <summary>
-        /// Clone for a path leaving a closed activity: the closed source cannot be edited by the
-        /// user, so the copy is added without permission checks and the source stays closed.
+        /// Clone for a path leaving a closed activity that stays closed: the copy is added without
+        /// permission checks.
         /// </summary>
         internal string CloneWithPermissionsFaked(IDatabase db, ICacheItemType cacheItemType, ICacheProperties cacheProperties, IErrorLookup errorLookup, IGuidModule guid, IWorkflow workflow, IAddItem addItem, IGetItem getItem, string sourceId, string relatedId)
         {
