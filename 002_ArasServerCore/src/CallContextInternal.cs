@@ -1,7 +1,6 @@
 using System;
 using Autofac;
 using Aras.Server.Core.AccessControl.Mandatory;
-using Aras.Server.Core.Application.Cache;
 using Aras.Server.Core.Application.IdentityList;
 using Aras.Server.Core.DBClasses.Interfaces;
 using Microsoft.AspNetCore.Http;
@@ -193,8 +192,6 @@ namespace Aras.Server.Core
 
             ApplySoapAction = serviceProvider.Resolve<IApplySoapAction>();
 
-            IOMConnection = serviceProvider.Resolve<Aras.IOM.IServerConnection>();
-
             ExportImport = serviceProvider.Resolve<IExportImport>();
 
             QueryBuilder = serviceProvider.Resolve<IQueryBuilder>();
@@ -327,8 +324,6 @@ namespace Aras.Server.Core
 
 
         public IInnovatorVariables InnovatorVariables { get; private set; }
-
-        public Aras.IOM.IServerConnection IOMConnection { get; private set; }
 
 
         public IServerEnvironment ServerEnvironment { get; private set; }
