@@ -188,7 +188,7 @@ namespace Aras.Server.Core
         /// both give true. A null column gives null for bool? and throws for bool. Other types use
         /// DataRow.Field&lt;T&gt;, which throws on a type mismatch.
         /// </summary>
-        T IInnovatorDataSet.GetValue<T>(int index)
+        public T GetValue<T>(int index)
         {
             //Special check for bool values that are present in NET6+ as string
             if (typeof(T) == typeof(bool) || typeof(T) == typeof(bool?))
@@ -211,7 +211,7 @@ namespace Aras.Server.Core
                 return this.GetCurrentDataRow().Field<T>(index);
         }
 
-        T IInnovatorDataSet.GetValue<T>(string index)
+        public T GetValue<T>(string index)
         {
             //Special check for bool values that are present in NET6+ as string
             if (typeof(T) == typeof(bool) || typeof(T) == typeof(bool?))
