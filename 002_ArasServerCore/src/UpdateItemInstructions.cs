@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.Abstractions.Internal.DBCommand;
 using Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic;
 using Aras.VisualBasic.CompilerServices;
 

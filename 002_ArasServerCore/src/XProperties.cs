@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
+using IAddItem = Aras.Server.Core.Abstractions.Internal.IAddItem;
 
 namespace Aras.Server.Core
 {
