@@ -1,14 +1,6 @@
 using System.Xml;
 
-using Aras.IOM;
-using Aras.Server.Core.Method.AccessControl;
-using Aras.Server.Core.Method.Extensibility;
-
-using ArasModules;
-
-using ConversionManager;
-
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
   /// <summary>
   /// interface for ApplyMethod module.

@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Executes SQL from the input document and writes the result into the output document that is

@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Applies an update from the input document and writes the result into outDom.

@@ -1,15 +1,14 @@
 using System.Xml;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
-    /// Both overloads take the documents by ref, so the caller's variables may refer to new
-    /// documents afterwards.
+    /// Creates an item only when a lookup for it yields nothing.
     /// </summary>
     internal interface ICreateItemModule
     {
-        void CreateItem(ref XmlDocument itemDom, ref XmlDocument responseDom);
-        void CreateItem(ref XmlDocument itemDom, AddItemInternal.AddItemImplementationAdditionalInfo additionalItemInfo,
-          ref XmlDocument responseDom);
+        void CreateItem(XmlDocument itemDom, XmlDocument responseDom);
+        void CreateItem(XmlDocument itemDom, AddItemInternal.AddItemImplementationAdditionalInfo additionalItemInfo,
+          XmlDocument responseDom);
     }
 }

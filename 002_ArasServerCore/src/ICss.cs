@@ -1,4 +1,4 @@
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// interface for Css module.

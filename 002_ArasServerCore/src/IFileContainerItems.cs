@@ -1,4 +1,4 @@
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Contract for keeping item types registered as file containers in step with the item types

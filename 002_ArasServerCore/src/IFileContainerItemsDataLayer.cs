@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Data access behind the file-container item bookkeeping, returning plain id arrays.

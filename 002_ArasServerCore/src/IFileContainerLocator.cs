@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Aras.Server.Core.Files;
 using Aras.Server.Core.Abstractions.Internal;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Contract for locators, the records that tie a file to the container item and property

@@ -3,7 +3,7 @@ using System.Collections.Specialized;
 using Aras.Server.Core.Files;
 using Aras.Server.Core.Abstractions.Internal;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Data access for locators, separated from the locator rules so either side can be swapped.

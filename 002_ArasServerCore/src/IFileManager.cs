@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Contract for linking files to the items that own them.

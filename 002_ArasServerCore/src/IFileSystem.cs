@@ -1,4 +1,4 @@
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Thin file system wrapper so disk access can be replaced.

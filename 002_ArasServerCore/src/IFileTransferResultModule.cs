@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Picks a processor for a file transfer result from the incoming request.

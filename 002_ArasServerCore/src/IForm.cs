@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace Aras.Server.Core
+namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
     /// Contract for form operations, each reading a request document and filling a response
@@ -9,12 +9,6 @@ namespace Aras.Server.Core
     internal interface IForm
     {
         void FormFromItemType(XmlDocument inDom, XmlDocument outDom);
-        /// <summary>
-        /// Both documents are passed by reference, so the implementation may replace either one.
-        /// </summary>
-        void CloneForm(ref XmlDocument inDom, ref XmlDocument outDom);
-        void GetItemTypeByFormId(XmlDocument itemDom, XmlDocument responseDom);
         void RebuildViewInternal(XmlDocument inDom, XmlDocument outDom);
-        void GetFormForDisplay(XmlDocument inDom, XmlDocument outDom);
     }
 }

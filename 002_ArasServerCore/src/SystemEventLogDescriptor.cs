@@ -35,7 +35,7 @@ namespace Aras.Server.Core
 
             InnovatorDatabase innertDatabase = database.InnDatabase;
             string sql = string.Format(CultureInfo.InvariantCulture, "SELECT log_level,log_message FROM {0} WHERE system_event = (SELECT id FROM {1} WHERE event_type = @event_type)", innertDatabase.GetTableName("SystemEventLogDescriptor"), innertDatabase.GetTableName("SystemEvent"));
-            var pars = new Abstractions.Internal.InnovatorDBCommandParameterCollection
+            var pars = new InnovatorDBCommandParameterCollection
             {
                 {"@event_type", InnovatorDataType.ListType, systemEvent.EventType.ToString() },
             };

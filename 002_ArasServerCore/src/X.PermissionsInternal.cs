@@ -1059,21 +1059,5 @@ namespace Aras.Server.Core
         {
             return _getUsersWithAccessToItemsQuery.Ask(context);
         }
-        /// <summary>
-        /// This holds the source item id and source type id that a relationship using source access
-        /// needs for its can_add check.
-        /// </summary>
-        internal class PermissionsInfo2AddRelationship
-        {
-            internal string SourceId;
-
-            internal string SourceTypeId;
-
-            internal PermissionsInfo2AddRelationship(string sourceId, string sourceTypeId)
-            {
-                SourceId = sourceId;
-                SourceTypeId = sourceTypeId;
-            }
-        }
     }
 }

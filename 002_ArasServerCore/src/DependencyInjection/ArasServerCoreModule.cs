@@ -148,7 +148,7 @@ namespace Aras.Server.Core.DependencyInjection
                 .As<Abstractions.Internal.ISkipItemModule>()
                 .InstancePerLifetimeScope();
             builder.RegisterType<SystemEventLoggerInternal>()
-                .As<ISystemEventLogger>()
+                .As<Abstractions.Internal.ISystemEventLogger>()
                 .InstancePerLifetimeScope();
             builder.RegisterType<MergeItemModule>()
                 .As<Abstractions.Internal.IMergeItemModule>()
