@@ -19,7 +19,7 @@ internal class ArasLoggerFactory : ILoggerFactory
         _loggerFactory = loggerFactory;
     }
 
-    public ILogger CreateLogger(string categoryName)
+    public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName)
     {
         return _loggerFactory.CreateLogger(categoryName);
     }

@@ -15,7 +15,7 @@ namespace Aras.Server.Core
             ICacheItemType cacheItemType,
             ICacheProperties cacheProperties,
             IInnovatorDatabase innovatorDatabase,
-            IWhereClauseHelper whereClauseHelper,
+            IWhereClauseValidator whereClauseValidator,
             string tableName,
             PropertyCriteriaArgs propertyCriteriaArgs,
             IQueryDataInfo queryDataInfo)
@@ -29,7 +29,7 @@ namespace Aras.Server.Core
             ICacheItemType cacheItemType,
             ICacheProperties cacheProperties,
             IInnovatorDatabase innovatorDatabase,
-            IWhereClauseHelper whereClauseHelper,
+            IWhereClauseValidator whereClauseValidator,
             string tableName,
             PropertyCriteriaArgs propertyCriteriaArgs,
             IQueryDataInfo queryDataInfo,

@@ -1,4 +1,5 @@
 using System.Xml;
+using Aras.Mediator;
 using static Aras.Server.Core.AddItemInternal;
 using static Aras.Server.Core.LockUnlock;
 

@@ -1,3 +1,6 @@
+using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.MethodInvocation.Compilers;
+
 namespace Aras.Server.Core
 {
     /// <summary>

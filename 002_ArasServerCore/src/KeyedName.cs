@@ -277,7 +277,7 @@ FROM   {tableName} it
                     string val;
                     // List properties are read through their keyed-name alias column, not the raw
                     // column.
-                    if (pi.DataType == InnovatorDataType.list_)
+                    if (pi.DataType == Aras.Server.Core.Abstractions.Internal.DataType.List)
                     {
                         var aliasKey = new ItemPropertyInfoSqlQueryBuilder(pi).GetAliasForKeyedNameColumn(propName);
                         val = rsItems[aliasKey]?.ToString();

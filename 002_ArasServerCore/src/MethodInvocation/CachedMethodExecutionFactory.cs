@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.MethodInvocation
 {

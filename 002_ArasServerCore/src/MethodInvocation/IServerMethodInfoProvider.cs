@@ -1,3 +1,5 @@
+using Aras.Server.Core.Abstractions.Internal;
+
 namespace Aras.Server.Core.MethodInvocation
 {
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Linq.Expressions;
 using Aras.Server.Core;
 using Aras.Workflow;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.MethodInvocation
 {

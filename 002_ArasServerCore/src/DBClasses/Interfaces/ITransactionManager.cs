@@ -20,6 +20,5 @@ namespace Aras.Server.Core.DBClasses.Interfaces
         /// transaction.
         /// </summary>
         void ExecuteInSeparateTransaction(Action<InnovatorDatabase> action);
-        bool HasActiveTransactions { get; }
     }
 }

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Runtime.Loader;
 using System.IO;
 using Aras.Server.Core.MethodInvocation.MethodTemplates;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.MethodInvocation.Compilers
 {
