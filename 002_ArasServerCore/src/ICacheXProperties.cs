@@ -41,5 +41,7 @@ namespace Aras.Server.Core
         /// same caches.
         /// </summary>
         XItemTypeAllowedPropertyList GetPolymorphicXProperties(string itemTypeId);
+
+        XClassificationTreeItemTypeRelationshipsList GetXClassificationTreeItemTypeRelationships(string itemTypeId);
     }
 }

@@ -93,8 +93,9 @@ namespace Aras.Server.Core
             
         }
 
-        public void AddFileToClone(string fileId, string targetVaultUrl, string oldId)
+        public void AddFileToClone(string fileId, VaultInfo targetVaultInfo, string oldId)
         {
+            string targetVaultUrl = targetVaultInfo.VaultUrlPattern;
             ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Name, "File");
             string newFileName = _vaultFileManager.GetFileName(itemType, fileId);
             string oldFileName = _vaultFileManager.GetFileName(itemType, oldId);

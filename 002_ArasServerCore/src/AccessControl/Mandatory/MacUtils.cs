@@ -22,7 +22,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
     {
         IReadOnlyDictionary<string, Type> Properties { get; }
 
-        void AddProperty(string name, Type dataType);
+        void Add(string name, Type dataType, Aras.QueryBuilder.QueryItem queryItem);
     }
 
     /// <summary>

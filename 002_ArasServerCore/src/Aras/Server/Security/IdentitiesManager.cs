@@ -62,6 +62,12 @@ namespace Aras.Server.Security
             return IdentityListHasId(AllIdentitiesList, ids);
         }
 
+        /// <summary>Returns <c>true</c> if any of the ids is in the given identity list.</summary>
+        internal static bool IdentityListHasId(IReadOnlyCollection<string> identityList, params string[] ids)
+        {
+            return ids.Any(identityList.Contains);
+        }
+
         /// <summary>
         /// Creates a delimited list of unique strings for passing into SQL in condition clause.
         /// </summary>

@@ -165,6 +165,14 @@ namespace Aras.Server.Security
 		}
 
 		/// <summary>
+		/// Check if any of <paramref name="ids"/> is in the given <paramref name="identityList"/>.
+		/// </summary>
+		public bool IdentityListHasId(IReadOnlyCollection<string> identityList, params string[] ids)
+		{
+			return IdentitiesManager.IdentityListHasId(identityList, ids);
+		}
+
+		/// <summary>
 		/// Check if <paramref name="identityList"/> contains espected identity(s).
 		/// </summary>
 		/// <param name="identityList"> String representation of identity list.</param>
