@@ -9,12 +9,12 @@ using Microsoft.Extensions.Logging;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.QueryBuilder;
-using IEmail = Aras.Server.Core.Abstractions.Internal.IEmail;
-using IApplyItem = Aras.Server.Core.Abstractions.Internal.IApplyItem;
-using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 using IAddItem = Aras.Server.Core.Abstractions.Internal.IAddItem;
 using IExportImport = Aras.Server.Core.Abstractions.Internal.IExportImport;
 using ISystemEventLogger = Aras.Server.Core.Abstractions.Internal.ISystemEventLogger;
+using IEmail = Aras.Server.Core.Abstractions.Internal.IEmail;
+using IApplyItem = Aras.Server.Core.Abstractions.Internal.IApplyItem;
+using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;
 
 namespace Aras.Server.Core
 {

@@ -41,7 +41,5 @@ namespace Aras.Server.Core
         /// same caches.
         /// </summary>
         XItemTypeAllowedPropertyList GetPolymorphicXProperties(string itemTypeId);
-
-        XClassificationTreeItemTypeRelationshipsList GetXClassificationTreeItemTypeRelationships(string itemTypeId);
     }
 }
