@@ -1,5 +1,5 @@
-using System.Xml;
 using Aras.Mediator;
+using System.Xml;
 using static Aras.Server.Core.AddItemInternal;
 using static Aras.Server.Core.LockUnlock;
 

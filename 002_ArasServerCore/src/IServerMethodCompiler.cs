@@ -1,6 +1,4 @@
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.MethodInvocation.Compilers;
-
 namespace Aras.Server.Core
 {
     /// <summary>
@@ -8,6 +6,6 @@ namespace Aras.Server.Core
     /// </summary>
     internal interface IServerMethodCompiler
     {
-        CompilationSummary CompileMethod(CacheMethodInfo method, EventSpecificData eventSpecificData, bool throwOnError);
+        MethodInvocation.Compilers.CompilationSummary CompileMethod(CacheMethodInfo method, EventSpecificData eventSpecificData, bool throwOnError);
     }
 }

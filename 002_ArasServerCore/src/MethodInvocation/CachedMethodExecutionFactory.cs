@@ -1,6 +1,6 @@
+using Aras.Server.Core.Abstractions.Internal;
 using System;
 using System.Collections.Concurrent;
-using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.MethodInvocation
 {

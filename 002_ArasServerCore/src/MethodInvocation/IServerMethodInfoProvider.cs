@@ -1,5 +1,4 @@
 using Aras.Server.Core.Abstractions.Internal;
-
 namespace Aras.Server.Core.MethodInvocation
 {
     /// <summary>

@@ -1,8 +1,8 @@
+using Aras.Server.Core.Abstractions.Internal;
 using System;
 using System.Linq.Expressions;
 using Aras.Server.Core;
 using Aras.Workflow;
-using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.MethodInvocation
 {

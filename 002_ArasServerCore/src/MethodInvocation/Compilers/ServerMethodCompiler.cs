@@ -1,9 +1,9 @@
+using Aras.Server.Core.Abstractions.Internal;
 using System;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.IO;
 using Aras.Server.Core.MethodInvocation.MethodTemplates;
-using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.MethodInvocation.Compilers
 {
