@@ -93,7 +93,7 @@ namespace Aras.Server.Core
         /// Runs a SOAP action on the request document, with the security checks of the action, and
         /// gives its response document.
         /// </summary>
-        protected XmlDocument ProcessSoapAction(string soapAction, XmlDocument requestDom)
+        protected virtual XmlDocument ProcessSoapAction(string soapAction, XmlDocument requestDom)
         {
             XmlDocument responseDom = BaseXml.CreateNewXMLDocument();
             CCO.ApplySoapAction.Apply(soapAction, requestDom, responseDom, true);

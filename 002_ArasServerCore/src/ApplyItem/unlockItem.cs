@@ -1,7 +1,7 @@
 using System.Xml;
 using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.LockUnlock;
+using static Aras.Server.Core.LockUnlock;
 
 namespace Aras.Server.Core.ApplyItem;
 

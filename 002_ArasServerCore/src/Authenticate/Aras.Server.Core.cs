@@ -447,7 +447,7 @@ namespace Aras.Server.Core.Authentication
         /// The password is not part of the token. It is fetched on first read and stored. If the
         /// lookup returns null, it is fetched again on every read.
         /// </summary>
-        public override string UserPassword
+        internal override string UserPassword
             => base.UserPassword ?? (base.UserPassword = _actionProcessor.Process(new GetUserPassword(UserName)));
 
         public string Token { get; }

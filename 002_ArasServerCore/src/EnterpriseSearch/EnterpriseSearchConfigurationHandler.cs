@@ -3,7 +3,6 @@ using System.Linq;
 using System.Xml;
 using Aras.IOM;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Security.Permissions;
 
 namespace Aras.Server.Core.EnterpriseSearch
 {

@@ -192,7 +192,7 @@ namespace Aras.Server.Security
 			return ids.Any(identityList.Contains);
 		}
 
-		public (IReadOnlyCollection<string> idsInitial, IReadOnlyDictionary<string, IdentityGrant> identityGrantById) GetState()
+		public (IReadOnlyCollection<string> identities, IReadOnlyDictionary<string, IdentityGrant> grants) GetState()
 		{
 			Permissions.IdentityIdsContainer.GetState(out var initial, out var mutations);
 			return (initial, mutations);
