@@ -6,6 +6,6 @@ namespace Aras.Server.Core
     internal interface IXmlValidatorFactory
     {
         IRequestXmlValidator CreateRequestXmlValidator();
-        IRequestXmlValidator CreateActionRequestXmlValidator(string[] actions);
+        IRequestXmlValidator CreateActionRequestXmlValidator(params string[] actions);
     }
 }

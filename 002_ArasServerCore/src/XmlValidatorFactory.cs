@@ -47,7 +47,7 @@ namespace Aras.Server.Core
 		/// The action variant's service is built from the given actions and a suppressor provider
 		/// instead of the server environment.
 		/// </summary>
-		public IRequestXmlValidator CreateActionRequestXmlValidator(string[] actions) =>
+		public IRequestXmlValidator CreateActionRequestXmlValidator(params string[] actions) =>
 			new ItemActionAnalysisRequestXmlValidator(
 				new ItemAnalysisInfo(_serverConfig),
 				new ItemAnalysisService(_errorLookup, _cacheItemType, _cacheProperties, _loggerFactory, _secPermissions, _xProperties, new ItemActionAnalyzersProvider(actions), new CachedSuppressorProvider(_serverEnvironment)));
