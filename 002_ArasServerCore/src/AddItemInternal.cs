@@ -3,7 +3,6 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic;
 using Aras.Server.Core.AccessControl;
 using Aras.Server.Core.Configurator;
-using Aras.Server.Core.Internal.Mvc.DependencyManagement;
 using Aras.Server.Core.MetaData.ItemType.Events;
 using Aras.Server.Lifecycle.Abstractions;
 using Aras.Server.Lifecycle.Abstractions.Internal;

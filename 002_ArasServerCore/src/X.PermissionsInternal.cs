@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses.Interfaces;
-using Aras.Server.Core.Identities;
 using Aras.Server.Core.PermissionsImplementation;
 using Aras.Server.Core.PermissionsImplementation.GetUsersWithAccessToItems;
 using Aras.Server.Security;
