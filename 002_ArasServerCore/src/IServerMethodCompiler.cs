@@ -6,6 +6,6 @@ namespace Aras.Server.Core
     /// </summary>
     internal interface IServerMethodCompiler
     {
-        CompilationSummary CompileMethod(CacheMethodInfo method, EventSpecificData eventSpecificData, bool throwOnError);
+        MethodInvocation.Compilers.CompilationSummary CompileMethod(CacheMethodInfo method, EventSpecificData eventSpecificData, bool throwOnError);
     }
 }

@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses.Interfaces;
-using Aras.Server.Core.Identities;
 using Aras.Server.Core.PermissionsImplementation;
 using Aras.Server.Core.PermissionsImplementation.GetUsersWithAccessToItems;
 using Aras.Server.Security;
@@ -1058,22 +1057,6 @@ namespace Aras.Server.Core
         public IReadOnlyCollection<UsersWithAccessToItem> GetUsersWithAccessToItems(GetUsersWithAccessToItemsContext context)
         {
             return _getUsersWithAccessToItemsQuery.Ask(context);
-        }
-        /// <summary>
-        /// This holds the source item id and source type id that a relationship using source access
-        /// needs for its can_add check.
-        /// </summary>
-        internal class PermissionsInfo2AddRelationship
-        {
-            internal string SourceId;
-
-            internal string SourceTypeId;
-
-            internal PermissionsInfo2AddRelationship(string sourceId, string sourceTypeId)
-            {
-                SourceId = sourceId;
-                SourceTypeId = sourceTypeId;
-            }
         }
     }
 }

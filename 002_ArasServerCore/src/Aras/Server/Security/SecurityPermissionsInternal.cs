@@ -165,6 +165,14 @@ namespace Aras.Server.Security
 		}
 
 		/// <summary>
+		/// Check if any of <paramref name="ids"/> is in the given <paramref name="identityList"/>.
+		/// </summary>
+		public bool IdentityListHasId(IReadOnlyCollection<string> identityList, params string[] ids)
+		{
+			return IdentitiesManager.IdentityListHasId(identityList, ids);
+		}
+
+		/// <summary>
 		/// Check if <paramref name="identityList"/> contains espected identity(s).
 		/// </summary>
 		/// <param name="identityList"> String representation of identity list.</param>
@@ -184,7 +192,7 @@ namespace Aras.Server.Security
 			return ids.Any(identityList.Contains);
 		}
 
-		public (IReadOnlyCollection<string> idsInitial, IReadOnlyDictionary<string, IdentityGrant> identityGrantById) GetState()
+		public (IReadOnlyCollection<string> identities, IReadOnlyDictionary<string, IdentityGrant> grants) GetState()
 		{
 			Permissions.IdentityIdsContainer.GetState(out var initial, out var mutations);
 			return (initial, mutations);
