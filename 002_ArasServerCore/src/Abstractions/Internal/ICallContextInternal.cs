@@ -14,7 +14,7 @@ namespace Aras.Server.Core.Abstractions.Internal
     /// </summary>
     internal interface ICallContextInternal
     {
-        public Aras.Server.Core.IAddItem AddItem { get; }
+        public IAddItem AddItem { get; }
         public IApplyItem ApplyItem { get; }
         public IApplySoapAction ApplySoapAction { get; }
         public IApplySql ApplySql { get; }
@@ -47,7 +47,7 @@ namespace Aras.Server.Core.Abstractions.Internal
         public IEmail Email { get; }
         public IEnvironmentAttributeModuleInternal EnvironmentAttributeModule { get; }
         public IErrorLookup ErrorLookup { get; }
-        public Aras.Server.Core.IExportImport ExportImport { get; }
+        public IExportImport ExportImport { get; }
         public IFileSystem FileSystem { get; }
         public IFrameworkLicense FrameworkLicense { get; }
         public IGetItem GetItem { get; }
