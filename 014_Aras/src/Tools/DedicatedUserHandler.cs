@@ -1,20 +1,37 @@
 using System;
 using System.Net;
 using System.Web;
-using System.Web.UI;
 using System.Xml;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace Aras.Tools
 {
-    public class DedicatedUserHandler : System.Web.UI.Page
+    public class DedicatedUserHandler
     {
         protected string Action;
         protected string URL;
         protected ICredentials Credentials;
+        protected HttpContext Context;
 
-        public DedicatedUserHandler()
+        protected HttpRequest Request => Context.Request;
+
+        protected HttpResponse Response => Context.Response;
+
+        /// <summary>
+        /// Serves one request as the page's Load did: the body is read and written synchronously,
+        /// and an uploaded body can be read again from its start.
+        /// </summary>
+        public void ProcessRequest(HttpContext context)
         {
-            this.Load += new EventHandler(SPHandler_Load);
+            Context = context;
+            var bodyControl = context.Features.Get<IHttpBodyControlFeature>();
+            if (bodyControl != null)
+            {
+                bodyControl.AllowSynchronousIO = true;
+            }
+            Request.EnableBuffering();
+            SPHandler_Load(this, EventArgs.Empty);
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters")]
@@ -43,28 +60,28 @@ namespace Aras.Tools
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters")]
         protected virtual bool InitVariables()
         {
-            if (Request.Headers["SP-Action"] == null)
+            if (!Request.Headers.ContainsKey("SP-Action"))
             {
                 SetResponseErrorMessage("Couldn't find 'SP-Action' field.");
                 return false;
             }
             Action = HttpUtility.UrlDecode(Request.Headers["SP-Action"]);
 
-            if (Request.Headers["SP-Url"] == null)
+            if (!Request.Headers.ContainsKey("SP-Url"))
             {
                 SetResponseErrorMessage("Couldn't find 'SP-Url' field.");
                 return false;
             }
             URL = HttpUtility.UrlDecode(Request.Headers["SP-Url"]);
 
-            if (Request.Headers["SP-User"] != null)
+            if (Request.Headers.ContainsKey("SP-User"))
             {
                 return GetCredentialsFromRequest();
             }
 
             using (Aras.Server.Core.SPHttpHandler spHttpHandler = new Aras.Server.Core.SPHttpHandler())
             {
-                spHttpHandler.ProcessRequest(HttpContext.Current);
+                spHttpHandler.ProcessRequest(Context);
                 Credentials = spHttpHandler.GetDedicatedUserCredentials();
             }
 
@@ -74,17 +91,17 @@ namespace Aras.Tools
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters")]
         private bool GetCredentialsFromRequest()
         {
-            if (Request.Headers["SP-User"] == null)
+            if (!Request.Headers.ContainsKey("SP-User"))
             {
                 SetResponseErrorMessage("Couldn't find 'SP-User' field.");
                 return false;
             }
-            if (Request.Headers["SP-Password"] == null)
+            if (!Request.Headers.ContainsKey("SP-Password"))
             {
                 SetResponseErrorMessage("Couldn't find 'SP-Password' field.");
                 return false;
             }
-            if (Request.Headers["SP-Domain"] == null)
+            if (!Request.Headers.ContainsKey("SP-Domain"))
             {
                 SetResponseErrorMessage("Couldn't find 'SP-Domain' field.");
                 return false;
@@ -102,7 +119,7 @@ namespace Aras.Tools
         protected void SetResponseErrorMessage(string message)
         {
             Response.StatusCode = 500;
-            Response.StatusDescription = Aras.Server.Core.VeracodeHelper.RemoveCrLf(message);
+            Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = Aras.Server.Core.VeracodeHelper.RemoveCrLf(message);
         }
 
         protected void SetResponseErrorMessage(WebException ex)
@@ -121,7 +138,7 @@ namespace Aras.Tools
                 Response.StatusCode = 404;
             }
 
-            Response.StatusDescription = ex.Message;
+            Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = ex.Message;
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters")]
@@ -162,8 +179,8 @@ namespace Aras.Tools
                     root.AppendChild(xmlDocLib);
                 }
                 doc.AppendChild(root);
-                Response.AddHeader("Content-Type", "text/xml");
-                Response.Write(doc.InnerXml);
+                Response.Headers.Append("Content-Type", "text/xml");
+                Response.WriteAsync(doc.InnerXml).GetAwaiter().GetResult();
             }
             catch (WebException ex)
             {
@@ -179,13 +196,13 @@ namespace Aras.Tools
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters")]
         protected void TransferFile()
         {
-            if (Request.Headers["SP-DocLibId"] == null)
+            if (!Request.Headers.ContainsKey("SP-DocLibId"))
             {
                 SetResponseErrorMessage("Couldn't find 'SP-DocLibId' field.");
                 return;
             }
             string docLibId = HttpUtility.UrlDecode(Request.Headers["SP-DocLibId"]);
-            if (Request.Headers["SP-DocName"] == null)
+            if (!Request.Headers.ContainsKey("SP-DocName"))
             {
                 SetResponseErrorMessage("Couldn't find 'SP-DocName' field.");
                 return;
@@ -223,7 +240,7 @@ namespace Aras.Tools
                 }
                 else if (Action == "UploadFile")
                 {
-                    doc.UploadFile(Request.InputStream);
+                    doc.UploadFile(Request.Body);
                 }
                 else
                 {

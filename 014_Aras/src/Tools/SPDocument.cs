@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
 using System.Globalization;
-using System.Web;
 using System.Xml;
 using Aras.Utils;
+using Microsoft.AspNetCore.Http;
 
 namespace Aras.Tools
 {

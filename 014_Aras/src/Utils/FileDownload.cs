@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Web;
 using Aras.Net;
+using Microsoft.AspNetCore.Http;
 
 namespace Aras.Utils
 {
@@ -41,7 +41,7 @@ namespace Aras.Utils
         // A missing header becomes 0 and a value above int.MaxValue throws OverflowException, so
         // files of 2 GB or more fail.
         var responseLength = Convert.ToInt32(s3Response.Headers.Get("Content-Length"), System.Globalization.CultureInfo.InvariantCulture);
-        response.AddHeader("Content-Length", responseLength.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        response.Headers.Append("Content-Length", responseLength.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         const int size = 8192;
         var buffer = new byte[size];
@@ -53,7 +53,7 @@ namespace Aras.Utils
           if (length == 0)
             break;
 
-          response.OutputStream.Write(buffer, 0, length);
+          response.Body.Write(buffer, 0, length);
         }
       }
     }

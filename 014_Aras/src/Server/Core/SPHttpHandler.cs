@@ -2,12 +2,13 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Net;
-using System.Web;
 
 using Aras.Net;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.DependencyInjection;
 using Aras.Server.Security;
+using Autofac;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Aras.Server.Core
 {
@@ -15,7 +16,7 @@ namespace Aras.Server.Core
     /// Handles a request by preparing the call context, then exposes the service account stored for
     /// a document type once the caller passes a read check.
     /// </summary>
-    public class SPHttpHandler : IHttpHandler, IDisposable
+    public class SPHttpHandler : IDisposable
     {
 
         private ICallContextInternal CCO;
@@ -27,12 +28,6 @@ namespace Aras.Server.Core
                 return true;
             }
         }
-
-        [Inject]
-        internal IErrorHandlingFactory ErrorHandlingFactory { get; set; }
-
-        [Inject]
-        internal IVaultServerHelper VaultServerHelper { get; set; }
 
         #region Dispose
 
@@ -46,7 +41,7 @@ namespace Aras.Server.Core
         {
             if (disposing && this.CCO != null)
             {
-                this.CCO.Dispose();
+                (this.CCO as IDisposable)?.Dispose();
             }
         }
 
@@ -54,18 +49,16 @@ namespace Aras.Server.Core
 
         public void ProcessRequest(HttpContext context)
         {
-            this.CCO = new CallContextInternal(context, this.ErrorHandlingFactory, this.VaultServerHelper);
-            this.CCO.DB.InitDataBase();
+            this.CCO = new CallContextInternal(context.RequestServices.GetRequiredService<ILifetimeScope>());
+            this.CCO.DB.InitDataBase(this.CCO.ContextII);
 
-            var innSession = HttpContext.Current?.Session;
+            var innSession = this.CCO.ContextII.Session;
             // With no session, or no user id in it, the literal "userId" is used.
             var userId = (innSession != null)
               ? innSession["arasUSERID"]?.ToString() ?? "userId"
               : "userId";
 
-            var identitiesContainerFactory = new IdentitiesContainerFactory(this.CCO.DB.InnDatabase, this.CCO.CacheIdentity, userId);
-
-            this.CCO.SecurityPermissionsProvider.SetPermissions(identitiesContainerFactory);
+            context.RequestServices.GetRequiredService<IPermissionsProvider>().SetPermissions(this.CCO.DB.InnDatabase, userId);
             // Stored under this key in the request items so later code in the call can find the
             // session's regional settings.
             this.CCO.ContextII.Items["I18nSessionContext$key"] =
@@ -81,7 +74,7 @@ namespace Aras.Server.Core
         [SuppressMessage("Microsoft.Design", "CA1024: Use properties where appropriate")]
         public ICredentials GetDedicatedUserCredentials()
         {
-            var docTypeName = this.CCO.ContextII.Request.Headers["SP-DocTypeName"];
+            string docTypeName = this.CCO.ContextII.Request.Headers["SP-DocTypeName"];
             if (string.IsNullOrEmpty(docTypeName))
             {
                 // A missing or empty header stops the call before any lookup.
