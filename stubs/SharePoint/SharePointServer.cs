@@ -1,8 +1,9 @@
 // Stand-in for the SharePoint server that the connector talks to, which can't be had here. It keeps
 // in process the sites (webs), their lists and document libraries, the documents in them with
 // their file bytes, and the accounts allowed in. The Webs and Lists stand-ins answer from it, and
-// Listen serves the documents' files over HTTP GET at their server URLs, as the connector's
-// FileDownload fetches them (on a loopback prefix that the caller gives).
+// Listen serves the documents' files at their server URLs over HTTP, GET to read and PUT to
+// replace, as the connector's FileDownload and FileUpload reach them (on a loopback prefix that the
+// caller gives).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,7 +82,8 @@ namespace Aras.WebServices.Sharepoint
 
         /// <summary>
         /// Serves the files of the documents on the prefix (for example "http://127.0.0.1:5099/"):
-        /// a GET of a document's server URL answers its bytes, any other path a 404.
+        /// a GET of a document's server URL answers its bytes, a PUT replaces them, any other path
+        /// is a 404.
         /// </summary>
         internal void Listen(string prefix)
         {
@@ -109,9 +111,15 @@ namespace Aras.WebServices.Sharepoint
                 {
                     document = _sites.SelectMany(s => s.Lists).SelectMany(l => l.Documents).FirstOrDefault(d => d.ServerUrl == path);
                 }
-                if (document == null || context.Request.HttpMethod != "GET")
+                if (document == null)
                 {
-                    context.Response.StatusCode = document == null ? 404 : 405;
+                    context.Response.StatusCode = 404;
+                }
+                else if (context.Request.HttpMethod == "PUT")
+                {
+                    var content = new System.IO.MemoryStream();
+                    context.Request.InputStream.CopyTo(content);
+                    document.Content = content.ToArray();
                 }
                 else
                 {
@@ -203,7 +211,7 @@ namespace Aras.WebServices.Sharepoint
             internal int Id { get; }
             internal string Guid { get; }
             internal string FileName { get; }
-            internal byte[] Content { get; }
+            internal byte[] Content { get; set; }
             internal string Author { get; }
             internal DateTime Created { get; }
 
