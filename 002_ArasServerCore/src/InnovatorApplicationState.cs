@@ -7,7 +7,7 @@ namespace Aras.Server.Core
     /// One instance for the whole application. A missing key reads as null; Lock and Unlock must be
     /// called on the same thread, and a thread may take the lock more than once.
     /// </summary>
-    internal class InnovatorApplicationState : IInnovatorApplicationState
+    internal class InnovatorApplicationState : IInnovatorApplicationState, IInnovatorApplication
     {
         private readonly ConcurrentDictionary<string, object> _values = new ConcurrentDictionary<string, object>();
         private readonly object _lock = new object();
@@ -26,6 +26,11 @@ namespace Aras.Server.Core
         public void Unlock()
         {
             Monitor.Exit(_lock);
+        }
+
+        public void Remove(string name)
+        {
+            _values.TryRemove(name, out _);
         }
     }
 }

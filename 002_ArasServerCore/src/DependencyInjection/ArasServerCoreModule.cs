@@ -357,6 +357,9 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<CoreMessageWriter>()
                 .As<Abstractions.Internal.ICoreMessageWriter>()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<CoreLogger>()
+                .As<Abstractions.Internal.ICoreLogger>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<FrameworkLicense>()
                 .As<IFrameworkLicense>()
                 .InstancePerLifetimeScope();
@@ -447,6 +450,7 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<InnovatorServicesBootstrapper>().SingleInstance();
             builder.RegisterType<InnovatorApplicationState>()
                 .As<IInnovatorApplicationState>()
+                .As<IInnovatorApplication>()
                 .SingleInstance();
             builder.RegisterType<InnovatorContext>()
                 .As<IInnovatorContext>()

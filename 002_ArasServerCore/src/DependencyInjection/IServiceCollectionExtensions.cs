@@ -103,27 +103,13 @@ namespace Aras.Server.Core.DependencyInjection
         private static void RegisterCoreDependencies(IServiceCollection services)
         {
             services.AddSingleton<InnovatorServicesBootstrapper>();
-            // The call context is scoped, and the factories below read its members, so every
-            // service taken from it belongs to the current request's context.
+            // The call context is scoped; it resolves its members from the current request's
+            // scope, so those services are registered directly here or in ArasServerCoreModule.
             services.AddScoped<ICallContextInternal, CallContextInternal>();
-            
-            // Each factory delegate exposes one call-context member as its own service; the
-            // member's declared type becomes the service type, so two members of the same type
-            // would overwrite each other.
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().Permissions);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().InnovatorVariables);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().AuthenticateInternal);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().Transaction);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().VaultTransaction);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().EnvironmentAttributeModule);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().ChangeTracker);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().ApplySoapAction);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().XProperties);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().MethodEvaluator);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().IOMConnection);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().LicenseManager);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().GetItem);
-            services.AddScoped(provider => provider.GetRequiredService<ICallContextInternal>().SymmetricAlgorithms);
+            services.AddScoped<IPermissions, PermissionsInternal>();
+            services.AddScoped<IVaultTransaction, VaultTransaction>();
+            services.AddScoped<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal, AccessControl.Mandatory.EnvironmentAttributeContextController>();
+            services.AddScoped<Aras.Common.Cryptography.ISymmetricAlgorithms, Aras.Common.Cryptography.SymmetricAlgorithms>();
 
             // The factory gets a delegate rather than a value, so the OAuth client configuration
             // is read when a token provider needs it, not when the factory is built.

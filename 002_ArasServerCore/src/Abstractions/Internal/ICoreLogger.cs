@@ -3,9 +3,9 @@ using System.Xml;
 namespace Aras.Server.Core.Abstractions.Internal
 {
     /// <summary>
-    /// Adds file-based logging on top of ILogger.
+    /// Adds file-based logging on top of the debug log of Aras.Logging.ILogger.
     /// </summary>
-    internal interface ICoreLogger:ILogger
+    internal interface ICoreLogger : Aras.Logging.ILogger
     {
         void Log(string fileName, string msg);
 

@@ -1,0 +1,52 @@
+using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.DependencyInjection;
+using Aras.Server.CustomizationsFramework.Autofac;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+using Xunit;
+
+namespace Aras.Tests.Core;
+
+public class CoreLoggerTests
+{
+    [Fact]
+    public void CoreLoggerOfARequestScopeWritesLogLinesIntoTheConfiguredTempFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var configFile = Path.Combine(AppContext.BaseDirectory, "InnovatorServerConfig.xml");
+        File.WriteAllText(configFile, $"<Innovator><operating_parameter key=\"temp_folder\" value=\"{folder}\"/></Innovator>");
+        try
+        {
+            // What the host gives; the rest are the project's own registrations.
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.AddHttpContextAccessor();
+            services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+            services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = folder });
+            services.AddInnovatorCoreServices();
+            var builder = new ContainerBuilder();
+            builder.Populate(services);
+            builder.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<System.Reflection.Assembly>())));
+            using var container = builder.Build();
+            using var scope = container.BeginLifetimeScope();
+
+            var logger = scope.Resolve<ICoreLogger>();
+            logger.WriteLog("trace", "first line");
+            logger.WriteLog("trace", "second line");
+
+            var text = File.ReadAllText(Path.Combine(folder, "trace.log"));
+            Assert.Contains("first line", text);
+            Assert.True(text.IndexOf("first line") < text.IndexOf("second line"));
+            Assert.Throws<ArgumentException>(() => logger.WriteLog("../outside", "x"));
+        }
+        finally
+        {
+            File.Delete(configFile);
+            Directory.Delete(folder, true);
+        }
+    }
+}
