@@ -17,6 +17,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Aras.ES
 {
+    using Utils = Aras.ES.Common.Utils;
     /// <summary>
     /// This class represents all server methods that are available for usage via Innovator.
     /// </summary>

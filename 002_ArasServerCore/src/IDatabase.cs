@@ -34,6 +34,11 @@ namespace Aras.Server.Core
         void InitGlobalDBVariables(string dbName, IsolationLevel isolationLevel);
 
         /// <summary>
+        /// Initializes the database named by the request of the context.
+        /// </summary>
+        void InitDataBase(IInnovatorContext context);
+
+        /// <summary>
         /// Get current database.
         /// </summary>
         InnovatorDatabase GetDatabase();

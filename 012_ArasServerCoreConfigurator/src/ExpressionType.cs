@@ -12,6 +12,7 @@ namespace Aras.Server.Core.Configurator
         Term,
         ExactlyOne,
         AtLeastOne,
-        AtMostOne
+        AtMostOne,
+        Group
     }
 }

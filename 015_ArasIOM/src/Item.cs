@@ -791,6 +791,31 @@ namespace Aras.IOM
 
         #endregion
 
+        #region Files
+
+        /// <summary>
+        /// Downloads the content of this File item from its vault into dir, under the item's
+        /// filename, and returns the path of the written file. An existing file is replaced.
+        /// </summary>
+        public string checkout(string dir)
+        {
+            string path = System.IO.Path.Combine(dir, getProperty("filename", getID()));
+            ((ServerConnectionBase)serverConnection).DownloadFile(this, path, true);
+            return path;
+        }
+
+        /// <summary>
+        /// A File item's content is uploaded through a vault server, which then applies the item;
+        /// the server refuses a File added by any other sender, and this connection talks to the
+        /// server only.
+        /// </summary>
+        public void attachPhysicalFile(string filePath)
+        {
+            throw new NotSupportedException("Uploading " + filePath + " needs a vault server; this connection sends requests to the server only.");
+        }
+
+        #endregion
+
         #region Logical operators
 
         public Item newOR()

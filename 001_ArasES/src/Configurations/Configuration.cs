@@ -8,6 +8,7 @@ using Aras.IOM;
 
 namespace Aras.ES.Configurations
 {
+	using Utils = Aras.ES.Common.Utils;
 	/// <summary>
 	/// Builds the search index setup from the server once, in the constructor, so every list is
 	/// filled when construction returns.

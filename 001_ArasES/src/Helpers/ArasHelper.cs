@@ -6,6 +6,7 @@ using Aras.Server.Core;
 
 namespace Aras.ES.Helpers
 {
+  using Utils = Aras.ES.Common.Utils;
   internal static class ArasHelper
   {
     public static Uri GetClusterUrl(Innovator inn)

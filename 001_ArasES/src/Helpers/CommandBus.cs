@@ -5,6 +5,7 @@ using Aras.IOM;
 
 namespace Aras.ES.Helpers
 {
+  using Utils = Aras.ES.Common.Utils;
   public static class CommandBus
   {
     private static readonly string[] CommandProperties = new string[]

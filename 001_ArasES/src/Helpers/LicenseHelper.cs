@@ -5,6 +5,7 @@ using Aras.Server.Core;
 
 namespace Aras.ES.Helpers
 {
+  using Utils = Aras.ES.Common.Utils;
   internal class LicenseHelper : ILicenseHelper
   {
     private const string FEATURE_NAME = "Aras.EnterpriseSearch";

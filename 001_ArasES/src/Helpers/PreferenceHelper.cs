@@ -8,6 +8,7 @@ using Aras.IOM;
 
 namespace Aras.ES.Helpers
 {
+  using Utils = Aras.ES.Common.Utils;
   public static class PreferenceHelper
   {
     /// <summary>

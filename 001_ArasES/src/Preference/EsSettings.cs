@@ -4,6 +4,7 @@ using Aras.IOM;
 
 namespace Aras.ES.Preference
 {
+  using Utils = Aras.ES.Common.Utils;
   /// <summary>
   /// Immutable snapshot of one ES_Settings row; the constructor throws unless max_analyzed_chars
   /// parses as an integer of zero or more.

@@ -1,7 +1,7 @@
 namespace Aras.ConversionFramework.Processing
 {
     using System.Security;
-    using Veracode.Attributes;
+    using global::Veracode.Attributes;
 
     /// <summary>
     /// A static class to comply with Veracode standards.

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Aras.Server.Core.Identity.Caching;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch
 {

@@ -94,7 +94,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
                     {"@itemIds", InnovatorDataType.filter_list_,
                         string.Join(",", itemsId.ToList())}
                 };
-            IInnovatorDataSetCollection set = _database.InnDatabase.ExecuteSelectCommand(
+            InnovatorDataSet set = _database.InnDatabase.ExecuteSelectCommand(
                 derivedAttributeInfo.Sql,
                 commandParameters);
 

@@ -13,6 +13,7 @@ using Autofac;
 using Autofac.Core;
 
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XDefined;
+using MacCurrentUser = Aras.Server.Core.AccessControl.MacCurrentUser;
 
 namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.Extensions
 {

@@ -16,7 +16,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
         public bool IsMacSupportEnabled()
         {
             // A missing variable, or any other value such as "true", counts as switched off.
-            return _cacheInnovatorVariables.GetVarInfo("es_EnableMAC")?.Value == "1";
+            return _cacheInnovatorVariables.GetVarInfo("es_EnableMAC", null)?.Value == "1";
         }
     }
 }

@@ -49,7 +49,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
                         .AddJoinForXPropertyValuesTable(
                         mainTableAlias,
                         xPoropertyDumbQueryDataInfo,
-                        isOuter: true,
+                        true,
                         _database.InnDatabase);
 
                     // Join statements go into a set, so a join text produced by more than one
