@@ -1,5 +1,4 @@
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.Ioc;
 
 namespace Aras.Server.Core
 {

@@ -429,7 +429,7 @@ namespace Aras.Server.Core
                     for (int j = 0; j < len; j++)
                     {
                         var newItem = Context.Innovator.newItem(Name, "add");
-                        newItem.setProperty(Server.Core.CMF.Property.ElementReferenceId,
+                        newItem.setProperty(Properties.ElementReferenceId,
                                 childElements.getItemByIndex(j).getProperty("reference_id"));
                         todoTypeEdit.addRelationship(newItem);
                     }
@@ -468,7 +468,7 @@ namespace Aras.Server.Core
                     string.Format(CultureInfo.InvariantCulture,
                         "({0}) and ([{1}]='{2}')",
                         whereClause,
-                        Aras.Server.Core.CMF.Property.SourceId,
+                        Properties.SourceId,
                         documentId.Replace("'", "''"));
             }
 
@@ -822,6 +822,27 @@ namespace Aras.Server.Core
         }
 
         #region Nested Types
+
+        /// <summary>
+        /// Column names of the property type item, of the element items and of the generated value
+        /// rows that this class reads and writes.
+        /// </summary>
+        private static class Properties
+        {
+            public const string Id = "id";
+            public const string Name = "name";
+            public const string SourceId = "source_id";
+            public const string DataType = "data_type";
+            public const string DataLength = "data_length";
+            public const string DefaultPermission = "default_permission";
+            public const string Parent = "parent";
+            public const string ReferenceId = "reference_id";
+            public const string ParentReferenceId = "parent_reference_id";
+            public const string ElementReferenceId = "element_reference_id";
+            public const string Value = "value";
+            public const string CmfStyle = "cmf_style";
+            public const string PermissionId = "permission_id";
+        }
 
         /// <summary>
         /// This is thrown when neither the property nor its element provides a default permission.

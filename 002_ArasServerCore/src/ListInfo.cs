@@ -413,9 +413,9 @@ namespace Aras.Server.Core {
 
                             XmlNodeList ndDBValueItems = respDoc.SelectNodes(
                                         "/*[local-name()='Envelope' " +
-                                            "and (namespace-uri()='" + Constants.SoapEnvelopeNamespace + "' or namespace-uri()='')]" +
+                                            "and (namespace-uri()='" + Soap.SoapEnvUri + "' or namespace-uri()='')]" +
                                         "/*[local-name()='Body' " +
-                                            "and (namespace-uri()='" + Constants.SoapEnvelopeNamespace + "' or namespace-uri()='')]" +
+                                            "and (namespace-uri()='" + Soap.SoapEnvUri + "' or namespace-uri()='')]" +
                                         "/Result/Item");
                             // When the response holds no Result items, the top-level items already
                             // gathered in resultDoc are appended again.

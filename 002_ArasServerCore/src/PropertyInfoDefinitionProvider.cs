@@ -1,5 +1,6 @@
 using Aras.Server.Core.Abstractions.Internal.ObjectModel;
 using Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic;
+using Aras.Server.Core.Abstractions.Internal.ObjectModel.InnovatorTypes;
 using Aras.Server.Core.ObjectModel.Serialization.InnovatorDataSetReaders;
 
 namespace Aras.Server.Core

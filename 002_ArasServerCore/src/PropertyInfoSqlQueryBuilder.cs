@@ -221,7 +221,7 @@ namespace Aras.Server.Core
                 var securedFunctionParameters = new SecuredFunctionParameters(queryDataInfo.DbParamNmCanGet, queryDataInfo.DbParamNmCurIdentityList, queryDataInfo.DbParamNmCurIdentityListId, queryDataInfo.DbParamNmCurUserId, "NULL", queryDataInfo.DbParamNmEnvironmentAttributes);
                 var joinClause = XProperties.GetXPropertyValuesJoinClause(mainTableAlias, foreignTableAlias, this.PropertyInfo.StorageTable, securedFunctionParameters, ignorePermissions, itemTypeIdRef, innovatorDatabase);
 
-                queryDataInfo.AppendFkTable(foreignTableAlias, foreignTableAlias);
+                queryDataInfo.AppendFkTable(foreignTableAlias, foreignTableAlias, itemTypeInfo);
 
                 // The same join text goes both to JoinStatements and to FromTables.
                 queryDataInfo.JoinStatements.Add(joinClause);

@@ -157,8 +157,8 @@ internal class PropertyValidatorInternal : IPropertyValidator
 		if (!rxValue.IsMatch(propValue))
 		{
 			throw new PatternMismatchException(
-					message: _errorLookup.Lookup("UpdateItemEx_PropertyPatternMismatch", propValue, "'" + propertyInfo.Name + "'", rxValue.ToString()),
-					itemDetails: new FailedItemDetails(itemType.Name, CriteriaType.Name, propValue, new FailedPropertyDetails(propertyInfo, propValue)),
+					faultString: _errorLookup.Lookup("UpdateItemEx_PropertyPatternMismatch", propValue, "'" + propertyInfo.Name + "'", rxValue.ToString()),
+					failedItem: new FailedItemDetails(itemType.Name, CriteriaType.Name, propValue, new FailedPropertyDetails(propertyInfo, propValue), null),
 					innerException: null);
 		}
 
@@ -174,10 +174,11 @@ internal class PropertyValidatorInternal : IPropertyValidator
 			throw new InnovatorServerException(
 				_errorLookup.Lookup(
 					"Aras.Server.Core.StringDataExceededLength",
+					new object[] {
 					propertyInfo.Label ?? propertyInfo.Name,
 					propValue,
 					itemType?.Label ?? itemType?.Name,
-					propertyInfo.StoredLength.HasValue ? propertyInfo.StoredLength.GetValueOrDefault().ToString(System.Globalization.CultureInfo.InvariantCulture) : null));
+					propertyInfo.StoredLength.HasValue ? propertyInfo.StoredLength.GetValueOrDefault().ToString(System.Globalization.CultureInfo.InvariantCulture) : null }));
 		}
 	}
 

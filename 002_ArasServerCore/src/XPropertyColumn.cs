@@ -52,7 +52,7 @@ internal class XPropertyColumn
 
     private static InnovatorXPropertyDataType ConvertToInnovatorDatatype(string dataType)
     {
-        InnovatorDataType innovatorDataType = DataTypesConverter.StringToInnDataTypes(value: dataType);
+        InnovatorDataType innovatorDataType = DataTypesConverter.StringToInnDataTypes(dataType: dataType);
         // An unsupported type throws ArgumentException, so the string constructor never yields a
         // column of such a type.
         if (Array.Exists(array: XProperties.UnsupportedDataTypes, match: (item) => item == innovatorDataType))

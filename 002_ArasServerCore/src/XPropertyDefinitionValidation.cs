@@ -164,6 +164,38 @@ namespace Aras.Server.Core
         }
 
         /// <summary>
+        /// Checks the definition itself: the name must be an xProperty name ("xp-" followed by the
+        /// name), the data type one that an xProperty value column can hold, a string needs a
+        /// positive stored length, and a list, multi value list or item needs a data source.
+        /// </summary>
+        private void CheckConstraints(string name, InnovatorDataType propType, int? stored_length, string data_source)
+        {
+            if (string.IsNullOrEmpty(name) || !XProperties.IsXPropertyName(name))
+            {
+                throw new InnovatorServerException(string.Format(CultureInfo.InvariantCulture,
+                    "The name '{0}' of an xPropertyDefinition must start with 'xp-'.", name));
+            }
+
+            if (Array.IndexOf(XProperties.UnsupportedDataTypes, propType) >= 0)
+            {
+                throw new InnovatorServerException(_errorLookup.Lookup("DataType_NotSupported", DataTypesConverter.InnDataTypesToString(propType)));
+            }
+
+            if (propType == InnovatorDataType.string_ && !(stored_length > 0))
+            {
+                throw new InnovatorServerException(string.Format(CultureInfo.InvariantCulture,
+                    "The xPropertyDefinition '{0}' of data type String needs a positive stored length.", name));
+            }
+
+            if ((propType == InnovatorDataType.list_ || propType == InnovatorDataType.mv_list_ || propType == InnovatorDataType.item_)
+                && string.IsNullOrEmpty(data_source))
+            {
+                throw new InnovatorServerException(string.Format(CultureInfo.InvariantCulture,
+                    "The xPropertyDefinition '{0}' of data type {1} needs a data source.", name, DataTypesConverter.InnDataTypesToString(propType)));
+            }
+        }
+
+        /// <summary>
         /// Check property value with setted type.
         /// </summary>
         /// <param name="item">Xml DOM of Item.</param>

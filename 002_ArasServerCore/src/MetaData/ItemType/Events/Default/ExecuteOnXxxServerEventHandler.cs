@@ -24,15 +24,17 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.Default
 				{ inDom, eventData }
 			};
 
-			// The result comes straight from the server events. A throwing method is run with
-			// rollback requested.
+			// The result comes straight from the server events; methods of every server event
+			// version run.
 			return _serverEvents.Execute(
-				context: outDom,
-				itemType: itemTypeInfo,
+				responseDom: outDom,
+				itemTypeInfo: itemTypeInfo,
 				eventName: eventName,
 				eventSpecificData: eventSpecificData,
-				itemArgs: eventArgs,
-				rollbackOnException: true);
+				eventDataCollection: eventArgs,
+				doRunServerEvents: true,
+				serverEventVersionToExecute: MetaDataInfo.ServerEventVersion.All,
+				executeStrategy: null);
 		}
 	}
 }

@@ -174,11 +174,11 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
             {
                 if (isRelationshipFromDB && !isRelationship)
                 {
-                    this._actionProcessor.Process(new BeforeUpdate.DeleteRelationshipSpecificSystemProperties(ItemTypeId: itemTypeID));
+                    this._actionProcessor.Process(new BeforeUpdate.DeleteRelationshipSpecificSystemProperties(Id: itemTypeID));
                 }
                 else if (!isRelationshipFromDB & isRelationship)
                 {
-                    this._actionProcessor.Process(new BeforeUpdate.AddRelationshipSpecificSystemProperties(Item: item, ItemTypeId: itemTypeID, ItemTypeName: itemTypeName));
+                    this._actionProcessor.Process(new BeforeUpdate.AddRelationshipSpecificSystemProperties(Item: item, Id: itemTypeID, Name: itemTypeName));
                 }
             }
 
@@ -187,7 +187,7 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType
                 //This is complex XML based updated operation
                 //We should update the tables, permissions, functions, xml document
                 //The version dates relationship specific 'Properties' should be added/updated/deleted depending on a situation ("is_versionable" property was updated)
-                string query = "<augment xmlns:" + "i18n" + "='" + "http://www.aras.com/I18N" + "'>" + this._actionProcessor.Process(new Properties.GetXmlForSpecificPropertiesOfVersionableItemType(ReleaseDateProperty: "where=\"source_id='" + itemTypeID + "' AND name='release_date'\"", EffectiveDateProperty: "where=\"source_id='" + itemTypeID + "' AND name='effective_date'\"", SupercededDateProperty: "where=\"source_id='" + itemTypeID + "' AND name='superseded_date'\"")) + "</augment>";
+                string query = "<augment xmlns:" + "i18n" + "='" + "http://www.aras.com/I18N" + "'>" + this._actionProcessor.Process(new Properties.GetXmlForSpecificPropertiesOfVersionableItemType(Release_dateAttributes: "where=\"source_id='" + itemTypeID + "' AND name='release_date'\"", Effective_dateAttributes: "where=\"source_id='" + itemTypeID + "' AND name='effective_date'\"", Superseded_dateAttributes: "where=\"source_id='" + itemTypeID + "' AND name='superseded_date'\"")) + "</augment>";
                 // The augment root declares the i18n prefix so any prefixed label elements in the
                 // returned Property XML parse.
                 XmlDocument doc = BaseXml.CreateNewXMLDocument();

@@ -130,8 +130,8 @@ internal sealed class ExecuteRelationshipAfterAddEventHandler : IActionHandler<E
             // Clear the cached 'Property' item because modification of "source_type" of any ItemType item requires cache clearing.
             //
             _cache.ClearCachedItemById(
-                itemTypeId: itemTypeID,
-                itemCacheName: "Property");
+                id: itemTypeID,
+                itemTypeName: "Property");
         }
 
         return itemTypeTableName;

@@ -102,10 +102,10 @@ internal sealed class ExecuteRelationshipBeforeAddEventHandler : IActionHandler<
             //
             var itemTypeItemType = _cacheItemType.GetItemType(
                 criteriaType: CriteriaType.Name,
-                itemTypeName: "ItemType");
+                criteria: "ItemType");
             var itemTypePropertiesList = itemTypeItemType.GetProperties(_cacheProperties);
             relationshipIdElm = XmlItem.CreateNewItem(
-                errorDom: errorDom,
+                itemDom: errorDom,
                 itemType: itemTypeItemType,
                 properties: itemTypePropertiesList,
                 guid: _guid);
@@ -135,8 +135,8 @@ internal sealed class ExecuteRelationshipBeforeAddEventHandler : IActionHandler<
         //
         // Clear the cached source [ItemType] item so that its property names stay valid when several new relationship types are added.
         _cache.ClearCachedItemById(
-            itemTypeId: itemId,
-            itemCacheName: "ItemType");
+            id: itemId,
+            itemTypeName: "ItemType");
     }
 
 }
