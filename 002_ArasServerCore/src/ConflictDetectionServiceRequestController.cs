@@ -47,14 +47,9 @@ namespace Aras.Server.Core
                 var authenticateInfo = Factory.CreateInfo(
                     CCO.ContextII.GetDecodedHeader("AUTHUSERTOKEN"),
                     TokenValidationInfo,
-                    CCO.CacheIdentity,
-                    CCO.CacheStorage,
                     CCO.DB,
-                    CCO.InnovatorVariables,
                     CCO.TokenProtectedFunctionsModule,
-                    CCO.ServerEnvironment.ServerConfig,
-                    CCO.TransactionManager,
-                    CCO.SecurityPermissions);
+                    CCO.SymmetricAlgorithms);
                 // If authentication throws, no conflict check runs; the catch below wraps the
                 // error.
                 AuthenticateUser(authenticateInfo);

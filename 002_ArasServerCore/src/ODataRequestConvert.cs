@@ -273,7 +273,7 @@ namespace Aras.Server.Core
 
             string requestHeaders = HeadersToJSON(odataResponse.GetResponseHeaders());
 
-            XmlNode item = BaseXml.AppendNewElementIfNotExist(Soap.MakeBordersImplementation(outDom), "Item");
+            XmlElement item = BaseXml.AppendNewElementIfNotExist(Soap.MakeBordersImplementation(outDom), "Item");
 
             XmlItem.SetItemProperty(item, "status_code", odataResponse.StatusCode.ToString(CultureInfo.InvariantCulture));
             XmlItem.SetItemProperty(item, "body", odataResponse.ResponseContent);
@@ -409,7 +409,7 @@ namespace Aras.Server.Core
             // response.
             responseToGet = batchRequest.GetODataResponse(false);
 
-            XmlNode item = BaseXml.AppendNewElementIfNotExist(Soap.MakeBordersImplementation(outDom), "Item");
+            XmlElement item = BaseXml.AppendNewElementIfNotExist(Soap.MakeBordersImplementation(outDom), "Item");
 
             string responseHeaders = HeadersToJSON(responseToGet.GetResponseHeaders());
 

@@ -86,18 +86,14 @@ namespace Aras.Server.Core
 
 		protected override void PerformAuthentification()
 		{
-			// Authentication uses the AUTHUSERTOKEN context variable together with the call
-			// context's caches, database and configuration.
+			// Authentication uses the AUTHUSERTOKEN header (or the request's bearer token) together
+			// with the call context's database, token-protected functions and algorithms.
 			var authenticateInfo = Aras.Server.Core.Authentication.Factory.CreateInfo(
-                this.CCO.ContextII.GetContextVariable("AUTHUSERTOKEN"),
+                this.CCO.ContextII.GetDecodedHeader("AUTHUSERTOKEN"),
                 this.TokenValidationInfo,
-				this.CCO.CacheIdentity,
-                this.CCO.CacheStorage,
 				this.CCO.DB,
-                this.CCO.InnovatorVariables,
                 this.CCO.TokenProtectedFunctionsModule,
-                this.CCO.ServerEnvironment.ServerConfig,
-                this.CCO.TransactionManager);
+                this.CCO.SymmetricAlgorithms);
 			AuthenticateUser(authenticateInfo);
 		}
 

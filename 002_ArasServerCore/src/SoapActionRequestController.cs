@@ -46,6 +46,12 @@ namespace Aras.Server.Core
             }
         }
 
+        private IResponse Respond()
+        {
+            PerformAuthentification();
+            return GetResponse();
+        }
+
         protected abstract IResponse GetResponse();
 
         /// <summary>

@@ -147,7 +147,7 @@ namespace Aras.Server.Core.ArasSession
 
 		private string GetConsumedFeatures(string arasSessionId)
 		{
-			var featureNameCollection = _licenseManager.GetConsumedFeatures(sessionId: arasSessionId).Select(x => x.Name);
+			var featureNameCollection = _licenseManager.GetConsumedFeatures(arasSessionId).Select(x => x.Name);
 
 			return string.Join(";", featureNameCollection);
 		}

@@ -65,7 +65,7 @@ namespace Aras.Server.Core.BrokerService
 			_isTempContextUsed = isTempContextUsed;
 			_tokenProviderFactory = tokenProviderFactory;
 
-			if (!int.TryParse(serverConfig.GetOperatingParameter("FileDownloadTokenLifetime")?.ToString(), out _tokenLifetime))
+			if (!int.TryParse(serverConfig.GetOperatingParameter("FileDownloadTokenLifetime", null)?.ToString(), out _tokenLifetime))
 			{
 				_tokenLifetime = DefaultTokenLifetime;
 			}

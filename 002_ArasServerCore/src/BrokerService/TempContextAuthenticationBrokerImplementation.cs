@@ -13,7 +13,7 @@ namespace Aras.Server.Core.BrokerService
     {
         /// <summary>
         /// Adds no behaviour of its own. It forwards every dependency to the base in the same order
-        /// and fixes useContextDatabaseConn to true.
+        /// and fixes isTempContextUsed to true.
         /// </summary>
         public TempContextAuthenticationBrokerImplementation(
             IInnovatorContext contextII,
@@ -28,7 +28,7 @@ namespace Aras.Server.Core.BrokerService
             IDiscoveryDocumentProvider documentProvider,
             ITokenProviderFactory tokenProviderFactory) :
             base(contextII, logonUserInfo, database, serverConfig, algorithms, cacheIdentity, permissionsProvider, cacheItemType, permissions, documentProvider, tokenProviderFactory,
-                 useContextDatabaseConn: true)
+                 isTempContextUsed: true)
         {
         }
     }

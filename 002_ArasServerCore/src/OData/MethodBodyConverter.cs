@@ -128,7 +128,7 @@ namespace Aras.Server.Core.OData
                 {
                     return resultNode.InnerText;
                 }
-                json = JsonConvert.SerializeXmlNode(resultNode, Newtonsoft.Json.Formatting.None, preserveArrayNodes: true);
+                json = JsonConvert.SerializeXmlNode(resultNode, Newtonsoft.Json.Formatting.None, omitRootObject: true);
             }
             // This is the reverse of the ToXML prefix step: XML attributes, which serialize as
             // "@x" keys, go back to "@aras.x".

@@ -225,7 +225,7 @@ namespace Aras.Server.Core.OData
 
             // Only item-typed properties and xProperties are kept, and "id" is excluded, so the
             // set lists navigable references.
-            var processXproperties = _xProperties.GetAllowedXProperties(itemType.Id, processICxtenderProperties: true);
+            var processXproperties = _xProperties.GetAllowedXProperties(itemType.Id, true);
             var xProperties = processXproperties
                 .Where(property => property.DataType == InnovatorDataType.item_ && !property.Name.Equals("id", StringComparison.Ordinal))
                 .Select(x => x.Name)

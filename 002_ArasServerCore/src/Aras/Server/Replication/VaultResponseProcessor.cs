@@ -239,7 +239,7 @@ namespace Aras.Server.Replication
 			{
 				_logger.LogDebug("Update 'Located' to the target vault");
 
-				var lockResult = Utils.LockItem(toLocated, ignoreCfgLock: true, _secPermissions);
+				var lockResult = Utils.LockItem(toLocated, true, _secPermissions);
 				if (lockResult != 0)
 				{
 					throw new Core.ReplicationException($"Failed to lock 'Located' with id='{toLocated.getID()}'");
