@@ -1,6 +1,7 @@
 using System.Net.Mail;
 using Aras.Server.Core.Abstractions.Internal;
 using Microsoft.Graph;
+using Microsoft.Graph.Models;
 
 namespace Aras.Server.Core
 {
@@ -28,9 +29,8 @@ namespace Aras.Server.Core
             {
                 client
                     .Users[msg.From.Address]
-                    .SendMail(graphApiMessage)
-                    .Request()
-                    .PostAsync()
+                    .SendMail
+                    .PostAsync(new Microsoft.Graph.Users.Item.SendMail.SendMailPostRequestBody { Message = graphApiMessage })
                     .Wait();
             }
             catch (ServiceException) when (ignoreServiceException)

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Net.Mail;
 using System.Text;
 using System.Collections.Generic;
-using Microsoft.Graph;
+using Microsoft.Graph.Models;
+using Attachment = System.Net.Mail.Attachment;
+using LinkedResource = System.Net.Mail.LinkedResource;
 
 namespace Aras.Server.Core
 {
@@ -28,7 +30,7 @@ namespace Aras.Server.Core
 
             if (graphApiMessage.Attachments == null)
             {
-                graphApiMessage.Attachments = new MessageAttachmentsCollectionPage();
+                graphApiMessage.Attachments = new List<Microsoft.Graph.Models.Attachment>();
             }
 
             // An empty main body falls back to the first alternate view, which is always sent as

@@ -9,14 +9,14 @@ namespace Aras.Server.Core
     internal class MicrosoftGraphServiceClientProvider : IMicrosoftGraphServiceClientProvider
     {
         private readonly SmtpServerConfig _smtpServerConfig;
-        private readonly IHttpProvider _httpProvider;
+        private readonly HttpClient _httpClient;
 
         public MicrosoftGraphServiceClientProvider(
             SmtpServerConfig smtpServerConfig,
-            IHttpProvider httpProvider)
+            HttpClient httpClient)
         {
             _smtpServerConfig = smtpServerConfig;
-            _httpProvider = httpProvider;
+            _httpClient = httpClient;
         }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace Aras.Server.Core
                 _smtpServerConfig.ClientSecret,
                 options);
 
-            var graphServiceClient = new GraphServiceClient(clientSecretCredential, null, _httpProvider);
+            var graphServiceClient = new GraphServiceClient(_httpClient, clientSecretCredential);
 
             return graphServiceClient;
         }

@@ -95,7 +95,7 @@ namespace Aras.Server.Core.OData
                         XmlItem.SetItemProperty(changesetPartNode, "content_id", changesetRequestPart.ContentId);
                         var headersNode = BaseXml.AppendNewElementIfNotExist(changesetPartNode, "headers");
                         changesetPartNode.AppendChild(headersNode);
-                        foreach (var headerKey in changesetRequestPart.RequestData.Headers.Keys)
+                        foreach (string headerKey in changesetRequestPart.RequestData.Headers.Keys)
                         {
                             var headerNode = changesetDocument.CreateElement("header");
                             headerNode.SetAttribute("name", headerKey);

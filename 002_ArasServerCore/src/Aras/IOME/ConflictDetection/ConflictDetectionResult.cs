@@ -5,5 +5,14 @@ namespace Aras.IOME.ConflictDetection
     /// </summary>
     public class ConflictDetectionResult
     {
+        /// <summary>
+        /// The method of the rule that found the conflict.
+        /// </summary>
+        public string MethodName { get; set; }
+
+        /// <summary>
+        /// The error that the rule's method answered with.
+        /// </summary>
+        public string Message { get; set; }
     }
 }

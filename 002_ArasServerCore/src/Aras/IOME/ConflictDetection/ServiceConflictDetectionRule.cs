@@ -5,5 +5,9 @@ namespace Aras.IOME.ConflictDetection
     /// </summary>
     public class ServiceConflictDetectionRule
     {
+        /// <summary>
+        /// The server method that checks the rule, e.g. ConflictDetection_NOT_LOCKED.
+        /// </summary>
+        public string MethodName { get; set; }
     }
 }
