@@ -74,7 +74,7 @@ namespace Aras.Server.Core
         {
             XmlDocument faultDom = BaseXml.CreateNewXMLDocument();
             e.ToSoapFault(faultDom);
-            return new ObjectResponse(faultDom);
+            return new XMLResponse(faultDom, CCO.ContextII, CCO.Logger);
         }
 
         protected virtual IResponse ProcessException(Exception e)
@@ -82,7 +82,7 @@ namespace Aras.Server.Core
             CCO.ContextII.WriteTrace("Exception", e.Message);
             XmlDocument faultDom = BaseXml.CreateNewXMLDocument();
             Soap.SetErrorMessage(faultDom, e, GetType().Name);
-            return new ObjectResponse(faultDom);
+            return new XMLResponse(faultDom, CCO.ContextII, CCO.Logger);
         }
 
         /// <summary>
