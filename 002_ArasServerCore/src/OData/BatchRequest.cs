@@ -133,7 +133,10 @@ namespace Aras.Server.Core.OData
                 throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "Invalid request line \"{0}\" in the batch request", requestLine));
             }
 
-            if (!Uri.TryCreate(requestLineParts[1], UriKind.Absolute, out var requestUri))
+            // A target such as "/server/odata/Part" would read as an absolute file URI on Unix, so
+            // only http(s) URLs count as absolute.
+            if (!Uri.TryCreate(requestLineParts[1], UriKind.Absolute, out var requestUri)
+                || (requestUri.Scheme != Uri.UriSchemeHttp && requestUri.Scheme != Uri.UriSchemeHttps))
             {
                 requestUri = new Uri(new Uri("http://" + requestHeaders["Host"]), requestLineParts[1]);
             }
