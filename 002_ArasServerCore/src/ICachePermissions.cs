@@ -11,5 +11,6 @@ namespace Aras.Server.Core
         PermissionInfo GetPermissionById(string permissionId);
         IReadOnlyCollection<EnvironmentAttributeInfo> GetPolicyAccessEnvironmentAttributes();
         ItemAttributeInfo GetItemAttributeByName(string itemAttributeNameToSearch);
+        IReadOnlyCollection<ItemAttributeInfo> GetItemAttributes();
     }
 }

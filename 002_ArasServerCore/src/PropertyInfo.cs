@@ -22,6 +22,13 @@ namespace Aras.Server.Core
             "locked_by_id", "current_state", "state", "release_date", "superseded_date",
         };
 
+        /// <summary>
+        /// Takes two properties as equal when their ids are, ignoring case.
+        /// </summary>
+        internal static readonly IEqualityComparer<PropertyInfo> IdComparer = EqualityComparer<PropertyInfo>.Create(
+            (x, y) => string.Equals(x?.Id, y?.Id, StringComparison.OrdinalIgnoreCase),
+            property => StringComparer.OrdinalIgnoreCase.GetHashCode(property.Id ?? string.Empty));
+
         private readonly PropertyInfoDescriptor _descriptor;
 
         /// <summary>

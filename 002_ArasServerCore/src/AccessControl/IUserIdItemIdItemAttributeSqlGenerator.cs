@@ -1,3 +1,5 @@
+using Aras.Server.Core.AccessControl.Mandatory;
+
 namespace Aras.Server.Core.AccessControl
 {
     /// <summary>
@@ -5,5 +7,6 @@ namespace Aras.Server.Core.AccessControl
     /// </summary>
     internal interface IUserIdItemIdItemAttributeSqlGenerator
     {
+        string Generate(ItemAttributeInfo itemAttribute, ItemTypeInfo itemType, CurrentEntityType currentEntityType);
     }
 }

@@ -55,10 +55,10 @@ namespace Aras.Server.Core.AccessControl
             {
                 // Optimized mode reads existing statements so unchanged functions are skipped;
                 // other modes always drop and recreate.
-                securedStatementMap = SqlFunctionHelper.GetFunctionStatementMap(_db.InnDatabase, "secured", null);
+                securedStatementMap = new SqlFunctionHelper(_db).GetFunctionStatementMap("secured", null);
             }
 
-            IDictionary<string, string> innovatorStatementMap = SqlFunctionHelper.GetFunctionStatementMap(_db.InnDatabase, "innovator", null);
+            IDictionary<string, string> innovatorStatementMap = new SqlFunctionHelper(_db).GetFunctionStatementMap("innovator", null);
             foreach (IItemTypePermission startItemTypePermission in startItemTypePermissions)
             {
                 RegenerateSecuredFunction(startItemTypePermission, strategy, mode, temporarySecuredFunctions, securedStatementMap, innovatorStatementMap, permissions);
@@ -209,7 +209,7 @@ namespace Aras.Server.Core.AccessControl
             // absent.
             if (throwExceptionIfNotExists || _db.InnDatabase.SecuredFunctionExists(securedFunctionName))
             {
-                SqlFunctionHelper.DropSqlFunction(_db.InnDatabase, "secured", securedFunctionName);
+                new SqlFunctionHelper(_db).DropSqlFunction("secured", securedFunctionName);
             }
             // Marked deleted even when nothing was dropped, keeping the cache in line with the
             // database.

@@ -84,7 +84,7 @@ WHERE @type IN ('can_delete')";
                 Database.InnDatabase.GetTableName(InstanceData),
                 Database.InnDatabase.GetTableName(sourceItemTypeName));
 
-            return new SecuredFunction(instanceData: InstanceData, securedFunction: body);
+            return new SecuredFunction(InstanceData, body);
         }
 
         private ItemTypeInfo GetSourceItemType(ItemTypeInfo itemType)

@@ -20,7 +20,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
 
         public string GetQueryDepthLimit()
         {
-            var cachedLimitValue = _cacheVariables.GetVarInfo("ac_QueryDepthLimit")?.Value;
+            var cachedLimitValue = _cacheVariables.GetVarInfo("ac_QueryDepthLimit", null)?.Value;
 
             // Missing, empty or "-1" all mean unset and give the default of "2"; any other value
             // is returned unchanged as text.

@@ -93,7 +93,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
                 var dumbQueryDataInfo = new DumbQueryDataInfo(itemTypeInfo);
                 // The outer join keeps rows with no x-property value; that value is then NULL and
                 // CHARINDEX finds no match.
-                sqlQueryBuilder.AddJoinForXPropertyValuesTable(tableAlias, dumbQueryDataInfo, isOuterJoin: true,
+                sqlQueryBuilder.AddJoinForXPropertyValuesTable(tableAlias, dumbQueryDataInfo, true,
                     database: _database);
                 var parameters = dumbQueryDataInfo.DbCommandParameters;
                 // Join parameters are replaced with literal values because the join text leaves

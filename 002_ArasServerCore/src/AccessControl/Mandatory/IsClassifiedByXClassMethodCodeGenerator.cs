@@ -33,7 +33,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
     {
       string xClassId = ((Constant)expression.Parameters.Single()).Value;
       // Rejects a malformed id before it is placed into SQL text.
-      GuidModule.IsIdValid(xClassId, errorOnInvalidId: true);
+      GuidModule.IsIdValid(xClassId, true);
 
       string tableName = SqlQueryHelper.GetSafeDbObjectName("xClassifiableItem_xClass");
       // The alias is built from the tree and class names, so two calls for the same class share

@@ -58,7 +58,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
       // builder adds.
       DumbQueryDataInfo dumbQueryDataInfo = new DumbQueryDataInfo(itemTypeInfo);
       PropertyInfoExtensions.GetSqlQueryBuilderInstance(propertyInfo)
-        .AddJoinForXPropertyValuesTable(TargetTableAlias, dumbQueryDataInfo, shouldJoinCurrentValues: true, _database);
+        .AddJoinForXPropertyValuesTable(TargetTableAlias, dumbQueryDataInfo, true, _database);
 
       var parameterReplacer = new DbParameterReplacer(_database);
       var parameters = dumbQueryDataInfo.DbCommandParameters;

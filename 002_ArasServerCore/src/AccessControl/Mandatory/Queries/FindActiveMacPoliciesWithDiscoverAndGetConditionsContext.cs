@@ -1,12 +1,16 @@
 namespace Aras.Server.Core.AccessControl.Mandatory.Queries
 {
 	/// <summary>
-	/// Carries no data; the query it feeds needs no input.
+	/// Without an item type id the query takes every active policy; with one, only the policies
+	/// applied to that item type.
 	/// </summary>
 	internal class FindActiveMacPoliciesWithDiscoverAndGetConditionsContext
 	{
-		public FindActiveMacPoliciesWithDiscoverAndGetConditionsContext()
+		public FindActiveMacPoliciesWithDiscoverAndGetConditionsContext(string itemTypeId = null)
 		{
+			ItemTypeId = itemTypeId;
 		}
+
+		public string ItemTypeId { get; }
 	}
 }
