@@ -673,6 +673,18 @@ CROSS APPLY
 		}
 
 		/// <summary>
+		/// An inactive xProperty is no longer filled in by users, so it may stay required only when
+		/// it has a default value to take.
+		/// </summary>
+		internal static void ValidateXPropertyInactiveFlag(string defaultValue, bool isRequired, PropertyInfo propInfo, bool isInactive, IErrorLookup errorLookup)
+		{
+			if (isInactive && isRequired && string.IsNullOrEmpty(defaultValue))
+			{
+				throw new ArgumentException(errorLookup.Lookup("xClassValidation_InactiveRequiredXPropertyWithoutDefaultValue", propInfo.Name));
+			}
+		}
+
+		/// <summary>
 		/// Joins the xProperty value table storageTable, under the alias xPropertyAlias, to the
 		/// item table itemAlias by item id and item type id. With secured function parameters and
 		/// existsInDB false the secured function of the table is joined instead, which also gives

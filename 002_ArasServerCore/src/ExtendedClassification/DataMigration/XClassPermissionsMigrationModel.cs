@@ -94,7 +94,7 @@ internal class XClassPermissionsMigrationModel : IEquatable<XClassPermissionsMig
 
         foreach (var permission in permissions)
         {
-            var generatedId = XProperties.GetDeterminedId(
+            var generatedId = GuidModule.CalculateDeterministicId(
                 new[]
                 {
                     permission.ItemTypeId,

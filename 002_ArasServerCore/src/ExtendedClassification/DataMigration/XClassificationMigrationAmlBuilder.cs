@@ -143,7 +143,7 @@ namespace Aras.Server.Core.ExtendedClassification.DataMigration
                     string permissionItemTypeId = permission.ItemTypeId;
                     // The id is derived from item type, class and permission, so the same triple
                     // always yields the same relationship id.
-                    string determinedId = XProperties.GetDeterminedId(new[]
+                    string determinedId = GuidModule.CalculateDeterministicId(new[]
                         {
                             permissionItemTypeId, updatedClassId, permissionId
                         },
@@ -175,7 +175,7 @@ namespace Aras.Server.Core.ExtendedClassification.DataMigration
                     var permission = propValuePermissions[key];
                     string permissionId = permission.PermissionId;
                     string permissionItemTypeId = permission.ItemTypeId;
-                    string determinedId = XProperties.GetDeterminedId(new[]
+                    string determinedId = GuidModule.CalculateDeterministicId(new[]
                         {
                             permissionItemTypeId, updatedClassId, permissionId
                         },
