@@ -219,7 +219,8 @@ namespace Aras.Server.Core
                 _cacheItemType.GetItemType(CriteriaType.Name, itemType.GetAttribute("name")),
                 itemId,
                 identityList.Split(','),
-                permissionType.StringToPermissionType());
+                permissionType.StringToPermissionType(),
+                null);
         }
 
         [Obsolete("Obsolete since 9.3 SP6. Do not use in core.", false)]

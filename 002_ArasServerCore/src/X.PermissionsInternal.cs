@@ -937,11 +937,11 @@ namespace Aras.Server.Core
                     // passing an empty one.
                     if (classification == null)
                     {
-                        canAdd = itemTypeInfo.HasCanAdd(_errorLookup, _getItem, xmlDocument.DocumentElement, isForDelete: false, CurrentSecurityPermissions);
+                        canAdd = itemTypeInfo.HasCanAdd(_errorLookup, _getItem, xmlDocument.DocumentElement, false, CurrentSecurityPermissions);
                     }
                     else
                     {
-                        canAdd = itemTypeInfo.HasCanAdd(_errorLookup, _getItem, xmlDocument.DocumentElement, classification, isForDelete: false, CurrentSecurityPermissions);
+                        canAdd = itemTypeInfo.HasCanAdd(_errorLookup, _getItem, xmlDocument.DocumentElement, classification, false, CurrentSecurityPermissions);
                     }
                     result.Add(id, canAdd ? 1 : 0);
                 }

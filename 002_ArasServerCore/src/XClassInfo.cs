@@ -19,7 +19,7 @@ namespace Aras.Server.Core
         internal string XPropertiesSortOrder { get; }
         internal Dictionary<string, XClassificationPermission> XClassificationPermissions { get; }
         internal Dictionary<string, XClassificationPropValuePermission> XClassificationPropValuePermissions { get; }
-        private List<ClassAllowedXProperty> ClassProperties { get; }
+        internal List<ClassAllowedXProperty> ClassProperties { get; }
 
         internal void AddClassProperty(ClassAllowedXProperty allowedXProperty)
         {
@@ -40,7 +40,7 @@ namespace Aras.Server.Core
         /// Fills the property definitions in place on the class's own objects on every call. It
         /// needs an entry for each property id in the definitions dictionary.
         /// </summary>
-        private ICollection<ClassAllowedXProperty> GetClassProperties(ICacheXProperties cache)
+        internal ICollection<ClassAllowedXProperty> GetClassProperties(ICacheXProperties cache)
         {
             if (ClassProperties.Count > 0)
             {
@@ -104,11 +104,11 @@ namespace Aras.Server.Core
 
         internal static XClassInfo Create(IInnovatorDataSet dataSet)
         {
-            var id = dataSet["id"]!;
-            var refId = dataSet["ref_id"]!;
-            var name = dataSet["name"]!;
+            var id = (string)dataSet["id"]!;
+            var refId = (string)dataSet["ref_id"]!;
+            var name = (string)dataSet["name"]!;
             var label = (string)dataSet["label", null]!;
-            var sourceId = dataSet["source_id"]!;
+            var sourceId = (string)dataSet["source_id"]!;
             string xPropertiesSortOrder = (string)dataSet["xproperties_sort_order", string.Empty]!;
             var classProperties = new List<ClassAllowedXProperty>();
             var xClassificationPermissions = new Dictionary<string, XClassificationPermission>();

@@ -31,12 +31,12 @@ namespace Aras.Server.Core
         /// </summary>
         internal static XClassificationTreeInfo Create(IInnovatorDataSet rs)
         {
-            var classificationTreeId = rs["id"]!;
-            var classificationTreeName = rs["name"]!;
+            var classificationTreeId = (string)rs["id"]!;
+            var classificationTreeName = (string)rs["name"]!;
             // The label falls back to null when the column is absent, which is what lets
             // GetLabelToDisplay fall back to Name.
             var classificationTreeLabel = (string)rs["label", null]!;
-            var itemNumber = rs["item_number"]!;
+            var itemNumber = (string)rs["item_number"]!;
             var classificationHierarchy = (string)rs["classification_hierarchy", string.Empty]!;
             // Only the exact string "1" counts as true, so any other stored value, or a missing
             // one, means false.

@@ -15,9 +15,9 @@ namespace Aras.Server.Core
         {
             // source_id is the tree and related_id is the item type. The constructor takes them as
             // treeId then itemTypeId.
-            var id = rs["id"]!;
-            var sourceId = rs["source_id"]!;
-            var relatedId = rs["related_id"]!;
+            var id = (string)rs["id"]!;
+            var sourceId = (string)rs["source_id"]!;
+            var relatedId = (string)rs["related_id"]!;
 
             return new XClassificationTreeItemType(
                 id,

@@ -77,7 +77,7 @@ namespace Aras.Server.Core
       // The invariant culture and the fixed format keep the date text the same on every server
       // culture. The format has two fractional digits, so a date renders like
       // 2000-01-02T03:04:05.67.
-      Aras.Net.XmlHelper.SetInnerXml(inXmlNode: metadataResultContainerNode, value: this.CCO.CacheDates.GetLastModifiedXClassificationTreeDate().ToString(format: "yyyy-MM-ddTHH:mm:ss.ff", provider: CultureInfo.InvariantCulture));
+      Aras.Net.XmlHelper.SetInnerXml(metadataResultContainerNode, this.CCO.CacheDates.GetLastModifiedXClassificationTreeDate().ToString(format: "yyyy-MM-ddTHH:mm:ss.ff", provider: CultureInfo.InvariantCulture));
       return metadataResultContainerXml;
     }
 

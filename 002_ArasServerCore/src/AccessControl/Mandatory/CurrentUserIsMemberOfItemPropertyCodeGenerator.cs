@@ -94,7 +94,7 @@ namespace Aras.Server.Core.AccessControl.Mandatory
                 // The outer join keeps rows with no x-property value; that value is then NULL and
                 // CHARINDEX finds no match.
                 sqlQueryBuilder.AddJoinForXPropertyValuesTable(tableAlias, dumbQueryDataInfo, true,
-                    database: _database);
+                    _database);
                 var parameters = dumbQueryDataInfo.DbCommandParameters;
                 // Join parameters are replaced with literal values because the join text leaves
                 // this object's own parameter list; UnionWith removes repeated joins.

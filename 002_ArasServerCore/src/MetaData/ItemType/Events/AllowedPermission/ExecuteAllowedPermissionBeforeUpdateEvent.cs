@@ -30,7 +30,7 @@ internal sealed class ExecuteAllowedPermissionBeforeUpdateEventHandler(
 		// An update may omit source_id, so the stored value is used instead.
 		if (string.IsNullOrEmpty(secId))
 		{
-			secId = dbRel["source_id"];
+			secId = (string)dbRel["source_id"];
 		}
 
 		// A check is queued only when the default flag changes: "1" when it turns on, "0" when it
