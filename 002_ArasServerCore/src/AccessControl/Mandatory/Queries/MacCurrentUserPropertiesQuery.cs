@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Aras.Server.Core.AccessControl.Mandatory.Extensions;
+using Aras.Server.Core.DBClasses;
 
 namespace Aras.Server.Core.AccessControl.Mandatory.Queries
 {
