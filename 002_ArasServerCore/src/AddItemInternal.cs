@@ -548,13 +548,13 @@ namespace Aras.Server.Core
                     paramCol.Add("@id", InnovatorDataType.item_, itemId);
                     var propDS = _db.InnDatabase.ExecuteSelectCommand(SQLstr, paramCol);
 
-                    string implType = propDS["implementation_type"];
-                    string propitemtypeId = propDS["id"];
+                    string implType = (string)propDS["implementation_type"];
+                    string propitemtypeId = (string)propDS["id"];
                     // Polymorphic item types have no table of their own, so their secured function
                     // is not regenerated.
                     if (!string.Equals(implType, "polymorphic", StringComparison.OrdinalIgnoreCase))
                     {
-                        _permissions.ItemTypePermissionController.RegenerateSecuredFunction(propitemtypeId);
+                        _permissions.ItemTypePermissionController.RegenerateSecuredFunction(propitemtypeId, RegenerationStrategy.All, RegenerationMode.Optimized);
                     }
                 }
             }
@@ -775,8 +775,8 @@ namespace Aras.Server.Core
 
         private void SetLcState(ItemTypeInfo ct, string itemId, string startStateId)
         {
-            var instructions = new SetItemStateInstructions(true);
-            _actionProcessor.Process(new Lifecycle.Abstractions.Internal.ItemStateSetting.SetItemState(ct, new[] { itemId }, null, startStateId, instructions));
+            var instructions = new SetItemStateInstructions { LeaveNewVersionValueAsIs = true };
+            _actionProcessor.Process(new Aras.Server.Lifecycle.Abstractions.Internal.ItemStateSetting.SetItemState(ct, new[] { itemId }, null, startStateId, instructions));
         }
 
         private void SetNewItemPermission(ItemTypeInfo ct, string itemId, string permissionToSet, bool doNotMarkItemsModified)
@@ -992,7 +992,7 @@ namespace Aras.Server.Core
             if (!string.Equals(implementationType, "polymorphic", StringComparison.Ordinal))
             {
                 IItemTypePermission itemTypePermission = _permissions.ItemTypePermissionFactory.GetPermissionById(newItemTypeId);
-                _permissions.ItemTypePermissionController.RegenerateSecuredFunction(itemTypePermission);
+                _permissions.ItemTypePermissionController.RegenerateSecuredFunction(itemTypePermission, RegenerationStrategy.All, RegenerationMode.Optimized);
                 // Token-protected functions are regenerated only when the type has an md5
                 // property.
                 if (itemType.SelectNodes("Relationships/Item[@type='Property' and data_type='md5']").Count > 0)
@@ -1203,7 +1203,7 @@ namespace Aras.Server.Core
             {
                 System.Exception normalizedException;
                 var exceptionNormalizer = new ExceptionNormalizer(_errorLookup, _serverEnvironment.ServerConfig,
-                    _permissions.CurrentSecurityPermissions, itemId: null, itemType: null, item: aProperty, null, null, innDatabase: null, null);
+                    _permissions.CurrentSecurityPermissions, null, null, aProperty, null, null, null, null);
                 // Known database errors are rethrown as server errors naming the property; others
                 // propagate unchanged.
                 if (exceptionNormalizer.TryGetValidException(e, out normalizedException))
@@ -1426,7 +1426,7 @@ namespace Aras.Server.Core
                 tempIomDom.ReplaceChild(tempIomDom.ImportNode(outDom.DocumentElement.CloneNode(true), true), tempIomDom.DocumentElement);
                 var tempInDom = new Dictionary<XmlDocument, object>();
                 tempInDom.Add(tempIomDom, new OnAfterAddEventArgs(relationshipItemType.Id, relationshipItemId, new string[] { relationshipItemId }, relatedItemId));
-                _serverEvents.Execute(relationshipItemType, "onAfterAdd", EventSpecificData.IsAfter | EventSpecificData.LogOriginatorServerEventDom, tempInDom, runNonRequiredServerEvents: true);
+                _serverEvents.Execute(relationshipItemType, "onAfterAdd", EventSpecificData.IsAfter | EventSpecificData.LogOriginatorServerEventDom, tempInDom, doRunServerEvents: true);
             }
         }
 
@@ -1435,7 +1435,7 @@ namespace Aras.Server.Core
         {
             if (!relationshipItemTypeInfo.IsRelationshipAndUseSrcAccess)
             {
-                relationshipItemTypeInfo.HasCanAdd(_errorLookup, _getItem, item, doThrowErrorIfNotPermissionToAdd: true, currentSecurityPermissions: _permissions.CurrentSecurityPermissions);
+                relationshipItemTypeInfo.HasCanAdd(_errorLookup, _getItem, item, doThrowExIfNoCanAdd: true, permissions: _permissions.CurrentSecurityPermissions);
             }
             else
             {
@@ -1870,7 +1870,7 @@ WHERE {criteria.SqlClause}");
             string parentTypeName = addArgs.ParentTypeName;
 
             // The result is always known, so returning a null Value means write DBNull.
-            var result = new Property<string>(isSet: true, type: typeof(string));
+            var result = new Property<string>(true, typeof(string));
 
             if (propValue != null)
                 result.Value = propValue;

@@ -126,7 +126,7 @@ namespace Aras.Server.Core
 			if (applyItemRelsInstructions.RebuildKeyedNameOnItemType)
 			{
 				//some relationships are affected item type, so rebuild the keyed name
-				_keyedName.RebuildKeyedName(_cacheItemType.GetItemType(CriteriaType.Id, sourceItemId).Name);
+				_keyedName.RebuildKeyedName(new[] { _cacheItemType.GetItemType(CriteriaType.Id, sourceItemId).Name });
 			}
 		}
 

@@ -19,6 +19,6 @@ namespace Aras.Server.Core
         /// <summary>
         /// Raised through the database-dependency broker, like the other metadata strategies.
         /// </summary>
-        public override CacheInvalidationBrokerType? CacheInvalidationBrokerType => ConfigSections.CacheConfig.CacheInvalidationBrokerType.DatabaseDependency;
+        public override CacheInvalidationBrokerType? CacheInvalidationBrokerType => ConfigSections.CacheConfig.CacheInvalidationBrokerType.Default;
     }
 }

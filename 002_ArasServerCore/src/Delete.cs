@@ -14,6 +14,7 @@ using Aras.Server.Core.SoapActions;
 using Aras.Server.Core.Utils;
 using Aras.Server.Lifecycle.Abstractions.Internal.ItemPromotion;
 using Aras.Server.Security;
+using Aras.Server.WhereUsed;
 using Aras.Server.WhereUsed.Abstractions.Internal.Entrypoints;
 using Aras.Server.Core.MetaData.ItemType.Events;
 
@@ -417,7 +418,7 @@ namespace Aras.Server.Core
             if (itemUsage != null)
             {
                 var errorDom = BaseXml.CreateNewXMLDocument();
-                Soap.SetErrorMessage(errorDom, FaultCodes.DeleteItem_ItemIsUsed, _errorLookup.Lookup("PurgeItemEx2_FailedDeleteIsUsed4params", itemToCheckItemType.Name, itemUsage.Value.Item1, itemUsage.Value.Item3, itemUsage.Value.Item2), "ItemMethods: PurgeItemEx2: " + itemToCheckItemType.Name + " cannot be deleted. It is used in " + itemUsage.Value.Item1 + "." + itemUsage.Value.Item3 + " " + itemUsage.Value.Item2);
+                Soap.SetErrorMessage(errorDom, FaultCodes.DeleteItem_ItemIsUsed, _errorLookup.Lookup("PurgeItemEx2_FailedDeleteIsUsed4params", new object[] { itemToCheckItemType.Name, itemUsage.Value.Item1, itemUsage.Value.Item3, itemUsage.Value.Item2 }), "ItemMethods: PurgeItemEx2: " + itemToCheckItemType.Name + " cannot be deleted. It is used in " + itemUsage.Value.Item1 + "." + itemUsage.Value.Item3 + " " + itemUsage.Value.Item2);
                 throw new InnovatorServerException(errorDom);
             }
         }
@@ -1402,11 +1403,11 @@ namespace Aras.Server.Core
                     IList<string> allIdList = infoReqX.AllGenerationIds;
 
                     _versionItem.FloatItems(
-                        targetItemTypeInfo: infoX,
-                        sourceItemTypeInfo: itemType,
-                        floatSourceProperties: floatPropList,
-                        allIds: allIdList,
-                        currentIds: new[] { srcId });
+                        versionedItemType: infoX,
+                        itemTypeToFloat: itemType,
+                        propertiesToUpdate: floatPropList,
+                        allGenerationsIds: allIdList,
+                        idsToUpdate: new[] { srcId });
                 }
 
                 List<RelationshipTypeInfo> relTypesList = _cacheRelationshipType.GetRelTypesList(itemType.Id, false);

@@ -113,7 +113,7 @@ namespace Aras.Server.Core
 
             item.SetAttribute("doGetItem", "0");
             // Only items present in the update result are unlocked.
-            _lockUnlock.UnlockItems(typeInfo, updatedIds.ToArray(), inDom);
+            _lockUnlock.UnlockItems(typeInfo, updatedIds.ToArray(), inDom, null);
             
             if (!doGetItem)
             {

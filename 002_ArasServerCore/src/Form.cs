@@ -364,7 +364,7 @@ namespace Aras.Server.Core
                     sbXml.Append("</Item>");
 
                     // Append the field to the form
-                    strXml = sbXml.ToString();
+                    string strXml = sbXml.ToString();
                     docFormIn.LoadXml(strXml);
                     formRelsNd.AppendChild(docViewIn.ImportNode(docFormIn.DocumentElement, true));
                     ly4d += 40;
@@ -394,7 +394,7 @@ namespace Aras.Server.Core
 
             if (XmlItem.GetDoGetItemFlag(xeItem))
             {
-                strXml = "<Item type='Form' id='" + sForm4dId + "' action='get' levels='0' />";
+                string strXml = "<Item type='Form' id='" + sForm4dId + "' action='get' levels='0' />";
                 docViewIn.LoadXml(strXml);
                 _getItem.GetItem(docViewIn, outDom);
                 if (Soap.HasAnyFault(outDom))

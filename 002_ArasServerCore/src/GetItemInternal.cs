@@ -339,8 +339,8 @@ namespace Aras.Server.Core
             {
                 itemCondition = GetCondition(item, " AND ", queryDataInfo, ignorePermissions,
                     this._propertyConditionEnabled
-                        ? new TwoSidePropertyNodeParser(_db.InnDatabase, itemType, _cacheProperties, _i18NHelper, _xProperties.GetAllowedXProperties(itemType.Id, includeLabel: true))
-                        : new PropertyNodeParser(_db.InnDatabase, itemType, _cacheProperties, _i18NHelper, _xProperties.GetAllowedXProperties(itemType.Id, includeLabel: true)),
+                        ? new TwoSidePropertyNodeParser(_db.InnDatabase, itemType, _cacheProperties, _i18NHelper, _xProperties.GetAllowedXProperties(itemType.Id, true))
+                        : new PropertyNodeParser(_db.InnDatabase, itemType, _cacheProperties, _i18NHelper, _xProperties.GetAllowedXProperties(itemType.Id, true)),
                     itemType);
             }
 
@@ -1085,7 +1085,7 @@ namespace Aras.Server.Core
             var allColumnsInfo = new List<SelectedColumnInfo>();
 
             var props = itemType.GetProperties(_cacheProperties);
-            var xProperties = _xProperties.GetAllowedXProperties(itemType.Id, includeLabel: true);
+            var xProperties = _xProperties.GetAllowedXProperties(itemType.Id, true);
             foreach(PropertyInfo propInfo in Enumerable.Concat(props, xProperties))
             {
                 var realPropInfo = propInfo.GetRealPropertyInfo(_cacheProperties);
@@ -1897,7 +1897,7 @@ namespace Aras.Server.Core
 
                     QueryDataInfo morphaeQueryData = GetInnerQueryDataInfo(relshipType, relatedItem, queryDataInfo, false, ignorePermissions, new List<SelectedColumnInfo>(), GetTableStatementProvider(doIgnorePermissions));
 
-                    string relshipTypeCondition = GetCondition(relatedItem, " AND ", morphaeQueryData, ignorePermissions, new PropertyNodeParser(_db.InnDatabase, relshipType, _cacheProperties, _i18NHelper, _xProperties.GetAllowedXProperties(relshipType.Id, includeLabel: true)), itemType);
+                    string relshipTypeCondition = GetCondition(relatedItem, " AND ", morphaeQueryData, ignorePermissions, new PropertyNodeParser(_db.InnDatabase, relshipType, _cacheProperties, _i18NHelper, _xProperties.GetAllowedXProperties(relshipType.Id, true)), itemType);
                     if(!string.IsNullOrEmpty(relshipTypeCondition))
                     {
                         XmlElement idNode = BaseXml.AppendNewNode(item, "id");
@@ -2184,7 +2184,7 @@ namespace Aras.Server.Core
                             {
 
                                 var joinStatement = filteringAcrossMultiType.GetJoinClauseForXPropertyValuesTable(tmpQueryDataInfo, ignorePermissions, _db);
-                                tmpQueryDataInfo.AppendFkTable(tableAlias, tableAlias);
+                                tmpQueryDataInfo.AppendFkTable(tableAlias, tableAlias, null);
                                 tmpQueryDataInfo.JoinStatements.Add(joinStatement);
                                 tmpQueryDataInfo.FromTables.Append(joinStatement);
                             }

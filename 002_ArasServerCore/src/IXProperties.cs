@@ -76,5 +76,10 @@ namespace Aras.Server.Core
         /// Builds the select attribute for the xProperties defined on the listed items.
         /// </summary>
         string GetSelectAttributeForDefinedXProperties(ItemTypeInfo itemType, System.Collections.Generic.IList<string> idList, string modifier);
+        /// <summary>
+        /// The xProperty part of the GetItemTypeForClient request; empty where xProperties are not
+        /// supported.
+        /// </summary>
+        string ExtendGetItemTypeForClientByXProperties();
     }
 }

@@ -224,7 +224,7 @@ namespace Aras.Server.Core
       this.LargeIcon = largeIcon;
       this.VersioningDisciplineType = versioningDisciplineType;
       // Derived once from isVersionable and the discipline type; it does not follow later changes.
-      this.VersioningDiscipline = VersioningDiscipline.Create(isVersionable, versioningDisciplineType);
+      this.VersioningDiscipline = new VersioningDisciplineFactory().Create(isVersionable, versioningDisciplineType);
       this.OpenIcon = openIcon;
       this.PermissionId = permissionId;
       this.Revisions = revisions;

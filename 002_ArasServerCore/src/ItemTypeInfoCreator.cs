@@ -266,7 +266,7 @@ namespace Aras.Server.Core
     {
       // Each label column falls back to the default-language column when the session-language
       // column is NULL. The text is formatted invariantly, so culture cannot alter it.
-      string sql = FormattableString.Invariant(
+      string sql = string.Create(CultureInfo.InvariantCulture,
         $"SELECT it.ID                                 id, \r\n"
         + $"it.NAME                               name, \r\n"
         + $"{connection.sqlNull()}(it.{connection.QuoteName(I18NHelperStatic.GetRealColumnNm("LABEL", sessionI18NContext))}, it.{connection.QuoteName(I18NHelperStatic.GetDefaultColumnNm("LABEL", sessionI18NContext))}) label, \r\n"

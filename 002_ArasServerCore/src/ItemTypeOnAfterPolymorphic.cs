@@ -172,7 +172,7 @@ internal class ItemTypeOnAfterPolymorphic(
     {
       var attribute = xmlElement5.GetAttribute("id");
       // The cached member type is cleared so its current label is read, not a stale one.
-      cache.ClearCachedItemById(ItemTypeNames.ItemType, attribute);
+      cache.ClearCachedItemById(MethodConstants.ItemTypeItemType, attribute);
       var itemType = cacheItemType.GetItemType(CriteriaType.Id, attribute);
       var element = contextXmlDocument1_.CreateElement("Item");
       notNullRequestItem2.AppendChild(element);
@@ -387,7 +387,7 @@ internal class ItemTypeOnAfterPolymorphic(
     // settings.
     var permissionById = permissions.ItemTypePermissionFactory.GetPermissionById(itmType.Id);
     
-    permissions.ItemTypePermissionController.RegenerateSecuredFunction(permissionById);
+    permissions.ItemTypePermissionController.RegenerateSecuredFunction(permissionById, RegenerationStrategy.All, RegenerationMode.Optimized);
     tokenProtectedFunctions.RegenerateTokenProtectedFunction(permissionById);
   }
 

@@ -14,13 +14,13 @@ internal class ItemTypeOnBeforeDeletePolymorphic(IGetItem getItem, IErrorLookup 
   {
     var notNullRequestItem = Soap.GetNotNullRequestItem(inDom, errorLookup);
     // Requests for any other item type are logged and left as they are.
-    if (!string.Equals(notNullRequestItem.GetAttribute("type"), ItemTypeNames.ItemType, System.StringComparison.Ordinal))
+    if (!string.Equals(notNullRequestItem.GetAttribute("type"), MethodConstants.ItemTypeItemType, System.StringComparison.Ordinal))
     {
       logger.LogDebug("inDom:ERROR: {@inDom}", inDom);
       return;
     }
 
-    var xmlDocument = BaseXml.CreateNewXMLDocument("<Item type='" + ItemTypeNames.ItemType + "' select='implementation_type,name,instance_data' />");
+    var xmlDocument = BaseXml.CreateNewXMLDocument("<Item type='" + MethodConstants.ItemTypeItemType + "' select='implementation_type,name,instance_data' />");
     xmlDocument.DocumentElement.SetAttribute("id", notNullRequestItem.GetAttribute("id"));
     getItem.GetItem(xmlDocument, outDom);
 

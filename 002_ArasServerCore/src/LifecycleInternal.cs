@@ -8,6 +8,8 @@ using Aras.Net;
 using Aras.VisualBasic.CompilerServices;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.SoapActions;
+using Aras.Mediator;
+using Aras.Server.Core.MetaData.ItemType.Events.Default;
 
 namespace Aras.Server.Core
 {
@@ -41,6 +43,7 @@ namespace Aras.Server.Core
 		private readonly IServerEvents _serverEvents;
 		private readonly ISessionI18nProvider _sessionI18NProvider;
 		private readonly ISoapActionNameTransformer _soapActionNameTransformer;
+		private readonly IActionProcessor _actionProcessor;
 		/// <summary>
 		/// Incremented once per SetItemState call made without a transition id (reset paths); it is
 		/// only written here, never read.
@@ -52,7 +55,7 @@ namespace Aras.Server.Core
 			ICacheItemType cacheItemType, ICacheLifecycle cacheLifecycle, ICacheRelationshipType cacheRelationshipType, ICacheTeam cacheTeam,
 			IInnovatorContext contextII, IChangeTracker changeTracker, ILogonUserInfo logonUserInfo,
 			IPermissions permissions, Func<ITransaction> transaction, Func<IVersionItem> versionItem, Func<IWorkflow> workflow, IServerEvents serverEvents,
-			ISessionI18nProvider sessionI18NProvider, ISoapActionNameTransformer soapActionNameTransformer)
+			ISessionI18nProvider sessionI18NProvider, ISoapActionNameTransformer soapActionNameTransformer, IActionProcessor actionProcessor)
 		{
 			_applyMethod = applyMethod;
 			_cache = cache;
@@ -70,6 +73,7 @@ namespace Aras.Server.Core
 			_serverEvents = serverEvents;
 			_sessionI18NProvider = sessionI18NProvider;
 			_soapActionNameTransformer = soapActionNameTransformer;
+			_actionProcessor = actionProcessor;
 			
 			_initialize = () =>
 			{
@@ -217,7 +221,7 @@ namespace Aras.Server.Core
 
 			var args = new OnPromoteEventArgs(itemType, itemCriteria, toState, comments, PromoteItem_DefaultImplementation);
 
-			if (itemType.GetEventsInstance(_sessionI18NProvider.GetSessionI18nContext()).OnPromote(_serverEvents, eventData, BaseXml.CreateNewXMLDocument(), EventSpecificData.OnPromote, args))
+			if (_actionProcessor.Process(new ExecuteOnXxxServerEvent(itemType, eventData, BaseXml.CreateNewXMLDocument(), "onPromote", EventSpecificData.OnPromote, args)))
 				return;
 
 			PromoteItem_DefaultImplementation(itemType, itemCriteria, toState, comments);
@@ -330,9 +334,8 @@ namespace Aras.Server.Core
 			// the per-item transition map.
 			XmlHelper.LoadXml(itemDoc, string.Format(CultureInfo.InvariantCulture, "<Item type='{0}' idlist='{1}' />", itemType.Name, string.Join(",", itemToPromoteIds)));
 
-			var sessionI18nContext = _sessionI18NProvider.GetSessionI18nContext();
 			var onBeforePromoteArgs = new OnBeforePromoteEventArgs(transitionsForPromote);
-			itemType.GetEventsInstance(sessionI18nContext).OnBeforePromote(_serverEvents, itemDoc, EventSpecificData.OnBeforePromote, onBeforePromoteArgs);
+			_actionProcessor.Process(new ExecuteOnXxxServerEvent(itemType, itemDoc, BaseXml.CreateNewXMLDocument(), "onBeforePromote", EventSpecificData.OnBeforePromote, onBeforePromoteArgs));
 
 			// BeforeAction snapshots all items before any state changes so AfterAction can record
 			// the promotion in history.
@@ -374,7 +377,7 @@ namespace Aras.Server.Core
 			_changeTracker.AfterAction(ChangeTracker.Actions.Promote, itemType, itemToPromoteIds, new History.PromoteParams(comments), actionState);
 
 			var onAfterPromoteArgs = new OnAfterPromoteEventArgs(transitionsForPromote);
-			itemType.GetEventsInstance(sessionI18nContext).OnAfterPromote(_serverEvents, itemDoc, EventSpecificData.OnAfterPromote, onAfterPromoteArgs);
+			_actionProcessor.Process(new ExecuteOnXxxServerEvent(itemType, itemDoc, BaseXml.CreateNewXMLDocument(), "onAfterPromote", EventSpecificData.OnAfterPromote, onAfterPromoteArgs));
 		}
 
 		/// <summary>
@@ -608,7 +611,7 @@ WHERE {criteria.SqlClause}");
 				{
 					// The default map can depend on the item's classification, which is why
 					// classification is part of the group key.
-					LifeCycleMapInfo mapInfo = itemType.GetDefaultLcMap(this, pair.Key.Item2);
+					LifeCycleMapInfo mapInfo = itemType.GetDefaultLcMap(_actionProcessor, pair.Key.Item2);
 					if (mapInfo != null)
 					{
 						resetToState = _cacheLifecycle.GetLCSInfo(mapInfo.StartStateID);
@@ -672,12 +675,13 @@ WHERE {criteria.SqlClause}");
 			XmlHelper.LoadXml(itemIdlist, "<Item type='" + itemType.Name + "' />");
 			itemIdlist.DocumentElement.SetAttribute("idlist", string.Join(",", resetInfoDictByItem.Keys));
 			var onAfterResetLifecycleArgs = new OnAfterResetLifecycleEventArgs(resetInfoDictByItem, resetType);
-			itemType.GetEventsInstance(_sessionI18NProvider.GetSessionI18nContext()).OnAfterResetLifecycle(
-				_serverEvents,
+			_actionProcessor.Process(new ExecuteOnXxxServerEvent(
+				itemType,
 				itemIdlist, 
 				BaseXml.CreateNewXMLDocument(), 
+				"onAfterResetLifecycle",
 				EventSpecificData.OnAfterResetLifecycle,
-				onAfterResetLifecycleArgs);
+				onAfterResetLifecycleArgs));
 			return resetInfoDictByItem;
 		}
 
@@ -791,7 +795,7 @@ WHERE {criteria.SqlClause}");
 				_permissions.UpdateRelationshipsPerms(itemTypeDef.Id, idlist.ToArray(), permissionId, true, new Dictionary<string, string>());
 			}
 
-			string sqlToSetVersionPropertiesOnPromote = itemTypeDef.GetSqlToSetVersionPropertiesOnPromote(resetToState,
+			string sqlToSetVersionPropertiesOnPromote = itemTypeDef.VersioningDiscipline.GetSqlToSetVersionPropertiesOnPromote(resetToState,
 				instructions, _db.InnDatabase, parameters);
 			if (!string.IsNullOrEmpty(sqlToSetVersionPropertiesOnPromote))
 			{
@@ -888,8 +892,8 @@ WHERE {criteria.SqlClause}");
 				if (effectiveDate < releaseDate)
 				{
 					var failureReason = releaseDateExists
-						? InvalidEffectiveDateValueException.FailureReason.ReleaseDateInFuture
-						: InvalidEffectiveDateValueException.FailureReason.EffectiveDateInPast;
+						? InvalidEffectiveDateValueException.FailureReason.LessThanReleaseDate
+						: InvalidEffectiveDateValueException.FailureReason.LessThanToday;
 					throw InvalidEffectiveDateValueException.Create(
 						_errorLookup, failureReason, effectiveDate, 
 						new FailedItemDetails(itemTypeDef.Name, CriteriaType.Id, id), 
@@ -981,11 +985,11 @@ WHERE {criteria.SqlClause}");
 				var relatedIds = new List<string>();
 				for (int i = 0; i < relFullInfo.Count; i++)
 				{
-					RelationshipInstance sql = relFullInfo[i];
-					relshipIds[i] = sql.Id;
-					if (!string.IsNullOrEmpty(sql.RelatedId))
+					RelationshipInstance relship = relFullInfo[i];
+					relshipIds[i] = relship.Id;
+					if (!string.IsNullOrEmpty(relship.RelatedId))
 					{
-						relatedIds.Add(sql.RelatedId);
+						relatedIds.Add(relship.RelatedId);
 					}
 				}
 
@@ -1029,27 +1033,6 @@ WHERE {criteria.SqlClause}");
 			parameters.Add(criteria);
 			parameters.Add("@behavior", InnovatorDataType.list_, lifeCycleState.ItemBehavior);
 			_db.InnDatabase.ExecuteSQL(update, parameters);
-		}
-		
-		/// <summary>
-		/// The item fields AllowPromote checks, plus the current state id used for grouping.
-		/// </summary>
-		internal class PromoteItemInfo
-		{
-			internal readonly string CreatedById;
-			internal readonly string ManagedById;
-			internal readonly string OwnedById;
-			internal readonly string CurrentStateId;
-			internal readonly string TeamId;
-
-			internal PromoteItemInfo(string created_by_id, string managed_by_id, string owned_by_id, string team_id, string current_state_id)
-			{
-				CurrentStateId = current_state_id;
-				CreatedById = created_by_id;
-				ManagedById = managed_by_id;
-				OwnedById = owned_by_id;
-				TeamId = team_id;
-			}
 		}
 	}
 }

@@ -204,7 +204,7 @@ namespace Aras.Server.Core
         /// below.
         /// </summary>
         internal static PropertyInfo Create(XmlElement propertyItemXml,
-            ICacheItemType cacheItemType, CacheProperties cacheProperties, Aras.Server.Core.Abstractions.Internal.IGetItem getItem, PropertyInfo oldPropertyInfo)
+            ICacheItemType cacheItemType, ICacheProperties cacheProperties, Aras.Server.Core.Abstractions.Internal.IGetItem getItem, PropertyInfo oldPropertyInfo)
         {
             var name = BaseXml.GetNodeElement(propertyItemXml, "name");
             var isIndexed = string.Equals(BaseXml.GetNodeElement(propertyItemXml, "is_indexed"), "1", StringComparison.Ordinal);

@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml.Serialization;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.GetItem.QueryDataInfo;
-using Aras.Server.Core.Models;
 
 namespace Aras.Server.Core
 {

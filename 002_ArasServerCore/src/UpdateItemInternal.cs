@@ -9,6 +9,7 @@ using System.Xml;
 using Aras.I18NUtils;
 using Aras.Mediator;
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.Abstractions.Internal.ObjectModel.Generic;
 using Aras.Server.Core.AccessControl;
 using Aras.Server.Core.MetaData.ItemType.Events;
 using Aras.Server.Lifecycle.Abstractions.Internal.ItemStateSetting;

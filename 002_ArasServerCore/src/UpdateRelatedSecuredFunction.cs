@@ -36,11 +36,11 @@ internal abstract class UpdateRelatedSecuredFunction(ICache cache, IDatabase dat
       return;
 
     // The cache is cleared first so the permission is built from the current member types.
-    cache.ClearCachedItemById(ItemTypeNames.ItemType, itemTypeId);
+    cache.ClearCachedItemById(MethodConstants.ItemTypeItemType, itemTypeId);
     
     var permissionById = permissions.ItemTypePermissionFactory.GetPermissionById(itemTypeId);
     // The entire secured function is regenerated, not just a part of it.
-    permissions.ItemTypePermissionController.RegenerateSecuredFunction(permissionById, RegenerationStrategy.All);
+    permissions.ItemTypePermissionController.RegenerateSecuredFunction(permissionById, RegenerationStrategy.All, RegenerationMode.Optimized);
     tokenProtectedFunctions.RegenerateTokenProtectedFunction(permissionById);
   }
 }

@@ -237,7 +237,7 @@ namespace Aras.Server.Core
 				var resetLifecycleDefaultAction = new Aras.Server.Lifecycle.Abstractions.Internal.Reseting.ResetLifecycleDefaultImplementation(
 						itemType,
 						groupedItemsByLifecycle,
-						ResetDefaultLifecycleInfo.LifecycleResetType.OnlyDefault,
+						ResetDefaultLifecycleInfo.LifecycleResetType.DoResetToStartStateOfDefaultMap,
 						false);
 				_actionProcessor.Process(resetLifecycleDefaultAction);
 			}

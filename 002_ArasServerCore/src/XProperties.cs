@@ -1009,8 +1009,8 @@ CROSS APPLY
 		{
 			var parameters = new InnovatorDBCommandParameterCollection
 			{
-				{ "@schema", InnovatorDataType.String, XPropertiesTableSchema },
-				{ "@tableName", InnovatorDataType.String, tableName }
+				{ "@schema", InnovatorDataType.string_, XPropertiesTableSchema },
+				{ "@tableName", InnovatorDataType.string_, tableName }
 			};
 			var result = new List<string>();
 			using (var queryResult = _database.InnDatabase.ExecuteSelectCommand(

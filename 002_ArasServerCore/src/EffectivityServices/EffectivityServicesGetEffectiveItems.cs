@@ -55,7 +55,7 @@ namespace Aras.Server.Core.EffectivityServices
 
             // Only equality on the definition is accepted, because its text is parsed below as an
             // expression rather than matched as a string.
-            VerifyPermittedNodeAttributeValueOrThrowException(rootDefinitionNodeXml, "condition", "eq");
+            VerifyPermittedNodeAttributeValueOrThrowException(rootDefinitionNodeXml, "condition", new[] { "eq" });
 
             //Legacy requests items by their names using Request(Input) Item xml that looks like '<Item type="SomeType" action="get" select="property"><name condition="like">abc*</name></Item>'
             //That is why we need to load item name definition, because we replace the inputDom
@@ -66,7 +66,7 @@ namespace Aras.Server.Core.EffectivityServices
 
             // Exactly one scope id node is required, unlike the definition, which may be absent.
             XmlElement effectivityScopeVariableFieldValueXml = SelectSingleNodeOrThrowException(notNullRequestItemXml, SelectNodeVerificationBehavior.ExactlyOne, "and/effs_scope_id | effs_scope_id");
-            VerifyPermittedNodeAttributeValueOrThrowException(effectivityScopeVariableFieldValueXml, "condition", "eq");
+            VerifyPermittedNodeAttributeValueOrThrowException(effectivityScopeVariableFieldValueXml, "condition", new[] { "eq" });
 
             string effectivityScopeId = effectivityScopeVariableFieldValueXml.InnerText;
             if (string.IsNullOrEmpty(effectivityScopeId))

@@ -10,7 +10,8 @@ namespace Aras.Server.Core.Abstractions.Internal
     {
         IDerivedRelationshipsChangeTracker CreateChangeTracker(ICache cache, IServerConnection serverConnection,
             IGetItem getItem, ICacheProperties cacheProperties, IXProperties xProperties, ICacheLifecycle cacheLifecycle,
-            IGuidModule guidModule, IDatabase database, IErrorLookup errorLookup, ICacheItemType cacheItemType, II18NHelper i18NHelper,
-            IPermissions permissions,  ILogger coreLogger, IRevisions revisions, ILogonUserInfo logonUserInfo, IInnovatorVariables variables, IMethodEvaluator methodEvaluator);
+            IGuidModule guidModule, Aras.Server.Core.IDatabase database, IErrorLookup errorLookup, ICacheItemType cacheItemType, II18NHelper i18NHelper,
+            IPermissions permissions,  Microsoft.Extensions.Logging.ILoggerFactory loggerFactory, IRevisions revisions, ILogonUserInfo logonUserInfo, IInnovatorVariables variables, IMethodEvaluator methodEvaluator,
+            ISessionI18nProvider sessionI18NProvider);
     }
 }

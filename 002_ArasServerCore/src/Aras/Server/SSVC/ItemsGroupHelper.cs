@@ -57,7 +57,7 @@ namespace Aras.Server.SSVC
             groupFeeds = result,
             IsIndividual = true,
           };
-          individualDiscussion.itemsList.Add(configId, item.Item);
+          individualDiscussion.itemsList.Add(configId, (XmlNode)item.Item);
           individualDiscussion.ItemTypeId = item.ItemTypeId;
           SetDepthIfRequired(individualDiscussion, individDsc, isItemDepthRequired, isFileDepthRequired);
           aggregateItems.Add(individualDiscussion);
@@ -69,7 +69,7 @@ namespace Aras.Server.SSVC
 
       foreach (var singleItem in itemsList)
       {
-        XmlNode item = singleItem.Item;
+        XmlNode item = (XmlNode)singleItem.Item;
         string classification = XmlItem.GetItemProperty(item, "classification");
         // Generation must parse as an integer. It is compared later to keep the newest version.
         int itemGeneration = Convert.ToInt32(XmlItem.GetItemProperty(item, "generation"),CultureInfo.InvariantCulture);

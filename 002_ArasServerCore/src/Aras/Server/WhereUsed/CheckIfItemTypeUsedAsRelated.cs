@@ -55,7 +55,7 @@ internal sealed class CheckIfItemTypeUsedAsRelatedHandler : IActionHandler<Check
             // @id binds the referencing relationship row; only the update branch uses it.
             InnovatorDBCommandParameterCollection parameters = new()
             {
-                { "@id", DBType.Id, relationshipTypeId }
+                { "@id", InnovatorDataType.item_, relationshipTypeId }
             };
             // A reference from a row that is itself being deleted is cleared instead of blocking
             // the purge. Any other reference aborts the whole check on the first one found.
@@ -75,13 +75,13 @@ internal sealed class CheckIfItemTypeUsedAsRelatedHandler : IActionHandler<Check
             {
                 // SELECT A RELTYPE QUERY
                 ItemTypeInfo relationshipsItemType = _cacheItemType.GetItemType(CriteriaType.Name, relationshipTypeName);
-                ItemCriteria criteria = new(lookup: _errorLookup, columnName: "id", value: relationshipTypeId);
+                ItemCriteria criteria = new(_errorLookup, "id", relationshipTypeId);
                 // The referencing row's keyed_name is read only to name it in the error message.
                 string keyedName = _getItem.GetItemInfoFromDatabase(relationshipsItemType,
-                    new List<string> { "keyed_name" }, criteria).GetValue<string>(ColumnName: "keyed_name");
+                    new List<string> { "keyed_name" }, criteria).GetValue<string>("keyed_name");
                 XmlDocument errorResult = BaseXml.CreateNewXMLDocument();
-                string message = _errorLookup.Lookup(messageId: "PurgeItemEx2_FailedDeleteIsUsed4params",
-                    it.Name, relationshipTypeName, "related_id", keyedName);
+                string message = _errorLookup.Lookup("PurgeItemEx2_FailedDeleteIsUsed4params",
+                    new object[] { it.Name, relationshipTypeName, "related_id", keyedName });
                 Soap.SetErrorMessage(
                     errorResult,
                     FaultCodes.Aras_GeneralServerFault,
