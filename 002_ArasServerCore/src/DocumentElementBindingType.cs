@@ -22,9 +22,9 @@ namespace Aras.Server.Core
             set { Item.setProperty("tracking_mode", value.ToString()); }
         }
 
-        public SynchonizationDirection SynchonizationDirection
+        public SynchronizationDirection SynchonizationDirection
         {
-            get { return MethodUtils.GetEnumByValue<SynchonizationDirection>(Item.getProperty("synchronization_direction", string.Empty), string.Empty); }
+            get { return MethodUtils.GetEnumByValue<SynchronizationDirection>(Item.getProperty("synchronization_direction", string.Empty), string.Empty); }
             set { Item.setProperty("synchronization_direction", value.ToString()); }
         }
 

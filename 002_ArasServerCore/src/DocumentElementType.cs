@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
 using Aras.Server.Core.CMF;
-using Aras.Server.Core.DatabaseCommandLoggerPlugin;
 
 namespace Aras.Server.Core
 {

@@ -181,7 +181,7 @@ namespace Aras.Server.Core
         /// </summary>
         public string GetEditActionWithoutLockChange()
         {
-            return LockStatus != ItemLockStatus.Unlocked ? "update" : "edit";
+            return LockStatus != LockStatus.NotLocked ? "update" : "edit";
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace Aras.Server.Core
                 Port = config.SmtpServerPort,
                 EnableSsl = config.IsSslEnabled,
                 Credentials = GetCredential(config),
-                DeliveryMethod = config.DeliveryMethod,
+                DeliveryMethod = (SmtpDeliveryMethod)config.DeliveryMethod,
                 PickupDirectoryLocation = config.PickupDirectoryLocation,
             };
 

@@ -99,7 +99,7 @@ namespace Aras.Server.Core
                         locker = connection.CreateDatabaseLocker();
                         // The database lock is taken inside the transaction; if another holder has
                         // it, lockExist stays false and the pass commits nothing.
-                        lockToken = locker.TryGetLock(lockKey, out lockExist);
+                        lockToken = locker.TryGetLock(lockKey, ref lockExist);
                         // If the lock is not obtained, executed stays true, so the loop ends and
                         // the command is skipped.
                         if (lockExist)

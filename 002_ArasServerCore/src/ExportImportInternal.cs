@@ -1482,7 +1482,7 @@ namespace Aras.Server.Core
 				_actionProcessor.Process(new Aras.Server.Lifecycle.Abstractions.Internal.Entrypoints.ResetLifeCycle(
 					lifecycleInputDom,
 					responseDom,
-					ResetDefaultLifecycleInfo.LifecycleResetType.ReinitLifecycle,
+					ResetDefaultLifecycleInfo.LifecycleResetType.DoResetToStartStateOfDefaultMap,
 					doGetItem: true,
 					isPromote: false));
 

@@ -5,5 +5,9 @@ namespace Aras.Server.Core
     /// </summary>
     internal interface ICacheTokenProtectedFunctions
     {
+        /// <summary>
+        /// The cached token value; null when no token info exists.
+        /// </summary>
+        string GetFunctionProtectionToken();
     }
 }

@@ -212,7 +212,7 @@ namespace Aras.Server.Core
             var immediateNodeld = GetEmailDigestNotificationEntryNode(messageNd, null);
             var model = XmlItem.GetItemProperty(immediateNodeld, "item_type_id");
             var applicationPath = _context.PhysicalApplicationPath;
-            var timeZoneVariable = _cacheInnovatorVariables.GetVarInfo("CorporateTimeZone");
+            var timeZoneVariable = _cacheInnovatorVariables.GetVarInfo("CorporateTimeZone", null);
             var bodyGenerator = new MailMessageBodyGenerator(applicationPath, new string[] { model }, innovator,
                 timeZoneVariable, _innovatorClientUriProvider);
             TargetUser.SendEmailNotification(SSVCNotificationHelper.NotificationType.ImmediateNotification, targetUsers,

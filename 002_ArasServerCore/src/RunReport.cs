@@ -141,7 +141,7 @@ namespace Aras.Server.Core
             // stylesheet step with no query or result trimming.
             if (!string.IsNullOrEmpty(reportMethodId))
             {
-                _ = this._methodEvaluator.ExecuteMethodById(reportMethodId, xmlDocument, outDom);
+                this._methodEvaluator.ExecuteMethodById(reportMethodId, xmlDocument, outDom);
             }
             else
             {

@@ -28,6 +28,18 @@ namespace Aras.Server.Core
     }
 
     /// <summary>
+    /// Reads the current row; logon_enabled counts as enabled only when it is "1".
+    /// </summary>
+    private UserInfo(IInnovatorDataSet data)
+      : this(
+        data.GetValue<string>("id"),
+        data.GetValue<string>("login_name"),
+        string.Equals(Convert.ToString(data["logon_enabled", "0"], System.Globalization.CultureInfo.InvariantCulture), "1", StringComparison.Ordinal),
+        data.GetValue<string>("keyed_name"))
+    {
+    }
+
+    /// <summary>
     /// Only the user record's id is listed for invalidation.
     /// </summary>
     public string[] GetGuidsItemDependsOn()

@@ -16,29 +16,29 @@ namespace Aras.Server.Core
     {
         private readonly List<string> _files2AddList = new List<string>();
         /// <summary>
-        /// Keyed by vault URL, then file id to file name, so each vault gets one batched request.
+        /// Keyed by vault, then file id to file name, so each vault gets one batched request.
         /// </summary>
-        private readonly Dictionary<string, Dictionary<string, string>> _files2DeleteDict = new Dictionary<string, Dictionary<string, string>>();
+        private readonly Dictionary<VaultInfo, Dictionary<string, string>> _files2DeleteDict = new Dictionary<VaultInfo, Dictionary<string, string>>();
         /// <summary>
-        /// Keyed by target vault URL, then new file id to { new name, source vault URL, old id, old
+        /// Keyed by target vault, then new file id to { new name, source vault URL, old id, old
         /// name }; ClonePhysicalFiles reads these by index.
         /// </summary>
-        private readonly Dictionary<string, Dictionary<string, string[]>> _files2CloneDict = new Dictionary<string, Dictionary<string, string[]>>();
+        private readonly Dictionary<VaultInfo, Dictionary<string, string[]>> _files2CloneDict = new Dictionary<VaultInfo, Dictionary<string, string[]>>();
         /// <summary>
         /// Holds the RestoreFile request per vault, stored before PrepareDeleteFile is sent so a
         /// failed send can still be undone.
         /// </summary>
-        private readonly Dictionary<string, string> _preDeleteFilesDict = new Dictionary<string, string>();
+        private readonly Dictionary<VaultInfo, string> _preDeleteFilesDict = new Dictionary<VaultInfo, string>();
         /// <summary>
         /// Filled only after a vault accepts PrepareDeleteFile, so ConfirmDeleteFiles never
         /// confirms a vault that faulted.
         /// </summary>
-        private readonly Dictionary<string, string> _confirmDeleteFilesDict = new Dictionary<string, string>();
+        private readonly Dictionary<VaultInfo, string> _confirmDeleteFilesDict = new Dictionary<VaultInfo, string>();
         /// <summary>
         /// Holds the DeleteClone request per target vault, used by DeleteClonedFiles to undo
         /// copies.
         /// </summary>
-        private readonly Dictionary<string, string> _clonedFilesDict = new Dictionary<string, string>();
+        private readonly Dictionary<VaultInfo, string> _clonedFilesDict = new Dictionary<VaultInfo, string>();
         private readonly ICacheItemType _cacheItemType;
         private readonly ICacheVaultServer _cacheVaultServer;
         private readonly IInnovatorContext _contextII;
@@ -74,8 +74,8 @@ namespace Aras.Server.Core
             ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Name, "File");
             var fileName = _vaultFileManager.GetFileName(itemType, fileId);
             // The file is queued for deletion on every vault that holds a copy of it.
-            var vaults = _vaultFileManager.GetAllFileVaults(fileId);
-            foreach (string vault in vaults)
+            var vaults = _vaultFileManager.GetAllFileVaults(fileId, false);
+            foreach (VaultInfo vault in vaults)
             {
                 Dictionary<string, string> fileIdsAndNames;
                 if (!_files2DeleteDict.ContainsKey(vault))
@@ -95,14 +95,13 @@ namespace Aras.Server.Core
 
         public void AddFileToClone(string fileId, VaultInfo targetVaultInfo, string oldId)
         {
-            string targetVaultUrl = targetVaultInfo.VaultUrlPattern;
             ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Name, "File");
             string newFileName = _vaultFileManager.GetFileName(itemType, fileId);
             string oldFileName = _vaultFileManager.GetFileName(itemType, oldId);
             var outDom = BaseXml.CreateNewXMLDocument();
             // The copy is read from a vault holding a current copy of the old file; a fault from
             // that lookup stops the call before anything is queued.
-            string sourceVaultUrl = _vaultFileManager.GetNonStaleVault(oldId, outDom);
+            string sourceVaultUrl = _vaultFileManager.GetNonStaleVault(oldId, outDom)?.VaultUrlPattern;
             if (Soap.HasAnyFault(outDom))
             {
                 throw new InnovatorServerException(outDom);
@@ -113,10 +112,10 @@ namespace Aras.Server.Core
                 throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "An attempt to copy file (ID = {0}) after add in the same transaction", oldId));
             }
             Dictionary<string, string[]> newIdAndNewFileName;
-            if (!_files2CloneDict.TryGetValue(targetVaultUrl, out newIdAndNewFileName))
+            if (!_files2CloneDict.TryGetValue(targetVaultInfo, out newIdAndNewFileName))
             {
                 newIdAndNewFileName = new Dictionary<string, string[]>();
-                _files2CloneDict.Add(targetVaultUrl, newIdAndNewFileName);
+                _files2CloneDict.Add(targetVaultInfo, newIdAndNewFileName);
             }
             // The array order here must match the indexes read in ClonePhysicalFiles.
             newIdAndNewFileName.Add(fileId, new[] { newFileName, sourceVaultUrl, oldId, oldFileName });
@@ -143,12 +142,12 @@ namespace Aras.Server.Core
             {
                 return;
             }
-            foreach (KeyValuePair<string, Dictionary<string, string>> strxxDctPair in _files2DeleteDict)
+            foreach (KeyValuePair<VaultInfo, Dictionary<string, string>> strxxDctPair in _files2DeleteDict)
             {
                 // A rough capacity guess of 100 characters per file; two files start each builder
                 // at 200.
                 int capasity = strxxDctPair.Value.Count * 100;
-                string vaultUrl = strxxDctPair.Key;
+                VaultInfo vaultUrl = strxxDctPair.Key;
                 StringBuilder preDeleteSbld = new StringBuilder(capasity);
                 StringBuilder restoreSbld = new StringBuilder(capasity);
                 StringBuilder confirmDeleteSbld = new StringBuilder(capasity);
@@ -212,7 +211,7 @@ namespace Aras.Server.Core
             string vaultId = _contextII.GetDecodedHeader("VAULTID");
             if (!string.IsNullOrEmpty(vaultId))
             {
-                string vaultUrl = _cacheVaultServer.GetVaultInfo(vaultId).VaultUrlPattern;
+                VaultInfo vaultUrl = _cacheVaultServer.GetVaultInfo(vaultId);
                 var body = new StringBuilder();
                 foreach (string fileId in _files2AddList)
                 {
@@ -223,7 +222,7 @@ namespace Aras.Server.Core
                     string request = ("<ConfirmAddFile>" + body + "</ConfirmAddFile>").WrapInEnvelope();
                     // The VAULTID header is passed on to the vault server.
                     _vaultServer.SendRequestToVaultServer(vaultUrl, request, "ConfirmAddFile", outDom,
-                                                          new Dictionary<string, string> { { "VAULTID", vaultId } });
+                                                          new Dictionary<string, string> { { "VAULTID", vaultId } }, null, false, System.Threading.Timeout.Infinite);
                 }
             }
         }
@@ -250,15 +249,15 @@ namespace Aras.Server.Core
             {
                 return;
             }
-            foreach (KeyValuePair<string, Dictionary<string, string[]>> vaultUrl2FileIdAndNamesDict in _files2CloneDict)
+            foreach (KeyValuePair<VaultInfo, Dictionary<string, string[]>> vaultUrl2FileIdAndNamesDict in _files2CloneDict)
             {
                 var cloneReqBody = new StringBuilder();
                 var deleteReqBody = new StringBuilder();
 
-                string targetVaultUrl = vaultUrl2FileIdAndNamesDict.Key;
+                VaultInfo targetVault = vaultUrl2FileIdAndNamesDict.Key;
                 // The stored URL stays the key for undo; only the copy of it sent in the request
                 // is transformed.
-                string transformTargetVaultUrl = _serverEnvironment.TransformUrl(targetVaultUrl);
+                string transformTargetVaultUrl = _serverEnvironment.TransformUrl(targetVault.VaultUrlPattern);
                 foreach (KeyValuePair<string, string[]> fileIdAndNames in vaultUrl2FileIdAndNamesDict.Value)
                 {
                     string newFileId = fileIdAndNames.Key;
@@ -287,8 +286,8 @@ namespace Aras.Server.Core
                 {
                     // The undo request is recorded before the copy is sent, so a vault that
                     // faulted partway can still have its copies deleted.
-                    _clonedFilesDict.Add(targetVaultUrl, ("<DeleteClone>" + deleteReqBody + "</DeleteClone>").WrapInEnvelope());
-                    _vaultServer.SendRequestToVaultServer(targetVaultUrl, ("<CloneFile>" + cloneReqBody + "</CloneFile>").WrapInEnvelope(), "CloneFile", outDom);
+                    _clonedFilesDict.Add(targetVault, ("<DeleteClone>" + deleteReqBody + "</DeleteClone>").WrapInEnvelope());
+                    _vaultServer.SendRequestToVaultServer(targetVault, ("<CloneFile>" + cloneReqBody + "</CloneFile>").WrapInEnvelope(), "CloneFile", outDom);
                     if (Soap.HasAnyFault(outDom))
                     {
                         return;

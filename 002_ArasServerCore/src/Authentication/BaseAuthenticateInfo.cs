@@ -18,6 +18,17 @@ namespace Aras.Server.Core.Authentication
 			_userPassword = userPassword;
 		}
 
+		internal BaseAuthenticateInfo(string userName, string userPassword, string scope)
+			: this(userName, userPassword)
+		{
+			Scope = scope;
+		}
+
+		/// <summary>
+		/// The scopes the credentials were issued for, as one string; empty for plain logins.
+		/// </summary>
+		internal string Scope { get; }
+
 		internal virtual string UserName
 		{
 			get
@@ -34,6 +45,10 @@ namespace Aras.Server.Core.Authentication
 			get
 			{
 				return _userPassword;
+			}
+			set
+			{
+				_userPassword = value;
 			}
 		}
 	}

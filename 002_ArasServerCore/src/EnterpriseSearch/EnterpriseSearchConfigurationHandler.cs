@@ -212,7 +212,7 @@ namespace Aras.Server.Core.EnterpriseSearch
       // When an update does not carry "indexed_type", the type is left as it is.
       if (!string.IsNullOrEmpty(newIndexedTypeId))
       {
-        IndexedConfiguration handledIndexedType = _existingConfigurations.FindIndexedItemTypeById(thisId);
+        ItemTypeConfiguration handledIndexedType = _existingConfigurations.FindIndexedItemTypeById(thisId);
         // A changed type is handled as a delete of the old type followed by an add of the new one.
         // The delete must read the stored "indexed_type" before the update replaces it, so this
         // order matters.

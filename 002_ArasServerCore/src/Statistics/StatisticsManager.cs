@@ -345,7 +345,8 @@ namespace Aras.Server.Core.Statistics
 
             throw new ItemNotFoundException(
                 faultString,
-                new FailedItemDetails(type, CriteriaType.Id, null));
+                new FailedItemDetails(type, CriteriaType.Id, null),
+                null);
         }
 
         private int GetUpdateCheckInterval()

@@ -61,11 +61,11 @@ namespace Aras.Server.Core.AppliedUpdate.RunUpdate
 			if (request.ExecuteAsPrivileged)
 			{
 				_transactionManager.InnovatorDatabase.ExecuteAsPrivilegedUser(()
-					=> _methodEvaluator.ExecuteMethod(meth, inDom, outDom));
+					=> _methodEvaluator.ExecuteMethod(meth, inDom, outDom, EventSpecificData.NullData, null));
 			}
 			else
 			{
-				_methodEvaluator.ExecuteMethod(meth, inDom, outDom);
+				_methodEvaluator.ExecuteMethod(meth, inDom, outDom, EventSpecificData.NullData, null);
 			}
 
 			return outDom;

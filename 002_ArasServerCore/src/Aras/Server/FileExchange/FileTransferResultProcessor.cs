@@ -9,7 +9,6 @@ using Aras.IOM;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DBClasses.Interfaces;
-using Aras.Server.Core.InnovatorDBConfiguration;
 using Microsoft.Extensions.Logging;
 
 namespace Aras.Server.FileExchange

@@ -114,7 +114,7 @@ namespace Aras.Server.FileRepresentations
 
         private static string[] GetFileRepresentationXProperties(ICacheItemType cacheItemType, ICacheXProperties cacheXProperties)
         {
-            var repTypeInfo = cacheItemType.GetItemType(Core.CriteriaType.ItemTypeName, "fr_Representation");
+            var repTypeInfo = cacheItemType.GetItemType(Core.CriteriaType.Name, "fr_Representation");
             // Only extended properties explicitly allowed for fr_Representation are selected.
             var xPropList = cacheXProperties.GetExplicitAllowedXPropertiesList(repTypeInfo.Id);
 

@@ -27,7 +27,7 @@ namespace Aras.Server.Licensing
 
             // Otherwise the locales must match ordinally, ignoring case; "en-US" matches "EN-us"
             // but not "en".
-            return string.Equals(_serverLocale, _serverEnvironment.GetServerLocale(true), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(_serverLocale, _serverEnvironment.GetServerLocale(), StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -81,18 +81,6 @@ namespace Aras.Server.Agent.Proxy
         public InternalAgentClient() {
         }
         
-        public InternalAgentClient(string endpointConfigurationName) : 
-                base(endpointConfigurationName) {
-        }
-        
-        public InternalAgentClient(string endpointConfigurationName, string remoteAddress) : 
-                base(endpointConfigurationName, remoteAddress) {
-        }
-        
-        public InternalAgentClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-                base(endpointConfigurationName, remoteAddress) {
-        }
-        
         public InternalAgentClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
         }
