@@ -6,25 +6,28 @@ namespace Aras.Server.Core.InternalMethods.MassPromote
 {
 	/// <summary>
 	/// Holds the lock of a mass promotion record while it is processed: the record is locked when
-	/// the scope starts and unlocked when it ends. Only the record's own lock, save and unlock run
-	/// with the super user identity granted, never the work done inside the scope.
+	/// the scope starts and unlocked when it ends, unless UpdateItem has already released it.
+	/// Only the record's own lock, save and unlock run with the super user identity granted,
+	/// never the work done inside the scope.
 	/// </summary>
 	internal sealed class MpoLockedItemScope : IDisposable
 	{
 		private readonly ISecurityPermissions _secPermissions;
 		private readonly Item _item;
+		private readonly bool _holdLockUntilDispose;
 		private bool _lockedHere;
 
 		/// <summary>
-		/// A record locked by another user always throws ItemIsAlreadyLockedException. A record
-		/// already locked by the current user throws too when exclusive is set (another request of
-		/// the same user is processing it); otherwise the scope goes on under that lock and leaves
-		/// it as it found it.
+		/// A record that is already locked, by anyone, is being processed by another request:
+		/// ItemIsAlreadyLockedException is thrown. With holdLockUntilDispose the lock stays through
+		/// UpdateItem and is released when the scope ends; without it UpdateItem saves and unlocks
+		/// in one step.
 		/// </summary>
-		internal MpoLockedItemScope(ISecurityPermissions secPermissions, Item item, bool exclusive)
+		internal MpoLockedItemScope(ISecurityPermissions secPermissions, Item item, bool holdLockUntilDispose)
 		{
 			_secPermissions = secPermissions;
 			_item = item;
+			_holdLockUntilDispose = holdLockUntilDispose;
 
 			using (_secPermissions.GrantIdentity(SysIdentities.SuperUser))
 			{
@@ -34,11 +37,7 @@ namespace Aras.Server.Core.InternalMethods.MassPromote
 				var lockedById = current.isError() ? string.Empty : current.getProperty("locked_by_id", string.Empty);
 				if (!string.IsNullOrEmpty(lockedById))
 				{
-					if (exclusive || !string.Equals(lockedById, _item.getInnovator().getUserID(), StringComparison.Ordinal))
-					{
-						throw new ItemIsAlreadyLockedException(_item.getType());
-					}
-					return;
+					throw new ItemIsAlreadyLockedException(_item.getType());
 				}
 
 				var lockResult = NewRecordItem("lock").apply();
@@ -52,11 +51,12 @@ namespace Aras.Server.Core.InternalMethods.MassPromote
 		}
 
 		/// <summary>
-		/// Saves the status the caller set on the record, keeping the lock.
+		/// Saves the status the caller set on the record; the lock is kept only when the scope
+		/// holds it until it ends.
 		/// </summary>
 		internal void UpdateItem()
 		{
-			var update = NewRecordItem("update");
+			var update = NewRecordItem(_holdLockUntilDispose ? "update" : "edit");
 			update.setAttribute("doGetItem", "0");
 			foreach (var name in new[] { "status_error", "is_promoted" })
 			{
@@ -75,6 +75,10 @@ namespace Aras.Server.Core.InternalMethods.MassPromote
 			if (result.isError())
 			{
 				throw new InnovatorServerException(result.dom);
+			}
+			if (!_holdLockUntilDispose)
+			{
+				_lockedHere = false;
 			}
 		}
 
