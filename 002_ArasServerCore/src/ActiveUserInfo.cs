@@ -71,7 +71,7 @@ internal class ActiveUserInfo : ICacheable
   , [LOGIN_NAME]
   , [LOGIN_TIME]
   , [LAST_ACTIVITY_TIME]
- FROM [application].[ACTIVEUSER]" + connection.GetIsolationLevelSqlHintsForCacheQueries(useNoLock: true) + @"
+ FROM [application].[ACTIVEUSER]" + connection.GetIsolationLevelSqlHintsForCacheQueries(true) + @"
  WHERE [ARAS_SESSION_ID] = @id ";
 
         InnovatorDBCommandParameterCollection @params = new()

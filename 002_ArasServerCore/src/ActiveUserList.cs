@@ -55,7 +55,7 @@ internal class ActiveUserList : System.Collections.ObjectModel.ReadOnlyCollectio
   , [LOGIN_NAME]
   , [LOGIN_TIME]
   , [LAST_ACTIVITY_TIME]
- FROM [application].[ACTIVEUSER]" + connection.GetIsolationLevelSqlHintsForCacheQueries(useNoLock: true);
+ FROM [application].[ACTIVEUSER]" + connection.GetIsolationLevelSqlHintsForCacheQueries(true);
 
         var ds = connection.ExecuteSelectCommand(sql, null);
 

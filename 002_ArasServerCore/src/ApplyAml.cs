@@ -1,6 +1,5 @@
 using Aras.Server.Core.Abstractions;
 using Aras.Server.Core.Abstractions.Internal;
-using Aras.Server.Core.InnovatorUser;
 using System.Xml;
 using IApplyItem = Aras.Server.Core.Abstractions.Internal.IApplyItem;
 using IErrorLookup = Aras.Server.Core.Abstractions.Internal.IErrorLookup;

@@ -3,7 +3,6 @@ using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.SoapActions;
 using Aras.Veracode;
 using Aras.VisualBasic.CompilerServices;
-using DevTools;
 using System;
 using System.Globalization;
 using System.Xml;

@@ -147,7 +147,7 @@ namespace Aras.Server.Core
                     }
                     catch (Exception e)
                     {
-                        Soap.SetErrorMessage(outDom, FaultCodes.Aras_GeneralServerFault, e.Message, innerException: e);
+                        Soap.SetErrorMessage(outDom, FaultCodes.Aras_GeneralServerFault, e.Message, null, e);
                         Soap.SetMessage(outDom, SuccessfullyAppliedIterationsMessageKey, string.Join(", ", successfullyAppliedIterations));
                         WriteFailureLog(outDom, iteratedApplyUpdateItem);
                         return;

@@ -43,9 +43,9 @@ namespace Aras.Server.Core
             _serverConfig = serverConfig;
             _logger = logger;
 
-            // Expired users are cleared from the database only for a shared session store. A
-            // PerInstanceSessionState session skips this strategy.
-            if (innovatorSession != null && !(innovatorSession is PerInstanceSessionState))
+            // Expired users are cleared from the database: the ASP.NET Core session raises no end
+            // event that would remove them.
+            if (innovatorSession != null)
             {
                 CacheStrategies.Add(new ClearExpiredActiveUserFromDbStrategy
                 {

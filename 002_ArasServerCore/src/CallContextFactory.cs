@@ -1,13 +1,13 @@
 using System;
-using Aras.Server.Core.Abstractions.Internal;
+using Autofac;
 
 namespace Aras.Server.Core
 {
     internal class CallContextFactory : ICallContextFactory
     {
-        private readonly Func<ICallContextInternal> _factory;
+        private readonly Func<ILifetimeScope> _factory;
 
-        public CallContextFactory(Func<ICallContextInternal> factory)
+        public CallContextFactory(Func<ILifetimeScope> factory)
         {
             this._factory = factory;
         }

@@ -1,5 +1,6 @@
 using Aras.Logging;
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.SoapActions;
 using Aras.Utils;
 using Aras.VisualBasic.CompilerServices;
 using System;
@@ -21,9 +22,11 @@ namespace Aras.Server.Core
         private readonly IFileSystem fileSystem;
         private readonly ILogonUserInfo logonUserInfo;
         private readonly IServerEnvironment serverEnvironment;
+        private readonly ISoapActionNameTransformer soapActionNameTransformer;
 
-        public CoreLogger(IInnovatorApplication applicationII, IInnovatorContext contextII, IFileSystem fileSystem, ILogonUserInfo logonUserInfo, IServerEnvironment serverEnvironment)
+        public CoreLogger(IInnovatorApplication applicationII, IInnovatorContext contextII, IFileSystem fileSystem, ILogonUserInfo logonUserInfo, IServerEnvironment serverEnvironment, ISoapActionNameTransformer soapActionNameTransformer)
         {
+            this.soapActionNameTransformer = soapActionNameTransformer;
             this.applicationII = applicationII;
             this.contextII = contextII;
             this.fileSystem = fileSystem;
@@ -102,11 +105,11 @@ namespace Aras.Server.Core
             if (IsReadyToLog)
             {
                 debuglog(nameof(LogMessage), logMessage);
-                Soap.MakeResponseMessage(outDom, "ok", contextII.GetDecodedHeader("SOAPACTION"));
+                Soap.MakeResponseMessage(outDom, "ok", contextII.GetDecodedHeader("SOAPACTION"), soapActionNameTransformer);
             }
             else
             {
-                Soap.MakeResponseMessage(outDom, "debug log not open", contextII.GetDecodedHeader("SOAPACTION"));
+                Soap.MakeResponseMessage(outDom, "debug log not open", contextII.GetDecodedHeader("SOAPACTION"), soapActionNameTransformer);
             }
         }
 

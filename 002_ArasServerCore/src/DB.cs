@@ -45,13 +45,13 @@ namespace Aras.Server.Core
         /// <summary>
         /// Returns false on any exception instead of rethrowing, so a caller sees only that
         /// initialization failed and never the cause. The isolation level is always passed as
-        /// unspecified and the intent as read-write.
+        /// unspecified.
         /// </summary>
         public bool InitGlobalDBVariables(string dbName)
         {
             try
             {
-                _database.InitGlobalDBVariables(dbName, IsolationLevel.Unspecified, ApplicationIntent.ReadWrite);
+                _database.InitGlobalDBVariables(dbName, IsolationLevel.Unspecified);
 
                 return true;
             }

@@ -21,6 +21,8 @@ namespace Aras.Server.Core
     private const string SqlForIsSortDirectionPropertyExists = "SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'PROPERTY' AND [COLUMN_NAME] = 'SORT_DIRECTION'";
     private bool? _itemBehaviorXPropertyExists = null;
     private const string SqlForItemBehaviorXPropertyExists = "SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'XPROPERTYDEFINITION' AND [COLUMN_NAME] = 'ITEM_BEHAVIOR'";
+    private bool? _isShowItemKeyedNamesPropertyExists = null;
+    private const string SqlForIsShowItemKeyedNamesPropertyExists = "SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'HISTORY_TEMPLATE' AND [COLUMN_NAME] = 'SHOW_ITEM_KEYED_NAMES'";
     private IsolationLevel _isolationLevel = IsolationLevel.Unspecified;
 
     public DBInternal(IInnovatorServerConfig serverConfig, IFrameworkLicense frameworkLicense, ILogger<DBInternal> logger)
@@ -64,6 +66,11 @@ namespace Aras.Server.Core
     /// Check if database have item_behavior field in xPropertyDefinition table (older schemas lack it)
     /// </summary>
     public bool ItemBehaviorXPropertyExists => _itemBehaviorXPropertyExists ??= !InnDatabase.ExecuteSelectCommand(SqlForItemBehaviorXPropertyExists).Eof;
+
+    /// <summary>
+    /// Check if database have show_item_keyed_names field in history_template table (older schemas lack it)
+    /// </summary>
+    public bool IsShowItemKeyedNamesPropertyExists => _isShowItemKeyedNamesPropertyExists ??= !InnDatabase.ExecuteSelectCommand(SqlForIsShowItemKeyedNamesPropertyExists).Eof;
 
     #region [Properties]
 

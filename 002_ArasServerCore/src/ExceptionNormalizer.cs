@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.DBClasses;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Constants = Aras.Server.Core.Constants;

@@ -17,6 +17,7 @@ namespace Aras.Server.Core
         bool IsDiscoverablePropertyExists { get; }
         bool IsSortDirectionPropertyExists { get; }
         bool ItemBehaviorXPropertyExists { get; }
+        bool IsShowItemKeyedNamesPropertyExists { get; }
         string Id { get; }
         string DatabaseName { get; }
         string DatabaseConnectType { get; set; }

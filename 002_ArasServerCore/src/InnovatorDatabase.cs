@@ -232,7 +232,7 @@ namespace Aras.Server.Core
             get => _regularInteractor.DbIsolationLevel;
             set { _regularInteractor.DbIsolationLevel = value; }
         }
-        public virtual ApplicationIntent ApplicationIntent => ActiveInteractor.ApplicationIntent;
+        public virtual Microsoft.Data.SqlClient.ApplicationIntent ApplicationIntent => ActiveInteractor.ApplicationIntent;
         public abstract string EngineEdition { get; }
         public abstract string DatabaseServerName { get; }
         public abstract ILocker CreateDatabaseLocker();
@@ -523,7 +523,7 @@ namespace Aras.Server.Core
             return dbParameters.GetUniqueParamName(tableName, propName);
         }
 
-        [Veracode.Attributes.SqlQueryCleanserAttribute("Validates parameter name. Throws exception if parameter name is not valid.")]
+        [global::Veracode.Attributes.SqlQueryCleanserAttribute("Validates parameter name. Throws exception if parameter name is not valid.")]
         internal static string GetValidParamName(string paramName)
         {
             if (paramName == null)

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Data;
 using System.Data.Common;
 using System.Web;
-using Aras.Server.Core.Scripting;
 using Newtonsoft.Json;
 using Aras.Server.Core.GetItem.QueryDataInfo;
 using Aras.Server.Core.GetItem;

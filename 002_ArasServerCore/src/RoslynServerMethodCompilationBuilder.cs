@@ -95,7 +95,7 @@ namespace Aras.Server.Core
             AddMandatoryReferences(referenceCollection, CompilationOptions.AssemblyInfo.MethodConfig, CompilationOptions.ReferencedAssembliesLocation);
             AddAdditionalReferences(referenceCollection, CompilationOptions.AssemblyInfo.MethodId, CompilationOptions.AssemblyInfo.MethodTemplateName, CompilationOptions.ReferencedAssembliesLocation);
 
-            return referenceCollection.Values.Select(x => MetadataReference.CreateFromFile(x)).ToList();
+            return referenceCollection.Values.Select(x => MetadataReference.CreateFromFile(x)).ToList<MetadataReference>();
         }
 
         /// <summary>

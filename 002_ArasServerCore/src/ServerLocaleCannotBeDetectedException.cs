@@ -18,13 +18,6 @@ namespace Aras.Server.Core
         {
         }
 
-        /// <summary>
-        /// Needed so the exception can be rebuilt when deserialized.
-        /// </summary>
-        protected ServerLocaleCannotBeDetectedException(SerializationInfo info, StreamingContext context) : base(info, context)
-        {
-        }
-
         public ServerLocaleCannotBeDetectedException(string message, Exception innerException) : base(message, innerException)
         {
         }

@@ -93,7 +93,7 @@ namespace Aras.Server.Core.Configurator
 			// Prepare results.
 			XmlElement resultsNode = Soap.MakeBordersImplementation(outDom);
 
-			WriteResultDelegate writeResultDelegate = responseFormat == ResponseFormat.RAW_XML ? (WriteResultDelegate)WriteResultXml : WriteResultJson;
+			WriteResultDelegate writeResultDelegate = responseFormat == ResponseFormat.XML ? (WriteResultDelegate)WriteResultXml : WriteResultJson;
 			writeResultDelegate(outDom, resultsNode, shrinkedTerms, combinations);
 		}
 
@@ -116,7 +116,7 @@ namespace Aras.Server.Core.Configurator
 			for (int i = 0; i < termsCount; i = checked(i + 1))
 			{
 				string key = i.ToString(CultureInfo.InvariantCulture);
-				var variable = new Variable
+				var variable = new Variable(DataType.String)
 				{
 					Id = key,
 					Name = key,

@@ -95,7 +95,7 @@ namespace Aras.Server.Core.Configurator
             }
 
             // A missing or unrecognised responseFormat falls back to JSON.
-            if (!Enum.TryParse(requestItemNode.GetAttribute("responseFormat"), out ResponseFormat responseFormat))
+            if (!System.Enum.TryParse(requestItemNode.GetAttribute("responseFormat"), out ResponseFormat responseFormat))
             {
                 responseFormat = ResponseFormat.JSON;
             }

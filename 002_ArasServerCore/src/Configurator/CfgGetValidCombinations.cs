@@ -36,7 +36,7 @@ namespace Aras.Server.Core.Configurator
 
             var selectOperands = GetSelectOperands(inItem.getAttribute("select"));
 
-            if (!Enum.TryParse<ResponseFormat>(inItem.getAttribute("responseFormat"),
+            if (!System.Enum.TryParse<ResponseFormat>(inItem.getAttribute("responseFormat"),
                 out var responseFormat))
             {
                 responseFormat = ResponseFormat.JSON;
@@ -130,7 +130,7 @@ namespace Aras.Server.Core.Configurator
             // Only the Id is filled in on each Variable. Empty entries from repeated commas are
             // dropped.
             return variablesToSelect
-              .Select(variableId => new Variable() {Id = variableId})
+              .Select(variableId => new Variable(null) {Id = variableId})
               .ToList();
         }
     }

@@ -109,7 +109,7 @@ namespace Aras.Server.Core.Configurator
 				// Restrict results to booleans of the selected variables that are also scope named
 				// constants. If none match, all booleans are read.
 				List<string> variantBooleanIds = _booleanVariableContext.LookupBooleanByOperandLeft(selectVariables.Select(variable=> new TermOperandVariable(variable.Id)))
-					.IntersectWithDuplicates(_missingTermsHunter.ScopeNamedConstantsBooleanIds)
+					.IntersectWithDuplicates(new HashSet<string>(_missingTermsHunter.ScopeNamedConstantsBooleanIds))
 					.ToList();
 
 				if (variantBooleanIds.Count > 0)

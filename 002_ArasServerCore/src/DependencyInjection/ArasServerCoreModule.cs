@@ -56,6 +56,7 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterInnovatorCaches(currentAssembly);
             builder.RegisterModule(new ActionHandlingModule());
             builder.RegisterModule(new PublicApiModule());
+            builder.RegisterModule(new MethodInvocation.DependencyInjection.MethodInvocationModule());
             builder.RegisterActionHandlers(currentAssembly);
 
             // The order of registration matters only where two registrations expose the same
@@ -445,9 +446,6 @@ namespace Aras.Server.Core.DependencyInjection
                 .FindConstructorsWith(type => type.GetConstructors(BindingFlags.Instance | BindingFlags.NonPublic))
                 .InstancePerLifetimeScope()
                 .OnActivated(args => args.Instance.Initialize());
-            // Registered by concrete type as a singleton. The same bootstrapper instance is shared
-            // by every scope.
-            builder.RegisterType<InnovatorServicesBootstrapper>().SingleInstance();
             builder.RegisterType<InnovatorApplicationState>()
                 .As<IInnovatorApplicationState>()
                 .As<IInnovatorApplication>()

@@ -49,7 +49,7 @@ namespace Aras.Server.Core.DependencyInjection
         { 
             // Registers the types the cache dependency scanner needs before CacheDependencies,
             // which is a singleton and so is shared across all requests.
-            services.RegisterCacheDependencies();
+            services.RegisterAdditionalCacheDependencies(typeof(IServiceCollectionExtensions).Assembly);
             services.AddSingleton<ICacheDependencies, CacheDependencies>();
 
             services.AddScoped<ICacheManager, CacheManager>();
@@ -60,11 +60,11 @@ namespace Aras.Server.Core.DependencyInjection
             services.AddSingleton<IRabbitMQConnectionFactory, RabbitMQConnectionFactory>();
             // Caches are scoped: a cache instance never outlives its request, while shared data is
             // expected to live behind singleton dependencies.
-            services.AddScoped<IBaseCache, DBClasses.Caches.BaseCache>();
+            services.AddScoped<IBaseCache, BaseCache>();
             services.AddScoped<ICacheErrorLookup, CacheErrorLookup>();
             services.AddScoped<ICacheRelationshipType, CacheRelationshipType>();
             services.AddScoped<ICacheItemType, CacheItemType>();
-            services.AddScoped<ICache, Cache>();
+            services.AddScoped<ICache, Core.Cache>();
             services.AddScoped<Common.IStorage, CacheStorage>();
             services.AddScoped<ICachePermissions, CachePermissions>();
             services.AddScoped<ICachePreference, CachePreference>();
@@ -95,7 +95,7 @@ namespace Aras.Server.Core.DependencyInjection
             services.AddScoped<ICacheTokenProtectedFunctions, CacheTokenProtectedFunctions>();
             services.AddScoped<ICacheEffectivityServices, CacheEffectivityServices>();
             services.AddScoped<ICacheWhereUsedAsDataSource, CacheWhereUsedAsDataSource>();
-            services.AddScoped<ICacheXProperties, DBClasses.Caches.CacheXProperties>();
+            services.AddScoped<ICacheXProperties, CacheXProperties>();
         }
 
         /// <summary>
@@ -103,13 +103,14 @@ namespace Aras.Server.Core.DependencyInjection
         /// </summary>
         private static void RegisterCoreDependencies(IServiceCollection services)
         {
-            services.AddSingleton<InnovatorServicesBootstrapper>();
             // The call context is scoped; it resolves its members from the current request's
             // scope, so those services are registered directly here or in ArasServerCoreModule.
             services.AddScoped<ICallContextInternal, CallContextInternal>();
             services.AddScoped<IPermissions, PermissionsInternal>();
             services.AddScoped<IVaultTransaction, VaultTransaction>();
             services.AddScoped<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal, AccessControl.Mandatory.EnvironmentAttributeContextController>();
+            services.AddScoped<AccessControl.Mandatory.IEnvironmentAttributeModule>(provider => provider.GetRequiredService<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal>());
+            services.AddScoped<AccessControl.IEnvironmentAttributeEvaluator, AccessControl.Mandatory.EnvironmentAttributeEvaluator>();
             services.AddScoped<Aras.Common.Cryptography.ISymmetricAlgorithms, Aras.Common.Cryptography.SymmetricAlgorithms>();
 
             // The factory gets a delegate rather than a value, so the OAuth client configuration

@@ -119,7 +119,7 @@ namespace Aras.Server.Core.RabbitMQBroker
 
         private void ValidateConfiguration()
         {
-            if (!_messageQueueConfig.ValidateConfig() || !ValidatePort(_messageQueueConfig.HostPort))
+            if (!_messageQueueConfig.HasRequiredParameters() || !ValidatePort(_messageQueueConfig.HostPort))
             {
                 _logger.UnhandledException(
                     new ArgumentException(

@@ -26,6 +26,10 @@ namespace Aras.Server.Core.RabbitMQBroker
         /// own broadcasts.
         /// </summary>
         private static readonly string MessageSender = Guid.NewGuid().ToString();
+        /// <summary>
+        /// Header under which a message carries the id of the process that sent it.
+        /// </summary>
+        private const string MessageSenderHeaderKey = "MessageSender";
 
         private const string ExchangeType = "fanout";
         private const int MaxQueueLength = 255;

@@ -10,7 +10,7 @@ namespace Aras.Common {
             if (cco == null) {
                 return null;
             }
-            CallContextInternal callContext = cco as CallContextInternal;
+            ICallContextInternal callContext = cco as ICallContextInternal;
             return callContext != null ? callContext.CacheStorage : cco as IStorage;
         }
     }

@@ -29,7 +29,7 @@ internal abstract class ManagedInternalSqlModule : InternalSqlModuleBase
 
     private void RebuildInnovatorDynamicSqlModules(IEnumerable<string> sqlModules, string sqlSchema)
     {
-        var existingSqlFunctions = _sqlFunctionHelper.GetFunctions(sqlSchema, sqlModules, shouldEnrichWithDependencies: true);
+        var existingSqlFunctions = _sqlFunctionHelper.GetFunctions(sqlSchema, sqlModules);
 
         foreach (var sqlModuleName in sqlModules)
         {

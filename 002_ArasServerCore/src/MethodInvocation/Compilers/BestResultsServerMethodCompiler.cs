@@ -1,4 +1,5 @@
 using System;
+using Aras.Server.Core.Abstractions.Internal;
 
 namespace Aras.Server.Core.MethodInvocation.Compilers
 {

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using Microsoft.CodeAnalysis;
 using System.Collections.Concurrent;
 using System.Runtime.Loader;
-using Aras.Server.Core.ServerMethodInvocation.Configurations;
 using Aras.IOME;
 using System.Runtime.CompilerServices;
 using System.Diagnostics.CodeAnalysis;

@@ -29,7 +29,7 @@ namespace Aras.Server.Core.MethodInvocation.Compilers
             if (!bestCompilationResult.Successful)
                 throw new ApplicationException(string.Join("\r\n", bestCompilationResult.Errors));
 
-            return bestCompilationResult.Type;
+            return bestCompilationResult.Assembly.GetType(bestCompilationResult.TypeName);
         }
     }
 }

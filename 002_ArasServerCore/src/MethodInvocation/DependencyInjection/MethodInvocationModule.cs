@@ -70,21 +70,12 @@ namespace Aras.Server.Core.MethodInvocation.DependencyInjection
                 .As<Abstractions.Internal.IMethodEvaluator>()
                 .InstancePerLifetimeScope();
 
-            builder.RegisterType<RoslynCompilerFactory>()
-                .As<IRoslynCompilerFactory>()
+            builder.RegisterType<RoslynServerMethodCompilerFactory>()
+                .As<IRoslynServerMethodCompilerFactory>()
                 .InstancePerLifetimeScope();
 
             builder.RegisterType<RoslynServerMethodCompilerImpl>()
                 .As<IServerMethodCompilerImpl>()
-                .InstancePerLifetimeScope();
-
-            builder.RegisterType<RoslynCompilerAnalyzersProvider>()
-                .As<IRoslynCompilerAnalyzersProvider>()
-                .InstancePerLifetimeScope();
-
-            // Registered as its concrete type, without an interface mapping, the same as the
-            // compiler options.
-            builder.RegisterType<RoslynCompilerAnalyzersProviderOptions>()
                 .InstancePerLifetimeScope();
 
             // This is the only singleton, so one instance is shared across all scopes and must not

@@ -75,7 +75,7 @@ namespace Aras.Server.Core.MethodInvocation.Compilers.Roslyn
             return GetAssemblyReferences(CompilationPayload.References, CompilationPayload.ReferencedAssembliesRoot)
                 .Values
                 .Select(x => MetadataReference.CreateFromFile(x))
-                .ToList();
+                .ToList<MetadataReference>();
         }
 
         private ReferencesCollection GetAssemblyReferences(IReadOnlyCollection<string> references, string referencedAssembliesRoot)
