@@ -1,3 +1,4 @@
+using System.Collections;
 using IDatabase = Aras.Server.Core.Abstractions.IDatabase;
 using IStorage = Aras.Common.IStorage;
 

@@ -206,7 +206,7 @@ namespace Aras.Server.Core
       InnovatorSQLServerDatabase newInnovatorDb = null;
       try
       {
-        newInnovatorDb = new InnovatorSQLServerDatabase(dbInfo, _logger);
+        newInnovatorDb = new InnovatorSQLServerDatabase(dbInfo, Microsoft.Data.SqlClient.ApplicationIntent.ReadWrite, _logger);
         // Any other level leaves the connection's own default in place.
         if (IsSupportedIsolationLevel(isolationLevel))
         {

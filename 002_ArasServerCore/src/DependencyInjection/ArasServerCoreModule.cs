@@ -429,8 +429,7 @@ namespace Aras.Server.Core.DependencyInjection
                 .OnActivated(args => args.Instance.Initialize());
             builder.RegisterType<InnovatorVariables>()
                 .As<Abstractions.Internal.IInnovatorVariables>()
-                .InstancePerLifetimeScope()
-                .OnActivated(args => args.Instance.Initialize());
+                .InstancePerLifetimeScope();
             builder.RegisterType<QueryBuilder.QueryBuilderService>()
                 .As<QueryBuilder.IQueryBuilder>()
                 .InstancePerLifetimeScope();

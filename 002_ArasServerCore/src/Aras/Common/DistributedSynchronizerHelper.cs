@@ -1,5 +1,6 @@
 namespace Aras.Common {
     using Server.Core;
+    using Server.Core.Abstractions.Internal;
 
     internal static class DistributedSynchronizerHelper {
         /// <summary>
