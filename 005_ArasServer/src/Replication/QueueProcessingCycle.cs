@@ -3,7 +3,7 @@ using System.Xml;
 
 namespace Aras.Server.Replication;
 
-public abstract class QueueProcessingCycle
+public class QueueProcessingCycle
 {
     private readonly IActionProcessor _actionProcessor;
     private readonly ReplicationQueueParameters? _queueParameters;
