@@ -1,5 +1,6 @@
 namespace Aras.Common {
     using Server.Core;
+    using Server.Core.Abstractions.Internal;
 
     internal static class DistributedSynchronizerHelper {
         /// <summary>
@@ -10,7 +11,7 @@ namespace Aras.Common {
             if (cco == null) {
                 return null;
             }
-            CallContextInternal callContext = cco as CallContextInternal;
+            ICallContextInternal callContext = cco as ICallContextInternal;
             return callContext != null ? callContext.CacheStorage : cco as IStorage;
         }
     }
