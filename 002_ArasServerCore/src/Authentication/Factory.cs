@@ -21,7 +21,13 @@ namespace Aras.Server.Core.Authentication
 
 			if (!string.IsNullOrEmpty(userToken))
 			{
-				return new UserTokenAuthenticateInfo(userToken, symmetricAlgorithms);
+				// The token decodes to the user's credentials as GetUserTokenAuthenticateInfoHandler
+				// reads them: index 2 the name, index 1 the password.
+				var credentialValues = Aras.Server.Core.BrokerService.AuthenticationBrokerImplementation.GetUserCredential(userToken, symmetricAlgorithms);
+				if (credentialValues != null)
+				{
+					return new UserTokenAuthenticateInfo(credentialValues[2], credentialValues[1]);
+				}
 			}
 
 			return new BaseAuthenticateInfo();
