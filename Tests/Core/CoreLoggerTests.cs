@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Aras.Tests.Core;
 
+[Collection("Server configuration file")]
 public class CoreLoggerTests
 {
     [Fact]
@@ -18,6 +19,7 @@ public class CoreLoggerTests
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         var configFile = Path.Combine(AppContext.BaseDirectory, "InnovatorServerConfig.xml");
+        var shippedConfig = File.ReadAllText(configFile);
         File.WriteAllText(configFile, $"<Innovator><operating_parameter key=\"temp_folder\" value=\"{folder}\"/></Innovator>");
         try
         {
@@ -45,7 +47,7 @@ public class CoreLoggerTests
         }
         finally
         {
-            File.Delete(configFile);
+            File.WriteAllText(configFile, shippedConfig);
             Directory.Delete(folder, true);
         }
     }

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Aras.Tests.Core;
 
+[Collection("Server configuration file")]
 public class RequestScopeTests
 {
     [Fact]
