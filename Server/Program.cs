@@ -1,5 +1,17 @@
+using System.Collections.Specialized;
+using System.Reflection;
+using System.Text;
+using System.Xml;
+using Aras.Server.Core;
+using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.Authentication;
+using Aras.Server.Core.DependencyInjection;
+using Aras.Server.Core.MetadataCacheService;
+using Aras.Server.Core.OData;
+using Aras.Server.CustomizationsFramework.Autofac;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Http.Extensions;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
@@ -11,9 +23,103 @@ builder.WebHost.UseKestrel(options =>
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
+builder.Services.AddInnovatorCoreServices();
+builder.Host.ConfigureContainer<ContainerBuilder>(container =>
+    container.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<Assembly>()))));
 
 var app = builder.Build();
 app.UseSession();
+
+// SOAP requests: the SOAPACTION header names the action and the body is its envelope; the answer
+// (a result or a fault) is the envelope the action writes.
+app.MapPost("/Server/InnovatorServer.aspx", async (HttpContext http) =>
+{
+    var inDom = new XmlDocument();
+    var outDom = new XmlDocument();
+    try
+    {
+        inDom.LoadXml(await new StreamReader(http.Request.Body).ReadToEndAsync());
+        var scope = http.RequestServices.GetRequiredService<ILifetimeScope>();
+        scope.Resolve<IApplySoapAction>().Apply(http.Request.Headers["SOAPACTION"].ToString(), inDom, outDom, true);
+    }
+    catch (Exception e)
+    {
+        Soap.SetErrorMessage(outDom, e, "InnovatorServer");
+    }
+
+    http.Response.ContentType = "text/xml; charset=utf-8";
+    await http.Response.WriteAsync(outDom.OuterXml);
+});
+
+// Metadata requests: MetaData.asmx/GetItemType and the others are the methods of the metadata
+// cache service of the same names.
+app.MapMethods("/Server/MetaData.asmx/{method}", new[] { "GET", "POST" }, (HttpContext http, string method) =>
+{
+    var cco = new CallContextInternal(http.RequestServices.GetRequiredService<ILifetimeScope>());
+    object service = typeof(GetItemForCache).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic) != null
+        ? new GetItemForCache(cco)
+        : new GetMetadata(cco);
+    var serviceMethod = service.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes);
+    if (serviceMethod == null || serviceMethod.ReturnType != typeof(IResponse))
+    {
+        http.Response.StatusCode = StatusCodes.Status404NotFound;
+        return;
+    }
+
+    ((IResponse)serviceMethod.Invoke(service, null)).EmitResponse(http);
+});
+
+// The OData endpoint: the request is authenticated from its token, checked against the OData rules
+// and answered through the server's own items.
+app.Map("/Server/odata/{**path}", async (HttpContext http) =>
+{
+    var cco = new CallContextInternal(http.RequestServices.GetRequiredService<ILifetimeScope>());
+    var logger = http.RequestServices.GetRequiredService<ILoggerFactory>().CreateLogger("OData");
+    var body = await new StreamReader(http.Request.Body, Encoding.UTF8).ReadToEndAsync();
+    var url = new Uri(http.Request.GetEncodedUrl());
+    var headers = new NameValueCollection();
+    foreach (var header in http.Request.Headers)
+    {
+        headers.Add(header.Key, header.Value.ToString());
+    }
+
+    var query = new NameValueCollection();
+    foreach (var option in http.Request.Query)
+    {
+        query.Add(option.Key, option.Value.ToString());
+    }
+
+    IODataResponse response;
+    try
+    {
+        var metadata = new ODataInnovatorMetadata(cco.CacheItemType, cco.CacheProperties, cco.CacheRelationshipType, cco.XProperties);
+        cco.AuthenticateInternal.Authenticate(
+            Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.DB, cco.TokenProtectedFunctionsModule, cco.SymmetricAlgorithms),
+            new PerformAuthenticationOptionsProvider(new HttpContextAccessor { HttpContext = http }, cco.ContextII.Session).GetPerformAuthenticationOptions());
+        var rules = new ODataRules(url, new Uri(url, http.Request.PathBase + "/Server/odata/"), http.Request.Method, headers, query, metadata);
+        response = ODataRequestController.ProcessODataRequest(body, metadata, rules, cco.IOMConnection,
+            new InnovatorRequestsExecutorForInternalMethods(cco.ApplyItem, cco.GetItem), cco.Guid, logger);
+    }
+    catch (Exception e)
+    {
+        response = ODataRequestController.ProcessException(e, logger);
+    }
+
+    http.Response.StatusCode = response.StatusCode;
+    http.Response.Headers.CacheControl = "no-cache";
+    var responseHeaders = response.GetResponseHeaders();
+    foreach (string name in responseHeaders)
+    {
+        http.Response.Headers[name] = responseHeaders[name];
+    }
+
+    await http.Response.WriteAsync(response.ResponseContent ?? string.Empty,
+        string.IsNullOrEmpty(response.Charset) ? Encoding.UTF8 : Encoding.GetEncoding(response.Charset));
+});
+
+// The SharePoint connector: the SP-Action header names what to do with the document library.
+app.Map("/Server/SharePoint/DedicatedUserHandler.aspx", (HttpContext http) => new Aras.Tools.DedicatedUserHandler().ProcessRequest(http));
+
 app.Run();
 
 public partial class Program { }
