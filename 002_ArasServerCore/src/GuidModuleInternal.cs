@@ -100,7 +100,8 @@ namespace Aras.Server.Core
                 }
             }
 
-            if (!idList.IsReadOnly)
+            // An array reports itself read-only as a collection, yet its items can be set.
+            if (idList is Array || !idList.IsReadOnly)
             {
                 for (int i = 0; i < validIds.Length; i++)
                 {

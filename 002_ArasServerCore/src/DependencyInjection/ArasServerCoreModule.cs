@@ -53,6 +53,8 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterInternalMethods();
             builder.RegisterApplyUpdateDependencies();
             builder.RegisterPropertyDataSourceInfoDependencies();
+            Application.IdentityList.ContainerBuilderExtensions.RegisterIdentityListDependencies(builder);
+            AccessControl.ContainerBuilderExtensions.RegisterAccessControlDependencies(builder);
             builder.RegisterInnovatorCaches(currentAssembly);
             builder.RegisterModule(new ActionHandlingModule());
             builder.RegisterModule(new PublicApiModule());
@@ -106,7 +108,12 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<DatabaseInitializer>()
                 .As<IDatabaseInitializer>()
                 .InstancePerLifetimeScope();
-            builder.RegisterType<IOM.OAuth.TokenProviderFactory>()
+            // The OAuth client configuration is read when a token provider needs it.
+            builder.Register(c =>
+                {
+                    var innovatorContext = c.Resolve<IInnovatorContext>();
+                    return new IOM.OAuth.TokenProviderFactory(() => innovatorContext.OAuthClientConfiguration);
+                })
                 .As<IOM.OAuth.ITokenProviderFactory>()
                 .InstancePerLifetimeScope();
             // The config object is fetched from the provider once per lifetime scope and then
@@ -427,6 +434,9 @@ namespace Aras.Server.Core.DependencyInjection
                 .AsSelf()
                 .InstancePerLifetimeScope()
                 .OnActivated(args => args.Instance.Initialize());
+            builder.RegisterType<AccessControl.ItemTypePermissionController>()
+                .As<AccessControl.IItemTypePermissionController>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<InnovatorVariables>()
                 .As<Abstractions.Internal.IInnovatorVariables>()
                 .InstancePerLifetimeScope();

@@ -39,7 +39,7 @@ namespace Aras.Server.Core.DependencyInjection
         private static void RegisterSqlModules(IServiceCollection services)
         {
             services.AddScoped<StandardUnmanagedInternalSqlModule>();
-            services.AddScoped<ManagedInternalSqlModule>();
+            services.AddScoped<StandardManagedInternalSqlModule>();
             services.AddScoped<DatabaseOwnerInternalSqlModule>();
             services.AddScoped<IInnovatorSqlModules, InnovatorSqlModules>();
             services.AddScoped<TokenProtectedUnmanagedInternalSqlModule>();
