@@ -112,7 +112,12 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<DatabaseInitializer>()
                 .As<IDatabaseInitializer>()
                 .InstancePerLifetimeScope();
-            builder.RegisterType<IOM.OAuth.TokenProviderFactory>()
+            // The OAuth client configuration is read when a token provider needs it.
+            builder.Register(c =>
+                {
+                    var innovatorContext = c.Resolve<IInnovatorContext>();
+                    return new IOM.OAuth.TokenProviderFactory(() => innovatorContext.OAuthClientConfiguration);
+                })
                 .As<IOM.OAuth.ITokenProviderFactory>()
                 .InstancePerLifetimeScope();
             // The config object is fetched from the provider once per lifetime scope and then
@@ -433,6 +438,9 @@ namespace Aras.Server.Core.DependencyInjection
                 .AsSelf()
                 .InstancePerLifetimeScope()
                 .OnActivated(args => args.Instance.Initialize());
+            builder.RegisterType<AccessControl.ItemTypePermissionController>()
+                .As<AccessControl.IItemTypePermissionController>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<InnovatorVariables>()
                 .As<Abstractions.Internal.IInnovatorVariables>()
                 .InstancePerLifetimeScope();
