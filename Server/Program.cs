@@ -23,6 +23,7 @@ builder.WebHost.UseKestrel(options =>
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
+builder.Services.AddHttpClient();
 builder.Services.AddInnovatorCoreServices();
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<Assembly>()))));

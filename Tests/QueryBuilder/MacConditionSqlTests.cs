@@ -1,3 +1,4 @@
+using Aras.Server.Core.Abstractions.Internal;
 using System.Reflection;
 using System.Security;
 using Aras.IOM;
@@ -18,10 +19,10 @@ public class MacConditionSqlTests
 {
     internal static readonly Dictionary<string, InnovatorDataType> Types = new()
     {
-        ["classification"] = InnovatorDataType.String,
-        ["name"] = InnovatorDataType.String,
-        ["sort_order"] = InnovatorDataType.Integer,
-        ["login_name"] = InnovatorDataType.String,
+        ["classification"] = InnovatorDataType.string_,
+        ["name"] = InnovatorDataType.string_,
+        ["sort_order"] = InnovatorDataType.integer_,
+        ["login_name"] = InnovatorDataType.string_,
     };
 
     public class Fake : DispatchProxy

@@ -1,5 +1,6 @@
 using Aras.IOM;
 using Aras.Server.Core;
+using Aras.Server.Core.AccessControl;
 using Aras.Server.Core.AccessControl.Mandatory;
 using Aras.Server.Core.AccessControl.Mandatory.CSharpExpressions;
 using Xunit;
