@@ -50,6 +50,12 @@ namespace Aras.Server.Core.AccessControl
 			containerBuilder.RegisterType<SecurityPermissionsWrapper>()
 				.As<ISecurityPermissionsWrapper>();
 
+			containerBuilder.RegisterType<ItemTypePermissionController>()
+				.As<IItemTypePermissionController>();
+
+			containerBuilder.RegisterType<IsAllDependsOnExistQuery>()
+				.As<IIsAllDependsOnExistQuery>();
+
 			containerBuilder.RegisterType<UserIdentityLoader>()
 				.As<IUserIdentityLoader>();
 

@@ -112,7 +112,11 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<DatabaseInitializer>()
                 .As<IDatabaseInitializer>()
                 .InstancePerLifetimeScope();
-            builder.RegisterType<IOM.OAuth.TokenProviderFactory>()
+            builder.Register(c =>
+                {
+                    var innovatorContext = c.Resolve<IInnovatorContext>();
+                    return new IOM.OAuth.TokenProviderFactory(() => innovatorContext.OAuthClientConfiguration);
+                })
                 .As<IOM.OAuth.ITokenProviderFactory>()
                 .InstancePerLifetimeScope();
             // The config object is fetched from the provider once per lifetime scope and then

@@ -120,6 +120,7 @@ namespace Aras.Server.Core.DependencyInjection
                 var innovatorContextI = provider.GetRequiredService<IInnovatorContext>();
                 return new TokenProviderFactory(() => innovatorContextI.OAuthClientConfiguration);
             });
+            services.AddHttpClient();
             services.AddScoped<IDiscoveryDocumentProvider, InternalDiscoveryDocumentProvider>();
             services.AddScoped<IAuthenticatorFactory, AuthenticatorFactory>();
             services.AddScoped<IRequestSenderFactory, RequestSenderFactory>();
