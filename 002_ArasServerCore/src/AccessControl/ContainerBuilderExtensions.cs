@@ -35,6 +35,9 @@ namespace Aras.Server.Core.AccessControl
 			containerBuilder.RegisterType<RevertedSecuredFunctionSqlBuilderFactory>()
 				.As<IRevertedSecuredFunctionSqlBuilderFactory>();
 
+			containerBuilder.RegisterType<NonPersistingDerivedRelationshipSqlGenerator>()
+				.As<Abstractions.Internal.INonPersistingDerivedRelationshipSqlGenerator>();
+
 			containerBuilder.RegisterType<FetchPermissions.FetchPermissions>()
 				.As<IFetchPermissions>();
 

@@ -134,6 +134,17 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<ChangeTracker.ChangeTrackerContainer>()
                 .AsImplementedInterfaces()
                 .InstancePerLifetimeScope();
+            // The tracker comes from the separately shipped derived-relationships assembly.
+            builder.Register(c => External.DerivedRelationships.ItemsTrackerFactory.Create(
+                    c.Resolve<ICache>(), c.Resolve<IOM.IServerConnection>(), c.Resolve<Abstractions.Internal.IGetItem>(),
+                    c.Resolve<ICacheProperties>(), c.Resolve<IXProperties>(), c.Resolve<ICacheLifecycle>(),
+                    c.Resolve<Abstractions.Internal.IGuidModule>(), c.Resolve<IDatabase>(), c.Resolve<Abstractions.Internal.IErrorLookup>(),
+                    c.Resolve<ICacheItemType>(), c.Resolve<Abstractions.Internal.II18NHelper>(), c.Resolve<Abstractions.Internal.IPermissions>(),
+                    c.Resolve<Microsoft.Extensions.Logging.ILoggerFactory>(), c.Resolve<Abstractions.Internal.IRevisions>(),
+                    c.Resolve<Abstractions.Internal.ILogonUserInfo>(), c.Resolve<Abstractions.Internal.IInnovatorVariables>(),
+                    c.Resolve<Abstractions.Internal.IMethodEvaluator>(), c.Resolve<ISessionI18nProvider>()))
+                .As<Abstractions.Internal.IDerivedRelationshipsChangeTracker>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<LicenseStorage>()
                 .As<ILicenseStorage>()
                 .InstancePerLifetimeScope();
