@@ -109,7 +109,7 @@ namespace Aras.Server.Core.DependencyInjection
             services.AddScoped<IPermissions, PermissionsInternal>();
             services.AddScoped<IVaultTransaction, VaultTransaction>();
             services.AddScoped<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal, AccessControl.Mandatory.EnvironmentAttributeContextController>();
-            services.AddScoped<AccessControl.Mandatory.IEnvironmentAttributeModule>(provider => provider.GetRequiredService<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal>());
+            services.AddTransient<AccessControl.Mandatory.IEnvironmentAttributeModule>(provider => provider.GetRequiredService<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal>());
             services.AddScoped<AccessControl.IEnvironmentAttributeEvaluator, AccessControl.Mandatory.EnvironmentAttributeEvaluator>();
             services.AddScoped<Aras.Common.Cryptography.ISymmetricAlgorithms, Aras.Common.Cryptography.SymmetricAlgorithms>();
 
