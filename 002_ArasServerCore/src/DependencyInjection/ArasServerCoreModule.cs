@@ -458,6 +458,12 @@ namespace Aras.Server.Core.DependencyInjection
                 .As<IXProperties>()
                 .InstancePerLifetimeScope()
                 .OnActivated(args => args.Instance.Initialize());
+            // One instance per scope behind both interfaces, created within the resolve that asks
+            // for it, so the Initialize handlers of XProperties and IOMConnection run once that resolve has finished.
+            builder.RegisterType<AccessControl.Mandatory.EnvironmentAttributeContextController>()
+                .As<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal>()
+                .As<AccessControl.Mandatory.IEnvironmentAttributeModule>()
+                .InstancePerLifetimeScope();
             // Autofac only looks at public constructors by default. This override makes it pick
             // among the non-public instance constructors instead. Public constructors are then no
             // longer considered, so a public constructor added later will be ignored.

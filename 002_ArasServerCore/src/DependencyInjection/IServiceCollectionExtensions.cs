@@ -108,8 +108,6 @@ namespace Aras.Server.Core.DependencyInjection
             services.AddScoped<ICallContextInternal, CallContextInternal>();
             services.AddScoped<IPermissions, PermissionsInternal>();
             services.AddScoped<IVaultTransaction, VaultTransaction>();
-            services.AddScoped<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal, AccessControl.Mandatory.EnvironmentAttributeContextController>();
-            services.AddTransient<AccessControl.Mandatory.IEnvironmentAttributeModule>(provider => provider.GetRequiredService<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal>());
             services.AddScoped<AccessControl.IEnvironmentAttributeEvaluator, AccessControl.Mandatory.EnvironmentAttributeEvaluator>();
             services.AddScoped<Aras.Common.Cryptography.ISymmetricAlgorithms, Aras.Common.Cryptography.SymmetricAlgorithms>();
 
