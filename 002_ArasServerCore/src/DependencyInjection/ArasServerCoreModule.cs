@@ -184,6 +184,21 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<TransactionInternal>()
                 .As<Abstractions.Internal.ITransaction>()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<EmailInternal>()
+                .As<Abstractions.Internal.IEmail>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<GetItemGridInternal>()
+                .As<Abstractions.Internal.IGetItemGrid>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<LifecycleInternal>()
+                .As<Abstractions.Internal.ILifecycle>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<WorkflowInternal>()
+                .As<Abstractions.Internal.IWorkflow>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<QueueProcessingModule>()
+                .As<IQueueProcessingModule>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<EditItemModule>()
                 .As<Abstractions.Internal.IEditItemModule>()
                 .InstancePerLifetimeScope();
