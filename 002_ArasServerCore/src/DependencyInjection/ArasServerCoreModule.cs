@@ -216,6 +216,20 @@ namespace Aras.Server.Core.DependencyInjection
                 .GetSmtpServerConfig())
                 .As<SmtpServerConfig>()
                 .InstancePerLifetimeScope();
+            builder.Register(c => new MicrosoftGraphServiceClientProvider(
+                    c.Resolve<SmtpServerConfig>(), c.Resolve<IHttpClientFactory>().CreateClient()))
+                .As<Abstractions.Internal.IMicrosoftGraphServiceClientProvider>()
+                .InstancePerLifetimeScope();
+            // The configured delivery method picks the sender: the Microsoft Graph API or SMTP
+            // (which also serves the pickup directory methods).
+            builder.Register<Abstractions.Internal.IEmailSender>(c =>
+                {
+                    var smtpServerConfig = c.Resolve<SmtpServerConfig>();
+                    return smtpServerConfig.DeliveryMethod == MailDeliveryMethod.MicrosoftGraphApi
+                        ? new MicrosoftGraphApiEmailSender(c.Resolve<Abstractions.Internal.IMicrosoftGraphServiceClientProvider>())
+                        : new SmtpEmailSender(smtpServerConfig);
+                })
+                .InstancePerLifetimeScope();
             builder.RegisterType<TransformationInternal>()
                 .As<Abstractions.Internal.ITransformation>()
                 .InstancePerLifetimeScope();
