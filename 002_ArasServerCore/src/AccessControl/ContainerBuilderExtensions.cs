@@ -35,6 +35,9 @@ namespace Aras.Server.Core.AccessControl
 			containerBuilder.RegisterType<RevertedSecuredFunctionSqlBuilderFactory>()
 				.As<IRevertedSecuredFunctionSqlBuilderFactory>();
 
+			containerBuilder.RegisterType<NonPersistingDerivedRelationshipSqlGenerator>()
+				.As<Abstractions.Internal.INonPersistingDerivedRelationshipSqlGenerator>();
+
 			containerBuilder.RegisterType<FetchPermissions.FetchPermissions>()
 				.As<IFetchPermissions>();
 
@@ -49,6 +52,12 @@ namespace Aras.Server.Core.AccessControl
 
 			containerBuilder.RegisterType<SecurityPermissionsWrapper>()
 				.As<ISecurityPermissionsWrapper>();
+
+			containerBuilder.RegisterType<ItemTypePermissionController>()
+				.As<IItemTypePermissionController>();
+
+			containerBuilder.RegisterType<IsAllDependsOnExistQuery>()
+				.As<IIsAllDependsOnExistQuery>();
 
 			containerBuilder.RegisterType<UserIdentityLoader>()
 				.As<IUserIdentityLoader>();

@@ -135,6 +135,17 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<ChangeTracker.ChangeTrackerContainer>()
                 .AsImplementedInterfaces()
                 .InstancePerLifetimeScope();
+            // The tracker comes from the separately shipped derived-relationships assembly.
+            builder.Register(c => External.DerivedRelationships.ItemsTrackerFactory.Create(
+                    c.Resolve<ICache>(), c.Resolve<IOM.IServerConnection>(), c.Resolve<Abstractions.Internal.IGetItem>(),
+                    c.Resolve<ICacheProperties>(), c.Resolve<IXProperties>(), c.Resolve<ICacheLifecycle>(),
+                    c.Resolve<Abstractions.Internal.IGuidModule>(), c.Resolve<IDatabase>(), c.Resolve<Abstractions.Internal.IErrorLookup>(),
+                    c.Resolve<ICacheItemType>(), c.Resolve<Abstractions.Internal.II18NHelper>(), c.Resolve<Abstractions.Internal.IPermissions>(),
+                    c.Resolve<Microsoft.Extensions.Logging.ILoggerFactory>(), c.Resolve<Abstractions.Internal.IRevisions>(),
+                    c.Resolve<Abstractions.Internal.ILogonUserInfo>(), c.Resolve<Abstractions.Internal.IInnovatorVariables>(),
+                    c.Resolve<Abstractions.Internal.IMethodEvaluator>(), c.Resolve<ISessionI18nProvider>()))
+                .As<Abstractions.Internal.IDerivedRelationshipsChangeTracker>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<LicenseStorage>()
                 .As<ILicenseStorage>()
                 .InstancePerLifetimeScope();
@@ -174,6 +185,21 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<TransactionInternal>()
                 .As<Abstractions.Internal.ITransaction>()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<EmailInternal>()
+                .As<Abstractions.Internal.IEmail>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<GetItemGridInternal>()
+                .As<Abstractions.Internal.IGetItemGrid>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<LifecycleInternal>()
+                .As<Abstractions.Internal.ILifecycle>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<WorkflowInternal>()
+                .As<Abstractions.Internal.IWorkflow>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<QueueProcessingModule>()
+                .As<IQueueProcessingModule>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<EditItemModule>()
                 .As<Abstractions.Internal.IEditItemModule>()
                 .InstancePerLifetimeScope();
@@ -190,6 +216,20 @@ namespace Aras.Server.Core.DependencyInjection
                 .GetConfig()
                 .GetSmtpServerConfig())
                 .As<SmtpServerConfig>()
+                .InstancePerLifetimeScope();
+            builder.Register(c => new MicrosoftGraphServiceClientProvider(
+                    c.Resolve<SmtpServerConfig>(), c.Resolve<IHttpClientFactory>().CreateClient()))
+                .As<Abstractions.Internal.IMicrosoftGraphServiceClientProvider>()
+                .InstancePerLifetimeScope();
+            // The configured delivery method picks the sender: the Microsoft Graph API or SMTP
+            // (which also serves the pickup directory methods).
+            builder.Register<Abstractions.Internal.IEmailSender>(c =>
+                {
+                    var smtpServerConfig = c.Resolve<SmtpServerConfig>();
+                    return smtpServerConfig.DeliveryMethod == MailDeliveryMethod.MicrosoftGraphApi
+                        ? new MicrosoftGraphApiEmailSender(c.Resolve<Abstractions.Internal.IMicrosoftGraphServiceClientProvider>())
+                        : new SmtpEmailSender(smtpServerConfig);
+                })
                 .InstancePerLifetimeScope();
             builder.RegisterType<TransformationInternal>()
                 .As<Abstractions.Internal.ITransformation>()
@@ -438,9 +478,6 @@ namespace Aras.Server.Core.DependencyInjection
                 .AsSelf()
                 .InstancePerLifetimeScope()
                 .OnActivated(args => args.Instance.Initialize());
-            builder.RegisterType<AccessControl.ItemTypePermissionController>()
-                .As<AccessControl.IItemTypePermissionController>()
-                .InstancePerLifetimeScope();
             builder.RegisterType<InnovatorVariables>()
                 .As<Abstractions.Internal.IInnovatorVariables>()
                 .InstancePerLifetimeScope();
@@ -451,6 +488,12 @@ namespace Aras.Server.Core.DependencyInjection
                 .As<IXProperties>()
                 .InstancePerLifetimeScope()
                 .OnActivated(args => args.Instance.Initialize());
+            // One instance per scope behind both interfaces, created within the resolve that asks
+            // for it, so the Initialize handlers of XProperties and IOMConnection run once that resolve has finished.
+            builder.RegisterType<AccessControl.Mandatory.EnvironmentAttributeContextController>()
+                .As<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal>()
+                .As<AccessControl.Mandatory.IEnvironmentAttributeModule>()
+                .InstancePerLifetimeScope();
             // Autofac only looks at public constructors by default. This override makes it pick
             // among the non-public instance constructors instead. Public constructors are then no
             // longer considered, so a public constructor added later will be ignored.

@@ -108,8 +108,6 @@ namespace Aras.Server.Core.DependencyInjection
             services.AddScoped<ICallContextInternal, CallContextInternal>();
             services.AddScoped<IPermissions, PermissionsInternal>();
             services.AddScoped<IVaultTransaction, VaultTransaction>();
-            services.AddScoped<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal, AccessControl.Mandatory.EnvironmentAttributeContextController>();
-            services.AddScoped<AccessControl.Mandatory.IEnvironmentAttributeModule>(provider => provider.GetRequiredService<AccessControl.Mandatory.IEnvironmentAttributeModuleInternal>());
             services.AddScoped<AccessControl.IEnvironmentAttributeEvaluator, AccessControl.Mandatory.EnvironmentAttributeEvaluator>();
             services.AddScoped<Aras.Common.Cryptography.ISymmetricAlgorithms, Aras.Common.Cryptography.SymmetricAlgorithms>();
 
@@ -120,6 +118,7 @@ namespace Aras.Server.Core.DependencyInjection
                 var innovatorContextI = provider.GetRequiredService<IInnovatorContext>();
                 return new TokenProviderFactory(() => innovatorContextI.OAuthClientConfiguration);
             });
+            services.AddHttpClient();
             services.AddScoped<IDiscoveryDocumentProvider, InternalDiscoveryDocumentProvider>();
             services.AddScoped<IAuthenticatorFactory, AuthenticatorFactory>();
             services.AddScoped<IRequestSenderFactory, RequestSenderFactory>();
