@@ -164,6 +164,9 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<ExportImportInternal>()
                 .As<Abstractions.Internal.IExportImport>()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<VaultFileManager>()
+                .As<Abstractions.Internal.IVaultFileManager>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<CreateItemModule>()
                 .As<Abstractions.Internal.ICreateItemModule>()
                 .InstancePerLifetimeScope();
