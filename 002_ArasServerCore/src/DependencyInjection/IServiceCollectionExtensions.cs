@@ -108,6 +108,7 @@ namespace Aras.Server.Core.DependencyInjection
             services.AddScoped<ICallContextInternal, CallContextInternal>();
             services.AddScoped<IPermissions, PermissionsInternal>();
             services.AddScoped<IVaultTransaction, VaultTransaction>();
+            services.AddScoped<IVaultServer, VaultServer>();
             services.AddScoped<AccessControl.IEnvironmentAttributeEvaluator, AccessControl.Mandatory.EnvironmentAttributeEvaluator>();
             services.AddScoped<Aras.Common.Cryptography.ISymmetricAlgorithms, Aras.Common.Cryptography.SymmetricAlgorithms>();
 
