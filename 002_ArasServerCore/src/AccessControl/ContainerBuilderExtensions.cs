@@ -56,6 +56,12 @@ namespace Aras.Server.Core.AccessControl
 			containerBuilder.RegisterType<ItemTypePermissionController>()
 				.As<IItemTypePermissionController>();
 
+			containerBuilder.RegisterType<ItemTypePermissionFactory>()
+				.As<IItemTypePermissionFactory>();
+
+			containerBuilder.RegisterType<SqlFindItemTypeIdsForSecuredFunctionsQuery>()
+				.As<IQuery<FindItemTypeIdsForSecuredFunctionsContext, System.Collections.Generic.IReadOnlyCollection<string>>>();
+
 			containerBuilder.RegisterType<IsAllDependsOnExistQuery>()
 				.As<IIsAllDependsOnExistQuery>();
 
