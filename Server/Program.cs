@@ -13,6 +13,13 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Http.Extensions;
 
+// Modules shipped beside the server (the derived-relationships module) are loaded by assembly name
+// from the server's folder.
+System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (context, name) =>
+    File.Exists(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+        ? context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+        : null;
+
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
 builder.WebHost.UseKestrel(options =>

@@ -1,3 +1,5 @@
+using Aras.IOM;
+using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DependencyInjection;
 using Aras.Server.CustomizationsFramework.Autofac;
@@ -14,8 +16,10 @@ namespace Aras.Tests.Core;
 [Collection("Server configuration file")]
 public class RequestScopeTests
 {
-    [Fact]
-    public void ARequestScopeOfTheProjectsRegistrationsResolvesItsCallContext()
+    /// <summary>
+    /// The container as Program.cs builds it: the core services and the core module.
+    /// </summary>
+    private static IContainer BuildContainer()
     {
         var services = new ServiceCollection();
         services.AddLogging();
@@ -27,7 +31,13 @@ public class RequestScopeTests
         var builder = new ContainerBuilder();
         builder.Populate(services);
         builder.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<System.Reflection.Assembly>())));
-        using var container = builder.Build();
+        return builder.Build();
+    }
+
+    [Fact]
+    public void ARequestScopeOfTheProjectsRegistrationsResolvesItsCallContext()
+    {
+        using var container = BuildContainer();
         using var scope = container.BeginLifetimeScope();
 
         var callContext = scope.Resolve<ICallContextInternal>();
@@ -35,5 +45,18 @@ public class RequestScopeTests
         Assert.NotNull(callContext.MethodEvaluator);
         Assert.NotNull(callContext.EnvironmentAttributeModule);
         Assert.Same(callContext.Guid, scope.Resolve<IGuidModule>());
+    }
+
+    [Fact]
+    public void AnItemAppliedThroughTheServersOwnConnectionReachesItsHandlerBehindTheLicenceCheck()
+    {
+        using var container = BuildContainer();
+        using var scope = container.BeginLifetimeScope();
+        var innovator = new Innovator(scope.Resolve<IServerConnection>());
+
+        // The update notice is served only under a valid licence; the configuration holds no key.
+        var refused = Assert.Throws<ServerConfigException>(() => innovator.newItem("Message", "GetUpdateInfo").apply());
+
+        Assert.Contains("lic_key", refused.Message);
     }
 }
