@@ -28,6 +28,7 @@ builder.WebHost.UseKestrel(options =>
 // The request context reads the current request through the accessor, and the session keeps the
 // logged-on user between requests.
 builder.Services.AddHttpContextAccessor();
+builder.Services.AddMemoryCache();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddInnovatorCoreServices();
@@ -46,8 +47,11 @@ app.MapPost("/Server/InnovatorServer.aspx", async (HttpContext http) =>
     try
     {
         inDom.LoadXml(await new StreamReader(http.Request.Body).ReadToEndAsync());
-        var scope = http.RequestServices.GetRequiredService<ILifetimeScope>();
-        scope.Resolve<IApplySoapAction>().Apply(http.Request.Headers["SOAPACTION"].ToString(), inDom, outDom, true);
+        StartRequest(http).ApplySoapAction.Apply(http.Request.Headers["SOAPACTION"].ToString(), inDom, outDom, true);
+    }
+    catch (InnovatorServerException e)
+    {
+        e.ToSoapFault(outDom);
     }
     catch (Exception e)
     {
@@ -63,6 +67,19 @@ app.MapPost("/Server/InnovatorServer.aspx", async (HttpContext http) =>
 app.MapMethods("/Server/MetaData.asmx/{method}", new[] { "GET", "POST" }, (HttpContext http, string method) =>
 {
     var cco = new CallContextInternal(http.RequestServices.GetRequiredService<ILifetimeScope>());
+    // The metadata controllers log the user on themselves, in the database the request names; a
+    // database that can't be opened is answered as their faults are.
+    try
+    {
+        cco.DB.InitDataBase(cco.ContextII);
+    }
+    catch (InnovatorServerException e)
+    {
+        var faultDom = new XmlDocument();
+        e.ToSoapFault(faultDom);
+        new XMLResponse(faultDom, cco.ContextII, cco.Logger).EmitResponse(http);
+        return;
+    }
     object service = typeof(GetItemForCache).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic) != null
         ? new GetItemForCache(cco)
         : new GetMetadata(cco);
@@ -80,7 +97,7 @@ app.MapMethods("/Server/MetaData.asmx/{method}", new[] { "GET", "POST" }, (HttpC
 // and answered through the server's own items.
 app.Map("/Server/odata/{**path}", async (HttpContext http) =>
 {
-    var cco = new CallContextInternal(http.RequestServices.GetRequiredService<ILifetimeScope>());
+    var cco = http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<ICallContextInternal>();
     var logger = http.RequestServices.GetRequiredService<ILoggerFactory>().CreateLogger("OData");
     var body = await new StreamReader(http.Request.Body, Encoding.UTF8).ReadToEndAsync();
     var url = new Uri(http.Request.GetEncodedUrl());
@@ -99,10 +116,8 @@ app.Map("/Server/odata/{**path}", async (HttpContext http) =>
     IODataResponse response;
     try
     {
+        StartRequest(http);
         var metadata = new ODataInnovatorMetadata(cco.CacheItemType, cco.CacheProperties, cco.CacheRelationshipType, cco.XProperties);
-        cco.AuthenticateInternal.Authenticate(
-            Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.DB, cco.TokenProtectedFunctionsModule, cco.SymmetricAlgorithms),
-            new PerformAuthenticationOptionsProvider(new HttpContextAccessor { HttpContext = http }, cco.ContextII.Session).GetPerformAuthenticationOptions());
         var rules = new ODataRules(url, new Uri(url, http.Request.PathBase + "/Server/odata/"), http.Request.Method, headers, query, metadata);
         response = ODataRequestController.ProcessODataRequest(body, metadata, rules, cco.IOMConnection,
             new InnovatorRequestsExecutorForInternalMethods(cco.ApplyItem, cco.GetItem), cco.Guid, logger);
@@ -128,5 +143,17 @@ app.Map("/Server/odata/{**path}", async (HttpContext http) =>
 app.Map("/Server/SharePoint/DedicatedUserHandler.aspx", (HttpContext http) => new Aras.Tools.DedicatedUserHandler().ProcessRequest(http));
 
 app.Run();
+
+// A SOAP or OData request opens the database it names (its DATABASE header or its token) and logs
+// its user on from the token it carries, as the metadata controllers do.
+static ICallContextInternal StartRequest(HttpContext http)
+{
+    var cco = http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<ICallContextInternal>();
+    cco.DB.InitDataBase(cco.ContextII);
+    cco.AuthenticateInternal.Authenticate(
+        Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.DB, cco.TokenProtectedFunctionsModule, cco.SymmetricAlgorithms),
+        new PerformAuthenticationOptionsProvider(new HttpContextAccessor { HttpContext = http }, cco.ContextII.Session).GetPerformAuthenticationOptions());
+    return cco;
+}
 
 public partial class Program { }

@@ -25,6 +25,7 @@ public class RequestScopeTests
         services.AddLogging();
         services.AddHttpContextAccessor();
         services.AddHttpClient();
+        services.AddMemoryCache();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
         services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = AppContext.BaseDirectory });
         services.AddInnovatorCoreServices();
