@@ -10,7 +10,8 @@ namespace Aras.Server.Core
     {
         /// <summary>
         /// Registers the commands and the query that ApplyUpdate runs: recording an applied update,
-        /// running it, looking it up, and parsing the iterations of a request.
+        /// running it, looking it up, parsing the iterations of a request, and the check of the update
+        /// it reads.
         /// </summary>
         internal static void RegisterApplyUpdateDependencies(this ContainerBuilder builder)
         {
@@ -31,6 +32,9 @@ namespace Aras.Server.Core
                 .InstancePerLifetimeScope();
             builder.RegisterType<ParseRangeCommand>()
                 .As<ICommand<ParseRangeRequest, ParseResult>>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<ApplyUpdateItemValidator>()
+                .As<IApplyUpdateItemValidator>()
                 .InstancePerLifetimeScope();
         }
     }

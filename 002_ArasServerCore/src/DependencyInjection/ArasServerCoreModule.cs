@@ -391,6 +391,14 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<Revisions>()
                 .As<Abstractions.Internal.IRevisions>()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<WhereUsed>()
+                .As<Abstractions.Internal.IWhereUsed>()
+                .InstancePerLifetimeScope();
+            // The metadata fills its dictionaries on first use and never clears them, so a scope
+            // (one request) gets its own instance and sees the item types as they are then.
+            builder.RegisterType<OData.ODataInnovatorMetadata>()
+                .As<OData.IODataMetadata>()
+                .InstancePerLifetimeScope();
             builder.RegisterType<FipsInfo>()
                 .As<Abstractions.Internal.IFipsInfo>()
                 .InstancePerLifetimeScope();
@@ -438,6 +446,13 @@ namespace Aras.Server.Core.DependencyInjection
                 .InstancePerLifetimeScope();
             builder.RegisterType<VaultServerHelper>()
                 .As<IVaultServerHelper>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<VaultActionProcessor>()
+                .As<Abstractions.Internal.IVaultActionProcessor>()
+                .InstancePerLifetimeScope();
+            // Keeps the on-demand target vault between its calls, so one instance per scope.
+            builder.RegisterType<Aras.Server.Replication.RequestProcessor>()
+                .As<Aras.Server.Replication.IRequestProcessor>()
                 .InstancePerLifetimeScope();
             builder.RegisterType<I18nSessionContext>()
                 .As<ISessionI18nContext>()
