@@ -23,6 +23,7 @@ using Aras.Server.FileExchange;
 using Aras.Server.FileRepresentations;
 using Aras.Server.Licensing;
 using Aras.Server.OAuth;
+using Aras.Server.SSVC;
 using Autofac;
 
 #pragma warning disable IDE0060 // Remove unused parameter
@@ -251,6 +252,22 @@ namespace Aras.Server.Core.DependencyInjection
                 .InstancePerLifetimeScope();
             builder.RegisterType<LicenseManager>()
                 .As<ILicenseManager>()
+                .InstancePerLifetimeScope();
+            // The SSVC licence is read through the cache that wraps the plain manager, so every
+            // caller of ISsvcLicenseManager gets the cached one; the same instance clears the cache
+            // for the callers of ISsvcLicenseManagerWithCache.
+            builder.RegisterType<SsvcLicenseManager>()
+                .As<ISsvcLicenseManager>()
+                .InstancePerLifetimeScope();
+            builder.RegisterDecorator<SsvcLicenseManagerWithCache, ISsvcLicenseManager>();
+            builder.Register(c => (ISsvcLicenseManagerWithCache)c.Resolve<ISsvcLicenseManager>())
+                .As<ISsvcLicenseManagerWithCache>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<SSVCManager>()
+                .As<ISSVCManager>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<TargetUsersProvider>()
+                .As<ITargetUsersProvider>()
                 .InstancePerLifetimeScope();
             builder.RegisterType<GetItemRepeatConfigModule>()
                 .As<Abstractions.Internal.IGetItemRepeatConfigModule>()

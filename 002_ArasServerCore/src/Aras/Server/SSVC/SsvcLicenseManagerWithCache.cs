@@ -6,7 +6,7 @@ using Aras.Server.Core;
 namespace Aras.Server.SSVC
 {
   [ExcludeFromCodeCoverage]
-  internal sealed class SsvcLicenseManagerWithCache: ISsvcLicenseManager
+  internal sealed class SsvcLicenseManagerWithCache: ISsvcLicenseManager, ISsvcLicenseManagerWithCache
   {
     /// <summary>
     /// Holds one licence result and the local time it was obtained.
@@ -62,7 +62,7 @@ namespace Aras.Server.SSVC
     /// <summary>
     /// Forces the next call for every database to query the inner manager again.
     /// </summary>
-    internal static void ClearCache()
+    public void ClearCache()
     {
       CachedLicenses.Clear();
     }

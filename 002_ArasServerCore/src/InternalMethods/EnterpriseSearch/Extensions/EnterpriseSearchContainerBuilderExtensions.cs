@@ -5,6 +5,7 @@ using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissi
 
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac;
+using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.ItemAttributes;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XClassifications;
 using Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPermissionHandler.Mac.XCurrentUser;
 using Aras.Server.Core.AccessControl.RevertedSecuredFunctionSqlBuilder;
@@ -81,6 +82,16 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.Extensions
 
             containerBuilder.RegisterType<MacCurrentItemPropertiesQuery>()
                 .As<IQuery<MacCurrentItemPropertiesQueryContext,
+                    System.Collections.Generic.IReadOnlyDictionary<string, System.Collections.Generic.IReadOnlyDictionary<string,
+                        object>>>>();
+
+            containerBuilder.RegisterType<MacCurrentItemAttributesQuery>()
+                .As<IQuery<MacCurrentItemAttributesQueryContext,
+                    System.Collections.Generic.IReadOnlyDictionary<string, System.Collections.Generic.IReadOnlyDictionary<string,
+                        object>>>>();
+
+            containerBuilder.RegisterType<MacCurrentUserItemAttributesQuery>()
+                .As<IQuery<MacCurrentUserItemAttributesQueryContext,
                     System.Collections.Generic.IReadOnlyDictionary<string, System.Collections.Generic.IReadOnlyDictionary<string,
                         object>>>>();
 
