@@ -36,6 +36,9 @@ namespace Aras.Server.Core
             builder.RegisterType<ApplyUpdateItemValidator>()
                 .As<IApplyUpdateItemValidator>()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<ApplyUpdateLogger>()
+                .As<IApplyUpdateLogger>()
+                .InstancePerLifetimeScope();
         }
     }
 }
