@@ -144,12 +144,14 @@ app.Map("/Server/SharePoint/DedicatedUserHandler.aspx", (HttpContext http) => ne
 
 app.Run();
 
-// A SOAP or OData request opens the database it names (its DATABASE header or its token) and logs
-// its user on from the token it carries, as the metadata controllers do.
+// A SOAP or OData request opens the database it names (its DATABASE header or its token), which is
+// prepared once when the server first uses it, and logs its user on from the token it carries, as
+// the metadata controllers do.
 static ICallContextInternal StartRequest(HttpContext http)
 {
     var cco = http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<ICallContextInternal>();
     cco.DB.InitDataBase(cco.ContextII);
+    http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<IDatabaseInitializer>().Initialize(cco.DB.DatabaseName);
     cco.AuthenticateInternal.Authenticate(
         Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.DB, cco.TokenProtectedFunctionsModule, cco.SymmetricAlgorithms),
         new PerformAuthenticationOptionsProvider(new HttpContextAccessor { HttpContext = http }, cco.ContextII.Session).GetPerformAuthenticationOptions());

@@ -5,5 +5,6 @@ namespace Aras.Server.Core
     /// </summary>
     internal interface IDatabaseInitializer
     {
+        void Initialize(string databaseName);
     }
 }
