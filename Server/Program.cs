@@ -16,9 +16,10 @@ using Microsoft.AspNetCore.Http.Extensions;
 // Modules shipped beside the server (the derived-relationships module) are loaded by assembly name
 // from the server's folder.
 System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (context, name) =>
-    File.Exists(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
-        ? context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
-        : null;
+{
+    var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+    return File.Exists(path) ? context.LoadFromAssemblyPath(path) : null;
+};
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
@@ -97,7 +98,6 @@ app.MapMethods("/Server/MetaData.asmx/{method}", new[] { "GET", "POST" }, (HttpC
 // and answered through the server's own items.
 app.Map("/Server/odata/{**path}", async (HttpContext http) =>
 {
-    var cco = http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<ICallContextInternal>();
     var logger = http.RequestServices.GetRequiredService<ILoggerFactory>().CreateLogger("OData");
     var body = await new StreamReader(http.Request.Body, Encoding.UTF8).ReadToEndAsync();
     var url = new Uri(http.Request.GetEncodedUrl());
@@ -116,8 +116,8 @@ app.Map("/Server/odata/{**path}", async (HttpContext http) =>
     IODataResponse response;
     try
     {
-        StartRequest(http);
-        var metadata = new ODataInnovatorMetadata(cco.CacheItemType, cco.CacheProperties, cco.CacheRelationshipType, cco.XProperties);
+        var cco = StartRequest(http);
+        var metadata = http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<IODataMetadata>();
         var rules = new ODataRules(url, new Uri(url, http.Request.PathBase + "/Server/odata/"), http.Request.Method, headers, query, metadata);
         response = ODataRequestController.ProcessODataRequest(body, metadata, rules, cco.IOMConnection,
             new InnovatorRequestsExecutorForInternalMethods(cco.ApplyItem, cco.GetItem), cco.Guid, logger);
@@ -149,9 +149,10 @@ app.Run();
 // the metadata controllers do.
 static ICallContextInternal StartRequest(HttpContext http)
 {
-    var cco = http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<ICallContextInternal>();
+    var scope = http.RequestServices.GetRequiredService<ILifetimeScope>();
+    var cco = scope.Resolve<ICallContextInternal>();
     cco.DB.InitDataBase(cco.ContextII);
-    http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<IDatabaseInitializer>().Initialize(cco.DB.DatabaseName);
+    scope.Resolve<IDatabaseInitializer>().Initialize(cco.DB.DatabaseName);
     cco.AuthenticateInternal.Authenticate(
         Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.DB, cco.TokenProtectedFunctionsModule, cco.SymmetricAlgorithms),
         new PerformAuthenticationOptionsProvider(new HttpContextAccessor { HttpContext = http }, cco.ContextII.Session).GetPerformAuthenticationOptions());
