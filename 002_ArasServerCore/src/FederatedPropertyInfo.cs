@@ -69,7 +69,7 @@ namespace Aras.Server.Core
             bool trackHistory = false,
             string xPath = null)
 
-            : base(behavior, categoryBy, classPath, columnAlignment, columnWidth, configId, createdById, css, currentState, dataSource, dataType, defaultSearch, defaultValue, foreignProperty, generation, helpText, helpTooltip, id, isCurrent, false, isHidden, isHidden2, isIndexed, isKeyed, isMultiValued, isReleased, isRequired, itemBehavior, keyedName, keyedNameOrder, label, lockedById, majorRev, managedById, maxRange, minorRev, minRange, modifiedById, name, notLockable, orderBy, ownedById, pattern, permissionId, prec, privatePermissionBehavior, rangeInclusive, readOnly, relatedId, scale, sortOrder, sourceId, state, storageTable, storedLength, teamId, trackHistory, xPath)
+            : base(behavior, categoryBy, classPath, columnAlignment, columnWidth, configId, createdById, css, currentState, dataSource, dataType, true, defaultSearch, defaultValue, foreignProperty, generation, helpText, helpTooltip, id, isCurrent, false, isHidden, isHidden2, isIndexed, isKeyed, isMultiValued, isReleased, isRequired, itemBehavior, keyedName, keyedNameOrder, label, lockedById, majorRev, managedById, maxRange, minorRev, minRange, modifiedById, name, notLockable, orderBy, ownedById, pattern, permissionId, prec, privatePermissionBehavior, rangeInclusive, readOnly, relatedId, scale, sortOrder, sourceId, state, storageTable, storedLength, teamId, trackHistory, xPath)
         { }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace Aras.Server.Core.Statistics.Collectors
         /// The table is named directly, so the resolved User table name only gates collection
         /// through CanCollect.
         /// </summary>
-        protected override (string queryString, InnovatorDBCommandParameterCollection queryParameters) GetDbCommand(StatisticsContext context) =>
+        protected override (string dbCommand, InnovatorDBCommandParameterCollection dbCommandParameterCollection) GetDbCommand(StatisticsContext context) =>
             (@"
 SELECT COUNT(id)
 FROM [innovator].[USER] WITH (NOLOCK)
