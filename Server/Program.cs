@@ -2,6 +2,8 @@ using System.Collections.Specialized;
 using System.Reflection;
 using System.Text;
 using System.Xml;
+using Aras.OAuth;
+using Aras.OAuth.Model;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.Authentication;
@@ -11,6 +13,8 @@ using Aras.Server.Core.OData;
 using Aras.Server.CustomizationsFramework.Autofac;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Http.Extensions;
 
 // Modules shipped beside the server (the derived-relationships module) are loaded by assembly name
@@ -33,11 +37,48 @@ builder.Services.AddMemoryCache();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddInnovatorCoreServices();
+// Bearer tokens are checked against the OAuth server that the server's configuration names (its
+// discovery document, issuer and signing keys). One on this machine is the stand-in
+// (stubs/OAuthServer), started here with the users that the settings give it (OAuthServer:Users).
+var oauthServerUrl = ((IInnovatorServerConfig)InnovatorServerConfig.GetServerConfig()).GetOAuthServerUrls().FirstOrDefault()?.Value;
+builder.Services.AddAuthentication().AddJwtBearer(options =>
+{
+    options.Authority = oauthServerUrl;
+    options.RequireHttpsMetadata = false;
+    options.MapInboundClaims = false;
+    options.SaveToken = true;
+    options.TokenValidationParameters.ValidateAudience = false;
+});
+if (oauthServerUrl != null && new Uri(oauthServerUrl).IsLoopback)
+{
+    foreach (var user in builder.Configuration.GetSection("OAuthServer:Users").GetChildren())
+    {
+        OAuthServer.Instance.AddUser(user["Name"], user["Password"], user["Database"]);
+    }
+
+    OAuthServer.Instance.Listen(oauthServerUrl);
+}
+
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<Assembly>()))));
 
 var app = builder.Build();
 app.UseSession();
+
+// What a valid bearer token says (user, database, token, how the user signed in, scopes) is left on
+// the request, where the request start reads it (TokenValidationInfoHelper).
+app.Use(async (http, next) =>
+{
+    var result = await http.AuthenticateAsync(JwtBearerDefaults.AuthenticationScheme);
+    if (result.Succeeded)
+    {
+        var token = result.Principal;
+        http.Features.Set(new TokenValidationInfo(token.FindFirst("username")?.Value, token.FindFirst("database")?.Value,
+            result.Properties.GetTokenValue("access_token"), token.FindFirst("amr")?.Value, token.FindFirst("scope")?.Value.Split(' ')));
+    }
+
+    await next();
+});
 
 // SOAP requests: the SOAPACTION header names the action and the body is its envelope; the answer
 // (a result or a fault) is the envelope the action writes.
@@ -73,6 +114,7 @@ app.MapMethods("/Server/MetaData.asmx/{method}", new[] { "GET", "POST" }, (HttpC
     try
     {
         cco.DB.InitDataBase(cco.ContextII);
+        http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<IDatabaseInitializer>().Initialize(cco.DB.DatabaseName);
     }
     catch (InnovatorServerException e)
     {
@@ -154,7 +196,7 @@ static ICallContextInternal StartRequest(HttpContext http)
     cco.DB.InitDataBase(cco.ContextII);
     scope.Resolve<IDatabaseInitializer>().Initialize(cco.DB.DatabaseName);
     cco.AuthenticateInternal.Authenticate(
-        Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.DB, cco.TokenProtectedFunctionsModule, cco.SymmetricAlgorithms),
+        Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.ActionProcessor, cco.SymmetricAlgorithms),
         new PerformAuthenticationOptionsProvider(new HttpContextAccessor { HttpContext = http }, cco.ContextII.Session).GetPerformAuthenticationOptions());
     return cco;
 }

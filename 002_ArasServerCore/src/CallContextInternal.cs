@@ -85,6 +85,8 @@ namespace Aras.Server.Core
 
             AuthenticateInternal = serviceProvider.Resolve<IAuthenticateInternal>();
 
+            ActionProcessor = serviceProvider.Resolve<Aras.Mediator.IActionProcessor>();
+
             SymmetricAlgorithms = serviceProvider.Resolve<Aras.Common.Cryptography.ISymmetricAlgorithms>();
 
             TemplateLoader = serviceProvider.Resolve<ITemplateLoader>();
@@ -244,6 +246,8 @@ namespace Aras.Server.Core
         public IApplySoapAction ApplySoapAction { get; private set; }
 
         public IAuthenticateInternal AuthenticateInternal { get; private set; }
+
+        public Aras.Mediator.IActionProcessor ActionProcessor { get; private set; }
 
 
         public IAddItem AddItem { get; private set; }

@@ -47,8 +47,7 @@ namespace Aras.Server.Core
                 var authenticateInfo = Factory.CreateInfo(
                     CCO.ContextII.GetDecodedHeader("AUTHUSERTOKEN"),
                     TokenValidationInfo,
-                    CCO.DB,
-                    CCO.TokenProtectedFunctionsModule,
+                    CCO.ActionProcessor,
                     CCO.SymmetricAlgorithms);
                 // If authentication throws, no conflict check runs; the catch below wraps the
                 // error.

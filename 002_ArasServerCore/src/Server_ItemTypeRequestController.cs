@@ -87,12 +87,12 @@ namespace Aras.Server.Core
 		protected override void PerformAuthentification()
 		{
 			// Authentication uses the AUTHUSERTOKEN header (or the request's bearer token) together
-			// with the call context's database, token-protected functions and algorithms.
+			// with the call context's action processor (which looks up a bearer user's password) and
+			// algorithms.
 			var authenticateInfo = Aras.Server.Core.Authentication.Factory.CreateInfo(
                 this.CCO.ContextII.GetDecodedHeader("AUTHUSERTOKEN"),
                 this.TokenValidationInfo,
-				this.CCO.DB,
-                this.CCO.TokenProtectedFunctionsModule,
+				this.CCO.ActionProcessor,
                 this.CCO.SymmetricAlgorithms);
 			AuthenticateUser(authenticateInfo);
 		}

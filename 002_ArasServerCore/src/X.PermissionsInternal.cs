@@ -610,6 +610,10 @@ namespace Aras.Server.Core
                 );
             }
 
+            // The answer stays in the session, where the server's own connection reads the session's
+            // language, locale and time zone from it (IOMConnection.GetValidateUserXmlResult).
+            _context.Session[IOMConnection.ValidateUserXmlResultSessionKey] = responseDom.OuterXml;
+
             // The check is done first so that sanitising the values is skipped when Information
             // logging is off.
             if (_logger.IsEnabled(LogLevel.Information))

@@ -1,16 +1,21 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.ServiceModel.Channels;
 using System.Text;
+using System.Text.Json;
 using System.Xml;
+using Aras.IOM.ServerExtensions.Authentication;
 
 namespace Aras.IOM
 {
     /// <summary>
     /// A connection to a server over HTTP: each action is posted to the server's address as a SOAP
-    /// request, with the database and the credentials in its headers. The session lives in the
-    /// cookies of the connection.
+    /// request, with the database and the credentials in its headers. A user and password sign in at
+    /// the OAuth server that the server's configuration names, and the token it issues is sent as the
+    /// bearer. The session lives in the cookies of the connection.
     /// </summary>
     public class HttpServerConnection : ServerConnectionBase
     {
@@ -24,6 +29,7 @@ namespace Aras.IOM
         private readonly HttpClient _client;
         private string _validateUserXmlResult = string.Empty;
         private string _userId;
+        private string _token;
 
         public HttpServerConnection(string url, string database, string userName, string userPassword, string locale, string timeZoneName)
             : this(url, database, locale, timeZoneName)
@@ -125,8 +131,8 @@ namespace Aras.IOM
             }
             else
             {
-                request.Headers.TryAddWithoutValidation("AUTHUSER", _userName ?? string.Empty);
-                request.Headers.TryAddWithoutValidation("AUTHPASSWORD", _userPassword ?? string.Empty);
+                _token ??= GetToken();
+                request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + _token);
             }
 
             using (HttpResponseMessage response = _client.SendAsync(request).ConfigureAwait(false).GetAwaiter().GetResult())
@@ -134,6 +140,33 @@ namespace Aras.IOM
                 // A fault comes back with an error status and a SOAP body; both are read as the response.
                 string text = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 outDom.LoadXml(text);
+            }
+        }
+
+        /// <summary>
+        /// Signs the user in for the database at the token endpoint of the first configured OAuth
+        /// server that answers (the password grant) and returns the access token it issues.
+        /// </summary>
+        private string GetToken()
+        {
+            var oauthServerUrls = ((Aras.Server.Core.IInnovatorServerConfig)Aras.Server.Core.InnovatorServerConfig.GetServerConfig())
+                .GetOAuthServerUrls().Select(url => new Uri(url.Value));
+            var document = new DiscoveryDocumentResolver(null, _client).ResolveDiscoveryDocumentAsync(oauthServerUrls)
+                .ConfigureAwait(false).GetAwaiter().GetResult();
+            var form = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password",
+                ["username"] = _userName ?? string.Empty,
+                ["password"] = _userPassword ?? string.Empty,
+                ["database"] = _database ?? string.Empty,
+            });
+            using (HttpResponseMessage response = _client.PostAsync(document.TokenEndpoint, form).ConfigureAwait(false).GetAwaiter().GetResult())
+            {
+                response.EnsureSuccessStatusCode();
+                using (JsonDocument json = JsonDocument.Parse(response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult()))
+                {
+                    return json.RootElement.GetProperty("access_token").GetString();
+                }
             }
         }
 

@@ -38,7 +38,7 @@ namespace Aras.Server.Core.Authentication
 		}
 
 		/// <summary>
-		/// BearerTokenAuthenticationInfo overrides this to look up the password on first read.
+		/// BearerTokenAuthenticateInfo overrides this to look up the password on first read.
 		/// </summary>
 		internal virtual string UserPassword
 		{

@@ -1,22 +1,19 @@
 using Aras.Common.Cryptography;
+using Aras.Mediator;
 using Aras.OAuth.Model;
 
 namespace Aras.Server.Core.Authentication
 {
 	internal class Factory
 	{
-		internal static BaseAuthenticateInfo CreateInfo(string userToken, TokenValidationInfo tokenValidationInfo, IDatabase database, ITokenProtectedFunctions tokenProtectedFunctions, ISymmetricAlgorithms symmetricAlgorithms)
+		internal static BaseAuthenticateInfo CreateInfo(string userToken, TokenValidationInfo tokenValidationInfo, IActionProcessor actionProcessor, ISymmetricAlgorithms symmetricAlgorithms)
 		{
 			// Validated bearer-token data takes precedence over a user token. With neither, the
 			// result carries null credentials.
 			if(tokenValidationInfo != null)
 			{
-				var user = tokenValidationInfo.User;
-				var token = tokenValidationInfo.Token;
-				var authenticationType = tokenValidationInfo.AuthenticationType;
-
-				return new BearerTokenAuthenticationInfo(token, user, database,
-					authenticationType, tokenProtectedFunctions);
+				return new BearerTokenAuthenticateInfo(actionProcessor, tokenValidationInfo.User, tokenValidationInfo.Token,
+					tokenValidationInfo.AuthenticationType, string.Join(" ", tokenValidationInfo.Scopes ?? System.Array.Empty<string>()));
 			}
 
 			if (!string.IsNullOrEmpty(userToken))

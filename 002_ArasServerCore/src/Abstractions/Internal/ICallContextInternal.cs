@@ -19,6 +19,7 @@ namespace Aras.Server.Core.Abstractions.Internal
         public IApplySoapAction ApplySoapAction { get; }
         public IApplySql ApplySql { get; }
         public IAuthenticateInternal AuthenticateInternal { get; }
+        public Aras.Mediator.IActionProcessor ActionProcessor { get; }
         public ICache Cache { get; }
         public ICacheClientMethods CacheClientMethods { get; }
         public ICacheDates CacheDates { get; }

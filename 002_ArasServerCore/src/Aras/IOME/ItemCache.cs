@@ -7,14 +7,15 @@ namespace Aras.IOME
 {
     /// <summary>
     /// One cache segment: values stored under keys (lists of parts) and removed again when an item
-    /// they depend on changes (see <see cref="ICacheable.GetGuidsItemDependsOn"/>). Shared by all
-    /// requests, so every member locks.
+    /// they depend on changes (see <see cref="ICacheable.GetGuidsItemDependsOn"/>) or an id their key
+    /// holds (a type's cache id, say) does. Shared by all requests, so every member locks.
     /// </summary>
     public class ItemCache
     {
         private readonly object _sync = new object();
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.Ordinal);
         private readonly Dictionary<string, HashSet<string>> _keysByItemId = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string[]> _itemIdsByKey = new Dictionary<string, string[]>(StringComparer.Ordinal);
 
         /// <summary>
         /// The key's parts joined with '|'; equal parts make equal keys.
@@ -44,7 +45,7 @@ namespace Aras.IOME
         }
 
         /// <summary>
-        /// Stores the value (null too) and records the ids it depends on.
+        /// Stores the value (null too) and records the ids it depends on and those its key holds.
         /// </summary>
         public void SetItem(ArrayList key, object value)
         {
@@ -53,23 +54,20 @@ namespace Aras.IOME
             {
                 RemoveKey(describedKey);
                 _values[describedKey] = value;
-                if (value is ICacheable cacheable)
+                string[] ids = key.OfType<string>()
+                    .Concat((value as ICacheable)?.GetGuidsItemDependsOn() ?? Array.Empty<string>())
+                    .Where(id => !string.IsNullOrEmpty(id))
+                    .ToArray();
+                _itemIdsByKey[describedKey] = ids;
+                foreach (string id in ids)
                 {
-                    foreach (string id in cacheable.GetGuidsItemDependsOn() ?? Array.Empty<string>())
+                    if (!_keysByItemId.TryGetValue(id, out HashSet<string> keys))
                     {
-                        if (string.IsNullOrEmpty(id))
-                        {
-                            continue;
-                        }
-
-                        if (!_keysByItemId.TryGetValue(id, out HashSet<string> keys))
-                        {
-                            keys = new HashSet<string>(StringComparer.Ordinal);
-                            _keysByItemId[id] = keys;
-                        }
-
-                        keys.Add(describedKey);
+                        keys = new HashSet<string>(StringComparer.Ordinal);
+                        _keysByItemId[id] = keys;
                     }
+
+                    keys.Add(describedKey);
                 }
             }
         }
@@ -86,7 +84,7 @@ namespace Aras.IOME
         }
 
         /// <summary>
-        /// Removes every value that depends on one of the item ids.
+        /// Removes every value that depends on one of the item ids or whose key holds one.
         /// </summary>
         public void Remove(string[] itemIds)
         {
@@ -111,11 +109,12 @@ namespace Aras.IOME
             {
                 _values.Clear();
                 _keysByItemId.Clear();
+                _itemIdsByKey.Clear();
             }
         }
 
         /// <summary>
-        /// The cached values that depend on the item id; null when there are none.
+        /// The cached values that depend on the item id or whose key holds it; null when there are none.
         /// </summary>
         public List<ICacheable> GetItemsById(string itemId)
         {
@@ -132,11 +131,11 @@ namespace Aras.IOME
 
         private void RemoveKey(string describedKey)
         {
-            if (_values.Remove(describedKey, out object old) && old is ICacheable cacheable)
+            if (_values.Remove(describedKey) && _itemIdsByKey.Remove(describedKey, out string[] ids))
             {
-                foreach (string id in cacheable.GetGuidsItemDependsOn() ?? Array.Empty<string>())
+                foreach (string id in ids)
                 {
-                    if (id != null && _keysByItemId.TryGetValue(id, out HashSet<string> keys))
+                    if (_keysByItemId.TryGetValue(id, out HashSet<string> keys))
                     {
                         keys.Remove(describedKey);
                         if (keys.Count == 0)

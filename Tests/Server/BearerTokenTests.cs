@@ -1,0 +1,69 @@
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using Aras.OAuth;
+using Aras.OAuth.Model;
+using Aras.Server.Core;
+using Aras.Server.Core.Authentication;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace Aras.Tests.Server;
+
+[Collection("Server configuration file")]
+public class BearerTokenTests
+{
+    /// <summary>
+    /// A SOAP request that names no database, carrying the bearer token, answered by the started
+    /// server (whose start starts the sign-in stand-in at the configured address).
+    /// </summary>
+    private static async Task<string> Answer(Func<Task<string>> bearer)
+    {
+        using var factory = new WebApplicationFactory<Program>();
+        using var client = factory.CreateClient();
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/Server/InnovatorServer.aspx")
+        {
+            Content = new StringContent("<SOAP-ENV:Envelope xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'><SOAP-ENV:Body>"
+                + "<ApplyItem><Item type='Part' action='get'/></ApplyItem></SOAP-ENV:Body></SOAP-ENV:Envelope>", Encoding.UTF8, "text/xml"),
+        };
+        request.Headers.Add("SOAPACTION", "ApplyItem");
+        request.Headers.Add("Authorization", "Bearer " + await bearer());
+        return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+    }
+
+    [Fact]
+    public async Task ATokenFromTheSignInStandInOpensTheDatabaseItNamesAndMeetsTheLicenceCheck()
+    {
+        string answer = await Answer(async () =>
+        {
+            OAuthServer.Instance.AddUser("tester", "secret", "InnovatorSolutions");
+            string url = ((IInnovatorServerConfig)InnovatorServerConfig.GetServerConfig()).GetOAuthServerUrls().First().Value;
+            using var http = new HttpClient();
+            var response = await http.PostAsync(url + "/connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password", ["username"] = "tester", ["password"] = "secret", ["database"] = "InnovatorSolutions",
+            }));
+            return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("access_token").GetString()!;
+        });
+
+        Assert.Contains("<faultstring><![CDATA[The Database is not available:Missing lic_key directive", answer);
+    }
+
+    [Fact]
+    public async Task ATokenThatTheSignInServerDidNotIssueNamesNoDatabase()
+    {
+        string answer = await Answer(() => Task.FromResult("eyJhbGciOiJub25lIn0.eyJkYXRhYmFzZSI6Iklubm92YXRvclNvbHV0aW9ucyJ9."));
+
+        Assert.Contains("Database name is not provided", answer);
+    }
+
+    [Fact]
+    public void ABearerLogOnIsCheckedWithTheTokensAuthenticationType()
+    {
+        var info = Factory.CreateInfo(null, new TokenValidationInfo("tester", "InnovatorSolutions", "t", "pwd", new[] { "openid", "Innovator" }), null!, null!);
+
+        // The credentials check reads the authentication type from this form only.
+        var bearer = Assert.IsType<BearerTokenAuthenticateInfo>(info);
+        Assert.Equal(("tester", "pwd", "openid Innovator"), (bearer.UserName, bearer.AuthenticationType, bearer.Scope));
+    }
+}

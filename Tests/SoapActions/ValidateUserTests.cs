@@ -1,0 +1,51 @@
+using System.Xml;
+using Aras.Server.Core;
+using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.Application.IdentityList;
+using Aras.Server.Security;
+using Aras.Tests.Core;
+using Autofac;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Session;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using Xunit;
+
+namespace Aras.Tests.SoapActions;
+
+[Collection("Server configuration file")]
+public class ValidateUserTests
+{
+    private sealed class UserIdentities : IIdentityIdsContainerHolder
+    {
+        public IIdentityIdsContainer Container { get; } = new IdentityListMemoryContainer(IdentitiesManager.Create(new[] { "A1" }, new[] { "A1" }));
+
+        public void Hold(IIdentityIdsContainer identityListManager) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public void TheValidateUserAnswerIsKeptInTheSessionForTheServersOwnConnection()
+    {
+        using var container = RequestScopeTests.BuildContainer();
+        // The user's identities, given where the database would give them at log-on.
+        using var scope = container.BeginLifetimeScope(builder => builder.RegisterInstance<IIdentityIdsContainerHolder>(new UserIdentities()));
+        var http = new DefaultHttpContext();
+        http.Features.Set<ISessionFeature>(new SessionFeature
+        {
+            Session = new DistributedSession(new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions())), "s1",
+                TimeSpan.FromMinutes(20), TimeSpan.FromMinutes(1), () => true, NullLoggerFactory.Instance, isNewSessionKey: true),
+        });
+        scope.Resolve<IHttpContextAccessor>().HttpContext = http;
+        var callContext = scope.Resolve<ICallContextInternal>();
+        callContext.LogonUserInfo.ArasUserId = "U1";
+        callContext.LogonUserInfo.ArasUser = "tester";
+        var outDom = new XmlDocument();
+
+        callContext.Permissions.ValidateUser(new XmlDocument(), outDom);
+
+        Assert.Equal(outDom.OuterXml, callContext.IOMConnection.GetValidateUserXmlResult());
+    }
+}
