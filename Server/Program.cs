@@ -39,6 +39,10 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 var app = builder.Build();
 app.UseSession();
 
+// The agent service's conversion and replication tasks are started once, when the server has
+// started, as the first session of the classic pipeline did; the licence check comes first.
+app.Lifetime.ApplicationStarted.Register(() => StartAgentService(app));
+
 // SOAP requests: the SOAPACTION header names the action and the body is its envelope; the answer
 // (a result or a fault) is the envelope the action writes.
 app.MapPost("/Server/InnovatorServer.aspx", async (HttpContext http) =>
@@ -157,6 +161,25 @@ static ICallContextInternal StartRequest(HttpContext http)
         Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.DB, cco.TokenProtectedFunctionsModule, cco.SymmetricAlgorithms),
         new PerformAuthenticationOptionsProvider(new HttpContextAccessor { HttpContext = http }, cco.ContextII.Session).GetPerformAuthenticationOptions());
     return cco;
+}
+
+// A refused licence or an agent service that can't be reached is logged; the server runs on.
+static void StartAgentService(WebApplication app)
+{
+    using var scope = app.Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
+    var agentServiceHelper = new AgentService.AgentServiceHelper(scope.Resolve<IInnovatorServerConfig>(), scope.Resolve<IFrameworkLicense>());
+    agentServiceHelper.AuthKey = "AGENT_AUTH_KEY_PLACEHOLDER";
+    try
+    {
+        if (AgentService.AgentServiceHelper.CanStartProcessors(new Uri($"http://127.0.0.1:{app.Configuration.GetValue("Server:Port", 5080)}/Server/")))
+        {
+            agentServiceHelper.InvokeAgent(agent => agentServiceHelper.Startup(agent));
+        }
+    }
+    catch (Exception e)
+    {
+        app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("AgentService").LogError(e, "The agent service was not started: {Reason}", e.Message);
+    }
 }
 
 public partial class Program { }

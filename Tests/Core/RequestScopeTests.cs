@@ -17,9 +17,10 @@ namespace Aras.Tests.Core;
 public class RequestScopeTests
 {
     /// <summary>
-    /// The container as Program.cs builds it: the core services and the core module.
+    /// The container as Program.cs builds it: the core services and the core module (and what a
+    /// test puts in the place of the database's services).
     /// </summary>
-    private static IContainer BuildContainer()
+    internal static IContainer BuildContainer(Action<ContainerBuilder>? standIns = null)
     {
         var services = new ServiceCollection();
         services.AddLogging();
@@ -32,6 +33,7 @@ public class RequestScopeTests
         var builder = new ContainerBuilder();
         builder.Populate(services);
         builder.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<System.Reflection.Assembly>())));
+        standIns?.Invoke(builder);
         return builder.Build();
     }
 

@@ -1,6 +1,8 @@
 using System.Net.Http;
 using System.Text;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace Aras.Tests.Server;
@@ -25,5 +27,39 @@ public class StartTests
 
         // Opening the database checks the licence; the configuration holds no key.
         Assert.Contains("<faultstring><![CDATA[The Database is not available:Missing lic_key directive", answer);
+    }
+
+    /// <summary>
+    /// Keeps what is logged, as "category level: message".
+    /// </summary>
+    private sealed class LogRecorder(List<string> entries, string category = "") : ILoggerProvider, ILogger
+    {
+        public List<string> Entries => entries;
+        public ILogger CreateLogger(string categoryName) => new LogRecorder(entries, categoryName);
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            lock (entries)
+            {
+                entries.Add($"{category} {logLevel}: {formatter(state, exception)}");
+            }
+        }
+
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void TheStartedServerStartsTheAgentServiceOnceWhereItsLicenceCheckRefusesIt()
+    {
+        var log = new LogRecorder(new List<string>());
+        using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host.ConfigureLogging(logging => logging.AddProvider(log)));
+        using var client = factory.CreateClient();
+
+        var agentService = log.Entries.Where(entry => entry.StartsWith("AgentService ")).ToList();
+        Assert.Single(agentService);
+        Assert.Contains("Error: The agent service was not started: ", agentService[0]);
+        Assert.Contains("lic_key", agentService[0]);
     }
 }

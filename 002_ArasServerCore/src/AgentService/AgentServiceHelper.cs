@@ -160,6 +160,13 @@ namespace AgentService
         ?.InnerText;
     }
 
+    /// <summary>
+    /// Indicates whether the agent's processors should start from a server at this address: not
+    /// from the notification server, which would hang waiting for them.
+    /// </summary>
+    internal static bool CanStartProcessors(Uri serverUrl) =>
+      serverUrl.AbsoluteUri.IndexOf("notificationserver", StringComparison.OrdinalIgnoreCase) < 0;
+
     internal void Startup(IInternalAgent agent)
     {
       // Conversion is started before replication, each with no argument.

@@ -467,6 +467,9 @@ namespace Aras.Server.Core.DependencyInjection
             builder.RegisterType<VaultActionProcessor>()
                 .As<Abstractions.Internal.IVaultActionProcessor>()
                 .InstancePerLifetimeScope();
+            builder.RegisterType<VaultResponseModule>()
+                .As<IVaultResponseModule>()
+                .InstancePerLifetimeScope();
             // Keeps the on-demand target vault between its calls, so one instance per scope.
             builder.RegisterType<Aras.Server.Replication.RequestProcessor>()
                 .As<Aras.Server.Replication.IRequestProcessor>()

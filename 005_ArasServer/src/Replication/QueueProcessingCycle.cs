@@ -22,6 +22,16 @@ public class QueueProcessingCycle
 
 
     /// <summary>
+    /// Processes the queue once for the agent's replication task (ProcessReplicationQueue), which
+    /// calls it on its schedule: only transactions whose time has come are sent.
+    /// </summary>
+    /// <param name="outDom">Will be modified to contain result</param>
+    internal void Process(XmlDocument outDom)
+    {
+        _actionProcessor.Process(new Process(outDom, _txnCounter, _queueParameters));
+    }
+
+    /// <summary>
     /// Processes the queue only once, e.g. a call from the client
     /// </summary>
     /// <param name="outDom">outDom which can be null. Will be modified to contain result</param>
