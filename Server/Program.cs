@@ -142,6 +142,18 @@ app.Map("/Server/odata/{**path}", async (HttpContext http) =>
 // The SharePoint connector: the SP-Action header names what to do with the document library.
 app.Map("/Server/SharePoint/DedicatedUserHandler.aspx", (HttpContext http) => new Aras.Tools.DedicatedUserHandler().ProcessRequest(http));
 
+// The search cluster's indexing agent logs on to this server, as the account its settings name, when a
+// reindex asks it for work.
+var searchAgent = builder.Configuration.GetSection("EnterpriseSearch:Agent");
+Aras.ES.Common.SAL.InProcessSearchService.AgentConnection = () =>
+{
+    var connection = new Aras.IOM.HttpServerConnection(
+        $"http://127.0.0.1:{builder.Configuration.GetValue("Server:Port", 5080)}/Server/InnovatorServer.aspx",
+        searchAgent["Database"], searchAgent["User"], searchAgent["Password"], null, null);
+    connection.Login();
+    return connection;
+};
+
 app.Run();
 
 // A SOAP or OData request opens the database it names (its DATABASE header or its token), which is
