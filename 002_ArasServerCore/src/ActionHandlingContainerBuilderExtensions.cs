@@ -61,6 +61,28 @@ internal static class ActionHandlingContainerBuilderExtensions
             new ActionCreatorInfo(typeof(ItemRelationshipActionCreator)),
         };
         RegisterActionsCreators<ItemRelationshipActionAttribute>(containerBuilder, assembly, creatorsInfoForItemRels);
+        RegisterItemActionHandlers<ItemActionAttribute, IActionHandler>(containerBuilder, assembly);
+        RegisterItemActionHandlers<ItemRelationshipActionAttribute, ApplyItem.IItemRelationshipActionHandler>(containerBuilder, assembly);
+    }
+
+    /// <summary>
+    /// Item and relationship actions written as a handler class instead of an IAction record are
+    /// registered as THandler keyed by action name and kind, as the SOAP ones are;
+    /// AutofacActionsFactory runs them when no creator is keyed for the name.
+    /// </summary>
+    private static void RegisterItemActionHandlers<TAttr, THandler>(ContainerBuilder containerBuilder, Assembly assembly)
+        where TAttr : Attribute, INamedActionAttribute
+        where THandler : notnull
+    {
+        foreach (Type handlerType in assembly.GetTypes().Where(t => typeof(THandler).IsAssignableFrom(t)))
+        {
+            foreach (var attribute in handlerType.GetCustomAttributes<TAttr>())
+            {
+                containerBuilder.RegisterType(handlerType)
+                    .Keyed<THandler>(new ActionKey(attribute.ActionName, attribute.ActionType))
+                    .InstancePerLifetimeScope();
+            }
+        }
     }
 
     /// <summary>

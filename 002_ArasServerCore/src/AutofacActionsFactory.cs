@@ -31,6 +31,11 @@ internal class AutofacActionsFactory : IActionsFactory
         var key = new ActionKey(actionString, "Item");
         // A failed lookup leaves action null, so the method returns null instead of throwing.
         _ = _lifetimeScope.TryResolveKeyed<ItemActionCreator>(key, out var action);
+        if (action is null && _lifetimeScope.TryResolveKeyed<IActionHandler>(key, out var handler))
+        {
+            // An item action written as an IActionHandler class goes through the processor too.
+            return new ApplyActionHandler(handler, inDom, outDom);
+        }
         return action?.Invoke(inDom, outDom);
     }
 
@@ -45,6 +50,10 @@ internal class AutofacActionsFactory : IActionsFactory
     {
         var key = new ActionKey(relActionString, "Relationship");
         _ = _lifetimeScope.TryResolveKeyed<ItemRelationshipActionCreator>(key, out var action);
+        if (action is null && _lifetimeScope.TryResolveKeyed<ApplyItem.IItemRelationshipActionHandler>(key, out var handler))
+        {
+            return new ApplyItem.ApplyRelationshipActionHandler(handler, relDom, outDom, sourceItInfo, relItInfo, applyItemRelsInstructions);
+        }
         return action?.Invoke(relDom, outDom, sourceItInfo, relItInfo, applyItemRelsInstructions);
     }
 

@@ -31,7 +31,7 @@ namespace Aras.Server.Core
         /// </summary>
         public void Logoff(XmlDocument inDom, XmlDocument outDom)
         {
-            bool skipUnlock = string.Equals("1", inDom?.DocumentElement?.GetAttribute("skip_unlock"), System.StringComparison.Ordinal);
+            bool skipUnlock = string.Equals("1", inDom?.SelectSingleNode("//logoff/@skip_unlock")?.Value, System.StringComparison.Ordinal);
             Logoff(!skipUnlock, true);
             Soap.MakeBordersImplementation(outDom);
         }

@@ -19,7 +19,7 @@ public class RequestScopeTests
     /// <summary>
     /// The container as Program.cs builds it: the core services and the core module.
     /// </summary>
-    private static IContainer BuildContainer()
+    internal static IContainer BuildContainer()
     {
         var services = new ServiceCollection();
         services.AddLogging();

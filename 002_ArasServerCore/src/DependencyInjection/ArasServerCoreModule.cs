@@ -197,9 +197,13 @@ namespace Aras.Server.Core.DependencyInjection
                 .InstancePerLifetimeScope();
             builder.RegisterType<LifecycleInternal>()
                 .As<Abstractions.Internal.ILifecycle>()
-                .InstancePerLifetimeScope();
+                .InstancePerLifetimeScope()
+                .OnActivated(args => args.Instance.Initialize());
             builder.RegisterType<WorkflowInternal>()
                 .As<Abstractions.Internal.IWorkflow>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<TasksInternal>()
+                .As<Abstractions.Internal.ITasks>()
                 .InstancePerLifetimeScope();
             builder.RegisterType<QueueProcessingModule>()
                 .As<IQueueProcessingModule>()

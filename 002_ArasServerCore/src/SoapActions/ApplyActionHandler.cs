@@ -4,8 +4,9 @@ using Aras.Mediator;
 namespace Aras.Server.Core.SoapActions;
 
 /// <summary>
-/// Carries a SOAP action written as an IActionHandler class to the processor, so the dispatcher
-/// runs it like the actions written as records. Made by AutofacActionsFactory, never keyed by name.
+/// Carries a SOAP or item action written as an IActionHandler class to the processor, so the
+/// dispatcher runs it like the actions written as records. Made by AutofacActionsFactory, never keyed
+/// by name.
 /// </summary>
 internal sealed record ApplyActionHandler(IActionHandler Handler, XmlDocument InDom, XmlDocument OutDom) : IAction;
 
