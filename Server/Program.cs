@@ -33,6 +33,9 @@ builder.Services.AddMemoryCache();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddInnovatorCoreServices();
+// The SharePoint connector's Windows-authentication handler reads the caller's Windows logon from
+// the Negotiate (Kerberos) authentication.
+builder.Services.AddAuthentication(Microsoft.AspNetCore.Authentication.Negotiate.NegotiateDefaults.AuthenticationScheme).AddNegotiate();
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<Assembly>()))));
 
@@ -141,6 +144,12 @@ app.Map("/Server/odata/{**path}", async (HttpContext http) =>
 
 // The SharePoint connector: the SP-Action header names what to do with the document library.
 app.Map("/Server/SharePoint/DedicatedUserHandler.aspx", (HttpContext http) => new Aras.Tools.DedicatedUserHandler().ProcessRequest(http));
+// The same, as the caller's Windows logon, which the Negotiate authentication gives on this route only
+// (it holds its handshake on Kestrel's connection).
+app.UseWhen(http => http.Request.Path.StartsWithSegments("/Server/SharePoint/WindowsAuthenticationHandler.aspx"), branch => branch.UseAuthentication());
+// Marked as set, or the host adds the authentication again before every route.
+((IApplicationBuilder)app).Properties["__AuthenticationMiddlewareSet"] = true;
+app.Map("/Server/SharePoint/WindowsAuthenticationHandler.aspx", (HttpContext http) => new Aras.Tools.WindowsAuthenticationHandler().ProcessRequest(http));
 
 app.Run();
 

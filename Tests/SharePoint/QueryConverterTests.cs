@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Net;
 using System.Xml;
 using Aras.Tools;
 using Xunit;
@@ -31,5 +33,35 @@ public class QueryConverterTests
             "<Where><And><BeginsWith><FieldRef Name=\"Title\" /><Value Type=\"Text\">Spec</Value></BeginsWith>" +
             "<Lt><FieldRef Name=\"Modified\" /><Value Type=\"DateTime\">2020-01-01T00:00:00Z</Value></Lt></And></Where>",
             caml.OuterXml);
+    }
+
+    // Documents of the stand-in's Specs library (stubs/SharePoint/SharePointServer.xml): 1 bracket-spec.txt
+    // (2024-01-15), 2 bolt-spec.txt (2024-03-01), 3 housing-drawing.txt (2024-06-30, no author).
+    [Theory]
+    [InlineData("<file_name condition='ne'>bolt-spec.txt</file_name>", "bracket-spec.txt,housing-drawing.txt")]
+    [InlineData("<created_on condition='ge'>2024-03-01</created_on>", "bolt-spec.txt,housing-drawing.txt")]
+    [InlineData("<created_on condition='gt'>2024-03-01</created_on>", "housing-drawing.txt")]
+    [InlineData("<sp_id condition='le'>2</sp_id>", "bracket-spec.txt,bolt-spec.txt")]
+    [InlineData("<sp_id condition='lt'>2</sp_id>", "bracket-spec.txt")]
+    [InlineData("<file_name condition='like'>%drawing%</file_name>", "housing-drawing.txt")]
+    [InlineData("<file_name condition='like'>b%</file_name>", "bracket-spec.txt,bolt-spec.txt")]
+    [InlineData("<author condition='is null'></author>", "housing-drawing.txt")]
+    [InlineData("<author condition='is not null'></author>", "bracket-spec.txt,bolt-spec.txt")]
+    public void AQueryWithEachOperatorFindsTheStandInsMatchingDocuments(string condition, string expected)
+    {
+        var converter = new QueryConverter(Element(
+            "<Item type='SPDocumentLibraryDefinition'><Relationships>" +
+            "<Item type='SPField'><property_name>file_name</property_name><sp_field_name>FileLeafRef</sp_field_name><sp_field_type>File</sp_field_type></Item>" +
+            "<Item type='SPField'><property_name>created_on</property_name><sp_field_name>Created</sp_field_name><sp_field_type>DateTime</sp_field_type></Item>" +
+            "<Item type='SPField'><property_name>sp_id</property_name><sp_field_name>ID</sp_field_name><sp_field_type>Counter</sp_field_type></Item>" +
+            "<Item type='SPField'><property_name>author</property_name><sp_field_name>Created_x0020_By</sp_field_name><sp_field_type>Text</sp_field_type></Item>" +
+            "</Relationships></Item>"));
+        const string siteUrl = "http://127.0.0.1:5090/sites/eng";
+        var library = new SPConnector(siteUrl, new NetworkCredential("spuser", "sp-password", "CORP"))
+            .GetSite(siteUrl).GetDocumentLibrary("{6F1D2C3A-4B5E-4F60-8A71-92B3C4D5E6F7}");
+
+        library.GetDocuments(converter.FromAmlToCaml(Element("<Item>" + condition + "</Item>")), null, -1, null, out ArrayList found);
+
+        Assert.Equal(expected, string.Join(",", found.Cast<SPDocument>().Select(d => d.GetPropertyValue("FileLeafRef"))));
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the client of SharePoint's Lists web service (_vti_bin/Lists.asmx), whose server can't
 // be had here: GetListCollection, GetList (the field definitions) and GetListItems (a CAML Where of
-// Eq, And and Or, the view fields, a row limit and paging), answered in the service's XML form from
+// And, Or, Eq, Neq, Geq, Gt, Leq, Lt, Contains, BeginsWith, IsNull and IsNotNull, the view fields, a
+// row limit and paging), answered in the service's XML form from
 // the lists and documents that SharePointServer keeps, for the caller's credentials.
 using System;
 using System.Collections.Generic;
@@ -134,7 +135,8 @@ namespace Aras.WebServices.Sharepoint
         }
 
         /// <summary>
-        /// Whether the document meets a CAML condition; a value is compared without its "id;#" prefix.
+        /// Whether the document meets a CAML condition; a value is compared without its "id;#" prefix,
+        /// and an empty value is null.
         /// </summary>
         private static bool Meets(XmlNode condition, SharePointServer.Document document)
         {
@@ -144,20 +146,64 @@ namespace Aras.WebServices.Sharepoint
                     return condition.ChildNodes.Cast<XmlNode>().All(c => Meets(c, document));
                 case "Or":
                     return condition.ChildNodes.Cast<XmlNode>().Any(c => Meets(c, document));
+            }
+            var name = condition.SelectSingleNode("*[local-name()='FieldRef']/@Name")?.Value;
+            var field = Fields.FirstOrDefault(f => f.Name == name);
+            if (field.Name == null)
+            {
+                return false;
+            }
+            var value = field.Value(document);
+            var prefix = document.Id.ToString(CultureInfo.InvariantCulture) + ";#";
+            value = value.StartsWith(prefix, StringComparison.Ordinal) ? value.Substring(prefix.Length) : value;
+            var given = (XmlElement)condition.SelectSingleNode("*[local-name()='Value']");
+            switch (condition.LocalName)
+            {
+                case "IsNull":
+                    return value.Length == 0;
+                case "IsNotNull":
+                    return value.Length != 0;
+                case "Contains":
+                    return value.IndexOf(given.InnerText, StringComparison.OrdinalIgnoreCase) >= 0;
+                case "BeginsWith":
+                    return value.StartsWith(given.InnerText, StringComparison.OrdinalIgnoreCase);
                 case "Eq":
-                    var name = condition.SelectSingleNode("*[local-name()='FieldRef']/@Name")?.Value;
-                    var field = Fields.FirstOrDefault(f => f.Name == name);
-                    if (field.Name == null)
-                    {
-                        return false;
-                    }
-                    var value = field.Value(document);
-                    var prefix = document.Id.ToString(CultureInfo.InvariantCulture) + ";#";
-                    value = value.StartsWith(prefix, StringComparison.Ordinal) ? value.Substring(prefix.Length) : value;
-                    return string.Equals(value, condition.SelectSingleNode("*[local-name()='Value']")?.InnerText, StringComparison.OrdinalIgnoreCase);
+                    return Compare(value, given) == 0;
+                case "Neq":
+                    return Compare(value, given) != 0;
+                case "Geq":
+                    return Compare(value, given) >= 0;
+                case "Gt":
+                    return Compare(value, given) > 0;
+                case "Leq":
+                    return Compare(value, given) <= 0;
+                case "Lt":
+                    return Compare(value, given) < 0;
                 default:
                     throw new NotSupportedException("CAML " + condition.LocalName + " is not served by this stand-in.");
             }
+        }
+
+        /// <summary>
+        /// Compares a document's value with a CAML Value: a DateTime by its day (by its time too with
+        /// IncludeTimeValue; Now is the present), numbers as numbers, any other as text ignoring case.
+        /// </summary>
+        private static int Compare(string value, XmlElement given)
+        {
+            if (given.GetAttribute("Type") == "DateTime")
+            {
+                var left = DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+                var right = given.SelectSingleNode("*[local-name()='Now']") != null
+                    ? DateTime.UtcNow
+                    : DateTime.Parse(given.InnerText, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+                return given.GetAttribute("IncludeTimeValue") == "TRUE" ? left.CompareTo(right) : left.Date.CompareTo(right.Date);
+            }
+            if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var leftNumber) &&
+                decimal.TryParse(given.InnerText, NumberStyles.Number, CultureInfo.InvariantCulture, out var rightNumber))
+            {
+                return leftNumber.CompareTo(rightNumber);
+            }
+            return string.Compare(value, given.InnerText, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string NewId()

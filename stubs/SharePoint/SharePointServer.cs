@@ -1,25 +1,63 @@
 // Stand-in for the SharePoint server that the connector talks to, which can't be had here. It keeps
 // in process the sites (webs), their lists and document libraries, the documents in them with
-// their file bytes, and the accounts allowed in. The Webs and Lists stand-ins answer from it, and
-// Listen serves the documents' files at their server URLs over HTTP, GET to read and PUT to
-// replace, as the connector's FileDownload and FileUpload reach them (on a loopback prefix that the
-// caller gives).
+// their file bytes, and the accounts allowed in, read when it is first used from its data file
+// (SharePointServer.xml, copied beside the program). The Webs and Lists stand-ins answer from it,
+// and Listen serves the documents' files at their server URLs over HTTP, GET to read and PUT to
+// replace, as the connector's FileDownload and FileUpload reach them (on the loopback address that
+// the data file gives).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Xml;
 
 namespace Aras.WebServices.Sharepoint
 {
     internal sealed class SharePointServer
     {
-        internal static SharePointServer Instance { get; } = new SharePointServer();
+        // Declared before Instance: static fields are set in the order written, and the load locks it.
+        private static readonly object _lock = new object();
 
-        private readonly object _lock = new object();
+        internal static SharePointServer Instance { get; } = Load(Path.Combine(AppContext.BaseDirectory, "SharePointServer.xml"));
+
         private readonly List<Site> _sites = new List<Site>();
         private readonly List<NetworkCredential> _accounts = new List<NetworkCredential>();
         private HttpListener _listener;
+
+        /// <summary>
+        /// A server holding the accounts, sites, lists and documents of the data file, listening
+        /// at the file's url, below which each site's path lies.
+        /// </summary>
+        private static SharePointServer Load(string dataFile)
+        {
+            var server = new SharePointServer();
+            var data = new XmlDocument();
+            data.Load(dataFile);
+            var root = data.DocumentElement;
+            var address = new Uri(root.GetAttribute("url"));
+            foreach (XmlElement account in root.SelectNodes("Account"))
+            {
+                server.AddAccount(account.GetAttribute("domain"), account.GetAttribute("user"), account.GetAttribute("password"));
+            }
+            foreach (XmlElement siteElement in root.SelectNodes("Site"))
+            {
+                var site = server.AddSite(new Uri(address, siteElement.GetAttribute("path")).ToString(), siteElement.GetAttribute("title"));
+                foreach (XmlElement listElement in siteElement.SelectNodes("List"))
+                {
+                    var list = site.AddList(listElement.GetAttribute("title"), int.Parse(listElement.GetAttribute("baseType"), CultureInfo.InvariantCulture), listElement.GetAttribute("id"));
+                    foreach (XmlElement document in listElement.SelectNodes("Document"))
+                    {
+                        list.AddDocument(document.GetAttribute("name"), System.Text.Encoding.UTF8.GetBytes(document.InnerText), document.GetAttribute("author"),
+                            DateTime.Parse(document.GetAttribute("created"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal));
+                    }
+                }
+            }
+            server.Listen(address.GetLeftPart(UriPartial.Authority) + "/");
+            return server;
+        }
 
         internal Site AddSite(string url, string title)
         {
@@ -143,12 +181,12 @@ namespace Aras.WebServices.Sharepoint
             internal List<SiteList> Lists { get; } = new List<SiteList>();
 
             /// <summary>
-            /// Base type 1 is a document library, 0 a generic list.
+            /// Base type 1 is a document library, 0 a generic list; the name is the list's id.
             /// </summary>
-            internal SiteList AddList(string title, int baseType)
+            internal SiteList AddList(string title, int baseType, string name)
             {
-                var list = new SiteList(this, title, baseType);
-                lock (Instance._lock)
+                var list = new SiteList(this, title, baseType, name);
+                lock (_lock)
                 {
                     Lists.Add(list);
                 }
@@ -157,7 +195,7 @@ namespace Aras.WebServices.Sharepoint
 
             internal SiteList GetList(string listName)
             {
-                lock (Instance._lock)
+                lock (_lock)
                 {
                     return Lists.FirstOrDefault(l => string.Equals(l.Name, listName, StringComparison.OrdinalIgnoreCase) || string.Equals(l.Title, listName, StringComparison.OrdinalIgnoreCase))
                         ?? throw new WebException("List does not exist.", WebExceptionStatus.ProtocolError);
@@ -169,12 +207,12 @@ namespace Aras.WebServices.Sharepoint
         {
             private int _lastId;
 
-            internal SiteList(Site site, string title, int baseType)
+            internal SiteList(Site site, string title, int baseType, string name)
             {
                 Site = site;
                 Title = title;
                 BaseType = baseType;
-                Name = Guid.NewGuid().ToString("B").ToUpperInvariant();
+                Name = name;
             }
 
             internal Site Site { get; }
@@ -183,11 +221,11 @@ namespace Aras.WebServices.Sharepoint
             internal int BaseType { get; }
             internal List<Document> Documents { get; } = new List<Document>();
 
-            internal Document AddDocument(string fileName, byte[] content, string author)
+            internal Document AddDocument(string fileName, byte[] content, string author, DateTime created)
             {
-                lock (Instance._lock)
+                lock (_lock)
                 {
-                    var document = new Document(this, ++_lastId, fileName, content, author, DateTime.UtcNow);
+                    var document = new Document(this, ++_lastId, fileName, content, author, created);
                     Documents.Add(document);
                     return document;
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Security.Principal;
 using System.Web;
-using System.Web.UI;
 
 namespace Aras.Tools
 {
@@ -10,24 +9,28 @@ namespace Aras.Tools
     {
         protected override void SPHandler_Load(object sender, EventArgs e)
         {
-            WindowsImpersonationContext impCtx = this.Context.Request.LogonUserIdentity.Impersonate();
-
-            base.SPHandler_Load(sender, e);
-
-            impCtx.Undo();
+            if (LogonUserIdentity == null)
+            {
+                base.SPHandler_Load(sender, e);
+                return;
+            }
+            WindowsIdentity.RunImpersonated(LogonUserIdentity.AccessToken, () => base.SPHandler_Load(sender, e));
         }
+
+        // The caller's Windows logon, as the Negotiate authentication gives it; none without one.
+        private WindowsIdentity LogonUserIdentity => Context.User.Identity as WindowsIdentity;
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters")]
         protected override bool InitVariables()
         {
-            if (Request.Headers["SP-Action"] == null)
+            if (!Request.Headers.ContainsKey("SP-Action"))
             {
                 SetResponseErrorMessage("Couldn't find 'action' field.");
                 return false;
             }
             Action = HttpUtility.UrlDecode(Request.Headers["SP-Action"]);
 
-            if (Request.Headers["SP-Url"] == null)
+            if (!Request.Headers.ContainsKey("SP-Url"))
             {
                 SetResponseErrorMessage("Couldn't find 'url' field.");
                 return false;
@@ -42,17 +45,17 @@ namespace Aras.Tools
         {
             const int RequestMaxAuthorizationTokenLength = 1500;
 
-            if (!Request.LogonUserIdentity.IsAuthenticated)
+            if (LogonUserIdentity?.IsAuthenticated != true)
             {
                 SetResponseErrorMessage("User is not authenticated.");
                 return false;
             }
-            if (Request.Headers["Authorization"] != null && this.Context.Request.Headers["Authorization"].Length < RequestMaxAuthorizationTokenLength)
+            if (Request.Headers.ContainsKey("Authorization") && this.Context.Request.Headers["Authorization"].ToString().Length < RequestMaxAuthorizationTokenLength)
             {
                 SetResponseErrorMessage("To use Windows Authentication Mode 'Kerberos' authentication should be configured.");
                 return false;
             }
-            if (Request.LogonUserIdentity.ImpersonationLevel != TokenImpersonationLevel.Delegation)
+            if (LogonUserIdentity.ImpersonationLevel != TokenImpersonationLevel.Delegation)
             {
                 SetResponseErrorMessage("User Identity impersonation level should be 'Delegation'.");
                 return false;
