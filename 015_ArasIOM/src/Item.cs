@@ -25,6 +25,12 @@ namespace Aras.IOM
         /// </summary>
         public const string XPathResultItem = XPathResult + "/Item";
 
+        /// <summary>
+        /// The attribute of a File item that holds the path of its attached content; it does not
+        /// leave the client.
+        /// </summary>
+        internal const string AttachedFileAttribute = "attached_file";
+
         public XmlDocument dom;
         public XmlElement node;
         public XmlNodeList nodeList;
@@ -205,7 +211,16 @@ namespace Aras.IOM
             }
 
             var outDom = CreateXmlDocument();
-            serverConnection.CallAction(actionName, inDom, outDom);
+            if (inDom.SelectSingleNode("//Item[@type='File' and @" + AttachedFileAttribute + "]") != null)
+            {
+                // Files with content go through the user's vault server, which applies the request.
+                ((ServerConnectionBase)serverConnection).CallActionThroughVaultServer(actionName, inDom, outDom);
+            }
+            else
+            {
+                serverConnection.CallAction(actionName, inDom, outDom);
+            }
+
             return FromResponse(serverConnection, outDom);
         }
 
@@ -805,13 +820,13 @@ namespace Aras.IOM
         }
 
         /// <summary>
-        /// A File item's content is uploaded through a vault server, which then applies the item;
-        /// the server refuses a File added by any other sender, and this connection talks to the
-        /// server only.
+        /// The File item keeps the path of its content; apply then uploads the content through the
+        /// user's vault server, which applies the item (the server refuses a File added by any
+        /// other sender).
         /// </summary>
         public void attachPhysicalFile(string filePath)
         {
-            throw new NotSupportedException("Uploading " + filePath + " needs a vault server; this connection sends requests to the server only.");
+            setAttribute(AttachedFileAttribute, System.IO.Path.GetFullPath(filePath));
         }
 
         #endregion

@@ -1,7 +1,10 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Http;
+using System.Text;
 using System.Xml;
 using Aras.IOM.ServerExtensions.Authentication;
 
@@ -145,6 +148,115 @@ namespace Aras.IOM
             }
 
             return urls;
+        }
+
+        /// <summary>
+        /// Sends the request to the user's default vault server as a form: the request's AML, and
+        /// the content of each File with an attached path under the File's id (a new File gets an
+        /// id, and a Located relationship to the vault). The vault server stores the files, applies
+        /// the AML on the server and answers with the server's response.
+        /// </summary>
+        internal void CallActionThroughVaultServer(string actionName, XmlDocument inDom, XmlDocument outDom)
+        {
+            OnBeforeCallActionThroughVaultServer();
+            Item vault = GetUserVault();
+            var form = new MultipartFormDataContent();
+            var files = new List<Stream>();
+            try
+            {
+                foreach (XmlElement fileNode in inDom.SelectNodes("//Item[@type='File' and @" + Item.AttachedFileAttribute + "]"))
+                {
+                    string path = fileNode.GetAttribute(Item.AttachedFileAttribute);
+                    fileNode.RemoveAttribute(Item.AttachedFileAttribute);
+                    if (string.IsNullOrEmpty(fileNode.GetAttribute("id")))
+                    {
+                        fileNode.SetAttribute("id", Guid.NewGuid().ToString("N").ToUpperInvariant());
+                    }
+
+                    if (fileNode.SelectSingleNode("Relationships/Item[@type='Located']") == null)
+                    {
+                        var file = new Item(this) { dom = inDom, node = fileNode };
+                        file.createRelationship("Located", "add").setProperty("related_id", vault.getID());
+                    }
+
+                    Stream content = File.OpenRead(path);
+                    files.Add(content);
+                    form.Add(new StreamContent(content), fileNode.GetAttribute("id"), Path.GetFileName(path));
+                }
+
+                form.Add(new StringContent(inDom.OuterXml, Encoding.UTF8), "XMLData");
+                string url = vault.getProperty("vault_url", string.Empty);
+                Func<WebRequest> createRequest = () =>
+                {
+                    WebRequest request = WebRequest.Create(url);
+                    request.Method = "POST";
+                    request.ContentType = form.Headers.ContentType.ToString();
+                    request.Headers["SOAPACTION"] = actionName;
+                    request.Headers["DATABASE"] = GetDatabaseName() ?? string.Empty;
+                    if (RequestSender == null)
+                    {
+                        request.Headers["AUTHUSER"] = UserName ?? string.Empty;
+                        request.Headers["AUTHPASSWORD"] = UserPassword ?? string.Empty;
+                    }
+
+                    return request;
+                };
+                Action<Stream> writeForm = stream =>
+                {
+                    files.ForEach(content => content.Position = 0);
+                    form.CopyTo(stream, null, default);
+                };
+                using (WebResponse response = RequestSender != null
+                    ? RequestSender.GetResponse(createRequest, writeForm)
+                    : SendForm(createRequest(), writeForm))
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    outDom.LoadXml(reader.ReadToEnd());
+                }
+            }
+            finally
+            {
+                form.Dispose();
+            }
+        }
+
+        private static WebResponse SendForm(WebRequest request, Action<Stream> writeForm)
+        {
+            using (Stream requestStream = request.GetRequestStream())
+            {
+                writeForm(requestStream);
+            }
+
+            return request.GetResponse();
+        }
+
+        /// <summary>
+        /// The user's default vault, its vault_url as the server's TransformVaultServerURL gives it.
+        /// </summary>
+        private Item GetUserVault()
+        {
+            var innovator = new Innovator(this);
+            Item user = innovator.newItem("User", "get");
+            user.setID(getUserID());
+            user.setAttribute("select", "default_vault(vault_url)");
+            user = user.apply();
+            Item vault = user.isError() ? null : user.getPropertyItem("default_vault");
+            if (vault == null)
+            {
+                throw new InvalidOperationException("The user " + getUserID() + " has no default vault. " + user.getErrorString());
+            }
+
+            var inDom = Item.CreateXmlDocument();
+            inDom.LoadXml(vault.node.OuterXml);
+            var outDom = Item.CreateXmlDocument();
+            CallAction("TransformVaultServerURL", inDom, outDom);
+            Item transformed = Item.FromResponse(this, outDom);
+            if (transformed.isError())
+            {
+                throw new InvalidOperationException(transformed.getErrorString());
+            }
+
+            return transformed;
         }
 
         /// <summary>

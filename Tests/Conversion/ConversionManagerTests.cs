@@ -56,4 +56,19 @@ public class ConversionManagerTests
         Assert.Equal("VCN_Process", sent.SelectSingleNode("Relationships/Item[event_type='InternalMethod']/user_data").InnerText);
         Assert.Equal("OnDone", sent.SelectSingleNode("Relationships/Item[event_type='CompleteEvent']/user_data").InnerText);
     }
+
+    [Fact]
+    public void AViewsConversionTaskKeepsTheFileItsRequestNames()
+    {
+        var connection = new AddingConnection();
+        var inDom = new XmlDocument();
+        inDom.LoadXml("<Item type='ConversionTask' action='CreateConversionTask'><rule_id>RULE1</rule_id><file_id>FILE1</file_id><file_type>TYPE1</file_type></Item>");
+
+        // As CreateConversionTask passes it: the request has no id.
+        new InnovatorConversionManager(connection).ProcessRequest(string.Empty, inDom);
+
+        XmlElement sent = connection.Request.DocumentElement;
+        Assert.Equal("add", sent.GetAttribute("action"));
+        Assert.Equal("FILE1", sent.SelectSingleNode("file_id").InnerText);
+    }
 }

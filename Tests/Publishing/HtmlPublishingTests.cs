@@ -7,6 +7,10 @@ using Aras.ConversionFramework.Converter;
 using Aras.ConversionFramework.Models;
 using Aras.IOM;
 using Aras.MPP.Publishing;
+using Aras.Utils;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Stubs.Vault;
 using Xunit;
 
 namespace Aras.Tests.Publishing;
@@ -86,5 +90,83 @@ public class HtmlPublishingTests
         string html = new StreamReader(zip.GetEntry("manual.html").Open()).ReadToEnd();
         Assert.Contains("<img src='Resource" + Path.DirectorySeparatorChar + "IMG1.png'>", html);
         Assert.NotNull(zip.Entries.SingleOrDefault(e => e.FullName.Replace('\\', '/') == "Resource/IMG1.png"));
+    }
+
+    /// <summary>
+    /// Answers as the server does from its database: the user's default vault (its URL transformed
+    /// as given), the items the vault server applied with a valid vault token, and gets of them.
+    /// </summary>
+    private sealed class VaultedServer : ServerConnectionBase
+    {
+        public string VaultUrl;
+        private readonly Dictionary<string, string> _files = new Dictionary<string, string>();
+
+        public override void CallAction(string actionName, XmlDocument inDom, XmlDocument outDom)
+        {
+            var item = (XmlElement)inDom.SelectSingleNode("//Item");
+            string vault = "<Item type='Vault' id='VAULT1'><vault_url>" + VaultUrl + "</vault_url></Item>";
+            string answer = actionName switch
+            {
+                "VaultApplyItem" => _files[item.GetAttribute("id")] = item.OuterXml,
+                "TransformVaultServerURL" => item.OuterXml,
+                _ => item.GetAttribute("type") switch
+                {
+                    "User" => "<Item type='User' id='USER1'><default_vault>" + vault + "</default_vault></Item>",
+                    "Vault" => vault,
+                    _ => _files[item.GetAttribute("id")],
+                },
+            };
+            outDom.LoadXml("<SOAP-ENV:Envelope xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'><SOAP-ENV:Body><Result>"
+                + answer + "</Result></SOAP-ENV:Body></SOAP-ENV:Envelope>");
+        }
+
+        public override string getUserID() => "USER1";
+        public override string GetDatabaseName() => "db";
+        public override string GetValidateUserXmlResult() => string.Empty;
+    }
+
+    [Fact]
+    public async Task HtmlAndAZipWithAnImageArePublishedIntoTheVaultServerAndDownloadedAgain()
+    {
+        var server = new VaultedServer();
+        await using var serverHttp = WebApplication.CreateBuilder().Build();
+        serverHttp.Urls.Add("http://127.0.0.1:0");
+        serverHttp.MapPost("/Server/InnovatorServer.aspx", async (HttpContext http) =>
+        {
+            var inDom = new XmlDocument();
+            inDom.LoadXml(await new StreamReader(http.Request.Body).ReadToEndAsync());
+            var outDom = new XmlDocument();
+            Assert.True(VaultServerTokenGenerator.CheckToken(http.Request.Headers["VAULTTOKEN"]));
+            server.CallAction(http.Request.Headers["SOAPACTION"], inDom, outDom);
+            await http.Response.WriteAsync(outDom.OuterXml);
+        });
+        await serverHttp.StartAsync();
+        await using var vault = VaultServerStandIn.Create(new System.Uri("http://127.0.0.1:0/vault/vaultserver.aspx"),
+            Directory.CreateTempSubdirectory("vault").FullName, serverHttp.Urls.Single() + "/Server/InnovatorServer.aspx");
+        await vault.StartAsync();
+        server.VaultUrl = vault.Urls.Single() + "/vault/vaultserver.aspx";
+        string work = Directory.CreateTempSubdirectory("publish").FullName;
+        string image = Path.Combine(work, "plan.png");
+        File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
+        string imageId = new VaultManager(server, Path.Combine(work, "upload")).UploadFiles(new[] { new FileInfo(image) }).Single().Value;
+
+        string Publish(string content, string name)
+        {
+            Item taskItem = new Innovator(server).newItem("ConversionTask");
+            taskItem.setProperty("user_data", "{\"content\":\"" + content + "\",\"filename\":\"" + name + "\",\"outputFormat\":\"html\"}");
+            string folder = Path.Combine(work, name);
+            return new HtmlPublishingConverter(new VaultManager(server, Path.Combine(folder, "Vault")), new HtmlPublishingConfiguration(), new Licenses())
+                .Convert(new ConversionContext(server, new ConversionTask { Item = taskItem }, folder)).Single().FileId;
+        }
+
+        string htmlId = Publish("<p>Plan</p>", "plan");
+        string zipId = Publish("<p>Plan</p><img src='vault:///?fileId=" + imageId + "'>", "illustrated");
+
+        IDictionary<string, FileInfo> downloaded = new VaultManager(server, Path.Combine(work, "download")).DownloadFiles(new[] { htmlId, zipId });
+        Assert.Equal("<p>Plan</p>", File.ReadAllText(downloaded[htmlId].FullName));
+        using ZipArchive zip = ZipFile.OpenRead(downloaded[zipId].FullName);
+        using var png = new MemoryStream();
+        zip.Entries.Single(e => e.FullName.Replace('\\', '/') == "Resource/plan.png").Open().CopyTo(png);
+        Assert.Equal(new byte[] { 1, 2, 3 }, png.ToArray());
     }
 }

@@ -49,11 +49,17 @@ namespace Aras.ConversionFramework.Management
         /// <summary>
         ///     Adds the tasks of the file: one of the rule in the request's rule_id, or one of each
         ///     rule of the file's type when the request names none. The request's file_type and
-        ///     user_data go to each task.
+        ///     user_data go to each task. The request's file_id, where it gives one, names the file.
         /// </summary>
         public void ProcessRequest(string fileId, XmlDocument inDom)
         {
             var requestItem = (XmlElement)inDom.SelectSingleNode("//Item");
+            string requestFileId = requestItem?.SelectSingleNode("file_id")?.InnerText;
+            if (!string.IsNullOrEmpty(requestFileId))
+            {
+                fileId = requestFileId;
+            }
+
             string ruleId = requestItem?.SelectSingleNode("rule_id")?.InnerText;
             string fileType = requestItem?.SelectSingleNode("file_type")?.InnerText;
             string userData = requestItem?.SelectSingleNode("user_data")?.InnerText;
