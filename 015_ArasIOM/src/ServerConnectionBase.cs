@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -160,9 +159,7 @@ namespace Aras.IOM
         {
             OnBeforeCallActionThroughVaultServer();
             Item vault = GetUserVault();
-            var form = new MultipartFormDataContent();
-            var files = new List<Stream>();
-            try
+            using (var form = new MultipartFormDataContent())
             {
                 foreach (XmlElement fileNode in inDom.SelectNodes("//Item[@type='File' and @" + Item.AttachedFileAttribute + "]"))
                 {
@@ -179,9 +176,7 @@ namespace Aras.IOM
                         file.createRelationship("Located", "add").setProperty("related_id", vault.getID());
                     }
 
-                    Stream content = File.OpenRead(path);
-                    files.Add(content);
-                    form.Add(new StreamContent(content), fileNode.GetAttribute("id"), Path.GetFileName(path));
+                    form.Add(new StreamContent(File.OpenRead(path)), fileNode.GetAttribute("id"), Path.GetFileName(path));
                 }
 
                 form.Add(new StringContent(inDom.OuterXml, Encoding.UTF8), "XMLData");
@@ -201,11 +196,7 @@ namespace Aras.IOM
 
                     return request;
                 };
-                Action<Stream> writeForm = stream =>
-                {
-                    files.ForEach(content => content.Position = 0);
-                    form.CopyTo(stream, null, default);
-                };
+                Action<Stream> writeForm = stream => form.CopyTo(stream, null, default);
                 using (WebResponse response = RequestSender != null
                     ? RequestSender.GetResponse(createRequest, writeForm)
                     : SendForm(createRequest(), writeForm))
@@ -213,10 +204,6 @@ namespace Aras.IOM
                 {
                     outDom.LoadXml(reader.ReadToEnd());
                 }
-            }
-            finally
-            {
-                form.Dispose();
             }
         }
 
@@ -231,19 +218,26 @@ namespace Aras.IOM
         }
 
         /// <summary>
-        /// The user's default vault, its vault_url as the server's TransformVaultServerURL gives it.
+        /// The user's default vault, its vault_url (the address that file links use) as the server's
+        /// TransformVaultServerURL gives it.
         /// </summary>
         private Item GetUserVault()
         {
             var innovator = new Innovator(this);
             Item user = innovator.newItem("User", "get");
             user.setID(getUserID());
-            user.setAttribute("select", "default_vault(vault_url)");
+            user.setAttribute("select", "default_vault");
             user = user.apply();
-            Item vault = user.isError() ? null : user.getPropertyItem("default_vault");
+            if (user.isError())
+            {
+                throw new InvalidOperationException(user.getErrorString());
+            }
+
+            string vaultId = user.getProperty("default_vault");
+            Item vault = string.IsNullOrEmpty(vaultId) ? null : innovator.getItemById("Vault", vaultId);
             if (vault == null)
             {
-                throw new InvalidOperationException("The user " + getUserID() + " has no default vault. " + user.getErrorString());
+                throw new InvalidOperationException("The user " + getUserID() + " has no default vault.");
             }
 
             var inDom = Item.CreateXmlDocument();

@@ -111,7 +111,7 @@ public class HtmlPublishingTests
                 "TransformVaultServerURL" => item.OuterXml,
                 _ => item.GetAttribute("type") switch
                 {
-                    "User" => "<Item type='User' id='USER1'><default_vault>" + vault + "</default_vault></Item>",
+                    "User" => "<Item type='User' id='USER1'><default_vault>VAULT1</default_vault></Item>",
                     "Vault" => vault,
                     _ => _files[item.GetAttribute("id")],
                 },
