@@ -39,7 +39,7 @@ builder.Services.AddSession();
 builder.Services.AddInnovatorCoreServices();
 // Bearer tokens are checked against the OAuth server that the server's configuration names (its
 // discovery document, issuer and signing keys). One on this machine is the stand-in
-// (stubs/OAuthServer), started here with the users that the settings give it (OAuthServer:Users).
+// (stubs/OAuthServer), started below with the users that the settings give it (OAuthServer:Users).
 var oauthServerUrl = ((IInnovatorServerConfig)InnovatorServerConfig.GetServerConfig()).GetOAuthServerUrls().FirstOrDefault()?.Value;
 builder.Services.AddAuthentication().AddJwtBearer(options =>
 {
@@ -49,16 +49,6 @@ builder.Services.AddAuthentication().AddJwtBearer(options =>
     options.SaveToken = true;
     options.TokenValidationParameters.ValidateAudience = false;
 });
-if (oauthServerUrl != null && new Uri(oauthServerUrl).IsLoopback)
-{
-    foreach (var user in builder.Configuration.GetSection("OAuthServer:Users").GetChildren())
-    {
-        OAuthServer.Instance.AddUser(user["Name"], user["Password"], user["Database"]);
-    }
-
-    OAuthServer.Instance.Listen(oauthServerUrl);
-}
-
 // The SharePoint connector's Windows-authentication handler reads the caller's Windows logon from
 // the Negotiate (Kerberos) authentication.
 builder.Services.AddAuthentication(Microsoft.AspNetCore.Authentication.Negotiate.NegotiateDefaults.AuthenticationScheme).AddNegotiate();
@@ -66,6 +56,17 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<Assembly>()))));
 
 var app = builder.Build();
+// The sign-in stand-in starts once the server is built, so that only the server is taken for the host.
+if (oauthServerUrl != null && new Uri(oauthServerUrl).IsLoopback)
+{
+    foreach (var user in app.Configuration.GetSection("OAuthServer:Users").GetChildren())
+    {
+        OAuthServer.Instance.AddUser(user["Name"], user["Password"], user["Database"]);
+    }
+
+    OAuthServer.Instance.Listen(oauthServerUrl);
+}
+
 app.UseSession();
 
 // What a valid bearer token says (user, database, token, how the user signed in, scopes) is left on

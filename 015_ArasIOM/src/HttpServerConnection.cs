@@ -144,6 +144,23 @@ namespace Aras.IOM
         }
 
         /// <summary>
+        /// The vault server hands the same credentials on to the server.
+        /// </summary>
+        protected override void AddVaultCredentials(WebHeaderCollection headers)
+        {
+            if (_authenticator != null)
+            {
+                var credentials = new HttpRequestMessageProperty();
+                _authenticator.PreAuthenticate(credentials);
+                headers.Add(credentials.Headers);
+                return;
+            }
+
+            _token ??= GetToken();
+            headers["Authorization"] = "Bearer " + _token;
+        }
+
+        /// <summary>
         /// Signs the user in for the database at the token endpoint of the first configured OAuth
         /// server that answers (the password grant) and returns the access token it issues.
         /// </summary>

@@ -190,8 +190,7 @@ namespace Aras.IOM
                     request.Headers["DATABASE"] = GetDatabaseName() ?? string.Empty;
                     if (RequestSender == null)
                     {
-                        request.Headers["AUTHUSER"] = UserName ?? string.Empty;
-                        request.Headers["AUTHPASSWORD"] = UserPassword ?? string.Empty;
+                        AddVaultCredentials(request.Headers);
                     }
 
                     return request;
@@ -205,6 +204,15 @@ namespace Aras.IOM
                     outDom.LoadXml(reader.ReadToEnd());
                 }
             }
+        }
+
+        /// <summary>
+        /// The log-on that the vault server hands on to the server with the request.
+        /// </summary>
+        protected virtual void AddVaultCredentials(WebHeaderCollection headers)
+        {
+            headers["AUTHUSER"] = UserName ?? string.Empty;
+            headers["AUTHPASSWORD"] = UserPassword ?? string.Empty;
         }
 
         private static WebResponse SendForm(WebRequest request, Action<Stream> writeForm)

@@ -22,7 +22,7 @@ public class ConversionExampleTests
         File.WriteAllText(task, "<Item type='ConversionTask' id='TASK1'><rule_id>RULE1</rule_id><user_data>{}</user_data></Item>");
 
         var refused = Assert.ThrowsAny<Exception>(() =>
-            ConversionExample.Run(task, address + "/Server/InnovatorServer.aspx", "InnovatorSolutions", "admin", "innovator"));
+            ConversionExample.Run(task, address + "/Server/InnovatorServer.aspx", "InnovatorSolutions", "admin", "admin"));
 
         Assert.Contains("Missing lic_key directive", refused.Message);
     }
