@@ -77,6 +77,23 @@ namespace Aras.Server.Core.MethodInvocation
 
 
         /// <summary>
+        /// Whether GetMethodInterface gives the kind an interface; the other kinds are no event
+        /// data of a method.
+        /// </summary>
+        internal static bool HasMethodInterface(EventSpecificData eventSpecificData)
+        {
+            try
+            {
+                GetMethodInterface(eventSpecificData);
+                return true;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// These full type names are inserted into templates as text. They must name the same types
         /// that MethodExecutionFactory casts to, or the generated code either fails to compile or
         /// fails the cast at run time.

@@ -4,8 +4,8 @@ using Aras.Server.Core.Abstractions.Internal;
 namespace Aras.Server.Core.MethodInvocation.Compilers
 {
     /// <summary>
-    /// Compiles a method once per EventSpecificData value and keeps the build with the fewest
-    /// errors, then the fewest warnings.
+    /// Compiles a method once per EventSpecificData value that has a method interface and keeps
+    /// the build with the fewest errors, then the fewest warnings.
     /// </summary>
     internal class BestResultsServerMethodCompiler : IBestResultsServerMethodCompiler
     {
@@ -24,6 +24,11 @@ namespace Aras.Server.Core.MethodInvocation.Compilers
 
             foreach (EventSpecificData eventSpecificData in Enum.GetValues(typeof(EventSpecificData)))
             {
+                if (!ServerMethodInfoProvider.HasMethodInterface(eventSpecificData))
+                {
+                    continue;
+                }
+
                 var compilationSummary = _serverMethodCompiler.CompileMethod(method, eventSpecificData, throwOnError: false);
                 var errorsCount = compilationSummary.Errors.Count;
                 var warningsCount = compilationSummary.Warnings.Count;

@@ -36,7 +36,8 @@ namespace Aras.Server.Core.MethodInvocation.MethodTemplates
 
             // The hash covers the whole configuration XML, so any edit to the file changes the
             // value, not only an edit to the chosen template.
-            assemblyInfo.MethodConfigHashSum = CalculateHashSum(_configReader.GetMethodConfig().OuterXml);
+            assemblyInfo.MethodConfig = _configReader.GetMethodConfig();
+            assemblyInfo.MethodConfigHashSum = CalculateHashSum(assemblyInfo.MethodConfig.OuterXml);
 
             //template should have been resolved by this moment
             MethodTemplate methodTemplate = _methodTemplateProvider.GetMethodTemplate(templateName);
