@@ -77,8 +77,8 @@ namespace Aras.Server.Core.MethodInvocation
 
 
         /// <summary>
-        /// Whether GetMethodInterface gives the kind an interface; the other kinds are no event
-        /// data of a method.
+        /// Whether GetMethodInterface has an interface for the kind; the other kinds (NullData,
+        /// OnLock, ...) give a method no event data.
         /// </summary>
         internal static bool HasMethodInterface(EventSpecificData eventSpecificData)
         {
