@@ -77,6 +77,23 @@ namespace Aras.Server.Core.MethodInvocation
 
 
         /// <summary>
+        /// Whether GetMethodInterface has an interface for the kind; the other kinds (NullData,
+        /// OnLock, ...) give a method no event data.
+        /// </summary>
+        internal static bool HasMethodInterface(EventSpecificData eventSpecificData)
+        {
+            try
+            {
+                GetMethodInterface(eventSpecificData);
+                return true;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// These full type names are inserted into templates as text. They must name the same types
         /// that MethodExecutionFactory casts to, or the generated code either fails to compile or
         /// fails the cast at run time.
