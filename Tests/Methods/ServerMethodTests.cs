@@ -33,22 +33,6 @@ namespace Aras.Tests.Methods;
 [Collection("Server configuration file")]
 public class ServerMethodTests
 {
-    private static IContainer BuildContainer()
-    {
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddHttpContextAccessor();
-        services.AddHttpClient();
-        services.AddMemoryCache();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-        services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = AppContext.BaseDirectory });
-        services.AddInnovatorCoreServices();
-        var builder = new ContainerBuilder();
-        builder.Populate(services);
-        builder.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<System.Reflection.Assembly>())));
-        return builder.Build();
-    }
-
     /// <summary>
     /// A Method row as the cache reads it from the database.
     /// </summary>
@@ -101,7 +85,7 @@ public class ServerMethodTests
     [Fact]
     public void ACSharpAndAVisualBasicMethodCompileAndRunByIdAndReturnTheirResult()
     {
-        using var container = BuildContainer();
+        using var container = Aras.Tests.Core.RequestScopeTests.BuildContainer();
         using var scope = container.BeginLifetimeScope();
         GiveMethod(scope, "C0000000000000000000000000000001", "cs_greet", "C#", "return this.getInnovator().newResult(\"C# \" + this.getProperty(\"who\"));");
         GiveMethod(scope, "B0000000000000000000000000000001", "vb_greet", "VB", "Return Me.getInnovator().newResult(\"VB \" & Me.getProperty(\"who\"))");
@@ -123,7 +107,7 @@ public class ServerMethodTests
     [Fact]
     public void CompilingAMethodWithACompileErrorAnswersItsErrors()
     {
-        using var container = BuildContainer();
+        using var container = Aras.Tests.Core.RequestScopeTests.BuildContainer();
         using var scope = container.BeginLifetimeScope();
         StartRequest(scope, "CompileMethod");
         var inDom = new XmlDocument();
@@ -141,7 +125,7 @@ public class ServerMethodTests
     [Fact]
     public void AnEventMethodRunsForItsEventWithItsEventData()
     {
-        using var container = BuildContainer();
+        using var container = Aras.Tests.Core.RequestScopeTests.BuildContainer();
         using var scope = container.BeginLifetimeScope();
         var method = GiveMethod(scope, "C0000000000000000000000000000003", "cs_on_logout", "C#",
             "return this.getInnovator().newResult(\"bye \" + eventData.LoginName);");
@@ -157,7 +141,7 @@ public class ServerMethodTests
     [Fact]
     public void AnUpdateBodyRunsForItsRootUserWithItsData()
     {
-        using var container = BuildContainer();
+        using var container = Aras.Tests.Core.RequestScopeTests.BuildContainer();
         using var scope = container.BeginLifetimeScope();
         LogOn(scope, SysIdentities.SuperUser);
         var data = new XmlDocument();
@@ -174,7 +158,7 @@ public class ServerMethodTests
     [Fact]
     public void AnEnvironmentAttributeOfAPolicyIsEvaluatedByItsMethod()
     {
-        using var container = BuildContainer();
+        using var container = Aras.Tests.Core.RequestScopeTests.BuildContainer();
         using var scope = container.BeginLifetimeScope();
         LogOn(scope, "A0000000000000000000000000000001");
         GiveMethod(scope, "C0000000000000000000000000000004", "cs_region", "C#",
