@@ -61,16 +61,16 @@ internal static class ActionHandlingContainerBuilderExtensions
             new ActionCreatorInfo(typeof(ItemRelationshipActionCreator)),
         };
         RegisterActionsCreators<ItemRelationshipActionAttribute>(containerBuilder, assembly, creatorsInfoForItemRels);
-        RegisterItemActionHandlers<ItemActionAttribute, IActionHandler>(containerBuilder, assembly);
-        RegisterItemActionHandlers<ItemRelationshipActionAttribute, ApplyItem.IItemRelationshipActionHandler>(containerBuilder, assembly);
+        RegisterHandlerClasses<ItemActionAttribute, IActionHandler>(containerBuilder, assembly);
+        RegisterHandlerClasses<ItemRelationshipActionAttribute, ApplyItem.IItemRelationshipActionHandler>(containerBuilder, assembly);
     }
 
     /// <summary>
-    /// Item and relationship actions written as a handler class instead of an IAction record are
-    /// registered as THandler keyed by action name and kind, as the SOAP ones are;
-    /// AutofacActionsFactory runs them when no creator is keyed for the name.
+    /// Actions written as a handler class instead of an IAction record are registered as THandler
+    /// keyed by action name and kind; AutofacActionsFactory runs them when no creator is keyed for
+    /// the name. With registerAttributes their attributes are registered too, so the registry knows them.
     /// </summary>
-    private static void RegisterItemActionHandlers<TAttr, THandler>(ContainerBuilder containerBuilder, Assembly assembly)
+    private static void RegisterHandlerClasses<TAttr, THandler>(ContainerBuilder containerBuilder, Assembly assembly, bool registerAttributes = false)
         where TAttr : Attribute, INamedActionAttribute
         where THandler : notnull
     {
@@ -81,6 +81,10 @@ internal static class ActionHandlingContainerBuilderExtensions
                 containerBuilder.RegisterType(handlerType)
                     .Keyed<THandler>(new ActionKey(attribute.ActionName, attribute.ActionType))
                     .InstancePerLifetimeScope();
+                if (registerAttributes)
+                {
+                    containerBuilder.RegisterInstance(attribute).As<TAttr>();
+                }
             }
         }
     }
@@ -96,26 +100,7 @@ internal static class ActionHandlingContainerBuilderExtensions
             new ActionCreatorInfo(typeof(SoapActionCreator)),
         };
         RegisterActionsCreators<SoapActionAttribute>(containerBuilder, assembly, creatorsInfo, registerAttributes: true);
-        RegisterSoapActionHandlers(containerBuilder, assembly);
-    }
-
-    /// <summary>
-    /// SOAP actions written as an IActionHandler class instead of an IAction record are registered
-    /// as IActionHandler keyed by action name and kind; AutofacActionsFactory runs them when no
-    /// creator is keyed for the name. Their attributes are registered too, so the registry knows them.
-    /// </summary>
-    private static void RegisterSoapActionHandlers(ContainerBuilder containerBuilder, Assembly assembly)
-    {
-        foreach (Type handlerType in assembly.GetTypes().Where(t => typeof(IActionHandler).IsAssignableFrom(t)))
-        {
-            foreach (var attribute in handlerType.GetCustomAttributes<SoapActionAttribute>())
-            {
-                containerBuilder.RegisterType(handlerType)
-                    .Keyed<IActionHandler>(new ActionKey(attribute.ActionName, attribute.ActionType))
-                    .InstancePerLifetimeScope();
-                containerBuilder.RegisterInstance(attribute).As<SoapActionAttribute>();
-            }
-        }
+        RegisterHandlerClasses<SoapActionAttribute, IActionHandler>(containerBuilder, assembly, registerAttributes: true);
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using Aras.OAuth;
 using Aras.OAuth.Model;
 using Aras.Server.Core;
 using Aras.Server.Core.Authentication;
+using Autofac;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -60,7 +61,10 @@ public class BearerTokenTests
     [Fact]
     public void ABearerLogOnIsCheckedWithTheTokensAuthenticationType()
     {
-        var info = Factory.CreateInfo(null, new TokenValidationInfo("tester", "InnovatorSolutions", "t", "pwd", new[] { "openid", "Innovator" }), null!, null!);
+        using var container = Aras.Tests.Core.RequestScopeTests.BuildContainer();
+        using var scope = container.BeginLifetimeScope();
+        var info = Factory.CreateInfo(null, new TokenValidationInfo("tester", "InnovatorSolutions", "t", "pwd", new[] { "openid", "Innovator" }),
+            scope.Resolve<Aras.Mediator.IActionProcessor>(), null!);
 
         // The credentials check reads the authentication type from this form only.
         var bearer = Assert.IsType<BearerTokenAuthenticateInfo>(info);

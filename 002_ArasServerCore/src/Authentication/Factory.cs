@@ -12,8 +12,7 @@ namespace Aras.Server.Core.Authentication
 			// result carries null credentials.
 			if(tokenValidationInfo != null)
 			{
-				return new BearerTokenAuthenticateInfo(actionProcessor, tokenValidationInfo.User, tokenValidationInfo.Token,
-					tokenValidationInfo.AuthenticationType, string.Join(" ", tokenValidationInfo.Scopes ?? System.Array.Empty<string>()));
+				return actionProcessor.Process(new GetBearerTokenAuthenticateInfo(null, tokenValidationInfo)).AuthenticateInfo;
 			}
 
 			if (!string.IsNullOrEmpty(userToken))
