@@ -32,6 +32,31 @@ public class ItemActionsTests
     }
 
     [Fact]
+    public void NewWorkflowMapAnswersTheBlankMapWithNewIdsAndItsPathJoiningTheNewActivities()
+    {
+        using var container = BuildContainer();
+        using var scope = BehindTheLicenceCheck(container);
+        var inDom = new XmlDocument();
+        inDom.LoadXml("<Item type='Workflow Map' action='New Workflow Map'/>");
+        var outDom = new XmlDocument();
+
+        scope.Resolve<IApplyItem>().ApplyItem(inDom, outDom);
+
+        var template = new XmlDocument();
+        template.Load(Path.Combine(AppContext.BaseDirectory, "Workflow.xml"));
+        var map = (XmlElement)outDom.SelectSingleNode("//Result/Item[@type='Workflow Map']")!;
+        var items = map.SelectNodes("descendant-or-self::Item")!.Cast<XmlElement>().ToList();
+        Assert.Equal(template.SelectNodes("//Item")!.Count, items.Count);
+        Assert.All(items, item => Assert.Equal(item.GetAttribute("id"), item.SelectSingleNode("id")!.InnerText));
+        Assert.Empty(items.Select(item => item.GetAttribute("id"))
+            .Intersect(template.SelectNodes("//Item/@id")!.Cast<XmlAttribute>().Select(id => id.Value).Append("")));
+        var path = map.SelectSingleNode("//Item[@type='Workflow Map Path']")!;
+        string Activity(string flag) => ((XmlElement)map.SelectSingleNode($"//Item[@type='Activity Template' and {flag}='1']")!).GetAttribute("id");
+        Assert.Equal(Activity("is_start"), path.SelectSingleNode("source_id")!.InnerText);
+        Assert.Equal(Activity("is_end"), path.SelectSingleNode("related_id")!.InnerText);
+    }
+
+    [Fact]
     public void AResolvedLifecycleHasItsTransactionVersionAndWorkflowServices()
     {
         using var container = BuildContainer();
