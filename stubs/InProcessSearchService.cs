@@ -5,10 +5,11 @@
 // for files) and "reindex". A reindex of a queue does the agent's work: it reads the indexed
 // configuration from the server, fetches the next page of items to index through the server's
 // ES_FetchItemsToIndex method, gets those items (the children of a page's roots through
-// ES_GetIndexedsHandler), adds them to the index and marks them indexed (ES_SetIndexedHandler). The
-// agent reaches the server through AgentConnection (set at start from the settings) or the connection
-// it is made with. It does not read item permissions: what it indexes every user may discover (group
-// "0", which the queue core records for identity "0").
+// ES_GetIndexedsHandler, each child's roots through ES_GetRootsHandler), adds them to the index and
+// marks them indexed (ES_SetIndexedHandler). The agent reaches the server through AgentConnection
+// (set at start from the settings) or the connection it is made with. It does not read item
+// permissions: what it indexes every user may discover (group "0", which the queue core records for
+// identity "0").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -179,7 +180,8 @@ namespace Aras.ES.Common.SAL
         }
 
         /// <summary>
-        /// Indexes the items of the child type that the roots link to, each with all its roots.
+        /// Indexes the items of the child type that the roots link to, each with all the roots that
+        /// link it (ES_GetRootsHandler), not only the roots of this page.
         /// </summary>
         private static string IndexChildren(Innovator innovator, Configuration configuration, string coreUrl, string rootType, string childType, List<string> rootIds)
         {
@@ -190,20 +192,29 @@ namespace Aras.ES.Common.SAL
                 return linked.isEmpty() ? null : linked.getErrorString();
             }
 
-            var rootIdsById = new Dictionary<string, List<string>>();
+            var childIds = new List<string>();
             for (int i = 0; i < linked.getItemCount(); i++)
             {
-                Item root = linked.getItemByIndex(i);
-                foreach (System.Xml.XmlElement indexed in root.node.SelectNodes("indexed"))
-                {
-                    if (!rootIdsById.TryGetValue(indexed.InnerText, out List<string> roots))
-                    {
-                        rootIdsById[indexed.InnerText] = roots = new List<string>();
-                    }
-                    roots.Add(root.getID());
-                }
+                childIds.AddRange(linked.getItemByIndex(i).node.SelectNodes("indexed").Cast<System.Xml.XmlElement>().Select(x => x.InnerText));
             }
-            return rootIdsById.Count == 0 ? null : Index(innovator, configuration, coreUrl, childType, rootIdsById, rootType);
+            if (childIds.Count == 0)
+            {
+                return null;
+            }
+
+            Item roots = innovator.applyMethod("ES_GetRootsHandler", "<rootType>" + SecurityElement.Escape(rootType) + "</rootType><indexedType>"
+                + SecurityElement.Escape(childType) + "</indexedType><idlist>" + SecurityElement.Escape(string.Join(",", childIds.Distinct())) + "</idlist>");
+            if (roots.isError())
+            {
+                return roots.getErrorString();
+            }
+            var rootIdsById = new Dictionary<string, List<string>>();
+            for (int i = 0; i < roots.getItemCount(); i++)
+            {
+                Item child = roots.getItemByIndex(i);
+                rootIdsById[child.getID()] = child.node.SelectNodes("root").Cast<System.Xml.XmlElement>().Select(x => x.InnerText).ToList();
+            }
+            return Index(innovator, configuration, coreUrl, childType, rootIdsById, rootType);
         }
 
         /// <summary>

@@ -75,7 +75,8 @@ public class SearchTests
     /// Answers as the server does for the indexing agent and the search: the indexed configuration
     /// (Part items under Part roots, with their files), the queue of items to index as
     /// ES_FetchItemsToIndex gives it (the items not yet marked indexed by ES_SetIndexedHandler), the
-    /// files of a root (ES_GetIndexedsHandler), the items and a file's content.
+    /// files of the roots (ES_GetIndexedsHandler) and the roots of a file (ES_GetRootsHandler) as FileRoots
+    /// links them, the items and a file's content.
     /// </summary>
     private sealed class IndexingServerConnection : ServerConnectionBase
     {
@@ -95,6 +96,7 @@ public class SearchTests
             ["F1"] = "<Item type='File' id='F1'><filename>notes.txt</filename></Item>",
         };
         public readonly List<string> Indexed = new List<string>();
+        public readonly List<string> FileRoots = new List<string> { "P1" };
         public XmlDocument? AppliedAml;
 
         public IndexingServerConnection(string clusterUrl)
@@ -116,7 +118,9 @@ public class SearchTests
                 ("ES_FetchItemsToIndex", "Part") => "<Result>" + string.Concat(new[] { "P1", "P2" }.Where(id => !Indexed.Contains(id))
                     .Take(int.Parse(request.GetAttribute("pagesize"))).Select(id => $"<Item type='Part' id='{id}'><indexed_on is_null='1' /><modified_on>2026-01-01T00:00:00</modified_on></Item>")) + "</Result>",
                 ("ES_SetIndexedHandler", _) => SetIndexed(request.GetAttribute("idlist")),
-                ("ES_GetIndexedsHandler", "Method") when request.SelectSingleNode("indexedType")?.InnerText == "File" => "<Result><Item id='P1'><indexed file_type='TXT'>F1</indexed></Item></Result>",
+                ("ES_GetIndexedsHandler", "Method") when request.SelectSingleNode("indexedType")?.InnerText == "File" => "<Result>" + string.Concat(request.SelectSingleNode("idlist")!.InnerText.Split(',')
+                    .Where(FileRoots.Contains).Select(id => $"<Item id='{id}'><indexed file_type='TXT'>F1</indexed></Item>")) + "</Result>",
+                ("ES_GetRootsHandler", "Method") => "<Result><Item id='F1'>" + string.Concat(FileRoots.Select(id => $"<root>{id}</root>")) + "</Item></Result>",
                 ("get", _) when items.ContainsKey(request.GetAttribute("id")) => "<Result>" + items[request.GetAttribute("id")] + "</Result>",
                 _ when request.LocalName == "AML" => Apply(inDom),
                 _ => $"<SOAP-ENV:Fault><faultcode>0</faultcode><faultstring>No items of type {type} found.</faultstring></SOAP-ENV:Fault>",
@@ -194,6 +198,27 @@ public class SearchTests
         Assert.Equal("P1", rootIds.getProperty("value"));
         Item root = SearchHelper.GetItems(innovator, new List<string> { rootIds.getProperty("value") }, SearchHelper.GetUserGroups(innovator, null));
         Assert.Equal("Water pump", SearchHelper.GetResultItemPropertyValue(root.getItemsByXPath("Relationships/Item[@type='ResultItem']"), "name"));
+    }
+
+    [Fact]
+    public void AFileLinkedFromRootsOnTwoChildrenPagesIsFoundWithBothRootItems()
+    {
+        var connection = new IndexingServerConnection("http://127.0.0.1/solr/es-file-roots-tests");
+        var innovator = new Innovator(connection);
+        connection.FileRoots.Add("P2");
+
+        for (int i = 0; i < 2; i++)
+        {
+            Assert.False(Reindex(innovator, connection, "IndexCurrentChildrenQueue", 1).isError());
+            Assert.False(Reindex(innovator, connection, "IndexCurrentRootQueue", 1).isError());
+        }
+
+        Item result = Search(innovator, "gasket");
+        Item rootIds = result.getItemsByXPath("Relationships/Item[@type='ResultItem']/Relationships/Item[@type='Property' and name='aes_root_ids']/Relationships/Item[@type='Property' and not(value=../../../Item[@type='Property' and name='id']/value)]");
+        List<string> ids = Enumerable.Range(0, rootIds.getItemCount()).Select(i => rootIds.getItemByIndex(i).getProperty("value")).ToList();
+        Assert.Equal(new[] { "P1", "P2" }, ids);
+        Item roots = SearchHelper.GetItems(innovator, ids, SearchHelper.GetUserGroups(innovator, null)).getItemsByXPath("Relationships/Item[@type='ResultItem']");
+        Assert.Equal(new[] { "Oil pump", "Water pump" }, Enumerable.Range(0, roots.getItemCount()).Select(i => SearchHelper.GetResultItemPropertyValue(roots.getItemByIndex(i), "name")).OrderBy(x => x));
     }
 
     [Fact]
