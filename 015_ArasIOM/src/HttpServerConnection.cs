@@ -76,7 +76,16 @@ namespace Aras.IOM
             var inDom = Item.CreateXmlDocument();
             inDom.LoadXml("<Item/>");
             var outDom = Item.CreateXmlDocument();
-            CallAction("ValidateUser", inDom, outDom);
+            try
+            {
+                CallAction("ValidateUser", inDom, outDom);
+            }
+            catch (HttpRequestException e) when (e.StatusCode.HasValue)
+            {
+                // The sign-in server refused the user; no token is kept, so the next call signs in again.
+                return new Innovator(this).newError(e.Message);
+            }
+
             var result = Item.FromResponse(this, outDom);
             if (!result.isError())
             {
@@ -162,7 +171,8 @@ namespace Aras.IOM
 
         /// <summary>
         /// Signs the user in for the database at the token endpoint of the first configured OAuth
-        /// server that answers (the password grant) and returns the access token it issues.
+        /// server that answers (the password grant) and returns the access token it issues; a refusal
+        /// throws HttpRequestException with the sign-in server's answer.
         /// </summary>
         private string GetToken()
         {
@@ -179,8 +189,13 @@ namespace Aras.IOM
             });
             using (HttpResponseMessage response = _client.PostAsync(document.TokenEndpoint, form).ConfigureAwait(false).GetAwaiter().GetResult())
             {
-                response.EnsureSuccessStatusCode();
-                using (JsonDocument json = JsonDocument.Parse(response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult()))
+                string answer = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new HttpRequestException("The sign-in server refused the sign-in: " + (int)response.StatusCode + " " + answer, null, response.StatusCode);
+                }
+
+                using (JsonDocument json = JsonDocument.Parse(answer))
                 {
                     return json.RootElement.GetProperty("access_token").GetString();
                 }

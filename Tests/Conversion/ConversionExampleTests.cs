@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -11,10 +12,28 @@ namespace Aras.Tests.Conversion;
 [Collection("Server configuration file")]
 public class ConversionExampleTests
 {
-    [Fact]
-    public void TheExampleRunsATaskAgainstTheStartedServerAndMeetsItsLicenceRefusal()
+    /// <summary>
+    /// Keeps the SOAP action of each request that reaches the server.
+    /// </summary>
+    private sealed class ActionRecorder(List<string> actions) : IStartupFilter
     {
-        using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host.UseSetting("Server:Port", "0"));
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use((context, nextMiddleware) =>
+            {
+                actions.Add(context.Request.Headers["SOAPACTION"].ToString());
+                return nextMiddleware(context);
+            });
+            next(app);
+        };
+    }
+
+    [Fact]
+    public void TheExampleLogsOnToTheStartedServerAndStopsWithItsLicenceRefusal()
+    {
+        var actions = new List<string>();
+        using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host.UseSetting("Server:Port", "0")
+            .ConfigureServices(services => services.AddSingleton<IStartupFilter>(new ActionRecorder(actions))));
         factory.UseKestrel();
         factory.StartServer();
         string address = factory.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single();
@@ -25,5 +44,6 @@ public class ConversionExampleTests
             ConversionExample.Run(task, address + "/Server/InnovatorServer.aspx", "InnovatorSolutions", "admin", "admin"));
 
         Assert.Contains("Missing lic_key directive", refused.Message);
+        Assert.Equal(new[] { "ValidateUser" }, actions);
     }
 }

@@ -16,6 +16,7 @@ internal static class ConversionExample
     internal static void Run(string taskFile, string serverUrl, string database, string userName, string password)
     {
         var connection = new HttpServerConnection(serverUrl, database, userName, password, null, null);
+        ItemContext.AssertItem(connection.Login());
         Item taskItem = new Innovator(connection).newItem();
         taskItem.loadAML(File.ReadAllText(taskFile));
         var task = new ConversionTask { Item = taskItem };
