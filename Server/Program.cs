@@ -122,7 +122,7 @@ app.MapMethods("/Server/MetaData.asmx/{method}", new[] { "GET", "POST" }, (HttpC
     try
     {
         cco.DB.InitDataBase(cco.ContextII);
-        http.RequestServices.GetRequiredService<ILifetimeScope>().Resolve<IDatabaseInitializer>().Initialize(cco.DB.DatabaseName);
+        PrepareRequest(http.RequestServices.GetRequiredService<ILifetimeScope>(), cco.DB.DatabaseName);
     }
     catch (InnovatorServerException e)
     {
@@ -214,13 +214,13 @@ app.Run();
 
 // A SOAP or OData request opens the database it names (its DATABASE header or its token), which is
 // prepared once when the server first uses it, and logs its user on from the token it carries, as
-// the metadata controllers do.
+// the metadata controllers do; the session's language and time zone are read from the request first.
 static ICallContextInternal StartRequest(HttpContext http)
 {
     var scope = http.RequestServices.GetRequiredService<ILifetimeScope>();
     var cco = scope.Resolve<ICallContextInternal>();
     cco.DB.InitDataBase(cco.ContextII);
-    scope.Resolve<IDatabaseInitializer>().Initialize(cco.DB.DatabaseName);
+    PrepareRequest(scope, cco.DB.DatabaseName);
     cco.AuthenticateInternal.Authenticate(
         Factory.CreateInfo(cco.ContextII.GetDecodedHeader("AUTHUSERTOKEN"), cco.ContextII.TokenValidationInfo, cco.ActionProcessor, cco.SymmetricAlgorithms),
         new PerformAuthenticationOptionsProvider(new HttpContextAccessor { HttpContext = http }, cco.ContextII.Session).GetPerformAuthenticationOptions());
@@ -246,4 +246,14 @@ static void StartAgentService(WebApplication app)
     }
 }
 
-public partial class Program { }
+public partial class Program
+{
+    // Each request, once its database is open and before its action runs: the database is prepared
+    // once, when the server first uses it, and the session's language and time zone are read from
+    // the request (its LOCALE, Accept-Language and TIMEZONE_NAME headers).
+    internal static void PrepareRequest(ILifetimeScope scope, string databaseName)
+    {
+        scope.Resolve<IDatabaseInitializer>().Initialize(databaseName);
+        scope.Resolve<ISessionI18nContextInitializer>().Initialize();
+    }
+}

@@ -44,7 +44,7 @@ public class SoapActionHandlersTests
 
     [Theory]
     [InlineData("ApplyMethod", "<Item type='Method' action='MyMethod'/>")]
-    [InlineData("GetNextSequence", "<Item type='Sequence' action='get' name='Part Number'/>")]
+    [InlineData("GetNextSequence", "<Item type='Sequence' action='get'><name>Part Number</name></Item>")]
     [InlineData("GetAssignedTasks", "<params><workflowTasks>1</workflowTasks><projectTasks>1</projectTasks><actionTasks>1</actionTasks><inBasketViewMode>Both</inBasketViewMode></params>")]
     public void TheDispatcherTakesTheActionToItsHandler(string action, string request)
     {
@@ -53,8 +53,10 @@ public class SoapActionHandlersTests
 
         var e = AssertMeetsTheDatabase(() => scope.Resolve<IApplySoapAction>().Apply(action, Envelope(action, request), new XmlDocument(), true));
 
-        // Not the lookup of the "action not supported" message, which reads the database too.
+        // The handler's own query: not the lookup of the "action not supported" message, nor of a
+        // fault for a request it can't take, which read the database too.
         Assert.Contains($"SoapActions.{action}Handler.Invoke", e.StackTrace);
+        Assert.DoesNotContain("ErrorLookupInternal.Lookup", e.StackTrace);
     }
 
     [Fact]

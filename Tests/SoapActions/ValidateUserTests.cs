@@ -27,7 +27,7 @@ public class ValidateUserTests
     }
 
     [Fact]
-    public void TheValidateUserAnswerIsKeptInTheSessionForTheServersOwnConnection()
+    public void TheValidateUserAnswerCarriesTheRequestsLanguageAndTimeZoneAndIsKeptForTheServersOwnConnection()
     {
         using var container = RequestScopeTests.BuildContainer();
         // The user's identities, given where the database would give them at log-on.
@@ -38,7 +38,16 @@ public class ValidateUserTests
             Session = new DistributedSession(new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions())), "s1",
                 TimeSpan.FromMinutes(20), TimeSpan.FromMinutes(1), () => true, NullLoggerFactory.Instance, isNewSessionKey: true),
         });
+        http.Request.Headers["TIMEZONE_NAME"] = "Europe/Berlin";
         scope.Resolve<IHttpContextAccessor>().HttpContext = http;
+        // The request's start, past the opening of its database: the database prepared already, and
+        // its languages (English, the default) and locales (none) as the database gives them.
+        scope.Resolve<IInnovatorApplicationState>()["RebuildInnovatorSqlModulesOnceInnovatorSolutions"] = true;
+        var english = new LanguagesList(0);
+        english.List[0] = new LanguagesList.LanguageInfo("L1", "English", "en", string.Empty, "database_default", true);
+        scope.Resolve<ICache>().CacheDriver(LanguagesList.GetKey(), _ => english);
+        scope.Resolve<ICache>().CacheDriver(LocalesList.GetKey(), _ => new LocalesList(-1));
+        Program.PrepareRequest(scope, "InnovatorSolutions");
         var callContext = scope.Resolve<ICallContextInternal>();
         callContext.LogonUserInfo.ArasUserId = "U1";
         callContext.LogonUserInfo.ArasUser = "tester";
@@ -46,6 +55,8 @@ public class ValidateUserTests
 
         callContext.Permissions.ValidateUser(new XmlDocument(), outDom);
 
+        Assert.Equal(("en", "Europe/Berlin"), (outDom.SelectSingleNode("//i18nsessioncontext/language_code")?.InnerText,
+            outDom.SelectSingleNode("//i18nsessioncontext/time_zone")?.InnerText));
         Assert.Equal(outDom.OuterXml, callContext.IOMConnection.GetValidateUserXmlResult());
     }
 }
