@@ -1,12 +1,10 @@
 using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using Aras.OAuth;
 using Aras.OAuth.Model;
 using Aras.Server.Core;
 using Aras.Server.Core.Authentication;
 using Autofac;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
 namespace Aras.Tests.Server;
@@ -18,19 +16,8 @@ public class BearerTokenTests
     /// A SOAP request that names no database, carrying the bearer token, answered by the started
     /// server (whose start starts the sign-in stand-in at the configured address).
     /// </summary>
-    private static async Task<string> Answer(Func<Task<string>> bearer)
-    {
-        using var factory = new WebApplicationFactory<Program>();
-        using var client = factory.CreateClient();
-        using var request = new HttpRequestMessage(HttpMethod.Post, "/Server/InnovatorServer.aspx")
-        {
-            Content = new StringContent("<SOAP-ENV:Envelope xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'><SOAP-ENV:Body>"
-                + "<ApplyItem><Item type='Part' action='get'/></ApplyItem></SOAP-ENV:Body></SOAP-ENV:Envelope>", Encoding.UTF8, "text/xml"),
-        };
-        request.Headers.Add("SOAPACTION", "ApplyItem");
-        request.Headers.Add("Authorization", "Bearer " + await bearer());
-        return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
-    }
+    private static Task<string> Answer(Func<Task<string>> bearer) =>
+        StartTests.Answer(async request => request.Headers.Add("Authorization", "Bearer " + await bearer()));
 
     [Fact]
     public async Task ATokenFromTheSignInStandInOpensTheDatabaseItNamesAndMeetsTheLicenceCheck()

@@ -10,8 +10,11 @@ namespace Aras.Tests.Server;
 [Collection("Server configuration file")]
 public class StartTests
 {
-    [Fact]
-    public async Task TheStartedServerAnswersASoapRequestWithTheRefusalOfItsLicenceCheck()
+    /// <summary>
+    /// The started server's answer to a SOAP request for parts, with the headers that addHeaders
+    /// adds once the server has started.
+    /// </summary>
+    internal static async Task<string> Answer(Func<HttpRequestMessage, Task> addHeaders)
     {
         using var factory = new WebApplicationFactory<Program>();
         using var client = factory.CreateClient();
@@ -21,9 +24,18 @@ public class StartTests
                 + "<ApplyItem><Item type='Part' action='get'/></ApplyItem></SOAP-ENV:Body></SOAP-ENV:Envelope>", Encoding.UTF8, "text/xml"),
         };
         request.Headers.Add("SOAPACTION", "ApplyItem");
-        request.Headers.Add("DATABASE", "InnovatorSolutions");
+        await addHeaders(request);
+        return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+    }
 
-        string answer = await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+    [Fact]
+    public async Task TheStartedServerAnswersASoapRequestWithTheRefusalOfItsLicenceCheck()
+    {
+        string answer = await Answer(request =>
+        {
+            request.Headers.Add("DATABASE", "InnovatorSolutions");
+            return Task.CompletedTask;
+        });
 
         // Opening the database checks the licence; the configuration holds no key.
         Assert.Contains("<faultstring><![CDATA[The Database is not available:Missing lic_key directive", answer);
