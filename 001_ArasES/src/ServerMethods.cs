@@ -94,7 +94,7 @@ namespace Aras.ES
           Item itmOr = itmEsIndexedProperties.newOR();
           foreach (string item in deletingIPropIdsToDelete)
           {
-            itmOr.setProperty("id", item);
+            itmOr.newOR().setProperty("id", item);
           }
 
           itmEsIndexedProperties = itmEsIndexedProperties.apply();
@@ -148,7 +148,7 @@ namespace Aras.ES
         Item orProperties = innIndexedProperties.newOR();
         foreach (var incomingProperty in incomingPropertyNames)
         {
-          orProperties.setProperty("property_name", incomingProperty);
+          orProperties.newOR().setProperty("property_name", incomingProperty);
         }
 
         innIndexedProperties = innIndexedProperties.apply();
@@ -327,7 +327,7 @@ namespace Aras.ES
         Item itmOr = itmIndexedType.newOR();
         foreach (string prop in incomingProperties)
         {
-          itmOr.setProperty("name", prop);
+          itmOr.newOR().setProperty("name", prop);
         }
 
         itmIndexedType = itmIndexedType.apply();
@@ -348,7 +348,7 @@ namespace Aras.ES
         Item itmOr = xPropDef.newOR();
         foreach (var prop in incomingProperties)
         {
-          itmOr.setProperty("name", prop);
+          itmOr.newOR().setProperty("name", prop);
         }
 
         Item itmXClassTree_ItemType = methodContext.newItem("xClassificationTree_ItemType", "get");
@@ -393,7 +393,7 @@ namespace Aras.ES
         Item itmOr = xPropDef.newOR();
         foreach (var prop in incomingProperties)
         {
-          itmOr.setProperty("name", prop);
+          itmOr.newOR().setProperty("name", prop);
         }
 
         Item itmItemType_xPropDef = methodContext.newItem("ItemType_xPropertyDefinition", "get");

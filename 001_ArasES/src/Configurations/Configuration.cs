@@ -235,7 +235,7 @@ namespace Aras.ES.Configurations
 			Item reltatedIdElmXClassificationTree_ItemType = itmXClassificationTree_ItemType.newOR();
 			foreach (string itemTypeId in itemTypesIds)
 			{
-				reltatedIdElmXClassificationTree_ItemType.setProperty("related_id", itemTypeId);
+				reltatedIdElmXClassificationTree_ItemType.newOR().setProperty("related_id", itemTypeId);
 			}
 
 			Item itmXClass_xPropertyDefinition = innovator.newItem("xClass_xPropertyDefinition", "get");
