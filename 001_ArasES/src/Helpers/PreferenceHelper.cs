@@ -17,6 +17,8 @@ namespace Aras.ES.Helpers
     /// </summary>
     private static Dictionary<string, EsSettings> userEsSettings = new Dictionary<string, EsSettings>();
 
+    private static readonly object userEsSettingsLock = new object();
+
     /// <summary>
     /// Reads the company-wide settings through the Preference of the World identity; throws when
     /// none exist.
@@ -108,7 +110,13 @@ namespace Aras.ES.Helpers
 
       EsSettings esSettings = null;
 
-      if (!userEsSettings.ContainsKey(userId) || sync)
+      bool cached;
+      lock (userEsSettingsLock)
+      {
+        cached = userEsSettings.TryGetValue(userId, out esSettings);
+      }
+
+      if (!cached || sync)
       {
         var esSettingsItem = getEsSettingsItem(innovator, userId);
 
@@ -121,18 +129,20 @@ namespace Aras.ES.Helpers
         esSettings = new EsSettings(esSettingsItem);
         // Caches the result even when it came from the World fallback, so later World changes need
         // a sync or ClearEsSettings.
-        userEsSettings[userId] = esSettings;
-      }
-      else
-      {
-        esSettings = userEsSettings[userId];
+        lock (userEsSettingsLock)
+        {
+          userEsSettings[userId] = esSettings;
+        }
       }
       return esSettings;
     }
 
     public static void ClearEsSettings()
     {
-      userEsSettings.Clear();
+      lock (userEsSettingsLock)
+      {
+        userEsSettings.Clear();
+      }
     }
 
     public static Item AddDefaultTopFacets(Innovator innovator, string esSettingsId)
