@@ -465,7 +465,11 @@ namespace Aras.ES
 
         // Group lists are cached per user id and the cache is cleared on every configuration init.
         // Only non-empty lists are cached, so a failed lookup is retried on the next search.
-        List<string> userGroups = SearchHelper.GetUserGroups(usersGroups, userId);
+        List<string> userGroups;
+        lock (initSearchConfigurationsLockObject)
+        {
+          userGroups = SearchHelper.GetUserGroups(usersGroups, userId);
+        }
         if (userGroups.Count == 0)
         {
           userGroups = SearchHelper.GetUserGroups(inn, (IWebService)webService);
@@ -479,7 +483,10 @@ namespace Aras.ES
             return itmEmpty;
           }
 
-          usersGroups.Add(userId, userGroups);
+          lock (initSearchConfigurationsLockObject)
+          {
+            usersGroups[userId] = userGroups;
+          }
         }
 
         string queryText = methodContext.getProperty("query_text", string.Empty);
@@ -1311,8 +1318,8 @@ namespace Aras.ES
             JObject config = new JObject();
             Item item = indexedConfigurations.getItemByIndex(idx);
 
-            config.Add("RootTypeName", item.getID());
-            config.Add("ConfigurationId", item.getProperty("name"));
+            config.Add("RootTypeName", item.getProperty("name"));
+            config.Add("ConfigurationId", item.getID());
 
             configs.Add(config);
           }
