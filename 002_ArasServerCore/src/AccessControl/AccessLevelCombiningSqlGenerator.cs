@@ -63,7 +63,7 @@ namespace Aras.Server.Core.AccessControl
 			// Each AND identifier is its own term, and all OR identifiers share one term. For
 			// example, with and=[a], or=[b,c] and level 9, the result is "(a >= 9) AND (b >= 9 OR
 			// c >= 9)".
-			return string.Join(" AND ", andStatementsConditions.Concat(new List<string> {string.Join(" OR ", orStatementsConditions)}).Select(c => FormattableString.Invariant($"({c})")));
+			return string.Join(" AND ", andStatementsConditions.Concat(orStatementsConditions.Any() ? new List<string> {string.Join(" OR ", orStatementsConditions)} : new List<string>()).Select(c => FormattableString.Invariant($"({c})")));
 		}
 
 		private static string CheckAccessLevelConditionSql(string identifier, int accessLevel)
