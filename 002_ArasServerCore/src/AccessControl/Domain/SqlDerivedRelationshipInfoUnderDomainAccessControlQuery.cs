@@ -72,7 +72,7 @@ ORDER BY domainDefinition.ID";
             // are not seen by this instance.
             if (this._derivedRelationshipIdsByItemTypeId == null)
             {
-                this._derivedRelationshipIdsByItemTypeId = new Dictionary<string, List<DerivedRelationshipInfo>>();
+                var derivedRelationshipIdsByItemTypeId = new Dictionary<string, List<DerivedRelationshipInfo>>();
                 var emptyParameters = new InnovatorDBCommandParameterCollection();
                 IInnovatorDataSet derivedRelationshipRows = this._database.InnDatabase.ExecuteSelectCommand(
                     SqlDerivedRelationshipInfoUnderDomainAccessControlQuery.FindDerivedRelationshipsByDestinationItemTypeQuery,
@@ -80,9 +80,9 @@ ORDER BY domainDefinition.ID";
                 foreach (IInnovatorDataSet derivedRelationshipRow in derivedRelationshipRows.Enumerate())
                 {
                     var destinationItemTypeId = (string)derivedRelationshipRow["DESTINATION_ITEMTYPE_ID"];
-                    if (!this._derivedRelationshipIdsByItemTypeId.ContainsKey(destinationItemTypeId))
+                    if (!derivedRelationshipIdsByItemTypeId.ContainsKey(destinationItemTypeId))
                     {
-                        this._derivedRelationshipIdsByItemTypeId.Add(destinationItemTypeId, new List<DerivedRelationshipInfo>());
+                        derivedRelationshipIdsByItemTypeId.Add(destinationItemTypeId, new List<DerivedRelationshipInfo>());
                     }
 
                     string drRelationshipId = (string)derivedRelationshipRow["DR_RELATIONSHIP_ID"];
@@ -90,8 +90,10 @@ ORDER BY domainDefinition.ID";
                     // are cast directly and must be strings.
                     string implementationQuery = derivedRelationshipRow["IMPLEMENTATION_QUERY"] as string;
                     string departureItemTypeId = derivedRelationshipRow["DEPARTURE_ITEMTYPE_ID"] as string;
-                    this._derivedRelationshipIdsByItemTypeId[destinationItemTypeId].Add(new DerivedRelationshipInfo(drRelationshipId, implementationQuery, departureItemTypeId, destinationItemTypeId));
+                    derivedRelationshipIdsByItemTypeId[destinationItemTypeId].Add(new DerivedRelationshipInfo(drRelationshipId, implementationQuery, departureItemTypeId, destinationItemTypeId));
                 }
+
+                this._derivedRelationshipIdsByItemTypeId = derivedRelationshipIdsByItemTypeId;
             }
 
             // Callers must handle null rather than an empty list.
