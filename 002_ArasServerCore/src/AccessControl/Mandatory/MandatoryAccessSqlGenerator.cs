@@ -69,9 +69,9 @@ OUTER APPLY [innovator].[ParseEnvironmentAttributes](@env_attrs) [attribute]
 				.Select(s => s.macSubquery)
 				.ToList();
 
-			// Join clauses are deduplicated within each policy only, so two policies needing the
-			// same join emit it twice.
-			String macWheres = string.Join("\r\n", macHunks.SelectMany(s => s.macWheres));
+			// Join clauses are deduplicated across all policies, so each compiled join appears
+			// once, compared ignoring case.
+			String macWheres = string.Join("\r\n", macHunks.SelectMany(s => s.macWheres).Distinct(StringComparer.OrdinalIgnoreCase));
 			String macTables = String.Join(string.Empty, macHunks.Select(s => s.macTables));
 
 			String macFilterSql = String.Format(
