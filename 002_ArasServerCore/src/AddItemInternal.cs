@@ -345,6 +345,7 @@ namespace Aras.Server.Core
             if (Soap.HasAnyFault(dom))
             {
                 BaseXml.CopyXmlDocument(outDom, dom);
+                PopItemTypeProcessingFlag(itemType);
                 return;
             }
 
@@ -391,6 +392,7 @@ namespace Aras.Server.Core
             if (Soap.HasAnyFault(dom))
             {
                 BaseXml.CopyXmlDocument(outDom, dom);
+                PopItemTypeProcessingFlag(itemType);
                 return;
             }
 
@@ -505,6 +507,7 @@ namespace Aras.Server.Core
                     {
                         Soap.SetFaultCode(outDom, FaultCodes.Aras_GeneralServerFault);
                     }
+                    PopItemTypeProcessingFlag(itemType);
                     return;
                 }
             }
@@ -598,6 +601,17 @@ namespace Aras.Server.Core
         private bool IsRebuildKeyedNameRequired(ItemTypeInfo itemTypeInfo, XmlElement item)
         {
             return _keyedName.IsRebuildKeyedNameRequired(itemTypeInfo);
+        }
+
+        private void PopItemTypeProcessingFlag(ItemTypeInfo itemType)
+        {
+            if (!string.Equals(itemType.Name, "ItemType", StringComparison.Ordinal)
+                || !_variables.SessionVariables.ContainsKey("ItemTypeProcessingFlags"))
+                return;
+            Stack<bool> scope = (Stack<bool>)_variables.SessionVariables["ItemTypeProcessingFlags"];
+            scope.Pop();
+            if (scope.Count == 0)
+                _variables.SessionVariables.Remove("ItemTypeProcessingFlags");
         }
 
         /// <summary>
