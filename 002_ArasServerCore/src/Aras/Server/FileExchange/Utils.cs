@@ -463,7 +463,7 @@ namespace Aras.Server.FileExchange
                 var fileExchangeTxnState = rels.getItemByIndex(i);
                 // By name, the dictionary value is used as the file's id and is written back into
                 // 'file_id' below. A name missing from the dictionary throws KeyNotFoundException.
-                string fileNameOrId = isId ? fileExchangeTxnState.getProperty(propertyName) : dictFiles[fileExchangeTxnState.getProperty(propertyName)];
+                string fileNameOrId = isId || dictFiles == null ? fileExchangeTxnState.getProperty(propertyName) : dictFiles[fileExchangeTxnState.getProperty(propertyName)];
 
                 string error = string.Empty;
 
@@ -487,7 +487,7 @@ namespace Aras.Server.FileExchange
                 }
 
                 string filePath = string.Empty;
-                if (!isId && fileNameOrId != null)
+                if (!isId && dictFiles != null && fileNameOrId != null)
                     filePath = "<file_id>" + SecurityElement.Escape(fileNameOrId) + "</file_id>";
 
                 amlContent += String.Format(
