@@ -46,9 +46,9 @@ namespace Aras.Server.FileRepresentations
         /// <param name="representationType">Representation Type item.</param>
         public void FilterXProperties(Item representationItem, FileRepresentationTypeInfo representationType)
         {
-            // The XPath is rooted at /Item, so it only finds xp- children of a top-level Item
-            // element in the document.
-            XmlNodeList xPropertiesSubmitted = representationItem.node.SelectNodes("/Item/*[starts-with(local-name(), 'xp-')]");
+            // The XPath is relative to the item's node, so it finds xp- children of this Item
+            // element wherever it sits in the document.
+            XmlNodeList xPropertiesSubmitted = representationItem.node.SelectNodes("*[starts-with(local-name(), 'xp-')]");
 
             if (xPropertiesSubmitted.Count == 0)
             {
