@@ -129,7 +129,7 @@ namespace Aras.Server.SSVC
 			{
 				// Feed nodes carry FileSelector relationships; template nodes carry
 				// FileSelectorTemplate.
-				var fileselectorNodes = feed.SelectNodes(@"//Item/Relationships/Item[@type='FileSelector" + (((XmlElement)feed).GetAttribute("type") == "Feed" ? String.Empty : "Template") + "']");				
+				var fileselectorNodes = feed.SelectNodes(@"descendant-or-self::Item/Relationships/Item[@type='FileSelector" + (((XmlElement)feed).GetAttribute("type") == "Feed" ? String.Empty : "Template") + "']");				
 				foreach (XmlNode fileselectorNode in fileselectorNodes)
 				{
 					result.Add(new FileselectorItem
