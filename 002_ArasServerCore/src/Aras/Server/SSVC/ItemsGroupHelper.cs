@@ -45,8 +45,8 @@ namespace Aras.Server.SSVC
         // Add individual discussions
         foreach (XmlNode individDsc in feedsResult.SelectNodes(ItemsResultPath))
         {
-          // The "//" path searches from the document root, not only below this result item.
-          XmlNodeList result = individDsc.SelectNodes("//Item/Relationships/Item[@type='Feed']");
+          // The path searches only this result item and the items below it.
+          XmlNodeList result = individDsc.SelectNodes("descendant-or-self::Item/Relationships/Item[@type='Feed']");
 
           string configId = XmlItem.GetItemProperty(individDsc, "item_config_id");
           // First throws if the server returns a config id that is not among the input items.
