@@ -335,7 +335,7 @@ namespace Aras.Server.Core
 	FROM
 		innovator.{0} ssm
 	WHERE
-		ssm.[CLASSIFICATION] <> 'History'
+		(ssm.[CLASSIFICATION] <> 'History' OR ssm.[CLASSIFICATION] IS NULL)
 		AND (
 			ssm.[CREATED_BY_ID] = '{1}'
 			OR

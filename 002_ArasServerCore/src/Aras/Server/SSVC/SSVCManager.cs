@@ -261,7 +261,7 @@ namespace Aras.Server.SSVC
                 else
                 {
                     aggregationData.FeedList.Add(feedItem);
-                    aggregationData.FileSelectors = fileSelectors;
+                    aggregationData.FileSelectors = new Collection<FileselectorItem>(fileSelectors.ToList());
 
                     aggrDataDict.Add(itemId, aggregationData);
                 }
@@ -663,7 +663,7 @@ namespace Aras.Server.SSVC
                          this._db.InnDatabase.GetTableName("SecureMessage"), this._db.InnDatabase.GetTableName("History"), actionsForReq);
                 return queryPartsWithEmpty;
             }
-            return string.Format(CultureInfo.InvariantCulture, "({0}.CLASSIFICATION in ('Markup', 'Manual', 'Video', 'Audio') or {0}.CLASSIFICATION is null) AND {0}.CLASSIFICATION <> 'History'",
+            return string.Format(CultureInfo.InvariantCulture, "({0}.CLASSIFICATION in ('Markup', 'Manual', 'Video', 'Audio') or {0}.CLASSIFICATION is null) AND ({0}.CLASSIFICATION <> 'History' or {0}.CLASSIFICATION is null)",
                          this._db.InnDatabase.GetTableName("SecureMessage"));
         }
 
