@@ -74,6 +74,7 @@ namespace Aras.Server.Security
 
                     // remove duplicates from the returned list that are already in the mergedIds to prevent cycles
                     ids.RemoveAll(newId => identities.Contains(newId));
+                    ids = ids.Distinct().ToList();
                     identities.AddRange(ids);
                     idsToProcess = ids;
                 }
