@@ -60,11 +60,11 @@ namespace Aras.Server.Core
                     {
                         var descendantItemQuery = BuildQueryTemplateToGetItem(itemTemplate, restIdList);
                         XmlNode repeatPropertyTemplateClone = descendantItemQuery.ImportNode(repeatPropertyTemplate, true);
-                        // Children are moved as each is appended, so the live collection shrinks
-                        // while the index climbs.
-                        for (int i = 0; i < repeatPropertyTemplateClone.ChildNodes.Count; i++)
+                        // Children are moved as each is appended, so the first child is taken
+                        // until none remain.
+                        while (repeatPropertyTemplateClone.ChildNodes.Count > 0)
                         {
-                            descendantItemQuery.DocumentElement.AppendChild(repeatPropertyTemplateClone.ChildNodes[i]);
+                            descendantItemQuery.DocumentElement.AppendChild(repeatPropertyTemplateClone.ChildNodes[0]);
                         }
 
                         var descendantItemOutDom = BaseXml.CreateNewXMLDocument();
