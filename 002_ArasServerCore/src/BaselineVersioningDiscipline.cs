@@ -231,7 +231,7 @@ namespace Aras.Server.Core
       // are unioned under alias p.
       if (BaselineVersioningDiscipline.IsForAllRelationship(itemType, cacheRelationshipType, out relationshipTypeInfo))
       {
-        string[] array = BaselineVersioningDiscipline.GetSourceItemTypeIds(relationshipTypeInfo, criteria, db.InnDatabase, tableAlias).Select<string, ItemTypeInfo>((Func<string, ItemTypeInfo>) (itemTypeId => cacheItemType.GetItemType(CriteriaType.Id, itemTypeId))).Select<ItemTypeInfo, string>((Func<ItemTypeInfo, string>) (x => x.InstanceData)).ToArray<string>();
+        string[] array = BaselineVersioningDiscipline.GetSourceItemTypeIds(relationshipTypeInfo, criteria, db.InnDatabase, tableAlias).Select<string, ItemTypeInfo>((Func<string, ItemTypeInfo>) (itemTypeId => cacheItemType.GetItemType(CriteriaType.Id, itemTypeId))).Select<ItemTypeInfo, string>((Func<ItemTypeInfo, string>) (x => db.InnDatabase.GetTableName(x.InstanceData))).ToArray<string>();
         return "INNER JOIN (" + BaselineVersioningDiscipline.GenerateUnionForUpdatableItemInfo((IList<string>) array) + ") AS " + "p" + " ON " + tableAlias + ".source_id = p.id";
       }
       // Otherwise the fixed parent chain is joined, ending with alias p.
