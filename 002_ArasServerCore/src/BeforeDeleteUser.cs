@@ -60,11 +60,12 @@ namespace Aras.Server.Core
                 var userId = userRs.GetValue<string>("id");
                 var aliasesProvider = new AliasIdentityCollectionProvider(_database.InnDatabase, userId);
                 var aliasIds = aliasesProvider.GetAliasIdentitiesCollection();
-                // This returns from the whole method, not just this iteration, so any later users
-                // in the result set are not processed once one user has no alias identities.
+                // A user with no alias identities is skipped, and the loop moves on to the next
+                // user in the result set.
                 if (!aliasIds.Any())
                 {
-                    return;
+                    userRs.MoveNext();
+                    continue;
                 }
                 // The same criteria object is reused for the MEMBER and ACCESS queries, which
                 // filter on RELATED_ID, and is later switched to ID for the IDENTITY query.
