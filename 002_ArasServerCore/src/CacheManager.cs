@@ -34,14 +34,13 @@ namespace Aras.Server.Core
         {
             string fullCacheName = this.EnhanceSegmentName(cacheSegmentType);
 
-            // Runs before the segment lookup, so the invalidation broker and synchronization are
-            // set up before any segment is handed out.
-            CheckCacheTrackObject(cacheSegmentType);
-
             var memoryCache = (ItemCache)MemoryCache.Default[fullCacheName];
 
             if (memoryCache != null)
             {
+                // Runs once the segment exists, so the invalidation broker and synchronization are
+                // set up before any segment is handed out.
+                CheckCacheTrackObject(cacheSegmentType);
                 return memoryCache;
             }
 
@@ -64,6 +63,7 @@ namespace Aras.Server.Core
             {
                 _innovatorApplication.Unlock();
             }
+            CheckCacheTrackObject(cacheSegmentType);
             return memoryCache;
         }
 
