@@ -147,8 +147,8 @@ namespace Aras.Server.Core
 					_sessionI18NProvider.GetSessionI18nContext(),
 					_db.IsFederatedPropertyExists,
 					_db.IsDiscoverablePropertyExists,
-					_db.IsSortDirectionPropertyExists,
-					true));
+					_db.ItemBehaviorXPropertyExists,
+					_db.IsSortDirectionPropertyExists));
 
 			var result = new ArrayList(propertiesList.Count);
 			// All elements share one owner document, so they can be moved together into one
