@@ -54,7 +54,11 @@ WHERE [id] = @id AND [is_current] = 1 AND [method_type] = 'JavaScript' ";
                 { "@id", InnovatorDataType.item_, id }
             };
             var rs = connection.ExecuteSelectCommand(sql, parameters);
-            // Built from the first row without checking Eof first.
+            // Built from the first row, or nothing when there is no row.
+            if (rs.Eof)
+            {
+                return null;
+            }
             return new ClientMethodInfo(rs);
         }
 
