@@ -122,8 +122,7 @@ namespace Aras.Server.Core
 					// unset when the condition does not name it.
 					queryDefinition.QueryItem.Condition.Accept(visitor);
 
-					// The add result is not checked here, so a failed add does not stop the
-					// remaining permissions.
+					// A failed add throws, so the remaining permissions are not compiled.
 					CreateCompiledPermissionItem(derivedRelationshipId, subdomainPermissionId, visitor.DestinationLCStateId, visitor.DeparturePermissionId);
 				}
 			}
@@ -171,7 +170,11 @@ namespace Aras.Server.Core
 			subdomainPermCompiled.setProperty("destination_lcs_id", destinationLCStateId);
 			subdomainPermCompiled.setProperty("departure_permission_id", departurePermissionId);
 			subdomainPermCompiled.setProperty("subdomain_permission_id", subdomainPermissionId);
-			subdomainPermCompiled.apply("add");
+			var addResult = subdomainPermCompiled.apply("add");
+			if (addResult.isError())
+			{
+				throw new InnovatorServerException(addResult.getErrorString());
+			}
 		}
 
 		/// <summary>
