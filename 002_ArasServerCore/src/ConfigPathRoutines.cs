@@ -13,6 +13,11 @@ namespace Aras.Server.Core
         internal static string GetRootSelectValueFromConfigPath(string selectAttributeValue,
             string configPathAttributeValue)
         {
+            if (string.IsNullOrEmpty(selectAttributeValue))
+            {
+                return selectAttributeValue;
+            }
+
             if (!string.IsNullOrEmpty(configPathAttributeValue))
             {
                 var configPathArray = configPathAttributeValue.Split('|');
