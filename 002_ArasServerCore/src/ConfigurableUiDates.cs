@@ -71,7 +71,7 @@ namespace Aras.Server.Core
             // The outer MAX collapses all branches into one row, so a change in any listed table
             // raises maxModon.
             string query = @"
-SELECT 'ConfigurableUI' column1, '83F725B93D9840E7A4B139E40DCDA8C4' column2, MAX(modon) maxModon FROM (
+SELECT 'ConfigurableUI' column1, '" + TypeCacheConfigurableUiId + @"' column2, MAX(modon) maxModon FROM (
 " + string.Join(" UNION ALL\r\n", tableNames) + ") a";
 
             return query;
