@@ -85,7 +85,7 @@ namespace Aras.Server.Core.Configurator
                         named_constant_item.setProperty("id", nc.Id);
                         if (nc.ValueType == typeof(DateTime))
                         {
-                            named_constant_item.setProperty("date_time_value", namedConstValue);
+                            named_constant_item.setProperty("date_time_value", nc.GetValue() != null ? ((DateTime)nc.GetValue()).ToString("s", System.Globalization.CultureInfo.InvariantCulture) : null);
                         }
                         else if (nc.ValueType == typeof(int))
                         {
