@@ -97,7 +97,7 @@ namespace Aras.Server.Core.Configurator
 
       var variables = new Dictionary<string, string>();
       var namedConstants = new Dictionary<string, string>();
-      var unavailablePairs = new Dictionary<string, string>();
+      var unavailablePairs = new List<KeyValuePair<string, string>>();
       var countUnavailableValues = 0;
       foreach (Variable variable in _scope.VariableList)
       {
@@ -130,9 +130,9 @@ namespace Aras.Server.Core.Configurator
               if (string.IsNullOrEmpty(
                   unavailablePairs.FirstOrDefault(x => x.Key == namedConstant.Id && x.Value == variable.Id).Key))
               {
-                // The dictionary is keyed by named constant id alone, so a named constant that is
-                // unavailable for a second variable throws on Add here.
-                unavailablePairs.Add(namedConstant.Id, variable.Id);
+                // The list holds one entry per variable/value pair, so a named constant that is
+                // unavailable for several variables is recorded for each of them.
+                unavailablePairs.Add(new KeyValuePair<string, string>(namedConstant.Id, variable.Id));
               }
 
               // Counts every unavailable pair, including ones already recorded, so the message
@@ -154,15 +154,15 @@ namespace Aras.Server.Core.Configurator
             countUnavailableValues))
           .SetDetails();
 
-        foreach (string unavailableInfo in unavailablePairs.Keys)
+        foreach (KeyValuePair<string, string> unavailablePair in unavailablePairs)
         {
           XmlObject unavailableInfoNode = detailsNode.AddNode("EQ");
           unavailableInfoNode.AddNode("variable")
-            .SetAttribute("name", variables[unavailablePairs[unavailableInfo]])
-            .SetAttribute("id", unavailablePairs[unavailableInfo]);
+            .SetAttribute("name", variables[unavailablePair.Value])
+            .SetAttribute("id", unavailablePair.Value);
           unavailableInfoNode.AddNode("named-constant")
-            .SetAttribute("name", namedConstants[unavailableInfo])
-            .SetAttribute("id", unavailableInfo);
+            .SetAttribute("name", namedConstants[unavailablePair.Key])
+            .SetAttribute("id", unavailablePair.Key);
         }
 
       }
