@@ -111,7 +111,10 @@ namespace Aras.Server.Core.Configurator
                 {
                     CombineLevelIteration(groupedMintermRowIndex, CombineMintermsLevels);
                 }
-                CombineLevelIteration(currentTable.Count - 1, CombineLastLevel);
+                if (currentTable.Count > 0)
+                {
+                    CombineLevelIteration(currentTable.Count - 1, CombineLastLevel);
+                }
 
                 // When a pass changes nothing, no more pairs can be merged. The popped table is
                 // then returned as the set of simple (prime) implicants.
@@ -146,7 +149,7 @@ namespace Aras.Server.Core.Configurator
                     var intermediateGroupedMintermRowItem = intermediateGroupedMintermRow.Value.ElementAt(mintermItemIndex);
                     // Rows are compared position by position within each group. Any difference
                     // means another combining pass is still needed.
-                    if (currentGroupedMintermRowItem.Except(intermediateGroupedMintermRowItem).Any())
+                    if (!currentGroupedMintermRowItem.SequenceEqual(intermediateGroupedMintermRowItem))
                     {
                         return false;
                     }
