@@ -139,6 +139,9 @@ namespace Aras.Server.Core.Configurator
                 break;
               // An OR inside AND becomes one clause of its own via the OR case below.
               case ExpressionType.OR:
+              case ExpressionType.ExactlyOne:
+              case ExpressionType.AtLeastOne:
+              case ExpressionType.AtMostOne:
                 // OR means all inner expressions are considered equal regardless operator ! is present or not
                 clauses.AddRange(GetClausesFromSimplyfiedExpression(expr));
                 break;
@@ -222,7 +225,7 @@ namespace Aras.Server.Core.Configurator
       // Inner expressions are transformed one by one under a new node of the root's type; logical
       // children with no terms are dropped.
       ExpressionBase transformedExpression;
-      if (rootExpression.ExpressionType == ExpressionType.Term)
+      if (rootExpression.ExpressionType == ExpressionType.Term || rootExpression.ExpressionType == ExpressionType.IMPLICATION || rootExpression.ExpressionType == ExpressionType.NOT)
       {
         transformedExpression = Transform(rootExpression);
       }
@@ -490,15 +493,12 @@ namespace Aras.Server.Core.Configurator
       var distributedExpression = new ExpressionLogical(ExpressionType.AND);
       if (variants.Count > 0)
       {
-        foreach (var conjuction in conjunctions)
+        foreach (var combination in ExpressionCombinator.GetCombinations(conjunctions.Select(x => x.InnerExpressions.ToArray()).ToArray()).Select(item => item.ToArray()).ToList())
         {
-          foreach (var expression in conjuction.InnerExpressions)
-          {
-            var distributedConjunction = new ExpressionLogical(ExpressionType.OR);
-            distributedConjunction.InnerExpressions.AddRange(variants);
-            distributedConjunction.InnerExpressions.Add(expression);
-            distributedExpression.InnerExpressions.Add(distributedConjunction);
-          }
+          var distributedConjunction = new ExpressionLogical(ExpressionType.OR);
+          distributedConjunction.InnerExpressions.AddRange(variants);
+          distributedConjunction.InnerExpressions.AddRange(combination);
+          distributedExpression.InnerExpressions.Add(distributedConjunction);
         }
       }
       else

@@ -129,7 +129,7 @@ namespace Aras.Server.Core.Configurator
         private ExpressionBase RunTransformation(ExpressionBase rootExpression)
         {
             ExpressionBase expr;
-            if (rootExpression.ExpressionType == ExpressionType.Term)
+            if (rootExpression.ExpressionType == ExpressionType.Term || rootExpression.ExpressionType == ExpressionType.IMPLICATION || rootExpression.ExpressionType == ExpressionType.NOT)
             {
                 expr = Transform(rootExpression);
             }
