@@ -307,6 +307,19 @@ namespace Aras.Server.Core.Configurator
         case ExpressionType.OR:
           // Applying De-Morgan's Law to convert OR group to AND group
           return GetTransformedNegationExpression(ExpressionType.AND, freeFormExpression.InnerExpressions[0].InnerExpressions);
+        // !(a -> b) becomes a AND !b.
+        case ExpressionType.IMPLICATION:
+          var negatedConsequent = new ExpressionLogical(ExpressionType.NOT);
+          negatedConsequent.InnerExpressions.Add(freeFormExpression.InnerExpressions[0].InnerExpressions[1]);
+          return Transform(new ExpressionLogical(ExpressionType.AND) { InnerExpressions = { freeFormExpression.InnerExpressions[0].InnerExpressions[0], negatedConsequent } });
+        case ExpressionType.AtLeastOne:
+          return GetTransformedNegationExpression(ExpressionType.AND, freeFormExpression.InnerExpressions[0].InnerExpressions);
+        case ExpressionType.AtMostOne:
+          return GetPairConjunctions(freeFormExpression.InnerExpressions[0].InnerExpressions);
+        case ExpressionType.ExactlyOne:
+          var notExactlyOne = GetPairConjunctions(freeFormExpression.InnerExpressions[0].InnerExpressions);
+          notExactlyOne.InnerExpressions.Add(GetTransformedNegationExpression(ExpressionType.AND, freeFormExpression.InnerExpressions[0].InnerExpressions));
+          return notExactlyOne;
         // For any other group type the negation is dropped and only the group itself is
         // transformed.
         default:
@@ -329,6 +342,20 @@ namespace Aras.Server.Core.Configurator
       }
 
       return transformedExpression;
+    }
+
+    private ExpressionBase GetPairConjunctions(List<ExpressionBase> terms)
+    {
+      ExpressionBase pairs = new ExpressionLogical(ExpressionType.OR);
+      for (int i = 0; i < terms.Count; i++)
+      {
+        for (int j = i + 1; j < terms.Count; j++)
+        {
+          pairs.InnerExpressions.Add(new ExpressionLogical(ExpressionType.AND) { InnerExpressions = { Transform(terms[i]), Transform(terms[j]) } });
+        }
+      }
+
+      return pairs;
     }
 
     /// <summary>

@@ -61,9 +61,12 @@ namespace Aras.Server.Core.Configurator
                             case ExpressionType.NOT:
                                 clauses.Add(new List<ClauseLiteral>() { new ClauseLiteral(innerExpression.InnerExpressions[0] as ExpressionTerm, true, false) });
                                 break;
-                            // A nested OR contributes exactly one clause. Any other member type,
-                            // such as a cardinality group, is skipped without adding a clause.
+                            // A nested OR contributes exactly one clause, and a cardinality group
+                            // contributes its own encoding. Any other member type is skipped.
                             case ExpressionType.OR:
+                            case ExpressionType.ExactlyOne:
+                            case ExpressionType.AtLeastOne:
+                            case ExpressionType.AtMostOne:
                                 clauses.AddRange(GetClausesFromSimplyfiedExpression(innerExpression));
                                 break;
                         }
@@ -208,7 +211,20 @@ namespace Aras.Server.Core.Configurator
                     return GetTransformedNegationExpression(ExpressionType.OR, freeFormExpression.InnerExpressions[0].InnerExpressions);
                 case ExpressionType.OR:
                     return GetTransformedNegationExpression(ExpressionType.AND, freeFormExpression.InnerExpressions[0].InnerExpressions);
-                // For any other operator, such as IMPLICATION or a cardinality group, the negation
+                // !(a -> b) becomes a AND !b.
+                case ExpressionType.IMPLICATION:
+                    var negatedConsequent = new ExpressionLogical(ExpressionType.NOT);
+                    negatedConsequent.InnerExpressions.Add(freeFormExpression.InnerExpressions[0].InnerExpressions[1]);
+                    return Transform(new ExpressionLogical(ExpressionType.AND) { InnerExpressions = { freeFormExpression.InnerExpressions[0].InnerExpressions[0], negatedConsequent } });
+                case ExpressionType.AtLeastOne:
+                    return GetTransformedNegationExpression(ExpressionType.AND, freeFormExpression.InnerExpressions[0].InnerExpressions);
+                case ExpressionType.AtMostOne:
+                    return GetPairConjunctions(freeFormExpression.InnerExpressions[0].InnerExpressions);
+                case ExpressionType.ExactlyOne:
+                    var notExactlyOne = GetPairConjunctions(freeFormExpression.InnerExpressions[0].InnerExpressions);
+                    notExactlyOne.InnerExpressions.Add(GetTransformedNegationExpression(ExpressionType.AND, freeFormExpression.InnerExpressions[0].InnerExpressions));
+                    return notExactlyOne;
+                // For any other operator, the negation
                 // is not pushed down. The operand is transformed as if it were not negated, which
                 // loses the NOT.
                 default:
@@ -232,6 +248,20 @@ namespace Aras.Server.Core.Configurator
             }
 
             return transformation;
+        }
+
+        private ExpressionBase GetPairConjunctions(List<ExpressionBase> terms)
+        {
+            ExpressionBase pairs = new ExpressionLogical(ExpressionType.OR);
+            for (int i = 0; i < terms.Count; i++)
+            {
+                for (int j = i + 1; j < terms.Count; j++)
+                {
+                    pairs.InnerExpressions.Add(new ExpressionLogical(ExpressionType.AND) { InnerExpressions = { Transform(terms[i]), Transform(terms[j]) } });
+                }
+            }
+
+            return pairs;
         }
 
         /// <summary>
@@ -367,9 +397,8 @@ namespace Aras.Server.Core.Configurator
         }
 
         /// <summary>
-        /// This handles OR over AND groups. When literals are present, each of them is ORed with
-        /// every member of every AND, which gives one clause per member. Without literals, the
-        /// combinations pick one member from each AND. For example, (a AND b) OR (c AND d) becomes
+        /// This handles OR over AND groups. The combinations pick one member from each AND, and
+        /// any literals present are ORed into every combination. For example, (a AND b) OR (c AND d) becomes
         /// (a|c)&amp;(a|d)&amp;(b|c)&amp;(b|d). Any OR members are then appended unchanged. The
         /// result is reprocessed until it stops changing shape.
         /// </summary>
@@ -378,15 +407,16 @@ namespace Aras.Server.Core.Configurator
             ExpressionBase transformedExpression = new ExpressionLogical(ExpressionType.AND);
             if (variants.Count > 0)
             {
-                foreach (var conjunction in conjunctions)
+                foreach (var innerConjunctionExpressions in ExpressionCombinator.GetCombinations(conjunctions.Select(x => x.InnerExpressions.ToArray()).ToArray()).Select(item => item.ToArray()).ToList())
                 {
-                    foreach (var innerExpression in conjunction.InnerExpressions)
+                    ExpressionBase disjunction = new ExpressionLogical(ExpressionType.OR);
+                    disjunction.InnerExpressions.AddRange(variants);
+                    foreach (ExpressionBase innerExpression in innerConjunctionExpressions)
                     {
-                        ExpressionBase disjunction = new ExpressionLogical(ExpressionType.OR);
-                        disjunction.InnerExpressions.AddRange(variants);
                         disjunction.InnerExpressions.Add(innerExpression);
-                        transformedExpression.InnerExpressions.Add(disjunction);
                     }
+
+                    transformedExpression.InnerExpressions.Add(disjunction);
                 }
             }
             else
