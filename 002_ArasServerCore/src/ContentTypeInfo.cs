@@ -58,7 +58,7 @@ namespace Aras.Server.Core
                     "ContentSpreadsheetViewBand",
                     "ContentSpreadsheetViewColumn",
                     "ContentSpreadsheetViewTree",
-                    "ContentTypeInfo",
+                    "cmf_ContentType",
                     "ContentTypeView",
                     "Method"
                 },
@@ -98,7 +98,7 @@ namespace Aras.Server.Core
             _linkedItemTypeId = (string)sqlData["LINKED_ITEM_TYPE"];
 
             ContentLifeCycleStates = new List<ContentLifeCycleState>();
-            sqlData = GetDocumentLifeCycleStates(id, connection);
+            sqlData = GetDocumentLifeCycleStates(Id, connection);
 
             while (!sqlData.Eof)
             {
