@@ -19,13 +19,13 @@ namespace Aras.Server.Core
 			return _idsToUpdate.ToArray();
 		}
         /// <summary>
-        /// Only changes to ContentTypeList items invalidate this entry through the region; the
+        /// Only changes to cmf_ContentType items invalidate this entry through the region; the
         /// individual ids come from GetGuidsItemDependsOn.
         /// </summary>
         internal static CacheItemTypeRegion GetItemTypeDependencies()
         {
             return new CacheItemTypeRegion(
-                new[] { "ContentTypeList" },
+                new[] { "cmf_ContentType" },
                 ContentTypeCacheId);
         }
 
