@@ -159,9 +159,9 @@ namespace Aras.Server.Core
                             string.Format(
                                 System.Globalization.CultureInfo.InvariantCulture,
                                 "<Item type=\"{0}\" action=\"get\" select=\"{1}\" id=\"{2}\" />",
-                                sourceItemType,
+                                System.Security.SecurityElement.Escape(sourceItemType),
                                 propertyInfo.Name,
-                                sourceItemTypeId));
+                                System.Security.SecurityElement.Escape(sourceItemTypeId)));
 
                         var getSourceItemIdResult = BaseXml.CreateNewXMLDocument();
                         getItem.GetItem(getSourceItemIdRequest, getSourceItemIdResult);
