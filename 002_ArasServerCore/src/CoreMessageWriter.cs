@@ -76,6 +76,8 @@ internal class CoreMessageWriter : ICoreMessageWriter
             {
                 writer.Write(Environment.NewLine);
             }
+
+            writer.Flush();
         }
     }
 
