@@ -111,7 +111,7 @@ namespace Aras.Server.Core
 					var currentRelatedId = ((IInnovatorDataSet)_database.InnDatabase.ExecuteSelectCommand(GetRelatedId, parameters))["RELATED_ID"].ToString();
 					var relatedIdUpdate = BaseXml.GetNodeElement(xml, "related_id");
 					// The comparison ignores case, so a change in letter case alone does nothing.
-					if (String.Compare(currentRelatedId, relatedIdUpdate, StringComparison.OrdinalIgnoreCase) != 0)
+					if (xml.SelectSingleNode("related_id") != null && String.Compare(currentRelatedId, relatedIdUpdate, StringComparison.OrdinalIgnoreCase) != 0)
 					{
 						parameters.Clear();
 						parameters.Add("@id", InnovatorDataType.string_, id);
