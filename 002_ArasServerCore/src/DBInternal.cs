@@ -374,10 +374,13 @@ namespace Aras.Server.Core
 
       // The query selects keyed properties of the ItemType, leaving out foreign and federated
       // properties and the optional excluded property.
+#pragma warning disable CS0618
       var query = "SELECT [NAME] FROM " + InnDatabase.GetTableName("PROPERTY") +
          " WHERE [SOURCE_ID]=@id AND [IS_KEYED]=@is_keyed " +
         (string.IsNullOrEmpty(propertyToExcludeId) ? string.Empty : "AND [ID]<>@prop_id ") +
-         "AND data_type<>@dt1 AND is_federated<>@is_federated";
+         "AND data_type<>@dt1" +
+        (IsFederatedPropertyExists ? " AND is_federated<>@is_federated" : string.Empty);
+#pragma warning restore CS0618
       var cmdParams = new InnovatorDBCommandParameterCollection
       {
         { "@id", InnovatorDataType.item_, itemTypeId },
