@@ -26,9 +26,9 @@ namespace Aras.Server.Core.DependencyInjection
             // offered for them.
             var serviceType = (service as IServiceWithType)?.ServiceType;
 
-            // A type with no namespace has a null Namespace, and StartsWith is then called on
-            // null.
-            if (serviceType != null &&
+            // A type with no namespace has a null Namespace, and no registration is offered for
+            // it.
+            if (serviceType != null && serviceType.Namespace != null &&
                 serviceType.Namespace.StartsWith("ASP", true, CultureInfo.InvariantCulture))
             {
                 return new IComponentRegistration[]
