@@ -643,7 +643,9 @@ namespace Aras.Server.Core
                 var currentItem = innBase.getItemByIndex(i);
                 string sourceId = currentItem.getProperty(Properties.SourceId);
 
-                if (!deleteDict[sourceId].Contains(currentItem.getProperty(Properties.ReferenceId)))
+                List<string> addedReferenceIds;
+                if (!deleteDict.TryGetValue(sourceId, out addedReferenceIds) ||
+                    !addedReferenceIds.Contains(currentItem.getProperty(Properties.ReferenceId)))
                 {
                     Item result = Context.Innovator.newItem(Name, "add");
                     result.setProperty(Properties.ElementReferenceId, currentItem.getProperty(Properties.ReferenceId));
@@ -770,7 +772,7 @@ namespace Aras.Server.Core
             }
             else
             {
-                _migrationAdditionApplied = true;
+                _migrationAdditionApplied = false;
                 MigrationAddProperty(newParent);
             }
         }
