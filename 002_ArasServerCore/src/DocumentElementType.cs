@@ -708,6 +708,10 @@ namespace Aras.Server.Core
 					parenti.setProperty("reference_id", parentReferenceId);
 					parenti.setProperty("parent_reference_id", sourceParentReferenceId);
 					parenti.apply();
+					if (!string.IsNullOrEmpty(sourceParentReferenceId))
+					{
+						generatedItems[sourceParentReferenceId] = parentReferenceId;
+					}
 					foreach (var prop in newParent.Properties)
 					{
 						Aras.IOM.Item propi = context.Innovator.newItem(prop.Name, "add");
