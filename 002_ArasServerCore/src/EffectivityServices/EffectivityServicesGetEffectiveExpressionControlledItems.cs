@@ -108,10 +108,10 @@ namespace Aras.Server.Core.EffectivityServices
             var definitionXmlElement = SelectSingleNodeOrThrowException(
                 effsExpressionRelationshipXmlElement, SelectNodeVerificationBehavior.AtMostOne, "definition");
 
-            // The definition node may be absent (AtMostOne), yet its InnerText is read here. The
+            // The definition node may be absent (AtMostOne), which reads as no definition. The
             // node is removed from the criteria later, so it is not used as a plain property
             // filter.
-            ExpressionBase expressionBase = GetExpressionFromExpressionString(definitionXmlElement.InnerText);
+            ExpressionBase expressionBase = GetExpressionFromExpressionString(definitionXmlElement?.InnerText);
 
             // Result can have more than 1 element of the same Variable type.
             Dictionary<string, List<ExpressionTerm>> termsFromInputDefinitionExpressionGroupedByVariableIds =
@@ -121,7 +121,7 @@ namespace Aras.Server.Core.EffectivityServices
             // children to parents.
             AdjustRootRequestNodeBeforeContinueOnGet(itemXmlElement);
 
-            AdjustEffsExpressionRelationshipRequestNodeBeforeContinueOnGet(effsExpressionRelationshipXmlElement, new XmlNode[] { definitionXmlElement });
+            AdjustEffsExpressionRelationshipRequestNodeBeforeContinueOnGet(effsExpressionRelationshipXmlElement, definitionXmlElement == null ? null : new XmlNode[] { definitionXmlElement });
 
             // Convert the 'criteria' into the ordinary 'get' request and get request DOM.
             // Get Value with the created 'get' request.
