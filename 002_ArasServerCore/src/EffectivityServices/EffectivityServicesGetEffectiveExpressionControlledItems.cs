@@ -282,9 +282,14 @@ namespace Aras.Server.Core.EffectivityServices
 
         private static void AdjustRootRequestNodeBeforeContinueOnGet(XmlElement itemXmlElement)
         {
-            // GetAttribute returns an empty string for a missing attribute, so this can produce
-            // ",source_id". That still keeps source_id in the select list.
-            var selectIdProperties = (itemXmlElement.GetAttribute("select") ?? string.Empty) + $",source_id";
+            // GetAttribute returns an empty string for a missing attribute, which already selects
+            // every property, source_id among them, so the attribute is then left unset.
+            if (string.IsNullOrEmpty(itemXmlElement.GetAttribute("select")))
+            {
+                return;
+            }
+
+            var selectIdProperties = itemXmlElement.GetAttribute("select") + $",source_id";
             itemXmlElement.SetAttribute("select", selectIdProperties);
         }
 
@@ -293,10 +298,13 @@ namespace Aras.Server.Core.EffectivityServices
             var selectPropertiesStringBuilder = new StringBuilder(itemXmlElement.GetAttribute("select") ?? string.Empty);
 
             // id and definition are needed later to read each regulator's expression and key it by
-            // id.
-            selectPropertiesStringBuilder.Append(",id,definition");
+            // id. A missing select already selects every property, so it is then left unset.
+            if (selectPropertiesStringBuilder.Length > 0)
+            {
+                selectPropertiesStringBuilder.Append(",id,definition");
 
-            itemXmlElement.SetAttribute("select", selectPropertiesStringBuilder.ToString());
+                itemXmlElement.SetAttribute("select", selectPropertiesStringBuilder.ToString());
+            }
             // Disables criteria matching on this relationship, so it returns the item's
             // expressions instead of filtering by them.
             itemXmlElement.SetAttribute("isCriteria", "0");

@@ -208,10 +208,14 @@ namespace Aras.Server.Core.EffectivityServices
 
         private static void SetSelectAttrBeforeContinueOnGet(XmlElement itemXmlElement)
         {
-            // GetAttribute returns an empty string for a missing attribute, giving
-            // ",id,definition,source_id"; the leading comma is kept as is. Duplicated properties
+            // GetAttribute returns an empty string for a missing attribute, which already selects
+            // every property, so the attribute is then left unset. Duplicated properties
             // are not removed.
             string selectAttrValue = itemXmlElement.GetAttribute("select") ?? "";
+            if (string.IsNullOrEmpty(selectAttrValue))
+            {
+                return;
+            }
             //We should get the id property too because we need to remove the worst Items from the result Dom in further processing
             //We should get definition because we need the whole expression for validation item' eligibility
             //We should get source because GetItemFop requires it for effs_Expression_Poly processing
