@@ -352,7 +352,7 @@ namespace Aras.Server.Core.EnterpriseSearch
                     {
                         // A UNION is needed whenever any earlier sub-query was written, whether a
                         // child or an earlier file configuration.
-                        sqlQuery.AppendWindowsLine(childConfigurations.Count > 0 || i > 0 ? "UNION" : string.Empty);
+                        sqlQuery.AppendWindowsLine(itemCount > 0 ? "UNION" : string.Empty);
 
                         var fileTypeIdsParam = string.Join(",", fileTypeIds.ToArray());
                         // The file configuration index keeps each parameter name distinct within
