@@ -212,7 +212,7 @@ namespace Aras.Server.Core.EnterpriseSearch
                 //getting file crawler extensions
                 List<string> fileCrawlerExtensions = GetFileCrawlerExtensions();
 
-                foreach (var extension in extensions)
+                foreach (var extension in extensions.Select(x => x.Trim().ToUpperInvariant()))
                 {
                     if (string.Equals(extension, "*", StringComparison.OrdinalIgnoreCase))
                     {
@@ -223,8 +223,8 @@ namespace Aras.Server.Core.EnterpriseSearch
                     }
                     else
                     {
-                        // Matching is case-sensitive against upper-cased crawler extensions, so
-                        // configured extensions must already be upper case.
+                        // Configured extensions are trimmed and upper-cased above to match the
+                        // upper-cased crawler extensions.
                         if (fileCrawlerExtensions.Contains(extension))
                         {
                             extensionsFromConfiguration.Add(extension);

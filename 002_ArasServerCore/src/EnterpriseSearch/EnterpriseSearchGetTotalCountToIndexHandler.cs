@@ -133,10 +133,8 @@ namespace Aras.Server.Core.EnterpriseSearch
                     var fileTypes = this.GetFileTypeIds(extensions);
                     if (fileTypes.Count > 0)
                     {
-                        // UNION ALL is prefixed by index, not by how many subqueries were added;
-                        // if the first configuration is skipped, the next one is emitted with a
-                        // leading UNION ALL.
-                        result.AppendWindowsLine(i > 0 ? "UNION ALL" : string.Empty);
+                        // UNION ALL is prefixed only once a subquery has already been added.
+                        result.AppendWindowsLine(successfullyAddedFileConfigurations > 0 ? "UNION ALL" : string.Empty);
                         var fileTypeIdsString =string.Join(",", fileTypes.ToArray());
                         // Each file configuration gets its own parameter name, such as
                         // @fileTypeIds0 and @fileTypeIds2, keyed by position.
@@ -159,10 +157,11 @@ namespace Aras.Server.Core.EnterpriseSearch
 
             foreach (var fileExtension in fileExtensions)
             {
-                // Extensions are compared ordinally and the cached ones are upper-cased, so
-                // configured extensions must be upper-case to match.
+                // Extensions are compared ordinally after trimming and upper-casing; each cached
+                // entry may hold several upper-cased extensions separated by commas.
+                var normalizedExtension = fileExtension.Trim().ToUpperInvariant();
                 var fileTypeIds = allSystemFileTypeExtensions
-                    .Where(x => string.Equals(x.Value, fileExtension, StringComparison.Ordinal) && !string.IsNullOrEmpty(x.Key))
+                    .Where(x => x.Value.Split(',').Any(e => string.Equals(e.Trim(), normalizedExtension, StringComparison.Ordinal)) && !string.IsNullOrEmpty(x.Key))
                     .Select(y => string.Format(CultureInfo.InvariantCulture, "'{0}'", y.Key));
                 result.AddRange(fileTypeIds);
             }
@@ -171,8 +170,7 @@ namespace Aras.Server.Core.EnterpriseSearch
         }
 
         /// <summary>
-        /// Maps file type id to extension; only the first extension of a comma-separated list is
-        /// kept for each id, because later ones hit an existing key.
+        /// Maps file type id to its extensions, upper-cased and joined by commas.
         /// </summary>
         private Dictionary<string,string> GetSystemFileTypesExtensions()
         {
@@ -193,7 +191,11 @@ namespace Aras.Server.Core.EnterpriseSearch
                     var key = fileTypeInfoKeyValuePair.Key;
                     if (!result.ContainsKey(key))
                     {
-                        result.Add(key, extension.ToUpperInvariant());
+                        result.Add(key, extension.Trim().ToUpperInvariant());
+                    }
+                    else
+                    {
+                        result[key] += "," + extension.Trim().ToUpperInvariant();
                     }
                 }
             }
