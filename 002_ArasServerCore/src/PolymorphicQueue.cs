@@ -41,7 +41,11 @@ namespace Aras.Server.Core
             morphae.setAttribute("where", string.Format(CultureInfo.InvariantCulture, "[related_id] in ('{0}')", string.Join("','", itemTypeIds.Select(id => id?.Replace("'", "''")))));
             polymorph.addRelationship(morphae);
 
-            polymorph.apply();
+            var applyResult = polymorph.apply();
+            if (applyResult.isError())
+            {
+                throw new Exception(applyResult.getErrorString());
+            }
         }
 
         /// <summary>
@@ -68,7 +72,11 @@ namespace Aras.Server.Core
                 }
                 polymorph.addRelationship(morphae);
             }
-            polymorph.apply();
+            var applyResult = polymorph.apply();
+            if (applyResult.isError())
+            {
+                throw new Exception(applyResult.getErrorString());
+            }
         }
 
         /// <summary>

@@ -40,7 +40,11 @@ namespace Aras.Server.Core.EnterpriseSearch
 
 			// A single apply sends all relationships together; with no item types an edit with no
 			// relationships is still sent.
-			morphaeSource.apply();
+			var applyResult = morphaeSource.apply();
+			if (applyResult.isError())
+			{
+				throw new Exception(applyResult.getErrorString());
+			}
 		}
 
 		/// <summary>
