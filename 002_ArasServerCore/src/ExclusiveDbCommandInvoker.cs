@@ -61,7 +61,11 @@ namespace Aras.Server.Core
                     {
                         ProcessCommandExecution(database, command, _lockKey);
                     }, true, _logger, TaskCreationOptions.PreferFairness)
-                .ContinueWith(x => true);
+                .ContinueWith(x =>
+                    {
+                        x.GetAwaiter().GetResult();
+                        return true;
+                    });
 
             return task;
         }
@@ -84,6 +88,7 @@ namespace Aras.Server.Core
 
             do
             {
+                executed = true;
                 using (var dbConnection = new DbConnectionWrapper(database))
                 {
                     var connection = dbConnection.Connection;
