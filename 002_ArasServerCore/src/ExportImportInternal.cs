@@ -122,11 +122,11 @@ namespace Aras.Server.Core
 			while (itemsToProcess.Eof == false)
 			{
 				var originalId = itemsToProcess.GetValue<string>("id");
-				// This row was copied earlier in the recursion. Columns are still marked
-				// initialized so a later row does not append the column list a second time.
+				// This row was copied earlier in the recursion. Columns count as initialized
+				// only once a processed row has set them up, so a later row still supplies them.
 				if (copiedItems.ContainsKey(originalId))
 				{
-					insertItems.ColumnsInitialized = true;
+					insertItems.ColumnsInitialized = insertItems.Items.Count > 0;
 					itemsToProcess.MoveNext();
 					continue;
 				}
