@@ -25,8 +25,8 @@ internal class XClassMgrComparer : IEqualityComparer<XClassMigrationModel>
             throw new ArgumentNullException(nameof(xClassMigrationModel));
         }
 
-        // Hashes the Id with case intact, so Ids that differ only in case can land in different
-        // buckets and fail to match inside set operations.
-        return xClassMigrationModel.Id.GetHashCode();
+        // Hashes the Id ignoring case, so Ids that differ only in case land in the same
+        // bucket and match inside set operations.
+        return StringComparer.OrdinalIgnoreCase.GetHashCode(xClassMigrationModel.Id);
     }
 }
