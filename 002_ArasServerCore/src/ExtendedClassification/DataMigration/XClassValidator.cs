@@ -28,7 +28,7 @@ internal class XClassValidator
     }
 
     /// <summary>
-    /// Returns true when the count differs or an Id is not among the flattened properties. Example:
+    /// Returns true when the count differs, an Id repeats or an Id is not among the flattened properties. Example:
     /// "a,a" against properties a and b fails. An empty sort order always passes.
     /// </summary>
     internal bool IncosistentSortOrder()
@@ -39,7 +39,7 @@ internal class XClassValidator
         {
             var ordered = this._classMigrationModel.SortOrder.Split(',').ToList();
 
-            if (ordered.Count != this._classMigrationModel.XClassXPropertyFlatten.Count)
+            if (ordered.Count != this._classMigrationModel.XClassXPropertyFlatten.Count || ordered.Distinct().Count() != ordered.Count)
             {
                 hasSortOrderError = true;
             }
