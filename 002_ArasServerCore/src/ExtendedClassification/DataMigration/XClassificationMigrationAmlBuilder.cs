@@ -80,7 +80,7 @@ namespace Aras.Server.Core.ExtendedClassification.DataMigration
                     : string.Empty;
                 labelsCdata += string.Format(
                     CultureInfo.InvariantCulture,
-                    TemplateXClassLabel, pair.Key, isNullAttr, pair.Value
+                    TemplateXClassLabel, pair.Key, isNullAttr, System.Security.SecurityElement.Escape(pair.Value)
                 );
             }
 
