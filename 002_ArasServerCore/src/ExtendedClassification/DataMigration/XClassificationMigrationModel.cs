@@ -70,7 +70,7 @@ internal class XClassificationMigrationModel
             var deletedClassesWithRefId = this.TreeNew.XClasses.Where(x => allRefIds.Contains(x.RefId));
 
             // New classes whose RefId appears in no hierarchy link are detached, so they are
-            // dropped from TreeNew and treated as deleted.
+            // dropped from TreeNew, and those present in TreeOld are treated as deleted.
             var toRemove = this.TreeNew.XClasses.Except(deletedClassesWithRefId).ToList();
 
             // This must run before the removal loop, so detached classes are not reported twice
@@ -85,7 +85,8 @@ internal class XClassificationMigrationModel
                 }
             }
 
-            this.DeletedClasses = this.DeletedClasses.Concat(toRemove).ToList();
+            this.AddedClasses = this.AddedClasses.Except(toRemove, xClassMgrComparer).ToList();
+            this.DeletedClasses = this.DeletedClasses.Concat(toRemove.Intersect(this.TreeOld.XClasses, xClassMgrComparer)).ToList();
 
             var temp = new List<XClassMigrationModel>();
             // The symmetric difference by Id, worked out after removal, so whatever remains in
