@@ -26,8 +26,7 @@ internal class XPropertyMgrComparer : IEqualityComparer<XPropertyMigrationModel>
             throw new ArgumentNullException(nameof(xPropertyMigrationModel));
         }
 
-        // Hashes the Id with case intact, so Ids that differ only in case can land in different
-        // buckets and fail to match.
-        return xPropertyMigrationModel.Id.GetHashCode();
+        // Hashes the Id ignoring case, so Ids that differ only in case land in the same bucket.
+        return StringComparer.OrdinalIgnoreCase.GetHashCode(xPropertyMigrationModel.Id);
     }
 }
