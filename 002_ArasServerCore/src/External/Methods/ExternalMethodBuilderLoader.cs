@@ -26,7 +26,7 @@ namespace Aras.Server.Core.External.Methods
                     var assembly = Assembly.Load(assemblyName);
                     var types = assembly
                         .GetTypes()
-                        .Where(t => typeof(IMethodFactory).IsAssignableFrom(t));
+                        .Where(t => typeof(IMethodFactory).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters);
 
                     foreach (var type in types)
                     {
