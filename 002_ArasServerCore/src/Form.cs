@@ -221,7 +221,7 @@ namespace Aras.Server.Core
                                 "\t<type>" + strViewType + "</type>" +
                                 "\t<related_id>" +
                                 "\t\t<Item type='Form' id='" + sForm4dId + "' action='add' doGetItem='0'>" +
-                                "\t\t\t<name>" + strFormName + "</name>" +
+                                "\t\t\t<name>" + System.Security.SecurityElement.Escape(strFormName) + "</name>" +
                                 "\t\t\t<stylesheet>../styles/default.css</stylesheet>" +
                                 "\t\t\t<Relationships>" +
                                 "\t\t\t\t<Item type='Body' action='add' doGetItem='0'>" +
