@@ -1155,7 +1155,7 @@ namespace Aras.Server.Core
             // @relship_id_id parameter.
             var relationshipName = rti.RelationshipId;
             var relatedId = rti.RelatedId;
-            var relatedItemTypeName = rti.ParentItemTypeName;
+            var relatedItemTypeName = rti.RelatedItemTypeName;
             var dependent = "false";
             if (!string.IsNullOrEmpty(relatedId))
             {
@@ -1411,9 +1411,9 @@ namespace Aras.Server.Core
                            "<Item type='Configurable Grid Event' action='get' select='grid_event,related_id,sort_order' isCriteria='0'>" +
                            "<related_id><Item type='Method' select='method_code' isCriteria='0'/></related_id>" +
                            "</Item></Relationships></Item>";
-            // The id is placed into the query text directly. GetNotEmptyId only makes sure it is
-            // not empty.
-            query = string.Format(CultureInfo.InvariantCulture, query, id);
+            // The id is escaped before it is placed into the query text. GetNotEmptyId only makes
+            // sure it is not empty.
+            query = string.Format(CultureInfo.InvariantCulture, query, BaseXml.Escape4XML(id));
             XmlHelper.LoadXml(queryDoc, query);
             _getItem.GetItem(queryDoc, gridDoc);
 
