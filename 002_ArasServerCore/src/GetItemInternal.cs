@@ -455,9 +455,7 @@ namespace Aras.Server.Core
                             break;
                     }
 
-                    // Released with no queryDate leaves the DateTime default, which is the minimum
-                    // value, so the <= comparison keeps only rows whose release_date is at that
-                    // minimum.
+                    // Released or Effective with no queryDate compares against the current time.
                     DateTime queryDateTime = default(DateTime);
                     if(!string.IsNullOrEmpty(criteriaQueryDateString))
                     {
@@ -473,9 +471,10 @@ namespace Aras.Server.Core
                                 itemId, _cacheProperties.GetPropertyInfo(itemType.Id, dateField), criteriaQueryDateString, itemNd, ex, this);
                         }
                     }
-                    else if(string.Equals(criteriaQueryType, "Effective", StringComparison.Ordinal))
+                    else if(string.Equals(criteriaQueryType, "Effective", StringComparison.Ordinal) ||
+                        string.Equals(criteriaQueryType, "Released", StringComparison.Ordinal))
                     {
-                        // Effective without a date means effective now, in UTC.
+                        // Effective or Released without a date means as of now, in UTC.
                         queryDateTime = DateTime.UtcNow;
                     }
 
