@@ -91,8 +91,8 @@ namespace Aras.Server.Core
         }
 
         /// <summary>
-        /// Returns one document per root id in idlist order, or a single fault document if the
-        /// structure fetch failed.
+        /// Returns one document per root id found in the result, in idlist order, or a single fault
+        /// document if the structure fetch failed.
         /// </summary>
         internal IEnumerable<XmlDocument> GetItemRepeatConfig()
         {
@@ -114,7 +114,13 @@ namespace Aras.Server.Core
             {
                 // Each root gets its own deep clone so building one tree does not alter the shared
                 // elements used by the next root.
-                XmlElement rootElementClone = (XmlElement)((XmlElement)queryOutDictionary[rootItemId]).CloneNode(true);
+                var rootElement = (XmlElement)queryOutDictionary[rootItemId];
+                if (rootElement == null)
+                {
+                    continue;
+                }
+
+                XmlElement rootElementClone = (XmlElement)rootElement.CloneNode(true);
                 // Visited ids are reset per root, so an item shared by two roots appears in both
                 // trees.
                 var visitedItemIDs = new List<string>();
