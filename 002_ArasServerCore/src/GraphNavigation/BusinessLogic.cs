@@ -209,8 +209,8 @@ namespace Aras.Server.Core.GraphNavigation
             string recPath = string.Join("/", refIds);
             string recItemPath = $"{rootPath}(/{recPath}){{{repeatCount}}}";
 
-            if (recItemPath.StartsWith("/(", StringComparison.Ordinal))
-                recItemPath = recItemPath.Remove(0, 1);
+            if (recItemPath.StartsWith("(/", StringComparison.Ordinal))
+                recItemPath = recItemPath.Remove(1, 1);
 
             return "<condition>"
                         + @"<ne><property name=""QB_query_reference_path""/>"
