@@ -17,13 +17,25 @@ namespace Aras.Server.Core
       List<byte> result = new List<byte>();
       byte[] buffer = new byte[bufferSize];
 
-      while (stream.Read(buffer, 0, bufferSize) > 0)
+      int bytesRead;
+      while ((bytesRead = ReadChunk(stream, buffer)) > 0)
       {
-        var chunkHash = hashAlgorithm.ComputeHash(buffer);
+        var chunkHash = hashAlgorithm.ComputeHash(bytesRead == bufferSize ? buffer : buffer.Take(bytesRead).ToArray());
         result.AddRange(chunkHash);
       }
 
       return hashAlgorithm.ComputeHash(result.ToArray());
+    }
+
+    private static int ReadChunk(Stream stream, byte[] buffer)
+    {
+      int total = 0;
+      int read;
+      while (total < buffer.Length && (read = stream.Read(buffer, total, buffer.Length - total)) > 0)
+      {
+        total += read;
+      }
+      return total;
     }
   }
 }
