@@ -604,7 +604,7 @@ WHERE  {criteria.SqlClause}";
             var dtNow = DateTime.UtcNow.Ticks;
             // Bumping by one on a repeated tick keeps ordering strict; e.g. two calls at tick 1000
             // give 1000 and 1001.
-            if (_lastHistoryCreatedOnTick == dtNow)
+            if (_lastHistoryCreatedOnTick >= dtNow)
             {
                 _lastHistoryCreatedOnTick++;
             }
