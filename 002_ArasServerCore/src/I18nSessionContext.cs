@@ -109,10 +109,11 @@ namespace Aras.Server.Core
                 {
                     //trying to find appropriate langInfo
                     LanguagesList.LanguageInfo langInfo = null;
-                    // SingleOrDefault throws if more than one locale entry matches, either by the
-                    // raw code or by the normalized culture name. For example, "en-us" may come
+                    // A locale entry matching the raw code is preferred; otherwise an entry matching
+                    // the normalized culture name is used. For example, "en-us" may come
                     // back from CreateSpecificCulture as "en-US".
-                    var localeInfo = allLocales.SingleOrDefault(locInfo => string.Equals(locInfo.Code, localeCode, StringComparison.OrdinalIgnoreCase) || string.Equals(locInfo.Code, currentLocale.Name, StringComparison.OrdinalIgnoreCase));
+                    var localeInfo = allLocales.FirstOrDefault(locInfo => string.Equals(locInfo.Code, localeCode, StringComparison.OrdinalIgnoreCase))
+                        ?? allLocales.FirstOrDefault(locInfo => string.Equals(locInfo.Code, currentLocale.Name, StringComparison.OrdinalIgnoreCase));
                     if (localeInfo != null)
                         langInfo = AllLanguages.SingleOrDefault(langInf => string.Equals(langInf.Id, localeInfo.Language, StringComparison.Ordinal));
                     // When no locale entry maps to a language, the first two characters are used
