@@ -23,15 +23,14 @@ namespace Aras.Server.Core
         private readonly Dictionary<string, DataColumn> _columnsCacheByString = new Dictionary<string, DataColumn>();
 
         /// <summary>
-        /// Resets the cursor to the start of table i. Row index is set to i as well, so this only
-        /// lands on row 0 when called with 0 from the constructor. NextRecordset passes the table
-        /// number, leaving the row index equal to it. Column caches are cleared because cached
+        /// Resets the cursor to the start of table i. Row index is set to 0, so the cursor lands
+        /// on the first row of the table, both from the constructor and from NextRecordset. Column caches are cleared because cached
         /// DataColumn objects belong to the previous table.
         /// </summary>
         private void InitVariables(int i)
         {
             InnCurrentTable = i;
-            InnCurrentRow = i;
+            InnCurrentRow = 0;
             InnCurrentDataRow = null;
             InnDataTable = InnDataSet.Tables[InnCurrentTable];
             InnDataRowCollection = InnDataTable.Rows;
