@@ -254,8 +254,14 @@ namespace Aras.Server.Core
         {
             if (CurrentConnection != null && CurrentConnection.State != ConnectionState.Closed)
             {
-                RollbackTransaction();
-                CloseConnection();
+                try
+                {
+                    RollbackTransaction();
+                }
+                finally
+                {
+                    CloseConnection();
+                }
             }
         }
     }
