@@ -72,13 +72,13 @@ namespace Aras.Server.Core
 
                     if (startRecord > -1 && maxRecords > -1)
                     {
-                        // A retried Fill adds to the same dataSet, so rows read before a failure
-                        // are not removed.
-                        _retryObj.Execute(() => sqlAdapter.Fill(dataSet, startRecord, maxRecords, "unexisting_table_name"));
+                        // Each Fill attempt starts from an empty dataSet, so rows read before a failure
+                        // are removed.
+                        _retryObj.Execute(() => { dataSet.Clear(); sqlAdapter.Fill(dataSet, startRecord, maxRecords, "unexisting_table_name"); });
                     }
                     else
                     {
-                        _retryObj.Execute(() => sqlAdapter.Fill(dataSet));
+                        _retryObj.Execute(() => { dataSet.Clear(); sqlAdapter.Fill(dataSet); });
                     }
                     timer?.Stop();
                     // Logs at most the first 256 characters of the command text. Elapsed time is
