@@ -66,9 +66,9 @@ namespace Aras.Server.Core
         public override void ToSoapFault(XmlDocument faultDom)
         {
             base.ToSoapFault(faultDom);
-            // Needs a non-null algorithm; faults from the public constructors would fail at this
-            // line.
-            Soap.SetMessage(faultDom, "password_hash_algorithm", _passwordHashAlgorithm.HashAlgorithmName);
+            // Needs a non-null algorithm; faults from the public constructors leave it out.
+            if (_passwordHashAlgorithm != null)
+                Soap.SetMessage(faultDom, "password_hash_algorithm", _passwordHashAlgorithm.HashAlgorithmName);
         }
     }
 }
