@@ -40,16 +40,19 @@ namespace Aras.Server.Core.InternalMethods.AccessControl.Mandatory
         }
         public void Main(XmlDocument inDom, XmlDocument outDom, object eventData)
         {
-            // For a delete only the first id in IdList is checked. An empty IdList makes First()
-            // throw.
-            string id = (eventData as OnBeforeUpdateEventArgs)?.Id ?? (eventData as OnBeforeDeleteEventArgs)?.IdList.First();
+            // For a delete every id in IdList is checked.
+            string updateId = (eventData as OnBeforeUpdateEventArgs)?.Id;
+            string[] ids = updateId != null ? new[] { updateId } : (eventData as OnBeforeDeleteEventArgs)?.IdList.ToArray() ?? new string[] { null };
 
             var itemAttributeQuery = new FindItemAttributeNameByAttributeDefinitionIdQuery(_database);
-            string itemAttributeName = itemAttributeQuery.Ask(id);
-
-            if (IsUsedInActiveMacPolicy(itemAttributeName))
+            foreach (string id in ids)
             {
-                throw new InnovatorServerException(_errorLookup.Lookup("ac_AttrDefinitionInActivePolicy"));
+                string itemAttributeName = itemAttributeQuery.Ask(id);
+
+                if (IsUsedInActiveMacPolicy(itemAttributeName))
+                {
+                    throw new InnovatorServerException(_errorLookup.Lookup("ac_AttrDefinitionInActivePolicy"));
+                }
             }
         }
 
