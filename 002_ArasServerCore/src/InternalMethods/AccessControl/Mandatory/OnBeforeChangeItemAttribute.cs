@@ -34,14 +34,19 @@ namespace Aras.Server.Core.InternalMethods.AccessControl.Mandatory
 
 		public void Main(XmlDocument inDom, XmlDocument outDom, object eventData)
 		{
-			// Update events carry a single id. Delete events carry a list, and only its first id
+			// Update events carry a single id. Delete events carry a list, and every id in it
 			// is checked.
-			string attributeId = (eventData as OnBeforeUpdateEventArgs)?.Id ?? 
-				(eventData as OnBeforeDeleteEventArgs)?.IdList.First();
-			ItemAttributeInfo attributeInfo = _findItemAttributeByIdQuery.Ask(attributeId);
-			if (IsUsedInActiveMacPolicy(attributeInfo))
+			string updateId = (eventData as OnBeforeUpdateEventArgs)?.Id;
+			IEnumerable<string> attributeIds = updateId != null || !(eventData is OnBeforeDeleteEventArgs deleteArgs)
+				? (IEnumerable<string>)new[] { updateId }
+				: deleteArgs.IdList;
+			foreach (string attributeId in attributeIds)
 			{
-				throw new InnovatorServerException(_errorLookup.Lookup("ac_ForbidItemAttributeChanging", attributeInfo.Name));
+				ItemAttributeInfo attributeInfo = _findItemAttributeByIdQuery.Ask(attributeId);
+				if (IsUsedInActiveMacPolicy(attributeInfo))
+				{
+					throw new InnovatorServerException(_errorLookup.Lookup("ac_ForbidItemAttributeChanging", attributeInfo.Name));
+				}
 			}
 		}
 
