@@ -176,18 +176,18 @@ namespace Aras.Server.Core
                 return;
             }
 
-            // The group key joins the hash codes of the values, so two different values with
-            // colliding hashes could land in one group.
+            // The group key joins the item type and the values, each prefixed by its length, so
+            // only items of one type with equal values share a group.
             InvokeActionByGroup(items
                 , item =>
                 {
-                    var sum = string.Empty;
+                    var itemType = item.Type ?? string.Empty;
+                    var sum = itemType.Length.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" + itemType;
                     foreach (var namePropertyItem in updateParameterNames)
                     {
-                        var hashProp = item.Item.getProperty(namePropertyItem, string.Empty).GetHashCode();
-                        // For example, hashes 12 and -7 give the key "12-7". Hash codes of strings
-                        // can differ between processes, but the key is only used inside this call.
-                        sum += hashProp.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        var propValue = item.Item.getProperty(namePropertyItem, string.Empty);
+                        // For example, values "ab" and "c" give the part "2:ab1:c".
+                        sum += propValue.Length.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" + propValue;
                     }
                     return sum;
                 }
