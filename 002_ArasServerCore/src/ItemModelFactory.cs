@@ -84,7 +84,7 @@ namespace Aras.Server.Core
         private GetItemTypeInfoCriteria GetCriteriaFromItemAncestors(XmlElement item)
         {
             XmlElement parentPropertyNode = item.ParentNode as XmlElement;
-            XmlElement parentItemNode = item.SelectSingleNode("ancestor::Item") as XmlElement;
+            XmlElement parentItemNode = item.SelectSingleNode("ancestor::Item[1]") as XmlElement;
             if (parentPropertyNode == null || parentItemNode == null)
             {
                 return null;
