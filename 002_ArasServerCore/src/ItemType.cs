@@ -109,8 +109,8 @@ namespace Aras.Server.Core
         }
 
         /// <summary>
-        /// Properties, RelationshipTypes, Permissions and CanAdd are rebound to the new item;
-        /// ClientEvents and Actions are not rebound here and keep whatever items they already hold.
+        /// Properties, RelationshipTypes, Permissions, CanAdd, ClientEvents and Actions are rebound
+        /// to the new item.
         /// </summary>
         public override void RebindRecursive(IOM.Item item)
         {
@@ -120,6 +120,8 @@ namespace Aras.Server.Core
             RelationshipTypes.RebindRecursive(item);
             Permissions.RebindRecursive(item);
             CanAdd.RebindRecursive(item);
+            ClientEvents.RebindRecursive(item);
+            Actions.RebindRecursive(item);
         }
 
         /// <summary>
