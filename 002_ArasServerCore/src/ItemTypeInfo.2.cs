@@ -70,10 +70,10 @@ namespace Aras.Server.Core
     internal bool IsRelationship { get; }
 
     /// <summary>
-    /// Throws when MorphaeSourceIds is null, which the public constructor and the defaults leave it
+    /// False when MorphaeSourceIds is null, which the public constructor and the defaults leave it
     /// as.
     /// </summary>
-    internal bool IsUsedInPolymorphic => MorphaeSourceIds.Any();
+    internal bool IsUsedInPolymorphic => MorphaeSourceIds != null && MorphaeSourceIds.Any();
 
     internal bool IsVersionable { get; }
 
@@ -101,7 +101,7 @@ namespace Aras.Server.Core
       {
         // Capacity 1 fits the common case of no morphae sources.
         var possibleIDsInPropertyDataSource = new List<string>(1) { this.Id };
-        if (MorphaeSourceIds.Any())
+        if (MorphaeSourceIds != null && MorphaeSourceIds.Any())
           possibleIDsInPropertyDataSource.AddRange(MorphaeSourceIds);
         return possibleIDsInPropertyDataSource;
       }
@@ -266,13 +266,13 @@ namespace Aras.Server.Core
     public string[] GetGuidsItemDependsOn()
     {
       // Capacity is own Id plus one spare slot for the source id, plus both morphae lists; for
-      // example 3 source and 2 related ids give 7. Throws if either list is null.
-      var guidsItemDependsOn = new List<string>(checked(2 + MorphaeSourceIds.Count + MorphaeRelatedIds.Count))
+      // example 3 source and 2 related ids give 7. A null list counts as empty.
+      var guidsItemDependsOn = new List<string>(checked(2 + (MorphaeSourceIds?.Count ?? 0) + (MorphaeRelatedIds?.Count ?? 0)))
       {
         this.Id,
       };
-      guidsItemDependsOn.AddRange(this.MorphaeSourceIds);
-      guidsItemDependsOn.AddRange(this.MorphaeRelatedIds);
+      guidsItemDependsOn.AddRange(this.MorphaeSourceIds ?? Enumerable.Empty<string>());
+      guidsItemDependsOn.AddRange(this.MorphaeRelatedIds ?? Enumerable.Empty<string>());
       // The source id is added only for relationships using source access, and may be null.
       if (this.IsRelationshipAndUseSrcAccess)
         guidsItemDependsOn.Add(this.SourceIdIfRelationship);

@@ -65,9 +65,9 @@ namespace Aras.Server.Core
         internal bool IsRelationship { get; }
 
         /// <summary>
-        /// Requires MorphaeSourceIds to be set; with the default null this property throws.
+        /// False when MorphaeSourceIds is the default null.
         /// </summary>
-        internal bool IsUsedInPolymorphic => MorphaeSourceIds.Any();
+        internal bool IsUsedInPolymorphic => MorphaeSourceIds != null && MorphaeSourceIds.Any();
 
         internal bool IsVersionable { get; }
 
@@ -94,7 +94,7 @@ namespace Aras.Server.Core
             {
                 var results = new List<string>(1);
                 results.Add(Id);
-                if (MorphaeSourceIds.Any())
+                if (MorphaeSourceIds != null && MorphaeSourceIds.Any())
                 {
                     results.AddRange(MorphaeSourceIds);
                 }
