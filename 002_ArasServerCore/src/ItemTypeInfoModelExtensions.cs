@@ -202,6 +202,10 @@ namespace Aras.Server.Core
                 // sort_order fallback on a type without that property. The chain resolution below
                 // needs a non-null property.
                 var startProperty = itemTypeInfoModel.GetProperty(cacheProperties, columnName);
+                if (startProperty == null)
+                {
+                    continue;
+                }
 
                 var resolved = ResolvePropertyChain(
                     itemTypeInfoModel,
