@@ -184,9 +184,10 @@ internal class ItemTypeRelationshipTypeInfoEvents : ItemTypeInfoEvents
         }
         finally
         {
-            // Clears the Property cache entry keyed by this RelationshipType id whether the
+            // Clears the cached Properties and the ItemType of the related ItemType whether the
             // source_type step succeeded or threw.
-            cache.ClearCachedItemById("Property", id);
+            cache.ClearCachedItemById("Property", relationshipId);
+            cache.ClearCachedItemById("ItemType", relationshipId);
         }
     }
 }
