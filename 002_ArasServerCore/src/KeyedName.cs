@@ -287,10 +287,15 @@ FROM   {tableName} it
                         val = Conversions.ToString(rsItems[propName]);
                     }
 
-                    // A null value adds nothing to the name and is not copied onto the handler
-                    // item either.
+                    // A null value adds nothing to the name, and any earlier row's value for it is
+                    // removed from the handler item.
                     if (val == null)
                     {
+                        var previousValue = item?[propName];
+                        if (previousValue != null)
+                        {
+                            item.RemoveChild(previousValue);
+                        }
                         continue;
                     }
                     if (itemtype_serverEvents.Count > 0)
@@ -321,7 +326,7 @@ FROM   {tableName} it
 
                 // Names longer than the stored length of keyed_name are cut: with a stored length
                 // of 32, a 40-character name keeps its first 32 characters.
-                if (kn_for_pattern.StoredLength != null && keyedName.Length > kn_maxLen)
+                if (kn_for_pattern.StoredLength != null && keyedName != null && keyedName.Length > kn_maxLen)
                 {
                     keyedName = keyedName.Substring(0, kn_maxLen);
                 }
