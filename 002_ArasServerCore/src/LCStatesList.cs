@@ -65,14 +65,17 @@ namespace Aras.Server.Core
         }
         public string[] GetGuidsItemDependsOn()
         {
-            // A null entry in the list would throw here when its Id is read.
-            var guids = new string[this._list.Count];
+            // Null entries in the list are skipped when the ids are collected.
+            var guids = new List<string>(this._list.Count);
             for (var i = 0; i < this._list.Count; i++)
             {
-                guids[i] = this._list[i].Id;
+                if (this._list[i] != null)
+                {
+                    guids.Add(this._list[i].Id);
+                }
             }
 
-            return guids;
+            return guids.ToArray();
         }
     }
 }
