@@ -817,7 +817,7 @@ AND rt.[RELATIONSHIP_ID] = i.[ID] ";
                 ItemTypeInfo itemTypeInfo = _cacheItemType.GetItemType(CriteriaType.Id, itemTypeId);
                 pars = new InnovatorDBCommandParameterCollection();
                 pars.Add("@id", InnovatorDataType.item_, itemId);
-                Aras.Server.Core.Abstractions.Internal.IInnovatorDataSet rs = _getItem.GetItemInfoFromDatabase(itemTypeInfo, new string[] { "locked_by_id" }, new ItemCriteria(_errorLookup, "id", itemId));
+                Aras.Server.Core.Abstractions.Internal.IInnovatorDataSet rs = _getItem.GetItemInfoFromDatabase(itemTypeInfo, itemTypeInfo.IsRelationship ? new string[] { "locked_by_id", "source_id" } : new string[] { "locked_by_id" }, new ItemCriteria(_errorLookup, "id", itemId));
                 if (!rs.IsNull("LOCKED_BY_ID"))
                 {
                     return true;
@@ -827,7 +827,7 @@ AND rt.[RELATIONSHIP_ID] = i.[ID] ";
                     return false;
                 }
                 RelationshipTypeInfo relTypeInfo = _cacheRelationshipType.GetRelTypeInfo(CriteriaForRelationshipType.Name, itemTypeInfo.Name);
-                itemId = relTypeInfo.Id;
+                itemId = rs.GetValue<string>("source_id");
                 itemTypeId = relTypeInfo.SourceId;
             } while (!string.IsNullOrEmpty(itemTypeId));
 
