@@ -392,10 +392,10 @@ namespace Aras.Server.Core
         internal static int TickDiff(int endTicks, int startTicks)
         {
             int tickDiff = 0;
-            checked
+            unchecked
             {
-                // Checked arithmetic throws OverflowException when the subtraction leaves the int
-                // range, for example end near int.MaxValue and start negative.
+                // Unchecked arithmetic wraps when the subtraction leaves the int range, for example
+                // end negative after the counter wrapped and start near int.MaxValue.
                 tickDiff = endTicks - startTicks;
             }
             if (tickDiff < 0)
