@@ -413,7 +413,7 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate
                             }
                             else
                             {
-                                string newClassPath = GetPathForUpdate(classificationNav.Value);
+                                string newClassPath = newPath;
                                 if (!string.IsNullOrEmpty(newClassPath))
                                     classificationNav.SetValue(newClassPath);
 
