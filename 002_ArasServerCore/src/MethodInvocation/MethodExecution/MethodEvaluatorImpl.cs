@@ -105,9 +105,24 @@ namespace Aras.Server.Core.MethodInvocation.MethodExecution
             // tracking and the identity restore.
             if (meth.IsInternalMethod)
             {
-                _internalMethodsFactory.GetMethodByTypeName(meth.MethodCode)
-                    .Main(inDom, outDom, eventData);
+                try
+                {
+                    _internalMethodsFactory.GetMethodByTypeName(meth.MethodCode)
+                        .Main(inDom, outDom, eventData);
+                }
+                finally
+                {
+                    if (_methodsWithNoCheckPermissionsModeStack.Count > 0)
+                    {
+                        _methodsWithNoCheckPermissionsModeStack.Pop();
+                    }
+                }
                 return;
+            }
+
+            if (_methodsWithNoCheckPermissionsModeStack.Count > 0)
+            {
+                _methodsWithNoCheckPermissionsModeStack.Pop();
             }
 
             var errDetail = _errorLookup.Lookup("ExecuteMethodByCacheXML_methodTypeNotSupported", methType, meth.Name);
