@@ -480,7 +480,7 @@ namespace Aras.Server.Core
                             stream.Position = 0;
                             byte[] buffer = new byte[stream.Length];
                             int length = stream.Read(buffer, 0, buffer.Length);
-                            string viewBodyTxt = Encoding.GetEncoding(view.ContentType.CharSet).GetString(buffer, 0, length);
+                            string viewBodyTxt = (string.IsNullOrEmpty(view.ContentType.CharSet) ? Encoding.UTF8 : Encoding.GetEncoding(view.ContentType.CharSet)).GetString(buffer, 0, length);
 
                             file.WriteLine("--- Alternate view #" + (i + 1) + ", type = " + view.ContentType.MediaType + " ---");
                             file.Write(viewBodyTxt);

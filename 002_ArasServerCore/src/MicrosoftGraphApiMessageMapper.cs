@@ -77,8 +77,9 @@ namespace Aras.Server.Core
             graphApiMessage.Body = new ItemBody
             {
                 ContentType = BodyType.Html,
-                Content = Encoding
-                    .GetEncoding(alternateView.ContentType.CharSet)
+                Content = (string.IsNullOrEmpty(alternateView.ContentType.CharSet)
+                        ? Encoding.UTF8
+                        : Encoding.GetEncoding(alternateView.ContentType.CharSet))
                     .GetString(alternateViewContent),
             };
 
