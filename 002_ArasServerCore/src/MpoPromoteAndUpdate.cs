@@ -62,6 +62,9 @@ namespace Aras.Server.Core
 				throw new ArgumentException(_errorLookup.Lookup("mpo_MassPromotionRecordNotExists", itemTypeForPromotion, itemByPromotionId));
 			}
 
+			// The cached document is shared by requests for the same mass promotion, so access to it is serialized.
+			lock (massPromotionRecord.OwnerDocument)
+			{
 			var massPromotionRecordItem = _innovator.newItem();
 			massPromotionRecordItem.dom = massPromotionRecord.OwnerDocument;
 			massPromotionRecordItem.node = massPromotionRecord;
@@ -121,6 +124,7 @@ namespace Aras.Server.Core
 				throw new ArgumentException(string.Format(
 					CultureInfo.InvariantCulture,
 					_errorLookup.Lookup("mpo_MassPromotionRecordIsProcessing")));
+			}
 			}
 		}
 		#endregion
