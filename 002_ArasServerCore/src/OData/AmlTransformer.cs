@@ -196,9 +196,8 @@ namespace Aras.Server.Core.OData
 		{
 			var action = item.GetAttribute("action");
 
-			// Any action outside the standard list, including an empty one, is treated as a server
-			// method call.
-			return !StandardActions.Contains(action);
+			// Any non-empty action outside the standard list is treated as a server method call.
+			return !string.IsNullOrEmpty(action) && !StandardActions.Contains(action);
 		}
 
 		/// <summary>
