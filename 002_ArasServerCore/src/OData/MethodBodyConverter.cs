@@ -132,7 +132,7 @@ namespace Aras.Server.Core.OData
             }
             // This is the reverse of the ToXML prefix step: XML attributes, which serialize as
             // "@x" keys, go back to "@aras.x".
-            var odataAnnRegex = new Regex(@"""(@.*?)"":");
+            var odataAnnRegex = new Regex(@"""(@[^""]*)"":");
             return odataAnnRegex.Replace(
                 json,
                 match => match.Value.Replace(@"@", "@aras."));
