@@ -57,8 +57,8 @@ namespace Aras.Server.Core.OData
             ResourcePathString = Regex.Replace(RequestUrl.AbsolutePath, serviceRoot.AbsolutePath, string.Empty, RegexOptions.IgnoreCase);
             // The root is rebuilt from the request itself, so its scheme, host and port follow the
             // request URL rather than the serviceRoot argument. With an empty resource path the
-            // whole absolute URI is used, query string included.
-            serviceRoot = !string.IsNullOrEmpty(ResourcePathString) ? new Uri(RequestUrl.GetLeftPart(UriPartial.Path).Replace(ResourcePathString, string.Empty)) : new Uri(RequestUrl.AbsoluteUri);
+            // request URL up to its path is used, without the query string.
+            serviceRoot = !string.IsNullOrEmpty(ResourcePathString) ? new Uri(RequestUrl.GetLeftPart(UriPartial.Path).Replace(ResourcePathString, string.Empty)) : new Uri(RequestUrl.GetLeftPart(UriPartial.Path));
             // Throws if the method name does not match an HttpRequestMethod member, ignoring case.
             RequestHttpMethod = (HttpRequestMethod)Enum.Parse(typeof(HttpRequestMethod), httpMethod, true);
             _metadata = metadata;
@@ -74,7 +74,7 @@ namespace Aras.Server.Core.OData
             // wins when both are present.
             if (queryString["$format"] != null)
             {
-                ProcessAcceptHeader(queryString["$format"]);
+                ProcessAcceptHeader(Regex.Replace(queryString["$format"].Trim(), "^(json|xml)(?=;|$)", "application/$1", RegexOptions.IgnoreCase));
             }
 
             // A PUT or PATCH becomes an upsert only when the last path segment is an item type
