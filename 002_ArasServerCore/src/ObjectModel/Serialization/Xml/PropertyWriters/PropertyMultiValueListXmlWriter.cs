@@ -23,7 +23,7 @@ namespace Aras.Server.Core.ObjectModel.Serialization.Xml.PropertyWriters
             {
                 if (property.IsNullable)
                 {
-                    // Both branches cast to the nullable string list. A property typed as the
+                    // This branch casts to the nullable string list. A property typed as the
                     // XElement list, although registered for this writer, fails this cast.
                     var typedProperty = (Property<MultiValueList<string>?>)property;
                     if (typedProperty.Value.HasValue)
@@ -49,11 +49,10 @@ namespace Aras.Server.Core.ObjectModel.Serialization.Xml.PropertyWriters
                 }
                 else
                 {
-                    // The non-nullable branch also uses the nullable cast and .Value. If the
-                    // wrapped value is absent, .Value throws InvalidOperationException.
-                    var typedProperty = (Property<MultiValueList<string>?>)property;
+                    // The non-nullable branch casts to the non-nullable string list.
+                    var typedProperty = (Property<MultiValueList<string>>)property;
                     xmlWriter.WriteStartElement("Relationships");
-                    foreach (var item in typedProperty.Value.Value.ToList())
+                    foreach (var item in typedProperty.Value.ToList())
                     {
                         xmlWriter.WriteStartElement(item.Key);
                         xmlWriter.WriteStartAttribute("keyed_name");
