@@ -58,7 +58,7 @@ namespace Aras.Server.Core
                 {
                     case '*':
                     case '+':
-                        break;
+                        continue;
                     case ' ':
                         processLexeme();
                         continue;
