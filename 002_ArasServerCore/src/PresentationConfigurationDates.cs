@@ -48,11 +48,11 @@ namespace Aras.Server.Core
         private static string GetSql(IInnovatorDatabase innovatorDatabase, bool useSqlHints = true)
         {
             string sqlHints = useSqlHints ? innovatorDatabase.GetIsolationLevelSqlHintsForCacheQueries(true) : string.Empty;
-            // LEFT JOIN keeps configurations without sections, but pcbs.modified_on is then NULL,
-            // the comparison is not true, and the CASE takes the ELSE branch, yielding NULL for
+            // LEFT JOIN keeps configurations without sections; pcbs.modified_on is then NULL,
+            // and the CASE takes the configuration's own date for
             // such a row. With sections, the row gets the newer of the two dates, e.g.
             // configuration day 2 and section day 5 give day 5.
-            return "\r\nSELECT pc.name, pc.id, MAX(CASE WHEN pc.modified_on > pcbs.modified_on THEN pc.modified_on ELSE pcbs.modified_on END) maxModon\r\nFROM innovator.PresentationConfiguration AS pc " + sqlHints + "\r\nLEFT JOIN innovator.PresentationCommandBarSection AS pcbs " + sqlHints + " ON pcbs.source_id = pc.id\r\nGROUP BY pc.id, pc.name\r\n";
+            return "\r\nSELECT pc.name, pc.id, MAX(CASE WHEN pcbs.modified_on IS NULL OR pc.modified_on > pcbs.modified_on THEN pc.modified_on ELSE pcbs.modified_on END) maxModon\r\nFROM innovator.PresentationConfiguration AS pc " + sqlHints + "\r\nLEFT JOIN innovator.PresentationCommandBarSection AS pcbs " + sqlHints + " ON pcbs.source_id = pc.id\r\nGROUP BY pc.id, pc.name\r\n";
         }
 
         internal static string GetSqlWithOrder(IInnovatorDatabase innovatorDatabase)
