@@ -92,10 +92,10 @@ internal class XPropertyInfoHelper : BasePropertyInfoHelper
 			{
 				// Under a NOT condition the joined row may be missing, so its columns are NULL.
 				// The first group lets such rows through even when the negated condition would
-				// reject them. The second group is there only to keep the shape of the expression:
-				// NULL=NULL is never true, so it adds no rows.
+				// reject them. The second group makes the whole false for such rows, since 1=0 is
+				// always false, so the negation keeps them.
 				sqlClause = string.Format(CultureInfo.InvariantCulture, "( ({1}.{2} IS NULL) OR ({0}) ) AND ( ({1}.{2} IS NOT NULL) OR" +
-					" (NULL=NULL) ) ",
+					" (1=0) ) ",
 					sqlClause, innovatorDatabase.QuoteName(propertyInfo.GetSqlQueryBuilderInstance().GetForeignTableAlias(tableName)),
 					innovatorDatabase.QuoteName(columnName));
 			}
