@@ -61,10 +61,10 @@ namespace Aras.Server.Core
             var screenParameter = this.GetUniqueParamName(innovatorDatabase, tableName, queryDataInfo.DbCommandParameters);
             queryDataInfo.DbCommandParameters.Add(screenParameter, InnovatorDataType.string_, "\\");
             // Null tests apply to the column as a whole, so these conditions go to the base
-            // builder and are not split into elements. The lookup is case-sensitive, so "IS NULL"
-            // written in capitals falls through to the set formulas.
+            // builder and are not split into elements. The lookup ignores case, so "IS NULL"
+            // written in capitals also goes to the base builder.
             var conditionsForTrimDelimiterAtEnds = new[] { "is", "is not", "is null", "is not null" };
-            if (System.Array.IndexOf(conditionsForTrimDelimiterAtEnds, propertyCriteriaArgs.Condition) < 0)
+            if (System.Array.FindIndex(conditionsForTrimDelimiterAtEnds, c => string.Equals(c, propertyCriteriaArgs.Condition, StringComparison.OrdinalIgnoreCase)) < 0)
             {
                 string itemProperty = innovatorDatabase.QuoteName(this.GetForeignTableAlias(tableName)) + "." + innovatorDatabase.QuoteName(this.PropertyInfo.Name);
                 // Distinct element count of the stored value. For example "a,b,a" gives 2.
