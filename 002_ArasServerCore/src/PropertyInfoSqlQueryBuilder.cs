@@ -331,7 +331,7 @@ namespace Aras.Server.Core
                 paramRequired = false;
                 // The IN list is placed into the SQL text after validation, not bound as a
                 // parameter.
-                result = "{0} {1} " + whereClauseValidator.ValidateAndEscapeInCondition(paramValue);
+                result = "{0} {1} " + whereClauseValidator.ValidateAndEscapeInCondition(paramValue).Replace("{", "{{").Replace("}", "}}");
             }
 
             result = this.PropertyInfoHelper.ConvertCriteriaToSqlClause(result, propertyCriteriaArgs, ref paramRequired, this.PropertyInfo, innovatorDatabase, tableName, queryDataInfo);
