@@ -262,9 +262,10 @@ UNION
         {
             var results = BaseXml.CreateNewXMLDocument();
             var request = BaseXml.CreateNewXMLDocument($@"
-<Item type='ConversionTask' action='update' id='{taskId}'>
+<Item type='ConversionTask' action='update' id=''>
 	<user_data>{BaseXml.Escape4XML(userData)}</user_data>
 </Item>");
+            request.DocumentElement.SetAttribute("id", taskId);
             _updateItem.UpdateItem(request, results);
             if (Soap.HasAnyFault(results))
             {
