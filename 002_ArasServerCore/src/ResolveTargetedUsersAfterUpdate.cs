@@ -57,7 +57,11 @@ namespace Aras.Server.Core
 
         public void Main(XmlDocument inDom, XmlDocument outDom, object eventData)
         {
-            if (!IsSsvcNotificationEnabled()) return;
+            if (!IsSsvcNotificationEnabled())
+            {
+                Aras.Net.XmlHelper.LoadXml(outDom, inDom.OuterXml);
+                return;
+            }
 
             var newMentionIdentities = GetNewMentionIdentities(_requestState);
             if (newMentionIdentities != null && newMentionIdentities.Any())
@@ -78,8 +82,8 @@ namespace Aras.Server.Core
                 }
             }
 
-            // The response is echoed only when notifications are enabled; the early return above
-            // leaves outDom untouched.
+            // The response is echoed here when notifications are enabled; the early return above
+            // echoes it when they are disabled.
             Aras.Net.XmlHelper.LoadXml(outDom, inDom.OuterXml);
         }
         private bool IsSsvcNotificationEnabled()
