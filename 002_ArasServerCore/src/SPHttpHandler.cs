@@ -12,12 +12,12 @@ namespace Aras.Server.Core
     private ICallContextInternal CCO;
 
     /// <summary>
-    /// Reusable means one instance serves many requests, and CCO is overwritten on each
+    /// Not reusable, because CCO holds the context of a single request and is set on each
     /// ProcessRequest.
     /// </summary>
     public bool IsReusable
     {
-      get { return true; }
+      get { return false; }
     }
 
     public void Dispose()
@@ -34,6 +34,8 @@ namespace Aras.Server.Core
 
     public void ProcessRequest(HttpContext context)
     {
+      if (CCO != null)
+        CCO.Dispose();
       CCO = new CallContextInternal(context);
       CCO.DB.InitDataBase();
       HttpSessionState session = HttpContext.Current != null ? HttpContext.Current.Session : null;
