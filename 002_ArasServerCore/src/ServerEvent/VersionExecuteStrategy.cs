@@ -90,11 +90,10 @@ namespace Aras.Server.Core.ServerEvent
                         var currentItemElement = (XmlElement)sourceItemXml;
 
                         // Builds a get request for that item from its type and id attributes.
-                        itemXMLForGet.LoadXml(@"<Item type='"
-                                              + currentItemElement.GetAttribute("type")
-                                              + "' id='"
-                                              + currentItemElement.GetAttribute("id")
-                                              + "' action='get' />");
+                        itemXMLForGet.LoadXml("<Item />");
+                        itemXMLForGet.DocumentElement.SetAttribute("type", currentItemElement.GetAttribute("type"));
+                        itemXMLForGet.DocumentElement.SetAttribute("id", currentItemElement.GetAttribute("id"));
+                        itemXMLForGet.DocumentElement.SetAttribute("action", "get");
 
                         var fileAdminGroupIdentity = Identity.GetByName("File Administrators");
 
