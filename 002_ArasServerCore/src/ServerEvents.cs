@@ -172,7 +172,7 @@ namespace Aras.Server.Core
 
             foreach (var dicEntry in oldIdsNewIdsDictionary)
             {
-                eventDataForId.Add(dicEntry.Key, new AfterVersionEventArgs(itemTypeInfo.Id, dicEntry.Value, oldIdsNewIdsDictionary));
+                eventDataForId.Add(dicEntry.Value, new AfterVersionEventArgs(itemTypeInfo.Id, dicEntry.Value, oldIdsNewIdsDictionary));
             }
 
             //fire first the old version server events
