@@ -157,7 +157,9 @@ namespace Aras.Server.Core.Statistics
                                         {
                                             statisticsStatus = StatisticsManagerFaultStrings.StatisticsSendingInProgress;
                                         }
-                                    }));
+                                    }))
+                                .GetAwaiter()
+                                .GetResult();
                         }
 
                         if (statistics.State == StatisticsState.Sent)
