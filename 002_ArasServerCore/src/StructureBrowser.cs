@@ -150,7 +150,7 @@ namespace Aras.Server.Core
 
 			// Parents sharing an id share one key, so each id goes into the SQL once while every
 			// node with that id still receives the children.
-			Dictionary<string, List<StructureItemBase>> parentIdLowerCaseToNode = new Dictionary<string, List<StructureItemBase>>(parentItems.Length);
+			Dictionary<string, List<StructureItemBase>> parentIdLowerCaseToNode = new Dictionary<string, List<StructureItemBase>>(parentItems.Length, StringComparer.OrdinalIgnoreCase);
 
 			for (int i = 0; i < parentItems.Length; i++)
 			{
@@ -453,7 +453,7 @@ namespace Aras.Server.Core
 
 		/// <summary>
 		/// A non-polymorphic type returns only its own id. A polymorphic type returns the ids of
-		/// its member types, minus any whose names appear in polyItemSourcesToSelect.
+		/// its member types, limited to those whose names appear in polyItemSourcesToSelect.
 		/// </summary>
 		protected virtual string[] GetRelatedItemTypeIDsToCheck(string itemTypeId)
 		{
@@ -475,10 +475,10 @@ namespace Aras.Server.Core
 			{
 				itemType = _cacheItemType.GetItemType(CriteriaType.Id, sourceIDs[srcIdx]);
 
-				if (Array.IndexOf(strArrUseOnlySourceIDs, itemType.Name) != -1)
+				if (Array.IndexOf(strArrUseOnlySourceIDs, itemType.Name) == -1)
 				{
-					// A match is nulled rather than removed, so the caller has to skip null
-					// entries.
+					// A type not in the list is nulled rather than removed, so the caller has to
+					// skip null entries.
 					sourceIDs[srcIdx] = null;
 				}
 			}
