@@ -221,6 +221,8 @@ namespace Aras.Server.Core
 					{
 						_transactionManager.RollbackTransactions();
 						_logger.LogError(exception: e, message: "{0} system event handler '{1}' failed with error: '{2}'", systemEvent.EventType, cmi.Name, e.Message);
+						outDom.LoadXml("<empty/>");
+						inDom.LoadXml("<empty/>");
 					}
 				}
 
