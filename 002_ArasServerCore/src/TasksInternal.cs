@@ -306,7 +306,7 @@ namespace Aras.Server.Core
 
       getActionItems = getActionItems.apply();
 
-      if (getActionItems.isError() && getActionItems.isEmpty())
+      if (getActionItems.isError() && !getActionItems.isEmpty())
       {
         Soap.SetErrorMessage(responseDom, FaultCodes.Aras_GeneralServerFault, getActionItems.getErrorString());
         return string.Empty;
@@ -325,6 +325,7 @@ namespace Aras.Server.Core
         Item actionItem = getActionItems.getItemByIndex(i);
         Id = string.Empty;
         type = string.Empty;
+        part_number = string.Empty;
         if (actionItem.getProperty("milestone_actual_date") == null)
         {
           InnovatorDatabase innoDb = _db.InnDatabase;
