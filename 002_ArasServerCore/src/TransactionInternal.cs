@@ -542,13 +542,14 @@ namespace Aras.Server.Core
           // that is an error.
           if(nestedRelTableNames.Length > 0)
           {
+            var sourceParameters = new InnovatorDBCommandParameterCollection { { "@id", InnovatorDataType.string_, pair2.Key } };
             foreach(var countQuery in nestedRelTableNames)
             {
               query2 = "SELECT COUNT(*) " + "\r\n" +
                        "FROM   " + countQuery + "\r\n" +
-                       "WHERE  " + criteria.SqlClause;
+                       "WHERE  [SOURCE_ID] = @id";
 
-              if(Conversions.ToLong(database.ExecuteSelectCommand(query2, parameters)[0]) > 0)
+              if(Conversions.ToLong(database.ExecuteSelectCommand(query2, sourceParameters)[0]) > 0)
               {
                 if(countRel > 0)
                 {
@@ -623,7 +624,7 @@ namespace Aras.Server.Core
         // Only keys with a net positive number of added defaults are checked in the database.
         if(transactionPermission.Value <= 0) continue;
 
-        var id = transactionPermission.Key;
+        var id = transactionPermission.Key.Substring(0, transactionPermission.Key.IndexOf(':'));
 
         var query = "SELECT COUNT(*) " + "\r\n" +
                     "FROM   " + database.GetTableName("ALLOWED_PERMISSION") +
