@@ -264,6 +264,7 @@ namespace Aras.Server.Core {
                 }
             }
 
+            var processingFlagPushed = false;
             if (string.Equals(itemType.Name, "ItemType", StringComparison.Ordinal))
             {
                 // One flag is pushed per ItemType update in this session and popped near the end
@@ -282,8 +283,11 @@ namespace Aras.Server.Core {
                     _processingFlagStack = (Stack<bool>)_variables.SessionVariables["ItemTypeProcessingFlags"];
                 }
                 _processingFlagStack.Push(true);
+                processingFlagPushed = true;
             }
 
+            try
+            {
             var explicitPropertiesToProcess = _xProperties.GetExplicitPropertiesToProcess(itemType, item, updatedIds);
 
             var propsToDoGetItem = new Dictionary<string, string>();
@@ -749,6 +753,7 @@ namespace Aras.Server.Core {
                 {
                     var _processingFlagStack = (Stack<bool>)_variables.SessionVariables["ItemTypeProcessingFlags"];
                     _processingFlagStack.Pop();
+                    processingFlagPushed = false;
                     // The entry is removed once the outermost ItemType update finishes, which
                     // makes the Property branch below active again.
                     if (_processingFlagStack.Count == 0)
@@ -806,6 +811,19 @@ namespace Aras.Server.Core {
                         _tokenProtectedFunctions.RegenerateTokenProtectedFunction(permission);
                     }
                     ids.MoveNext();
+                }
+            }
+            }
+            finally
+            {
+                if (processingFlagPushed && _variables.SessionVariables.ContainsKey("ItemTypeProcessingFlags"))
+                {
+                    var processingFlagStack = (Stack<bool>)_variables.SessionVariables["ItemTypeProcessingFlags"];
+                    processingFlagStack.Pop();
+                    if (processingFlagStack.Count == 0)
+                    {
+                        _variables.SessionVariables.Remove("ItemTypeProcessingFlags");
+                    }
                 }
             }
         }
@@ -1133,7 +1151,6 @@ namespace Aras.Server.Core {
                     {
                         // we don;t need real type checking here.
                         // server and client treat string as an opaque object
-                        valueObj = null;
                     }
                     else if (parameterDataType == InnovatorDataType.string_)
                     {
