@@ -23,7 +23,7 @@ namespace Aras.Server.Core
         {
             // Throws if there is no File Item root or no idlist attribute.
             string idList = inDom.SelectSingleNode("/Item[@type='File']").Attributes["idlist"].Value;
-            ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Id, "File");
+            ItemTypeInfo itemType = _cacheItemType.GetItemType(CriteriaType.Name, "File");
             // Spaces are removed before splitting, so "a, b" gives ids "a" and "b"; empty entries
             // are kept.
             _permissions.CheckPermissions(itemType, idList.Replace(" ", string.Empty).Split(','), PermissionType.CanGet);
