@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -395,14 +396,13 @@ namespace Aras.Server.Core
                         msg = verContent.Messages[sessionContext.GetDefaultLanguageCode()];
                     }
 
-                    // Values are inserted as raw text into the markup, so special characters in
-                    // them change how the fragment is parsed.
-                    appendChild.AppendFormat(CultureInfo.InvariantCulture, "<text xml:lang='{0}'>{1}</text>", msg.Language, msg.Text);
-                    appendChild.AppendFormat(CultureInfo.InvariantCulture, "<title xml:lang='{0}'>{1}</title>", msg.Language, msg.Title);
+                    // Values are escaped before they are inserted into the markup.
+                    appendChild.AppendFormat(CultureInfo.InvariantCulture, "<text xml:lang='{0}'>{1}</text>", SecurityElement.Escape(msg.Language), SecurityElement.Escape(msg.Text));
+                    appendChild.AppendFormat(CultureInfo.InvariantCulture, "<title xml:lang='{0}'>{1}</title>", SecurityElement.Escape(msg.Language), SecurityElement.Escape(msg.Title));
                     appendChild.Append("<is_standard_template>1</is_standard_template>");
                     appendChild.Append("<type>Standard</type>");
-                    appendChild.AppendFormat(CultureInfo.InvariantCulture, "<css>{0}</css>", verContent.Css);
-                    appendChild.AppendFormat(CultureInfo.InvariantCulture, "<url>{0}</url>", verContent.Url);
+                    appendChild.AppendFormat(CultureInfo.InvariantCulture, "<css>{0}</css>", SecurityElement.Escape(verContent.Css));
+                    appendChild.AppendFormat(CultureInfo.InvariantCulture, "<url>{0}</url>", SecurityElement.Escape(verContent.Url));
                 appendChild.Append("</Item>");
 
             var doc = BaseXml.CreateNewXMLDocument();
