@@ -1293,8 +1293,8 @@ AND r2$.is_current = @is_current
 
 			// Rows come back from SQL in no fixed order, so they are rearranged to follow the
 			// request's id order. InsertNewInstances relies on this order when it chooses which
-			// row per config_id stays current. Any id with no matching row leaves a null slot in
-			// the result.
+			// row per config_id stays current. Any id with no matching row is left out of the
+			// result.
 			var idlist = itemCriteria.ParamValue.Split(',');
 			var result = new ListDictionary[idlist.Length];
 			for (var i = 0; i < idlist.Length; ++i)
@@ -1303,14 +1303,14 @@ AND r2$.is_current = @is_current
 				for (var j = 0; j < container.Length; ++j)
 				{
 					var item = container[j];
-					if (string.Equals(id, Conversions.ToString(item["id"]), StringComparison.Ordinal))
+					if (string.Equals(id, Conversions.ToString(item["id"]), StringComparison.OrdinalIgnoreCase))
 					{
 						result[i] = item;
 						break;
 					}
 				}
 			}
-			return result;
+			return result.Where(r => r != null).ToArray();
 		}
 
 		public void VersionItem(XmlDocument itemDom, XmlDocument responseDom)
