@@ -343,7 +343,7 @@ namespace Aras.Server.Core
             };
             InnovatorDataSet rs = _database.InnDatabase.ExecuteSelectCommand(sqlStr, dbParams);
             // A map with no such activities returns no rows and passes.
-            if (!rs.Eof)
+            while (!rs.Eof)
             {
                 // Columns 2 and 3 are the exit and entry path counts from the grouped query.
                 if (Conversions.ToLong(rs[2]) < 1 || Conversions.ToLong(rs[3]) < 1)
@@ -353,6 +353,8 @@ namespace Aras.Server.Core
                     Soap.SetErrorMessage(internalOutDom, FaultCodes.Aras_GeneralServerFault, msg);
                     throw new InnovatorServerException(internalOutDom);
                 }
+
+                rs.MoveNext();
             }
         }
 
@@ -1621,6 +1623,17 @@ namespace Aras.Server.Core
                 throw new InnovatorServerException(outDom);
             }
 
+            var ownerParams = new InnovatorDBCommandParameterCollection
+            {
+                { "@id", InnovatorDataType.item_, activityAssignmentId },
+                { "@source_id", InnovatorDataType.item_, currentActivity.Id }
+            };
+            if (_database.InnDatabase.ExecuteSelectCommand($"SELECT [ID] FROM {TableActivityAssignment} WHERE [ID] = @id AND [SOURCE_ID] = @source_id", ownerParams).Eof)
+            {
+                Soap.SetErrorMessage(outDom, FaultCodes.Aras_GeneralServerFault, _errorLookup.Lookup("EvaluateActivity_InternalError"), "Workflow: EvaluateActivity: The assignment does not belong to the activity.");
+                throw new InnovatorServerException(outDom);
+            }
+
             ActivityAssignment retVal = ActivityAssignment.GetInstance(_cacheItemType, _getItem, activityAssignmentId);
             string lockedById = retVal.LockedById;
             if (!string.IsNullOrEmpty(lockedById))
@@ -2416,7 +2429,7 @@ namespace Aras.Server.Core
                 // Rows whose item is not a current generation are skipped.
                 if (currentItemIdList.Contains(itemId))
                 {
-                    XmlNode activityNode = activityNodeDictionary[activityId];
+                    activityNodeDictionary.TryGetValue(activityId, out XmlNode activityNode);
                     if (activityNode != null)
                     {
                         XmlElement activity = (XmlElement)body.AppendChild(body.OwnerDocument.ImportNode(activityNode, true));
