@@ -389,11 +389,11 @@ namespace Aras.Server.Core
             // Skipped item types are excluded by name through one parameter each.
             if (skipItemTypes.Count < 1)
             {
-                sql = "SELECT [INSTANCE_DATA] FROM " + database.GetTableName("itemtype");
+                sql = "SELECT [INSTANCE_DATA] FROM " + database.GetTableName("itemtype") + " WHERE [IMPLEMENTATION_TYPE] IN (@imp_type1, @imp_type2)";
             }
             else
             {
-                sql = "SELECT [INSTANCE_DATA] FROM " + database.GetTableName("itemtype") + " WHERE [NAME] NOT IN (";
+                sql = "SELECT [INSTANCE_DATA] FROM " + database.GetTableName("itemtype") + " WHERE [IMPLEMENTATION_TYPE] IN (@imp_type1, @imp_type2) AND [NAME] NOT IN (";
                 for (int i = 0; i < skipItemTypes.Count; i++)
                 {
                     var nmSkipItemTypePar = "@skip_ItemType" + i;
@@ -765,6 +765,11 @@ namespace Aras.Server.Core
                 sqlParts.Add(" SELECT [ID], " + "\r\n[SOURCE_ID], " + "\r\n" + indexPrm + " AS relship_idx " + "\r\nFROM " + _transactionManager.InnovatorDatabase.GetTableName(rsType.InstanceData));
             }
 
+            if (sqlParts.Count == 0)
+            {
+                return UseSrcAccessRelshipItemsCache;
+            }
+
             string sql = "SELECT a.id, " + "\r\na.relship_idx " + "\r\nFROM   (" + string.Join(" UNION ALL ", sqlParts) + ") AS A ";
 
             // An idlist criteria is joined as a row set. Any other criteria is compared directly
@@ -1034,7 +1039,13 @@ namespace Aras.Server.Core
             {
                 itemId = string.Empty;
             }
-            return GetPermissionsEx(itemType, new[] { itemId }, identityList, permissionType, addRelshipPermInfo)[itemId] > 0;
+            var permissions = GetPermissionsEx(itemType, new[] { itemId }, identityList, permissionType, addRelshipPermInfo);
+            int permissionValue;
+            if (permissions.TryGetValue(itemId, out permissionValue))
+            {
+                return permissionValue > 0;
+            }
+            return permissions.Count != 0 && permissions.Values.All(x => x > 0);
         }
 
         public string GetIdentitiesList(IInnovatorDatabase innovatorDatabase, string userId)
