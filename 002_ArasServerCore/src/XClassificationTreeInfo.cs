@@ -96,39 +96,51 @@ namespace Aras.Server.Core
         /// </summary>
         internal Dictionary<string, XClassificationTreeHierarchy> GetParsedHierarchy(ICacheXProperties cache)
         {
-            if (_parsedHierarchy is not null)
+            lock (this)
             {
+                if (_parsedHierarchy is not null)
+                {
+                    return _parsedHierarchy;
+                }
+
+                // The dictionary is assigned before parsing and cleared again if parsing throws,
+                // so later calls try again instead of returning a partly filled dictionary.
+                _parsedHierarchy = new Dictionary<string, XClassificationTreeHierarchy>();
+                try
+                {
+                    var xClasses = GetXClasses(cache);
+
+                    if (!string.IsNullOrEmpty(ClassificationHierarchy))
+                    {
+                        // The hierarchy is a JSON array of edges, each with fromRefId and toRefId. For
+                        // example [{"toRefId":"A"},{"fromRefId":"A","toRefId":"B"}] makes A the root and B
+                        // its child.
+                        JArray parsedClassificationHierarchyEdges = (JArray)JsonConvert.DeserializeObject(ClassificationHierarchy);
+                        // The root edge is the one with no fromRefId. First throws if there is no such
+                        // edge; if there are several, only the first is used.
+                        JToken rootEdge = parsedClassificationHierarchyEdges.First(x => x["fromRefId"] == null);
+                        // Grouping the edges by parent ref id lets the recursion find a class's children
+                        // without scanning every edge each time.
+                        var edgeDictionaryByFromRefId = ParseEdgeArrayToEdgeFromRefIdDictionary(parsedClassificationHierarchyEdges);
+                        // Classes are matched by RefId, not Id, because edges refer to ref ids. First
+                        // throws if the root class is not among the loaded XClassIds.
+                        XClassInfo rootXClassInfo = xClasses.First(xClass => xClass.RefId == rootEdge["toRefId"].ToString());
+                        //unsafe-comparison
+                        // this means that all classification data for this schema not loaded or wrongly loaded
+                        // validate data before calling Create method
+                        _rootClassId = rootXClassInfo.Id;
+                        ParseClassificationHierarchy(rootXClassInfo, null, edgeDictionaryByFromRefId, xClasses);
+                    }
+                }
+                catch
+                {
+                    _parsedHierarchy = null;
+                    _rootClassId = null;
+                    throw;
+                }
+
                 return _parsedHierarchy;
             }
-
-            // The dictionary is assigned before parsing, so if parsing throws, later calls return
-            // this partly filled dictionary instead of trying again.
-            _parsedHierarchy = new Dictionary<string, XClassificationTreeHierarchy>();
-            var xClasses = GetXClasses(cache);
-
-            if (!string.IsNullOrEmpty(ClassificationHierarchy))
-            {
-                // The hierarchy is a JSON array of edges, each with fromRefId and toRefId. For
-                // example [{"toRefId":"A"},{"fromRefId":"A","toRefId":"B"}] makes A the root and B
-                // its child.
-                JArray parsedClassificationHierarchyEdges = (JArray)JsonConvert.DeserializeObject(ClassificationHierarchy);
-                // The root edge is the one with no fromRefId. First throws if there is no such
-                // edge; if there are several, only the first is used.
-                JToken rootEdge = parsedClassificationHierarchyEdges.First(x => x["fromRefId"] == null);
-                // Grouping the edges by parent ref id lets the recursion find a class's children
-                // without scanning every edge each time.
-                var edgeDictionaryByFromRefId = ParseEdgeArrayToEdgeFromRefIdDictionary(parsedClassificationHierarchyEdges);
-                // Classes are matched by RefId, not Id, because edges refer to ref ids. First
-                // throws if the root class is not among the loaded XClassIds.
-                XClassInfo rootXClassInfo = xClasses.First(xClass => xClass.RefId == rootEdge["toRefId"].ToString());
-                //unsafe-comparison
-                // this means that all classification data for this schema not loaded or wrongly loaded
-                // validate data before calling Create method
-                _rootClassId = rootXClassInfo.Id;
-                ParseClassificationHierarchy(rootXClassInfo, null, edgeDictionaryByFromRefId, xClasses);
-            }
-
-            return _parsedHierarchy;
         }
 
         /// <summary>
@@ -191,12 +203,15 @@ namespace Aras.Server.Core
         /// </summary>
         internal string? GetRootClassId(ICacheXProperties cache)
         {
-            if (_parsedHierarchy is null)
+            lock (this)
             {
-                GetParsedHierarchy(cache);
-            }
+                if (_parsedHierarchy is null)
+                {
+                    GetParsedHierarchy(cache);
+                }
 
-            return _rootClassId;
+                return _rootClassId;
+            }
         }
 
         /// <summary>
