@@ -573,18 +573,17 @@ CROSS APPLY
 
 				using (var queryResult = _database.InnDatabase.ExecuteSelectCommand(selectQuery.GetResult(), parameters))
 				{
-					// No rows, or a row count other than the number of properties needing a
-					// database check, is treated as a failed check and throws rather than silently
-					// granting access.
-					if (queryResult.Eof || queryResult.RowsNumber != xPropSecurityNeedCheckInDb.Count)
+					// No rows, or a row count other than the number of item and property pairs
+					// needing a database check, is treated as a failed check and throws rather than
+					// silently granting access.
+					if (queryResult.Eof || queryResult.RowsNumber != xPropSecurityNeedCheckInDb.Count * itemIds.Distinct(StringComparer.OrdinalIgnoreCase).Count())
 					{
 						throw new InnovatorServerException(_errorLookup.Lookup("xPxC_PermissionCheckFailed"));
 					}
 
 					// Each row is one (item, property) pair with a property-level result, so
 					// missing or extra rows would leave pairs unclassified. The earlier row-count
-					// check equates rows with properties, so it matches only when one item id is
-					// checked.
+					// check equates rows with item and property pairs.
 					while (!queryResult.Eof)
 					{
 						var itemId = (string)queryResult["item_id"];
