@@ -81,7 +81,7 @@ namespace Aras.Server.Core
                 // An explicit xtree_id attribute is tried first, and a mismatch there still falls
                 // through to the lookup through source_id.
                 var xtreeId = itemNode.Attributes?["xtree_id"]?.Value;
-                if (!string.IsNullOrEmpty(xtreeId))
+                if (!string.IsNullOrEmpty(xtreeId) && !hasContext)
                 {
                   hasContext = string.Equals(xtreeId, classifTreeId, StringComparison.OrdinalIgnoreCase);
                 }
