@@ -129,9 +129,8 @@ namespace Aras.TDF.Base
 		public static void RemoveNodeAttributesByPrefix(XmlNode targetNode, string attributePrefix, XmlNamespaceManager namespaceManager) {
 			if (targetNode?.Attributes != null && !string.IsNullOrEmpty(attributePrefix)) {
 				int attributesCounter = targetNode.Attributes.Count;
-				// Without a manager the namespace is the empty string, so attributes with no
-				// namespace also match the second test and get removed.
-				string namespaceValue = (namespaceManager != null) ? namespaceManager.LookupNamespace(attributePrefix) : string.Empty;
+				// Without a manager the namespace is null, so only the prefix test can match.
+				string namespaceValue = (namespaceManager != null) ? namespaceManager.LookupNamespace(attributePrefix) : null;
 				for (int i = attributesCounter - 1; i >= 0; i--) {
 					XmlAttribute attribute = targetNode.Attributes[i];
 					if (attribute.Prefix == attributePrefix || attribute.NamespaceURI == namespaceValue) {
