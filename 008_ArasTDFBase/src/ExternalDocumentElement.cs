@@ -43,6 +43,8 @@ namespace Aras.TDF.Base
 					string referenceProperties = GetExternalAttribute("referenceProperties");
 					if(!string.IsNullOrEmpty(referenceProperties)) {
 						ReferenceProperties = JsonConvert.DeserializeObject<Dictionary<string, string>>(referenceProperties);
+					} else {
+						ReferenceProperties = new Dictionary<string, string>();
 					}
 				}
 			}
