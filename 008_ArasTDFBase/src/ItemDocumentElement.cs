@@ -129,6 +129,10 @@ namespace Aras.TDF.Base
                         // Item change the document itself rather than the caller's item.
                         Item.dom = Origin.OwnerDocument;
                         Item.node = (XmlElement)clonedNode; 
+                        while (ReferenceNode.FirstChild != null)
+                        {
+                            ReferenceNode.RemoveChild(ReferenceNode.FirstChild);
+                        }
                         ReferenceNode.AppendChild(clonedNode); 
                         SetAttribute("itemId", referenceItem.getID());
                         var isCurrent = referenceItem.getProperty("is_current");
