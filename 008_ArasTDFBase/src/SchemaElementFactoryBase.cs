@@ -822,6 +822,11 @@ namespace Aras.TDF.Base
             else if (originNode.NodeType == XmlNodeType.Text)
             {
                 // Other node types, such as comments, CDATA or whitespace, give null.
+                if (originNode.OwnerDocument != _originDocument)
+                {
+                    originNode = _originDocument.ImportNode(originNode, true);
+                }
+
                 returnNode = CreateTextNode(originNode);
             }
 
