@@ -188,6 +188,7 @@ namespace Aras.TDF.Base
                         if (isInvalidStyle)
                         {
                             var fullText = Text;
+                            var tailElement = Clone() as StringDocumentElement;
                             var newStringElement = startRange == 0
                                                        ? this
                                                        : Clone() as StringDocumentElement;
@@ -195,16 +196,16 @@ namespace Aras.TDF.Base
                             {
                                 Text = fullText.Substring(0, startRange);
                             }
-                            newStringElement.Text = fullText.Substring(startRange, endRange - startRange);
+                            newStringElement.Text = fullText.Substring(startRange, endRange - startRange + 1);
                             newStringElement.SetStyle(textStyle);
                             TextContainer.InsertChild(newStringElement, Index + 1);
 
                             // The tail after the range goes into another clone that is placed
                             // after the styled part.
-                            string lastSegment = fullText.Substring(endRange, fullText.Length - endRange);
+                            string lastSegment = fullText.Substring(endRange + 1, fullText.Length - endRange - 1);
                             if (!String.IsNullOrEmpty(lastSegment))
                             {
-                                newStringElement = Clone() as StringDocumentElement;
+                                newStringElement = tailElement;
                                 newStringElement.Text = lastSegment;
                                 TextContainer.InsertChild(newStringElement, Index + 2);
                             }
@@ -252,7 +253,7 @@ namespace Aras.TDF.Base
             if (!String.IsNullOrEmpty(targetDocumentId))
             {
                 var referenceNode =
-                    Factory.GetReferenceNodeByAttribute("targetElement", targetDocumentId);
+                    Factory.GetReferenceNodeByAttribute("path", targetDocumentId + "/" + targetElementId);
                 PrepareLinkAttributes(LinkTypes.ExternalDocument);
                 if (referenceNode != null)
                 {
@@ -339,14 +340,14 @@ namespace Aras.TDF.Base
 
                 var URLRegex =
                     new Regex(
-                            @"^(https?:\/\/)?([\da-z\.-]+)\.([a-z\.]{2,6})([\/\w \.-]*)*\/?$",
+                            @"^(https?:\/\/)?([\da-z\.-]+)\.([a-z\.]{2,6})([\/\w \.-]*)\/?$",
                             RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
                 if (URLRegex.IsMatch(targetUrl))
                 {
                     var schemeRegex = new Regex(@"^(https?:\/\/)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
                     targetUrl = (schemeRegex.IsMatch(targetUrl) ? String.Empty : "http://") + targetUrl;
-                    SetAttribute("url", targetUrl.ToLowerInvariant());
+                    SetAttribute("url", targetUrl);
                 }
                 else
                 {
