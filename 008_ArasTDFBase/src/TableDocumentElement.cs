@@ -53,6 +53,7 @@ namespace Aras.TDF.Base
 			// the schema's expected child names.
 			if (RowCount > 0)
 			{
+				CellCount = Rows[0].Cells.Count();
 				ParseMergeAttribute();
 
 				var row = Rows[0];
