@@ -66,6 +66,9 @@ namespace Aras.TDF.Base
 					_cells.Insert(targetIndex + 1, targetCell);
 
 					targetCell.Index = targetIndex + 1;
+
+					for (var i = targetIndex + 2; i < _cells.Count; i++)
+						_cells[i].Index = i;
 				}
 			}
 		}
@@ -80,6 +83,9 @@ namespace Aras.TDF.Base
 				{					
 					_cells.Remove(targetCell);
 					targetCell.Index = -1;
+
+					for (var i = 0; i < _cells.Count; i++)
+						_cells[i].Index = i;
 				}
 			}
 		}
