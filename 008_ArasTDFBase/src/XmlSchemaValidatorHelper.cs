@@ -111,7 +111,7 @@ namespace Aras.TDF.Base
         insertCandidates = GetAnyCandidates((XmlSchemaAny)insertCandidates[0]);
       }
 
-      foreach (XmlSchemaElement candidate in insertCandidates)
+      foreach (XmlSchemaElement candidate in insertCandidates.OfType<XmlSchemaElement>())
       {
         // A fresh validator per candidate is needed because validation state advances as elements
         // are fed in and cannot be rewound.
@@ -140,7 +140,7 @@ namespace Aras.TDF.Base
         appendCandidates = GetAnyCandidates((XmlSchemaAny)appendCandidates[0]);
       }
 
-      foreach (XmlSchemaElement candidate in appendCandidates)
+      foreach (XmlSchemaElement candidate in appendCandidates.OfType<XmlSchemaElement>())
       {
         if (!CheckForAbstract(candidate) &&
             InitializeNewValidator(xmlQualifiedName).TryCandidateAt(this, contextNode, childIndexInContextNode + 1,
