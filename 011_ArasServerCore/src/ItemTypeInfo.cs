@@ -259,12 +259,14 @@ namespace Aras.Server.Core
         /// </summary>
         public string[] GetGuidsItemDependsOn()
         {
-            // Needs both morphae collections set; null in either throws here.
-            var tmp = new List<string>(2 + MorphaeSourceIds.Count + MorphaeRelatedIds.Count);
+            // A morphae collection that is not set counts as empty here.
+            IReadOnlyCollection<string> sourceIds = MorphaeSourceIds ?? Array.Empty<string>();
+            IReadOnlyCollection<string> relatedIds = MorphaeRelatedIds ?? Array.Empty<string>();
+            var tmp = new List<string>(2 + sourceIds.Count + relatedIds.Count);
 
             tmp.Add(this.Id);
-            tmp.AddRange(MorphaeSourceIds);
-            tmp.AddRange(MorphaeRelatedIds);
+            tmp.AddRange(sourceIds);
+            tmp.AddRange(relatedIds);
             if (IsRelationshipAndUseSrcAccess)
             {
                 tmp.Add(SourceIdIfRelationship);
