@@ -411,17 +411,18 @@ namespace Aras.Server.Core
 						sameItemWithDiffRev = otherItem;
 					}
 
-					//mark items with same id but different ConfigIds
-					if (sameItemWithDiffRev != null)
-					{
-						thisItem.TextColor = ColorsDifferentRevisions;
-						sameItemWithDiffRev.TextColor = ColorsDifferentRevisions;
-
-						//compare child items that not equal with other bom line
-						thisItem.CompareTo(sameItemWithDiffRev, true);
-						usedNodes.Add(sameItemWithDiffRev.Index);
-					}
 					otherItem = otherItem.NextNode;
+				}
+
+				//mark items with same id but different ConfigIds
+				if (i == otherChildNodesCount && sameItemWithDiffRev != null)
+				{
+					thisItem.TextColor = ColorsDifferentRevisions;
+					sameItemWithDiffRev.TextColor = ColorsDifferentRevisions;
+
+					//compare child items that not equal with other bom line
+					thisItem.CompareTo(sameItemWithDiffRev, true);
+					usedNodes.Add(sameItemWithDiffRev.Index);
 				}
 
 				// i reaches the count only when no Id match caused a break; with no revision match
