@@ -54,20 +54,18 @@ namespace Aras.Server.Core.Configurator
 
             XmlElement expressionElement = _xmlDocument.CreateElement("expression");
 
-            XmlNode outputNode = ExpressionBaseToXmlImplementation(expression);
-            // A Group's wrapper element is dropped and its children are moved up under
-            // "expression". The loop always takes index 0 because AppendChild removes the node
-            // from its old parent, which shrinks ChildNodes.
+            // A Group has no element of its own: its inner expressions are written directly
+            // under "expression".
             if (expression.ExpressionType == ExpressionType.Group)
             {
-                while(outputNode.ChildNodes.Count != 0)
+                foreach (var item in expression.InnerExpressions)
                 {
-                    expressionElement.AppendChild(outputNode.ChildNodes[0]);
+                    expressionElement.AppendChild(ExpressionBaseToXmlImplementation(item));
                 }
             }
             else
             {
-                expressionElement.AppendChild(outputNode);
+                expressionElement.AppendChild(ExpressionBaseToXmlImplementation(expression));
             }
 
             return expressionElement;
