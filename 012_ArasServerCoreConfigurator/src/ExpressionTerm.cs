@@ -122,9 +122,9 @@ namespace Aras.Server.Core.Configurator
                     }
                     return false;
                 }
-                // Two terms that both lack a right operand are equal when their operators match,
-                // whatever their left operands are.
-                return true;
+                // Two terms that both lack a right operand are equal when their operators and
+                // left operands match.
+                return this.OperandLeft.GetId().Equals(other.OperandLeft.GetId(), StringComparison.Ordinal);
             }
             return false;
         }
