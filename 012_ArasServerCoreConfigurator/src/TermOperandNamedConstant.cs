@@ -29,10 +29,10 @@ namespace Aras.Server.Core.Configurator
 
         public override int GetHashCode()
         {
-            // Ordinal hash with case-insensitive Equals means ids differing only by case compare
-            // equal yet hash differently, so caches may miss them.
+            // Case-insensitive hash matches the case-insensitive Equals, so ids differing only by case
+            // hash alike.
             if (!_hashCode.HasValue)
-                _hashCode = _namedConstantId.GetHashCode();
+                _hashCode = StringComparer.OrdinalIgnoreCase.GetHashCode(_namedConstantId);
             return _hashCode.Value;
         }
 
