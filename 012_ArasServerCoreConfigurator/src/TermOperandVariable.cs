@@ -29,9 +29,9 @@ namespace Aras.Server.Core.Configurator
 
         public override int GetHashCode()
         {
-            // Same ordinal hash versus case-insensitive equality mismatch as named constants.
+            // Case-insensitive hash, consistent with the case-insensitive equality.
             if (!_hashCode.HasValue)
-                _hashCode = _variableId.GetHashCode();
+                _hashCode = StringComparer.OrdinalIgnoreCase.GetHashCode(_variableId);
             return _hashCode.Value;
         }
 
