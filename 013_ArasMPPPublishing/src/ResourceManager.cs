@@ -54,6 +54,8 @@ namespace Aras.MPP.Publishing
                 foreach (var entry in _vaultManager.DownloadFiles(new List<string> { url.Substring(VaultLinkPrefix.Length) }).Values)
                 {
                     var targetPath = Path.Combine(_resourceDirectory, entry.Name);
+                    if (File.Exists(targetPath))
+                        targetPath = Path.Combine(_resourceDirectory, GenerateFileName() + Path.GetExtension(entry.Name));
                     entry.MoveTo(targetPath);
                     return targetPath;
                 }
