@@ -102,8 +102,9 @@ namespace Aras.Net
         stringReader?.Dispose();
       }
       // The fragment is parsed fully before the node is cleared, so malformed XML throws and
-      // leaves the node untouched. RemoveAll also drops the node's attributes.
-      xmlNode.RemoveAll();
+      // leaves the node untouched. Only child nodes are removed; attributes are kept.
+      while (xmlNode.HasChildNodes)
+        xmlNode.RemoveChild(xmlNode.FirstChild);
       // Nodes belong to their own document, so each child must be imported deeply before it can be
       // appended.
       foreach (XmlNode childNode in xmlDocument.DocumentElement.ChildNodes)
