@@ -101,7 +101,12 @@ namespace Aras.Tools
                     throw new FormatException(string.Format(CultureInfo.CurrentCulture, "Only one child is allowed inside <not> - {0}", amlCurrentNode.OuterXml));
                 }
 
-                // An empty not block makes ChildNodes[0] null and fails inside NegateCondition.
+                // An empty not block makes ChildNodes[0] null and fails inside FindLogical.
+                if (FindLogical(amlCurrentNode.ChildNodes[0]) != LogicalElemenet.None)
+                {
+                    throw new FormatException(string.Format(CultureInfo.CurrentCulture, "Only a single property is allowed inside <not> - {0}", amlCurrentNode.OuterXml));
+                }
+
                 NegateCondition(amlCurrentNode.ChildNodes[0], camlCurrentNode);
             }
             else
@@ -190,8 +195,14 @@ namespace Aras.Tools
                 case "IN":
                     amlCondition = "not in";
                     break;
-                // "is not" and "not like" have no case in AddCondition, so a negated is or like
-                // adds no condition, and a negated "is not null" throws when checked as "is null".
+                case "NOT BETWEEN":
+                    amlCondition = "between";
+                    break;
+                case "NOT IN":
+                    amlCondition = "in";
+                    break;
+                // "not like" cannot be expressed in CAML, so a negated like is rejected, and a
+                // negated "is not null" throws when checked as "is null".
                 case "IS":
                     amlCondition = "is not";
                     break;
@@ -206,7 +217,7 @@ namespace Aras.Tools
                     break;
             }
 
-            // Conditions not listed above, including "not between" and "not in", pass through
+            // Conditions not listed above pass through
             // unchanged.
             AddCondition(amlCurrentNode, camlCurrentNode, amlCondition);
         }
@@ -275,6 +286,9 @@ namespace Aras.Tools
                     break;
                 case "IS":
                     ProcessIsCondition(amlCurrentNode, camlCurrentNode, amlFieldDef);
+                    break;
+                case "IS NOT":
+                    ProcessIsNotCondition(amlCurrentNode, camlCurrentNode, amlFieldDef);
                     break;
                 case "IS NULL":
                     ProcessIsNullCondition(amlCurrentNode, camlCurrentNode, amlFieldDef);
@@ -370,7 +384,7 @@ namespace Aras.Tools
         }
 
         /// <summary>
-        /// "1 and 5" becomes Lt 1 And Gt 5.
+        /// "1 and 5" becomes Lt 1 Or Gt 5.
         /// </summary>
         private static void ProcessNotBetweenCondition(XmlNode amlCurrentNode, XmlNode camlCurrentNode, XmlNode amlFieldDef)
         {
@@ -385,7 +399,7 @@ namespace Aras.Tools
             var min = max.Substring(0, pos).Trim();
             max = max.Substring(pos + 3).Trim();
 
-            var newChildNode = AddChildElement(camlCurrentNode, "And");
+            var newChildNode = AddChildElement(camlCurrentNode, "Or");
             InsertOperAndValue("Lt", newChildNode, amlFieldDef, min);
             InsertOperAndValue("Gt", newChildNode, amlFieldDef, max);
         }
@@ -430,6 +444,16 @@ namespace Aras.Tools
             }
 
             InsertOperAndValue("IsNull", camlCurrentNode, amlFieldDef, null);
+        }
+
+        private static void ProcessIsNotCondition(XmlNode amlCurrentNode, XmlNode camlCurrentNode, XmlNode amlFieldDef)
+        {
+            if (amlCurrentNode.InnerText.ToUpperInvariant().Trim() != "NULL")
+            {
+                throw new FormatException(string.Format(CultureInfo.CurrentCulture, "Wrong format of value for condition='is not' (must be 'null'):  {0}", amlCurrentNode.OuterXml));
+            }
+
+            InsertOperAndValue("IsNotNull", camlCurrentNode, amlFieldDef, null);
         }
 
         private static void ProcessIsNullCondition(XmlNode amlCurrentNode, XmlNode camlCurrentNode, XmlNode amlFieldDef)
