@@ -35,7 +35,7 @@ namespace Aras.Tools
             // object.
             if (_allFields == null)
             {
-                _allFields = new ArrayList();
+                var allFields = new ArrayList();
 
                 using (var lists = new Lists(ParentSite.Url) { Credentials = ParentSite.Credentials })
                 {
@@ -46,10 +46,11 @@ namespace Aras.Tools
                     {
                         foreach (XmlNode node in fieldList)
                         {
-                            _allFields.Add(new SPField(node));
+                            allFields.Add(new SPField(node));
                         }
                     }
                 }
+                _allFields = allFields;
             }
             return _allFields;
         }
