@@ -47,6 +47,9 @@ public class QueryConverterTests
     [InlineData("<file_name condition='like'>b%</file_name>", "bracket-spec.txt,bolt-spec.txt")]
     [InlineData("<author condition='is null'></author>", "housing-drawing.txt")]
     [InlineData("<author condition='is not null'></author>", "bracket-spec.txt,bolt-spec.txt")]
+    [InlineData("<not><created_on condition='between'>2024-02-01 and 2024-04-01</created_on></not>", "bracket-spec.txt,housing-drawing.txt")]
+    [InlineData("<not><sp_id condition='not in'>1,2</sp_id></not>", "bracket-spec.txt,bolt-spec.txt")]
+    [InlineData("<not><author condition='is'>null</author></not>", "bracket-spec.txt,bolt-spec.txt")]
     public void AQueryWithEachOperatorFindsTheStandInsMatchingDocuments(string condition, string expected)
     {
         var converter = new QueryConverter(Element(
