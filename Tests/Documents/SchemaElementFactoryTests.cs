@@ -59,4 +59,16 @@ public class SchemaElementFactoryTests
         Assert.Equal(2, exportedSection.SelectNodes("d:table/d:row", namespaces)!.Count);
         Assert.Equal(6, exportedSection.SelectNodes("d:table/d:row/d:cell", namespaces)!.Count);
     }
+
+    [Fact]
+    public void StylingTheStartOfAParagraphSplitsItsTextAtTheRangeEndAndLeavesTheRestUnstyled()
+    {
+        var factory = new SchemaElementFactory(new Innovator(new SchemaServerConnection()), "S1");
+        var para = (TextDocumentElement)factory.NewText("para", "abcdef");
+
+        para.Strings[0].SetStyle("bold", 0, 2);
+
+        Assert.Equal(new[] { "abc", "def" }, para.Strings.Select(s => s.Text));
+        Assert.Equal(new[] { "true", "" }, para.Strings.Select(s => s.GetAttribute("bold")));
+    }
 }
