@@ -71,4 +71,15 @@ public class SchemaElementFactoryTests
         Assert.Equal(new[] { "abc", "def" }, para.Strings.Select(s => s.Text));
         Assert.Equal(new[] { "true", "" }, para.Strings.Select(s => s.GetAttribute("bold")));
     }
+
+    [Fact]
+    public void ATableReadWithoutAMergeMatrixTakesItsColumnCountFromItsRows()
+    {
+        var factory = new SchemaElementFactory(new Innovator(new SchemaServerConnection()), "S1");
+        var read = (TableDocumentElement)factory.ParseElement(
+            "<table xmlns='urn:doc'><row><cell/><cell/><cell/></row><row><cell/><cell/><cell/></row></table>");
+
+        Assert.Equal(3, read.CellCount);
+        Assert.All(read.Rows, row => Assert.True(row.IsValid()));
+    }
 }
