@@ -21,12 +21,16 @@ public class HtmlPublishingTests
     {
         public readonly string Folder = Directory.CreateTempSubdirectory("vault").FullName;
         public readonly List<string> Uploaded = new List<string>();
+        /// <summary>
+        /// When set, every file is downloaded under this name, each into a folder of its own.
+        /// </summary>
+        public string? FileName;
 
         public IDictionary<string, FileInfo> DownloadFiles(IList<string> fileIds)
         {
             return fileIds.ToDictionary(id => id, id =>
             {
-                string path = Path.Combine(Folder, id + ".png");
+                string path = FileName == null ? Path.Combine(Folder, id + ".png") : Path.Combine(Directory.CreateDirectory(Path.Combine(Folder, id)).FullName, FileName);
                 File.WriteAllText(path, "image " + id);
                 return new FileInfo(path);
             });
@@ -90,6 +94,25 @@ public class HtmlPublishingTests
         string html = new StreamReader(zip.GetEntry("manual.html").Open()).ReadToEnd();
         Assert.Contains("<img src='Resource" + Path.DirectorySeparatorChar + "IMG1.png'>", html);
         Assert.NotNull(zip.Entries.SingleOrDefault(e => e.FullName.Replace('\\', '/') == "Resource/IMG1.png"));
+    }
+
+    [Fact]
+    public void TwoVaultImagesWithTheSameFileNameAreBothPublished()
+    {
+        var vault = new FolderVault { FileName = "photo.png" };
+        var connection = new NoConnection();
+        Item taskItem = new Innovator(connection).newItem("ConversionTask");
+        taskItem.setProperty("user_data", "{\"content\":\"<img src='vault:///?fileId=IMG1'><img src='vault:///?fileId=IMG2'>\",\"filename\":\"manual\",\"outputFormat\":\"html\"}");
+        string workFolder = Directory.CreateTempSubdirectory("publish").FullName;
+
+        new HtmlPublishingConverter(vault, new HtmlPublishingConfiguration(), new Licenses())
+            .Convert(new ConversionContext(connection, new ConversionTask { Item = taskItem }, workFolder));
+
+        using ZipArchive zip = ZipFile.OpenRead(Assert.Single(vault.Uploaded));
+        string html = new StreamReader(zip.GetEntry("manual.html").Open()).ReadToEnd();
+        Assert.Contains("<img src='Resource" + Path.DirectorySeparatorChar + "photo.png'>", html);
+        Assert.Equal(new[] { "image IMG1", "image IMG2" }, zip.Entries.Where(e => e.FullName.Replace('\\', '/').StartsWith("Resource/"))
+            .Select(e => new StreamReader(e.Open()).ReadToEnd()).OrderBy(text => text));
     }
 
     /// <summary>
