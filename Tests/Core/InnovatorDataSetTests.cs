@@ -43,4 +43,26 @@ public class InnovatorDataSetTests
         Assert.Equal(false, rows.GetValueOfType("is_current", typeof(bool)));
         Assert.Null(rows.GetValueOfType("note", typeof(string)));
     }
+
+    [Fact]
+    public void NextRecordsetStartsAtTheFirstRowOfTheNextTable()
+    {
+        var dataSet = new DataSet();
+        foreach (var ids in new[] { new[] { "A1", "B2" }, new[] { "C3" } })
+        {
+            var table = new DataTable();
+            table.Columns.Add("id", typeof(string));
+            foreach (var id in ids)
+            {
+                table.Rows.Add(id);
+            }
+            dataSet.Tables.Add(table);
+        }
+        using var rows = new InnovatorDataSet(dataSet);
+
+        rows.NextRecordset();
+
+        Assert.False(rows.Eof);
+        Assert.Equal("C3", rows.GetValue<string>("id"));
+    }
 }
