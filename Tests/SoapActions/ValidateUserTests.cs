@@ -59,4 +59,48 @@ public class ValidateUserTests
             outDom.SelectSingleNode("//i18nsessioncontext/time_zone")?.InnerText));
         Assert.Equal(outDom.OuterXml, callContext.IOMConnection.GetValidateUserXmlResult());
     }
+
+    private sealed class Languages(LanguagesList languages, LocalesList locales) : ICacheI18NHelper
+    {
+        public LanguagesList GetLanguagesList() => languages;
+
+        public LocalesList GetLocalesList() => locales;
+    }
+
+    [Fact]
+    public void ANeutralLocaleThatTheLocalesHoldBesideItsSpecificCultureGivesItsLanguage()
+    {
+        // The languages (English, the default, and German) and the locales (German, neutral and for
+        // Germany) as the database gives them.
+        var languages = new LanguagesList(1);
+        languages.List[0] = new LanguagesList.LanguageInfo("L1", "English", "en", string.Empty, "database_default", true);
+        languages.List[1] = new LanguagesList.LanguageInfo("L2", "German", "de", "_de", "database_default", false);
+        var locales = new LocalesList(1);
+        locales.List[0] = new LocalesList.LocaleInfo("C1", "German", "de", "L2");
+        locales.List[1] = new LocalesList.LocaleInfo("C2", "German (Germany)", "de-DE", "L2");
+        using var container = RequestScopeTests.BuildContainer();
+        using var scope = container.BeginLifetimeScope(builder =>
+        {
+            builder.RegisterInstance<IIdentityIdsContainerHolder>(new UserIdentities());
+            builder.RegisterInstance<ICacheI18NHelper>(new Languages(languages, locales));
+        });
+        var http = new DefaultHttpContext();
+        http.Features.Set<ISessionFeature>(new SessionFeature
+        {
+            Session = new DistributedSession(new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions())), "s1",
+                TimeSpan.FromMinutes(20), TimeSpan.FromMinutes(1), () => true, NullLoggerFactory.Instance, isNewSessionKey: true),
+        });
+        http.Request.Headers["LOCALE"] = "de";
+        scope.Resolve<IHttpContextAccessor>().HttpContext = http;
+        scope.Resolve<IInnovatorApplicationState>()["RebuildInnovatorSqlModulesOnceInnovatorSolutions"] = true;
+        Program.PrepareRequest(scope, "InnovatorSolutions");
+        var callContext = scope.Resolve<ICallContextInternal>();
+        callContext.LogonUserInfo.ArasUserId = "U1";
+        callContext.LogonUserInfo.ArasUser = "tester";
+        var outDom = new XmlDocument();
+
+        callContext.Permissions.ValidateUser(new XmlDocument(), outDom);
+
+        Assert.Equal("de", outDom.SelectSingleNode("//i18nsessioncontext/language_code")?.InnerText);
+    }
 }
