@@ -172,4 +172,27 @@ public class ServerMethodTests
 
         Assert.Contains("north", environment.SerializeEvaluatedEnvironmentAttributes());
     }
+
+    [Fact]
+    public void AMethodCalledAfterAnUncheckedInternalMethodIsStillCheckedForItsUser()
+    {
+        using var container = Aras.Tests.Core.RequestScopeTests.BuildContainer();
+        using var scope = container.BeginLifetimeScope();
+        LogOn(scope, "A0000000000000000000000000000001");
+        var onBeforeGet = GiveMethod(scope, "D0000000000000000000000000000001", "SecureMessageMarkupOnBeforeGet", "Internal",
+            "Aras.Server.Core.SecureMessageMarkupOnBeforeGet");
+        var row = new XmlDocument();
+        row.LoadXml("<Item type='Method' id='C0000000000000000000000000000005'><name>cs_admins_only</name><method_type>C#</method_type>"
+            + "<method_code>return this.getInnovator().newResult(\"ran\");</method_code>"
+            + "<execution_allowed_to>B0000000000000000000000000000001</execution_allowed_to></Item>");
+        var adminsOnly = CacheHelper.MethodInfoAsIfFromCache(row.DocumentElement!);
+        var evaluator = scope.Resolve<IMethodEvaluator>();
+
+        evaluator.ExecuteMethod(onBeforeGet, new XmlDocument(), new XmlDocument(), EventSpecificData.NullData, null, CheckPermissionsMode.NoCheck);
+        var outDom = new XmlDocument();
+        var refused = Assert.Throws<InnovatorServerException>(() =>
+            evaluator.ExecuteMethod(adminsOnly, new XmlDocument(), outDom, EventSpecificData.NullData, null, CheckPermissionsMode.CheckOnEachLevel));
+
+        Assert.Contains("Insufficient permissions for method execution [cs_admins_only]", refused.Message);
+    }
 }
