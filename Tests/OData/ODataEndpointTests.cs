@@ -27,6 +27,18 @@ public class ODataEndpointTests
     }
 
     [Fact]
+    public void TheJsonShorthandOfFormatIsAnsweredAndTheServiceRootLeavesOutTheQuery()
+    {
+        var executor = new FakeExecutor("<Item type='Part' id='1'><name>P-1</name></Item>");
+
+        var response = ODataRequestController.ProcessODataRequest(string.Empty, new FakeMetadata(), Rules("GET", "Part('1')?$format=json"), null!, executor, new FakeGuid(), NullLogger.Instance);
+
+        Assert.Equal(200, response.StatusCode);
+        Assert.Contains("P-1", response.ResponseContent);
+        Assert.Equal(ServiceRoot, Rules("GET", "?$format=json").ServiceRootUrl);
+    }
+
+    [Fact]
     public void PathSegmentsAndResultXPathFollowTheUrl()
     {
         var relationship = Rules("GET", "Part('1')/Part%20BOM");
