@@ -39,6 +39,17 @@ public class ODataEndpointTests
     }
 
     [Fact]
+    public void AMethodsResultKeepsAValueThatStartsWithAnAt()
+    {
+        var executor = new FakeExecutor("<Item type='Part' id='1'><name>@home</name><state>Released</state></Item>");
+
+        var response = ODataRequestController.ProcessODataRequest("{}", new FakeMetadata(), Rules("POST", "Part('1')/method.PE_Promote"), null!, executor, new FakeGuid(), NullLogger.Instance);
+
+        Assert.Equal(200, response.StatusCode);
+        Assert.Contains("\"name\":\"@home\",\"state\":\"Released\"", response.ResponseContent);
+    }
+
+    [Fact]
     public void PathSegmentsAndResultXPathFollowTheUrl()
     {
         var relationship = Rules("GET", "Part('1')/Part%20BOM");
