@@ -51,4 +51,34 @@ public class CoreLoggerTests
             Directory.Delete(folder, true);
         }
     }
+    [Fact]
+    public void AMessageLoggedToAFileIsInTheFileOnceLogReturns()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            // What the host gives; the rest are the project's own registrations.
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.AddHttpContextAccessor();
+            services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+            services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = folder });
+            services.AddInnovatorCoreServices();
+            var builder = new ContainerBuilder();
+            builder.Populate(services);
+            builder.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<System.Reflection.Assembly>())));
+            using var container = builder.Build();
+            using var scope = container.BeginLifetimeScope();
+
+            var file = Path.Combine(folder, "messages.log");
+            scope.Resolve<ICoreMessageWriter>().Log(file, "first message");
+
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            Assert.Equal("first message" + Environment.NewLine, reader.ReadToEnd());
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
