@@ -1103,7 +1103,6 @@ namespace Aras.Server.Core
                             realPropInfo.IsTranslation && string.Equals(subSel4Prop.Name, propInfo.MlPropName, StringComparison.Ordinal)
                                 && languages2Select.Contains(realPropInfo.LangId))
                         {
-                            // SPR #447659
                             // If there is no languages enumerated in the select, add getItem should return 
                             // only database column (translations aren't included)
                             // otherwise (if there are languages value) return translation including English
@@ -1142,7 +1141,6 @@ namespace Aras.Server.Core
                 {
                     doInclude = true;
                 }
-                //ISSUE: 0099411
                 if(realPropInfo.DataType != InnovatorDataType.item_)
                 {
                     if(doInclude)

@@ -11,7 +11,7 @@ namespace Aras.Server.Core
         /// Check if database have is_federated feild in property table
         /// </summary>
         /// <remarks>
-        /// Obsolete since 14.0. Temp workaround for Property extension. Will be removed in 15.0 (next major version, issue I-032444)
+        /// Obsolete since 14.0. Temp workaround for Property extension. Will be removed in 15.0 (next major version)
         /// </remarks>
         bool IsFederatedPropertyExists { get; }
         bool IsDiscoverablePropertyExists { get; }

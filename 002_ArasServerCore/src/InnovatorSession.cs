@@ -23,7 +23,7 @@ namespace Aras.Server.Core
 
         public void Abandon(Action callback)
         {
-            // Fix issue with session are not cleared correctly in some environments. The bug is caused by combination of factors such as session state configuration + some cookie option + OOM token approach + authentication errors processing. (ALM-69658)
+            // Fix issue with session are not cleared correctly in some environments. The bug is caused by combination of factors such as session state configuration + some cookie option + OOM token approach + authentication errors processing.
             // It is known that session object can be restored when Session.Abandon used in context with specific configuration. So we try to find the place where session can restore his self.
             // Experiment shows that modification of the session restores session object. Writing operation caused the session restart after request. In previous logic session can be restored with new request
             // if session object request it. If request inside Session.Abandon method is used, it causes issue. So we need to move request out of this method.

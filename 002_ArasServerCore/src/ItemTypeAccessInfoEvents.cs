@@ -40,7 +40,7 @@ namespace Aras.Server.Core
                 XmlNode canDiscoverPropNode = item.SelectSingleNode("can_discover");
                 if (canDiscoverPropNode != null)
                 {
-                    // IR-034597 Set can_discover = 1 if can_get = 1
+                    // Set can_discover = 1 if can_get = 1
                     canDiscoverPropNode.InnerText = "1";
                 }
             }

@@ -42,7 +42,7 @@ namespace Aras.Server.Core
             else
             {
                 //according to spec/doc in required case Property must be NOT NULL
-                //But there are some issues with internal write operations such as bug 27548.
+                //But there are some issues with internal write operations.
                 //Take special attention when remove condition PropertyInfo.IsExtended
                 bool nullable = !PropertyInfo.IsRequired || PropertyInfo.IsExtended;
                 propDefinition = new PropertyDefinition<string>(PropertyInfo.Name, nullable);

@@ -117,11 +117,10 @@ namespace Aras.Server.Core
 
 			StructureItem structure = this.GetNewStructureItem(itemTypeName, rs);
 
-			//BUG: IR-055689
 			structure.ItemTypeName = itemTypeName;
 			structure.ItemTypeLabel = itemType.Label;
 
-			// BUG: IR-021169 Structure browser does not show icons
+			// Structure browser does not show icons without this
 			structure.Icon = itemType.OpenIcon;
 
 			// Loaded is false only when no children were requested, which marks the root as still
@@ -241,11 +240,10 @@ namespace Aras.Server.Core
 							childItem.SourceId = childParentIdLowerCase;
 							childItem.RelationshipTypeName = relName;
 
-							//BUG: IR-055689
 							childItem.ItemTypeName = itemTypeToCheck.Name;
 							childItem.ItemTypeLabel = itemTypeToCheck.Label;
 
-							// BUG: IR-049699 If we do a drag and drop right away using multilevel structure browser it will fail
+							// If we do a drag and drop right away using multilevel structure browser it will fail
 							childItem.Icon = itemTypeToCheck.OpenIcon;
 
 							childItem.Loaded = moreLevelsToSelect;
@@ -411,7 +409,7 @@ namespace Aras.Server.Core
 				sqlParams.Add("@id", InnovatorDataType.string_, sourceIds[0]);
 			}
 
-			//BUG: IR-056204 - sort result set based on id of anchor node
+			//Sort result set based on id of anchor node
 			sqlBuilder.Append(" ORDER BY ");
 			// Ordering by source_id first is what keeps the rows of each parent contiguous for the
 			// grouping in GetItemTreeRecursive. It is needed only when there is more than one

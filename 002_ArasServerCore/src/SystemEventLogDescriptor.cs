@@ -45,7 +45,7 @@ namespace Aras.Server.Core
                 return null;
             }
 
-            // fix for issue 83237 BLL: SystemEventLog insertion is failed, because log_level property is invalid
+            // Otherwise SystemEventLog insertion fails, because log_level property is invalid
             if (!Int32.TryParse(((object)dataSet["log_level", string.Empty])?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int log_level))
             {
                 // An empty or non-numeric log_level becomes Int32.MaxValue instead of failing the

@@ -40,7 +40,7 @@ namespace Aras.Server.Core.EffectivityServices
             OnGetEventArgs onGetEventArgs = eventData as OnGetEventArgs;
             if (onGetEventArgs is null) { throw new NotSupportedException("The method can be fired only for the OnGet event"); }
 
-            // IR-058161 hack to prevent exception throwing from getItem method in case when both query builder and legacy modes are executed.
+            // Hack to prevent exception throwing from getItem method in case when both query builder and legacy modes are executed.
             onGetEventArgs.TemporaryFlagForIR058161PreventsExceptionThrownFromGetItem = true;
 
             XmlElement notNullRequestItemXml = Soap.GetNotNullRequestItem(inDom, _errorLookup);
@@ -77,7 +77,6 @@ namespace Aras.Server.Core.EffectivityServices
             Configurator.Scope effectivityScope = BuildEffectivityScope(effectivityScopeId);
             VerifyPermittedScopeContent(effectivityScope);
 
-            //IR-057803
             //This check is done for getting better, earlier and understandable error message for the users
             Configurator.ExpressionBase rootDefinitionExpression = GetExpressionFromExpressionString(rootDefinitionNodeXml.InnerText);
             Dictionary<string, List<Configurator.ExpressionTerm>> paramExpressionTermsGroupedByVariableIds
@@ -135,7 +134,7 @@ namespace Aras.Server.Core.EffectivityServices
             if (!responseItemByItemNameNodeXml.HasChildNodes)
             {
                 string errorMessage = $"No items of type '{requestedItemTypeInfo.Name}' found using the criteria: \r\n{inDom.OuterXml}\r\n";
-                Soap.SetErrorMessage(outDom, FaultCodes.GetItem_NoItemsFound, errorMessage);   //IR-052943
+                Soap.SetErrorMessage(outDom, FaultCodes.GetItem_NoItemsFound, errorMessage);
             }
         }
 
