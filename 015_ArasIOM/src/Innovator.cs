@@ -79,8 +79,7 @@ namespace Aras.IOM
             var itemNode = (string.Equals(dom.DocumentElement?.LocalName, "Item", StringComparison.Ordinal)
                 ? dom.DocumentElement
                 : dom.SelectSingleNode("//Item")) as XmlElement;
-            var result = new Item(_serverConnection) { dom = dom, node = itemNode };
-            return result;
+            return new Item(_serverConnection) { dom = dom, node = itemNode };
         }
 
         public Item applyAML(string AML)
