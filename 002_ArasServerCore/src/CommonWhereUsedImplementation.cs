@@ -246,9 +246,7 @@ namespace Aras.Server.Core
 						objItemsNode.MoveNext();
 					}
 
-					StructureItemCollection structureItemColl = structureItem.Nodes;
-					StructureItem[] knftmp = arrRelatedItems;
-					structureItemColl.AddRange(knftmp);
+					structureItem.Nodes.AddRange(arrRelatedItems);
 				}
 			}
 
