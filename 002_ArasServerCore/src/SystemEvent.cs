@@ -44,10 +44,10 @@ namespace Aras.Server.Core
 			_cacheSystemEvent = cacheSystemEvent;
 			_db = db;
 
-			var ieslloVar = cacheInnovatorVariables.GetVarInfo("SystemEventLogLevel", null);
+			var logLevelVar = cacheInnovatorVariables.GetVarInfo("SystemEventLogLevel", null);
 			// A missing or non-integer SystemEventLogLevel becomes int.MinValue, which lets every
 			// descriptor level pass the check in CreateSystemLogRecord.
-			if (!(ieslloVar != null && int.TryParse(ieslloVar.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _pSystemEventLogLevel)))
+			if (!(logLevelVar != null && int.TryParse(logLevelVar.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _pSystemEventLogLevel)))
 			{
 				_pSystemEventLogLevel = int.MinValue;
 			}

@@ -22,10 +22,10 @@ namespace Aras.Server.Core
 			// stays empty and firing the event does nothing.
 			if (seItmType != null && seParentItmType != null)
 			{
-				var sehlst = cacheSystemEvent.GetSystemEventHandlers(systemEvent);
-				for (int i = 0; i < sehlst.Count; i++)
+				var handlers = cacheSystemEvent.GetSystemEventHandlers(systemEvent);
+				for (int i = 0; i < handlers.Count; i++)
 				{
-					handlerList.Add(cacheMethod.GetMethodInfo(sehlst[i].RelatedId));
+					handlerList.Add(cacheMethod.GetMethodInfo(handlers[i].RelatedId));
 				}
 			}
 
