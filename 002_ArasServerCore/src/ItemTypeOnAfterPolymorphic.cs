@@ -276,101 +276,101 @@ internal class ItemTypeOnAfterPolymorphic(
     
     var instanceData = itmType.InstanceData;
     var xmlNodeList = itemTypeElement.SelectNodes("Relationships/Item[@type='Morphae']/related_id/Item");
-    var str1 = string.Empty;
-    var stringList = new List<string>();
-    var dictionary = new Dictionary<string, string>();
+    var unionSql = string.Empty;
+    var columnNames = new List<string>();
+    var basePropertyNames = new Dictionary<string, string>();
     
     // The itemtype property is skipped here because every SELECT supplies it as the constant
     // ITEMTYPE column.
-    foreach (XmlElement xmlElement1 in itemTypeElement.SelectNodes("Relationships/Item[@type='Property']/name"))
+    foreach (XmlElement nameElement in itemTypeElement.SelectNodes("Relationships/Item[@type='Property']/name"))
     {
-      var innerText = xmlElement1.InnerText;
-      var element = (XmlElement) xmlElement1.ParentNode.SelectSingleNode("data_type");
-      var empty = string.Empty;
+      var propertyName = nameElement.InnerText;
+      var element = (XmlElement) nameElement.ParentNode.SelectSingleNode("data_type");
+      var dataType = string.Empty;
       if (element != null)
-        empty = element.InnerText;
-      if (!string.Equals(innerText, "itemtype", StringComparison.Ordinal))
+        dataType = element.InnerText;
+      if (!string.Equals(propertyName, "itemtype", StringComparison.Ordinal))
       {
         // An ml_string property gives one column per translation; the map keeps the base property
         // name so Checkprop validates the real property.
-        if (string.Equals(empty, "ml_string", StringComparison.Ordinal))
+        if (string.Equals(dataType, "ml_string", StringComparison.Ordinal))
         {
-          var byEntityType = i18NHelper.GetTranslationsList4Property(innerText, "faked_src_id", false);
-          for (var index = 0; index < byEntityType.Count; ++index)
+          var translations = i18NHelper.GetTranslationsList4Property(propertyName, "faked_src_id", false);
+          for (var index = 0; index < translations.Count; ++index)
           {
-            var name = byEntityType[index].Name;
-            stringList.Add(name);
-            dictionary.Add(name, innerText);
+            var name = translations[index].Name;
+            columnNames.Add(name);
+            basePropertyNames.Add(name, propertyName);
           }
         }
         else
         {
-          stringList.Add(innerText);
+          columnNames.Add(propertyName);
         }
       }
     }
 
-    string str2;
+    string createViewSql;
     if (xmlNodeList.Count > 0)
     {
       foreach (XmlElement xmlElement in xmlNodeList)
       {
-        var attribute = xmlElement.GetAttribute("id");
+        var memberTypeId = xmlElement.GetAttribute("id");
 
-        var itemType = cacheItemType.GetItemType(CriteriaType.Id, attribute);
+        var itemType = cacheItemType.GetItemType(CriteriaType.Id, memberTypeId);
 
-        var str3 = itemType.InstanceData;
+        var memberInstanceData = itemType.InstanceData;
 
         var isVersionable = itemType.IsVersionable;
 
         // The member type id is the ITEMTYPE value of each row; single quotes are doubled for the
         // SQL literal.
-        var str4 = "COALESCE('" + attribute.Replace("'", "''") + "', NULL) as ITEMTYPE";
+        var columns = "COALESCE('" + memberTypeId.Replace("'", "''") + "', NULL) as ITEMTYPE";
 
-        foreach (string str5 in stringList)
+        foreach (string columnName in columnNames)
         {
-          var error = Checkprop(attribute, dictionary.ContainsKey(str5) ? dictionary[str5] : str5);
+          var error = Checkprop(memberTypeId, basePropertyNames.ContainsKey(columnName) ? basePropertyNames[columnName] : columnName);
           // The three date columns may be absent on a member type, so only missing other
           // properties stop the view build.
-          if (!string.Equals(str5, "effective_date", StringComparison.Ordinal) && !string.Equals(str5, "release_date", StringComparison.Ordinal) && !string.Equals(str5, "superseded_date", StringComparison.Ordinal) && error != 0)
+          if (!string.Equals(columnName, "effective_date", StringComparison.Ordinal) && !string.Equals(columnName, "release_date", StringComparison.Ordinal) && !string.Equals(columnName, "superseded_date", StringComparison.Ordinal) && error != 0)
           {
-            Soap.SetErrorMessage(outDom, FaultCodes.Aras_GeneralServerFault, errorLookup.Lookup(Property.ErrorKey(error), instanceData, str3, str5));
+            Soap.SetErrorMessage(outDom, FaultCodes.Aras_GeneralServerFault, errorLookup.Lookup(Property.ErrorKey(error), instanceData, memberInstanceData, columnName));
             return;
           }
           
-          var name = database.InnDatabase.QuoteName(str5);
+          var name = database.InnDatabase.QuoteName(columnName);
 
           // Non-versionable member types get NULL for the date columns so every SELECT keeps the
           // same column count.
           if (!isVersionable &&
-              (string.Equals(str5, "effective_date", StringComparison.Ordinal) ||
-               string.Equals(str5, "release_date", StringComparison.Ordinal) ||
-               string.Equals(str5, "superseded_date", StringComparison.Ordinal)))
+              (string.Equals(columnName, "effective_date", StringComparison.Ordinal) ||
+               string.Equals(columnName, "release_date", StringComparison.Ordinal) ||
+               string.Equals(columnName, "superseded_date", StringComparison.Ordinal)))
           {
-            str4 = str4 + ",NULL as " + name;
+            columns = columns + ",NULL as " + name;
           }
           else
           {
-            str4 = str4 + ", " + database.InnDatabase.GetTableName(str3) + "." + name + " as " + name;
+            columns = columns + ", " + database.InnDatabase.GetTableName(memberInstanceData) + "." + name + " as " + name;
           }
         }
-        if (!string.IsNullOrEmpty(str1))
-          str1 += " UNION ALL ";
-        str1 = str1 + "SELECT " + str4 + " FROM " + database.InnDatabase.GetTableName(str3);
+        if (!string.IsNullOrEmpty(unionSql))
+          unionSql += " UNION ALL ";
+        unionSql = unionSql + "SELECT " + columns + " FROM " + database.InnDatabase.GetTableName(memberInstanceData);
       }
-      str2 = "CREATE VIEW " + database.InnDatabase.GetDBObjectOwnerPrefix() + database.InnDatabase.GetTableName(instanceData) + " AS " + str1;
+      createViewSql = "CREATE VIEW " + database.InnDatabase.GetDBObjectOwnerPrefix() + database.InnDatabase.GetTableName(instanceData) + " AS " + unionSql;
     }
     else
     {
-      var str3 = "NULL as ITEMTYPE";
+      var columns = "NULL as ITEMTYPE";
       
-      foreach (var str4 in stringList)
+      foreach (var columnName in columnNames)
       {
-        var name = database.InnDatabase.QuoteName(str4);
-        str3 = str3 + ",NULL as " + name;
+        var name = database.InnDatabase.QuoteName(columnName);
+        columns = columns + ",NULL as " + name;
       }
       
-      str2 = "CREATE VIEW " + database.InnDatabase.GetDBObjectOwnerPrefix() + database.InnDatabase.GetTableName(instanceData) + " AS" + (" SELECT " + str3 + " FROM " + database.InnDatabase.GetTableName("ITEMTYPE") + " WHERE 1=0");
+      createViewSql = "CREATE VIEW " + database.InnDatabase.GetDBObjectOwnerPrefix() + database.InnDatabase.GetTableName(instanceData) + " AS" + (" SELECT " + columns + " FROM " + database.InnDatabase.GetTableName("ITEMTYPE") + " WHERE 1=0");
     }
     
     // Any table or view with the instance name is dropped, and with it the functions bound to it,
@@ -381,7 +381,7 @@ internal class ItemTypeOnAfterPolymorphic(
     permissions.ItemTypePermissionController.DropSecuredFunction(instanceData, false);
     tokenProtectedFunctions.DropTokenProtectedFunction(instanceData);
     
-    database.InnDatabase.ExecuteSQL(str2);
+    database.InnDatabase.ExecuteSQL(createViewSql);
 
     // The access functions are regenerated after the view exists, from the type's own permission
     // settings.
