@@ -83,7 +83,7 @@ namespace Aras.Server.Core
             queryItem = queryItem.apply();
             if (queryItem.isError())
             {
-                throw new InnovatorServerException((XmlNode)queryItem.dom);
+                throw new InnovatorServerException(queryItem.dom);
             }
 
             // The item's own permission is read before it is overwritten, so the entry can show

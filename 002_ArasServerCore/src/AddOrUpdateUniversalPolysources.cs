@@ -241,7 +241,7 @@ namespace Aras.Server.Core
         /// </summary>
         private static string CalculateMorphaeItemId(string polysourceName, string itemTypeId)
         {
-            IHashAlgorithm hasher = ((IHashAlgorithmProvider)new HashAlgorithmProvider()).CreateXxHash64Algorithm();
+            IHashAlgorithm hasher = new HashAlgorithmProvider().CreateXxHash64Algorithm();
 
             string polysourceNameHash = BitConverter.ToString(hasher.ComputeHash(Encoding.UTF8.GetBytes(polysourceName)));
             string itemTypeIdHash = BitConverter.ToString(hasher.ComputeHash(Encoding.UTF8.GetBytes(itemTypeId)));

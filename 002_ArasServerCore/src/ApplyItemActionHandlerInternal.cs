@@ -142,7 +142,7 @@ namespace Aras.Server.Core
 				relDom.RemoveAll();
 				relDom.AppendChild(relDom.ImportNode(currentRelashionsip, true));
 
-				currentRelashionsip = (XmlElement)relDom.DocumentElement;
+				currentRelashionsip = relDom.DocumentElement;
 
 				XmlItem.SetItemProperty(currentRelashionsip, "source_id", sourceItemId);
 				ProcessWhereAttribute(currentRelashionsip, sourceItemOldId, sourceItemId);

@@ -184,7 +184,7 @@ namespace Aras.Server.Core
                     }
                     catch (Exception)
                     {
-                        throw new InnovatorServerException(_errorLookup.Lookup("ApplySql_InvalidParameterValue", (object)value, name, type));
+                        throw new InnovatorServerException(_errorLookup.Lookup("ApplySql_InvalidParameterValue", value, name, type));
                     }
                 }
 

@@ -17,7 +17,7 @@ namespace Aras.Server.Core
       internal DoVersionAspectInfo(IInnovatorDataSet rs)
       {
         // A missing do_version column reads as false, so the item is not versioned.
-        this.DoVersion = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["do_version", (object) false]);
+        this.DoVersion = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["do_version", false]);
       }
     }
 
@@ -46,7 +46,7 @@ namespace Aras.Server.Core
     internal override UpdatedItemInfoFromDb.DoVersionAspectInfo GetDoVersionAspectInfo(
       IInnovatorDataSet rs)
     {
-      return (UpdatedItemInfoFromDb.DoVersionAspectInfo) new AutomaticVersioningDiscipline.DoVersionAspectInfo(rs);
+      return new AutomaticVersioningDiscipline.DoVersionAspectInfo(rs);
     }
 
     internal override char GetNewVersionValueForNewItem(
@@ -71,7 +71,7 @@ namespace Aras.Server.Core
       InnovatorDBCommandParameterCollection pars)
     {
       // Unlocking resets new_version to '0', so the next update creates a new version again.
-      pars.Add("@version", (InnovatorDataType) 32, (object) '0');
+      pars.Add("@version", (InnovatorDataType) 32, '0');
       return "[new_version] = @version";
     }
 
@@ -92,7 +92,7 @@ namespace Aras.Server.Core
       foreach (KeyValuePair<string, HashSet<string>> keyValuePair in newIdsGroupedByState)
       {
         HashSet<string> stringSet = keyValuePair.Value;
-        items0.AddRange((IEnumerable<string>) stringSet);
+        items0.AddRange(stringSet);
       }
       UpdateItemInstructions updateItemInstructions = new UpdateItemInstructions();
       // Versioning is already done here, so the follow-up update must not version again.
@@ -102,7 +102,7 @@ namespace Aras.Server.Core
       XmlDocument ownerDocument = item.OwnerDocument;
       if (items1.Count > 0)
       {
-        VersioningDiscipline.UpdateItemAfterVersion_SetIdListAttribute(item, itemCriteria.CriteriaType, (IList<string>) items1);
+        VersioningDiscipline.UpdateItemAfterVersion_SetIdListAttribute(item, itemCriteria.CriteriaType, items1);
         updateItemProxy.UpdateItem(ownerDocument, updateItemInstructions, outDom);
         if (Soap.HasAnyFault(outDom))
           return;
@@ -112,7 +112,7 @@ namespace Aras.Server.Core
       // The new instances are stored with new_version '1', which stops another version on their
       // next update.
       XmlItem.SetItemProperty(item, "new_version", char.ToString('1'));
-      VersioningDiscipline.UpdateItemAfterVersion_SetIdListAttribute(item, itemCriteria.CriteriaType, (IList<string>) items0);
+      VersioningDiscipline.UpdateItemAfterVersion_SetIdListAttribute(item, itemCriteria.CriteriaType, items0);
       bool flag = items1.Count > 0;
       // When the first update already wrote to outDom, the second writes to a separate document
       // whose items are merged below.

@@ -23,9 +23,9 @@ namespace Aras.Server.Core
 
       internal DoVersionAspectInfo(IInnovatorDataSet rs)
       {
-        this.IsCurrent = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_current", (object) false]);
-        this.DoVersion = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["do_version", (object) false]);
-        this.ParentIsReleased = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["parent_is_released", (object) false]);
+        this.IsCurrent = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["is_current", false]);
+        this.DoVersion = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["do_version", false]);
+        this.ParentIsReleased = Aras.VisualBasic.CompilerServices.Conversions.ToBoolean(rs["parent_is_released", false]);
       }
     }
 
@@ -76,14 +76,14 @@ namespace Aras.Server.Core
     internal override UpdatedItemInfoFromDb.DoVersionAspectInfo GetDoVersionAspectInfo(
       IInnovatorDataSet rs)
     {
-      return (UpdatedItemInfoFromDb.DoVersionAspectInfo) new BaselineVersioningDiscipline.DoVersionAspectInfo(rs);
+      return new BaselineVersioningDiscipline.DoVersionAspectInfo(rs);
     }
 
     internal override bool AreAllowedForVersion(
       IEnumerable<UpdatedItemInfoFromDb.DoVersionAspectInfo> versionedItems)
     {
       // Fails the whole batch if any item's parent is unreleased; an empty batch returns true.
-      return versionedItems.All<UpdatedItemInfoFromDb.DoVersionAspectInfo>((Func<UpdatedItemInfoFromDb.DoVersionAspectInfo, bool>) (doVersionAspect => ((BaselineVersioningDiscipline.DoVersionAspectInfo) doVersionAspect).ParentIsReleased));
+      return versionedItems.All<UpdatedItemInfoFromDb.DoVersionAspectInfo>(doVersionAspect => ((BaselineVersioningDiscipline.DoVersionAspectInfo)doVersionAspect).ParentIsReleased);
     }
 
     private static string GenerateJoinsOnParentTypes(
@@ -100,7 +100,7 @@ namespace Aras.Server.Core
         string instanceData = parentsChain[index].InstanceData;
         // Intermediate parents get aliases p0, p1 and so on; the last one gets the top alias.
         // Example: a chain of 3 joins p0, p1, then p.
-        string str = index == num ? topParentTableAlias : "p" + index.ToString((IFormatProvider) CultureInfo.InvariantCulture);
+        string str = index == num ? topParentTableAlias : "p" + index.ToString(CultureInfo.InvariantCulture);
         // Each join follows source_id from the previous table to the next parent's id.
         StringBuilderExtensions.AppendWindowsLine(sb, "INNER JOIN " + conn.GetTableName(instanceData) + " " + str + " ON " + sourceTable + ".source_id = " + str + ".id");
         sourceTable = str;
@@ -149,7 +149,7 @@ namespace Aras.Server.Core
         List<string> stateIds = BaselineVersioningDiscipline.FillStateIds(cacheLifecycle, ItemTypeInfoModelExtensions.GetLifeCycles(itemType1, cacheLifecycle));
         // Without released states no extra condition is added, so only the base clause applies.
         if (stateIds.Count > 0)
-          sqlClauseToFloatVia.Append(BaselineVersioningDiscipline.FormSqlRequestForStateIds(db.InnDatabase, errorLookup, tableName, "p", floatMode, (IList<string>) stateIds.ToArray(), pars, itemType.ItemsAffectedByFloating));
+          sqlClauseToFloatVia.Append(BaselineVersioningDiscipline.FormSqlRequestForStateIds(db.InnDatabase, errorLookup, tableName, "p", floatMode, stateIds.ToArray(), pars, itemType.ItemsAffectedByFloating));
       }
       return sqlClauseToFloatVia;
     }
@@ -168,8 +168,8 @@ namespace Aras.Server.Core
       string parameterNameInCommand1 = innovatorDatabase.GetUniqueParameterName(instanceTableAlias, "doVersion", pars);
       // '0' is the stored new_version value that means "version on next update", matching
       // doVersionTrue.
-      pars.Add(parameterNameInCommand1, (InnovatorDataType) 32, (object) '0');
-      pars.Add("@unexistingStateId", (InnovatorDataType) 1024, (object) string.Empty);
+      pars.Add(parameterNameInCommand1, (InnovatorDataType) 32, '0');
+      pars.Add("@unexistingStateId", (InnovatorDataType) 1024, string.Empty);
       ItemCriteria itemCriteria = new ItemCriteria(errorLookup, topParentTableAlias + ".[current_state]", stateIds);
       itemCriteria.ParamName = "@lc_states_for_aml_float";
       pars.Add(itemCriteria);
@@ -181,7 +181,7 @@ namespace Aras.Server.Core
         string parameterNameInCommand2 = innovatorDatabase.GetUniqueParameterName(instanceTableAlias, "is_current", pars);
         // When floating affects no items beyond the current one, only current rows match.
         str = str + " AND " + instanceTableAlias + ".[is_current] = " + parameterNameInCommand2;
-        pars.Add(parameterNameInCommand2, (InnovatorDataType) 32, (object) "1");
+        pars.Add(parameterNameInCommand2, (InnovatorDataType) 32, "1");
       }
       switch (floatMode)
       {
@@ -231,8 +231,8 @@ namespace Aras.Server.Core
       // are unioned under alias p.
       if (BaselineVersioningDiscipline.IsForAllRelationship(itemType, cacheRelationshipType, out relationshipTypeInfo))
       {
-        string[] array = BaselineVersioningDiscipline.GetSourceItemTypeIds(relationshipTypeInfo, criteria, db.InnDatabase, tableAlias).Select<string, ItemTypeInfo>((Func<string, ItemTypeInfo>) (itemTypeId => cacheItemType.GetItemType(CriteriaType.Id, itemTypeId))).Select<ItemTypeInfo, string>((Func<ItemTypeInfo, string>) (x => db.InnDatabase.GetTableName(x.InstanceData))).ToArray<string>();
-        return "INNER JOIN (" + BaselineVersioningDiscipline.GenerateUnionForUpdatableItemInfo((IList<string>) array) + ") AS " + "p" + " ON " + tableAlias + ".source_id = p.id";
+        string[] array = BaselineVersioningDiscipline.GetSourceItemTypeIds(relationshipTypeInfo, criteria, db.InnDatabase, tableAlias).Select<string, ItemTypeInfo>(itemTypeId => cacheItemType.GetItemType(CriteriaType.Id, itemTypeId)).Select<ItemTypeInfo, string>(x => db.InnDatabase.GetTableName(x.InstanceData)).ToArray<string>();
+        return "INNER JOIN (" + BaselineVersioningDiscipline.GenerateUnionForUpdatableItemInfo(array) + ") AS " + "p" + " ON " + tableAlias + ".source_id = p.id";
       }
       // Otherwise the fixed parent chain is joined, ending with alias p.
       return BaselineVersioningDiscipline.GenerateJoinsOnParentTypes(BaselineVersioningDiscipline.GetParentTypesChain(cacheItemType, cacheRelationshipType, itemType), db.InnDatabase, tableAlias, "p");
@@ -243,7 +243,7 @@ namespace Aras.Server.Core
       ICacheRelationshipType cacheRelationshipType,
       out RelationshipTypeInfo relationshipTypeInfo)
     {
-      relationshipTypeInfo = (RelationshipTypeInfo) null;
+      relationshipTypeInfo = null;
       if (itemTypeInfoModel.IsRelationship)
       {
         RelationshipTypeInfo relTypeInfo = cacheRelationshipType.GetRelTypeInfo(CriteriaForRelationshipType.ItemTypeId, itemTypeInfoModel.Id);
@@ -276,7 +276,7 @@ namespace Aras.Server.Core
         items.Add(Aras.VisualBasic.CompilerServices.Conversions.ToString(innovatorDataSet["source_type"]));
         innovatorDataSet.MoveNext();
       }
-      return (IList<string>) items;
+      return items;
     }
 
     private static string GenerateUnionForUpdatableItemInfo(

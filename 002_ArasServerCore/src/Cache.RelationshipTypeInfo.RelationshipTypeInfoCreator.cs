@@ -72,7 +72,7 @@ namespace Aras.Server.Core {
         /// may throw on non-numeric input.
         /// </summary>
         private static int? GetIntegerValue(object value) {
-            return System.Convert.IsDBNull(value) ? null : (int?)Conversions.ToInteger(value);
+            return System.Convert.IsDBNull(value) ? null : Conversions.ToInteger(value);
         }
         #endregion
     }

@@ -250,7 +250,7 @@ namespace Aras.Server.Core
 		[Obsolete("Obsolete starting from 9.3. Do not use in server core.")]
 		public ArrayList GetEventFromCache_New(ref string id, ref string name)
 		{
-			return (ArrayList)_cacheServerEvents.GetServerEvents(id).ToArrayList();
+			return _cacheServerEvents.GetServerEvents(id).ToArrayList();
 		}
 
 		[Obsolete("Obsolete starting from 9.3. Do not use in server core.")]

@@ -316,7 +316,7 @@ namespace Aras.Server.Core
                 // DATA_LENGTH may be null; a database null gives a null length rather than an
                 // invalid cast.
                 int? currContentElementPropertyTypeLength = Convert.IsDBNull(sqlData["DATA_LENGTH"])
-                    ? (int?)null
+                    ? null
                     : (int?)sqlData["DATA_LENGTH"];
 
                 string currContentElementPropertyTypeGeneratedId =

@@ -10,7 +10,7 @@ internal class CreateItemModule(IAddItem addItem, IGetItem getItem) : ICreateIte
 {
     public void CreateItem(XmlDocument itemDom, XmlDocument responseDom)
     {
-        CreateItem(itemDom, (AddItemInternal.AddItemImplementationAdditionalInfo)null, responseDom);
+        CreateItem(itemDom, null, responseDom);
     }
 
     public void CreateItem(

@@ -91,7 +91,7 @@ WHERE explicit_perm.id=@perm_id", iInnovatorDatabase.QuoteName("Permission_Expli
                 {
                     // The null default means a row with no define permission yields null rather
                     // than failing.
-                    var permId = (string)relationships["define_permission_id", (object)null];
+                    var permId = (string)relationships["define_permission_id", null];
                     var behavior = (string)relationships["define_permission_behavior"];
                     // Underscores are stripped and case is ignored, so a value such as
                     // "fixed_float" parses as the enum member FixedFloat; an unknown or null

@@ -584,7 +584,7 @@ namespace Aras.Server.Core
 							{
 								row[property.Key.Name] = property.Key.DataType == InnovatorDataType.ubigint_
 									? UBigIntConverter.ToBytes(property.Value)
-									: (object)property.Value;
+									: property.Value;
 							}
 						}
 

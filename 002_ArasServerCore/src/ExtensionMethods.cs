@@ -30,7 +30,7 @@ namespace Aras.Server.Core
       // ASCII encoding turns every non-ASCII character into '?', so inputs differing only there
       // hash alike.
       var asciiBytes = (new ASCIIEncoding()).GetBytes(input);
-      var hashedBytes = ((IHashAlgorithmProvider) new HashAlgorithmProvider())
+      var hashedBytes = new HashAlgorithmProvider()
         .CreateXxHash64Algorithm()
         .ComputeHash(asciiBytes);
       var builder = new StringBuilder(16); //since we need only 8 bytes for 16 chars

@@ -301,8 +301,8 @@ namespace Aras.Server.Core
                 string dataType = rsItemType.GetValue<string>("data_type");
                 string? dataSource = rsItemType.GetValue<string>("data_source");
                 dataSource ??= "";
-                long storedLength = Conversions.ToLong((object?)rsItemType["stored_length", 0]);
-                int sortOrder = Conversions.ToInteger((object?)rsItemType["sort_order"]);
+                long storedLength = Conversions.ToLong(rsItemType["stored_length", 0]);
+                int sortOrder = Conversions.ToInteger(rsItemType["sort_order"]);
 
                 // related_id never gets a field, and it does not move the layout position.
                 if (!Equals(name, "related_id"))
@@ -512,7 +512,7 @@ namespace Aras.Server.Core
                 {
                     propertyId = rs.GetValue<string>("id");
                     dataType = rs.GetValue<string>("data_type");
-                    storedLength = Conversions.ToLong((object?)rs["stored_length", 0]);
+                    storedLength = Conversions.ToLong(rs["stored_length", 0]);
                     strFieldType = GetFieldType4DataType(propertyId, dataType, storedLength);
                 }
             }

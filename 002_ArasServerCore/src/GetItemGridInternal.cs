@@ -689,7 +689,7 @@ namespace Aras.Server.Core
                         {
                             if (!string.IsNullOrEmpty(propValue))
                             {
-                                innerHtmlText = impl.ConvertFromNeutral(propValue, DataTypesConverter.InnDataTypesToString(propDataType), (string)null);
+                                innerHtmlText = impl.ConvertFromNeutral(propValue, DataTypesConverter.InnDataTypesToString(propDataType), null);
                             }
                         }
                         else if (propDataType == InnovatorDataType.image_)

@@ -281,7 +281,7 @@ namespace Aras.Server.Core
 			var omVaultUrlType = vaultUrlType == VaultUrlType.External ? Aras.IOM.VaultUrlType.External : Aras.IOM.VaultUrlType.Internal;
 			// The cast makes this call resolve to the overridable overload taking the IOM enum,
 			// not back to this method.
-			var fileUrls = ((ServerConnectionBase)this).getFileUrls(fileIds, UrlType.Secure, omVaultUrlType);
+			var fileUrls = this.getFileUrls(fileIds, UrlType.Secure, omVaultUrlType);
 			if (type == UrlType.SecurityToken)
 			{
 				SetFileDownloadTokens(fileIds, fileUrls);

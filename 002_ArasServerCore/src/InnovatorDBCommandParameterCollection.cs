@@ -200,7 +200,7 @@ namespace Aras.Server.Core
         {
             get
             {
-                return (InnovatorDBCommandParameter)_arrList[index];
+                return _arrList[index];
             }
         }
 
@@ -218,7 +218,7 @@ namespace Aras.Server.Core
                 // repeat.
                 for (Int32 icnt = 0; icnt < _arrList.Count; icnt++)
                 {
-                    InnovatorDBCommandParameter param = (InnovatorDBCommandParameter)_arrList[icnt];
+                    InnovatorDBCommandParameter param = _arrList[icnt];
                     if (String.Equals(param.Name, key, StringComparison.Ordinal))
                     {
                         return param;

@@ -279,7 +279,7 @@ namespace Aras.Server.Core
             while (index < num && this.InnDataColumnCollection[index].Ordinal != ordinal)
                 ++index;
             if (index == this.InnDataColumnCollection.Count)
-                return (string)null;
+                return null;
             return this.InnDataColumnCollection[index].ColumnName;
         }
 

@@ -18,7 +18,7 @@ namespace Aras.Server.Core
         private readonly XmlDocument _externalFaultDom;
 
         internal InnovatorServerException(XmlQualifiedName faultCode, string faultString)
-            : this(faultCode, faultString, (IExceptionDetail)null, null)
+            : this(faultCode, faultString, null, null)
         {
         }
 

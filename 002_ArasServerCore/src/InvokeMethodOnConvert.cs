@@ -83,7 +83,7 @@ namespace Aras.Server.Core
                     var item = innovator.newItem();
                     // Builds a fresh AML document around a deep copy of the task item, so setting
                     // the action does not alter the caller's inDom.
-                    var amlElement = (XmlElement)item.dom.CreateElement("AML");
+                    var amlElement = item.dom.CreateElement("AML");
                     var importedItemNode = (XmlElement)item.dom.ImportNode(ctask.Item.node, true);
                     amlElement.AppendChild(importedItemNode);
                     // RemoveAll clears whatever newItem put in the document before the AML root is

@@ -84,7 +84,7 @@ namespace Aras.Server.Core
                     connection.Login();
 
                     var item = innovator.newItem();
-                    var amlElement = (XmlElement)item.dom.CreateElement("AML");
+                    var amlElement = item.dom.CreateElement("AML");
                     var importedItemNode = (XmlElement)item.dom.ImportNode(ctask.Item.node, true);
                     amlElement.AppendChild(importedItemNode);
                     item.dom.RemoveAll();

@@ -348,7 +348,7 @@ ORDER BY cpriority.SORT_ORDER";
                                           { "@taskID", InnovatorDataType.item_, ctask.ID }
                                       };
             var queryResult = _database.InnDatabase.ExecuteSelectCommand(conversionServerQuery, queryParameters);
-            if (!((InnovatorDataSet)queryResult).HasRows)
+            if (!queryResult.HasRows)
             {
                 return null;
             }

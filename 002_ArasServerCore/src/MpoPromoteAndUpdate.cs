@@ -164,7 +164,7 @@ namespace Aras.Server.Core
 			Item resultItem = null;
 			// Promotion runs in its own transaction, so its outcome does not depend on the
 			// transaction that saves the record.
-			_transactionManager.ExecuteInSeparateTransaction((Action<InnovatorDatabase>)(database => { resultItem = promoteItem.apply(); }));
+			_transactionManager.ExecuteInSeparateTransaction(database => { resultItem = promoteItem.apply(); });
 			ItemContext.AssertItem(resultItem);
 
 		}

@@ -38,7 +38,7 @@ namespace Aras.Server.Core
             }
 
             return Create(
-                (Aras.Server.Core.Abstractions.Internal.IInnovatorDataSet)connection.ExecuteSelectCommand(sql, parameters), 
+                connection.ExecuteSelectCommand(sql, parameters), 
                 isExtended, 
                 isFederatedPropertyExists, 
                 isDiscoverablePropertyExists, 
@@ -473,7 +473,7 @@ namespace Aras.Server.Core
         {
             // DBNull becomes null; any other value goes through the VB-style conversion and can
             // throw on text that is not numeric.
-            return Convert.IsDBNull(value) ? (int?)null : Conversions.ToInteger(value);
+            return Convert.IsDBNull(value) ? null : Conversions.ToInteger(value);
         }
 
         private static bool GetBoolValue(object value)

@@ -236,7 +236,7 @@ internal class PropertyDateValueSetter : PropertyInfoValueSetter
 		{
 			var timeZone = _sessionI18NContext.GetTimeZone();
 			var innField = itemObj.Property(prop_name);
-			innField.SetValue(isNull ? (object?)null : value);
+			innField.SetValue(isNull ? null : value);
 			// The session time zone is attached to the property whenever a value is written, even
 			// when that value is null.
 			innField.Attributes["tz_name"] = timeZone;

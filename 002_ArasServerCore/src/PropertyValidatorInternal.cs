@@ -125,7 +125,7 @@ internal class PropertyValidatorInternal : IPropertyValidator
 				var document = BaseXml.CreateNewXMLDocument();
 				var strErMsg = _errorLookup.Lookup("AddItem_Implementation_DamagedDataSource");
 				Soap.SetErrorMessage(document, FaultCodes.Aras_GeneralServerFault, strErMsg);
-				throw new InnovatorServerException((XmlNode)document);
+				throw new InnovatorServerException(document);
 			}
 		}
 	}

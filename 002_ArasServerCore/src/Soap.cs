@@ -354,7 +354,7 @@ namespace Aras.Server.Core
             // Safe to dereference because the implementation call above always creates detail,
             // except when xmlDom is null.
             XmlNode detailNode = xmlDom.SelectSingleNode(EnvelopeBodyFaultDetailXPath);
-            var exceptionNode = (XmlElement)xmlDom.CreateElement(ArasFaultNamespace, "exception", ArasFaultUri);
+            var exceptionNode = xmlDom.CreateElement(ArasFaultNamespace, "exception", ArasFaultUri);
 
             ExceptionToXml(exceptionNode, exception, includeExceptionDetails);
             detailNode.AppendChild(exceptionNode);
@@ -424,7 +424,7 @@ namespace Aras.Server.Core
                 return;
             }
 
-            var exceptionNode = (XmlElement)contextNode.OwnerDocument.CreateElement(ArasFaultNamespace, "innerException", ArasFaultUri);
+            var exceptionNode = contextNode.OwnerDocument.CreateElement(ArasFaultNamespace, "innerException", ArasFaultUri);
 
             ExceptionToXml(exceptionNode, innerException, includeExceptionDetails);
             _ = contextNode.AppendChild(exceptionNode);

@@ -46,7 +46,7 @@ namespace Aras.Server.Core
             }
 
             // Otherwise SystemEventLog insertion fails, because log_level property is invalid
-            if (!Int32.TryParse(((object)dataSet["log_level", string.Empty])?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int log_level))
+            if (!Int32.TryParse(dataSet["log_level", string.Empty]?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int log_level))
             {
                 // An empty or non-numeric log_level becomes Int32.MaxValue instead of failing the
                 // insert.

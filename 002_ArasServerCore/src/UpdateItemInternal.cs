@@ -1352,7 +1352,7 @@ namespace Aras.Server.Core {
             // A classification that changes the default lifecycle map is allowed only while the
             // item is still in the old map's start state. An item that has moved on throws
             // ClassificationCannotBeChangedException.
-            if (isLcMapChanged && (object)defaultLcMapOld != null && !string.Equals(defaultLcMapOld.StartStateID, currentState, StringComparison.Ordinal))  
+            if (isLcMapChanged && defaultLcMapOld != null && !string.Equals(defaultLcMapOld.StartStateID, currentState, StringComparison.Ordinal))  
             { 
                 throw ServerExceptionFactory.Create(_errorLookup, typeof(ClassificationCannotBeChangedException), new FailedItemDetails(itemType.Name,  CriteriaType.Id, itemId , new []{new FailedPropertyDetails(_cacheProperties.GetPropertyInfo(itemType.Id, "classification"), classification)} , item), _getItem);
             }
@@ -1365,7 +1365,7 @@ namespace Aras.Server.Core {
             // forces HasCanAdd and permission handling for the new class.
             var newStructure = itemType.ClassStructure.Item(classification);
             var oldStructure = itemType.LCMapIDs.ClassStructure.Item(classificationOld);
-            return (object)oldStructure == null || !string.Equals(newStructure.ClassFullName, oldStructure.ClassFullName, StringComparison.Ordinal);
+            return oldStructure == null || !string.Equals(newStructure.ClassFullName, oldStructure.ClassFullName, StringComparison.Ordinal);
         }
 
 

@@ -67,7 +67,7 @@ namespace Aras.Server.Core
             }
             // If there is no Update root, the navigator stays at the document root and the lookups
             // below simply find nothing.
-            XPathNavigator navigator = (XPathNavigator)doc.CreateNavigator();
+            XPathNavigator navigator = doc.CreateNavigator();
             navigator.MoveToChild("Update", string.Empty);
             var available = navigator.GetAttribute("available", string.Empty);
             if (!string.IsNullOrEmpty(available))

@@ -61,7 +61,7 @@ namespace Aras.Server.Core
       IInnovatorDataSet rs)
     {
       // Disciplines that return null here must not cast doVersionAspect in DoVersionOnUpdate.
-      return (UpdatedItemInfoFromDb.DoVersionAspectInfo) null;
+      return null;
     }
 
     internal virtual string GetJoinsForUpdatableItemInfo(
@@ -90,7 +90,7 @@ namespace Aras.Server.Core
       {
         // Only the first character of a non-empty new_version value is used; an empty value falls
         // back to the caller's default.
-        string nodeElement = BaseXml.GetNodeElement((XmlNode) item, "new_version");
+        string nodeElement = BaseXml.GetNodeElement(item, "new_version");
         if (!string.IsNullOrEmpty(nodeElement))
         {
           value = nodeElement[0];
@@ -142,7 +142,7 @@ namespace Aras.Server.Core
     {
       // With Id criteria only the first new id is applied, so this path expects a single versioned
       // item.
-      VersioningDiscipline.UpdateItemAfterVersion_SetIdListAttribute(item, itemCriteria.CriteriaType, (IList<string>) oldIdsNewIds.Values.ToArray<string>());
+      VersioningDiscipline.UpdateItemAfterVersion_SetIdListAttribute(item, itemCriteria.CriteriaType, oldIdsNewIds.Values.ToArray<string>());
       UpdateItemInstructions updateItemInstructions = new UpdateItemInstructions();
       // The re-applied update must not trigger another version.
       updateItemInstructions.AllowDoVersion = false;
@@ -183,7 +183,7 @@ namespace Aras.Server.Core
         item.RemoveAttribute("id");
         item.RemoveAttribute("where");
         // Replaces any where or id filter so the update targets only the new instances.
-        item.SetAttribute("idlist", string.Join(",", (IEnumerable<string>) ids));
+        item.SetAttribute("idlist", string.Join(",", ids));
       }
     }
   }

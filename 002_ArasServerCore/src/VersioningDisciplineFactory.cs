@@ -8,16 +8,16 @@ namespace Aras.Server.Core
     {
       // A non-versionable type always gets Never, whatever discipline type is set.
       if (!isVersionable)
-        return (VersioningDiscipline) new NeverVersioningDiscipline();
+        return new NeverVersioningDiscipline();
       switch (versioningDisciplineType)
       {
         case VersioningDisciplineType.Baseline:
-          return (VersioningDiscipline) new BaselineVersioningDiscipline();
+          return new BaselineVersioningDiscipline();
         case VersioningDisciplineType.Manual:
-          return (VersioningDiscipline) new ManualVersioningDiscipline();
+          return new ManualVersioningDiscipline();
         // Any type other than Baseline or Manual falls back to Automatic.
         default:
-          return (VersioningDiscipline) new AutomaticVersioningDiscipline();
+          return new AutomaticVersioningDiscipline();
       }
     }
   }

@@ -282,15 +282,15 @@ WHERE     {xClassesCriteria.SqlClause}");
 
                     // A null access id means the permission has no access rows, so the permission
                     // is kept with an empty access list.
-                    var classificationAcsId = (string)dataSet["classification_acs_id", (object)null];
+                    var classificationAcsId = (string)dataSet["classification_acs_id", null];
                     if (!string.IsNullOrEmpty(classificationAcsId))
                     {
                         var identityId = (string)dataSet["identity_id"];
                         // Flags count as true only when the column value equals "1"; a missing
                         // value defaults to "0", which gives false.
-                        var classify = dataSet["can_classify", (object)"0"].Equals("1");
-                        var getIsClassify = dataSet["can_get_isclassified", (object)"0"].Equals("1");
-                        var unclassify = dataSet["can_unclassify", (object)"0"].Equals("1");
+                        var classify = dataSet["can_classify", "0"].Equals("1");
+                        var getIsClassify = dataSet["can_get_isclassified", "0"].Equals("1");
+                        var unclassify = dataSet["can_unclassify", "0"].Equals("1");
 
                         xClass.XClassificationPermissions[itemTypeId].AccessList.Add(
                             new XClassificationAccess(classificationAcsId,
@@ -355,13 +355,13 @@ WHERE     {xClassesCriteria.SqlClause}");
 
                     // A null access id comes from the left outer join when the permission has no
                     // access rows.
-                    var classificationAcsId = (string)dataSet["classification_acs_id", (object)null];
+                    var classificationAcsId = (string)dataSet["classification_acs_id", null];
                     if (!string.IsNullOrEmpty(classificationAcsId))
                     {
                         var identityId = (string)dataSet["identity_id"];
-                        var changeAccess = dataSet["can_change_access", (object)"0"].Equals("1");
-                        var canGet = dataSet["can_get", (object)"0"].Equals("1");
-                        var canUpdate = dataSet["can_update", (object)"0"].Equals("1");
+                        var changeAccess = dataSet["can_change_access", "0"].Equals("1");
+                        var canGet = dataSet["can_get", "0"].Equals("1");
+                        var canUpdate = dataSet["can_update", "0"].Equals("1");
 
                         // The constructor takes get, update and change-access in that order, which
                         // differs from the order the flags are read above.

@@ -429,7 +429,7 @@ CROSS APPLY
 						{
 							return itemClassXPropertyOrNull.UpdateIsInactive(itemClassXPropertyOrNull.IsInactive && a.typeClassXProperty.IsInactive);
 						}
-						return (AllowedXProperty)a.typeClassXProperty;
+						return a.typeClassXProperty;
 					});
 		}
 

@@ -530,7 +530,7 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
             length = ItemTypePropertyInfoModelExtensions.GetDefaultStoredLengthIfEmpty(length, dataType);
             // An empty or missing length after defaulting gives null, meaning no length for the
             // type.
-            return !string.IsNullOrEmpty(length) ? Convert.ToInt32(length, CultureInfo.InvariantCulture) : (int?)null;
+            return !string.IsNullOrEmpty(length) ? Convert.ToInt32(length, CultureInfo.InvariantCulture) : null;
         }
     }
 }

@@ -856,7 +856,7 @@ CROSS APPLY
 					columns.Add(prop.Name + "$PERMISSION_ID", new InnovatorDBCommandParameter(
 						"@xp_permission" + (paramIndex++).ToString(CultureInfo.InvariantCulture),
 						InnovatorDataType.item_,
-						string.IsNullOrEmpty(permissionId) ? (object)DBNull.Value : permissionId));
+						string.IsNullOrEmpty(permissionId) ? DBNull.Value : permissionId));
 				}
 
 				if (columns.Count > 0)

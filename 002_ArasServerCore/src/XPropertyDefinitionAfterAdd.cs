@@ -32,9 +32,9 @@ namespace Aras.Server.Core
             int tempInt;
             // A missing or non-numeric size parses to null rather than failing, so a column type
             // that has no length, precision or scale simply leaves them unset.
-            int? storedLength = int.TryParse(storedLengthTxt, out tempInt) ? (int?)tempInt : null;
-            int? precision = int.TryParse(precTxt, out tempInt) ? (int?)tempInt : null;
-            int? scale = int.TryParse(scaleTxt, out tempInt) ? (int?)tempInt : null;
+            int? storedLength = int.TryParse(storedLengthTxt, out tempInt) ? tempInt : null;
+            int? precision = int.TryParse(precTxt, out tempInt) ? tempInt : null;
+            int? scale = int.TryParse(scaleTxt, out tempInt) ? tempInt : null;
 
             var columnInfo = new XPropertyColumn(
                 XmlItem.GetItemProperty(node, "name"),

@@ -50,9 +50,9 @@ namespace Aras.Server.Core
             string scaleTxt = XmlItem.GetItemProperty(node, "scale");
 
             int tempInt;
-            int? storedLength = int.TryParse(storedLengthTxt, out tempInt) ? (int?)tempInt : null;
-            int? precision = int.TryParse(precTxt, out tempInt) ? (int?)tempInt : null;
-            int? scale = int.TryParse(scaleTxt, out tempInt) ? (int?)tempInt : null;
+            int? storedLength = int.TryParse(storedLengthTxt, out tempInt) ? tempInt : null;
+            int? precision = int.TryParse(precTxt, out tempInt) ? tempInt : null;
+            int? scale = int.TryParse(scaleTxt, out tempInt) ? tempInt : null;
 
             return new XPropertyColumn(
                 XmlItem.GetItemProperty(node, "name"),

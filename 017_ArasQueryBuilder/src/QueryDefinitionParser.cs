@@ -48,7 +48,7 @@ namespace Aras.QueryBuilder
                 throw new ArgumentNullException(nameof(queryDefinitionItem));
             }
 
-            var node = queryDefinitionItem.node as XmlElement;
+            var node = queryDefinitionItem.node;
             if (node == null || node.GetAttribute("type") != "qry_QueryDefinition")
             {
                 node = (queryDefinitionItem.node?.OwnerDocument ?? queryDefinitionItem.dom)?

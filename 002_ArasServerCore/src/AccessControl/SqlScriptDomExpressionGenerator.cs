@@ -154,7 +154,7 @@ namespace Aras.Server.Core.AccessControl
             {
                 EscapeExpression = CreateUnicodeStringLiteral("\\"),
                 FirstExpression = ConvertValueToScalarExpression(expression.FirstOperand),
-                SecondExpression = (ScalarExpression)right
+                SecondExpression = right
             };
 
             _fragments.Push(like);

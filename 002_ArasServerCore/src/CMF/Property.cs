@@ -40,7 +40,7 @@ namespace Aras.Server.Core.CMF
 	        get
 	        {
 		        string value = Item.getProperty("stored_length", string.Empty);
-				return string.IsNullOrEmpty(value) ? (int?) null : int.Parse(value, CultureInfo.InvariantCulture);
+				return string.IsNullOrEmpty(value) ? null : int.Parse(value, CultureInfo.InvariantCulture);
             }
 	        // Setting null passes null on to setProperty.
 	        set { Item.setProperty("stored_length", value.HasValue ? value.ToString() : null); }

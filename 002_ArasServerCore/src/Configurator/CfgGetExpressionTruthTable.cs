@@ -93,7 +93,7 @@ namespace Aras.Server.Core.Configurator
 			// Prepare results.
 			XmlElement resultsNode = Soap.MakeBordersImplementation(outDom);
 
-			WriteResultDelegate writeResultDelegate = responseFormat == ResponseFormat.XML ? (WriteResultDelegate)WriteResultXml : WriteResultJson;
+			WriteResultDelegate writeResultDelegate = responseFormat == ResponseFormat.XML ? WriteResultXml : WriteResultJson;
 			writeResultDelegate(outDom, resultsNode, shrinkedTerms, combinations);
 		}
 

@@ -460,8 +460,8 @@ namespace Aras.Server.Core.EnterpriseSearch
                     // Child rows are reported under the root id and root type, without a file
                     // type.
                     string rootId = (string)ds["root_id"];
-                    DateTime? indexedOn = ds["INDEXED_ON"] is System.DBNull ? (DateTime?)null : (DateTime)ds["INDEXED_ON"];
-                    DateTime? modifiedOn = ds["MODIFIED_ON"] is System.DBNull ? (DateTime?)null : (DateTime)ds["MODIFIED_ON"];
+                    DateTime? indexedOn = ds["INDEXED_ON"] is System.DBNull ? null : (DateTime)ds["INDEXED_ON"];
+                    DateTime? modifiedOn = ds["MODIFIED_ON"] is System.DBNull ? null : (DateTime)ds["MODIFIED_ON"];
 
                     WriteItemsToXml(buffer, rootId, null, indexedOn, modifiedOn, inputParams.RootItemType);
 
@@ -516,8 +516,8 @@ namespace Aras.Server.Core.EnterpriseSearch
             while (!resultDataSet.Eof)
             {
                 string id = (string)resultDataSet["ID"];
-                DateTime? indexedOn = resultDataSet["INDEXED_ON"] is System.DBNull ? (DateTime?)null : (DateTime)resultDataSet["INDEXED_ON"];
-                DateTime? modifiedOn = resultDataSet["MODIFIED_ON"] is System.DBNull ? (DateTime?)null : (DateTime)resultDataSet["MODIFIED_ON"];
+                DateTime? indexedOn = resultDataSet["INDEXED_ON"] is System.DBNull ? null : (DateTime)resultDataSet["INDEXED_ON"];
+                DateTime? modifiedOn = resultDataSet["MODIFIED_ON"] is System.DBNull ? null : (DateTime)resultDataSet["MODIFIED_ON"];
                 string fileType = isFile ? (resultDataSet["FILE_TYPE"] is System.DBNull ? string.Empty : (string)resultDataSet["FILE_TYPE"]) : string.Empty;
                 WriteItemsToXml(buffer, id, fileType, indexedOn, modifiedOn, inputParams.RootItemType);
                 itemsCount++;

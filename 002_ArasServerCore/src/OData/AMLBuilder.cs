@@ -418,7 +418,7 @@ namespace Aras.Server.Core.OData
                     size = maxpage;
                     if (queryOptions.Top > 0 && size > queryOptions.Top)
                     {
-                        size = (int)queryOptions.Top;
+                        size = queryOptions.Top;
                     }
                     else
                     {
@@ -773,7 +773,7 @@ namespace Aras.Server.Core.OData
                     propNode.SetAttribute("action", "get");
                     propertyRootNode.AppendChild(propNode);
                     propertyElement.AppendChild(propertyRootNode);
-                    propertyElement = (XmlElement)propNode;
+                    propertyElement = propNode;
                     currItem = propertyName;
                 }
                 else
@@ -787,7 +787,7 @@ namespace Aras.Server.Core.OData
                         propNode.SetAttribute("type", currItem);
                         propNode.SetAttribute("action", "get");
                         propertyElement.AppendChild(propertyRootNode);
-                        propertyElement = (XmlElement)propNode;
+                        propertyElement = propNode;
                     }
                     else
                     {

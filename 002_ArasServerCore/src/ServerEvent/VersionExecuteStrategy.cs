@@ -87,7 +87,7 @@ namespace Aras.Server.Core.ServerEvent
                     {
                         //Create get query
                         var itemXMLForGet = BaseXml.CreateNewXMLDocument();
-                        var currentItemElement = (XmlElement)sourceItemXml;
+                        var currentItemElement = sourceItemXml;
 
                         // Builds a get request for that item from its type and id attributes.
                         itemXMLForGet.LoadXml("<Item />");

@@ -33,7 +33,7 @@ namespace Aras.Net
       {
         DtdProcessing = DtdProcessing.Prohibit
       })
-        xmlDoc.Load((XmlReader) xmlTextReader);
+        xmlDoc.Load(xmlTextReader);
       return xmlDoc;
     }
 
@@ -41,19 +41,19 @@ namespace Aras.Net
     internal static void LoadXml(XmlDocument xmlDocument, string xmlValue)
     {
       xmlDocument.XmlResolver = null;
-      StringReader stringReader = (StringReader) null;
+      StringReader stringReader = null;
       try
       {
         stringReader = new StringReader(xmlValue);
-        using (XmlTextReader reader = new XmlTextReader((TextReader) stringReader)
+        using (XmlTextReader reader = new XmlTextReader(stringReader)
         {
           DtdProcessing = DtdProcessing.Prohibit
         })
         {
           // Ownership of the StringReader passes to the XmlTextReader, whose disposal closes it;
           // clearing the local keeps the finally block from disposing it twice.
-          stringReader = (StringReader) null;
-          xmlDocument.Load((XmlReader) reader);
+          stringReader = null;
+          xmlDocument.Load(reader);
         }
       }
       finally
@@ -70,31 +70,31 @@ namespace Aras.Net
       {
         DtdProcessing = DtdProcessing.Prohibit
       })
-        xmlDocument.Load((XmlReader) reader);
+        xmlDocument.Load(reader);
     }
 
     [SuppressMessage("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
     internal static void SetInnerXml(XmlNode xmlNode, string xmlValue)
     {
       XmlDocument xmlDocument = new XmlDocument();
-      xmlDocument.XmlResolver = (XmlResolver) null;
+      xmlDocument.XmlResolver = null;
       // Matches the target document so whitespace in the fragment is kept or dropped the same way
       // as in the target.
       xmlDocument.PreserveWhitespace = xmlNode.OwnerDocument.PreserveWhitespace;
-      StringReader stringReader = (StringReader) null;
+      StringReader stringReader = null;
       try
       {
         // Wrapping in a synthetic root lets the fragment hold several top-level nodes or bare
         // text, which would fail to load as a document on its own; the wrapper itself is never
         // copied.
         stringReader = new StringReader("<outer>" + xmlValue + "</outer>");
-        using (XmlTextReader xmlTextReader = new XmlTextReader((TextReader) stringReader)
+        using (XmlTextReader xmlTextReader = new XmlTextReader(stringReader)
         {
           DtdProcessing = DtdProcessing.Prohibit
         })
         {
-          stringReader = (StringReader) null;
-          xmlDocument.Load((XmlReader) xmlTextReader);
+          stringReader = null;
+          xmlDocument.Load(xmlTextReader);
         }
       }
       finally

@@ -15,7 +15,7 @@ namespace Aras.Server.Core.AccessControl.Cache
         /// </summary>
         private IAccessControlCache Cache =>
             _cacheSettings.CacheSettings != null ?
-            (IAccessControlCache) _enabledCache :
+            _enabledCache :
             _disabledCache;
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace Aras.Server.Core.DBClasses.SqlModule
         private void RebuildSqlModulesWithDbOwnerPrivileges()
         {
             // The cast throws InvalidCastException when InnDatabase is not an InnovatorDatabase.
-            var innovatorDatabase = (InnovatorDatabase)_database.InnDatabase;
+            var innovatorDatabase = _database.InnDatabase;
 
             // Every statement, including the view drops, runs inside the callback handed to
             // ExecuteAsPrivilegedUser.

@@ -17,7 +17,7 @@ internal class EvaluatePermissionsVersionGetter : IEvaluatePermissionsVersionGet
     /// </summary>
     public string GetVersion()
     {
-        string version = _innovatorVariables.GetVariableValue("EvaluatePermissionsFuncVersion", (string)null);
+        string version = _innovatorVariables.GetVariableValue("EvaluatePermissionsFuncVersion", null);
         if (version != "2")
         {
             return "1";

@@ -213,8 +213,8 @@ namespace Aras.Server.SSVC
                                 if (isDiscussion)
                                 {
                                     GetItemsForAggregation_Implementation(itemsForReq,
-                                        fileSelDepth.HasValue ? fileSelDepth - 1 : (int?)null,
-                                        itemSelDepth.HasValue ? itemSelDepth - 1 : (int?)null, aggrDataDict, processedItemsIds, isUnlim, ignoreFileSelDepth, feedTemplateCache);
+                                        fileSelDepth.HasValue ? fileSelDepth - 1 : null,
+                                        itemSelDepth.HasValue ? itemSelDepth - 1 : null, aggrDataDict, processedItemsIds, isUnlim, ignoreFileSelDepth, feedTemplateCache);
                                 }
                                 else
                                 {
@@ -317,11 +317,11 @@ namespace Aras.Server.SSVC
             {
                 json.WriteObject(stream, data);
 
-                int length = (int)Conversions.ToInteger(stream.Length);
+                int length = Conversions.ToInteger(stream.Length);
                 byte[] result = new byte[length + 1];
                 stream.Position = 0;
                 stream.Read(result, 0, length);
-                byte[] cleanedResult = result.Where(b => b != (byte)0).ToArray();
+                byte[] cleanedResult = result.Where(b => b != 0).ToArray();
                 string responseStr = Encoding.UTF8.GetString(cleanedResult).Replace(@"""", @"'");
                 stream.Flush();
                 return responseStr;

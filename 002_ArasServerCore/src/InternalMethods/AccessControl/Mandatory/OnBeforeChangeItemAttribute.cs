@@ -38,7 +38,7 @@ namespace Aras.Server.Core.InternalMethods.AccessControl.Mandatory
 			// is checked.
 			string updateId = (eventData as OnBeforeUpdateEventArgs)?.Id;
 			IEnumerable<string> attributeIds = updateId != null || !(eventData is OnBeforeDeleteEventArgs deleteArgs)
-				? (IEnumerable<string>)new[] { updateId }
+				? new[] { updateId }
 				: deleteArgs.IdList;
 			foreach (string attributeId in attributeIds)
 			{

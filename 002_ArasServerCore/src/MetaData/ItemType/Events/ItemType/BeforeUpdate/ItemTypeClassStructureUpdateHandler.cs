@@ -84,7 +84,7 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate
             var notEmptyClassificationNode = doc.CreateElement(classificationPropertyName);
             notEmptyClassificationNode.SetAttribute("condition", "ne");
             orConditionNode.AppendChild(notEmptyClassificationNode);
-            ((XmlNode)doc.DocumentElement).AppendChild(orConditionNode);
+            doc.DocumentElement.AppendChild(orConditionNode);
 
             doc.DocumentElement.SetAttribute("relName", relName);
 
