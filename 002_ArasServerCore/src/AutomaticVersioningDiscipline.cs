@@ -71,7 +71,7 @@ namespace Aras.Server.Core
       InnovatorDBCommandParameterCollection pars)
     {
       // Unlocking resets new_version to '0', so the next update creates a new version again.
-      pars.Add("@version", (InnovatorDataType) 32, '0');
+      pars.Add("@version", InnovatorDataType.boolean_, '0');
       return "[new_version] = @version";
     }
 

@@ -168,8 +168,8 @@ namespace Aras.Server.Core
       string parameterNameInCommand1 = innovatorDatabase.GetUniqueParameterName(instanceTableAlias, "doVersion", pars);
       // '0' is the stored new_version value that means "version on next update", matching
       // doVersionTrue.
-      pars.Add(parameterNameInCommand1, (InnovatorDataType) 32, '0');
-      pars.Add("@unexistingStateId", (InnovatorDataType) 1024, string.Empty);
+      pars.Add(parameterNameInCommand1, InnovatorDataType.boolean_, '0');
+      pars.Add("@unexistingStateId", InnovatorDataType.item_, string.Empty);
       ItemCriteria itemCriteria = new ItemCriteria(errorLookup, topParentTableAlias + ".[current_state]", stateIds);
       itemCriteria.ParamName = "@lc_states_for_aml_float";
       pars.Add(itemCriteria);
@@ -181,7 +181,7 @@ namespace Aras.Server.Core
         string parameterNameInCommand2 = innovatorDatabase.GetUniqueParameterName(instanceTableAlias, "is_current", pars);
         // When floating affects no items beyond the current one, only current rows match.
         str = str + " AND " + instanceTableAlias + ".[is_current] = " + parameterNameInCommand2;
-        pars.Add(parameterNameInCommand2, (InnovatorDataType) 32, "1");
+        pars.Add(parameterNameInCommand2, InnovatorDataType.boolean_, "1");
       }
       switch (floatMode)
       {

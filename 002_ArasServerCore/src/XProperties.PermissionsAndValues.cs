@@ -33,11 +33,11 @@ namespace Aras.Server.Core
 				localCriteria.ParamName = localCriteria.ParamName + "_items";
 				var parameters = new InnovatorDBCommandParameterCollection(localCriteria)
 				{
-					{"@identity_list", (InnovatorDataType)1, string.Join(",", _securityPermissions.CurrentUserIdentitiesList)},
-					{"@cur_user_id", (InnovatorDataType)1024, _logonUserInfo.ArasUserId },
-					{"@type", (InnovatorDataType)1, permType.ToString().ToLowerInvariant()},
-					{"@itemtype_id", (InnovatorDataType)1024, itemType.Id},
-					{"@class_id", (InnovatorDataType)1024, classId}
+					{"@identity_list", InnovatorDataType.string_, string.Join(",", _securityPermissions.CurrentUserIdentitiesList)},
+					{"@cur_user_id", InnovatorDataType.item_, _logonUserInfo.ArasUserId },
+					{"@type", InnovatorDataType.string_, permType.ToString().ToLowerInvariant()},
+					{"@itemtype_id", InnovatorDataType.item_, itemType.Id},
+					{"@class_id", InnovatorDataType.item_, classId}
 				};
 				var stringBuilder = new SelectQueryBuilder(_errorLookup);
 				stringBuilder.AddSelect("item.id as item_id");
@@ -148,24 +148,24 @@ CROSS APPLY
 			var stringList1 = new List<string>();
 			var parameters = new InnovatorDBCommandParameterCollection
 			{
-				{"@permType", (InnovatorDataType)1, PermissionTypeConvert.ToString(permType).ToLowerInvariant()},
-				{"@identityList", (InnovatorDataType)1, string.Join(",", _securityPermissions.CurrentUserIdentitiesList)},
-				{"@identityListId", (InnovatorDataType)1024, _securityPermissions.IdentityListId},
-				{"@user_id", (InnovatorDataType)1024, _logonUserInfo.ArasUserId },
-				{"@env_attrs", (InnovatorDataType)1, _environmentAttributeModule.SerializeEvaluatedEnvironmentAttributes()},
-				{"@item_id", (InnovatorDataType)1024, itemId}
+				{"@permType", InnovatorDataType.string_, PermissionTypeConvert.ToString(permType).ToLowerInvariant()},
+				{"@identityList", InnovatorDataType.string_, string.Join(",", _securityPermissions.CurrentUserIdentitiesList)},
+				{"@identityListId", InnovatorDataType.item_, _securityPermissions.IdentityListId},
+				{"@user_id", InnovatorDataType.item_, _logonUserInfo.ArasUserId },
+				{"@env_attrs", InnovatorDataType.string_, _environmentAttributeModule.SerializeEvaluatedEnvironmentAttributes()},
+				{"@item_id", InnovatorDataType.item_, itemId}
 			};
 			string str;
 			// For this implementation type the item type id is read from the instance table's
 			// ITEMTYPE column, not passed as a parameter.
-			if (itemTypeInfo.ImplementationType == (ImplementationType)1)
+			if (itemTypeInfo.ImplementationType == ImplementationType.Polymorphic)
 			{
 				str = itemTypeInfo.InstanceData + ".ITEMTYPE";
 			}
 			else
 			{
 				str = "@itemtype_id";
-				parameters.Add("@itemtype_id", (InnovatorDataType)1024, itemTypeInfo.Id);
+				parameters.Add("@itemtype_id", InnovatorDataType.item_, itemTypeInfo.Id);
 			}
 			var securedFunctionParameters = new SecuredFunctionParameters("@permType", "@identityList", "@identityListId", "@user_id", "NULL", "@env_attrs");
 
