@@ -54,11 +54,11 @@ namespace Aras.Server.Core
             string[] idlist = items.Select(item => item.ID).ToArray();
             var first = items.First();
             var itemType = first.Type;
-            var item1 = first.Context.Innovator.newItem(itemType, "delete");
+            var request = first.Context.Innovator.newItem(itemType, "delete");
             // For example, ids A and B become the attribute value "A,B".
             string value = string.Join(",", idlist);
-            item1.setAttribute("idlist", value);
-            ItemContext.AssertItem(item1.apply());
+            request.setAttribute("idlist", value);
+            ItemContext.AssertItem(request.apply());
         }
         #endregion
 
@@ -141,18 +141,18 @@ namespace Aras.Server.Core
             }
             string[] idlist = items.Select(item => item.ID).ToArray();
             var first = items.First();
-            var item1 = first.Context.Innovator.newItem(first.Type);
+            var request = first.Context.Innovator.newItem(first.Type);
             string values = string.Join(",", idlist);
-            item1.setAttribute("idlist", values);
+            request.setAttribute("idlist", values);
             // Turns off versioning and the returned item for the bulk update.
-            item1.setAttribute("version", "0");
-            item1.setAttribute("doGetItem", "0");
+            request.setAttribute("version", "0");
+            request.setAttribute("doGetItem", "0");
 
             foreach (var namePropertyItem in updateParameterNames)
             {
-                item1.setProperty(namePropertyItem, items.First().Item.getProperty(namePropertyItem, string.Empty));
+                request.setProperty(namePropertyItem, items.First().Item.getProperty(namePropertyItem, string.Empty));
             }
-            ItemContext.AssertItem(item1.apply("update"));
+            ItemContext.AssertItem(request.apply("update"));
         }
 
         #endregion
@@ -286,10 +286,10 @@ namespace Aras.Server.Core
             var first = items.First();
             var itemType = first.Type;
 
-            var item1 = first.Context.Innovator.newItem(itemType, "version");
+            var request = first.Context.Innovator.newItem(itemType, "version");
             string value = string.Join(",", ids);
-            item1.setAttribute("idlist", value);
-            var result = item1.apply();
+            request.setAttribute("idlist", value);
+            var result = request.apply();
 
             ItemContext.AssertItem(result);
             var versionItems = new List<TSource>();
@@ -311,10 +311,10 @@ namespace Aras.Server.Core
             }
             var ids = items.Select(item => item.ID).ToArray();
             var first = items.First();
-            var item1 = first.Context.Innovator.newItem(first.Type, "unlock");
+            var request = first.Context.Innovator.newItem(first.Type, "unlock");
             string value = string.Join(",", ids);
-            item1.setAttribute("idlist", value);
-            ItemContext.AssertItem(item1.apply());
+            request.setAttribute("idlist", value);
+            ItemContext.AssertItem(request.apply());
         }
 
         private static void LockImpl<TSource>(this IList<TSource> items) where TSource : ItemContext
@@ -325,10 +325,10 @@ namespace Aras.Server.Core
             }
             var ids = items.Select(item => item.ID).ToArray();
             var first = items.First();
-            var item1 = first.Context.Innovator.newItem(first.Type, "lock");
+            var request = first.Context.Innovator.newItem(first.Type, "lock");
             string value = string.Join(",", ids);
-            item1.setAttribute("idlist", value);
-            ItemContext.AssertItem(item1.apply());
+            request.setAttribute("idlist", value);
+            ItemContext.AssertItem(request.apply());
         }
         #endregion
 
