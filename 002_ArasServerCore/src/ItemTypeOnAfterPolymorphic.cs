@@ -80,10 +80,10 @@ internal class ItemTypeOnAfterPolymorphic(
 
     contextXmlDocument.LoadXml("<Item type='ItemType' action='get' levels='1'><id>" + id + "</id></Item>");
     applyItem.ApplyItem(contextXmlDocument, xmlDocument);
-    var xmlElement1 = Soap.GetNotNullRequestItem(xmlDocument, errorLookup);
+    var itemTypeElement = Soap.GetNotNullRequestItem(xmlDocument, errorLookup);
 
     var name = cacheItemType.GetItemType(CriteriaType.Id, id).Name;
-    var xmlNode = xmlElement1.SelectSingleNode("Relationships/Item[@type='Property' and name='itemtype']");
+    var xmlNode = itemTypeElement.SelectSingleNode("Relationships/Item[@type='Property' and name='itemtype']");
     
     if (xmlNode != null)
     {
@@ -118,7 +118,7 @@ internal class ItemTypeOnAfterPolymorphic(
         if (Soap.HasAnyFault(outDom))
           return;
         ((XmlElement) xmlNode.SelectSingleNode("data_source")).SetAttribute("keyed_name", name);
-        xmlElement1.SetAttribute("action", "update");
+        itemTypeElement.SetAttribute("action", "update");
         applyItem.ApplyItem(xmlDocument, outDom);
         if (Soap.HasAnyFault(outDom))
           return;
@@ -129,7 +129,7 @@ internal class ItemTypeOnAfterPolymorphic(
     }
     
     // Each Morphae related item is one member type and becomes one Value in the list.
-    var xmlNodeList = xmlElement1.SelectNodes("Relationships/Item[@type='Morphae']/related_id/Item");
+    var xmlNodeList = itemTypeElement.SelectNodes("Relationships/Item[@type='Morphae']/related_id/Item");
     
     var contextXmlDocument1_ = BaseXml.CreateNewXMLDocument();
     var xmlDocument1_ = BaseXml.CreateNewXMLDocument();
