@@ -113,19 +113,19 @@ namespace Aras.Server.Core
       // next update.
       XmlItem.SetItemProperty(item, "new_version", char.ToString('1'));
       VersioningDiscipline.UpdateItemAfterVersion_SetIdListAttribute(item, itemCriteria.CriteriaType, items0);
-      bool flag = items1.Count > 0;
+      bool firstUpdateRan = items1.Count > 0;
       // When the first update already wrote to outDom, the second writes to a separate document
       // whose items are merged below.
-      XmlDocument outDom1 = flag ? BaseXml.CreateNewXMLDocument() : outDom;
-      updateItemProxy.UpdateItem(ownerDocument, updateItemInstructions, outDom1);
-      if (!flag)
+      XmlDocument secondOutDom = firstUpdateRan ? BaseXml.CreateNewXMLDocument() : outDom;
+      updateItemProxy.UpdateItem(ownerDocument, updateItemInstructions, secondOutDom);
+      if (!firstUpdateRan)
         return;
-      if (Soap.HasAnyFault(outDom1))
+      if (Soap.HasAnyFault(secondOutDom))
         return;
       XmlNode result = outDom.SelectSingleNode("/*[local-name()='Envelope' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Body' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/Result");
       // Copies each result item of the second update into the first response so the caller sees
       // one Result.
-      foreach (XmlNode xmlNode in outDom1.SelectNodes("/*[local-name()='Envelope' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Body' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/Result/Item"))
+      foreach (XmlNode xmlNode in secondOutDom.SelectNodes("/*[local-name()='Envelope' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Body' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/Result/Item"))
         result.AppendChild(outDom.ImportNode(xmlNode, true));
     }
   }

@@ -94,16 +94,16 @@ namespace Aras.Server.Core
     {
       StringBuilder sb = new StringBuilder();
       string sourceTable = instanceTableAlias;
-      int num = checked (parentsChain.Count - 1);
-      for (int index = 0; index <= num; ++index)
+      int lastIndex = checked (parentsChain.Count - 1);
+      for (int index = 0; index <= lastIndex; ++index)
       {
         string instanceData = parentsChain[index].InstanceData;
         // Intermediate parents get aliases p0, p1 and so on; the last one gets the top alias.
         // Example: a chain of 3 joins p0, p1, then p.
-        string str = index == num ? topParentTableAlias : "p" + index.ToString(CultureInfo.InvariantCulture);
+        string alias = index == lastIndex ? topParentTableAlias : "p" + index.ToString(CultureInfo.InvariantCulture);
         // Each join follows source_id from the previous table to the next parent's id.
-        StringBuilderExtensions.AppendWindowsLine(sb, "INNER JOIN " + conn.GetTableName(instanceData) + " " + str + " ON " + sourceTable + ".source_id = " + str + ".id");
-        sourceTable = str;
+        StringBuilderExtensions.AppendWindowsLine(sb, "INNER JOIN " + conn.GetTableName(instanceData) + " " + alias + " ON " + sourceTable + ".source_id = " + alias + ".id");
+        sourceTable = alias;
       }
       return sb.ToString();
     }
@@ -202,14 +202,14 @@ namespace Aras.Server.Core
     {
       // The capacity assumes about ten states per lifecycle; it is only a starting size.
       List<string> items = new List<string>(checked (lifeCycleMaps.Count * 10));
-      int num = lifeCycleMaps.Count - 1;
-      for (int index1 = 0; index1 <= num; ++index1)
+      int lastIndex = lifeCycleMaps.Count - 1;
+      for (int mapIndex = 0; mapIndex <= lastIndex; ++mapIndex)
       {
-        LCStatesList lcState = cacheLifecycle.GetLcStates(lifeCycleMaps[index1].Id);
+        LCStatesList lcState = cacheLifecycle.GetLcStates(lifeCycleMaps[mapIndex].Id);
         int count = lcState.Count;
-        for (int index2 = 0; index2 < count; ++index2)
+        for (int stateIndex = 0; stateIndex < count; ++stateIndex)
         {
-          LifeCycleStateInfo lifeCycleStateInfo = lcState[index2];
+          LifeCycleStateInfo lifeCycleStateInfo = lcState[stateIndex];
           // Only states that set is_released are collected.
           if (lifeCycleStateInfo.SetIsReleased)
             items.Add(lifeCycleStateInfo.Id);
@@ -283,9 +283,9 @@ namespace Aras.Server.Core
       IList<string> instanceTables)
     {
       string[] strArray = new string[instanceTables.Count];
-      int num = instanceTables.Count - 1;
+      int lastIndex = instanceTables.Count - 1;
       // Each branch yields id and IS_RELEASED, the columns the join and parent_is_released read.
-      for (int index = 0; index <= num; ++index)
+      for (int index = 0; index <= lastIndex; ++index)
         strArray[index] = "\r\nSELECT id, \r\n       IS_RELEASED \r\nFROM   " + instanceTables[index] + "\r\n";
       return string.Join(" UNION ", (IEnumerable<string>) strArray);
     }

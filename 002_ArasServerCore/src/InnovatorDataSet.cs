@@ -257,8 +257,8 @@ namespace Aras.Server.Core
         public int GetOrdinal(string name)
         {
             int index = 0;
-            int num = this.InnDataColumnCollection.Count;
-            while (index < num)
+            int columnCount = this.InnDataColumnCollection.Count;
+            while (index < columnCount)
             {
                 if (Operators.CompareString(this.InnDataColumnCollection[index].ColumnName, name, false) == 0)
                     break;
@@ -275,8 +275,8 @@ namespace Aras.Server.Core
         public string GetName(int ordinal)
         {
             int index = 0;
-            int num = this.InnDataColumnCollection.Count;
-            while (index < num && this.InnDataColumnCollection[index].Ordinal != ordinal)
+            int columnCount = this.InnDataColumnCollection.Count;
+            while (index < columnCount && this.InnDataColumnCollection[index].Ordinal != ordinal)
                 ++index;
             if (index == this.InnDataColumnCollection.Count)
                 return null;
