@@ -78,6 +78,32 @@ public class ConfiguratorMethodTests
     }
 
     [Fact]
+    public void ATermThatTheConditionDoesNotDependOnIsUselessThoughEveryOtherTermIsNeeded()
+    {
+        // Holds when there is neither a diesel motor nor a large tank, or for red with both,
+        // whatever the size: only the size term is useless.
+        const string redWithSizeDieselLarge = "<EQ><variable id='Color'/><named-constant id='Red'/></EQ>{0}" +
+            "<EQ><variable id='Motor'/><named-constant id='Diesel'/></EQ>" +
+            "<EQ><variable id='Tank'/><named-constant id='Large'/></EQ>";
+        var condition = System.Security.SecurityElement.Escape(
+            "<expression><OR>" +
+            "<AND><NOT><EQ><variable id='Motor'/><named-constant id='Diesel'/></EQ></NOT>" +
+            "<NOT><EQ><variable id='Tank'/><named-constant id='Large'/></EQ></NOT></AND>" +
+            "<AND>" + string.Format(redWithSizeDieselLarge, "<EQ><variable id='Size'/><named-constant id='L'/></EQ>") + "</AND>" +
+            "<AND>" + string.Format(redWithSizeDieselLarge, "<NOT><EQ><variable id='Size'/><named-constant id='L'/></EQ></NOT>") + "</AND>" +
+            "</OR></expression>");
+
+        XmlDocument outDom = Run(
+            "Aras.Server.Core.Configurator.CfgGetUselessTerms",
+            $"<Item type='Method' action='cfg_GetUselessTerms'><condition>{condition}</condition></Item>");
+
+        var useless = outDom.SelectNodes("//Result/variable")!.Cast<XmlElement>()
+            .Select(v => v.GetAttribute("id") + "=" + v.SelectSingleNode("named-constant/@id")!.Value)
+            .ToArray();
+        Assert.Equal(new[] { "Size=L" }, useless);
+    }
+
+    [Fact]
     public void AValueThatTwoVariablesOfOneListCannotTakeIsReportedForBoth()
     {
         var sizes = new Aras.Server.Core.Configurator.Enum(DataType.String);
