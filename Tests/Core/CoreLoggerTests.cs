@@ -14,6 +14,21 @@ namespace Aras.Tests.Core;
 [Collection("Server configuration file")]
 public class CoreLoggerTests
 {
+    private static IContainer BuildContainer(string contentRoot)
+    {
+        // What the host gives; the rest are the project's own registrations.
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddHttpContextAccessor();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+        services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = contentRoot });
+        services.AddInnovatorCoreServices();
+        var builder = new ContainerBuilder();
+        builder.Populate(services);
+        builder.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<System.Reflection.Assembly>())));
+        return builder.Build();
+    }
+
     [Fact]
     public void CoreLoggerOfARequestScopeWritesLogLinesIntoTheConfiguredTempFolder()
     {
@@ -23,17 +38,7 @@ public class CoreLoggerTests
         File.WriteAllText(configFile, $"<Innovator><operating_parameter key=\"temp_folder\" value=\"{folder}\"/></Innovator>");
         try
         {
-            // What the host gives; the rest are the project's own registrations.
-            var services = new ServiceCollection();
-            services.AddLogging();
-            services.AddHttpContextAccessor();
-            services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-            services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = folder });
-            services.AddInnovatorCoreServices();
-            var builder = new ContainerBuilder();
-            builder.Populate(services);
-            builder.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<System.Reflection.Assembly>())));
-            using var container = builder.Build();
+            using var container = BuildContainer(folder);
             using var scope = container.BeginLifetimeScope();
 
             var logger = scope.Resolve<ICoreLogger>();
@@ -51,23 +56,14 @@ public class CoreLoggerTests
             Directory.Delete(folder, true);
         }
     }
+
     [Fact]
     public void AMessageLoggedToAFileIsInTheFileOnceLogReturns()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         try
         {
-            // What the host gives; the rest are the project's own registrations.
-            var services = new ServiceCollection();
-            services.AddLogging();
-            services.AddHttpContextAccessor();
-            services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-            services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = folder });
-            services.AddInnovatorCoreServices();
-            var builder = new ContainerBuilder();
-            builder.Populate(services);
-            builder.RegisterModule(new ArasServerCoreModule(new CustomizationResolver(Array.Empty<System.Reflection.Assembly>())));
-            using var container = builder.Build();
+            using var container = BuildContainer(folder);
             using var scope = container.BeginLifetimeScope();
 
             var file = Path.Combine(folder, "messages.log");

@@ -26,34 +26,43 @@ public class ValidateUserTests
         public void Hold(IIdentityIdsContainer identityListManager) => throw new NotSupportedException();
     }
 
-    [Fact]
-    public void TheValidateUserAnswerCarriesTheRequestsLanguageAndTimeZoneAndIsKeptForTheServersOwnConnection()
+    /// <summary>
+    /// The request (with a session and the given header) from its start, past the opening of its database
+    /// (the database prepared already), to the log-on of its user.
+    /// </summary>
+    private static (ICallContextInternal, XmlDocument) ValidateUser(ILifetimeScope scope, string header, string value)
     {
-        using var container = RequestScopeTests.BuildContainer();
-        // The user's identities, given where the database would give them at log-on.
-        using var scope = container.BeginLifetimeScope(builder => builder.RegisterInstance<IIdentityIdsContainerHolder>(new UserIdentities()));
         var http = new DefaultHttpContext();
         http.Features.Set<ISessionFeature>(new SessionFeature
         {
             Session = new DistributedSession(new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions())), "s1",
                 TimeSpan.FromMinutes(20), TimeSpan.FromMinutes(1), () => true, NullLoggerFactory.Instance, isNewSessionKey: true),
         });
-        http.Request.Headers["TIMEZONE_NAME"] = "Europe/Berlin";
+        http.Request.Headers[header] = value;
         scope.Resolve<IHttpContextAccessor>().HttpContext = http;
-        // The request's start, past the opening of its database: the database prepared already, and
-        // its languages (English, the default) and locales (none) as the database gives them.
         scope.Resolve<IInnovatorApplicationState>()["RebuildInnovatorSqlModulesOnceInnovatorSolutions"] = true;
-        var english = new LanguagesList(0);
-        english.List[0] = new LanguagesList.LanguageInfo("L1", "English", "en", string.Empty, "database_default", true);
-        scope.Resolve<ICache>().CacheDriver(LanguagesList.GetKey(), _ => english);
-        scope.Resolve<ICache>().CacheDriver(LocalesList.GetKey(), _ => new LocalesList(-1));
         Program.PrepareRequest(scope, "InnovatorSolutions");
         var callContext = scope.Resolve<ICallContextInternal>();
         callContext.LogonUserInfo.ArasUserId = "U1";
         callContext.LogonUserInfo.ArasUser = "tester";
         var outDom = new XmlDocument();
-
         callContext.Permissions.ValidateUser(new XmlDocument(), outDom);
+        return (callContext, outDom);
+    }
+
+    [Fact]
+    public void TheValidateUserAnswerCarriesTheRequestsLanguageAndTimeZoneAndIsKeptForTheServersOwnConnection()
+    {
+        using var container = RequestScopeTests.BuildContainer();
+        // The user's identities, given where the database would give them at log-on.
+        using var scope = container.BeginLifetimeScope(builder => builder.RegisterInstance<IIdentityIdsContainerHolder>(new UserIdentities()));
+        // The languages (English, the default) and locales (none) as the database gives them.
+        var english = new LanguagesList(0);
+        english.List[0] = new LanguagesList.LanguageInfo("L1", "English", "en", string.Empty, "database_default", true);
+        scope.Resolve<ICache>().CacheDriver(LanguagesList.GetKey(), _ => english);
+        scope.Resolve<ICache>().CacheDriver(LocalesList.GetKey(), _ => new LocalesList(-1));
+
+        var (callContext, outDom) = ValidateUser(scope, "TIMEZONE_NAME", "Europe/Berlin");
 
         Assert.Equal(("en", "Europe/Berlin"), (outDom.SelectSingleNode("//i18nsessioncontext/language_code")?.InnerText,
             outDom.SelectSingleNode("//i18nsessioncontext/time_zone")?.InnerText));
@@ -84,22 +93,8 @@ public class ValidateUserTests
             builder.RegisterInstance<IIdentityIdsContainerHolder>(new UserIdentities());
             builder.RegisterInstance<ICacheI18NHelper>(new Languages(languages, locales));
         });
-        var http = new DefaultHttpContext();
-        http.Features.Set<ISessionFeature>(new SessionFeature
-        {
-            Session = new DistributedSession(new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions())), "s1",
-                TimeSpan.FromMinutes(20), TimeSpan.FromMinutes(1), () => true, NullLoggerFactory.Instance, isNewSessionKey: true),
-        });
-        http.Request.Headers["LOCALE"] = "de";
-        scope.Resolve<IHttpContextAccessor>().HttpContext = http;
-        scope.Resolve<IInnovatorApplicationState>()["RebuildInnovatorSqlModulesOnceInnovatorSolutions"] = true;
-        Program.PrepareRequest(scope, "InnovatorSolutions");
-        var callContext = scope.Resolve<ICallContextInternal>();
-        callContext.LogonUserInfo.ArasUserId = "U1";
-        callContext.LogonUserInfo.ArasUser = "tester";
-        var outDom = new XmlDocument();
 
-        callContext.Permissions.ValidateUser(new XmlDocument(), outDom);
+        var (_, outDom) = ValidateUser(scope, "LOCALE", "de");
 
         Assert.Equal("de", outDom.SelectSingleNode("//i18nsessioncontext/language_code")?.InnerText);
     }
