@@ -30,13 +30,12 @@ internal class DerivedRelationshipInfoQuery : IQuery<DerivedRelationshipContext,
             throw new ArgumentNullException(nameof(derivedRelationshipContext));
         }
 
-        // The id is sent as a parameter rather than joined into the SQL text; note it is declared
-        // as an integer type while the context carries a string.
+        // The id is sent as a parameter rather than joined into the SQL text.
         var parameters = new InnovatorDBCommandParameterCollection
         {
             {
                 "@derivedRelationshipId",
-                InnovatorDataType.integer_,
+                InnovatorDataType.item_,
                 derivedRelationshipContext.DerivedRelationshipId
             }
         };
