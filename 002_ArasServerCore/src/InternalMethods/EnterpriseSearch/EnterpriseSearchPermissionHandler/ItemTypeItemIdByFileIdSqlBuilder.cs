@@ -30,7 +30,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
 			if (idList != null && idList.Count() > 0)
 			{
 				additionalWhereClause = EnterpriseSearchPermissionHandlerUtils.GetIdListExpression;
-				parameters.Add(EnterpriseSearchPermissionHandlerUtils.IdListParameterName, InnovatorDataType.filter_list_, string.Join(",", idList));
+				parameters.Add(EnterpriseSearchPermissionHandlerUtils.IdListParameterName, InnovatorDataType.text_, string.Join(",", idList));
 			}
 
 			var sql =

@@ -36,7 +36,7 @@ namespace Aras.Server.Core.InternalMethods.EnterpriseSearch.EnterpriseSearchPerm
 			if (idList != null && idList.Count() > 0)
 			{
 				additionalWhereClause = EnterpriseSearchPermissionHandlerUtils.GetIdListExpression;
-				parameters.Add(EnterpriseSearchPermissionHandlerUtils.IdListParameterName, InnovatorDataType.filter_list_, string.Join(",", idList));
+				parameters.Add(EnterpriseSearchPermissionHandlerUtils.IdListParameterName, InnovatorDataType.text_, string.Join(",", idList));
 			}
 
 			// Numbering happens before the join, so one representation with several containers
