@@ -152,9 +152,8 @@ namespace Aras.Server.Core
 		private void ApplyAml(string template, params string[] args)
 		{
 			var amlQuery = BaseXml.CreateNewXMLDocument();
-			// Arguments are placed into the AML text without escaping, so values holding quotes or
-			// markup change the request.
-			XmlHelper.LoadXml(amlQuery, String.Format(CultureInfo.InvariantCulture, template, args));
+			// Arguments are escaped as XML text, so values holding quotes or markup stay values.
+			XmlHelper.LoadXml(amlQuery, String.Format(CultureInfo.InvariantCulture, template, args.Select(System.Security.SecurityElement.Escape).ToArray()));
 			_applyAml.Apply(amlQuery, BaseXml.CreateNewXMLDocument());
 		}
 
