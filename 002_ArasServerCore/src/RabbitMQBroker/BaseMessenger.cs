@@ -52,9 +52,9 @@ namespace Aras.Server.Core.RabbitMQBroker
 
             // The event is signalled first so the listener loop can see it and exit.
             _closeEvent.Set();
-            _closeEvent.Dispose();
 
             _thread.Join();
+            _closeEvent.Dispose();
             _thread = null;
         }
 
