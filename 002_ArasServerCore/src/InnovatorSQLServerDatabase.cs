@@ -196,7 +196,8 @@ RETURN
                     csb.ApplicationIntent = applicationIntent;
                 }
 
-                if (!DoesConnectionStringHasTheAttribute(connectionStringAttribute, "Trust Server Certificate"))
+                if (!DoesConnectionStringHasTheAttribute(connectionStringAttribute, "Trust Server Certificate") &&
+                    !DoesConnectionStringHasTheAttribute(connectionStringAttribute, "TrustServerCertificate"))
                 {
                     csb.TrustServerCertificate = true;
                 }
