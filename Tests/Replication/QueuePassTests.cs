@@ -16,7 +16,8 @@ public class QueuePassTests
 {
     /// <summary>
     /// Answers the item requests as the database would, from its own items: a get by the
-    /// properties it gives, lock, unlock and update.
+    /// properties it gives, lock, unlock and update; a lock or unlock that MayLock refuses finds
+    /// no item.
     /// </summary>
     private sealed class Items : IServerConnection
     {
@@ -24,6 +25,8 @@ public class QueuePassTests
         private readonly XmlDocument _store = new();
 
         public Items(string items) => _store.LoadXml("<Items>" + items + "</Items>");
+
+        public Func<bool> MayLock { get; init; } = () => true;
 
         public XmlElement this[string id] => (XmlElement)_store.SelectSingleNode($"//Item[@id='{id}']")!;
 
@@ -38,6 +41,12 @@ public class QueuePassTests
             {
                 case "lock":
                 case "unlock":
+                    if (!MayLock())
+                    {
+                        found.Clear();
+                        break;
+                    }
+
                     SetProperty(found[0], "locked_by_id", request.GetAttribute("action") == "lock" ? getUserID() : string.Empty);
                     break;
                 case "update":
@@ -122,5 +131,25 @@ public class QueuePassTests
         Assert.False(string.IsNullOrEmpty(items["T1"]["start_time"]?.InnerText));
         Assert.Equal(string.Empty, items["T1"]["locked_by_id"]!.InnerText);
         Assert.Equal("2", Soap.GetResultNodeFromResponse(outDom)!.InnerText);
+    }
+
+    [Fact]
+    public void AnUpdateThatTookTheLockOverAsAdministratorsReleasesItAsAdministrators()
+    {
+        // Only the Administrators grant may change the lock of a transaction held by another user.
+        var elevated = false;
+        var items = new Items(Txn("T1", "NotStarted", null, "F1", "V2").Replace("<locked_by_id/>", "<locked_by_id>OTHER</locked_by_id>")) { MayLock = () => elevated };
+        var permissions = Fake.Of<ISecurityPermissions>((m, a) =>
+        {
+            elevated = true;
+            return Fake.Of<IDisposable>((_, _) => elevated = false);
+        });
+        var txn = new Innovator(items).newItem();
+        txn.loadAML(items["T1"].OuterXml);
+
+        Aras.Server.Replication.Utils.UpdateTxn(null, txn, Aras.Server.Replication.Utils.PendingStatus, null, null, permissions);
+
+        Assert.Equal("Pending", items["T1"]["replication_status"]!.InnerText);
+        Assert.Equal(string.Empty, items["T1"]["locked_by_id"]!.InnerText);
     }
 }

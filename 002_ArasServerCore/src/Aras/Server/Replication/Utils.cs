@@ -244,14 +244,14 @@ namespace Aras.Server.Replication
             }
             finally
             {
-                // The elevation ends before the unlock, so the unlock runs with the caller's own
-                // rights.
-                grant?.Dispose();
-
+                // The unlock runs before the elevation ends, with the rights the lock was taken
+                // under.
                 if (isLockedByMe)
                 {
                     itemUnlockResult = updExec.unlockItem();
                 }
+
+                grant?.Dispose();
             }
 
             // An unlock failure is reported only after the update has been saved, so the status
