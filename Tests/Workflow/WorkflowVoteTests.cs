@@ -1,8 +1,11 @@
 using System.Data;
 using System.Xml;
 using Aras.Server.Core;
+using Aras.Server.Core.Abstractions.Internal;
+using Aras.Server.Core.SoapActions;
 using Aras.Workflow;
 using Xunit;
+using static Aras.Tests.QueryBuilder.MacConditionSqlTests;
 
 namespace Aras.Tests.Workflow;
 
@@ -24,6 +27,28 @@ public class WorkflowVoteTests
         var dataSet = new DataSet();
         dataSet.Tables.Add(table);
         return new InnovatorDataSet(dataSet);
+    }
+
+    /// <summary>
+    /// Answers each query with the rows the given function picks for its text; every update
+    /// changes one row.
+    /// </summary>
+    private sealed class Database(Func<string, InnovatorDataSet> answer) : InnovatorSQLServerDatabase(Connection())
+    {
+        private sealed class Command(string text, Func<string, InnovatorDataSet> answer) : InnovatorDBCommand
+        {
+            internal override InnovatorDataSet ExecuteReader() => answer(text);
+            internal override int ExecuteUpdater() => 1;
+        }
+
+        private static XmlElement Connection()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<DB-Connection database='InnovatorSolutions' regular_connection_string='Data Source=none' dbo_connection_string='Data Source=none'/>");
+            return doc.DocumentElement!;
+        }
+
+        internal override InnovatorDBCommand CreateCommand(string cmdText, CommandType commandType, InnovatorDBCommandParameterCollection cmdParams) => new Command(cmdText, answer);
     }
 
     private static List<WorkflowProcessPath> Paths(InnovatorDataSet rs)
@@ -70,5 +95,30 @@ public class WorkflowVoteTests
         Assert.Equal("on_vote", item.SelectSingleNode("WorkflowEvent")?.InnerText);
         Assert.Equal("Approve", item.SelectSingleNode("Path")?.InnerText);
         Assert.Equal("AA1", item.SelectSingleNode("AssignmentId")?.InnerText);
+    }
+
+    [Fact]
+    public void TheEndActivityOfAValidatedProcessClosesTheProcess()
+    {
+        string[] processColumns = { "id", "name", "sub_of", "state", "locked_by_id", "process_owner", "created_by_id" };
+        object[] process = { "WP", "Process", null, "Active", null, null, "U" };
+        var database = new Database(sql => sql.StartsWith("SELECT act.id", StringComparison.Ordinal)
+            ? Rows(new[] { "id" }, new object[] { "END" })
+            : sql.StartsWith("SELECT id,", StringComparison.Ordinal) ? Rows(processColumns, process) : Rows(new[] { "id" }));
+        var getItem = Fake.Of<IGetItem>((m, a) => Rows(
+            new[] { "id", "name", "state", "is_auto", "is_start", "is_end", "subflow", "escalate_to", "managed_by_id", "wait_for_all_votes", "cloned_as" },
+            new object[] { "END", "End", "Pending", "0", "0", "1", null, null, null, "0", null }));
+        var transformed = new List<string>();
+        var validation = new WorkflowProcessValidation(Fake.Of<IDatabase>((m, a) => database), null, getItem,
+            Fake.Of<IWorkflow>((m, a) => null), null, null, Fake.Of<ICacheItemType>((m, a) => null), null,
+            Fake.Of<IInnovatorContext>((m, a) => "CloseWorkflow"), null, null, Fake.Of<ILifecycle>((m, a) => null), null, null, null, null,
+            new WorkflowProcess(Rows(processColumns, process)), null,
+            Fake.Of<ISoapActionNameTransformer>((m, a) => { transformed.Add((string)a![0]!); return a[0]; }));
+
+        // The process's only step is its end: activating it closes the process, whose answer
+        // names the request's action.
+        validation.Activities.Single().Activate();
+
+        Assert.Equal(new[] { "CloseWorkflow" }, transformed);
     }
 }

@@ -104,13 +104,12 @@ namespace Aras.Workflow {
 			_methodEvaluator = methodEvaluator;
 			_editItem = editItem;
 			_secPermissions = secPermissions;
+			_soapActionNameTransformer = soapActionNameTransformer;
 			// Without a process nothing is loaded and every lookup returns null.
 			if (instantiatedProcess != null) {
 				Process = instantiatedProcess;
 				Initialize();
 			}
-
-			_soapActionNameTransformer = soapActionNameTransformer;
 		}
 
 
