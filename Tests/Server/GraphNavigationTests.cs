@@ -1,5 +1,8 @@
+using System.Xml;
+using Aras.IOM;
 using Aras.Server.Core.GraphNavigation;
 using Xunit;
+using static Aras.Tests.QueryBuilder.MacConditionSqlTests;
 
 namespace Aras.Tests.Server;
 
@@ -35,5 +38,27 @@ public class GraphNavigationTests
             .Union(new[] { ConnectorKey.FromJson(viaProperty.ToString()) }).ToList();
 
         Assert.Equal(2, merged.Count);
+    }
+
+    [Fact]
+    public void AnItemGetsTheDefinitionsRootedAtItsItemType()
+    {
+        // The definition as the database answers it: its query definition starts at the Part type.
+        var connection = Fake.Of<IServerConnection>((m, a) =>
+        {
+            ((XmlDocument)a![2]!).LoadXml("<SOAP-ENV:Envelope xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'><SOAP-ENV:Body><Result>"
+                + "<Item type='gn_GraphViewDefinition' id='GVD1'><name>Parts</name><query_definition_id><Item type='qry_QueryDefinition' id='QD1'><Relationships>"
+                + "<Item type='qry_QueryItem'><ref_id>R</ref_id><alias>Part</alias><item_type>PARTTYPE</item_type></Item>"
+                + "<Item type='qry_QueryReference'><child_ref_id>R</child_ref_id></Item>"
+                + "</Relationships></Item></query_definition_id></Item></Result></SOAP-ENV:Body></SOAP-ENV:Envelope>");
+            return null;
+        });
+        var request = new XmlDocument();
+        request.LoadXml("<Item type='Method' action='gn_GetGVDList'><item><Item type='Part' typeId='PARTTYPE' id='PART1'/></item></Item>");
+        var response = new XmlDocument();
+
+        new GnGetGVDList(connection).Main(request, response, null);
+
+        Assert.Single(response.SelectNodes("//Item[@type='gn_GraphViewDefinition']")!.Cast<XmlElement>());
     }
 }

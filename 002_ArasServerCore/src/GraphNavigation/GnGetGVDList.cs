@@ -11,7 +11,7 @@ namespace Aras.Server.Core.GraphNavigation;
 /// to display GVD list to user to get explicit selection every time client tries to open Graph Navigator for specified item.
 ///
 /// Input parameters:
-///   item - item whose id is matched against the GVD root item type;
+///   item - item whose type id (typeId attribute) is matched against the GVD root item type;
 ///   item_type_id - item type id, used when item is not passed;
 /// </remarks>
 internal class GnGetGVDList : IInternalMethod
@@ -34,13 +34,11 @@ internal class GnGetGVDList : IInternalMethod
         var itemInDom = innovator.getItemInDom(inDom);
 
         var item = itemInDom.getPropertyItem("item");
-        // An item's id is passed where an item type id is expected, so it matches only if the two
-        // are equal.
         var itemOrItemTypeId = item is not null
-            ? item.getAttribute("id")
+            ? item.getAttribute("typeId")
             : itemInDom.getProperty("item_type_id");
 
-        // An item with no id attribute falls through to this error even when item_type_id was
+        // An item with no typeId attribute falls through to this error even when item_type_id was
         // sent.
         if (string.IsNullOrEmpty(itemOrItemTypeId))
         {
