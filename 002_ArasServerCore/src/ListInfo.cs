@@ -142,10 +142,10 @@ namespace Aras.Server.Core {
             ret.KeyedName = rs.GetValue<string>("keyed_name") ?? string.Empty;
             ret.MVList = new MVListInfo(ret);
 
-            // The value queries key on source_id, so criteria is bound again as Binary, as the
-            // list id.
+            // The value queries key on source_id, so the list's id read above is bound as Binary,
+            // whether the list was looked up by id or by name.
             oParams.Clear();
-            oParams.Add("@id", InnovatorDataType.item_, criteria);
+            oParams.Add("@id", InnovatorDataType.item_, ret.Id);
 
 
             var realLabel = connection.QuoteName(I18NHelperStatic.GetRealColumnNm("label", sessionI18NContext));
