@@ -63,20 +63,20 @@ namespace Aras.Server.Core.ItemAnalysis.Analyzers
                 .Skip(betweenWrapper.FirstTokenIndex)
                 .Take(betweenWrapper.LastTokenIndex - whereClause.FirstTokenIndex + 1);
 
-            // A minus sign is allowed only for ID, item and file properties. The set is static and
-            // shared, so this call adds or removes Minus for every later call as well, and the
-            // order of calls decides what the set holds.
+            // A minus sign is allowed only for ID, item and file properties. Each call works on its
+            // own copy of the shared set, so one call's Minus never reaches another.
+            var allowedTokenTypes = new HashSet<TSqlTokenType>(AllowedTokenTypes);
             if (propertyModel.DataType.HasValue && (propertyModel.DataType == InnovatorDataType.item_ ||
                                  propertyModel.DataType == InnovatorDataType.item_ ||
                                  propertyModel.DataType == InnovatorDataType.item_))
             {
-                AllowedTokenTypes.Add(TSqlTokenType.Minus);
+                allowedTokenTypes.Add(TSqlTokenType.Minus);
             }
             else
             {
-                AllowedTokenTypes.Remove(TSqlTokenType.Minus);
+                allowedTokenTypes.Remove(TSqlTokenType.Minus);
             }
-            return betweenTokens.Where(t => !AllowedTokenTypes.Contains(t.TokenType));
+            return betweenTokens.Where(t => !allowedTokenTypes.Contains(t.TokenType));
         }
 
         private WhereClause TryParseConditionBetweenClause(PropertyConditionModel itemProperty, ItemAnalysisContext itemAnalysisContext, out IList<ParseError> errors)
