@@ -28,12 +28,13 @@ namespace Aras.Server.Core
             // The key must be built exactly as in XPropertyToItemTypeBeforeDelete, by joining the
             // ids with commas in the same order.
             string id = string.Join(",", args.IdList);
-            var sourceIdAndRelatedProperty = (Dictionary<string, PropertyInfo>)_requestState[id];
+            var sourceIdAndRelatedProperty = (Dictionary<string, List<PropertyInfo>>)_requestState[id];
             _requestState.Remove(id);
 
             foreach (string sourceId in sourceIdAndRelatedProperty.Keys)
             {
-                _xProperties.XPropertyToItemTypeAfterDelete(sourceId, sourceIdAndRelatedProperty[sourceId]);
+                foreach (PropertyInfo relatedProperty in sourceIdAndRelatedProperty[sourceId])
+                    _xProperties.XPropertyToItemTypeAfterDelete(sourceId, relatedProperty);
             }
         }
     }

@@ -54,7 +54,7 @@ namespace Aras.Server.Core
             // The table comes from the relationship type's InstanceData, not from a fixed table
             // name.
             string expression = string.Format(CultureInfo.InvariantCulture, "SELECT source_id, related_id FROM {0} WHERE {1}", _database.InnDatabase.GetTableName(relShipInfo.InstanceData), citeria.SqlClause);
-            var sourceIdAndRelatedProperty = new Dictionary<string, PropertyInfo>();
+            var sourceIdAndRelatedProperty = new Dictionary<string, List<PropertyInfo>>();
             using (InnovatorDataSet resultData = _database.InnDatabase.ExecuteSelectCommand(expression, parameters))
             {
                 // If none of the ids exist, the method throws instead of storing an empty map.
@@ -67,9 +67,11 @@ namespace Aras.Server.Core
                 {
                     string sourceId = (string)resultData["source_id"];
                     string relatedId = (string)resultData["related_id"];
-                    // The map is keyed by source_id, so when two deleted links share a source
-                    // ItemType the later row overwrites the earlier one.
-                    sourceIdAndRelatedProperty[sourceId] = _cacheXProperties.GetXProperties(new List<string> { relatedId }).First().Value;
+                    // The map is keyed by source_id and keeps every row, so two deleted links of
+                    // one source ItemType both have their property removed.
+                    if (!sourceIdAndRelatedProperty.TryGetValue(sourceId, out var relatedProperties))
+                        sourceIdAndRelatedProperty[sourceId] = relatedProperties = new List<PropertyInfo>();
+                    relatedProperties.Add(_cacheXProperties.GetXProperties(new List<string> { relatedId }).First().Value);
                     resultData.MoveNext();
                 }
             }

@@ -1,0 +1,80 @@
+using System.Data;
+using System.Xml;
+using Aras.Server.Core;
+using Xunit;
+using static Aras.Tests.QueryBuilder.MacConditionSqlTests;
+
+namespace Aras.Tests.Core;
+
+public class XPropertyToItemTypeDeleteTests
+{
+    /// <summary>
+    /// A database that answers every query with the rows the test gives, and opens no connection.
+    /// </summary>
+    internal sealed class RowsDatabase(string[] columns, params string[][] rows) : InnovatorSQLServerDatabase(Connection())
+    {
+        private static XmlElement Connection()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<DB-Connection id='test' database='test' server='none' />");
+            return doc.DocumentElement!;
+        }
+
+        internal IDatabase AsDatabase() => Fake.Of<IDatabase>((m, a) => m.Name == "get_InnDatabase" ? this : throw new NotSupportedException(m.Name));
+
+        internal override InnovatorDBCommand CreateCommand(string cmdText, CommandType commandType, InnovatorDBCommandParameterCollection cmdParams) => new Command(columns, rows);
+
+        private sealed class Command(string[] columns, string[][] rows) : InnovatorDBCommand
+        {
+            internal override InnovatorDataSet ExecuteReader()
+            {
+                var table = new DataTable();
+                foreach (string column in columns)
+                {
+                    table.Columns.Add(column, typeof(string));
+                }
+
+                foreach (string[] row in rows)
+                {
+                    table.Rows.Add(row);
+                }
+
+                var dataSet = new DataSet();
+                dataSet.Tables.Add(table);
+                return new InnovatorDataSet(dataSet);
+            }
+
+            internal override int ExecuteUpdater() => throw new NotSupportedException();
+        }
+    }
+
+    private static readonly ICacheRelationshipType RelationshipTypes =
+        Fake.Of<ICacheRelationshipType>((m, a) => new RelationshipTypeInfo(instanceData: (string)a![1]!));
+
+    private static readonly List<string> Links = ["10000000000000000000000000000001", "10000000000000000000000000000002"];
+
+    private static XmlDocument Request(string type)
+    {
+        var inDom = new XmlDocument();
+        inDom.LoadXml($"<Item type='{type}' action='delete' idlist='{string.Join(",", Links)}' />");
+        return inDom;
+    }
+
+    [Fact]
+    public void DeletingTwoLinksOfOneItemTypeInOneRequestRemovesBothOfItsProperties()
+    {
+        // Both deleted links belong to the ItemType IT.
+        var database = new RowsDatabase(["source_id", "related_id"], ["IT", "P1"], ["IT", "P2"]);
+        var definitions = Fake.Of<ICacheXProperties>((m, a) => ((IEnumerable<string>)a![0]!).ToDictionary(id => id, id => new PropertyInfo(id: id, name: id)));
+        var removed = new List<string>();
+        var xProperties = Fake.Of<IXProperties>((m, a) => { removed.Add($"{a![0]} {((PropertyInfo)a[1]!).Id}"); return null; });
+        var requestState = new RequestState();
+        var inDom = Request("ItemType_xPropertyDefinition");
+
+        new XPropertyToItemTypeBeforeDelete(definitions, RelationshipTypes, database.AsDatabase(), Errors, requestState)
+            .Main(inDom, new XmlDocument(), new OnBeforeDeleteEventArgs(Links[0], Links));
+        new XPropertyToItemTypeAfterDelete(requestState, xProperties).Main(inDom, new XmlDocument(), new OnAfterDeleteEventArgs(Links[0], Links));
+
+        Assert.Equal(new[] { "IT P1", "IT P2" }, removed);
+    }
+}
