@@ -30,13 +30,14 @@ namespace Aras.Server.Core
       string stateKey = string.Join(",", argsData.IdList);
 
       // Without the before-delete run this is null and the loop throws.
-      var stateData = (Dictionary<string, ItemTypeInfo>)_requestState[stateKey];
+      var stateData = (Dictionary<string, List<ItemTypeInfo>>)_requestState[stateKey];
 
       _requestState.Remove(stateKey);
 
       foreach (string treeId in stateData.Keys)
       {
-        _xProperties.XTreeToItemTypeAfterDelete(treeId, stateData[treeId]);
+        foreach (ItemTypeInfo relItemTypeInfo in stateData[treeId])
+          _xProperties.XTreeToItemTypeAfterDelete(treeId, relItemTypeInfo);
       }
     }
   }

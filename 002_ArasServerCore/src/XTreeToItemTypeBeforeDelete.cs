@@ -52,7 +52,7 @@ namespace Aras.Server.Core
       // The table comes from the relationship's instance data. relTypeInfo is assumed non-null
       // here, unlike in the context check.
       string query = string.Format(CultureInfo.InvariantCulture, "SELECT source_id, related_id FROM {0} WHERE {1}", _database.InnDatabase.GetTableName(relTypeInfo.InstanceData), itemCriteria.SqlClause);
-      var instanceDataInfo = new Dictionary<string, ItemTypeInfo>();
+      var instanceDataInfo = new Dictionary<string, List<ItemTypeInfo>>();
       using (InnovatorDataSet res = _database.InnDatabase.ExecuteSelectCommand(query, parameters))
       {
         // If none of the ids exist, the handler throws instead of storing an empty map.
@@ -67,9 +67,11 @@ namespace Aras.Server.Core
           string treeId = (string)res["related_id"];
           if (treeId != null)
           {
-            // Keyed by source_id. If two deleted links share a source, the later row overwrites
-            // the earlier one.
-            instanceDataInfo[itemId] = _cacheItemType.GetItemType(CriteriaType.Id, treeId);
+            // Keyed by source_id, keeping every row, so two deleted links of one source both
+            // reach the after-delete handler.
+            if (!instanceDataInfo.TryGetValue(itemId, out var relatedItemTypes))
+              instanceDataInfo[itemId] = relatedItemTypes = new List<ItemTypeInfo>();
+            relatedItemTypes.Add(_cacheItemType.GetItemType(CriteriaType.Id, treeId));
           }
 
           res.MoveNext();

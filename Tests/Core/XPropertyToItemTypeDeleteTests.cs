@@ -77,4 +77,22 @@ public class XPropertyToItemTypeDeleteTests
 
         Assert.Equal(new[] { "IT P1", "IT P2" }, removed);
     }
+
+    [Fact]
+    public void DeletingTwoLinksOfOneTreeInOneRequestTakesTheTreeFromBothItemTypes()
+    {
+        // Both deleted links belong to the tree T.
+        var database = new RowsDatabase(["source_id", "related_id"], ["T", "IT1"], ["T", "IT2"]);
+        var itemTypes = Fake.Of<ICacheItemType>((m, a) => new ItemTypeInfo(id: (string)a![1]!, name: (string)a[1]));
+        var removed = new List<string>();
+        var xProperties = Fake.Of<IXProperties>((m, a) => { removed.Add($"{a![0]} {((ItemTypeInfo)a[1]!).Id}"); return null; });
+        var requestState = new RequestState();
+        var inDom = Request("xClassificationTree_ItemType");
+
+        new XTreeToItemTypeBeforeDelete(itemTypes, RelationshipTypes, requestState, database.AsDatabase(), Errors)
+            .Main(inDom, new XmlDocument(), new OnBeforeDeleteEventArgs(Links[0], Links));
+        new XTreeToItemTypeAfterDelete(requestState, xProperties).Main(inDom, new XmlDocument(), new OnAfterDeleteEventArgs(Links[0], Links));
+
+        Assert.Equal(new[] { "T IT1", "T IT2" }, removed);
+    }
 }
