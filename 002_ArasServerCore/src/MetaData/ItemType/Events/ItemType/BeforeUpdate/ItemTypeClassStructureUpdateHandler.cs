@@ -279,9 +279,9 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate
         }
 
         /// <summary>
-        /// Returns the new path of the first change whose old path starts with all segments of
-        /// currPath. For example, "A" matches "A/B"→"A/C" and gives "A/C". An empty result means
-        /// leave the value as it is, including for deleted classes.
+        /// Returns the new path of the first change whose old path has exactly the segments of
+        /// currPath. For example, "A/B" matches "A/B"→"A/C" and gives "A/C", while "A" does not
+        /// match it. An empty result means leave the value as it is, including for deleted classes.
         /// </summary>
         private string GetPathForUpdate(string currPath)
         {
@@ -291,7 +291,7 @@ namespace Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate
                 if (item.OldPathList != null)
                 {
                     string[] oldPathPartsList = item.OldPathList.Split('/');
-                    if (curPathPartsList.Length <= oldPathPartsList.Length)
+                    if (curPathPartsList.Length == oldPathPartsList.Length)
                     {
                         bool notEqual = false;
                         for (int i = 0; i < curPathPartsList.Length; i++)
