@@ -48,7 +48,7 @@ namespace Aras.Server.Core
       {
         var itemsXml = BaseXml.CreateNewXMLDocument();
         var itemsResultNode = Soap.MakeBordersImplementation(itemsXml);
-        XClassificationTreeRequestController.SerializeClassificationTreesToNode(itemsResultNode, this.CCO.CacheXProperties);
+        XClassificationTreeRequestController.SerializeClassificationTreesToNode(itemsResultNode, this.CCO.CacheXProperties, this.CCO.CacheItemType);
         return new MetadataCachableResponse(itemsXml, cacheLifetimeSeconds, this.CCO.ContextII, CCO.Logger);
       }
 
@@ -60,10 +60,10 @@ namespace Aras.Server.Core
     /// Appends one Item element per tree to resultNode, in the order the cache returns the trees.
     /// When there are no trees, resultNode gets no children.
     /// </summary>
-    internal static void SerializeClassificationTreesToNode(XmlElement resultNode, ICacheXProperties cacheXProperties)
+    internal static void SerializeClassificationTreesToNode(XmlElement resultNode, ICacheXProperties cacheXProperties, ICacheItemType cacheItemType)
     {
       var xTrees = cacheXProperties.GetXClassificationTrees();
-      var xTreeSerializer = new XTreeSerializer(resultNode, cacheXProperties);
+      var xTreeSerializer = new XTreeSerializer(resultNode, cacheXProperties, cacheItemType);
       foreach (var xTree in xTrees)
       {
         xTreeSerializer.Serialize(xTree);
@@ -91,18 +91,15 @@ namespace Aras.Server.Core
       private const string XClassificationTreeItemTypeTypeId = "7E3F5B16139B4CD0822E54C25E24EF26";
       private const string XClassTypeId = "903F54E4E13D41528A561CD01BAF31F6";
       private const string XClassXPropertyDefinitionTypeId = "D8ABB7FA44534D19A638297CDA0DD323";
-      /// <summary>
-      /// The same typeId string as XClassXPropertyDefinitionTypeId; a change to one constant does
-      /// not change the other.
-      /// </summary>
-      private const string XPropertyDefinitionTypeId = "D8ABB7FA44534D19A638297CDA0DD323";
       private readonly XmlNode _targetNode;
       private readonly ICacheXProperties _cacheXProperties;
+      private readonly ICacheItemType _cacheItemType;
 
-      internal XTreeSerializer(XmlNode targetNode, ICacheXProperties cache)
+      internal XTreeSerializer(XmlNode targetNode, ICacheXProperties cache, ICacheItemType cacheItemType)
       {
         _targetNode = targetNode;
         _cacheXProperties = cache;
+        _cacheItemType = cacheItemType;
       }
 
       internal void Serialize(XClassificationTreeInfo xTree)
@@ -176,9 +173,11 @@ namespace Aras.Server.Core
           // The element is created from the target node's document. That is the same document as
           // parentNode's, so the append below is valid.
           var xClassRelationshipsNode = _targetNode.OwnerDocument.CreateElement("Relationships");
+          // The property definitions carry the typeId of the xPropertyDefinition item type.
+          string xPropertyDefinitionTypeId = _cacheItemType.GetItemTypeId(XProperties.XPropertyDefinitionName);
           foreach (var classProperty in xClass.GetClassProperties(_cacheXProperties))
           {
-            XTreeSerializer.SerializeXClassProperty(xClass.Id, xClassRelationshipsNode, classProperty, classProperty.XPropertyDefinitionInfo);
+            XTreeSerializer.SerializeXClassProperty(xClass.Id, xClassRelationshipsNode, classProperty, classProperty.XPropertyDefinitionInfo, xPropertyDefinitionTypeId);
           }
 
           xClassNode.AppendChild(xClassRelationshipsNode);
@@ -187,7 +186,7 @@ namespace Aras.Server.Core
         parentNode.AppendChild(xClassNode);
       }
 
-      private static void SerializeXClassProperty(string classId, XmlNode parentNode, AllowedXProperty classProperty, PropertyInfo xProperty)
+      private static void SerializeXClassProperty(string classId, XmlNode parentNode, AllowedXProperty classProperty, PropertyInfo xProperty, string xPropertyDefinitionTypeId)
       {
         var classPropertyNode = parentNode.OwnerDocument.CreateElement("Item");
         classPropertyNode.SetAttribute("type", "xClass_xPropertyDefinition");
@@ -204,17 +203,17 @@ namespace Aras.Server.Core
         // The property definition is nested inside a related_id element instead of being written
         // as an id value. This is how the full definition travels in one response.
         var xPropertyParentNode = parentNode.OwnerDocument.CreateElement("related_id");
-        XTreeSerializer.SerializeXProperty(xPropertyParentNode, xProperty);
+        XTreeSerializer.SerializeXProperty(xPropertyParentNode, xProperty, xPropertyDefinitionTypeId);
         classPropertyNode.AppendChild(xPropertyParentNode);
 
         parentNode.AppendChild(classPropertyNode);
       }
 
-      private static void SerializeXProperty(XmlNode parentNode, PropertyInfo xProperty)
+      private static void SerializeXProperty(XmlNode parentNode, PropertyInfo xProperty, string xPropertyDefinitionTypeId)
       {
         var xPropertyNode = parentNode.OwnerDocument.CreateElement("Item");
         xPropertyNode.SetAttribute("type", "xPropertyDefinition");
-        xPropertyNode.SetAttribute("typeId", XTreeSerializer.XPropertyDefinitionTypeId);
+        xPropertyNode.SetAttribute("typeId", xPropertyDefinitionTypeId);
         xPropertyNode.SetAttribute("id", xProperty.Id);
         XClassificationTreeRequestController.SetItemProperty(xPropertyNode, "column_alignment", xProperty.ColumnAlignment);
         // ToString without a culture uses the current culture. Numbers here are formatted
