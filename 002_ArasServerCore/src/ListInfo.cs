@@ -142,7 +142,7 @@ namespace Aras.Server.Core {
             ret.KeyedName = rs.GetValue<string>("keyed_name") ?? string.Empty;
             ret.MVList = new MVListInfo(ret);
 
-            // The value queries key on source_id, so the list's id read above is bound as Binary,
+            // The value queries key on source_id, so the list's id read above is bound as an id,
             // whether the list was looked up by id or by name.
             oParams.Clear();
             oParams.Add("@id", InnovatorDataType.item_, ret.Id);
