@@ -23,9 +23,8 @@ namespace Aras.Server.Core
 
 		public ListInfo GetList(string id, CriteriaType accessType)
 		{
-			// The key contains the id and access type but not the language, while the loader uses
-			// the current session's language context. The first language to load a list is
-			// therefore what later callers receive.
+			// The key holds the id and access type; CacheDriver adds the session's language to it,
+			// so each language gets its own entry, loaded in that session's language context.
 			if (string.IsNullOrEmpty(id))
 			{
 				return null;
