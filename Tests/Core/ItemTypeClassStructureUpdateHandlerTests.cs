@@ -3,8 +3,8 @@ using System.Xml;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.MetaData.ItemType.Events.ItemType.BeforeUpdate;
+using Aras.Tests.Shared;
 using Xunit;
-using static Aras.Tests.Core.XPropertyToItemTypeDeleteTests;
 using static Aras.Tests.QueryBuilder.MacConditionSqlTests;
 
 namespace Aras.Tests.Core;

@@ -1,29 +1,13 @@
-using System.Data;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;
 using Xunit;
+using static Aras.Tests.Shared.RowsDatabase;
 using static Aras.Tests.QueryBuilder.MacConditionSqlTests;
 
 namespace Aras.Tests.Core;
 
 public class ListInfoTests
 {
-    private static InnovatorDataSet Rows(string columns, params string[][] rows)
-    {
-        var table = new DataTable();
-        foreach (var column in columns.Split(','))
-        {
-            table.Columns.Add(column, typeof(string));
-        }
-        foreach (var row in rows)
-        {
-            table.Rows.Add(row);
-        }
-        var dataSet = new DataSet();
-        dataSet.Tables.Add(table);
-        return new InnovatorDataSet(dataSet);
-    }
-
     [Fact]
     public void AListLookedUpByNameHasTheValuesOfItsId()
     {
@@ -33,10 +17,10 @@ public class ListInfoTests
             "GetIsolationLevelSqlHintsForCacheQueries" => string.Empty,
             "QuoteName" => $"[{a![0]}]",
             "sqlNull" => "ISNULL",
-            "ExecuteSelectCommand" when ((string)a![0]!).Contains("[LIST]") => Rows("id,name,keyed_name", ["L1", "Colors", "Colors"]),
+            "ExecuteSelectCommand" when ((string)a![0]!).Contains("[LIST]") => Rows(["id", "name", "keyed_name"], ["L1", "Colors", "Colors"]),
             "ExecuteSelectCommand" when ((string)a![0]!).Contains("FROM [VALUE]") && (string)((InnovatorDBCommandParameterCollection)a[1]!)["@id"].Value == "L1"
-                => Rows("id,value,label,sort_order", ["V1", "red", "Red", "1"], ["V2", "blue", "Blue", "2"]),
-            "ExecuteSelectCommand" => Rows("id,value,label,filter,sort_order"),
+                => Rows(["id", "value", "label", "sort_order"], ["V1", "red", "Red", "1"], ["V2", "blue", "Blue", "2"]),
+            "ExecuteSelectCommand" => Rows(["id", "value", "label", "filter", "sort_order"]),
             _ => throw new NotSupportedException(m.Name),
         });
 

@@ -1,53 +1,13 @@
-using System.Data;
 using System.Xml;
 using Aras.Server.Core;
 using Xunit;
+using Aras.Tests.Shared;
 using static Aras.Tests.QueryBuilder.MacConditionSqlTests;
 
 namespace Aras.Tests.Core;
 
 public class XPropertyToItemTypeDeleteTests
 {
-    /// <summary>
-    /// A database that answers every query with the rows the test gives, and opens no connection.
-    /// </summary>
-    internal sealed class RowsDatabase(string[] columns, params string[][] rows) : InnovatorSQLServerDatabase(Connection())
-    {
-        private static XmlElement Connection()
-        {
-            var doc = new XmlDocument();
-            doc.LoadXml("<DB-Connection id='test' database='test' server='none' />");
-            return doc.DocumentElement!;
-        }
-
-        internal IDatabase AsDatabase() => Fake.Of<IDatabase>((m, a) => m.Name == "get_InnDatabase" ? this : throw new NotSupportedException(m.Name));
-
-        internal override InnovatorDBCommand CreateCommand(string cmdText, CommandType commandType, InnovatorDBCommandParameterCollection cmdParams) => new Command(columns, rows);
-
-        private sealed class Command(string[] columns, string[][] rows) : InnovatorDBCommand
-        {
-            internal override InnovatorDataSet ExecuteReader()
-            {
-                var table = new DataTable();
-                foreach (string column in columns)
-                {
-                    table.Columns.Add(column, typeof(string));
-                }
-
-                foreach (string[] row in rows)
-                {
-                    table.Rows.Add(row);
-                }
-
-                var dataSet = new DataSet();
-                dataSet.Tables.Add(table);
-                return new InnovatorDataSet(dataSet);
-            }
-
-            internal override int ExecuteUpdater() => throw new NotSupportedException();
-        }
-    }
-
     private static readonly ICacheRelationshipType RelationshipTypes =
         Fake.Of<ICacheRelationshipType>((m, a) => new RelationshipTypeInfo(instanceData: (string)a![1]!));
 

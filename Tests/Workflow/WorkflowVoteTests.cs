@@ -1,56 +1,17 @@
-using System.Data;
 using System.Xml;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.SoapActions;
+using Aras.Tests.Shared;
 using Aras.Workflow;
 using Xunit;
+using static Aras.Tests.Shared.RowsDatabase;
 using static Aras.Tests.QueryBuilder.MacConditionSqlTests;
 
 namespace Aras.Tests.Workflow;
 
 public class WorkflowVoteTests
 {
-    private static InnovatorDataSet Rows(string[] columns, params object[][] rows)
-    {
-        var table = new DataTable();
-        foreach (string column in columns)
-        {
-            table.Columns.Add(column, typeof(string));
-        }
-
-        foreach (object[] row in rows)
-        {
-            table.Rows.Add(row);
-        }
-
-        var dataSet = new DataSet();
-        dataSet.Tables.Add(table);
-        return new InnovatorDataSet(dataSet);
-    }
-
-    /// <summary>
-    /// Answers each query with the rows the given function picks for its text; every update
-    /// changes one row.
-    /// </summary>
-    private sealed class Database(Func<string, InnovatorDataSet> answer) : InnovatorSQLServerDatabase(Connection())
-    {
-        private sealed class Command(string text, Func<string, InnovatorDataSet> answer) : InnovatorDBCommand
-        {
-            internal override InnovatorDataSet ExecuteReader() => answer(text);
-            internal override int ExecuteUpdater() => 1;
-        }
-
-        private static XmlElement Connection()
-        {
-            var doc = new XmlDocument();
-            doc.LoadXml("<DB-Connection database='InnovatorSolutions' regular_connection_string='Data Source=none' dbo_connection_string='Data Source=none'/>");
-            return doc.DocumentElement!;
-        }
-
-        internal override InnovatorDBCommand CreateCommand(string cmdText, CommandType commandType, InnovatorDBCommandParameterCollection cmdParams) => new Command(cmdText, answer);
-    }
-
     private static List<WorkflowProcessPath> Paths(InnovatorDataSet rs)
     {
         var paths = new List<WorkflowProcessPath>();
@@ -102,7 +63,7 @@ public class WorkflowVoteTests
     {
         string[] processColumns = { "id", "name", "sub_of", "state", "locked_by_id", "process_owner", "created_by_id" };
         object[] process = { "WP", "Process", null, "Active", null, null, "U" };
-        var database = new Database(sql => sql.StartsWith("SELECT act.id", StringComparison.Ordinal)
+        var database = new RowsDatabase(sql => sql.StartsWith("SELECT act.id", StringComparison.Ordinal)
             ? Rows(new[] { "id" }, new object[] { "END" })
             : sql.StartsWith("SELECT id,", StringComparison.Ordinal) ? Rows(processColumns, process) : Rows(new[] { "id" }));
         var getItem = Fake.Of<IGetItem>((m, a) => Rows(
