@@ -45,8 +45,7 @@ namespace Aras.Server.Core.ObjectModel.Serialization.Xml
             _dic.Add(typeof(ItemObject), new PropertyItemObjectXmlWriter());
             _dic.Add(typeof(MultilingualString?), new PropertyMultilingualStringXmlWriter());
             _dic.Add(typeof(MultilingualString), new PropertyMultilingualStringXmlWriter());
-            // Both the string and XElement lists map to the same writer, but that writer casts to
-            // the string form. An XElement list would fail the cast.
+            // Both the string and XElement lists map to the same writer, which writes either form.
             _dic.Add(typeof(MultiValueList<string>?), new PropertyMultiValueListXmlWriter());
             _dic.Add(typeof(MultiValueList<System.Xml.Linq.XElement>?), new PropertyMultiValueListXmlWriter());
             _dic.Add(typeof(MultiValueList<string>), new PropertyMultiValueListXmlWriter());
