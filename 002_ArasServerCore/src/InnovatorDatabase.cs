@@ -426,8 +426,8 @@ namespace Aras.Server.Core
         {
             System.Security.Principal.WindowsIdentity identity = null;
             var enabler = new ImpersonationPrivilegeEnabler();
-            // The privilege is turned off again only if the identity object was assigned. If
-            // constructing it throws, the privilege stays enabled.
+            // The privilege is turned off again however the action ends, also when constructing
+            // the identity throws.
             enabler.EnablePrivilegeForImpersonation();
             try
             {
@@ -438,10 +438,7 @@ namespace Aras.Server.Core
             }
             finally
             {
-                if (identity != null)
-                {
-                    enabler.DisablePrivilegeForImpersonation();
-                }
+                enabler.DisablePrivilegeForImpersonation();
             }
         }
 
