@@ -176,8 +176,8 @@ namespace Aras.Server.Core
 
         /// <summary>
         /// Picks the newest log file for this name, or starts a new one when none exists or the
-        /// newest is over the limit; disabled settings or an empty location leave the logger
-        /// inactive.
+        /// newest is over the limit or closed; disabled settings or an empty location leave the
+        /// logger inactive.
         /// </summary>
         public void DebugLogSetup(string name, LoggerSettings settings)
         {
@@ -200,7 +200,7 @@ namespace Aras.Server.Core
                 var logFile = GetLatestsLogFile();
                 // A limit of zero or less makes every existing file count as full, so each setup
                 // starts a new file.
-                if (logFile == null || IsLogFileReachLimit(logFile))
+                if (logFile == null || IsLogFileReachLimit(logFile) || File.ReadLines(logFile.FullName).LastOrDefault() == "</LOGFILE>")
                 {
                     logFile = CreateLogFile();
                 }
@@ -246,8 +246,8 @@ namespace Aras.Server.Core
 
             lock (LogFileLockObject)
             {
-                // Once closed, the file exceeds the limit, so the next setup starts a new file
-                // rather than appending after the root end tag.
+                // Once closed, the file ends with the root end tag, so the next setup starts a new
+                // file rather than appending after it.
                 bool closeNode = logFileLimitEabled && IsLogFileReachLimit(_logFile);
                 if (_sessionAbandoned || closeNode)
                 {
