@@ -353,8 +353,10 @@ namespace Aras.Server.Core
 
                 this._logger.LogDebug("Start: {Arguments}", p.StartInfo.Arguments);
                 _ = p.Start();
-                // Only stderr is read, after the process exits, and only on failure; a processor
-                // that fills its redirected output pipe could block here.
+                // Both redirected streams are read while the process runs, so a processor that
+                // writes much output cannot block on a full pipe; stderr is used only on failure.
+                _ = p.StandardOutput.ReadToEndAsync();
+                var standardError = p.StandardError.ReadToEndAsync();
                 p.WaitForExit();
                 int exit_code = p.ExitCode;
                 this._logger.LogDebug("process exit code: {ExitCode}", exit_code);
@@ -362,7 +364,7 @@ namespace Aras.Server.Core
                 {
                     // A non-zero exit becomes an exception with stderr as its message, which the
                     // callers turn into a fault.
-                    throw new Exception(p.StandardError.ReadToEnd());
+                    throw new Exception(standardError.Result);
                 }
 
                 string str = read_text(filename_htm);
