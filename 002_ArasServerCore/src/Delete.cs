@@ -1117,11 +1117,15 @@ namespace Aras.Server.Core
 
                     // System property names are left out of the count; each remaining property is
                     // compared with the value held by this item, excluding this item's own row.
+                    // Properties of the same name in several ItemTypes share one parameter.
                     if (!Constants.SystemProperties.IsMatch(propname))
                     {
                         sql = sql + " SELECT COUNT(*) AS [COUNTER]  FROM " + _db.InnDatabase.GetTableName(ds.GetValue<string>("instance_data")) +
                               " WHERE " + quotedPropname + "=@" + propname + "  AND [ID] <> @id UNION ALL ";
-                        p.Add("@" + propname, InnovatorDataType.item_, propValue);
+                        if (p["@" + propname] == null)
+                        {
+                            p.Add("@" + propname, InnovatorDataType.item_, propValue);
+                        }
                     }
 
                     ds.MoveNext();

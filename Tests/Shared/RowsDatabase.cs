@@ -7,7 +7,7 @@ namespace Aras.Tests.Shared;
 
 /// <summary>
 /// A database that answers each query with the rows a function picks for its text, and opens no
-/// connection; every update changes one row.
+/// connection; every update changes one row. Like SQL Server it refuses a parameter name given twice.
 /// </summary>
 internal sealed class RowsDatabase(Func<string, InnovatorDataSet> answer) : InnovatorSQLServerDatabase(Connection())
 {
@@ -43,7 +43,10 @@ internal sealed class RowsDatabase(Func<string, InnovatorDataSet> answer) : Inno
 
     internal IDatabase AsDatabase() => Fake.Of<IDatabase>((m, a) => m.Name == "get_InnDatabase" ? this : throw new NotSupportedException(m.Name));
 
-    internal override InnovatorDBCommand CreateCommand(string cmdText, CommandType commandType, InnovatorDBCommandParameterCollection cmdParams) => new Command(cmdText, answer);
+    internal override InnovatorDBCommand CreateCommand(string cmdText, CommandType commandType, InnovatorDBCommandParameterCollection cmdParams) =>
+        cmdParams.GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1) is { } twice
+            ? throw new InvalidOperationException($"The variable name '{twice.Key}' has already been declared.")
+            : new Command(cmdText, answer);
 
     private sealed class Command(string text, Func<string, InnovatorDataSet> answer) : InnovatorDBCommand
     {
