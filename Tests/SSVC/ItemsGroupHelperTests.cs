@@ -42,4 +42,24 @@ public class ItemsGroupHelperTests
             string.Join(",", g.groupFeeds.Cast<XmlNode>().Select(f => f.SelectSingleNode("id")!.InnerText)) + ":" +
             string.Join(",", g.groupFeeds.Cast<XmlNode>().SelectMany(f => BoardFeed.GetFileSelectors(0, false, f)).Select(s => s.FileSelectorId))));
     }
+
+    [Fact]
+    public void ASharedGroupWhoseTemplatesAreCachedKeepsTheConfiguredDepths()
+    {
+        var getItem = MacConditionSqlTests.Fake.Of<IGetItem>((m, a) =>
+        {
+            ((XmlDocument)a![1]!).LoadXml("<SOAP-ENV:Envelope xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'><SOAP-ENV:Body><Result>" +
+                (((XmlDocument)a[0]!).DocumentElement!.GetAttribute("type") == "DiscussionTemplate"
+                    ? "<Item type='DiscussionTemplate'><item_selection_depth>3</item_selection_depth><Relationships><Item type='FeedTemplate'><id type='FeedTemplate'>T1</id></Item></Relationships></Item>"
+                    : "") + "</Result></SOAP-ENV:Body></SOAP-ENV:Envelope>");
+            return null;
+        });
+        var items = new XmlDocument();
+        items.LoadXml("<Result><Item type='Part'><itemtype>PART</itemtype><config_id>C1</config_id><generation>1</generation></Item></Result>");
+        var cache = new FeedTemplateCache();
+
+        ItemsGroupHelper.GetItemsGroups(getItem, items.DocumentElement!.ChildNodes, true, false, cache);
+
+        Assert.Equal(3, ItemsGroupHelper.GetItemsGroups(getItem, items.DocumentElement!.ChildNodes, true, false, cache).Single().ItemSelDepth);
+    }
 }

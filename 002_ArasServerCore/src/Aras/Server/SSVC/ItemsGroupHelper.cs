@@ -106,6 +106,11 @@ namespace Aras.Server.SSVC
                 SetDepthIfRequired(newGroup, resultsNode, isItemDepthRequired, isFileDepthRequired);
               }
             }
+            // Cached templates still belong to the response they came from, which holds the depths.
+            else if (templateResult.Count > 0)
+            {
+              SetDepthIfRequired(newGroup, templateResult[0].OwnerDocument.SelectSingleNode(ItemsResultPath), isItemDepthRequired, isFileDepthRequired);
+            }
           }
 
           newGroup.groupFeeds = templateResult;
