@@ -97,8 +97,7 @@ namespace Aras.Server.Security
 				return false;
 			}
 
-			ExchangeIdentityGrant(id, IdentityGrant.Granted, IdentityGrant.Revoked);
-			return true;
+			return ExchangeIdentityGrant(id, IdentityGrant.Granted, IdentityGrant.Revoked);
 		}
 
 		/// <summary>
