@@ -45,7 +45,7 @@ namespace Aras.Server.Core.Application.IdentityList.LastActivityTime.Set
         {
             var isNowTimeToUpdateQueryResponse =
                 this._isNowTimeToUpdateQuery.Ask(
-                    new Aras.Server.Core.Application.IdentityList.LastActivityTime.IsNowTimeToUpdate.Request(request.IdentityListInfo.LastActivityTime));
+                    new Aras.Server.Core.Application.IdentityList.LastActivityTime.IsNowTimeToUpdate.Request(request.IdentityListInfo.LastActivityTime, DateTime.UtcNow));
 
             return isNowTimeToUpdateQueryResponse.IsNowTimeToUpdate;
         }
