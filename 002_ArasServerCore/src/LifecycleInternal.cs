@@ -356,7 +356,7 @@ namespace Aras.Server.Core
 						"\t\t<to_state keyed_name='{3}' type='Life Cycle State'>{4}</to_state>" +
 						"\t\t<role keyed_name='{5}' type='Identity'>{6}</role>" +
 						"\t</Item>" +
-						"</transition>", transition.Id, transition.FromState.KeyedName, transition.FromState.Id, toState, transition.ToState, transition.Role.KeyedName, transition.Role.Id);
+						"</transition>", transition.Id, transition.FromState.KeyedName, transition.FromState.Id, toState, transition.ToState.Id, transition.Role.KeyedName, transition.Role.Id);
 				}
 
 				// Order matters: the pre-method sees the item still in its old state and can fail
