@@ -4,6 +4,8 @@ using Aras.Server.Core;
 using Aras.Server.Core.AccessControl.Mandatory;
 using Aras.Server.Core.Abstractions.Internal;
 using Aras.Server.Core.DependencyInjection;
+using Aras.Server.Core.MetaDataInfo;
+using Aras.Server.Core.ServerEvent;
 using Aras.Server.Core.SoapActions;
 using Aras.Server.CustomizationsFramework.Autofac;
 using Autofac;
@@ -194,5 +196,20 @@ public class ServerMethodTests
             evaluator.ExecuteMethod(adminsOnly, new XmlDocument(), outDom, EventSpecificData.NullData, null, CheckPermissionsMode.CheckOnEachLevel));
 
         Assert.Contains("Insufficient permissions for method execution [cs_admins_only]", refused.Message);
+    }
+
+    [Fact]
+    public void AVersion1OnAfterCopyMethodGetsTheResponseOfTheCopyAsItIs()
+    {
+        var response = new XmlDocument();
+        response.LoadXml("<Envelope><Body><Result><Item type='Part' id='D0000000000000000000000000000002'><name>copy</name></Item></Result></Body></Envelope>");
+        string? root = null;
+        var evaluator = Fake.Of<IMethodEvaluator>((m, a) => m.Name == "get_CacheMethod" ? Fake.Of<ICacheMethod>((_, _) => null) : root = ((XmlDocument)a![1]!).DocumentElement!.Name);
+        var onAfterCopy = new ServerEventInfo(Aras.Tests.Shared.RowsDatabase.Rows(["id", "is_required", "related_id", "server_event", "source_id", "event_version"],
+            ["E1", "0", "C1", "onAfterCopy", "P", "version_1"]));
+
+        new VersionExecuteStrategy(Errors, null!, evaluator, null!).ExecuteServerEvent(new XmlDocument(), null!, EventSpecificData.OnAfterCopy, new() { { response, null! } }, onAfterCopy);
+
+        Assert.Equal("Envelope", root);
     }
 }

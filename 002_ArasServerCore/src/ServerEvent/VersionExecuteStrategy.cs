@@ -122,9 +122,9 @@ namespace Aras.Server.Core.ServerEvent
                         sourceItemXml = Soap.GetNotNullResponseItem(eventDataXML, this._errorLookup);
                     }
 
-                    // This condition is true for every event name, so the root is always replaced.
+                    // The copy events keep their document as it is; for the others the item becomes the root.
                     if (!string.Equals(serverEventName, "onBeforeCopy", StringComparison.Ordinal)
-                        || !string.Equals(serverEventName, "onAfterCopy", StringComparison.Ordinal))
+                        && !string.Equals(serverEventName, "onAfterCopy", StringComparison.Ordinal))
                     {
                         eventDataXML.ReplaceChild(sourceItemXml, eventDataXML.DocumentElement);
                     }
