@@ -417,10 +417,10 @@ namespace Aras.Server.Core {
                                         "/*[local-name()='Body' " +
                                             "and (namespace-uri()='" + Soap.SoapEnvUri + "' or namespace-uri()='')]" +
                                         "/Result/Item");
-                            // When the response holds no Result items, the top-level items already
-                            // gathered in resultDoc are appended again.
+                            // When the response holds no Result items, its own top-level items are
+                            // taken.
                             if (ndDBValueItems.Count == 0) {
-                                ndDBValueItems = resultDoc.SelectNodes("//Item[not(ancestor::node()[local-name()='Item'])]");
+                                ndDBValueItems = respDoc.SelectNodes("//Item[not(ancestor::node()[local-name()='Item'])]");
                             }
 
                             foreach (XmlElement respDBValueItem in ndDBValueItems) {

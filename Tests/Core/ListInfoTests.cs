@@ -1,3 +1,4 @@
+using System.Xml;
 using Aras.Server.Core;
 using Aras.Server.Core.Abstractions.Internal;
 using Xunit;
@@ -10,6 +11,11 @@ public class ListInfoTests
 {
     [Fact]
     public void AListLookedUpByNameHasTheValuesOfItsId()
+    {
+        Assert.Equal(new[] { "red", "blue" }, Colors().ValueArr.Select(v => v.Value));
+    }
+
+    private static ListInfo Colors()
     {
         // Answers as the database would: the LIST row of the name, the VALUE rows of the list id.
         var database = Fake.Of<IInnovatorDatabase>((m, a) => m.Name switch
@@ -24,8 +30,22 @@ public class ListInfoTests
             _ => throw new NotSupportedException(m.Name),
         });
 
-        var list = ListInfo.Create("Colors", CriteriaType.Name, database, null);
+        return ListInfo.Create("Colors", CriteriaType.Name, database, null);
+    }
 
-        Assert.Equal(new[] { "red", "blue" }, list.ValueArr.Select(v => v.Value));
+    private static XmlElement Property(string xml)
+    {
+        var doc = new XmlDocument();
+        doc.LoadXml(xml);
+        return doc.DocumentElement!;
+    }
+
+    [Fact]
+    public void AValueGotBeforeASkipThatFindsNothingIsStoredOnce()
+    {
+        var getRed = Fake.Of<IGetItem>((m, a) => { ((XmlDocument)a![1]!).LoadXml("<Envelope><Body><Result><Item type='Value'><value>red</value></Item></Result></Body></Envelope>"); return null; });
+        var skipFindsNothing = Fake.Of<ISkipItemModule>((m, a) => { ((XmlDocument)a![1]!).LoadXml("<Envelope><Body><Result/></Body></Envelope>"); return null; });
+
+        Assert.Equal("red", Colors().MVList.ConvertToSaveInDB(Property("<colors><Item type='Value' action='get'/><Item type='Value' action='skip'/></colors>"), getRed, skipFindsNothing));
     }
 }
