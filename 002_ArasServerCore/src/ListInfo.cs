@@ -438,23 +438,22 @@ namespace Aras.Server.Core {
                         }
                     }
 
-                    // The StringBuilder is shared per instance, so this method must not run on one
-                    // instance from two threads at once.
-                    _sb.Remove(0, _sb.Length);
+                    // Each call has its own StringBuilder, as the cached list serves every request.
+                    var sb = new StringBuilder();
                     foreach (XmlElement value in propNd.ChildNodes) {
                         var valNode = value.SelectSingleNode("value");
                         if (valNode != null) {
                             string val = valNode.InnerText;
                             // Empty values are left out, since parsing rejects empty entries.
                             if (!string.IsNullOrEmpty(val)) {
-                                if (_sb.Length > 0) {
-                                    _sb.Append(DelimiterChar);
+                                if (sb.Length > 0) {
+                                    sb.Append(DelimiterChar);
                                 }
-                                _sb.Append(val.Replace(Delimiter, EscapeString + Delimiter));
+                                sb.Append(val.Replace(Delimiter, EscapeString + Delimiter));
                             }
                         }
                     }
-                    valueForDB = _sb.ToString();
+                    valueForDB = sb.ToString();
                 } else {
                     valueForDB = propNd.InnerText;
                     // Text without child items is checked by parsing, which throws on empty
@@ -471,8 +470,6 @@ namespace Aras.Server.Core {
             private const char DelimiterChar = ',';
 
             private const string EscapeString = "\\";
-
-            private readonly StringBuilder _sb = new StringBuilder();
 
             /// <summary>
             /// Splits on unescaped commas and turns "\," back into ",". Escaped commas are first

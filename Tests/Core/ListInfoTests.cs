@@ -48,4 +48,17 @@ public class ListInfoTests
 
         Assert.Equal("red", Colors().MVList.ConvertToSaveInDB(Property("<colors><Item type='Value' action='get'/><Item type='Value' action='skip'/></colors>"), getRed, skipFindsNothing));
     }
+
+    [Fact]
+    public void TwoSavesAtOnceThroughTheSameCachedListEachStoreTheirOwnValues()
+    {
+        var list = Colors().MVList;
+        string[] Save(string value) => Enumerable.Range(0, 2000).Select(_ =>
+            list.ConvertToSaveInDB(Property($"<colors><Item><value>{value}</value></Item><Item><value>{value}</value></Item></colors>"), null!, null!)).ToArray();
+
+        var saves = new[] { "red", "blue" }.AsParallel().WithDegreeOfParallelism(2).Select(Save).ToArray();
+
+        Assert.All(saves[0], stored => Assert.Equal("red,red", stored));
+        Assert.All(saves[1], stored => Assert.Equal("blue,blue", stored));
+    }
 }
