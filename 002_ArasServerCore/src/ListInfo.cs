@@ -327,10 +327,12 @@ namespace Aras.Server.Core {
                 // keeps the same order while the underlying cache is unchanged.
                 if (_cachedValues == null) {
                     var vals = _baseList.GetRelationships(TypeOfRelationship.Value, string.Empty, getItem);
-                    _cachedValues = new string[vals.Length];
+                    var cachedValues = new string[vals.Length];
                     for (int i = 0; i < vals.Length; i++) {
-                        _cachedValues[i] = BaseXml.GetNodeElement(vals[i], "value");
+                        cachedValues[i] = BaseXml.GetNodeElement(vals[i], "value");
                     }
+                    // Set only when filled, so a read running at once never sees empty entries.
+                    _cachedValues = cachedValues;
                 }
 
                 var valuesXml = new List<XmlNode>();
