@@ -35,6 +35,14 @@ public class QueryConverterTests
             caml.OuterXml);
     }
 
+    [Fact]
+    public void AConditionThatCamlCannotExpressIsRefused()
+    {
+        var converter = new QueryConverter(Element(LibraryDefinition));
+
+        Assert.Throws<FormatException>(() => converter.FromAmlToCaml(Element("<Item><name condition='contains'>Spec</name></Item>")));
+    }
+
     // Documents of the stand-in's Specs library (stubs/SharePoint/SharePointServer.xml): 1 bracket-spec.txt
     // (2024-01-15), 2 bolt-spec.txt (2024-03-01), 3 housing-drawing.txt (2024-06-30, no author).
     [Theory]

@@ -296,6 +296,8 @@ namespace Aras.Tools
                 case "IS NOT NULL":
                     ProcessIsNotNullCondition(amlCurrentNode, camlCurrentNode, amlFieldDef);
                     break;
+                default:
+                    throw new FormatException(string.Format(CultureInfo.CurrentCulture, "'{0}' condition is impossible to convert to CAML: {1}", amlCondition, amlCurrentNode.OuterXml));
             }
         }
 
