@@ -5,7 +5,7 @@ using IStorage = Aras.Common.IStorage;
 namespace Aras.Server.Core;
 
 /// <summary>
-/// Stored objects belong to the Storage segment, not MetaData, so they clear with storage.
+/// Stored objects belong to the Metadata segment, so they clear with metadata.
 /// </summary>
 [CacheDependency(CacheSegmentType.Metadata, typeof(ObjectInfo), "GetItemTypeDependencies")]
 internal class CacheStorage : IStorage
