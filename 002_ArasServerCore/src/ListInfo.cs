@@ -327,10 +327,12 @@ namespace Aras.Server.Core {
                 // keeps the same order while the underlying cache is unchanged.
                 if (_cachedValues == null) {
                     var vals = _baseList.GetRelationships(TypeOfRelationship.Value, string.Empty, getItem);
-                    _cachedValues = new string[vals.Length];
+                    var cachedValues = new string[vals.Length];
                     for (int i = 0; i < vals.Length; i++) {
-                        _cachedValues[i] = BaseXml.GetNodeElement(vals[i], "value");
+                        cachedValues[i] = BaseXml.GetNodeElement(vals[i], "value");
                     }
+                    // Set only when filled, so a read running at once never sees empty entries.
+                    _cachedValues = cachedValues;
                 }
 
                 var valuesXml = new List<XmlNode>();
@@ -417,10 +419,10 @@ namespace Aras.Server.Core {
                                         "/*[local-name()='Body' " +
                                             "and (namespace-uri()='" + Soap.SoapEnvUri + "' or namespace-uri()='')]" +
                                         "/Result/Item");
-                            // When the response holds no Result items, the top-level items already
-                            // gathered in resultDoc are appended again.
+                            // When the response holds no Result items, its own top-level items are
+                            // taken.
                             if (ndDBValueItems.Count == 0) {
-                                ndDBValueItems = resultDoc.SelectNodes("//Item[not(ancestor::node()[local-name()='Item'])]");
+                                ndDBValueItems = respDoc.SelectNodes("//Item[not(ancestor::node()[local-name()='Item'])]");
                             }
 
                             foreach (XmlElement respDBValueItem in ndDBValueItems) {
@@ -438,23 +440,22 @@ namespace Aras.Server.Core {
                         }
                     }
 
-                    // The StringBuilder is shared per instance, so this method must not run on one
-                    // instance from two threads at once.
-                    _sb.Remove(0, _sb.Length);
+                    // Each call has its own StringBuilder, as the cached list serves every request.
+                    var sb = new StringBuilder();
                     foreach (XmlElement value in propNd.ChildNodes) {
                         var valNode = value.SelectSingleNode("value");
                         if (valNode != null) {
                             string val = valNode.InnerText;
                             // Empty values are left out, since parsing rejects empty entries.
                             if (!string.IsNullOrEmpty(val)) {
-                                if (_sb.Length > 0) {
-                                    _sb.Append(DelimiterChar);
+                                if (sb.Length > 0) {
+                                    sb.Append(DelimiterChar);
                                 }
-                                _sb.Append(val.Replace(Delimiter, EscapeString + Delimiter));
+                                sb.Append(val.Replace(Delimiter, EscapeString + Delimiter));
                             }
                         }
                     }
-                    valueForDB = _sb.ToString();
+                    valueForDB = sb.ToString();
                 } else {
                     valueForDB = propNd.InnerText;
                     // Text without child items is checked by parsing, which throws on empty
@@ -471,8 +472,6 @@ namespace Aras.Server.Core {
             private const char DelimiterChar = ',';
 
             private const string EscapeString = "\\";
-
-            private readonly StringBuilder _sb = new StringBuilder();
 
             /// <summary>
             /// Splits on unescaped commas and turns "\," back into ",". Escaped commas are first
