@@ -1,4 +1,5 @@
 using Autofac;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -22,7 +23,8 @@ namespace Aras.Server.Core.SoapActions
                         ctx.ComponentRegistry.Registrations
                             .Where(r => typeof(ISoapActionHandler).IsAssignableFrom(r.Activator.LimitType))
                             .Select(r => r.Activator.LimitType)
-                            .SelectMany(t => t.GetCustomAttributes<SoapActionAttribute>())))
+                            .SelectMany(t => t.GetCustomAttributes<SoapActionAttribute>()),
+                        ctx.Resolve<ILoggerFactory>()))
                 .As<ISoapActionsRegistry>()
                 .As<ISoapActionNameTransformer>()
                 .SingleInstance();
