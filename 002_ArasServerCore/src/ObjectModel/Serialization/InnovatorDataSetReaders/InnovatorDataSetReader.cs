@@ -54,7 +54,7 @@ internal class InnovatorDataSetReader
         _sessionI18NProvider = sessionI18NProvider;
         _allColumnsInfo = allColumnsInfo;
         _propertyDefinitions = [];
-        // Sub-select columns get the IsSubSelectList option, which can change the definition that
+        // Sub-select columns get the SelectSubList option, which can change the definition that
         // is produced.
         foreach (var columnInfo in _allColumnsInfo)
         {
